@@ -1,0 +1,11 @@
+namespace Melretro.SQLsafe.Service.Filter
+{
+    /// <summary>
+    /// Identifies the kind of restartable operation; only instant restore exists.
+    /// </summary>
+    public enum RestartableOperationType
+    {
+        InstantRestore
+
+    }
+}

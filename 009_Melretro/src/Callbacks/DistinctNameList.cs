@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+using Contracts;
+
+namespace Callbacks
+{
+    internal sealed class DistinctNameList : ReportSection
+    {
+        private readonly IEnumerable<string> m_names;
+
+        public DistinctNameList(IEnumerable<string> directories)
+        {
+            m_names = new List<string>(DistinctNames(directories));
+        }
+
+        private static IEnumerable<string> DistinctNames(IEnumerable<string> source)
+        {
+            Dictionary<string, string> seenNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string currentName in source)
+            {
+                if (seenNames.ContainsKey(currentName))
+                    continue;
+                seenNames.Add(currentName, currentName);
+                yield return currentName;
+            }
+        }
+    }
+}

@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Text;
+using System.Threading;
+
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Application.Policy;
+using Melretro.SQLsafe.Shared.Service.Backup;
+
+using Contracts;
+
+namespace Notifications
+{
+    internal static partial class PolicyEnumerator
+    {
+        #region Constants
+
+        private const string sp_ms_EnumPolicyMissedCandidates = "ms_EnumPolicyMissedCandidates";
+        private const string sp_ms_MergePolicyMisses = "ms_MergePolicyMisses";
+        private const string sp_ms_EnumPolicies = "ms_EnumPolicies";
+        private const string sp_ms_EnumNotifiableStatus = "ms_EnumNotifiableStatus";
+        private const string sp_ms_EnumPolicyEmailAddresses = "ms_EnumPolicyEmailAddresses";
+
+        #endregion Constants
+
+        #region Fields
+
+        private static Thread m_thread = null;
+        private static Sync<Dictionary<string, List<OperationRecord>>> m_internalConfigSettings = new Sync<Dictionary<string, List<OperationRecord>>>(new Dictionary<string, List<OperationRecord>>(StringComparer.CurrentCultureIgnoreCase));
+
+        #endregion Fields
+
+        #region Nested Types
+
+        #region XmlReportWriter
+
+        private partial class XmlReportWriter : IDisposable
+        {
+            #region Fields
+
+            private readonly StringBuilder elements;
+            private readonly System.Xml.XmlWriter xml;
+            #endregion Fields
+
+            #region Constructors
+
+            public XmlReportWriter(StringBuilder element)
+            {
+                elements = element;
+                System.Xml.XmlWriterSettings settings = new System.Xml.XmlWriterSettings();
+                {
+                    settings.OmitXmlDeclaration = false;
+                    settings.Encoding = Encoding.Unicode;
+                    settings.NewLineChars = string.Empty;
+                }
+
+                this.xml = System.Xml.XmlWriter.Create(elements, settings);
+                this.xml.WriteStartElement("s");
+            }
+
+            #endregion Constructors
+
+            #region Methods
+
+            #region IDisposable Members
+
+            void IDisposable.Dispose()
+            {
+                CloseNode();
+            }
+
+            #endregion IDisposable Members
+
+            #endregion Methods
+        }
+
+        #endregion XmlReportWriter
+
+        #region PolicyRunRecord
+
+        private sealed class PolicyRunRecord : IComparable<PolicyRunRecord>
+        {
+            #region Constructors
+
+            public PolicyRunRecord(Policy2 policy, SqlDataReader reader)
+            {
+                this.policy = policy;
+                this.instanceName = (string)reader["instance_name"];
+                this.databaseName = (string)reader["database_name"];
+                this.statisticType = (DatabaseStatisticType)reader["stat_type"];
+                this.statusCode = (OperationStatusCode)reader["last_status"];
+                this.lastStatusTime = SqlServerHelper.GetColumnValue<DateTime>("last_status_time", reader);
+                this.utcOffsetHours = (int)reader["utc_offset"];
+            }
+
+            public PolicyRunRecord(Policy2 policy, OperationRecord entry)
+            {
+                this.policy = policy;
+                this.instanceName = entry.GetServerInstance();
+                this.databaseName = entry.Title;
+                this.statisticType = entry.GetStatisticType();
+                this.statusCode = entry.StatusCode;
+                this.lastStatusTime = entry.StartTime;
+                this.utcOffsetHours = entry.RetryCount;
+            }
+
+            #endregion Constructors
+
+            #region Fields
+
+            public readonly Policy2 policy;
+            public readonly string instanceName;
+            public readonly string databaseName;
+            public readonly DatabaseStatisticType statisticType;
+            public readonly OperationStatusCode statusCode;
+            public readonly DateTime lastStatusTime;
+            public readonly int utcOffsetHours;
+            #endregion Fields
+
+            #region Methods
+
+            #region IComparable<PolicyRunRecord> Members
+
+            public int CompareTo(PolicyRunRecord other)
+            {
+                int result = CompareStatus(statusCode, other.statusCode);
+                if (result == 0)
+                    result = statisticType.CompareTo(other.statisticType);
+                if (result == 0)
+                    result = databaseName.CompareTo(other.databaseName);
+                return result;
+            }
+
+            #endregion IComparable<PolicyRunRecord> Members
+
+            #endregion Methods
+        }
+
+        #endregion PolicyRunRecord
+
+        #region PolicyStatisticRow
+
+        private sealed class PolicyStatisticRow
+        {
+            #region Constructors
+
+            public PolicyStatisticRow(SqlDataReader reader)
+            {
+                this.policyGuid = (Guid)reader["policy_guid"];
+                this.policyType = (PolicyType)reader["policy_type"];
+                this.statId = SqlServerHelper.GetColumnValue<int>("stat_id", reader, -1);
+                this.statisticType = (DatabaseStatisticType)reader["stat_type"];
+                this.databaseId = (int)reader["database_id"];
+                this.gracePeriod = TimeSpan.FromTicks((long)reader["grace_period"]);
+                this.schedule = new PolicySchedule();
+                this.schedule.Load(reader);
+                this.utcOffsetHours = SqlServerHelper.GetColumnValue<int>("utc_offset", reader, TimeHelper.GetUtcOffsetHours());
+                this.lastPending = SqlServerHelper.GetColumnValue<DateTime>("last_pending", reader);
+                this.lastSuccess = SqlServerHelper.GetColumnValue<DateTime>("last_success", reader);
+                this.otherSuccess = SqlServerHelper.GetColumnValue<DateTime>("other_success", reader);
+                this.lastFailure = SqlServerHelper.GetColumnValue<DateTime>("last_failure", reader);
+                this.lastFilename = SqlServerHelper.GetColumnValue<string>("last_filename", reader);
+                this.otherFilename = SqlServerHelper.GetColumnValue<string>("other_filename", reader);
+            }
+
+            #endregion Constructors
+
+            #region Fields
+
+            public readonly Guid policyGuid;
+            public readonly PolicyType policyType;
+            public readonly int statId;
+            public readonly DatabaseStatisticType statisticType;
+            public readonly int databaseId;
+            public readonly TimeSpan gracePeriod;
+            public readonly PolicySchedule schedule;
+            public readonly int utcOffsetHours;
+            public readonly DateTime lastPending;
+            public readonly DateTime lastSuccess;
+            public readonly DateTime otherSuccess;
+            public readonly DateTime lastFailure;
+            public DateTime lastChecked;
+            public readonly string lastFilename;
+            public readonly string otherFilename;
+            #endregion Fields
+        }
+
+        #endregion PolicyStatisticRow
+
+        #region PolicyIndex
+
+        private sealed class PolicyIndex
+        {
+            #region Fields
+
+            private Dictionary<string, List<Policy2>> m_byInstance = new Dictionary<string, List<Policy2>>(StringComparer.CurrentCultureIgnoreCase);
+            private Dictionary<Guid, Policy2> m_byGuid = new Dictionary<Guid, Policy2>();
+
+            #endregion Fields
+        }
+
+        #endregion PolicyIndex
+
+        #region Policy2
+
+        private sealed class Policy2
+        {
+            #region Constructors
+
+            private Policy2(Guid policyGuid, string policyName, bool isEnabled, bool isNotifiable, PolicyType policyType)
+            {
+                this.policyGuid = policyGuid;
+                this.policyName = policyName;
+                this.isEnabled = isEnabled;
+                this.isNotifiable = isNotifiable;
+                this.policyType = policyType;
+            }
+
+            private Policy2(SqlDataReader reader)
+            {
+                this.policyGuid = (Guid)reader["policy_guid"];
+                this.policyName = (string)reader["name"];
+                this.isEnabled = (bool)reader["enabled"];
+                this.isNotifiable = (bool)reader["notify"];
+                this.policyType = (PolicyType)reader["policy_type"];
+            }
+
+            #endregion Constructors
+
+            #region Fields
+
+            public readonly Guid policyGuid;
+            public readonly string policyName;
+            public readonly bool isEnabled;
+            public readonly bool isNotifiable;
+            public readonly PolicyType policyType;
+
+            private OperationStatusLevel notify_level;
+            private readonly List<PolicyRunRecord> missed = new List<PolicyRunRecord>();
+            private readonly List<string> addresses = new List<string>();
+            private StringBuilder body = new StringBuilder();
+
+            #endregion Fields
+        }
+
+        #endregion Policy2
+
+        private enum PolicyType
+        {
+            Adhoc = 0,
+            Backup = 1,
+            LogShip = 2,
+            Restore = 3
+        }
+
+        #endregion Nested Types
+    }
+}

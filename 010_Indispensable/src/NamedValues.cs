@@ -1,0 +1,7 @@
+using Indispensable.Collections;
+
+namespace Indispensable
+{
+    public delegate void NamedValueEventHandler<T>(object sender, NamedValueEventArgs<T> e);
+    public delegate void NamedValueChangingEventHandler<T>(object sender, NamedValueChangingEventArgs<T> e);
+}

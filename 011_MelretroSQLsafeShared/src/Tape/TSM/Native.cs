@@ -1,0 +1,311 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Security;
+using Melretro.SQLsafe.Shared.Tape.TSM;
+using Interop.NodeStructures;
+using Interop.QueryStructures;
+using Interop.SessionStructures;
+using Interop.UnionStructures;
+
+namespace Melretro.SQLsafe.Shared.Tape.TSM
+{
+    /// <summary>
+    /// Sequential layout with 8-byte packing so this struct can be passed by ref to the native
+    /// query and get calls, with HighPart laid out first and LowPart second.
+    /// </summary>
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, Pack=8)]
+    public struct TsmObjectId
+    {
+        public uint HighPart;
+        public uint LowPart;
+
+        /// <summary>
+        /// Renders the id as the decimal form of the combined 64-bit value, so HighPart 1 and
+        /// LowPart 2 give "4294967298".
+        /// </summary>
+        public static implicit operator string(TsmObjectId value)
+        {
+            return ((ulong)value).ToString();
+        }
+
+        /// <summary>
+        /// Accepts only a decimal string that parses as ulong; anything else, including null, empty
+        /// or a negative number, throws InvalidCastException.
+        /// </summary>
+        public static implicit operator TsmObjectId(string value)
+        {
+            TsmObjectId result;
+            ulong ul;
+            if (ulong.TryParse(value, out ul))
+            {
+                result = ul;
+            }
+            else
+            {
+                throw new InvalidCastException();
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// HighPart fills the upper 32 bits and LowPart the lower 32, so HighPart 1 and LowPart 2
+        /// give 4294967298.
+        /// </summary>
+        public static implicit operator ulong(TsmObjectId value)
+        {
+            ulong u = value.HighPart;
+            u <<= 32;
+            u |= (value.LowPart);
+
+            return u;
+        }
+
+        /// <summary>
+        /// Inverse of the ulong conversion, so a round trip through ulong or string gives back the
+        /// same HighPart and LowPart.
+        /// </summary>
+        public static implicit operator TsmObjectId(ulong value)
+        {
+            var sl = new TsmObjectId();
+            // Shifting left then right by 32 clears the upper half, leaving the low 32 bits to
+            // cast to uint.
+            sl.LowPart = (uint)((value << 32) >> 32);
+            sl.HighPart = (uint)(value >> 32);
+            return sl;
+        }
+
+        public override string ToString()
+        {
+            return ((ulong)this).ToString();
+        }
+    }
+}
+
+namespace Interop.ObjectStructures
+{
+    internal sealed class TsmApi
+    {
+        #region constant definitions
+        internal const int LegacyOptionNone = 0;
+        internal const int DefaultFlags = LegacyOptionNone;
+
+        internal const int ResultCode121 = 121;
+
+        internal const int ResultCode2062 = 2062;
+
+        internal const int ResultCode2200 = 2200;
+
+        internal const int MaxRetryCount = 5;
+
+        internal const int TwoByteLimit = 2;
+
+        internal const int TwoSegmentCount = 2;
+
+        internal const int ZeroIndex = 0;
+
+        internal const int TwoStepFlag = 2;
+
+        internal const int BufferSize1024 = 1024;
+
+        internal const int MaxNameLength255 = 255;
+
+        internal const int ShortTimeoutSeconds = 30;
+
+        internal const int ShortTimeoutSecondsAlt = 30;
+
+        internal const int NameBufferSize64 = 64;
+
+        internal const int LargeBufferSize1024 = 1024;
+
+        internal const int HashBufferSize32 = 32;
+
+        internal const int DataBufferSize1024 = 1024;
+
+        internal const int PageBufferSize256 = 256;
+
+        internal const int MaxPathLength255 = 255;
+
+        internal const int MaxObjectCount500 = 500;
+
+        internal const int ObjectNameSize64 = 64;
+
+        internal const int ObjectDescSize32 = 32;
+
+        internal const int BlockBufferSize1024 = 1024;
+
+        internal const int SmallBufferSize16 = 16;
+
+        internal const int MediumBufferSize64 = 64;
+
+        internal const int RetryTimeoutSeconds = 30;
+
+        internal const int RetryTimeoutSecondsAlt = 30;
+
+        internal const int OneFlag = 1;
+
+        internal const int OneFlagAlt = 1;
+
+        internal const int TwoFlag = 2;
+
+        internal const byte ByteFlagOne = 1;
+
+        internal const byte ByteFlagTwo = 2;
+
+        internal const byte ByteMaxValue = 255;
+
+        internal const int OneCount = 1;
+
+        internal const int ZeroCount = 0;
+
+        internal const int OneStep = 1;
+
+        internal const int FourCount = 4;
+
+        internal const int FourCountAlt = 4;
+
+        internal const int TwoCount = 2;
+
+        internal const int OneIndex = 1;
+
+        internal const int TwoIndex = 2;
+
+        internal const int TwoIndexAlt = 2;
+
+        internal const int TwoIndexThird = 2;
+
+        internal const int FiveCount = 5;
+
+        internal const int OneMarker = 1;
+
+        internal const int FourMarker = 4;
+
+        internal const int TwoMarker = 2;
+
+        internal const int ThreeMarker = 3;
+
+        internal const int OneOption = 1;
+
+        internal const int ThreeOption = 3;
+
+        internal const int OneSetting = 1;
+
+        internal const int OneSettingAlt = 1;
+
+        internal const int OneSettingThird = 1;
+        #endregion
+
+        #region DLL Imports
+        /// <summary>
+        /// The session info struct is filled in by the library; StartSession sets its
+        /// SessionVersion before this call.
+        /// </summary>
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmQuerySessInfo", ExactSpelling = true, SetLastError = true)]
+        internal static extern short QuerySessInfo(uint gOptions, ref TsmSessionInfo p1);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmQueryApiVersionEx", ExactSpelling = true, SetLastError = true)]
+        internal static extern void QueryApiVersionEx(ref DateTimeParts gOptions);
+
+        /// <summary>
+        /// The StringBuilder is written by the native call, so it must be allocated with enough
+        /// capacity before the call.
+        /// </summary>
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmRCMsg", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
+        internal static extern short RcMessage(uint gOptions, short p1, 
+            System.Text.StringBuilder p2);
+
+        /// <summary>
+        /// On success the session handle is written back through the first argument; every later
+        /// call takes that handle.
+        /// </summary>
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmInitEx", ExactSpelling = true, SetLastError = true)]
+        internal static extern short InitEx(ref uint gOptions, ref SessionInfo p1, ref NodeInfo p2);
+
+        /// <summary>
+        /// Ends the session whose handle is given; the handle is not to be used afterwards.
+        /// </summary>
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmTerminate", ExactSpelling = true, SetLastError = true)]
+        [SuppressUnmanagedCodeSecurity]
+        internal static extern short Terminate(uint gOptions);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmSetUp", ExactSpelling = true, SetLastError = true)]
+        internal static extern short SetUp(int gOptions, ref LargeStringRecord p1);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmRegisterFS", ExactSpelling = true, SetLastError = true)]
+        internal static extern short RegisterFs(uint gOptions, ref ExtendedRecord p1);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginTxn", ExactSpelling = true, SetLastError = true)]
+        internal static extern short BeginTxn(uint gOptions);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmBindMC", ExactSpelling = true, SetLastError = true)]
+        internal static extern short BindMc(uint gOptions, ref ObjectName p1, SendType p2, ref NodeInfoRecord p3);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmSendObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short SendObj(uint gOptions, SendType p1, IntPtr p2, ref ObjectName p3, 
+            ref ObjectDescriptor p4, IntPtr p5);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmSendData", ExactSpelling = true, SetLastError = true)]
+        internal static extern short SendData(uint gOptions, ref SizedHeader p1);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmEndSendObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short EndSendObj(uint gOptions);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmDeleteObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short DeleteObj(uint gOptions, TsmDeleteType p1, ResultUnion p2);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmEndTxn", ExactSpelling = true, SetLastError = true)]
+        internal static extern short EndTxn(uint gOptions, byte p1, ref ushort p2);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginGetData", ExactSpelling = true, SetLastError = true)]
+        internal static extern short BeginGetData(uint gOptions, byte p1, Melretro.SQLsafe.Shared.Tape.TSM.GetType p2, ref HandleRecord p3);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmGetObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short GetObj(uint gOptions, ref TsmObjectId p1, ref SizedHeader p2);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmEndGetObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short EndGetObj(uint gOptions);
+        
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmGetData", ExactSpelling = true, SetLastError = true)]
+        internal static extern short GetData(uint gOptions, ref SizedHeader p1);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmEndGetData", ExactSpelling = true, SetLastError = true)]
+        internal static extern short EndGetData(uint gOptions);
+        
+        /// <summary>
+        /// Two overloads bind the same entry point: one passes a raw pointer, the other a date
+        /// record by reference.
+        /// </summary>
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginQuery", ExactSpelling = true, SetLastError = true)]
+        internal static extern short BeginQuery(uint gOptions, QueryType p1, IntPtr p2);
+
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginQuery", ExactSpelling = true, SetLastError = true)]
+        internal static extern short BeginQuery(uint gOptions, QueryType p1, ref DateRecord p2);
+        
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmGetNextQObj", ExactSpelling = true, SetLastError = true)]
+        internal static extern short GetNextQObj(uint gOptions, ref SizedHeader p1);
+        
+        [DllImport("tsmapi64.dll", EntryPoint = "tsmEndQuery", ExactSpelling = true, SetLastError = true)]
+        internal static extern short EndQuery(uint gOptions);
+        #endregion
+
+        /// <summary>
+        /// Only static members, so no instances are created.
+        /// </summary>
+        private TsmApi()
+        {
+        }
+    }
+}
+
+namespace Interop.UnionStructures
+{
+    internal sealed class TsmApiHelper
+    {
+        private TsmApiHelper()
+        {
+        }
+    }
+}

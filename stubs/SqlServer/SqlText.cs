@@ -1,0 +1,93 @@
+// The small T-SQL to PostgreSQL rewrite applied to SQL text (batches and sp_executesql).
+// Only what the product's own SQL text needs; stored procedure calls are not rewritten here.
+
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Melretro.SQLsafe.Stubs.SqlServer
+{
+    internal static class SqlText
+    {
+        private static readonly Regex Use = new Regex(@"^\s*use\s+(\[[^\]]+\]|""[^""]+""|[\w$#]+)\s*;?", RegexOptions.IgnoreCase);
+        private static readonly Regex GlobalVariable = new Regex(@"@@(\w+)");
+        private static readonly Regex DatabasePrefix = new Regex(@"(""[^""]*""|\b\w+)\s*\.\s*(""dbo""|\bdbo\b)?\s*\.(?=\s*[""\w])", RegexOptions.IgnoreCase);
+        private static readonly Regex DboPrefix = new Regex(@"(""dbo""|\bdbo)\s*\.", RegexOptions.IgnoreCase);
+        private static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
+
+        /// <summary>Splits a leading "USE db" off the text; returns the database name or null.</summary>
+        public static string SplitUse(ref string sql)
+        {
+            var m = Use.Match(sql);
+            if (!m.Success)
+                return null;
+            sql = sql.Substring(m.Length);
+            return m.Groups[1].Value.Trim('[', ']', '"');
+        }
+
+        /// <summary>
+        /// [name] becomes "name"; @@NAME becomes sys.atat_name(); db.dbo.x, db..x and dbo.x become x;
+        /// WITH (NOLOCK) is dropped. String literals and comments are left alone.
+        /// </summary>
+        public static string Translate(string sql)
+        {
+            var result = new StringBuilder();
+            var code = new StringBuilder();
+            int i = 0;
+            while (i < sql.Length)
+            {
+                char c = sql[i];
+                char next = i + 1 < sql.Length ? sql[i + 1] : '\0';
+                int end = -1;
+                if (c == '\'')
+                {
+                    end = i + 1;
+                    while (end < sql.Length && !(sql[end] == '\'' && (end + 1 >= sql.Length || sql[end + 1] != '\'')))
+                        end += sql[end] == '\'' ? 2 : 1;
+                    end = System.Math.Min(end + 1, sql.Length);
+                }
+                else if (c == '-' && next == '-')
+                {
+                    end = sql.IndexOf('\n', i);
+                    end = end < 0 ? sql.Length : end;
+                }
+                else if (c == '/' && next == '*')
+                {
+                    end = sql.IndexOf("*/", i + 2);
+                    end = end < 0 ? sql.Length : end + 2;
+                }
+                else if (c == '[')
+                {
+                    int close = sql.IndexOf(']', i);
+                    if (close > 0)
+                    {
+                        code.Append('"').Append(sql, i + 1, close - i - 1).Append('"');
+                        i = close + 1;
+                        continue;
+                    }
+                }
+
+                if (end < 0)
+                {
+                    code.Append(c);
+                    i++;
+                    continue;
+                }
+                result.Append(TranslateCode(code.ToString()));
+                code.Clear();
+                result.Append(sql, i, end - i);
+                i = end;
+            }
+            result.Append(TranslateCode(code.ToString()));
+            return result.ToString();
+        }
+
+        private static string TranslateCode(string s)
+        {
+            s = GlobalVariable.Replace(s, m => "sys.atat_" + m.Groups[1].Value.ToLowerInvariant() + "()");
+            s = DatabasePrefix.Replace(s, "");
+            s = DboPrefix.Replace(s, "");
+            s = NoLock.Replace(s, "");
+            return s;
+        }
+    }
+}

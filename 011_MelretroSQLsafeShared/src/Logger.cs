@@ -447,7 +447,7 @@ namespace Melretro.SQLsafe.Shared
             // footer.
             if (_fileAppender != null)
             {
-                log4net.Config.BasicConfigurator.RemoveAppender(_fileAppender);
+                ((log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository()).Root.RemoveAppender(_fileAppender);
                 _fileAppender.Close();
                 _fileAppender = null;
             }

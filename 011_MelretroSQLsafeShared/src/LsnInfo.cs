@@ -4,9 +4,7 @@ using Melretro.SQLsafe.Shared.Service.Backup;
 using BIO = Melretro.SQLsafe.Shared.Service.Backup.IO;
 using TSTR = Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 using Melretro.SQLsafe.Shared.Service;
-using Melretro.SQLsafe.Shared.Data;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Shared.Reports;
 
 namespace Melretro.SQLsafe.Shared
 {

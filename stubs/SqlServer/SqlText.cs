@@ -10,7 +10,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
     {
         private static readonly Regex Use = new Regex(@"^\s*use\s+(\[[^\]]+\]|""[^""]+""|[\w$#]+)\s*;?", RegexOptions.IgnoreCase);
         private static readonly Regex GlobalVariable = new Regex(@"@@(\w+)");
-        private static readonly Regex DatabasePrefix = new Regex(@"(""[^""]*""|\b\w+)\s*\.\s*(""dbo""|\bdbo\b)?\s*\.(?=\s*[""\w])", RegexOptions.IgnoreCase);
+        private static readonly Regex DatabasePrefix = new Regex(@"(""[^""]*""|\b\w+)\s*\.\s*(""dbo""|\bdbo\b|""sys""|\bsys\b)?\s*\.(?=\s*[""\w])", RegexOptions.IgnoreCase);
         private static readonly Regex DboPrefix = new Regex(@"(""dbo""|\bdbo)\s*\.", RegexOptions.IgnoreCase);
         private static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
 
@@ -25,7 +25,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         }
 
         /// <summary>
-        /// [name] becomes "name"; @@NAME becomes sys.atat_name(); db.dbo.x, db..x and dbo.x become x;
+        /// [name] becomes "name"; @@NAME becomes sys.atat_name(); db.dbo.x, db..x and dbo.x become x,
+        /// db.sys.x becomes sys.x;
         /// WITH (NOLOCK) is dropped. String literals and comments are left alone.
         /// </summary>
         public static string Translate(string sql)
@@ -84,7 +85,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         private static string TranslateCode(string s)
         {
             s = GlobalVariable.Replace(s, m => "sys.atat_" + m.Groups[1].Value.ToLowerInvariant() + "()");
-            s = DatabasePrefix.Replace(s, "");
+            s = DatabasePrefix.Replace(s, m => m.Groups[2].Value.Trim('"').ToLowerInvariant() == "sys" ? "sys." : "");
             s = DboPrefix.Replace(s, "");
             s = NoLock.Replace(s, "");
             return s;

@@ -22,7 +22,6 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
     {
         public const byte ColMetadata = 0x81;
         public const byte Error = 0xAA;
-        public const byte Info = 0xAB;
         public const byte ReturnValue = 0xAC;
         public const byte LoginAck = 0xAD;
         public const byte Row = 0xD1;
@@ -185,11 +184,12 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             });
         }
 
-        public void Done(byte token, ushort status, long rowCount)
+        /// <summary>DONE/DONEPROC/DONEINPROC. The client counts rows affected only when curCmd is not SELECT (0xC1).</summary>
+        public void Done(byte token, ushort status, long rowCount, ushort curCmd = 0xC1)
         {
             Byte(token);
             UShort(status);
-            UShort(0xC1);           // current command: SELECT (informational only)
+            UShort(curCmd);
             Long(rowCount);
         }
 

@@ -182,9 +182,10 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         {
             if (n == 4)
                 return SqlEpoch.AddDays(r.UShort()).AddMinutes(r.UShort());
+            // rounded to whole milliseconds, as SqlClient does when it reads a datetime
             int days = r.Int();
             uint ticks300 = r.UInt();
-            return SqlEpoch.AddDays(days).AddTicks((long)Math.Round(ticks300 * 100000.0 / 3.0));
+            return SqlEpoch.AddDays(days).AddMilliseconds(Math.Round(ticks300 * 10.0 / 3.0));
         }
 
         private static System.DateTime ReadDate(TdsReader r)
@@ -217,6 +218,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             if (clrType == typeof(double)) return new TypeInfo { Type = TdsType.FltN, MaxLen = 8 };
             if (clrType == typeof(Guid)) return new TypeInfo { Type = TdsType.Guid, MaxLen = 16 };
             if (clrType == typeof(System.DateTime)) return new TypeInfo { Type = TdsType.DateTime2N, Scale = 7 };
+            if (clrType == typeof(DateOnly)) return new TypeInfo { Type = TdsType.DateN };
+            if (clrType == typeof(TimeOnly)) return new TypeInfo { Type = TdsType.TimeN, Scale = 7 };
             if (clrType == typeof(byte[])) return new TypeInfo { Type = TdsType.BigVarBinary, MaxLen = 0xFFFF };
             if (clrType == typeof(char)) return new TypeInfo { Type = TdsType.NChar, MaxLen = 2 };
             if (clrType == typeof(decimal))
@@ -240,7 +243,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     w.Byte((byte)MaxLen); break;
                 case TdsType.DecimalN:
                     w.Byte((byte)MaxLen); w.Byte(Precision); w.Byte(Scale); break;
-                case TdsType.DateTime2N:
+                case TdsType.DateTime2N: case TdsType.TimeN:
                     w.Byte(Scale); break;
                 case TdsType.BigVarBinary:
                     w.UShort((ushort)MaxLen); break;
@@ -291,9 +294,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     w.Byte(16); w.Bytes(((Guid)value).ToByteArray()); return;
                 case TdsType.DecimalN:
                 {
-                    decimal d = Math.Round((decimal)value, Scale);
-                    d = decimal.Round(d * 1m, Scale);
-                    // rescale to exactly Scale digits
+                    // the column scale is at least the value's scale: scale the integer up to it
+                    decimal d = (decimal)value;
                     int[] bits = decimal.GetBits(d);
                     int current = (bits[3] >> 16) & 0xFF;
                     var mag = new System.Numerics.BigInteger(new decimal(bits[0], bits[1], bits[2], false, 0));
@@ -307,15 +309,32 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 case TdsType.DateTime2N:
                 {
                     var dt = (System.DateTime)value;
-                    long time = dt.TimeOfDay.Ticks;       // scale 7 = 100 ns units
-                    int days = (int)(dt.Date - System.DateTime.MinValue).TotalDays;
                     w.Byte(8);
-                    for (int i = 0; i < 5; i++) w.Byte((byte)(time >> (8 * i)));
-                    for (int i = 0; i < 3; i++) w.Byte((byte)(days >> (8 * i)));
+                    WriteTime(w, dt.TimeOfDay.Ticks);
+                    WriteDate(w, DateOnly.FromDateTime(dt));
                     return;
                 }
+                case TdsType.DateN:
+                    w.Byte(3);
+                    WriteDate(w, (DateOnly)value);
+                    return;
+                case TdsType.TimeN:
+                    w.Byte(5);
+                    WriteTime(w, ((TimeOnly)value).Ticks);
+                    return;
             }
             throw new NotSupportedException("unexpected column type");
+        }
+
+        private static void WriteTime(TdsWriter w, long ticks)
+        {
+            for (int i = 0; i < 5; i++) w.Byte((byte)(ticks >> (8 * i)));   // scale 7 = 100 ns units
+        }
+
+        private static void WriteDate(TdsWriter w, DateOnly date)
+        {
+            int days = date.DayNumber;                                     // days since 0001-01-01
+            for (int i = 0; i < 3; i++) w.Byte((byte)(days >> (8 * i)));
         }
 
         private static string ToText(object value)

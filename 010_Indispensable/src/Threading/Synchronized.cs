@@ -53,7 +53,7 @@ namespace Indispensable.Threading
         private readonly T value;
     }
     [Serializable]
-    public sealed class Synchronized<T> : ISynchronized<T>
+    public class Synchronized<T> : ISynchronized<T>
     {
         public Synchronized()
         {

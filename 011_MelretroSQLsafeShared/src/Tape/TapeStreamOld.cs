@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Support;
-using System.Support.Stream;
 using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
 
-using Melretro.SQLsafe.Shared.Properties;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using System.Xml.Serialization;
 

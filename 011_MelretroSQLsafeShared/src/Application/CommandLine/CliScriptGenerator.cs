@@ -14,7 +14,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 	/// <summary>
 	/// Provides methods for generating SQLsafeCmd.exe scripts based on a collection of backup and restore options.
 	/// </summary>
-	public class CliScriptGenerator : IScriptGenerator
+	public partial class CliScriptGenerator : IScriptGenerator
 	{
 		#region Constants
 
@@ -162,7 +162,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			StringBuilder result = new StringBuilder();
 			foreach (BackupOperationConfig config in configs)
 			{
-				result.AppendLine(GetScript(config, null, null));
+				result.AppendLine(GetScript(config, (IList<string>)null, null));
 			}
 			return result.ToString();
 		}

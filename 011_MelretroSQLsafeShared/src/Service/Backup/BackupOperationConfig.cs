@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
-using Melretro.SQLsafe.Shared.Controller;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {

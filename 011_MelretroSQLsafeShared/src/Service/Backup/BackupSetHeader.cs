@@ -6,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
+using static Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 using Melretro.SQLsafe.Shared.Tape;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup

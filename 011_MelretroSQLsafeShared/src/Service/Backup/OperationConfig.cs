@@ -8,8 +8,6 @@ using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Tape.TSM;
 using log4net;
 using System.Management;
-using Melretro.SQLsafe.Shared.Service.Agent;
-using Melretro.SQLsafe.Shared.Utility;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {

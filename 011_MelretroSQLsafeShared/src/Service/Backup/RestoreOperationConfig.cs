@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Melretro.SQLsafe.Shared.Agent;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup

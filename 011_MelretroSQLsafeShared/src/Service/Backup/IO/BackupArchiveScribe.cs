@@ -1,5 +1,3 @@
-using Melretro.SQLsafe.Shared.Service.Backup.Encryption;
-using Melretro.SQLsafe.Shared.Service.Backup.Prevalence;
 
 using System;
 using System.IO;
@@ -8,7 +6,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Collections.Generic;
 
-using TapeFormatStructures = Melretro.SQLsafe.Shared.Service.Backup.Compression.TapeFormatStructures;
+using TapeFormatStructures = Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO
 {

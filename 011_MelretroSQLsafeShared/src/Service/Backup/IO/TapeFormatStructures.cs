@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Text;
-using Melretro.SQLsafe.Shared.Service.Util.Compression;
 
 namespace Melretro.SQLsafe.Shared.Service.Backup.IO
 {

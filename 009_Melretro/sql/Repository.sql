@@ -1,0 +1,957 @@
+-- Repository database of the management service, in PostgreSQL's dialect (PostgreSQL 15).
+--
+-- The SQL Server stand-in (stubs/SqlServer) hands each stored-procedure call of the product
+-- (EXEC dbo.ms_AddStartStatus @server_name = ..., ...) to the PostgreSQL function of the same
+-- name with named arguments (the "@" dropped; names compared case-insensitively). So here:
+--   * one function per stored procedure the code calls, with the callers' parameter names;
+--   * OUTPUT parameters are OUT arguments with the same names;
+--   * a result set is what the function returns (RETURNS TABLE with the column names the
+--     callers read); a procedure without a result is a function returning void;
+--   * a column read with GetByte (tinyint) is declared sys.tinyint.
+-- Enum values are stored as the integers of the C# enums. Times are stored as the callers send
+-- them (the agents send UTC) in "timestamp" columns; utc_offset columns hold whole hours.
+--
+-- The file is idempotent (CREATE ... IF NOT EXISTS, CREATE OR REPLACE): load it again to update.
+-- (A function whose result columns change must be dropped first: CREATE OR REPLACE keeps the old ones.)
+-- load.sh beside it creates a database and loads this file.
+--
+-- XML documents (@extended_params) written by StatusWriter.XmlStatusBuilder and by the policy
+-- enumerator's XmlReportWriter: one root element <s>, then
+--   <file name="..." index="0" mirrored="false"/>              WriteFile(name, index, mirrored)
+--   <dbfile filegroup="..." logical="..." physical="..."/>     WriteDatabaseFile(fg, logical, physical)
+--   <deleted name="..." date="2024-01-31T10:00:00Z"/>          WriteDeletedFile(name, date)
+--   <instance name="..."><database name="..."/>...</instance>  WriteDatabasesOnInstance(instance, dbs)
+--   <miss policy_guid="..." database_id="1" stat_type="17" status="7" time="..."/>  (ms_MergePolicyMisses)
+-- Booleans are "true"/"false" or "1"/"0"; dates are XML dates (XmlConvert), a zone suffix is
+-- converted to UTC.
+--
+-- OperationStatusCode values this file relies on (from the console's notification pages and
+-- the order of the status switch): 0 queued, 1 executing, 2 success, 3 error, 4 cancelled,
+-- 5 skipped, 6 success with warnings. An operation is pending until ms_EndAction gives it an
+-- end time. stat_type (DatabaseStatisticType) = (OperationType << 4) + BackupType.
+
+CREATE SCHEMA IF NOT EXISTS sys;
+
+-- Same definition as in the stand-in's sqlserver_emulation.sql: sent to clients as tinyint.
+DO $$
+BEGIN
+    IF to_regtype('sys.tinyint') IS NULL THEN
+        CREATE DOMAIN sys.tinyint AS smallint CHECK (VALUE BETWEEN 0 AND 255);
+    END IF;
+END $$;
+
+-- ===================================================================================
+-- Tables
+-- ===================================================================================
+
+-- Repository schema version (read by sp_RepositoryVersion; must equal SQLsafeVersion.CurrentRepository).
+CREATE TABLE IF NOT EXISTS repository_version (
+    id          integer PRIMARY KEY DEFAULT 1 CHECK (id = 1),
+    version     text NOT NULL,
+    updated     timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC')
+);
+INSERT INTO repository_version (id, version) VALUES (1, '7.0.0')
+ON CONFLICT (id) DO UPDATE SET version = EXCLUDED.version, updated = EXCLUDED.updated
+WHERE repository_version.version <> EXCLUDED.version;
+
+-- Hosts running a backup agent.
+CREATE TABLE IF NOT EXISTS servers (
+    server_id   serial PRIMARY KEY,
+    server_name text NOT NULL,
+    server_os   text,
+    num_cpus    integer,
+    utc_offset  integer,
+    last_seen   timestamp
+);
+CREATE UNIQUE INDEX IF NOT EXISTS servers_name_ux ON servers (lower(server_name));
+
+-- SQL Server instances; instance_name is the instance part only, '' for the default instance.
+CREATE TABLE IF NOT EXISTS instances (
+    instance_id      serial PRIMARY KEY,
+    server_id        integer NOT NULL REFERENCES servers (server_id),
+    instance_name    text NOT NULL DEFAULT '',
+    instance_version text,
+    utc_offset       integer,
+    present          boolean NOT NULL DEFAULT true,   -- listed by the agent's last database list
+    last_seen        timestamp
+);
+CREATE UNIQUE INDEX IF NOT EXISTS instances_name_ux ON instances (server_id, lower(instance_name));
+
+CREATE TABLE IF NOT EXISTS databases (
+    database_id    serial PRIMARY KEY,
+    instance_id    integer NOT NULL REFERENCES instances (instance_id),
+    database_name  text NOT NULL,
+    database_owner text,
+    sysdb          boolean NOT NULL DEFAULT false,
+    present        boolean NOT NULL DEFAULT true,     -- listed by the agent's last database list
+    last_seen      timestamp
+);
+CREATE UNIQUE INDEX IF NOT EXISTS databases_name_ux ON databases (instance_id, lower(database_name));
+
+-- Backup sets, by the GUID the engine gives each one; the history part comes from ms_InsertBackupSetHistory.
+CREATE TABLE IF NOT EXISTS backup_sets (
+    backup_set_id          serial PRIMARY KEY,
+    backup_set_guid        uuid NOT NULL UNIQUE,
+    database_id            integer REFERENCES databases (database_id),
+    backup_type            integer,
+    backup_set_name        text NOT NULL DEFAULT '',
+    backup_set_description text NOT NULL DEFAULT '',
+    backup_set_index       integer,
+    user_name              text,
+    software_major_version smallint,
+    software_minor_version smallint,
+    utc_offset             integer,
+    first_lsn              numeric(25, 0),
+    last_lsn               numeric(25, 0),
+    checkpoint_lsn         numeric(25, 0),
+    database_backup_lsn    numeric(25, 0),
+    backup_start_date      timestamp,
+    backup_finish_date     timestamp,
+    type                   text,                      -- msdb backup type letter: D, I, L, F, ...
+    storage_identifier     text,
+    backup_checksum        boolean NOT NULL DEFAULT false
+);
+
+-- Policies (the console's mc_* procedures write them; the management service reads them).
+CREATE TABLE IF NOT EXISTS policies (
+    policy_id      serial PRIMARY KEY,
+    policy_guid    uuid NOT NULL UNIQUE DEFAULT gen_random_uuid(),
+    policy_uid     integer NOT NULL DEFAULT 1,        -- revision, raised on each save
+    name           text NOT NULL,
+    type           integer NOT NULL,                  -- PolicyType: 1 backup, 2 log shipping, 3 restore
+    description    text NOT NULL DEFAULT '',
+    enabled        boolean NOT NULL DEFAULT true,
+    notify_enabled boolean NOT NULL DEFAULT false,
+    create_jobs    boolean NOT NULL DEFAULT true,
+    backup_mode    integer,
+    full_enabled   boolean NOT NULL DEFAULT false,
+    diff_enabled   boolean NOT NULL DEFAULT false,
+    log_enabled    boolean NOT NULL DEFAULT false,
+    user_name      text,
+    last_state     integer,
+    last_modified  timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC')
+);
+
+CREATE TABLE IF NOT EXISTS policy_databases (
+    policy_id   integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    database_id integer NOT NULL REFERENCES databases (database_id),
+    PRIMARY KEY (policy_id, database_id)
+);
+
+CREATE TABLE IF NOT EXISTS policy_email_addresses (
+    email_address_id serial PRIMARY KEY,
+    policy_id        integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    email_address    text NOT NULL
+);
+
+-- Statuses that raise an alert: notify_limit NULL = once (first occurrence), 1 = every occurrence.
+CREATE TABLE IF NOT EXISTS policy_alert_statuses (
+    policy_guid  uuid NOT NULL REFERENCES policies (policy_guid) ON DELETE CASCADE,
+    status       integer NOT NULL,
+    notify_limit integer,
+    PRIMARY KEY (policy_guid, status)
+);
+
+-- One operation of a policy (operation_type = BackupType), with its settings.
+CREATE TABLE IF NOT EXISTS policy_operations (
+    operation_id           serial PRIMARY KEY,
+    policy_id              integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    operation_type         integer NOT NULL,
+    verify_integrity       boolean NOT NULL DEFAULT false,
+    compression_type       integer,
+    encryption_type        integer,
+    password               text NOT NULL DEFAULT '',
+    truncate_log           boolean NOT NULL DEFAULT true,
+    thread_count           integer,
+    use_checksums          boolean NOT NULL DEFAULT false,
+    ignore_checksum_errors boolean NOT NULL DEFAULT false,
+    copy_only              boolean NOT NULL DEFAULT false,
+    read_write_filegroups  boolean NOT NULL DEFAULT false,
+    olr_enabled            boolean NOT NULL DEFAULT false,
+    crossblade_enabled     boolean NOT NULL DEFAULT false,
+    operation_type2        integer,
+    constraint1            text NOT NULL DEFAULT '',
+    constraint2            text NOT NULL DEFAULT '',
+    retry_settings         bigint,
+    include_logins         boolean NOT NULL DEFAULT false,
+    grace_period           bigint NOT NULL DEFAULT 0    -- TimeSpan ticks a run may be late
+);
+
+-- Schedule of a policy operation (PolicySchedule.Save/Load).
+CREATE TABLE IF NOT EXISTS policy_operation_schedules (
+    policy_id                       integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    operation_id                    integer NOT NULL,
+    occurrence_type                 integer NOT NULL,
+    every                           integer NOT NULL,
+    days_of_week                    integer NOT NULL,
+    use_same_day_per_month          boolean NOT NULL,
+    day_of_month                    integer NOT NULL,
+    monthly_occurrence_ordinal      integer NOT NULL,
+    monthly_occurrence_ordinal_type integer NOT NULL,
+    once_per_day                    boolean NOT NULL,
+    start_time                      timestamp NOT NULL,
+    end_time                        timestamp NOT NULL,
+    times_per_day                   integer NOT NULL,
+    times_per_day_timeframe         integer NOT NULL,
+    has_end_date                    boolean NOT NULL,
+    active_start_date               timestamp NOT NULL,
+    active_end_date                 timestamp NOT NULL,
+    PRIMARY KEY (policy_id, operation_id)
+);
+
+-- Operations (backup, restore, verify, ...) reported by the agents, one row per operation GUID.
+CREATE TABLE IF NOT EXISTS actions (
+    action_id          serial PRIMARY KEY,
+    action_guid        uuid NOT NULL UNIQUE,
+    database_id        integer NOT NULL REFERENCES databases (database_id),
+    backup_set_id      integer REFERENCES backup_sets (backup_set_id),
+    policy_guid        uuid,                            -- NULL for an operation outside any policy
+    operation_type     integer NOT NULL,                -- OperationType
+    backup_type        integer NOT NULL,                -- BackupType
+    status             integer NOT NULL,                -- OperationStatusCode
+    queued_datetime    timestamp,
+    start_datetime     timestamp,
+    end_datetime       timestamp,                       -- NULL while the operation is pending
+    username           text,
+    utc_offset         integer,
+    backup_version     sys.tinyint,
+    backup_set_size_kb bigint,
+    database_size_kb   bigint,
+    uncompressed_kb    bigint NOT NULL DEFAULT 0,
+    compressed_kb      bigint NOT NULL DEFAULT 0,
+    compression_level  integer,
+    encryption_type    integer,
+    storage            integer,                         -- StorageDevice
+    storage_options    text,
+    crossblade_enabled boolean NOT NULL DEFAULT false,
+    thread_count       sys.tinyint,
+    retry_settings     bigint,
+    include_logins     boolean NOT NULL DEFAULT false,
+    script             text,
+    result_text        text,
+    notified_time      timestamp,                       -- set once ms_EnumNotifiableStatus has seen the end
+    last_update        timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC')
+);
+CREATE INDEX IF NOT EXISTS actions_database_ix ON actions (database_id, start_datetime);
+CREATE INDEX IF NOT EXISTS actions_policy_ix ON actions (policy_guid);
+CREATE INDEX IF NOT EXISTS actions_unnotified_ix ON actions (action_id) WHERE notified_time IS NULL;
+
+-- Archive files of an operation: index 0 is the main file, stripes 1..n; mirrors are flagged.
+CREATE TABLE IF NOT EXISTS action_files (
+    file_id      serial PRIMARY KEY,
+    action_id    integer NOT NULL REFERENCES actions (action_id) ON DELETE CASCADE,
+    filename     text NOT NULL,
+    file_index   integer NOT NULL DEFAULT 0,
+    mirrored     boolean NOT NULL DEFAULT false,
+    deleted_date timestamp
+);
+CREATE INDEX IF NOT EXISTS action_files_action_ix ON action_files (action_id);
+CREATE INDEX IF NOT EXISTS action_files_name_ix ON action_files (lower(filename));
+
+-- Database files an operation covered (restorable file lists).
+CREATE TABLE IF NOT EXISTS action_database_files (
+    action_id         integer NOT NULL REFERENCES actions (action_id) ON DELETE CASCADE,
+    filegroup_name    text NOT NULL DEFAULT '',
+    logical_filename  text NOT NULL,
+    physical_filename text NOT NULL
+);
+CREATE INDEX IF NOT EXISTS action_database_files_action_ix ON action_database_files (action_id);
+
+-- Scheduled policy runs that did not happen (ms_MergePolicyMisses).
+CREATE TABLE IF NOT EXISTS policy_misses (
+    miss_id        serial PRIMARY KEY,
+    policy_guid    uuid NOT NULL,
+    database_id    integer NOT NULL REFERENCES databases (database_id),
+    stat_type      integer NOT NULL,
+    status         integer NOT NULL,                   -- OperationStatusCode given by the caller
+    scheduled_time timestamp NOT NULL,
+    recorded       timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC'),
+    notified_time  timestamp,
+    UNIQUE (policy_guid, database_id, stat_type, scheduled_time)
+);
+
+-- Licence key per SQL Server instance.
+CREATE TABLE IF NOT EXISTS licenses (
+    server_instance text NOT NULL,
+    license_key     text NOT NULL,
+    updated         timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC')
+);
+CREATE UNIQUE INDEX IF NOT EXISTS licenses_instance_ux ON licenses (lower(server_instance));
+
+-- Shared name/value store (RepositoryRegistry, SharedDataHelper): also the configuration
+-- properties table of the grooming and maintenance settings (SharedConstants names).
+CREATE TABLE IF NOT EXISTS shared_data (
+    name     text PRIMARY KEY,
+    value    text,
+    datetime timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'UTC')
+);
+INSERT INTO shared_data (name, value) VALUES
+    ('groom_start', '0000'),
+    ('groom_duration', '240'),
+    ('groom_number', '100'),
+    ('groom_retain', '30'),
+    ('repository_maint_running', 'False'),
+    ('repository_maint_level', '0')
+ON CONFLICT (name) DO NOTHING;
+
+-- ===================================================================================
+-- Internal helpers (repo_*): not called by the product
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION repo_stat_type(operation_type integer, backup_type integer) RETURNS integer
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT ($1 << 4) + $2 $$;
+
+-- OperationType of the runs a policy schedules: restore policies restore, the others back up.
+CREATE OR REPLACE FUNCTION repo_policy_operation_type(policy_type integer) RETURNS integer
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT CASE WHEN $1 = 3 THEN 2 ELSE 1 END $$;   -- OperationType: 1 backup, 2 restore
+
+CREATE OR REPLACE FUNCTION repo_is_success(status integer) RETURNS boolean
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT $1 IN (2, 6) $$;
+
+-- An ended operation that neither succeeded nor was cancelled or skipped.
+CREATE OR REPLACE FUNCTION repo_is_failure(status integer) RETURNS boolean
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT $1 NOT IN (0, 1, 2, 4, 5, 6) $$;
+
+CREATE OR REPLACE FUNCTION repo_null_guid(g uuid) RETURNS uuid
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT nullif($1, '00000000-0000-0000-0000-000000000000'::uuid) $$;
+
+-- "HOST\INST" -> "INST"; "MSSQLSERVER", "HOST" and NULL -> '' (default instance).
+CREATE OR REPLACE FUNCTION repo_instance_part(server_name text, instance_name text) RETURNS text
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT CASE WHEN upper(i) IN ('MSSQLSERVER', upper(coalesce($1, ''))) THEN '' ELSE i END
+   FROM (SELECT regexp_replace(btrim(coalesce($2, '')), '^.*\\', '') AS i) x $$;
+
+-- Full SQL Server name of an instance: HOST or HOST\INST.
+CREATE OR REPLACE FUNCTION repo_sql_server_name(server_name text, instance_name text) RETURNS text
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT $1 || CASE WHEN coalesce($2, '') = '' THEN '' ELSE '\' || $2 END $$;
+
+CREATE OR REPLACE FUNCTION repo_bool(v text) RETURNS boolean
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT lower(btrim(coalesce($1, ''))) IN ('1', 'true') $$;
+
+-- XML date: with a zone (Z, +hh:mm) converted to UTC, else taken as it is.
+CREATE OR REPLACE FUNCTION repo_xml_time(v text) RETURNS timestamp
+LANGUAGE sql STABLE AS
+$$ SELECT CASE WHEN nullif(btrim($1), '') IS NULL THEN NULL
+               WHEN btrim($1) ~ '(Z|[+-][0-9]{2}:?[0-9]{2})$' THEN btrim($1)::timestamptz AT TIME ZONE 'UTC'
+               ELSE btrim($1)::timestamp END $$;
+
+-- NULL or blank text gives NULL, anything else the parsed document.
+CREATE OR REPLACE FUNCTION repo_xml(v text) RETURNS xml
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT CASE WHEN nullif(btrim($1), '') IS NULL THEN NULL ELSE xmlparse(DOCUMENT $1) END $$;
+
+CREATE OR REPLACE FUNCTION repo_upsert_server(p_server_name text, p_server_os text, p_num_cpus integer, p_utc_offset integer)
+RETURNS integer LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    INSERT INTO servers (server_name) VALUES (btrim(coalesce(p_server_name, '')))
+    ON CONFLICT (lower(server_name)) DO NOTHING;
+    UPDATE servers s
+       SET server_os = coalesce(nullif(p_server_os, ''), s.server_os),
+           num_cpus = coalesce(p_num_cpus, s.num_cpus),
+           utc_offset = coalesce(p_utc_offset, s.utc_offset),
+           last_seen = now() AT TIME ZONE 'UTC'
+     WHERE lower(s.server_name) = lower(btrim(coalesce(p_server_name, '')))
+    RETURNING s.server_id INTO id;
+    RETURN id;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION repo_upsert_instance(p_server_id integer, p_server_name text, p_instance_name text,
+                                                p_instance_version text, p_utc_offset integer)
+RETURNS integer LANGUAGE plpgsql AS
+$$
+DECLARE
+    inst text := repo_instance_part(p_server_name, p_instance_name);
+    id integer;
+BEGIN
+    INSERT INTO instances (server_id, instance_name) VALUES (p_server_id, inst)
+    ON CONFLICT (server_id, lower(instance_name)) DO NOTHING;
+    UPDATE instances i
+       SET instance_version = coalesce(nullif(p_instance_version, ''), i.instance_version),
+           utc_offset = coalesce(p_utc_offset, i.utc_offset),
+           last_seen = now() AT TIME ZONE 'UTC'
+     WHERE i.server_id = p_server_id AND lower(i.instance_name) = lower(inst)
+    RETURNING i.instance_id INTO id;
+    RETURN id;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION repo_upsert_database(p_instance_id integer, p_database_name text, p_database_owner text, p_sysdb boolean)
+RETURNS integer LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    INSERT INTO databases (instance_id, database_name) VALUES (p_instance_id, coalesce(p_database_name, ''))
+    ON CONFLICT (instance_id, lower(database_name)) DO NOTHING;
+    UPDATE databases d
+       SET database_owner = coalesce(nullif(p_database_owner, ''), d.database_owner),
+           sysdb = coalesce(p_sysdb, d.sysdb),
+           present = true,
+           last_seen = now() AT TIME ZONE 'UTC'
+     WHERE d.instance_id = p_instance_id AND lower(d.database_name) = lower(coalesce(p_database_name, ''))
+    RETURNING d.database_id INTO id;
+    RETURN id;
+END
+$$;
+
+-- Backup set by GUID; empty name or description never overwrite stored ones (restores send '').
+CREATE OR REPLACE FUNCTION repo_upsert_backup_set(p_guid uuid, p_database_id integer, p_backup_type integer,
+                                                  p_name text, p_description text, p_index integer)
+RETURNS integer LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    IF repo_null_guid(p_guid) IS NULL THEN
+        RETURN NULL;
+    END IF;
+    INSERT INTO backup_sets (backup_set_guid, database_id, backup_type, backup_set_name, backup_set_description, backup_set_index)
+    VALUES (p_guid, p_database_id, p_backup_type, coalesce(p_name, ''), coalesce(p_description, ''), p_index)
+    ON CONFLICT (backup_set_guid) DO UPDATE
+       SET database_id = coalesce(backup_sets.database_id, EXCLUDED.database_id),
+           backup_type = coalesce(backup_sets.backup_type, EXCLUDED.backup_type),
+           backup_set_name = coalesce(nullif(EXCLUDED.backup_set_name, ''), backup_sets.backup_set_name),
+           backup_set_description = coalesce(nullif(EXCLUDED.backup_set_description, ''), backup_sets.backup_set_description),
+           backup_set_index = coalesce(EXCLUDED.backup_set_index, backup_sets.backup_set_index)
+    RETURNING backup_set_id INTO id;
+    RETURN id;
+END
+$$;
+
+-- Replaces the database file list of an operation when the document lists any <dbfile>.
+CREATE OR REPLACE FUNCTION repo_write_database_files(p_action_id integer, p_doc xml) RETURNS void
+LANGUAGE plpgsql AS
+$$
+BEGIN
+    IF p_doc IS NULL OR NOT xpath_exists('/s/dbfile', p_doc) THEN
+        RETURN;
+    END IF;
+    DELETE FROM action_database_files WHERE action_id = p_action_id;
+    INSERT INTO action_database_files (action_id, filegroup_name, logical_filename, physical_filename)
+    SELECT p_action_id, coalesce(x.filegroup, ''), coalesce(x.logical, ''), coalesce(x.physical, '')
+      FROM XMLTABLE('/s/dbfile' PASSING p_doc
+                    COLUMNS filegroup text PATH '@filegroup', logical text PATH '@logical', physical text PATH '@physical') x;
+END
+$$;
+
+-- Queue and start statuses: one row per operation GUID, created by whichever comes first.
+CREATE OR REPLACE FUNCTION repo_write_operation(
+    p_queued boolean, server_name text, server_os text, server_num_cpus integer, instance_name text,
+    instance_version text, database_name text, database_owner text, database_sysdb boolean,
+    backup_set_guid uuid, backup_type integer, backup_version integer, backup_set_name text,
+    backup_set_description text, backup_set_index integer, backup_set_size_kb bigint, database_size_kb bigint,
+    compression_level integer, encryption_type integer, storage integer, storage_options text,
+    crossblade_enabled boolean, thread_count integer, operation_type integer, action_guid uuid,
+    action_datetime timestamp, username text, utc_offset integer, policy_guid uuid, retry_settings bigint,
+    include_logins boolean, extended_params text, script text)
+RETURNS void LANGUAGE plpgsql AS
+$$
+DECLARE
+    v_server_id integer;
+    v_instance_id integer;
+    v_database_id integer;
+    v_backup_set_id integer;
+    v_action_id integer;
+    v_doc xml := repo_xml(extended_params);
+BEGIN
+    v_server_id := repo_upsert_server(server_name, server_os, server_num_cpus, utc_offset);
+    v_instance_id := repo_upsert_instance(v_server_id, server_name, instance_name, instance_version, utc_offset);
+    v_database_id := repo_upsert_database(v_instance_id, database_name, database_owner, database_sysdb);
+    v_backup_set_id := repo_upsert_backup_set(backup_set_guid, v_database_id, backup_type, backup_set_name,
+                                              backup_set_description, backup_set_index);
+
+    INSERT INTO actions AS a (action_guid, database_id, backup_set_id, policy_guid, operation_type, backup_type, status,
+                              queued_datetime, start_datetime, username, utc_offset, backup_version, backup_set_size_kb,
+                              database_size_kb, compression_level, encryption_type, storage, storage_options,
+                              crossblade_enabled, thread_count, retry_settings, include_logins, script)
+    VALUES (action_guid, v_database_id, v_backup_set_id, repo_null_guid(policy_guid), operation_type, backup_type,
+            CASE WHEN p_queued THEN 0 ELSE 1 END,
+            CASE WHEN p_queued THEN action_datetime END, CASE WHEN p_queued THEN NULL ELSE action_datetime END,
+            username, utc_offset, backup_version, backup_set_size_kb, database_size_kb, compression_level,
+            encryption_type, storage, storage_options, coalesce(crossblade_enabled, false), thread_count,
+            retry_settings, coalesce(include_logins, false), nullif(script, ''))
+    ON CONFLICT ON CONSTRAINT actions_action_guid_key DO UPDATE
+       SET database_id = EXCLUDED.database_id,
+           backup_set_id = coalesce(EXCLUDED.backup_set_id, a.backup_set_id),
+           policy_guid = coalesce(EXCLUDED.policy_guid, a.policy_guid),
+           operation_type = EXCLUDED.operation_type,
+           backup_type = EXCLUDED.backup_type,
+           -- a start moves a pending operation to executing; it never reopens an ended one
+           status = CASE WHEN NOT p_queued AND a.end_datetime IS NULL AND a.status = 0 THEN 1 ELSE a.status END,
+           queued_datetime = coalesce(a.queued_datetime, EXCLUDED.queued_datetime),
+           start_datetime = coalesce(EXCLUDED.start_datetime, a.start_datetime),
+           username = coalesce(EXCLUDED.username, a.username),
+           utc_offset = coalesce(EXCLUDED.utc_offset, a.utc_offset),
+           backup_version = coalesce(EXCLUDED.backup_version, a.backup_version),
+           backup_set_size_kb = coalesce(EXCLUDED.backup_set_size_kb, a.backup_set_size_kb),
+           database_size_kb = coalesce(EXCLUDED.database_size_kb, a.database_size_kb),
+           compression_level = coalesce(EXCLUDED.compression_level, a.compression_level),
+           encryption_type = coalesce(EXCLUDED.encryption_type, a.encryption_type),
+           storage = coalesce(EXCLUDED.storage, a.storage),
+           storage_options = coalesce(EXCLUDED.storage_options, a.storage_options),
+           crossblade_enabled = EXCLUDED.crossblade_enabled,
+           thread_count = coalesce(EXCLUDED.thread_count, a.thread_count),
+           retry_settings = coalesce(EXCLUDED.retry_settings, a.retry_settings),
+           include_logins = EXCLUDED.include_logins,
+           script = coalesce(EXCLUDED.script, a.script),
+           last_update = now() AT TIME ZONE 'UTC'
+    RETURNING a.action_id INTO v_action_id;
+
+    IF v_doc IS NOT NULL AND xpath_exists('/s/file', v_doc) THEN
+        DELETE FROM action_files WHERE action_id = v_action_id;
+        INSERT INTO action_files (action_id, filename, file_index, mirrored)
+        SELECT v_action_id, x.name, coalesce(x.idx, 0), repo_bool(x.mirrored)
+          FROM XMLTABLE('/s/file' PASSING v_doc
+                        COLUMNS name text PATH '@name', idx integer PATH '@index', mirrored text PATH '@mirrored') x
+         WHERE coalesce(x.name, '') <> '';
+    END IF;
+    PERFORM repo_write_database_files(v_action_id, v_doc);
+END
+$$;
+
+-- ===================================================================================
+-- Status writer (011 StatusWriter)
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION ms_AddQueueStatus(
+    server_name text, server_os text, server_num_cpus integer, instance_name text, instance_version text,
+    database_name text, database_owner text, database_sysdb boolean, backup_set_guid uuid, backup_type integer,
+    backup_version integer, backup_set_name text, backup_set_description text, backup_set_index integer,
+    backup_set_size_kb bigint, database_size_kb bigint, compression_level integer, encryption_type integer,
+    storage integer, storage_options text, crossblade_enabled boolean, thread_count integer, operation_type integer,
+    action_guid uuid, action_datetime timestamp, username text, utc_offset integer, policy_guid uuid,
+    retry_settings bigint, include_logins boolean DEFAULT false)
+RETURNS void LANGUAGE sql AS
+$$
+SELECT repo_write_operation(true, server_name, server_os, server_num_cpus, instance_name, instance_version,
+    database_name, database_owner, database_sysdb, backup_set_guid, backup_type, backup_version, backup_set_name,
+    backup_set_description, backup_set_index, backup_set_size_kb, database_size_kb, compression_level,
+    encryption_type, storage, storage_options, crossblade_enabled, thread_count, operation_type, action_guid,
+    action_datetime, username, utc_offset, policy_guid, retry_settings, include_logins, NULL, NULL);
+$$;
+
+CREATE OR REPLACE FUNCTION ms_AddStartStatus(
+    server_name text, server_os text, server_num_cpus integer, instance_name text, instance_version text,
+    database_name text, database_owner text, database_sysdb boolean, backup_set_guid uuid, backup_type integer,
+    backup_version integer, backup_set_name text, backup_set_description text, backup_set_index integer,
+    backup_set_size_kb bigint, database_size_kb bigint, compression_level integer, encryption_type integer,
+    storage integer, storage_options text, crossblade_enabled boolean, thread_count integer, operation_type integer,
+    action_guid uuid, action_datetime timestamp, username text, utc_offset integer, policy_guid uuid,
+    retry_settings bigint, extended_params text DEFAULT NULL, script text DEFAULT NULL, include_logins boolean DEFAULT false)
+RETURNS void LANGUAGE sql AS
+$$
+SELECT repo_write_operation(false, server_name, server_os, server_num_cpus, instance_name, instance_version,
+    database_name, database_owner, database_sysdb, backup_set_guid, backup_type, backup_version, backup_set_name,
+    backup_set_description, backup_set_index, backup_set_size_kb, database_size_kb, compression_level,
+    encryption_type, storage, storage_options, crossblade_enabled, thread_count, operation_type, action_guid,
+    action_datetime, username, utc_offset, policy_guid, retry_settings, include_logins, extended_params, script);
+$$;
+
+-- Sizes, threads and database files known only once the operation runs.
+CREATE OR REPLACE FUNCTION ms_AddUpdateStatus(
+    backup_set_guid uuid, backup_set_index integer, backup_set_size_kb bigint, database_size_kb bigint,
+    thread_count integer, action_guid uuid, extended_params text DEFAULT NULL)
+RETURNS void LANGUAGE plpgsql AS
+$$
+DECLARE
+    v_action_id integer;
+    v_database_id integer;
+    v_backup_type integer;
+BEGIN
+    UPDATE actions a
+       SET backup_set_size_kb = coalesce(ms_AddUpdateStatus.backup_set_size_kb, a.backup_set_size_kb),
+           database_size_kb = coalesce(ms_AddUpdateStatus.database_size_kb, a.database_size_kb),
+           thread_count = coalesce(ms_AddUpdateStatus.thread_count, a.thread_count),
+           last_update = now() AT TIME ZONE 'UTC'
+     WHERE a.action_guid = ms_AddUpdateStatus.action_guid
+    RETURNING a.action_id, a.database_id, a.backup_type INTO v_action_id, v_database_id, v_backup_type;
+    IF v_action_id IS NULL THEN
+        RETURN;
+    END IF;
+    IF repo_null_guid(ms_AddUpdateStatus.backup_set_guid) IS NOT NULL THEN
+        UPDATE actions a
+           SET backup_set_id = repo_upsert_backup_set(ms_AddUpdateStatus.backup_set_guid, v_database_id, v_backup_type,
+                                                      NULL, NULL, ms_AddUpdateStatus.backup_set_index)
+         WHERE a.action_id = v_action_id;
+    END IF;
+    PERFORM repo_write_database_files(v_action_id, repo_xml(extended_params));
+END
+$$;
+
+-- Progress of a running operation; ignored once the operation has ended.
+CREATE OR REPLACE FUNCTION ms_UpdateActionProgress(action_guid uuid, action_status integer,
+                                                   uncompressed_kb bigint, compressed_kb bigint)
+RETURNS void LANGUAGE sql AS
+$$
+UPDATE actions a
+   SET status = coalesce(ms_UpdateActionProgress.action_status, a.status),
+       uncompressed_kb = coalesce(ms_UpdateActionProgress.uncompressed_kb, a.uncompressed_kb),
+       compressed_kb = coalesce(ms_UpdateActionProgress.compressed_kb, a.compressed_kb),
+       last_update = now() AT TIME ZONE 'UTC'
+ WHERE a.action_guid = ms_UpdateActionProgress.action_guid
+   AND a.end_datetime IS NULL;
+$$;
+
+CREATE OR REPLACE FUNCTION ms_EndAction(action_guid uuid, policy_guid uuid, action_status integer,
+                                        uncompressed_kb bigint, compressed_kb bigint, end_datetime timestamp,
+                                        result_text text)
+RETURNS void LANGUAGE sql AS
+$$
+UPDATE actions a
+   SET status = ms_EndAction.action_status,
+       policy_guid = coalesce(repo_null_guid(ms_EndAction.policy_guid), a.policy_guid),
+       uncompressed_kb = coalesce(ms_EndAction.uncompressed_kb, a.uncompressed_kb),
+       compressed_kb = coalesce(ms_EndAction.compressed_kb, a.compressed_kb),
+       end_datetime = coalesce(ms_EndAction.end_datetime, now() AT TIME ZONE 'UTC'),
+       start_datetime = coalesce(a.start_datetime, a.queued_datetime, ms_EndAction.end_datetime),
+       result_text = nullif(ms_EndAction.result_text, ''),
+       notified_time = NULL,
+       last_update = now() AT TIME ZONE 'UTC'
+ WHERE a.action_guid = ms_EndAction.action_guid;
+$$;
+
+-- Archive files deleted by an agent (the "deleted old files" option).
+CREATE OR REPLACE FUNCTION ms_AddDeleteBackupArchiveStatus(extended_params text)
+RETURNS void LANGUAGE sql AS
+$$
+UPDATE action_files f
+   SET deleted_date = coalesce(repo_xml_time(x.deleted_at), now() AT TIME ZONE 'UTC')
+  FROM XMLTABLE('/s/deleted' PASSING repo_xml(extended_params)
+                COLUMNS name text PATH '@name', deleted_at text PATH '@date') x
+ WHERE lower(f.filename) = lower(x.name)
+   AND f.deleted_date IS NULL;
+$$;
+
+-- msdb history of a backup set (LSNs, dates), matched by backup set GUID.
+CREATE OR REPLACE FUNCTION ms_InsertBackupSetHistory(
+    backup_set_guid uuid, backupset_name text, backupset_description text, user_name text,
+    software_major_version integer, software_minor_version integer, utc_offset integer,
+    first_lsn numeric, last_lsn numeric, checkpoint_lsn numeric, database_backup_lsn numeric,
+    backup_start_date timestamp, backup_finish_date timestamp, type text, storage_identifier text)
+RETURNS void LANGUAGE plpgsql AS
+$$
+BEGIN
+    IF repo_null_guid(backup_set_guid) IS NULL THEN
+        RETURN;
+    END IF;
+    PERFORM repo_upsert_backup_set(backup_set_guid, NULL, NULL, backupset_name, backupset_description, NULL);
+    UPDATE backup_sets b
+       SET user_name = ms_InsertBackupSetHistory.user_name,
+           software_major_version = ms_InsertBackupSetHistory.software_major_version,
+           software_minor_version = ms_InsertBackupSetHistory.software_minor_version,
+           utc_offset = ms_InsertBackupSetHistory.utc_offset,
+           first_lsn = ms_InsertBackupSetHistory.first_lsn,
+           last_lsn = ms_InsertBackupSetHistory.last_lsn,
+           checkpoint_lsn = ms_InsertBackupSetHistory.checkpoint_lsn,
+           database_backup_lsn = ms_InsertBackupSetHistory.database_backup_lsn,
+           backup_start_date = ms_InsertBackupSetHistory.backup_start_date,
+           backup_finish_date = ms_InsertBackupSetHistory.backup_finish_date,
+           type = btrim(ms_InsertBackupSetHistory.type),
+           storage_identifier = ms_InsertBackupSetHistory.storage_identifier
+     WHERE b.backup_set_guid = ms_InsertBackupSetHistory.backup_set_guid;
+END
+$$;
+
+-- The databases on each instance of a host, as the agent lists them. Databases and instances
+-- missing from the list are kept (their history stays) and flagged not present.
+CREATE OR REPLACE FUNCTION ms_AddInstanceDatabaseListStatus(server_name text, server_utc_offset integer,
+                                                            extended_params text)
+RETURNS void LANGUAGE plpgsql AS
+$$
+DECLARE
+    v_doc xml := repo_xml(extended_params);
+    v_server_id integer;
+    v_instance_id integer;
+    v_instances integer[] := '{}';
+    v_databases integer[];
+    inst record;
+BEGIN
+    v_server_id := repo_upsert_server(server_name, NULL, NULL, server_utc_offset);
+    IF v_doc IS NULL THEN
+        RETURN;
+    END IF;
+    FOR inst IN
+        SELECT coalesce(x.name, '') AS name
+          FROM XMLTABLE('/s/instance' PASSING v_doc COLUMNS name text PATH '@name') x
+    LOOP
+        v_instance_id := repo_upsert_instance(v_server_id, ms_AddInstanceDatabaseListStatus.server_name, inst.name,
+                                              NULL, server_utc_offset);
+        UPDATE instances SET present = true WHERE instance_id = v_instance_id;
+        v_instances := v_instances || v_instance_id;
+
+        SELECT coalesce(array_agg(repo_upsert_database(v_instance_id, d.name, NULL, NULL)), '{}')
+          INTO v_databases
+          FROM XMLTABLE('/s/instance/database' PASSING v_doc
+                        COLUMNS instance_name text PATH '../@name', name text PATH '@name') d
+         WHERE coalesce(d.instance_name, '') = inst.name
+           AND coalesce(d.name, '') <> '';
+        UPDATE databases SET present = false
+         WHERE instance_id = v_instance_id AND present AND NOT (database_id = ANY (v_databases));
+    END LOOP;
+    UPDATE instances SET present = false
+     WHERE server_id = v_server_id AND present AND NOT (instance_id = ANY (v_instances));
+END
+$$;
+
+-- ===================================================================================
+-- Licences (009 LicenseRepository)
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION ms_GetLicense(server_instance text, OUT license_key text)
+LANGUAGE sql STABLE AS
+$$
+SELECT (SELECT l.license_key FROM licenses l WHERE lower(l.server_instance) = lower(ms_GetLicense.server_instance));
+$$;
+
+CREATE OR REPLACE FUNCTION ms_AddLicense(server_instance text, license_key text)
+RETURNS void LANGUAGE sql AS
+$$
+INSERT INTO licenses AS l (server_instance, license_key) VALUES (ms_AddLicense.server_instance, ms_AddLicense.license_key)
+ON CONFLICT (lower(server_instance)) DO UPDATE
+   SET server_instance = EXCLUDED.server_instance, license_key = EXCLUDED.license_key, updated = EXCLUDED.updated;
+$$;
+
+CREATE OR REPLACE FUNCTION ms_RemoveLicense(server_instance text)
+RETURNS void LANGUAGE sql AS
+$$
+DELETE FROM licenses l WHERE lower(l.server_instance) = lower(ms_RemoveLicense.server_instance);
+$$;
+
+-- ===================================================================================
+-- Shared data (011 RepositoryRegistry; 008 SharedDataHelper uses the ss_XxxSharedData names)
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION ss_get_shared_data(name text)
+RETURNS TABLE (value text, datetime timestamp) LANGUAGE sql STABLE AS
+$$
+SELECT d.value, d.datetime FROM shared_data d WHERE d.name = ss_get_shared_data.name;
+$$;
+
+CREATE OR REPLACE FUNCTION ss_set_shared_data(name text, value text)
+RETURNS void LANGUAGE sql AS
+$$
+INSERT INTO shared_data AS d (name, value, datetime)
+VALUES (ss_set_shared_data.name, ss_set_shared_data.value, now() AT TIME ZONE 'UTC')
+ON CONFLICT (name) DO UPDATE SET value = EXCLUDED.value, datetime = EXCLUDED.datetime;
+$$;
+
+CREATE OR REPLACE FUNCTION ss_delete_shared_data(name text)
+RETURNS void LANGUAGE sql AS
+$$
+DELETE FROM shared_data d WHERE d.name = ss_delete_shared_data.name;
+$$;
+
+CREATE OR REPLACE FUNCTION ss_GetSharedData(name text)
+RETURNS TABLE (value text, datetime timestamp) LANGUAGE sql STABLE AS
+$$ SELECT * FROM ss_get_shared_data(ss_GetSharedData.name); $$;
+
+CREATE OR REPLACE FUNCTION ss_SetSharedData(name text, value text)
+RETURNS void LANGUAGE sql AS
+$$ SELECT ss_set_shared_data(ss_SetSharedData.name, ss_SetSharedData.value); $$;
+
+CREATE OR REPLACE FUNCTION ss_DeleteSharedData(name text)
+RETURNS void LANGUAGE sql AS
+$$ SELECT ss_delete_shared_data(ss_DeleteSharedData.name); $$;
+
+-- ===================================================================================
+-- Repository version (SharedConstants.Query_RepositoryVersion, SharedResources.Tsql_GetRepositoryVersion)
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION sp_RepositoryVersion()
+RETURNS text LANGUAGE sql STABLE AS
+$$ SELECT version FROM repository_version WHERE id = 1; $$;
+
+-- ===================================================================================
+-- Policy operation schedule (011 PolicySchedule)
+-- ===================================================================================
+
+CREATE OR REPLACE FUNCTION mc_save_policy_operation_schedule(
+    policy_id integer, operation_id integer, occurrence_type integer, every integer, days_of_week integer,
+    use_same_day_per_month boolean, day_of_month integer, monthly_occurrence_ordinal integer,
+    monthly_occurrence_ordinal_type integer, once_per_day boolean, start_time timestamp, end_time timestamp,
+    times_per_day integer, times_per_day_timeframe integer, has_end_date boolean,
+    active_start_date timestamp, active_end_date timestamp)
+RETURNS void LANGUAGE sql AS
+$$
+INSERT INTO policy_operation_schedules AS s (policy_id, operation_id, occurrence_type, every, days_of_week,
+    use_same_day_per_month, day_of_month, monthly_occurrence_ordinal, monthly_occurrence_ordinal_type, once_per_day,
+    start_time, end_time, times_per_day, times_per_day_timeframe, has_end_date, active_start_date, active_end_date)
+VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10, $11, $12, $13, $14, $15, $16, $17)
+ON CONFLICT ON CONSTRAINT policy_operation_schedules_pkey DO UPDATE
+   SET occurrence_type = EXCLUDED.occurrence_type, every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
+       use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
+       monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
+       monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type,
+       once_per_day = EXCLUDED.once_per_day, start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time,
+       times_per_day = EXCLUDED.times_per_day, times_per_day_timeframe = EXCLUDED.times_per_day_timeframe,
+       has_end_date = EXCLUDED.has_end_date, active_start_date = EXCLUDED.active_start_date,
+       active_end_date = EXCLUDED.active_end_date;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_get_policy_operation_schedule(policy_id integer, operation_id integer)
+RETURNS TABLE (occurrence_type integer, every integer, days_of_week integer, use_same_day_per_month boolean,
+               day_of_month integer, monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer,
+               once_per_day boolean, start_time timestamp, end_time timestamp, times_per_day integer,
+               times_per_day_timeframe integer, has_end_date boolean, active_start_date timestamp,
+               active_end_date timestamp)
+LANGUAGE sql STABLE AS
+$$
+SELECT s.occurrence_type, s.every, s.days_of_week, s.use_same_day_per_month, s.day_of_month,
+       s.monthly_occurrence_ordinal, s.monthly_occurrence_ordinal_type, s.once_per_day, s.start_time, s.end_time,
+       s.times_per_day, s.times_per_day_timeframe, s.has_end_date, s.active_start_date, s.active_end_date
+  FROM policy_operation_schedules s
+ WHERE s.policy_id = $1 AND s.operation_id = $2;
+$$;
+
+-- ===================================================================================
+-- Policy monitoring (009 Notifications.PolicyEnumerator)
+-- ===================================================================================
+
+-- All policies: policy_type is PolicyType (0 ad hoc, 1 backup, 2 log shipping, 3 restore).
+CREATE OR REPLACE FUNCTION ms_EnumPolicies()
+RETURNS TABLE (policy_guid uuid, policy_id integer, name text, enabled boolean, notify boolean, policy_type integer)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_guid, p.policy_id, p.name, p.enabled, p.notify_enabled, p.type FROM policies p ORDER BY p.policy_id;
+$$;
+
+-- Alert recipients of every policy.
+CREATE OR REPLACE FUNCTION ms_EnumPolicyEmailAddresses()
+RETURNS TABLE (policy_guid uuid, email_address text)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_guid, e.email_address
+  FROM policy_email_addresses e JOIN policies p ON p.policy_id = e.policy_id
+ ORDER BY p.policy_id, e.email_address_id;
+$$;
+
+-- One row per enabled policy, member database and scheduled operation, with the times of the
+-- latest runs: last_pending (started or queued, not ended), last_success, last_failure and
+-- last_filename of this policy's runs; other_success/other_filename of runs of the same kind
+-- outside this policy. stat_id is the latest recorded miss of the row (NULL when none).
+CREATE OR REPLACE FUNCTION ms_EnumPolicyMissedCandidates()
+RETURNS TABLE (policy_guid uuid, policy_type integer, stat_id integer, stat_type integer, database_id integer,
+               grace_period bigint, occurrence_type integer, every integer, days_of_week integer,
+               use_same_day_per_month boolean, day_of_month integer, monthly_occurrence_ordinal integer,
+               monthly_occurrence_ordinal_type integer, once_per_day boolean, start_time timestamp,
+               end_time timestamp, times_per_day integer, times_per_day_timeframe integer, has_end_date boolean,
+               active_start_date timestamp, active_end_date timestamp, utc_offset integer,
+               last_pending timestamp, last_success timestamp, other_success timestamp, last_failure timestamp,
+               last_filename text, other_filename text)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_guid, p.type, m.miss_id, st.stat_type, pd.database_id, po.grace_period,
+       s.occurrence_type, s.every, s.days_of_week, s.use_same_day_per_month, s.day_of_month,
+       s.monthly_occurrence_ordinal, s.monthly_occurrence_ordinal_type, s.once_per_day, s.start_time, s.end_time,
+       s.times_per_day, s.times_per_day_timeframe, s.has_end_date, s.active_start_date, s.active_end_date,
+       coalesce(i.utc_offset, sv.utc_offset),
+       mine.last_pending, mine.last_success, other.last_success, mine.last_failure,
+       mine.last_filename, other.last_filename
+  FROM policies p
+  JOIN policy_databases pd ON pd.policy_id = p.policy_id
+  JOIN databases d ON d.database_id = pd.database_id
+  JOIN instances i ON i.instance_id = d.instance_id
+  JOIN servers sv ON sv.server_id = i.server_id
+  JOIN policy_operations po ON po.policy_id = p.policy_id
+  JOIN policy_operation_schedules s ON s.policy_id = po.policy_id AND s.operation_id = po.operation_id
+ CROSS JOIN LATERAL (SELECT repo_stat_type(repo_policy_operation_type(p.type), po.operation_type) AS stat_type) st
+  LEFT JOIN LATERAL (
+        SELECT max(coalesce(a.start_datetime, a.queued_datetime)) FILTER (WHERE a.end_datetime IS NULL) AS last_pending,
+               max(a.end_datetime) FILTER (WHERE a.end_datetime IS NOT NULL AND repo_is_success(a.status)) AS last_success,
+               max(a.end_datetime) FILTER (WHERE a.end_datetime IS NOT NULL AND repo_is_failure(a.status)) AS last_failure,
+               (SELECT f.filename FROM actions a2 JOIN action_files f ON f.action_id = a2.action_id
+                 WHERE a2.database_id = pd.database_id AND a2.policy_guid = p.policy_guid
+                   AND repo_stat_type(a2.operation_type, a2.backup_type) = st.stat_type
+                   AND a2.end_datetime IS NOT NULL AND repo_is_success(a2.status) AND NOT f.mirrored
+                 ORDER BY a2.end_datetime DESC, f.file_index LIMIT 1) AS last_filename
+          FROM actions a
+         WHERE a.database_id = pd.database_id AND a.policy_guid = p.policy_guid
+           AND repo_stat_type(a.operation_type, a.backup_type) = st.stat_type) mine ON true
+  LEFT JOIN LATERAL (
+        SELECT a.end_datetime AS last_success,
+               (SELECT f.filename FROM action_files f WHERE f.action_id = a.action_id AND NOT f.mirrored
+                 ORDER BY f.file_index LIMIT 1) AS last_filename
+          FROM actions a
+         WHERE a.database_id = pd.database_id AND a.policy_guid IS DISTINCT FROM p.policy_guid
+           AND repo_stat_type(a.operation_type, a.backup_type) = st.stat_type
+           AND a.end_datetime IS NOT NULL AND repo_is_success(a.status)
+         ORDER BY a.end_datetime DESC LIMIT 1) other ON true
+  LEFT JOIN LATERAL (
+        SELECT max(pm.miss_id) AS miss_id FROM policy_misses pm
+         WHERE pm.policy_guid = p.policy_guid AND pm.database_id = pd.database_id AND pm.stat_type = st.stat_type) m ON true
+ WHERE p.enabled
+ ORDER BY p.policy_id, pd.database_id, st.stat_type;
+$$;
+
+-- Records missed runs: <s><miss policy_guid="" database_id="" stat_type="" status="" time=""/>...</s>,
+-- status being the OperationStatusCode to report (the missed-run code); a miss already recorded
+-- for the same policy, database, statistic type and time is left as it is.
+CREATE OR REPLACE FUNCTION ms_MergePolicyMisses(extended_params text)
+RETURNS void LANGUAGE sql AS
+$$
+INSERT INTO policy_misses (policy_guid, database_id, stat_type, status, scheduled_time)
+SELECT x.policy_guid, x.database_id, x.stat_type, x.status, repo_xml_time(x.scheduled)
+  FROM XMLTABLE('/s/miss' PASSING repo_xml(extended_params)
+                COLUMNS policy_guid uuid PATH '@policy_guid', database_id integer PATH '@database_id',
+                        stat_type integer PATH '@stat_type', status integer PATH '@status',
+                        scheduled text PATH '@time') x
+ WHERE EXISTS (SELECT 1 FROM databases d WHERE d.database_id = x.database_id)
+ON CONFLICT (policy_guid, database_id, stat_type, scheduled_time) DO NOTHING;
+$$;
+
+-- Ended policy runs and recorded misses not reported before whose status is one the policy
+-- alerts on (policy_alert_statuses; notify_limit NULL = only when the status differs from the
+-- previous one of the same database and statistic type, 1 = every time), for policies with
+-- notification on. Every ended run and miss seen is marked, so each is reported once.
+CREATE OR REPLACE FUNCTION ms_EnumNotifiableStatus()
+RETURNS TABLE (policy_guid uuid, instance_name text, database_name text, database_id integer, stat_type integer,
+               last_status integer, last_status_time timestamp, utc_offset integer, action_id integer)
+LANGUAGE plpgsql AS
+$$
+DECLARE
+    v_now timestamp := now() AT TIME ZONE 'UTC';
+BEGIN
+    RETURN QUERY
+    WITH events AS (
+        SELECT a.policy_guid AS pg, a.database_id AS db, repo_stat_type(a.operation_type, a.backup_type) AS st,
+               a.status AS code, a.end_datetime AS at, a.utc_offset AS off, a.action_id AS aid, NULL::integer AS mid,
+               a.notified_time IS NULL AS fresh
+          FROM actions a
+         WHERE a.policy_guid IS NOT NULL AND a.end_datetime IS NOT NULL
+        UNION ALL
+        SELECT pm.policy_guid, pm.database_id, pm.stat_type, pm.status, pm.scheduled_time, NULL, NULL, pm.miss_id,
+               pm.notified_time IS NULL
+          FROM policy_misses pm
+    ), ordered AS (
+        SELECT e.*, lag(e.code) OVER (PARTITION BY e.pg, e.db, e.st ORDER BY e.at, e.aid, e.mid) AS previous
+          FROM events e
+    ), marked_actions AS (
+        UPDATE actions a SET notified_time = v_now
+         WHERE a.notified_time IS NULL AND a.end_datetime IS NOT NULL
+    ), marked_misses AS (
+        UPDATE policy_misses pm SET notified_time = v_now WHERE pm.notified_time IS NULL
+    )
+    SELECT o.pg, repo_sql_server_name(sv.server_name, i.instance_name), d.database_name, o.db, o.st,
+           o.code, o.at, coalesce(o.off, i.utc_offset, sv.utc_offset, 0), o.aid
+      FROM ordered o
+      JOIN policies p ON p.policy_guid = o.pg AND p.notify_enabled
+      JOIN policy_alert_statuses pas ON pas.policy_guid = o.pg AND pas.status = o.code
+      JOIN databases d ON d.database_id = o.db
+      JOIN instances i ON i.instance_id = d.instance_id
+      JOIN servers sv ON sv.server_id = i.server_id
+     WHERE o.fresh
+       AND (pas.notify_limit = 1 OR o.previous IS DISTINCT FROM o.code)
+     ORDER BY o.at;
+END
+$$;

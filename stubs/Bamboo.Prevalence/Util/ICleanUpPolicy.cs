@@ -1,0 +1,9 @@
+// Stand-in for Bamboo.Prevalence (not on NuGet), written from the members 011 StatusManager uses.
+namespace Bamboo.Prevalence.Util
+{
+	/// <summary>Decides which files of an engine's directory are deleted after a snapshot.</summary>
+	public interface ICleanUpPolicy
+	{
+		void Cleanup(PrevalenceEngine engine);
+	}
+}

@@ -47,6 +47,7 @@ namespace Melretro.SQLsafe.Shared
 
             Assembly mscorlib = Assembly.GetAssembly(typeof(RemotingConfiguration));
             Type handler = mscorlib.GetType("System.Runtime.Remoting.RemotingConfigHandler");
+            if (handler == null) { RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off; return; }
             Type modes = mscorlib.GetType("System.Runtime.Remoting.CustomErrorsModes");
 
             FieldInfo errorMode = handler.GetField("_errorMode", BindingFlags.NonPublic | BindingFlags.Static);
@@ -82,7 +83,7 @@ namespace Melretro.SQLsafe.Shared
             properties["tokenImpersonationLevel"] = TokenImpersonationLevel.Impersonation;
 
             var ipcc = new IpcClientChannel(properties, new BinaryClientFormatterSinkProvider());
-            ipcc.IsSecured = true;
+            SetSecured(ipcc);
             
             filterChannel.Add ("^ipc:\\/\\/.*$", ipcc);
 
@@ -102,7 +103,7 @@ namespace Melretro.SQLsafe.Shared
             securedProperties["tokenImpersonationLevel"] = TokenImpersonationLevel.Impersonation;
 
             TcpClientChannel tcpSecured = new TcpClientChannel(securedProperties, new BinaryClientFormatterSinkProvider());
-            tcpSecured.IsSecured = true;
+            SetSecured(tcpSecured);
             filterChannel.Add("^tcp:\\/\\/.*(?<!\\+Open)$", tcpSecured);
 
             ChannelServices.RegisterChannel(filterChannel, false);
@@ -210,7 +211,8 @@ namespace Melretro.SQLsafe.Shared
 
             private static FieldInfo identityField =
                 typeof(RealProxy).GetField(
-                    "_identity", BindingFlags.NonPublic | BindingFlags.Instance);
+                    "_identity", BindingFlags.NonPublic | BindingFlags.Instance)
+                ?? typeof(RealProxy).GetField("_objectIdentity", BindingFlags.NonPublic | BindingFlags.Instance);
 
             private static Type identityType =
                 Type.GetType("System.Runtime.Remoting.Identity", false, true);

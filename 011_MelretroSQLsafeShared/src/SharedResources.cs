@@ -64,5 +64,14 @@ namespace Melretro.SQLsafe.Shared {
                 return ResourceManager.GetString("Info_ServiceConfigChanged_3", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to EXEC sp_RepositoryVersion.
+        /// </summary>
+        public static string Tsql_GetRepositoryVersion {
+            get {
+                return ResourceManager.GetString("Tsql_GetRepositoryVersion", resourceCulture);
+            }
+        }
     }
 }

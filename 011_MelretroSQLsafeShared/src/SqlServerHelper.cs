@@ -314,14 +314,14 @@ namespace Melretro.SQLsafe.Shared
         public static TimeSpan GetUtcOffset(SqlConnection connection)
         {
             object minutes = ExecuteScalar(connection, "SELECT DATEDIFF(mi, GETUTCDATE(), GETDATE())");
-            return minutes == null || minutes is DBNull ? TimeSpan.Zero : TimeSpan.FromMinutes(Convert.ToInt32(minutes));
+            return minutes == null || minutes is DBNull ? TimeSpan.Zero : TimeSpan.FromMinutes(System.Convert.ToInt32(minutes));
         }
 
         public static bool DatabaseExists(SqlConnection connection, string databaseName)
         {
             object count = ExecuteScalar(connection, "SELECT COUNT(*) FROM master.dbo.sysdatabases WHERE name = @name",
                                          NewParameter("@name", SqlDbType.NVarChar, 128, databaseName));
-            return count != null && !(count is DBNull) && Convert.ToInt32(count) > 0;
+            return count != null && !(count is DBNull) && System.Convert.ToInt32(count) > 0;
         }
 
         public static bool ExtendedStoredProcedureExists(SqlServerConnectionInfo info, string procedureName)
@@ -330,7 +330,7 @@ namespace Melretro.SQLsafe.Shared
             {
                 object count = ExecuteScalar(connection, "SELECT COUNT(*) FROM master.dbo.sysobjects WHERE name = @name AND xtype = 'X'",
                                              NewParameter("@name", SqlDbType.NVarChar, 128, procedureName));
-                return count != null && !(count is DBNull) && Convert.ToInt32(count) > 0;
+                return count != null && !(count is DBNull) && System.Convert.ToInt32(count) > 0;
             }
         }
 

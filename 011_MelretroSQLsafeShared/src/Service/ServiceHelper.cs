@@ -26,7 +26,7 @@ namespace Melretro.SQLsafe.Shared.Service
             props["secure"] = true;
             props["protectionLevel"] = System.Net.Security.ProtectionLevel.EncryptAndSign;
             IpcServerChannel ipcChannel = new IpcServerChannel(props, serverProv);
-            ChannelServices.RegisterChannel(ipcChannel, true);
+            ChannelServices.RegisterChannel(ipcChannel, RemotingHelper.ChannelSecuritySupported);
 
             //Register an open TCP channel of the form "<name>+Open" and a secure TCP channel "<name>".
             if (port > 0)
@@ -47,8 +47,9 @@ namespace Melretro.SQLsafe.Shared.Service
                 tcpProps["secure"] = true;
                 tcpProps["protectionLevel"] = System.Net.Security.ProtectionLevel.EncryptAndSign;
                 tcpProps["impersonate"] = false;
+                serverProv = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
                 System.Runtime.Remoting.Channels.Tcp.TcpServerChannel tcpChannel1 = new TcpServerChannel(tcpProps, serverProv);
-                ChannelServices.RegisterChannel(tcpChannel1, true);
+                ChannelServices.RegisterChannel(tcpChannel1, RemotingHelper.ChannelSecuritySupported);
             }
         }
 

@@ -8,7 +8,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
     /// Base for installers that act on a host. Each installer can be linked to a next one in a
     /// chain, and the chain shares one Windows identity.
     /// </summary>
-    public abstract class InstallerBase
+    public abstract partial class InstallerBase
     {
         private readonly string hostName;
 

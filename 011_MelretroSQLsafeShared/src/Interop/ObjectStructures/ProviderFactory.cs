@@ -3,7 +3,7 @@ namespace Interop.ObjectStructures
 	/// <summary>
 	/// Creates the storage providers used by TapeStream.
 	/// </summary>
-	internal sealed class ProviderFactory
+	internal sealed partial class ProviderFactory
 	{
 		/// <summary>
 		/// The private constructor stops instances from being created. The class is used only

@@ -71,11 +71,9 @@ namespace Melretro.SQLsafe.Shared.Service.Management
         // copy constructor
         private ManagementServiceConfig(ManagementServiceConfig original)
         {
-            // we must call CopyTo(this) first because (funny enough) cloning
-            // generates confuses interface caching in .NET Framework 2.0/3.5,
-            // and casting this to a base class fails because it's "not of type 
-            // Object" which is just flat wrong ...
-            this.CopyTo(this);
+            // copy the base service settings of the original first (CopyTo copies
+            // from the object it is called on into its argument)
+            original.CopyTo(this);
 
             // now copy the fields of the original
             this.serverInstance = original.serverInstance;

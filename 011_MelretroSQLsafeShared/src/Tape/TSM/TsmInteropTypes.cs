@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Interop.ObjectStructures;
 
 namespace Melretro.SQLsafe.Shared.Tape.TSM
 {

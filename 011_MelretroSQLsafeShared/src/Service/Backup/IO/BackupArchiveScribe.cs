@@ -591,7 +591,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                     List<TapeFormatStructures.ISQL_INFO> infoSet = infoHeaders;
                     foreach (TapeFormatStructures.SQL_FILE_INFO file in infoSet.FindAll(ip => ip is TapeFormatStructures.SQL_FILE_INFO))
                     {
-                        TapeFormatStructures.SQL_FILEGROUP_INFO filegroup = (TapeFormatStructures.SQL_FILEGROUP_INFO) infoSet.Find(jp => jp == infoSet[infoSet.IndexOf(file) - (int) file.FileTypeIndicator]);
+                        TapeFormatStructures.SQL_FILEGROUP_INFO filegroup = (TapeFormatStructures.SQL_FILEGROUP_INFO) infoSet.Find(jp => jp is TapeFormatStructures.SQL_FILEGROUP_INFO && ((TapeFormatStructures.SQL_FILEGROUP_INFO) jp).GroupId == file.GroupId);
                         if (!file.IsDropped)
                         {
                             header.DatabaseFiles.Add(new DatabaseFile(filegroup != null ? filegroup.GroupName : null, file.LogicalName, file.PhysicalName, file.FileType));

@@ -65,6 +65,18 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
     public sealed class TapeFormatStructures
     {
         /// <summary>
+        /// Stream header types of the product's own metadata blocks ("SFMI", "SFMD" little-endian).
+        /// </summary>
+        public enum SQL_SIGNATURE : uint
+        {
+            /// <summary>Where a metadata block of a backup set is stored.</summary>
+            SQLSAFE_METADATA_INFO = 0x494D4653,
+
+            /// <summary>Header of a metadata block in the data stream.</summary>
+            SQLSAFE_METADATA_HEADER = 0x444D4653
+        }
+
+        /// <summary>
         /// Block identifiers
         /// </summary>
         /// <see cref="http://www.microsoft.com/downloads/details.aspx?familyid=139a2921-96ab-43e4-9306-dcd7702369cf&amp;displaylang=en"/>

@@ -392,14 +392,14 @@ $$
 DECLARE
     id integer;
 BEGIN
-    INSERT INTO databases (instance_id, database_name) VALUES (p_instance_id, coalesce(p_database_name, ''))
+    INSERT INTO databases (instance_id, database_name) VALUES (p_instance_id, p_database_name)
     ON CONFLICT (instance_id, lower(database_name)) DO NOTHING;
     UPDATE databases d
        SET database_owner = coalesce(nullif(p_database_owner, ''), d.database_owner),
            sysdb = coalesce(p_sysdb, d.sysdb),
            present = true,
            last_seen = now() AT TIME ZONE 'UTC'
-     WHERE d.instance_id = p_instance_id AND lower(d.database_name) = lower(coalesce(p_database_name, ''))
+     WHERE d.instance_id = p_instance_id AND lower(d.database_name) = lower(p_database_name)
     RETURNING d.database_id INTO id;
     RETURN id;
 END

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
 // The small T-SQL to PostgreSQL rewrite applied to SQL text (batches and sp_executesql).
 // Only what the product's own SQL text needs; stored procedure calls are not rewritten here.
 

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
 // TDS framing and primitive encoding: reading request messages, building token streams.
 
 using System;

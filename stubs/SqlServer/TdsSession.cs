@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
 // One client connection: login, SQL batches, RPC (stored procedure) calls and transactions,
 // each handed to this connection's own NpgsqlConnection.
 //

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
 // Mapping between TDS data types and .NET values (as read from and given to Npgsql).
 
 using System;

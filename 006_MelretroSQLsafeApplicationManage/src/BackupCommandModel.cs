@@ -6,7 +6,6 @@ using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
-using Melretro.SQLsafe.Shared.Application.BatchMonitoring;
 using Indispensable;
 using Indispensable.Threading;
 

@@ -20,7 +20,13 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         ExecutingWait = 5,
         ExecutingSubCommand = 6,
         Failed = 7,
-        Completed = 8
+        Completed = 8,
+
+        // Names the console uses for the states above.
+        Running = Executing,
+        Succeeded = Completed,
+        CompleteSuccess = Completed,
+        CompleteError = Failed
     }
     #endregion
 }

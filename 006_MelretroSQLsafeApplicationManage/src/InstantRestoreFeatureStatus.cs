@@ -21,6 +21,15 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         NotSupportedWindows2k = 0x00020,
         NotSupportedItanium = 0x00000040,
         NotSupportedNoCrossbladeMap = 0x00000080,
-        NotSupportedArchive = 0x00000100
+        NotSupportedArchive = 0x00000100,
+        /// <summary>The filter service is not connected on the target server.</summary>
+        NoFilterService = 0x00000200,
+
+        // Names the console uses for the flags above.
+        Supported = Available,
+        NoBackupServiceSupport = NotSupportedSQLsafe,
+        NoSqlServerSupport = NotSupportedSqlServer,
+        NoOsSupport = NotSupportedWindows2k,
+        Itanium = NotSupportedItanium
     }
 }

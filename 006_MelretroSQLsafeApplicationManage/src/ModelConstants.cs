@@ -25,5 +25,9 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         Operational = 0,
         NonOperational = 1,
         ReadOnly = 2,
+
+        // Names the console uses: left restoring (NORECOVERY) and read-only between log restores (STANDBY).
+        None = NonOperational,
+        StandBy = ReadOnly,
     }
 }

@@ -2,8 +2,6 @@ using System;
 
 
 using System.Data.SqlClient;
-using Melretro.SQLsafe.Application.ManagementUtility.Data;
-using Melretro.SQLsafe.Infrastructure.Repository.Management;
 
 namespace Melretro.SQLsafe.Application.ManagementCommands
 {

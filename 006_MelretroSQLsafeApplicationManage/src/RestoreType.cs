@@ -6,6 +6,12 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
     public enum RestoreType
     {
         Database,
-        File
+        File,
+        /// <summary>Restores the database and leaves it restoring (NORECOVERY).</summary>
+        LeaveNoRecovery,
+
+        // Other names for the members above.
+        Backup = Database,
+        FileAndFilegroup = File
     }
 }

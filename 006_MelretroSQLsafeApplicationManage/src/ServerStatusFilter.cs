@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Service.Events;
 using System.Runtime.Serialization;
 using System.Text;
 

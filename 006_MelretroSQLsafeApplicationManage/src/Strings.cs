@@ -97,5 +97,19 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                 return ResourceManager.GetString("TapeQueryFailedWithReason", resourceCulture);
             }
         }
+        internal static string ObtainRestorableDatabasesFailedWithReason
+        {
+            get
+            {
+                return ResourceManager.GetString("ObtainRestorableDatabasesFailedWithReason", resourceCulture);
+            }
+        }
+        internal static string ObtainRestorableInstancesFailedWithReason
+        {
+            get
+            {
+                return ResourceManager.GetString("ObtainRestorableInstancesFailedWithReason", resourceCulture);
+            }
+        }
     }
 }

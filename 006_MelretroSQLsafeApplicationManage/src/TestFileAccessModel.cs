@@ -1,5 +1,6 @@
 using System;
 using System.Net.Sockets;
+using System.Security;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
@@ -95,6 +96,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                         return TestFileAccessCommandResult.PathTooLong;
                     case TestFileAccessResult.FileInUse:
                         return TestFileAccessCommandResult.FileInUse;
+                    // The agent's names for a folder given instead of a file, and for other failures.
+                    case TestFileAccessResult.FailedIsDirectory:
+                        return TestFileAccessCommandResult.FileNotSpecified;
+                    case TestFileAccessResult.FailedUnknown:
+                        return TestFileAccessCommandResult.UnknownError;
                 }
             }
             catch (InvalidBackupArchiveDirectoryException)

@@ -11,7 +11,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         /// <summary>
         /// If any subscriber has no target, such as a static method, no handler is called at all.
         /// </summary>
-        public static void Raise<T>(EventHandler<T> handler, object sender, T eventArgs) where T: EventArgs
+        public static void Raise<T>(this EventHandler<T> handler, object sender, T eventArgs) where T: EventArgs
         {
             if (handler != null)
             {
@@ -43,7 +43,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         /// Joins the messages of the exception and all inner ones, each followed by a blank line;
         /// null gives an empty string.
         /// </summary>
-        public static string GetAllMessages(Exception e)
+        public static string GetAllMessages(this Exception e)
         {
             if (e == null)
             {

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Windows.Forms;
-using Melretro.SQLsafe.Engine.Common;
 using Melretro.SQLsafe.Infrastructure.UI.Controls;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole

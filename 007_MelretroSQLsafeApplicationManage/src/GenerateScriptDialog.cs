@@ -10,10 +10,6 @@ using System.Runtime.InteropServices;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Indispensable.Mvc;
-using Indispensable.Errors;
-using Melretro.SQLsafe.Application.ManagementModel;
-using Indispensable.ObjectLocalization;
-using Melretro.SQLsafe.Application.ManagementUtility;
 
 #endregion
 namespace Melretro.SQLsafe.Application.ManagementConsole
@@ -59,7 +55,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             // Enabled is set on the controller's default command here; whether each bound button
             // is enabled comes from QueryStatus.
             dispatchController.CommandDefault.Enabled = true;
-            toolstrip.Renderer = new ToolStripProfessionalRenderer(new WizardSQLsafeProfessionalColorTable());
+            toolstrip.Renderer = new ToolStripProfessionalRenderer(new SQLsafeProfessionalColorTable());
         }
 
         #region Constants

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Security.Principal;
 using System.Windows.Forms;
 
-using Infragistics.Win;
-using Infragistics.Win.UltraWinGrid;
-using Infragistics.Win.UltraWinTree;
 
 using Melretro.SQLsafe.Shared;
 

@@ -13,6 +13,16 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         Servers,
         Policies,
         Reports,
-        Agents
+        Agents,
+
+        // Names used by the screens (007) for the same modes.
+        Overview = Servers,
+        Policy = Policies,
+        AgentManagement = Agents,
+        /// <summary>
+        /// The policy status views poll only "when running as the management console", which is
+        /// while they are shown: in Policies mode.
+        /// </summary>
+        ManagementConsole = Policies
     }
 }

@@ -8,8 +8,6 @@ using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Management;
-using Melretro.SQLsafe.Shared.Service.Models;
-using Melretro.SQLsafe.Shared.Tasks;
 using Microsoft.Win32;
 using Indispensable.Collections;
 using Indispensable.Threading;

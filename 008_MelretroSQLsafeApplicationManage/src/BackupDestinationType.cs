@@ -8,6 +8,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// <summary>
         /// Tsm destinations use TsmConfigModel settings.
         /// </summary>
-        Tsm
+        Tsm,
+
+        // Names used by the locations page (007).
+        FileSystem = FilesystemSingle,
+        Striped = FilesystemStriped,
+        TSM = Tsm
     }
 }

@@ -5,14 +5,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     using Melretro.SQLsafe.Application.ManagementConsole.Models;
     using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
     using Melretro.SQLsafe.Shared.Application.Policy;
-    using Melretro.SQLsafe.Shared.Utility;
     using System.Security;
-    using Melretro.SQLsafe.Shared.Modeling;
-    using Melretro.SQLsafe.Shared.Configuration;
     using Melretro.SQLsafe.Shared.Service.Backup;
+    using Melretro.SQLsafe.Shared;
     using Melretro.SQLsafe.Shared.Licensing;
-    using Melretro.SQLsafe.Shared.Service.Backup.Restore;
-    using Melretro.SQLsafe.Shared.Utility.Logging;
     using System.Windows.Forms;
     using System.Security.Principal;
 

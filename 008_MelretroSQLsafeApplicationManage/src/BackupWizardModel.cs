@@ -6,7 +6,6 @@ using System.Security;
 using Indispensable.Collections;
 using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
-using Melretro.SQLsafe.Application.ManagementUsabilityBase;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 using Melretro.SQLsafe.Shared.Application.Policy;
@@ -925,6 +924,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole {
 
     #endregion
 
-    public enum DatabaseSelectionMode { All, System, User, Specific }
+    public enum DatabaseSelectionMode { All, System, User, Specific, /* the databases page (007) says Explicit */ Explicit = Specific }
   }
 }

@@ -13,6 +13,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     using Melretro.SQLsafe.Shared;
     using Melretro.SQLsafe.Shared.Encryption;
     using Melretro.SQLsafe.Shared.Service.Backup;
+    using Melretro.SQLsafe.Shared.Tape.TSM;
     using System.Data.SqlClient;
     using System.Data;
     using Melretro.SQLsafe.Shared.Application.Policy;
@@ -554,6 +555,102 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
             this.location.Load(connection, operationId, policyId);
             this.schedule.Load(connection, operationId, policyId);
+        }
+
+        /// <summary>
+        /// Loads the operation as Load(connection, policyId) does; the reads take no part in a
+        /// transaction, so callers pass null.
+        /// </summary>
+        public void Load(SqlConnection connection, SqlTransaction transaction, int policyId)
+        {
+            Load(connection, policyId);
+        }
+
+        /// <summary>
+        /// Builds the backup configuration this operation runs for one instance of the policy:
+        /// its backup settings, the instance's credentials and the location (disk file, stripes,
+        /// mirrors or TSM).
+        /// </summary>
+        public BackupOperationConfig CreateConfig(PolicyInstanceInfo instanceInfo, Guid policyGuid, string policyName, bool fipsState)
+        {
+            BackupOperationConfig config = new BackupOperationConfig();
+            config.InternalFipsEncryptionRequired = fipsState;
+            config.PolicyGuid = policyGuid;
+            config.BackupSetName = String.Format("{0} backup for policy {1}", BackupTypeString, policyName);
+            config.BackupType = backupType;
+            config.VerifyBackup = verifyBackupIntegrityOnComplete;
+            config.CompressionLevel = compressionLevel;
+            config.EncryptionType = encryptionType;
+            if (encryptionType != EncryptionType.None)
+            {
+                config.EncryptionPrivateKey = encryptionPassword;
+            }
+            config.BackupLogNoTruncate = backupType == BackupType.Log && !truncateTransactionLog;
+            config.NumberOfVirtualDevices = threadCount;
+            config.CrossBladeEnabled = useCrossBlade;
+            config.SqlChecksum = useChecksums;
+            config.SqlContinueAfterError = ignoreChecksumErrors;
+            config.SqlCopyOnlyBackup = copyOnly;
+            config.SqlReadWriteFilegroups = readWriteFilegroups;
+            config.IoRetrySettings = ioRetrySettings;
+            config.IncludeLogins = includeLogins;
+
+            SqlServerAuthToken authToken = instanceInfo.AuthToken ?? SqlServerAuthToken.DefaultIntegrated;
+            config.SecurityModel = authToken.SecurityModel;
+            if (authToken.SecurityModel != SecurityModel.Integrated)
+            {
+                config.SqlServerUsername = authToken.Username;
+                config.SqlServerPassword = authToken.Password;
+            }
+            string instanceName = SqlServerHelper.GetInstanceName(instanceInfo.SqlServerName);
+            config.SqlServerInstanceName = String.IsNullOrEmpty(instanceName) ? null : instanceName;
+            config.SqlServerCaseSensitive = instanceInfo.IsCaseSensitive;
+            config.BackupServer = instanceInfo.ServerName;
+
+            if (credentialType == DatabasePolicyOperationCredentialType.WindowsAccount && windowsCredential != null)
+            {
+                config.WindowsUsername = String.IsNullOrEmpty(windowsCredential.Domain) ? windowsCredential.UserName : windowsCredential.Domain + "\\" + windowsCredential.UserName;
+                config.WindowsPassword = windowsCredential.Password;
+            }
+
+            config.InitBackupArchive = !location.AppendArchive;
+            if (location.Type == PolicyLocationType.Tape)
+            {
+                config.StorageType = StorageDevice.TSM;
+                config.StorageConfigOptions[TSMOption.HighLevel] = location.HighLevel;
+                config.StorageConfigOptions[TSMOption.LowLevel] = location.LowLevel;
+                config.StorageConfigOptions[TSMOption.ConfigFile] = location.ConfigurationFileLocation;
+                if (!String.IsNullOrEmpty(location.ManagementClass))
+                {
+                    config.StorageConfigOptions[TSMOption.ManagementClass] = location.ManagementClass;
+                }
+            }
+            else
+            {
+                config.StorageType = StorageDevice.Disk;
+                if (location.Type == PolicyLocationType.DiskStriped && location.Paths.Count > 0)
+                {
+                    config.BackupFilename = location.Paths[0];
+                    config.StripedBackupFiles.AddRange(location.Paths);
+                }
+                else
+                {
+                    config.BackupFilename = location.ArchiveLocation;
+                    if (location.EnableMirroring)
+                    {
+                        config.MirrorBackupFiles.AddRange(location.Paths);
+                        config.FailOnMirrorError = location.FailOnMirrorError;
+                    }
+                }
+                config.DeleteOldArchives = location.RemoveOldFiles;
+                config.DeleteArchiveScalar = location.DeleteOldFilesScalar;
+                config.DeleteArchiveTimeframe = location.DeleteOldFilesTimeframe;
+                config.DeleteOldMirrors = location.RemoveOldMirrors;
+                config.DeleteMirrorScalar = location.DeleteOldMirrorsScalar;
+                config.DeleteMirrorTimeframe = location.DeleteOldMirrorsTimeframe;
+            }
+
+            return config;
         }
 
         public DatabasePolicyOperation Clone()

@@ -6,14 +6,25 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
   public enum PolicyOperationType
   {
     Backup,
-    Restore
+    Restore,
+    // Log shipping: the primary runs the log backups, the secondaries the restores.
+    ShippingPrimary = Backup,
+    ShippingSecondary = Restore
   }
 
   public enum PolicyLocationType
   {
     Disk,
     Tape,
-    DiskStriped
+    DiskStriped,
+    // Names other versions of the code use for the same kinds.
+    File = Disk,
+    Local = Disk,
+    Archive = Disk,
+    TSM = Tape,
+    Striped = DiskStriped,
+    Multiple = DiskStriped,
+    Multihost = DiskStriped
   }
 
   public enum PolicyJobDataType
@@ -31,8 +42,18 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     Exists = 0,
     ExistsMismatch = 1,
     NotExists = 2,
-    ExistsOtherPolicy = 3
+    ExistsOtherPolicy = 3,
 
+    // Names other versions of the code use for the same states.
+    ExistsWasUnmodified = Exists,
+    ExistsWasModified = ExistsMismatch,
+    NeedsUpdate = ExistsMismatch,
+    ExistsOnAgentAndDiffers = ExistsMismatch,
+    MissingMoreInfoVersion = ExistsMismatch,
+    NoExistsWasCreated = NotExists,
+    DontExist = NotExists,
+    Missing = NotExists,
+    MissingFromAgent = NotExists
   }
 
   public enum PolicyEditState
@@ -40,7 +61,21 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     Create,
     Update,
     Delete,
-    NoChange
+    NoChange,
+    /// <summary>
+    /// A job item whose instance has no counterpart in the edited policy; no task is made for it.
+    /// </summary>
+    Orphaned,
+
+    // Names other versions of the code use for the same states.
+    New = Create,
+    Added = Create,
+    Edited = Update,
+    Modified = Update,
+    Deleted = Delete,
+    Removed = Delete,
+    Remove = Delete,
+    Unchanged = NoChange
   }
 
   public enum DatabasePolicyOperationCredentialType
@@ -63,7 +98,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
   public enum PolicyMembershipType
   {
     Included,
-    Excluded
+    Excluded,
+    Include = Included,
+    Exclude = Excluded
   }
 
   /// <summary>
@@ -75,7 +112,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
     LogShipping = 2,
 
-    Restore = 3
+    Restore = 3,
+
+    // Names other versions of the code use for the same policy types.
+    Database = Backup,
+    LogShip = LogShipping,
+    RestorePolicy = Restore
   }
 
   public enum DatabasedPolicyOperationTimeframe

@@ -19,7 +19,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             // Name is built from config before the null check on config is possible; a null config
             // throws here, and also in the base constructor call.
             this.Name = string.Format("{0} restore of {1} on {2}.",
-              SQLsafe.Shared.Service.Backup.BackupTypeDescriptor.ToString(config.BackupType),
+              BackupTypeDescriptor.ToString(config.BackupType),
               config.DatabaseName,
               config.CompleteServerInstanceName);
 

@@ -55,6 +55,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     public enum PolicySyncState
     {
         InSync,
-        OutOfSync
+        OutOfSync,
+
+        /// <summary>Name used by the policy status view (007).</summary>
+        NeedsUpdate = OutOfSync
     }
 }

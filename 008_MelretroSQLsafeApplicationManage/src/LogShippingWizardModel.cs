@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Threading;
-using Melretro.SQLsafe.Application.CommandLine.Utility;
 using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
@@ -1950,7 +1949,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
             // -key
             // -p
-            config.EncryptionType = OperationConfig.GetCompatibleEncryptionType(encryptionType, SQLsafeVersion.MinimumSupportedLogShipPolicy, forComputerRequiresCli: true, forComputerFipsOn: PrimaryIsFipsEnabled);
+            config.EncryptionType = OperationConfig.GetCompatibleEncryptionType(encryptionType, SQLsafeVersion.MinimumSupportedLogShipPolicy, backwardOnly: true, fipsEnabled: PrimaryIsFipsEnabled);
             if (config.EncryptionType != EncryptionType.None)
             {
                 config.EncryptionPrivateKey = encryptionPassword;
@@ -2237,7 +2236,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
             // -key
             // -p
-            config.EncryptionType = OperationConfig.GetCompatibleEncryptionType(encryptionType, SQLsafeVersion.MinimumSupportedLogShipPolicy, forComputerRequiresCli: true, forComputerFipsOn: PrimaryIsFipsEnabled);
+            config.EncryptionType = OperationConfig.GetCompatibleEncryptionType(encryptionType, SQLsafeVersion.MinimumSupportedLogShipPolicy, backwardOnly: true, fipsEnabled: PrimaryIsFipsEnabled);
             if (config.EncryptionType != EncryptionType.None)
             {
                 config.EncryptionPrivateKey = encryptionPassword;
@@ -2667,10 +2666,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         private void FixupCompatibleSettings()
         {
             // According to log shipping wizard requirements all files on all instances are encrypted and compressed with DB version
-            OperationConfig.FixupCompatibleSettings(this, SQLsafeVersion.Current, forComputerFipsOn: EncryptionHelper.IsFipsEnabled());
+            OperationConfig.FixupCompatibleSettings(this, SQLsafeVersion.Current, backwardOnly: false, fipsEnabled: EncryptionHelper.IsFipsEnabled());
 
             // according to log shipping wizard requirements thread count PDB version
-            ThreadCount = OperationConfig.GetCompatibleThreadSetting(ThreadCount, SQLsafeVersion.Current);
+            ThreadCount = OperationConfig.GetCompatibleThreadSetting(ThreadCount, SQLsafeVersion.Current, false);
         }
 
         #endregion Public

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
-using Melretro.SQLsafe.Application.ManagementConsole.Resources;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.Policy;
 using Melretro.SQLsafe.Shared.Application.CommandLine;

@@ -191,7 +191,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			// When no job tasks were built, the list is empty at this point and inserting at index
 			// 1 would throw. This path relies on job tasks existing whenever a secondary needs
 			// initializing.
-			if (newPolicy.PolicyType == Shared.Application.Policy.PolicyType.LogShipping)
+			if (newPolicy.PolicyType == PolicyType.LogShipping)
 			{
 				LogShippingWizardModel logShippingModel = newPolicy as LogShippingWizardModel;
 

@@ -27,7 +27,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         RestoreLogins = 1,
         PreserveRepSettings = 2,
         ContinueAfterErrors = 4,
-        DisconnectUsers = 8
+        DisconnectUsers = 8,
+
+        // Names used by the policy summary (007).
+        PreserveReplicationSettings = PreserveRepSettings,
+        ContinueAfterRestoreError = ContinueAfterErrors
     }
 
     /// <summary>
@@ -48,13 +52,16 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         Authorized = 0,
         NotAuthorized = 1,
         SkipRequested = 2,
-        Canceled = 3
+        Canceled = 3,
+        /// <summary>No decision has been recorded for the server.</summary>
+        Unknown = -1
     }
 
     public enum PolicyPromptResult
     {
         OK = 0,
         Cancel = 1,
-        Skip = 2
+        Skip = 2,
+        Ok = OK
     }
 }

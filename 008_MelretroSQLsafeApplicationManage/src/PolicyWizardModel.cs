@@ -10,6 +10,7 @@ using Indispensable.Collections;
 
 using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models;
+using InstanceRegistration = Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 using Melretro.SQLsafe.Shared.Application.Policy;

@@ -11,6 +11,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         private PolicyMembershipType membership;
         private int utcOffset;
 
+        /// <summary>
+        /// Tells whether a database (instance name, database name) is a system database; the
+        /// console sets it from its registration model.
+        /// </summary>
+        public static System.Func<string, string, bool> SystemDatabaseCheck;
+
         public PolicyWizardModelDatabaseInfo(string name):this(name,PolicyMembershipType.Included)
         {
         }

@@ -5,6 +5,7 @@ using System.Text;
 using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {
@@ -84,6 +85,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             get { return authToken; }
             set { authToken = value; }
         }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the instance compares names case-sensitively.
+        /// </summary>
+        public bool IsCaseSensitive { get; set; }
 
         public DatabaseBackupMode BackupMode
         {

@@ -91,9 +91,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     // requests.
                     Logger.DebugFormat("Exception caught while executing {0}.  Message: {1}", workerAction.Method.Name, ExceptionHelper.GetAllMessages(exc));
                   }
-                  // The lock is retaken before Requests is checked again and before Monitor.Wait,
-                  // which must be called while holding it.
-                  Monitor.Enter(workerState.SyncRoot);
+                  finally
+                  {
+                    // The lock is retaken before Requests is checked again and before Monitor.Wait,
+                    // which must be called while holding it; also when the thread is aborted (Mono
+                    // aborts background threads at exit), so the enclosing lock releases what it holds.
+                    Monitor.Enter(workerState.SyncRoot);
+                  }
                 }
                 // Nothing to do, wait for more work to show up
                 Monitor.Wait(workerState.SyncRoot);

@@ -398,7 +398,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     // not the SQL instance.
                     string netBIOSOrFQDN = SqlServerHelper.GetHostName(
                         SqlServerHelper.NormalizeSqlServerInstanceName(connectionInfo.InstanceName, false));
-                    PingReply reply = pingSender.Send(netBIOSOrFQDN);
+                    PingReply reply = pingSender.Send(SqlServerHelper.ToLoopbackIfLocal(netBIOSOrFQDN));
                     if (reply.Status != IPStatus.Success)
                     {
                         if (reply.Status == IPStatus.DestinationNetworkUnreachable)

@@ -15,6 +15,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         Unknown,
         NotConfigured,
         AuthFailure,
-        MaintenanceRunning
+        MaintenanceRunning,
+
+        /// <summary>
+        /// The last status for which RepositoryAvailable holds: the repository answered (even
+        /// when it is not the management service's). Every later status means it is unusable.
+        /// </summary>
+        RepositoryUnavailable = Connected
     }
 }

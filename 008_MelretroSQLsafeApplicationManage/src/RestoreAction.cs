@@ -6,6 +6,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// Chooses between restoring one database and restoring several at once.
         /// </summary>
         SingleDatabase,
-        MultipleDatabases
+        MultipleDatabases,
+
+        // Names used by the restore wizard pages (007).
+        SINGLE_DATABASE = SingleDatabase,
+        MULTIPLE_DATABASES = MultipleDatabases
     }
 }

@@ -6,8 +6,6 @@ using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.Policy;
-using Melretro.SQLsafe.Shared.ManagementProtocol;
-using Melretro.SQLsafe.Shared.ManagementProtocol.Protocol.RestorePolicy;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 

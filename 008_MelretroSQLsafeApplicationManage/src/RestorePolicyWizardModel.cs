@@ -14,7 +14,6 @@ using Melretro.SQLsafe.Shared.Application.CommandLine;
 using Melretro.SQLsafe.Shared.Application.Policy;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Storage;
 using Indispensable;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
@@ -743,7 +742,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             // The restore always overwrites the existing target database.
             config.RestoreReplace = true;
             if (source.BackupLocationCredentials != null) {
-                config.WindowsUsername = source.BackupLocationCredentials.Username;
+                config.WindowsUsername = source.BackupLocationCredentials.UserName;
                 config.WindowsPassword = source.BackupLocationCredentials.Password;
             } else {
                 //  explicitly set to null since remote storage and local logging could be enabled at the same time

@@ -1456,7 +1456,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 retCfg.EncryptionPrivateKey = backupset.Password;
             }
 
-            retCfg.RecoveryMode = database.RecoveryState;
+            retCfg.RecoveryMode = ToRecoveryMode(database.RecoveryState);
 
             // database recovery state NORECOVERY- used when database should be left in 
             // RESTORING state - unless this is the last config for this database!
@@ -1542,5 +1542,21 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             return retCfg;
         }
         #endregion
+
+        /// <summary>
+        /// The recovery option that leaves a database in the state the restore list chose for it.
+        /// </summary>
+        private static RecoveryMode ToRecoveryMode(RestorableDatabaseRecoveryState state)
+        {
+            switch (state)
+            {
+                case RestorableDatabaseRecoveryState.NonOperational:
+                    return RecoveryMode.NoRecovery;
+                case RestorableDatabaseRecoveryState.ReadOnly:
+                    return RecoveryMode.Standby;
+                default:
+                    return RecoveryMode.Recovery;
+            }
+        }
     }
 }

@@ -8,23 +8,23 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 {
     public class RunJobTask : PolicyTask
     {
-        private SQLsafe.Shared.Application.Policy.PolicyJobInfo parentJob;
-        protected List<SQLsafe.Shared.Application.Policy.PolicyJobPart> jobInfoItems;
+        private SQLsafe.Application.ManagementConsole.PolicyJobInfo parentJob;
+        protected List<SQLsafe.Application.ManagementConsole.PolicyJobPart> jobInfoItems;
 
         private bool jobStarted;
 
-        public RunJobTask(IPolicyModel model, SQLsafe.Shared.Application.Policy.PolicyJobInfo jobInfo)
+        public RunJobTask(IPolicyModel model, SQLsafe.Application.ManagementConsole.PolicyJobInfo jobInfo)
             : base(model, jobInfo.InstanceInfo.SqlServerName)
         {
             // Backup jobs are named by their backup type in lower case, such as "full backup";
             // every other operation is named "restore".
-            string operation = (jobInfo.OperationType == SQLsafe.Shared.Application.Policy.PolicyOperationType.Backup) ?
+            string operation = (jobInfo.OperationType == SQLsafe.Application.ManagementConsole.PolicyOperationType.Backup) ?
                     jobInfo.BackupOperationType.ToString().ToLower() + " backup" :
                     "restore";
 
             this.Name = string.Format("Run {0} job on {1}", operation, jobInfo.InstanceInfo.SqlServerName);
 
-            this.jobInfoItems = new List<SQLsafe.Shared.Application.Policy.PolicyJobPart>();
+            this.jobInfoItems = new List<SQLsafe.Application.ManagementConsole.PolicyJobPart>();
             this.parentJob = jobInfo;
             this.jobStarted = false;
 

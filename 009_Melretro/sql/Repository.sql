@@ -54,39 +54,53 @@ INSERT INTO repository_version (id, version) VALUES (1, '7.0.0')
 ON CONFLICT (id) DO UPDATE SET version = EXCLUDED.version, updated = EXCLUDED.updated
 WHERE repository_version.version <> EXCLUDED.version;
 
+-- Servers, instances and databases are named by a column "name", as the console's own T-SQL
+-- reads them (StatusManager); a repository loaded with the former column names gets them renamed.
+DO $$
+DECLARE
+    c record;
+BEGIN
+    FOR c IN SELECT table_name, column_name FROM information_schema.columns
+              WHERE table_schema = current_schema()
+                AND (table_name, column_name) IN (('servers', 'server_name'), ('instances', 'instance_name'), ('databases', 'database_name'))
+    LOOP
+        EXECUTE format('ALTER TABLE %I RENAME COLUMN %I TO name', c.table_name, c.column_name);
+    END LOOP;
+END $$;
+
 -- Hosts running a backup agent.
 CREATE TABLE IF NOT EXISTS servers (
     server_id   serial PRIMARY KEY,
-    server_name text NOT NULL,
+    name        text NOT NULL,
     server_os   text,
     num_cpus    integer,
     utc_offset  integer,
     last_seen   timestamp
 );
-CREATE UNIQUE INDEX IF NOT EXISTS servers_name_ux ON servers (lower(server_name));
+CREATE UNIQUE INDEX IF NOT EXISTS servers_name_ux ON servers (lower(name));
 
--- SQL Server instances; instance_name is the instance part only, '' for the default instance.
+-- SQL Server instances; name is the instance part only, '' for the default instance.
 CREATE TABLE IF NOT EXISTS instances (
     instance_id      serial PRIMARY KEY,
     server_id        integer NOT NULL REFERENCES servers (server_id),
-    instance_name    text NOT NULL DEFAULT '',
+    name             text NOT NULL DEFAULT '',
     instance_version text,
     utc_offset       integer,
     present          boolean NOT NULL DEFAULT true,   -- listed by the agent's last database list
     last_seen        timestamp
 );
-CREATE UNIQUE INDEX IF NOT EXISTS instances_name_ux ON instances (server_id, lower(instance_name));
+CREATE UNIQUE INDEX IF NOT EXISTS instances_name_ux ON instances (server_id, lower(name));
 
 CREATE TABLE IF NOT EXISTS databases (
     database_id    serial PRIMARY KEY,
     instance_id    integer NOT NULL REFERENCES instances (instance_id),
-    database_name  text NOT NULL,
+    name           text NOT NULL,
     database_owner text,
     sysdb          boolean NOT NULL DEFAULT false,
     present        boolean NOT NULL DEFAULT true,     -- listed by the agent's last database list
     last_seen      timestamp
 );
-CREATE UNIQUE INDEX IF NOT EXISTS databases_name_ux ON databases (instance_id, lower(database_name));
+CREATE UNIQUE INDEX IF NOT EXISTS databases_name_ux ON databases (instance_id, lower(name));
 
 -- Backup sets, by the GUID the engine gives each one; the history part comes from ms_InsertBackupSetHistory.
 CREATE TABLE IF NOT EXISTS backup_sets (
@@ -353,14 +367,14 @@ $$
 DECLARE
     id integer;
 BEGIN
-    INSERT INTO servers (server_name) VALUES (btrim(coalesce(p_server_name, '')))
-    ON CONFLICT (lower(server_name)) DO NOTHING;
+    INSERT INTO servers (name) VALUES (btrim(coalesce(p_server_name, '')))
+    ON CONFLICT (lower(name)) DO NOTHING;
     UPDATE servers s
        SET server_os = coalesce(nullif(p_server_os, ''), s.server_os),
            num_cpus = coalesce(p_num_cpus, s.num_cpus),
            utc_offset = coalesce(p_utc_offset, s.utc_offset),
            last_seen = now() AT TIME ZONE 'UTC'
-     WHERE lower(s.server_name) = lower(btrim(coalesce(p_server_name, '')))
+     WHERE lower(s.name) = lower(btrim(coalesce(p_server_name, '')))
     RETURNING s.server_id INTO id;
     RETURN id;
 END
@@ -374,13 +388,13 @@ DECLARE
     inst text := repo_instance_part(p_server_name, p_instance_name);
     id integer;
 BEGIN
-    INSERT INTO instances (server_id, instance_name) VALUES (p_server_id, inst)
-    ON CONFLICT (server_id, lower(instance_name)) DO NOTHING;
+    INSERT INTO instances (server_id, name) VALUES (p_server_id, inst)
+    ON CONFLICT (server_id, lower(name)) DO NOTHING;
     UPDATE instances i
        SET instance_version = coalesce(nullif(p_instance_version, ''), i.instance_version),
            utc_offset = coalesce(p_utc_offset, i.utc_offset),
            last_seen = now() AT TIME ZONE 'UTC'
-     WHERE i.server_id = p_server_id AND lower(i.instance_name) = lower(inst)
+     WHERE i.server_id = p_server_id AND lower(i.name) = lower(inst)
     RETURNING i.instance_id INTO id;
     RETURN id;
 END
@@ -392,14 +406,14 @@ $$
 DECLARE
     id integer;
 BEGIN
-    INSERT INTO databases (instance_id, database_name) VALUES (p_instance_id, p_database_name)
-    ON CONFLICT (instance_id, lower(database_name)) DO NOTHING;
+    INSERT INTO databases (instance_id, name) VALUES (p_instance_id, p_database_name)
+    ON CONFLICT (instance_id, lower(name)) DO NOTHING;
     UPDATE databases d
        SET database_owner = coalesce(nullif(p_database_owner, ''), d.database_owner),
            sysdb = coalesce(p_sysdb, d.sysdb),
            present = true,
            last_seen = now() AT TIME ZONE 'UTC'
-     WHERE d.instance_id = p_instance_id AND lower(d.database_name) = lower(p_database_name)
+     WHERE d.instance_id = p_instance_id AND lower(d.name) = lower(p_database_name)
     RETURNING d.database_id INTO id;
     RETURN id;
 END
@@ -942,7 +956,7 @@ BEGIN
     ), marked_misses AS (
         UPDATE policy_misses pm SET notified_time = v_now WHERE pm.notified_time IS NULL
     )
-    SELECT o.pg, repo_sql_server_name(sv.server_name, i.instance_name), d.database_name, o.db, o.st,
+    SELECT o.pg, repo_sql_server_name(sv.name, i.name), d.name, o.db, o.st,
            o.code, o.at, coalesce(o.off, i.utc_offset, sv.utc_offset, 0), o.aid
       FROM ordered o
       JOIN policies p ON p.policy_guid = o.pg AND p.notify_enabled
@@ -955,3 +969,457 @@ BEGIN
      ORDER BY o.at;
 END
 $$;
+
+-- ===================================================================================
+-- Management commands (006): status list and details, restorable instances, databases and
+-- backup sets, archive import. They read the tables the status writer fills.
+-- ===================================================================================
+
+-- One row per operation as the status grid reads it (ServerStatusItem.FromRepository), with
+-- the keys the filters need. Instance is the SQL Server name (HOST or HOST\INST); Deleted is
+-- true once every archive file of the operation has been deleted; Progress is the percentage
+-- of the backup size processed so far.
+CREATE OR REPLACE FUNCTION repo_status_rows()
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean,
+               instance_id integer, policy_guid uuid)
+LANGUAGE sql STABLE AS
+$$
+SELECT a.action_id, a.database_id, a.backup_set_id, a.database_size_kb, a.backup_set_size_kb,
+       a.compressed_kb, a.uncompressed_kb,
+       CASE WHEN coalesce(a.backup_set_size_kb, 0) > 0
+            THEN least(100, greatest(0, a.uncompressed_kb * 100 / a.backup_set_size_kb))::integer ELSE 0 END,
+       coalesce(a.start_datetime, a.queued_datetime), a.end_datetime,
+       sv.name, repo_sql_server_name(sv.name, i.name), d.name,
+       coalesce(b.backup_set_description, ''), a.crossblade_enabled, coalesce(a.storage, 0), a.operation_type,
+       a.backup_type, coalesce(a.encryption_type, 0), coalesce(a.compression_level, 0),
+       coalesce(a.storage_options, ''), a.thread_count, a.status,
+       EXISTS (SELECT 1 FROM action_files f WHERE f.action_id = a.action_id)
+         AND NOT EXISTS (SELECT 1 FROM action_files f WHERE f.action_id = a.action_id AND f.deleted_date IS NULL),
+       i.instance_id, a.policy_guid
+  FROM actions a
+  JOIN databases d ON d.database_id = a.database_id
+  JOIN instances i ON i.instance_id = d.instance_id
+  JOIN servers sv ON sv.server_id = i.server_id
+  LEFT JOIN backup_sets b ON b.backup_set_id = a.backup_set_id;
+$$;
+
+-- "3,7,12" (or "12,15," with a trailing comma) -> {3,7,12}; blanks are skipped.
+CREATE OR REPLACE FUNCTION repo_id_list(ids text) RETURNS integer[]
+LANGUAGE sql IMMUTABLE AS
+$$ SELECT coalesce(array_agg(btrim(x)::integer), '{}') FROM unnest(string_to_array(coalesce($1, ''), ',')) x
+   WHERE btrim(x) <> '' $$;
+
+-- Whether a status row passes the flags of the console's status filter (ServerStatusFilter).
+-- A row whose archives are all deleted is shown by showDeleted alone; other rows by the flag
+-- of their status, of their operation type and of their backup type. Operation types without
+-- a flag of their own (object restore, erase, archive) and backup type Unknown always pass;
+-- showHydrate has no operation type of its own in the repository.
+CREATE OR REPLACE FUNCTION repo_status_filter(status integer, deleted boolean, operation_type integer, backup_type integer,
+    showQueued boolean, showProcessing boolean, showCompleted boolean, showError boolean, showCanceled boolean,
+    showBackup boolean, showRestore boolean, showVerify boolean, showInstantRestore boolean,
+    showSkipped boolean, showSuccessWarning boolean, showDeleted boolean,
+    showFullBackup boolean, showDiffBackup boolean, showLogBackup boolean, showFileBackup boolean)
+RETURNS boolean LANGUAGE sql IMMUTABLE AS
+$$
+SELECT CASE WHEN deleted THEN coalesce(showDeleted, false)
+            ELSE CASE WHEN status = 0 THEN showQueued
+                      WHEN status IN (1, 7) THEN showProcessing
+                      WHEN status = 2 THEN showCompleted
+                      WHEN status = 4 THEN showCanceled
+                      WHEN status = 5 THEN showSkipped
+                      WHEN status = 6 THEN showSuccessWarning
+                      ELSE showError END END
+   AND CASE operation_type WHEN 1 THEN showBackup WHEN 2 THEN showRestore WHEN 3 THEN showVerify
+                           WHEN 4 THEN showInstantRestore ELSE true END
+   AND CASE backup_type WHEN 1 THEN showFullBackup WHEN 2 THEN showDiffBackup WHEN 3 THEN showLogBackup
+                        WHEN 4 THEN showFileBackup ELSE true END
+$$;
+
+-- Operations of today in the console's time zone (utcOffset hours from UTC): started, queued
+-- or ended today, and those still pending; newest first, at most maxCount (0 or less: all).
+CREATE OR REPLACE FUNCTION mc_GetServerStatusToday(maxCount integer, utcOffset integer)
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT r."ActionID", r."DatabaseID", r."BackupsetID", r."DatabaseSizeKb", r."BackupSizeKb", r."CompressedKb",
+       r."UncompressedKb", r."Progress", r."StartTime", r."EndTime", r."Server", r."Instance", r."Database",
+       r."Description", r."CrossbladeEnabled", r."Storage", r."OperationType", r."BackupType", r."Encryption",
+       r."Compression", r."StorageOptions", r."ThreadCount", r."StatusCode", r."Deleted"
+  FROM repo_status_rows() r
+  CROSS JOIN (SELECT make_interval(hours => coalesce($2, 0)) AS shift) z
+ WHERE r."EndTime" IS NULL
+    OR (greatest(r."StartTime", r."EndTime") + z.shift)::date = ((now() AT TIME ZONE 'UTC') + z.shift)::date
+ ORDER BY r."StartTime" DESC NULLS LAST, r."ActionID" DESC
+ LIMIT CASE WHEN $1 > 0 THEN $1 END;
+$$;
+
+-- Filtered status rows of a scope (kind 'D': database ids, 'I': instance ids, 'P': policy id),
+-- started (or queued) between from and to (UTC); newest first, at most maxCount.
+CREATE OR REPLACE FUNCTION repo_server_status(kind char, ids integer[], maxCount integer,
+    showQueued boolean, showProcessing boolean, showCompleted boolean, showError boolean, showCanceled boolean,
+    showBackup boolean, showRestore boolean, showVerify boolean, showInstantRestore boolean,
+    showSkipped boolean, showSuccessWarning boolean, showDeleted boolean,
+    showFullBackup boolean, showDiffBackup boolean, showLogBackup boolean, showFileBackup boolean,
+    "from" timestamp, "to" timestamp)
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT r."ActionID", r."DatabaseID", r."BackupsetID", r."DatabaseSizeKb", r."BackupSizeKb", r."CompressedKb",
+       r."UncompressedKb", r."Progress", r."StartTime", r."EndTime", r."Server", r."Instance", r."Database",
+       r."Description", r."CrossbladeEnabled", r."Storage", r."OperationType", r."BackupType", r."Encryption",
+       r."Compression", r."StorageOptions", r."ThreadCount", r."StatusCode", r."Deleted"
+  FROM repo_status_rows() r
+ WHERE CASE $1 WHEN 'D' THEN r."DatabaseID" = ANY ($2)
+               WHEN 'I' THEN r.instance_id = ANY ($2)
+               ELSE r.policy_guid IN (SELECT p.policy_guid FROM policies p WHERE p.policy_id = ANY ($2)) END
+   AND r."StartTime" BETWEEN $20 AND $21
+   AND repo_status_filter(r."StatusCode", r."Deleted", r."OperationType", r."BackupType",
+                          $4, $5, $6, $7, $8, $9, $10, $11, $12, $13, $14, $15, $16, $17, $18, $19)
+ ORDER BY r."StartTime" DESC, r."ActionID" DESC
+ LIMIT CASE WHEN $3 > 0 THEN $3 END;
+$$;
+
+-- Status rows of the databases whose ids are listed in ids ("3,7,12").
+CREATE OR REPLACE FUNCTION mc_GetServerStatusDatabase(maxCount integer,
+    showQueued boolean, showProcessing boolean, showCompleted boolean, showError boolean, showCanceled boolean,
+    showBackup boolean, showRestore boolean, showVerify boolean, showInstantRestore boolean, showHydrate boolean,
+    showSkipped boolean, showSuccessWarning boolean, showDeleted boolean,
+    showFullBackup boolean, showDiffBackup boolean, showLogBackup boolean, showFileBackup boolean,
+    "from" timestamp, "to" timestamp, ids text)
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT * FROM repo_server_status('D', repo_id_list($21), $1, $2, $3, $4, $5, $6, $7, $8, $9, $10,
+                                 $12, $13, $14, $15, $16, $17, $18, $19, $20);
+$$;
+
+-- Status rows of the databases on the instances whose ids are listed in ids.
+CREATE OR REPLACE FUNCTION mc_GetServerStatusInstance(maxCount integer,
+    showQueued boolean, showProcessing boolean, showCompleted boolean, showError boolean, showCanceled boolean,
+    showBackup boolean, showRestore boolean, showVerify boolean, showInstantRestore boolean, showHydrate boolean,
+    showSkipped boolean, showSuccessWarning boolean, showDeleted boolean,
+    showFullBackup boolean, showDiffBackup boolean, showLogBackup boolean, showFileBackup boolean,
+    "from" timestamp, "to" timestamp, ids text)
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT * FROM repo_server_status('I', repo_id_list($21), $1, $2, $3, $4, $5, $6, $7, $8, $9, $10,
+                                 $12, $13, $14, $15, $16, $17, $18, $19, $20);
+$$;
+
+-- Status rows of the runs of one policy, identified by its policy_id.
+CREATE OR REPLACE FUNCTION mc_GetServerStatusPolicy(maxCount integer,
+    showQueued boolean, showProcessing boolean, showCompleted boolean, showError boolean, showCanceled boolean,
+    showBackup boolean, showRestore boolean, showVerify boolean, showInstantRestore boolean, showHydrate boolean,
+    showSkipped boolean, showSuccessWarning boolean, showDeleted boolean,
+    showFullBackup boolean, showDiffBackup boolean, showLogBackup boolean, showFileBackup boolean,
+    "from" timestamp, "to" timestamp, policy_uid integer)
+RETURNS TABLE ("ActionID" integer, "DatabaseID" integer, "BackupsetID" integer, "DatabaseSizeKb" bigint,
+               "BackupSizeKb" bigint, "CompressedKb" bigint, "UncompressedKb" bigint, "Progress" integer,
+               "StartTime" timestamp, "EndTime" timestamp, "Server" text, "Instance" text, "Database" text,
+               "Description" text, "CrossbladeEnabled" boolean, "Storage" integer, "OperationType" integer,
+               "BackupType" integer, "Encryption" integer, "Compression" integer, "StorageOptions" text,
+               "ThreadCount" sys.tinyint, "StatusCode" integer, "Deleted" boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT * FROM repo_server_status('P', ARRAY[$21], $1, $2, $3, $4, $5, $6, $7, $8, $9, $10,
+                                 $12, $13, $14, $15, $16, $17, $18, $19, $20);
+$$;
+
+-- Archive files of an operation (ServerStatusDetailItem.RefreshDetails): the main file and its
+-- stripes in order, then the mirrors.
+CREATE OR REPLACE FUNCTION mc_GetOperationArchives(action_id integer)
+RETURNS TABLE (filename text) LANGUAGE sql STABLE AS
+$$
+SELECT f.filename FROM action_files f
+ WHERE f.action_id = $1
+ ORDER BY f.mirrored, f.file_index, f.file_id;
+$$;
+
+-- Name, description and storage options of an operation's backup set ('' when unknown).
+CREATE OR REPLACE FUNCTION mc_GetOperationBackupsetInfo(action_id integer)
+RETURNS TABLE (backup_set_name text, backup_set_description text, storage_options text) LANGUAGE sql STABLE AS
+$$
+SELECT coalesce(b.backup_set_name, ''), coalesce(b.backup_set_description, ''), coalesce(a.storage_options, '')
+  FROM actions a LEFT JOIN backup_sets b ON b.backup_set_id = a.backup_set_id
+ WHERE a.action_id = $1;
+$$;
+
+-- Result text of an ended operation (NULL when none).
+CREATE OR REPLACE FUNCTION mc_GetOperationResult(action_id integer)
+RETURNS text LANGUAGE sql STABLE AS
+$$ SELECT a.result_text FROM actions a WHERE a.action_id = $1; $$;
+
+-- A successful backup whose main archive file is still there: what a restore can start from.
+CREATE OR REPLACE FUNCTION repo_is_restorable_backup(action_id integer) RETURNS boolean
+LANGUAGE sql STABLE AS
+$$
+SELECT EXISTS (SELECT 1 FROM actions a
+                WHERE a.action_id = $1 AND a.operation_type = 1 AND a.end_datetime IS NOT NULL
+                  AND repo_is_success(a.status) AND a.backup_set_id IS NOT NULL)
+   AND EXISTS (SELECT 1 FROM action_files f
+                WHERE f.action_id = $1 AND NOT f.mirrored AND f.file_index = 0 AND f.deleted_date IS NULL);
+$$;
+
+-- Instances with at least one restorable backup; name is the SQL Server name (HOST or HOST\INST).
+CREATE OR REPLACE FUNCTION mc_GetRestorableInstances()
+RETURNS TABLE (instance_id integer, server_name text, name text) LANGUAGE sql STABLE AS
+$$
+SELECT i.instance_id, sv.name, repo_sql_server_name(sv.name, i.name)
+  FROM instances i JOIN servers sv ON sv.server_id = i.server_id
+ WHERE EXISTS (SELECT 1 FROM databases d JOIN actions a ON a.database_id = d.database_id
+                WHERE d.instance_id = i.instance_id AND repo_is_restorable_backup(a.action_id))
+ ORDER BY lower(sv.name), lower(i.name);
+$$;
+
+-- Databases of an instance with a restorable backup (database restore).
+CREATE OR REPLACE FUNCTION mc_GetRestorableDatabases(instance_id integer)
+RETURNS TABLE (database_id integer, name text) LANGUAGE sql STABLE AS
+$$
+SELECT d.database_id, d.name FROM databases d
+ WHERE d.instance_id = $1
+   AND EXISTS (SELECT 1 FROM actions a WHERE a.database_id = d.database_id AND repo_is_restorable_backup(a.action_id))
+ ORDER BY lower(d.name);
+$$;
+
+-- Databases of an instance with a restorable backup that lists its database files (file restore).
+CREATE OR REPLACE FUNCTION mc_GetRestorableFiles(instance_id integer)
+RETURNS TABLE (database_id integer, name text) LANGUAGE sql STABLE AS
+$$
+SELECT d.database_id, d.name FROM databases d
+ WHERE d.instance_id = $1
+   AND EXISTS (SELECT 1 FROM actions a
+                WHERE a.database_id = d.database_id AND repo_is_restorable_backup(a.action_id)
+                  AND EXISTS (SELECT 1 FROM action_database_files df WHERE df.action_id = a.action_id))
+ ORDER BY lower(d.name);
+$$;
+
+-- Restorable backup sets as RestorableBackupsetsModel.LoadRows reads them, one row per backup.
+CREATE OR REPLACE FUNCTION repo_restorable_backupsets()
+RETURNS TABLE (backup_set_id integer, backup_type integer, action_id integer, database_id integer,
+               backup_set_guid uuid, encryption_type integer, storage integer, backup_set_index integer,
+               start_datetime timestamp, backup_set_name text, backup_set_description text,
+               backup_version sys.tinyint, storage_options text, first_lsn numeric, last_lsn numeric,
+               checkpoint_lsn numeric, database_backup_lsn numeric, include_logins boolean,
+               crossblade_enabled boolean, storage_identifier text, backup_checksum boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT b.backup_set_id, a.backup_type, a.action_id, a.database_id, b.backup_set_guid,
+       coalesce(a.encryption_type, 0), coalesce(a.storage, 0), coalesce(b.backup_set_index, 1),
+       a.start_datetime, b.backup_set_name, b.backup_set_description, a.backup_version, a.storage_options,
+       b.first_lsn, b.last_lsn, b.checkpoint_lsn, b.database_backup_lsn, a.include_logins,
+       a.crossblade_enabled, b.storage_identifier, b.backup_checksum
+  FROM actions a JOIN backup_sets b ON b.backup_set_id = a.backup_set_id
+ WHERE repo_is_restorable_backup(a.action_id);
+$$;
+
+-- Restorable backups of a database started at or after from, oldest first.
+CREATE OR REPLACE FUNCTION mc_GetRestorableDatabaseBackupsets(database_id integer, "from" timestamp)
+RETURNS TABLE (backup_set_id integer, backup_type integer, action_id integer, backup_set_guid uuid,
+               encryption_type integer, storage integer, backup_set_index integer, start_datetime timestamp,
+               backup_set_name text, backup_set_description text, backup_version sys.tinyint,
+               storage_options text, first_lsn numeric, last_lsn numeric, checkpoint_lsn numeric,
+               database_backup_lsn numeric, include_logins boolean, crossblade_enabled boolean,
+               storage_identifier text, backup_checksum boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT r.backup_set_id, r.backup_type, r.action_id, r.backup_set_guid, r.encryption_type, r.storage,
+       r.backup_set_index, r.start_datetime, r.backup_set_name, r.backup_set_description, r.backup_version,
+       r.storage_options, r.first_lsn, r.last_lsn, r.checkpoint_lsn, r.database_backup_lsn, r.include_logins,
+       r.crossblade_enabled, r.storage_identifier, r.backup_checksum
+  FROM repo_restorable_backupsets() r
+ WHERE r.database_id = $1 AND r.start_datetime >= coalesce($2, '-infinity')
+ ORDER BY r.start_datetime, r.action_id;
+$$;
+
+-- As above for a file restore: one row per backup and database file it covered.
+CREATE OR REPLACE FUNCTION mc_GetRestorableFileBackupsets(database_id integer, "from" timestamp)
+RETURNS TABLE (backup_set_id integer, backup_type integer, action_id integer, backup_set_guid uuid,
+               encryption_type integer, storage integer, backup_set_index integer, start_datetime timestamp,
+               backup_set_name text, backup_set_description text, backup_version sys.tinyint,
+               storage_options text, first_lsn numeric, last_lsn numeric, checkpoint_lsn numeric,
+               database_backup_lsn numeric, include_logins boolean, crossblade_enabled boolean,
+               storage_identifier text, backup_checksum boolean,
+               filegroup_name text, logical_filename text, physical_filename text)
+LANGUAGE sql STABLE AS
+$$
+SELECT r.backup_set_id, r.backup_type, r.action_id, r.backup_set_guid, r.encryption_type, r.storage,
+       r.backup_set_index, r.start_datetime, r.backup_set_name, r.backup_set_description, r.backup_version,
+       r.storage_options, r.first_lsn, r.last_lsn, r.checkpoint_lsn, r.database_backup_lsn, r.include_logins,
+       r.crossblade_enabled, r.storage_identifier, r.backup_checksum,
+       df.filegroup_name, df.logical_filename, df.physical_filename
+  FROM repo_restorable_backupsets() r
+  JOIN action_database_files df ON df.action_id = r.action_id
+ WHERE r.database_id = $1 AND r.start_datetime >= coalesce($2, '-infinity')
+ ORDER BY r.start_datetime, r.action_id, lower(df.logical_filename);
+$$;
+
+-- The backups a log-shipping secondary is initialized from: the latest restorable full backup,
+-- the latest differential after it, and the log backups after the later of the two.
+CREATE OR REPLACE FUNCTION mc_GetLogShipInitializationBackupsets(database_id integer)
+RETURNS TABLE (backup_set_id integer, backup_type integer, action_id integer, backup_set_guid uuid,
+               encryption_type integer, storage integer, backup_set_index integer, start_datetime timestamp,
+               backup_set_name text, backup_set_description text, backup_version sys.tinyint,
+               storage_options text, first_lsn numeric, last_lsn numeric, checkpoint_lsn numeric,
+               database_backup_lsn numeric, include_logins boolean, crossblade_enabled boolean,
+               storage_identifier text, backup_checksum boolean)
+LANGUAGE sql STABLE AS
+$$
+WITH sets AS (SELECT * FROM repo_restorable_backupsets() r WHERE r.database_id = $1),
+full_backup AS (SELECT * FROM sets WHERE sets.backup_type = 1 ORDER BY sets.start_datetime DESC, sets.action_id DESC LIMIT 1),
+diff_backup AS (SELECT s.* FROM sets s, full_backup f
+                 WHERE s.backup_type = 2 AND s.start_datetime >= f.start_datetime
+                 ORDER BY s.start_datetime DESC, s.action_id DESC LIMIT 1),
+chain AS (SELECT * FROM full_backup UNION ALL SELECT * FROM diff_backup
+          UNION ALL
+          SELECT s.* FROM sets s
+           WHERE s.backup_type = 3
+             AND s.start_datetime >= (SELECT max(c.start_datetime)
+                                        FROM (SELECT start_datetime FROM full_backup
+                                              UNION ALL SELECT start_datetime FROM diff_backup) c))
+SELECT c.backup_set_id, c.backup_type, c.action_id, c.backup_set_guid, c.encryption_type, c.storage,
+       c.backup_set_index, c.start_datetime, c.backup_set_name, c.backup_set_description, c.backup_version,
+       c.storage_options, c.first_lsn, c.last_lsn, c.checkpoint_lsn, c.database_backup_lsn, c.include_logins,
+       c.crossblade_enabled, c.storage_identifier, c.backup_checksum
+  FROM chain c
+ ORDER BY c.start_datetime, c.action_id;
+$$;
+
+-- Archive files (main file and stripes, in order) of the listed operations ("12,15,").
+CREATE OR REPLACE FUNCTION mc_GetBackupsetStripeFiles(action_ids text)
+RETURNS TABLE (action_id integer, filename text) LANGUAGE sql STABLE AS
+$$
+SELECT f.action_id, f.filename FROM action_files f
+ WHERE f.action_id = ANY (repo_id_list($1)) AND NOT f.mirrored
+ ORDER BY f.action_id, f.file_index, f.file_id;
+$$;
+
+-- Database files covered by the listed operations ("12,15,").
+CREATE OR REPLACE FUNCTION mc_GetRestorableDatabaseFiles(action_ids text)
+RETURNS TABLE (action_id integer, filegroup_name text, logical_filename text, physical_filename text)
+LANGUAGE sql STABLE AS
+$$
+SELECT df.action_id, df.filegroup_name, df.logical_filename, df.physical_filename
+  FROM action_database_files df
+ WHERE df.action_id = ANY (repo_id_list($1))
+ ORDER BY df.action_id, lower(df.logical_filename);
+$$;
+
+-- Mirror copies of main archive files: filenames is "a.bak|b.bak"; one row (primary, mirror)
+-- per mirror, matched without regard to case.
+CREATE OR REPLACE FUNCTION mc_GetBackupArchiveMirrors(filenames text)
+RETURNS TABLE (primary_filename text, mirror_filename text) LANGUAGE sql STABLE AS
+$$
+SELECT p.filename, m.filename
+  FROM action_files p
+  JOIN action_files m ON m.action_id = p.action_id AND m.mirrored
+ WHERE NOT p.mirrored AND p.file_index = 0
+   AND lower(p.filename) IN (SELECT lower(x) FROM unnest(string_to_array(coalesce($1, ''), '|')) x WHERE x <> '')
+ ORDER BY lower(p.filename), m.file_id;
+$$;
+
+-- Repository id of a backup set already recorded by an operation (NULL when none): the archive
+-- import writes a start status only for sets not yet there.
+CREATE OR REPLACE FUNCTION ss_GetBackupsetID(backup_set_guid uuid, OUT backup_set_id integer)
+LANGUAGE sql STABLE AS
+$$
+SELECT (SELECT b.backup_set_id FROM backup_sets b
+         WHERE b.backup_set_guid = $1
+           AND EXISTS (SELECT 1 FROM actions a WHERE a.backup_set_id = b.backup_set_id));
+$$;
+
+-- ===================================================================================
+-- Management console (008): the policy tree and its status, read at start-up and by the
+-- policy refresher (PolicyRegistrationHelper), and the operation history count.
+-- ===================================================================================
+
+-- Every policy of the console's tree; type is PolicyType (1 backup, 2 log shipping, 3 restore).
+CREATE OR REPLACE FUNCTION mc_GetPolicies()
+RETURNS TABLE (policy_id integer, policy_guid uuid, policy_uid integer, name text, type integer,
+               last_modified timestamp)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_id, p.policy_guid, p.policy_uid, p.name, p.type, p.last_modified
+  FROM policies p
+ WHERE p.type IN (1, 2, 3)
+ ORDER BY p.type, lower(p.name), p.policy_id;
+$$;
+
+-- The latest status of each database and statistic type (stat_type = (OperationType << 4) +
+-- BackupType) a policy has run, from its operations and its missed runs: last_status and its
+-- time, the times of the last success and the last failure, and the operation behind the last
+-- status (0 for a missed run). A policy with nothing run yet gives one row with a NULL stat_id.
+-- instance_name is the SQL Server name (HOST or HOST\INST); utc_offset is the instance's.
+CREATE OR REPLACE FUNCTION mc_EnumPolicyStatus()
+RETURNS TABLE (policy_guid uuid, stat_id integer, instance_name text, database_name text,
+               stat_type integer, last_status integer, last_status_time timestamp,
+               last_success timestamp, last_failure timestamp, utc_offset integer,
+               database_id integer, last_action_id integer)
+LANGUAGE sql STABLE AS
+$$
+WITH runs AS (
+    SELECT a.policy_guid, a.database_id, repo_stat_type(a.operation_type, a.backup_type) AS stat_type,
+           a.status, coalesce(a.end_datetime, a.start_datetime, a.queued_datetime) AS at,
+           a.action_id, a.end_datetime IS NOT NULL AS ended
+      FROM actions a
+     WHERE a.policy_guid IS NOT NULL
+    UNION ALL
+    SELECT m.policy_guid, m.database_id, m.stat_type, m.status, m.scheduled_time, NULL, true
+      FROM policy_misses m
+), latest AS (
+    SELECT DISTINCT ON (r.policy_guid, r.database_id, r.stat_type)
+           r.policy_guid, r.database_id, r.stat_type, r.status, r.at, r.action_id
+      FROM runs r
+     ORDER BY r.policy_guid, r.database_id, r.stat_type, r.at DESC NULLS LAST, r.action_id DESC NULLS LAST
+), stat AS (
+    SELECT l.*,
+           (SELECT max(r.at) FROM runs r
+             WHERE r.policy_guid = l.policy_guid AND r.database_id = l.database_id
+               AND r.stat_type = l.stat_type AND r.ended AND repo_is_success(r.status)) AS last_success,
+           (SELECT max(r.at) FROM runs r
+             WHERE r.policy_guid = l.policy_guid AND r.database_id = l.database_id
+               AND r.stat_type = l.stat_type AND r.ended AND repo_is_failure(r.status)) AS last_failure,
+           row_number() OVER (ORDER BY l.policy_guid, l.database_id, l.stat_type)::integer AS stat_id
+      FROM latest l
+)
+SELECT p.policy_guid, s.stat_id, repo_sql_server_name(sv.name, i.name), d.name,
+       s.stat_type, s.status, s.at, s.last_success, s.last_failure,
+       coalesce(i.utc_offset, sv.utc_offset, 0), s.database_id, coalesce(s.action_id, 0)
+  FROM policies p
+  LEFT JOIN stat s ON s.policy_guid = p.policy_guid
+  LEFT JOIN databases d ON d.database_id = s.database_id
+  LEFT JOIN instances i ON i.instance_id = d.instance_id
+  LEFT JOIN servers sv ON sv.server_id = i.server_id
+ WHERE p.type IN (1, 2, 3)
+ ORDER BY p.policy_id, s.stat_id;
+$$;
+
+-- Number of operations in the history.
+CREATE OR REPLACE FUNCTION mc_GetActionsCount()
+RETURNS integer LANGUAGE sql STABLE AS
+$$ SELECT count(*)::integer FROM actions $$;

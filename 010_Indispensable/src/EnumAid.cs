@@ -112,7 +112,7 @@ namespace Indispensable {
 		/// <param name="value">The enumerator to test.</param>
 		/// <param name="flags">The flag to test in the enumerator.</param>
 		/// <returns><see langword="true"/> if the flags are set; otherwise <see langword="false"/>.</returns>
-		public static bool GetFlags<T>(T value, T flags) where T : struct {
+		public static bool GetFlags<T>(this T value, T flags) where T : struct {
 			if (!typeof (T).IsEnum) {
 				throw new ArgumentException("type of argument must be an Enum");
 			}

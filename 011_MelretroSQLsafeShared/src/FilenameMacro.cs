@@ -306,7 +306,8 @@ namespace Melretro.SQLsafe.Shared
         public static string ReplaceInvalidCharacters( string s )
         {
             StringBuilder sb = new StringBuilder( s );
-            foreach ( char c in ListHelper.Union( Path.GetInvalidFileNameChars(), Path.GetInvalidPathChars() ) )
+            // The names are Windows file names on every platform; Mono on Linux reports only '\0' and '/' as invalid.
+            foreach ( char c in ListHelper.Union( ListHelper.Union( Path.GetInvalidFileNameChars(), Path.GetInvalidPathChars() ), "\"<>|:*?\\/" ) )
             {
                 sb.Replace( c, '_' );
             }
@@ -321,6 +322,13 @@ namespace Melretro.SQLsafe.Shared
             {
                 case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Differential:
                     return "Diff";
+                // BackupType has alias members (FULL, TLOG, ...), so ToString may return any of them.
+                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Full:
+                    return "Full";
+                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Log:
+                    return "Log";
+                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.File:
+                    return "File";
                 default:
                     return backupType.ToString();
             }

@@ -386,8 +386,11 @@ namespace Melretro.SQLsafe.Shared
                                 if (ReadRegistryValue(subkey, RegSecurityModel, RegistryValueKind.String, out regValue))
                                     {
                                     // The older REG_SZ form matches "User" ignoring case. Any
-                                    // other text means Integrated.
-                                    if (String.Compare((String)regValue, Melretro.SQLsafe.Shared.Service.Backup.SecurityModel.User.ToString(), true) == 0)
+                                    // other text means Integrated. Parsed rather than compared with
+                                    // User.ToString(): User has alias names, and the writer below
+                                    // stores whichever of them the runtime gives it.
+                                    SecurityModel namedModel;
+                                    if (Enum.TryParse((String)regValue, true, out namedModel) && namedModel == SecurityModel.User)
                                         msvc.SecurityModel = SecurityModel.User;
                                     else
                                         msvc.SecurityModel = SecurityModel.Integrated;
@@ -812,6 +815,9 @@ namespace Melretro.SQLsafe.Shared
                     try
                         {
                         var bsvc = new BackupServiceConfig();
+                        // Read before the agent key is opened here: on Mono, closing another handle to the
+                        // same key (as the ProductType getter does) ends this one too.
+                        var productType = RegistrySettings.BackupService.ProductType;
                         using (RegistryKey subkey = Registry.LocalMachine.OpenSubKey(BackupAgentRegistryKey, false /*readOnly*/))
                             {
                             if (subkey != null)
@@ -831,8 +837,7 @@ namespace Melretro.SQLsafe.Shared
                                 bsvc.LogFileRecycleLimit = RegistrySettings.LogfileRecycleLimit;
                                 bsvc.LogFileSizeLimit = RegistrySettings.LogfileSizeLimitMB.ToByte();
 
-                                bsvc.ProductType =
-                                    RegistrySettings.BackupService.ProductType;
+                                bsvc.ProductType = productType;
 
                                 if (ReadRegistryValue(subkey, RegSqlQueryTimeout, RegistryValueKind.DWord,
                                                       out regValue))

@@ -19,6 +19,16 @@ namespace Melretro.SQLsafe.Shared
         }
 
         /// <summary>
+        /// False on Mono, whose IPC server channel is a Unix socket under a fixed name in /tmp: it
+        /// ignores exclusiveAddressUse, so a second server of the same name on the machine could not
+        /// start. Without it, local clients reach the server over TCP (GetRemotingObject falls back).
+        /// </summary>
+        internal static bool IpcServerChannelShared
+        {
+            get { return Type.GetType("Mono.Runtime") == null; }
+        }
+
+        /// <summary>
         /// Marks a client channel as secured where the runtime supports it (.NET's IsSecured setter).
         /// </summary>
         private static void SetSecured(IChannel channel)

@@ -136,7 +136,7 @@ namespace Melretro.SQLsafe.Shared
 
             while (true)
             {
-                string url = isTcp ? string.Format("tcp://{0}:{1}/{2}{3}", hostname, port, wellKnownName, isOpen ? "+Open" : String.Empty) : string.Format ("ipc://{0}/{1}", ipcname, wellKnownName);
+                string url = isTcp ? string.Format("tcp://{0}:{1}/{2}{3}", SqlServerHelper.ToLoopbackIfLocal(hostname), port, wellKnownName, isOpen ? "+Open" : String.Empty) : string.Format ("ipc://{0}/{1}", ipcname, wellKnownName);
 
                 proxy = (T)Activator.GetObject(typeof(T), url);
                 error = string.Empty;

@@ -21,6 +21,7 @@ namespace Melretro.SQLsafe.Shared
         readonly IList<T> m_archives;
         readonly bool m_checkFileIfLogTooLate;
         readonly bool m_throwLogException;
+        readonly bool m_skipDifferentials;
 
         #region constructors
 
@@ -46,6 +47,18 @@ namespace Melretro.SQLsafe.Shared
 			:this( list, checkFile )
         {
 			m_throwLogException = throwLogException;
+        }
+
+        /// <summary>
+        /// Creates a new Archives wrapper of the usable archives for a given full backup.
+        /// </summary>
+		/// <param name="list">The set of all archives in the archiveset (must include full backup archives).</param>
+		/// <param name="checkFile">If true, fail if the next log backup isn't found on disk.</param>
+		/// <param name="pointInTime">When set, the database is restored to a point in time: differentials are skipped and every log from the full backup on is used.</param>
+        public RestoreChainEnumerator( IList<T> list, bool checkFile, DateTime? pointInTime )
+			:this( list, checkFile )
+        {
+			m_skipDifferentials = pointInTime.HasValue;
         }
         #endregion constructors
 
@@ -87,7 +100,7 @@ namespace Melretro.SQLsafe.Shared
                             fullIndex = i;
                         break;
                     case BackupType.Differential:
-                        if ( differentialIndex == -1 )
+                        if ( differentialIndex == -1 && !m_skipDifferentials )
                             differentialIndex = i;
                         break;
                     default:

@@ -50,6 +50,17 @@ namespace Melretro.SQLsafe.Shared
             GenerateHashcode();
         }
 
+        /// <summary>
+        /// Initializes a new token for a SQL Server login; without a user name it stands for
+        /// integrated (Windows) authentication.
+        /// </summary>
+        /// <param name="username">The login name.</param>
+        /// <param name="password">The password.</param>
+        public SqlServerAuthToken(string username, string password)
+            : this(username, password, String.IsNullOrEmpty(username) ? SecurityModel.Integrated : SecurityModel.User)
+        {
+        }
+
         public string Username
         {
             get { return username; }

@@ -140,10 +140,13 @@ namespace Melretro.SQLsafe.Shared
             return Normalize(sqlServerName, keepLocalAlias ? null : Environment.MachineName);
         }
 
-        /// <summary>As above, with local aliases replaced by the given host name.</summary>
+        /// <summary>
+        /// As above, with local aliases replaced by the given host name; a host name that is itself
+        /// a local alias (the host is this machine) gives this machine's name.
+        /// </summary>
         public static string NormalizeSqlServerInstanceName(string sqlServerName, string localHostName)
         {
-            return Normalize(sqlServerName, string.IsNullOrEmpty(localHostName) ? Environment.MachineName : localHostName);
+            return Normalize(sqlServerName, string.IsNullOrEmpty(localHostName) || ArgumentHelper.AnyMatch(localHostName.Trim(), LocalAliases) ? Environment.MachineName : localHostName);
         }
 
         private static string Normalize(string sqlServerName, string localHostName)
@@ -210,7 +213,7 @@ namespace Melretro.SQLsafe.Shared
         {
             ArgumentHelper.AssertNotNull(info, "info");
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.DataSource = info.DisableNetworkResolution ? info.InstanceName : ResolveNetworkName(info.InstanceName);
+            builder.DataSource = ToLoopbackIfLocal(info.DisableNetworkResolution ? info.InstanceName : ResolveNetworkName(info.InstanceName));
             if (!string.IsNullOrEmpty(info.DatabaseName))
             {
                 builder.InitialCatalog = info.DatabaseName;
@@ -228,6 +231,27 @@ namespace Melretro.SQLsafe.Shared
             builder.Pooling = info.Pooled;
             builder.ApplicationName = SqlServerConnectionInfo.DefaultApplicationName;
             return builder.ConnectionString;
+        }
+
+        /// <summary>
+        /// A server or host on this machine named by the machine's name is reached through the
+        /// loopback address, as Windows clients reach a local server: Mono resolves the machine's
+        /// own name to its network interfaces, where a local server need not listen. Takes a data
+        /// source (host\instance,port) or a host name; other names are returned as given.
+        /// </summary>
+        public static string ToLoopbackIfLocal(string dataSource)
+        {
+            if (string.IsNullOrEmpty(dataSource))
+            {
+                return dataSource;
+            }
+            SqlServerName name = new SqlServerName(dataSource);
+            if (!string.Equals(name.NetworkAddress, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+            {
+                return dataSource;
+            }
+            string local = string.IsNullOrEmpty(name.InstanceName) ? "127.0.0.1" : "127.0.0.1\\" + name.InstanceName;
+            return name.Port == 0 ? local : local + "," + name.Port;
         }
 
         /// <summary>Opens a connection; the caller disposes it.</summary>
@@ -263,7 +287,7 @@ namespace Melretro.SQLsafe.Shared
             }
         }
 
-        public static bool IsAuthException(SqlException e)
+        public static bool IsAuthException(this SqlException e)
         {
             if (e == null) return false;
             foreach (SqlError error in e.Errors)

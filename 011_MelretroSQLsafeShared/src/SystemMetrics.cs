@@ -188,7 +188,7 @@ namespace Melretro.SQLsafe.Shared
                 this.version = WindowsVersion.Version;
                 this.servicePack = WindowsVersion.ServicePack;
                 this.architecture = GetArchitecture();
-                this.clusterState = GetClusterState();
+                this.clusterState = NativeMethods.GetNodeClusterState();
                 this.clusterNodes = this.clusterState == ClusterState.Running ? GetClusterNodes() : new string[0];
 
                 if (IsWindows)
@@ -272,29 +272,6 @@ namespace Melretro.SQLsafe.Shared
                 }
             }
 
-            private static ClusterState GetClusterState()
-            {
-                if (!IsWindows)
-                {
-                    return ClusterState.NotInstalled;
-                }
-                try
-                {
-                    uint state;
-                    if (GetNodeClusterState(null, out state) == 0)
-                    {
-                        return (ClusterState)state;
-                    }
-                }
-                catch (DllNotFoundException)
-                {
-                }
-                catch (EntryPointNotFoundException)
-                {
-                }
-                return ClusterState.NotInstalled;
-            }
-
             private static string[] GetClusterNodes()
             {
                 List<string> nodes = new List<string>();
@@ -365,9 +342,6 @@ namespace Melretro.SQLsafe.Shared
             [DllImport("kernel32.dll", SetLastError = true)]
             [return: MarshalAs(UnmanagedType.Bool)]
             private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
-
-            [DllImport("clusapi.dll", CharSet = CharSet.Unicode)]
-            private static extern uint GetNodeClusterState(string lpszNodeName, out uint pdwClusterState);
         }
 
         /// <summary>

@@ -55,8 +55,14 @@ namespace Melretro.SQLsafe.Shared
 			return new UnmanagedBufferSegment(segment.segment, this);
 		}
 
-		[DllImport(@"Kernel32.dll", EntryPoint="RtlZeroMemory")]
-		private static extern void RtlZeroMemory(IntPtr gOptions, IntPtr p1);
+		/// <summary>Fills the memory with zeros, as Kernel32's RtlZeroMemory does (Kernel32 is not there on every platform).</summary>
+		private static unsafe void RtlZeroMemory(IntPtr gOptions, IntPtr p1)
+		{
+			byte* target = (byte*)gOptions;
+			long length = (long)p1;
+			for (long i = 0; i < length; i++)
+				target[i] = 0;
+		}
 
 		/// <summary>
 		/// Matches nodes by native pointer rather than by object reference. The release time is

@@ -14,6 +14,20 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         private static readonly Regex DatabasePrefix = new Regex(@"(""[^""]*""|\b\w+)\s*\.\s*(""dbo""|\bdbo\b|""sys""|\bsys\b)?\s*\.(?=\s*[""\w])", RegexOptions.IgnoreCase);
         private static readonly Regex DboPrefix = new Regex(@"(""dbo""|\bdbo)\s*\.", RegexOptions.IgnoreCase);
         private static readonly Regex NoLock = new Regex(@"\bwith\s*\(\s*nolock\s*\)", RegexOptions.IgnoreCase);
+        private static readonly Regex NVarCharMax = new Regex(@"\bn?varchar\s*\(\s*max\s*\)", RegexOptions.IgnoreCase);
+        private static readonly Regex NVarChar = new Regex(@"\bnvarchar\b", RegexOptions.IgnoreCase);
+        private static readonly Regex DateDiff = new Regex(@"\bdatediff\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
+        private static readonly Regex ExecOnly = new Regex(@"^\s*exec(?:ute)?\s+((?:(?:\[[^\]]+\]|""[^""]+""|[\w$#]+)?\s*\.\s*)*(?:\[[^\]]+\]|""[^""]+""|[\w$#]+))\s*;?\s*$", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// The procedure a batch that is only "EXEC name" (no arguments) calls, brackets and quotes
+        /// removed; null for any other batch.
+        /// </summary>
+        public static string ExecProcedure(string sql)
+        {
+            var m = ExecOnly.Match(sql);
+            return m.Success ? Regex.Replace(m.Groups[1].Value, @"[\[\]""\s]", "") : null;
+        }
 
         /// <summary>Splits a leading "USE db" off the text; returns the database name or null.</summary>
         public static string SplitUse(ref string sql)
@@ -28,7 +42,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         /// <summary>
         /// [name] becomes "name"; @@NAME becomes sys.atat_name(); db.dbo.x, db..x and dbo.x become x,
         /// db.sys.x becomes sys.x;
-        /// WITH (NOLOCK) is dropped. String literals and comments are left alone.
+        /// WITH (NOLOCK) is dropped; NVARCHAR(n) becomes varchar(n), (N)VARCHAR(MAX) text;
+        /// DATEDIFF(part, a, b) becomes sys.datediff('part', a, b). String literals and comments are left alone.
         /// </summary>
         public static string Translate(string sql)
         {
@@ -89,6 +104,9 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             s = DatabasePrefix.Replace(s, m => m.Groups[2].Value.Trim('"').ToLowerInvariant() == "sys" ? "sys." : "");
             s = DboPrefix.Replace(s, "");
             s = NoLock.Replace(s, "");
+            s = NVarCharMax.Replace(s, "text");
+            s = NVarChar.Replace(s, "varchar");
+            s = DateDiff.Replace(s, m => "sys.datediff('" + m.Groups[1].Value.ToLowerInvariant() + "',");
             return s;
         }
     }

@@ -385,8 +385,12 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 string db = SqlText.SplitUse(ref sql);
                 if (db != null)
                     UseDatabase(db, w);
-                sql = SqlText.Translate(sql);
-                if (sql.Trim().Trim(';').Trim().Length > 0)
+                string proc = SqlText.ExecProcedure(sql);
+                if (proc != null)
+                    CallProcedure(proc, new List<RpcParam>(), w, true);
+                else
+                    sql = SqlText.Translate(sql);
+                if (proc == null && sql.Trim().Trim(';').Trim().Length > 0)
                 {
                     using (var cmd = Command(sql))
                         RunCommand(cmd, w, Token.Done, null);

@@ -14,6 +14,15 @@ BEGIN
     END IF;
 END $$;
 
+-- String concatenation with "+" (NULL + 'x' is NULL, as with CONCAT_NULL_YIELDS_NULL ON).
+DO $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_operator o JOIN pg_namespace n ON n.oid = o.oprnamespace
+                    WHERE n.nspname = 'sys' AND o.oprname = '+' AND o.oprleft = 'text'::regtype AND o.oprright = 'text'::regtype) THEN
+        CREATE OPERATOR sys.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
+    END IF;
+END $$;
+
 -- Set per session by the stand-in (-c sqlserver.server_name=HOST).
 CREATE OR REPLACE FUNCTION sys.atat_servername() RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT coalesce(nullif(current_setting('sqlserver.server_name', true), ''), 'LOCALHOST') $$;
@@ -44,11 +53,15 @@ $$ SELECT CASE lower(property)
 CREATE OR REPLACE FUNCTION sys.db_name() RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT current_database()::text $$;
 
+-- A database's id: its PostgreSQL oid folded into 1..32767 (sysdatabases.dbid is a smallint).
+CREATE OR REPLACE FUNCTION sys.stand_in_database_id(database_oid oid) RETURNS integer LANGUAGE sql IMMUTABLE AS
+$$ SELECT (database_oid::bigint % 32767 + 1)::integer $$;
+
 CREATE OR REPLACE FUNCTION sys.db_name(database_id integer) RETURNS text LANGUAGE sql STABLE AS
-$$ SELECT datname::text FROM pg_database WHERE oid = database_id $$;
+$$ SELECT datname::text FROM pg_database WHERE sys.stand_in_database_id(oid) = database_id $$;
 
 CREATE OR REPLACE FUNCTION sys.db_id(database_name text DEFAULT NULL) RETURNS integer LANGUAGE sql STABLE AS
-$$ SELECT oid::integer FROM pg_database WHERE datname = coalesce(database_name, current_database()) $$;
+$$ SELECT sys.stand_in_database_id(oid) FROM pg_database WHERE datname = coalesce(database_name, current_database()) $$;
 
 CREATE OR REPLACE FUNCTION sys.suser_sname(sid bytea DEFAULT NULL) RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT session_user::text $$;
@@ -69,11 +82,24 @@ $$ SELECT localtimestamp $$;
 CREATE OR REPLACE FUNCTION sys.getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS
 $$ SELECT now() AT TIME ZONE 'UTC' $$;
 
+-- DATEDIFF(part, a, b): the stand-in passes the date part as text. Counts boundaries crossed
+-- as SQL Server does (whole units of the truncated values).
+CREATE OR REPLACE FUNCTION sys.datediff(part text, startdate timestamp, enddate timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS
+$$ SELECT (CASE
+        WHEN lower(part) IN ('year', 'yy', 'yyyy') THEN extract(year FROM enddate) - extract(year FROM startdate)
+        WHEN lower(part) IN ('month', 'mm', 'm') THEN (extract(year FROM enddate) - extract(year FROM startdate)) * 12
+                                                   + extract(month FROM enddate) - extract(month FROM startdate)
+        WHEN lower(part) IN ('day', 'dd', 'd') THEN enddate::date - startdate::date
+        WHEN lower(part) IN ('hour', 'hh') THEN extract(epoch FROM date_trunc('hour', enddate) - date_trunc('hour', startdate)) / 3600
+        WHEN lower(part) IN ('minute', 'mi', 'n') THEN extract(epoch FROM date_trunc('minute', enddate) - date_trunc('minute', startdate)) / 60
+        WHEN lower(part) IN ('second', 'ss', 's') THEN extract(epoch FROM date_trunc('second', enddate) - date_trunc('second', startdate))
+        END)::integer $$;
+
 -- The databases of the instance: every PostgreSQL database that accepts connections,
 -- except PostgreSQL's own "postgres" database.
 CREATE OR REPLACE VIEW sys.databases AS
 SELECT d.datname::text AS name,
-       d.oid::integer AS database_id,
+       sys.stand_in_database_id(d.oid) AS database_id,
        NULL::bytea AS owner_sid,
        pg_postmaster_start_time()::timestamp AS create_date,
        110::smallint AS compatibility_level,
@@ -98,5 +124,20 @@ SELECT name,
        0 AS category,
        compatibility_level AS cmptlevel
 FROM sys.databases;
+
+-- Files: one data file (filegroup PRIMARY) and one log file per database; size in 8 KB pages.
+CREATE OR REPLACE VIEW sys.filegroups AS
+SELECT 'PRIMARY'::text AS name, 1 AS data_space_id, 'FG'::text AS type, 'ROWS_FILEGROUP'::text AS type_desc,
+       true AS is_default, false AS is_read_only;
+
+CREATE OR REPLACE VIEW sys.master_files AS
+SELECT db.database_id, f.file_id, f.data_space_id, f.type, f.type_desc,
+       db.name || f.suffix AS name,
+       'C:\Program Files\Microsoft SQL Server\MSSQL11.MSSQLSERVER\MSSQL\DATA\' || db.name || f.suffix || f.extension AS physical_name,
+       CASE f.type WHEN 0 THEN (pg_database_size(db.name) / 8192)::integer ELSE 128 END AS size,
+       'ONLINE'::text AS state_desc
+FROM sys.databases db
+CROSS JOIN (VALUES (1, 1, 0::smallint, 'ROWS', '', '.mdf'), (2, 0, 1::smallint, 'LOG', '_log', '.ldf'))
+     AS f(file_id, data_space_id, type, type_desc, suffix, extension);
 
 GRANT SELECT ON ALL TABLES IN SCHEMA sys TO PUBLIC;

@@ -1,5 +1,9 @@
 using System;
 using System.Data.SqlClient;
+using Xunit;
+
+// The tests start services on fixed names and drive Windows Forms: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Melretro.SQLsafe.Tests
 {

@@ -4,13 +4,12 @@ using System.IO;
 using System.Threading;
 using Melretro.SQLsafe.IO;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Shared.Collections;
-using Melretro.SQLsafe.Shared.DataProvider;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using BackupTasks;
 using DecompressionFilters;
+using VirtualDisks;
 
 namespace Backup
 {
@@ -30,7 +29,7 @@ namespace Backup
         /// <summary>
         /// Queue update management for the cache.
         /// </summary>
-        private sealed class WriteQueue
+        private sealed partial class WriteQueue
         {
             /// <summary>
             /// List of queued cache entries.

@@ -613,7 +613,7 @@ namespace DecompressionFilters
 	}
 	#endregion //DecompressionFilter
 
-	sealed class LicenseTokenCache
+	sealed partial class LicenseTokenCache
 	{
 		readonly Dictionary<string, SqlSafeLicenseToken> _tokens;
 		readonly object _LOCK = new object();

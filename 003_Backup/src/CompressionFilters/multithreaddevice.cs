@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
-using Melretro.SQLsafe.IO.TapeFormat;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using Melretro.SQLsafe.IO;
 using System.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
+using static Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 using Melretro.SQLsafe.Shared.Licensing;
-using Melretro.SQLsafe.Shared.Service.IO.AccessToken;
 
 namespace CompressionFilters
 {

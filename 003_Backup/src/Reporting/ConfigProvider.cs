@@ -1,5 +1,5 @@
 using System;
-using Melretro.SQLsafe.Shared.RegistrySettings;
+using static Melretro.SQLsafe.Shared.RegistrySettings;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Reporting

@@ -158,9 +158,8 @@ namespace Reporting {
 					// lockTaken ensures Monitor.Exit runs only when Enter succeeded.
 					System.Threading.Monitor.Enter(lockObject);
 					lockTaken = true;
-					// The atomic add inside the lock also keeps the update atomic for readers that
-					// use Interlocked without the lock.
-					System.Threading.Interlocked.Add(ref this.queue.concurrencyCount.Value, amount);
+					// Sync<T>.Value is a property that takes the same lock, so the add is atomic.
+					this.queue.concurrencyCount.Value += amount;
 				} finally {
 					if(lockTaken) {
 						System.Threading.Monitor.Exit(lockObject);

@@ -5,7 +5,7 @@ using Shared = Melretro.SQLsafe.Shared;
 
 namespace Reporting
 {
-    internal static class InstanceCache
+    internal static partial class InstanceCache
     {
         /// <summary>
         /// Lookups ignore case under the current culture, so server names differing only in letter
@@ -26,30 +26,10 @@ namespace Reporting
         }
     }
 
-    /// <summary>
-    /// Derives from MarshalByRefObject so callers in another application domain reach this instance
-    /// by proxy and do not get a copy.
-    /// </summary>
-    internal sealed class StatusReceiver : System.MarshalByRefObject, Shared.Service.Management.Status.IStatusReceiver
-    {
-        /// <summary>
-        /// Each status report is only queued here, so the remote caller does not wait for
-        /// processing.
-        /// </summary>
-        public void ReceiveStatus(Shared.Service.Backup.OperationStatus status)
-        {
-            Shared.Service.StatusManager.EnqueueStatus(status);
-        }
-
-        public void ReceiveStatus(System.Collections.Generic.IList<Shared.Service.Backup.OperationStatus> status)
-        {
-            Shared.Service.StatusManager.EnqueueStatus(status);
-        }
-    }
 }
 namespace BackupTasks
 {
-    internal sealed class PollingControl : Shared.Service.ThreadControl
+    internal sealed partial class PollingControl : Shared.Service.ThreadControl
     {
         private readonly System.Threading.ManualResetEvent stopEvent = new System.Threading.ManualResetEvent(false);
         private static readonly PollingControl instance = new PollingControl();
@@ -92,7 +72,7 @@ namespace BackupTasks
 }
 namespace Devices
 {
-    internal sealed class BackgroundControl : Shared.Service.ThreadControl
+    internal sealed partial class BackgroundControl : Shared.Service.ThreadControl
     {
         public static readonly BackgroundControl Instance = new BackgroundControl();
         private readonly object syncRoot = new object();
@@ -143,7 +123,7 @@ namespace Devices
 }
 namespace BackupTasks
 {
-    internal sealed class StateControl : Shared.Service.ThreadControl
+    internal sealed partial class StateControl : Shared.Service.ThreadControl
     {
         public static readonly StateControl Instance = new StateControl();
         private Devices.FileStateStore stateStore;

@@ -18,10 +18,11 @@ using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 using Melretro.SQLsafe.IO;
+using NativeMethods = Melretro.SQLsafe.IO.NativeMethods;
 
 namespace Melretro.SQLsafe.IO
 {
-    public class SQLsafeOptimizer : IDisposable
+    public partial class SQLsafeOptimizer : IDisposable
     {
         private EncryptionType cipher;
 

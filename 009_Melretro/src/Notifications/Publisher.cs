@@ -61,7 +61,7 @@ namespace Notifications
 
         #endregion Messages
 
-        private sealed class MessageQueue
+        private sealed partial class MessageQueue
         {
             #region Fields
 

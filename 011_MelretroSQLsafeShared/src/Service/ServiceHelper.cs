@@ -19,6 +19,8 @@ namespace Melretro.SQLsafe.Shared.Service
             serverProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
 
             //Register an IPC server channel so we can actually talk to this service.
+            if (RemotingHelper.IpcServerChannelShared)
+            {
             Hashtable props = new Hashtable();
             props["portName"] = name;
             props["exclusiveAddressUse"] = false;
@@ -27,6 +29,7 @@ namespace Melretro.SQLsafe.Shared.Service
             props["protectionLevel"] = System.Net.Security.ProtectionLevel.EncryptAndSign;
             IpcServerChannel ipcChannel = new IpcServerChannel(props, serverProv);
             ChannelServices.RegisterChannel(ipcChannel, RemotingHelper.ChannelSecuritySupported);
+            }
 
             //Register an open TCP channel of the form "<name>+Open" and a secure TCP channel "<name>".
             if (port > 0)

@@ -66,7 +66,7 @@ namespace Melretro.SQLsafe.Tests.Indispensable
 				controller.BindCommand("Count", updown);
 				Target target = new Target("Run", "Check", "Count");
 				controller.CaptureTarget(target);
-				Application.DoEvents();
+				System.Windows.Forms.Application.DoEvents();
 
 				Assert.Equal("Run!", button.Text);
 				Assert.Equal("Run!", stripButton.Text);
@@ -84,7 +84,7 @@ namespace Melretro.SQLsafe.Tests.Indispensable
 
 				target.Enable = false;
 				controller.QueryStatus();
-				Application.DoEvents();
+				System.Windows.Forms.Application.DoEvents();
 				Assert.False(button.Enabled);
 				Assert.False(stripButton.Enabled);
 				Assert.False(oldMenuItem.Enabled);

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
 
-using Melretro.SQLsafe.BaseObjects;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Licensing;
 

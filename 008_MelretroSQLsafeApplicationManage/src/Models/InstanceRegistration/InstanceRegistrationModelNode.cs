@@ -8,7 +8,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
         Unknown,
         Pending,
         Success,
-        Failure
+        Failure,
+
+        // Names used by the wizard pages (007): a request is requested/open while pending.
+        Completed = Success,
+        Error = Failure,
+        Requested = Pending,
+        Open = Pending
     }
 
     public delegate void RegistrationNodeAsyncComplete(RegistrationModelNode node);
@@ -20,7 +26,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
     public interface IPolicyNode
     {
         bool IsEnabled();
-        Melretro.SQLsafe.Shared.Application.Policy.PolicyType PolicyType { get; }
+        Melretro.SQLsafe.Application.ManagementConsole.PolicyType PolicyType { get; }
         bool HasEvent();
         bool HasEvent(OperationStatusCode code);
         /// <summary>

@@ -122,7 +122,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
                 ArgumentHelper.AssertNotNullOrEmpty(value, "Name");
                 // Listeners may veto the change; on cancel neither the value nor the Changed
                 // notification is touched.
-                CancelEventArgs args = OnBeforeChanged("Name", this.name.Value, value);
+                Indispensable.BeforePropertyChangeEventArgs args = OnBeforeChanged("Name", this.name.Value, value);
                 if (!args.Cancel)
                 {
                     this.name.Value = value;
@@ -173,7 +173,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
             {
                 // Unlike Name, no range check is made here, so -1 or any other value can be set
                 // back.
-                CancelEventArgs args = OnBeforeChanged("PolicyId", this.policyId.Value, value);
+                Indispensable.BeforePropertyChangeEventArgs args = OnBeforeChanged("PolicyId", this.policyId.Value, value);
                 if (!args.Cancel)
                 {
                     this.policyId.Value = value;
@@ -192,7 +192,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
             get { return this.lastModified.Value; }
             set
             {
-                CancelEventArgs args = OnBeforeChanged("LastModified", this.lastModified.Value, value);
+                Indispensable.BeforePropertyChangeEventArgs args = OnBeforeChanged("LastModified", this.lastModified.Value, value);
                 if (!args.Cancel)
                 {
                     this.lastModified.Value = value;
@@ -229,7 +229,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
                 // Null is refused, so once a model is set the node can never return to the "no
                 // model" state through this setter.
                 ArgumentHelper.AssertNotNull(value, "PolicyModel");
-                CancelEventArgs args = OnBeforeChanged("PolicyModel", this.policyModel.Value, value);
+                Indispensable.BeforePropertyChangeEventArgs args = OnBeforeChanged("PolicyModel", this.policyModel.Value, value);
                 if (!args.Cancel)
                 {
                     this.policyModel.Value = value;

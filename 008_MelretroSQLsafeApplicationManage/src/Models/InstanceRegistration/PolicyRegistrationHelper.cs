@@ -5,9 +5,8 @@ using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Application.ManagementConsole.Helpers;
 using Indispensable.Collections;
-using PolicyType = Melretro.SQLsafe.Shared.Application.Policy.PolicyType;
+using PolicyType = Melretro.SQLsafe.Application.ManagementConsole.PolicyType;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration
 {
@@ -106,7 +105,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
                                         policyModel.Open(policyId);
 
                                         // Update unknown instances, this will trigger not register dialog later.
-                                        foreach (Shared.Application.Policy.PolicyInstanceInfo instance in policyModel.Instances)
+                                        foreach (PolicyInstanceInfo instance in policyModel.Instances)
                                         {
                                             InstanceNode instanceNode;
                                             // Instances that are not registered are added as

@@ -195,7 +195,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
                         Logger.Debug("Pinging host " + server.Hostname);
                         // 10000 ms ping timeout. When pinging is disabled, the host is assumed to
                         // be online.
-                        PingReply reply = ping.Send(server.Hostname, 10000);
+                        PingReply reply = ping.Send(SqlServerHelper.ToLoopbackIfLocal(server.Hostname), 10000);
                         server.Online = (reply.Status == IPStatus.Success);
                     }
                 }
@@ -309,7 +309,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
                     using (Ping ping = new Ping())
                     {
                         Logger.Debug("Pinging host " + instance.HostName);
-                        PingReply reply = ping.Send(instance.HostName, 10000);
+                        PingReply reply = ping.Send(SqlServerHelper.ToLoopbackIfLocal(instance.HostName), 10000);
                         // Timeout-like statuses get one message; every other status that is not
                         // Success counts as "did not respond". Both are reported through the
                         // generic catch below.

@@ -7,8 +7,6 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.Policy;
 using Indispensable.Collections;
 using Indispensable.Threading;
-using Melretro.SQLsafe.Shared.Collections;
-using Indispensable.Utility;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration
 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using Melretro.SQLsafe.BaseObjects;
 using Melretro.SQLsafe.Shared;
-using Melretro.SQLsafe.Application.ManagementConsole.Models.ConsoleBlueprints;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration
 {

@@ -2,7 +2,6 @@ using System;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Indispensable.Threading;
-using Melretro.SQLsafe.Shared.Collections;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration
 {

@@ -162,7 +162,8 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			StringBuilder result = new StringBuilder();
 			foreach (BackupOperationConfig config in configs)
 			{
-				result.AppendLine(GetScript(config, (IList<string>)null, null));
+				// CR LF on every platform: OperationConfig.GetScript drops the last two characters.
+				result.Append(GetScript(config, (IList<string>)null, null)).Append("\r\n");
 			}
 			return result.ToString();
 		}
@@ -347,7 +348,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 				}
 
-				result.AppendLine(cliBuilder.ToString());
+				result.Append(cliBuilder.ToString()).Append("\r\n");
 			}
 			return result.ToString();
 		}

@@ -27,6 +27,11 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		private Guid operationConfigGuid;
 
 		/// <summary>
+		/// Whether the target SQL Server compares names case-sensitively.
+		/// </summary>
+		private bool sqlServerCaseSensitive;
+
+		/// <summary>
 		/// Specifies the type of operation being performed (backup, diff, log, restore, testbackup)
 		/// </summary>
 		private OperationType operationType;
@@ -326,6 +331,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 			{
 				// Make a copy of the original object's m_Guid
 				operationConfigGuid = config.operationConfigGuid;
+				sqlServerCaseSensitive = config.sqlServerCaseSensitive;
 
 				// The operation type comes from the parameter rather than from config, so a backup
 				// configuration can be copied into a restore or test-backup configuration.
@@ -1017,6 +1023,16 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             get { return includeLogins; }
             set { includeLogins = value; }
         }
+
+		/// <summary>
+		/// Gets or sets a value indicating whether the SQL Server instance compares names
+		/// case-sensitively.
+		/// </summary>
+		public bool SqlServerCaseSensitive
+		{
+			get { return sqlServerCaseSensitive; }
+			set { sqlServerCaseSensitive = value; }
+		}
 
 		#endregion
 

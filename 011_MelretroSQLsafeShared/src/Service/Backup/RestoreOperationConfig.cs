@@ -46,6 +46,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		/// after database restoration.
 		/// </summary>
 		private bool keepReplication;
+		/// <summary>
+		/// The operation that follows this one in a chain of restores (Guid.Empty for the last).
+		/// </summary>
+		private Guid nextOperationConfigGuid;
 
 		/// <summary>
 		/// Gets or sets the expiration time period of restored databases, used to restore backup archives.
@@ -110,6 +114,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 				this.disconnectBeforeRestore = rstcfg.disconnectBeforeRestore;
 				this.loadDelay = rstcfg.loadDelay;
 				this.keepReplication = rstcfg.keepReplication;
+				this.nextOperationConfigGuid = rstcfg.nextOperationConfigGuid;
 				this.expireTimePeriod = rstcfg.expireTimePeriod;
 				// The archive list is copied into a new dictionary, so changing a clone's expired
 				// archives leaves the source untouched.
@@ -207,6 +212,16 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		{
 			get { return keepReplication; }
 			set	{ keepReplication = value; }
+		}
+
+		/// <summary>
+		/// Gets or sets the OperationConfigGuid of the restore that follows this one in a chain
+		/// (Guid.Empty when none follows).
+		/// </summary>
+		public Guid NextOperationConfigGuid
+		{
+			get { return nextOperationConfigGuid; }
+			set { nextOperationConfigGuid = value; }
 		}
 
 		/// <summary>

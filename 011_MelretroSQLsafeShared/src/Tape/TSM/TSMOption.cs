@@ -22,6 +22,32 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         EstimatedObjectSize,
         PasswordGenerate,
         TcpServerAddress,
-        TcpPort
+        TcpPort,
+
+        // Spellings other parts use for the members above.
+        Configfile = ConfigFile,
+        Node = ClientNode,
+        Password = ClientOwnerPassword,
+        /// <summary>The object's own (low-level) name, without its filespace or high-level path.</summary>
+        ObjectName = LowLevel,
+        BACKUP_TSM_LOW_LEVEL = LowLevel,
+        BACKUP_TSM_OBJECT_NAME = ObjectName,
+
+        /// <summary>Name used by the backup wizard locations page (007).</summary>
+        NodeName = ClientNode,
+
+        /// <summary>Spellings the console's wizard models (008) use.</summary>
+        ClientOwnerName = ClientNode,
+        Nodename = ClientNode,
+        FileSpace = Filespace,
+        Objname = ObjectName,
+        TcpServeraddress = TcpServerAddress,
+
+        /// <summary>Name the backup agent (003) uses: PASSWORDACCESS GENERATE of the options file.</summary>
+        PasswordAccess = PasswordGenerate,
+
+        /// <summary>Object name (with macros) a backup to tape writes, and the one whose old copies it deletes (003).</summary>
+        BackupObject = TcpPort + 1,
+        DeleteBackupObject = TcpPort + 2
     }
 }

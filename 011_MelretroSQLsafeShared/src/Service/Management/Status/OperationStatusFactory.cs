@@ -107,6 +107,9 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                                                            SystemMetrics.Current.GetUtcOffset());
                         return oStatus;
                     }
+                // A status check (sent when an operation is submitted) is the operation's simple
+                // progress record.
+                case OperationStatusType.StatusCheck:
                 case OperationStatusType.SimpleProgress:
                     {
                         SimpleProgressOperationStatus oStatus = new SimpleProgressOperationStatus(engineConfig.OperationGuid);

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using CompressionFilters;
+using DecompressionFilters;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Licensing;
+using Melretro.SQLsafe.Shared.Service;
+using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Management.Status;
+
+namespace BackupTasks {
+	/// <summary>
+	/// The life of an operation: queued, started on its own thread by the operation queue, run
+	/// (RunOperation of the kind), ended with a status code and message; then CompletionEvent is
+	/// set. An abort request stops a queued operation at once and a running one at its next check.
+	/// </summary>
+	internal abstract partial class EngineOperation {
+		private int progressPercent;
+		private Action<EngineOperation> finishedCallback;
+
+		internal Melretro.SQLsafe.Shared.Service.EngineOperationConfig EngineOperationConfig {
+			get { return EngineConfig; }
+		}
+
+		internal Melretro.SQLsafe.Shared.Service.EngineOperationConfig GetEngineConfig() {
+			return EngineConfig;
+		}
+
+		internal Melretro.SQLsafe.Shared.Service.Backup.OperationConfig GetOperationConfig() {
+			return OperationConfig;
+		}
+
+		/// <summary>Messages collected for the operation's result (failed mirrors and the like).</summary>
+		internal List<string> GetErrorMessages() {
+			return Messages;
+		}
+
+		/// <summary>The engine config the first status records of the operation are built from.</summary>
+		internal Melretro.SQLsafe.Shared.Service.EngineOperationConfig GetImmediateStatus() {
+			return EngineConfig;
+		}
+
+		internal SimpleProgressOperationStatus GetSimpleProgressStatus() {
+			SimpleProgressOperationStatus status = new SimpleProgressOperationStatus(EngineConfig.OperationGuid);
+			lock(syncRoot) {
+				status.StatusCode = StatusCode;
+				status.Progress = progressPercent;
+				status.ResultText = StatusMessage;
+			}
+			return status;
+		}
+
+		public bool HasFailed() {
+			return HasErrors;
+		}
+
+		/// <summary>Marks the operation queued (its status until a thread runs it).</summary>
+		internal void SetQueued() {
+			lock(syncRoot) {
+				StatusCode = OperationStatusCode.OperationQueued;
+				StatusMessage = "Operation queued.";
+			}
+		}
+
+		/// <summary>Runs the operation on its own thread; callback runs when it has ended.</summary>
+		internal void Start(Action<EngineOperation> callback) {
+			lock(syncRoot) {
+				if(IsStarted) {
+					throw new InvalidOperationException("The operation has already been started.");
+				}
+				IsStarted = true;
+				finishedCallback = callback;
+			}
+			WorkerThread = ThreadSpawner.StartBackground(GetOperationType(), Run);
+		}
+
+		/// <summary>
+		/// Asks the operation to stop. A queued operation ends at once as aborted; a running one
+		/// stops at its next check of IsStopRequested.
+		/// </summary>
+		internal void Abort() {
+			bool endNow;
+			lock(syncRoot) {
+				IsStopRequested = true;
+				IsAborted = true;
+				lock(cancelRequested.SyncRoot) {
+					cancelRequested.Value = true;
+				}
+				endNow = !IsStarted && !finished;
+				if(endNow) {
+					IsStarted = true;
+				}
+			}
+			if(endNow) {
+				Finish(OperationStatusCode.OperationAborted, "Operation aborted.");
+			}
+		}
+
+		/// <summary>Ends an operation that will not run (the queue refused it).</summary>
+		internal void Fail(string message) {
+			lock(syncRoot) {
+				IsStarted = true;
+			}
+			HasErrors = true;
+			Finish(OperationStatusCode.OperationErrored, message);
+		}
+
+		internal bool IsStopped() {
+			return IsStopRequested;
+		}
+
+		private void Run() {
+			lock(syncRoot) {
+				IsRunning = true;
+				StartedAt = DateTime.Now;
+				EngineConfig.StartTime = StartedAt;
+				StatusCode = OperationStatusCode.OperationRunning;
+				StatusMessage = "Operation running.";
+			}
+			Logger.InfoFormat("Starting {0}.", this);
+			if(OperationConfig.SendStatus) {
+				StatusManager.EnqueueStatus(OperationStatusFactory.Create(OperationStatusType.Start, EngineConfig));
+			}
+			OperationStatusCode endCode;
+			string endMessage;
+			try {
+				SqlSafeLicenseToken token;
+				if(!LicenseTokenCache.GetInstance().GetLicense(OperationConfig.CompleteServerInstanceName, true, out token)) {
+					throw new SQLsafeException(string.Format("No valid license is installed for {0}.", OperationConfig.CompleteServerInstanceName));
+				}
+				License = token;
+				if(IsStopRequested) {
+					throw new OperationCanceledException();
+				}
+				RunOperation();
+				IsSuccess = !HasErrors && !IsStopRequested;
+				endCode = IsStopRequested ? OperationStatusCode.OperationAborted : OperationStatusCode.SUCCESS;
+				endMessage = IsStopRequested ? "Operation aborted." : "Operation completed successfully.";
+			} catch(Exception e) {
+				Error = e;
+				HasErrors = true;
+				if(IsStopRequested) {
+					endCode = OperationStatusCode.OperationAborted;
+					endMessage = "Operation aborted.";
+				} else {
+					endCode = OperationStatusCode.OperationErrored;
+					endMessage = e.Message;
+					Logger.Error(string.Format("{0} failed.", this), e);
+				}
+			}
+			Finish(endCode, endMessage);
+		}
+
+		/// <summary>Records the end, sends the end status, sets CompletionEvent and tells the queue.</summary>
+		private void Finish(OperationStatusCode code, string message) {
+			Action<EngineOperation> callback;
+			lock(syncRoot) {
+				if(finished) {
+					return;
+				}
+				StatusCode = code;
+				StatusMessage = message;
+				EndedAt = DateTime.Now;
+				EngineConfig.EndTime = EndedAt;
+				IsRunning = false;
+				IsCompleted = true;
+				finished = true;
+				if(code == OperationStatusCode.SUCCESS) {
+					progressPercent = 100;
+				}
+				callback = finishedCallback;
+			}
+			Logger.InfoFormat("{0} ended: {1} {2}", this, code, message);
+			if(OperationConfig.SendStatus) {
+				try {
+					EndOperationStatus end = (EndOperationStatus)OperationStatusFactory.Create(OperationStatusType.End, EngineConfig);
+					end.StatusCode = code;
+					end.ResultText = message;
+					StatusManager.EnqueueStatus(end);
+				} catch(Exception e) {
+					Logger.Error(e);
+				}
+			}
+			CompletionEvent.Set();
+			if(callback != null) {
+				callback(this);
+			}
+		}
+
+		protected virtual void Dispose(bool disposing) {
+			if(disposed) {
+				return;
+			}
+			disposed = true;
+			if(disposing) {
+				if(StreamTargets != null) {
+					foreach(FilterOperation target in StreamTargets) {
+						if(target != null) {
+							target.Dispose();
+						}
+					}
+				}
+				if(Chunks != null) {
+					foreach(Backup.ArchiveWriter chunk in Chunks) {
+						if(chunk != null) {
+							chunk.Dispose();
+						}
+					}
+				}
+				if(Pipeline != null) {
+					Pipeline.Dispose();
+				}
+				if(impersonationScope != null) {
+					impersonationScope.Dispose();
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,8 @@
+using System.Reflection;
+
+// The agent reports this version to clients (GetVersion); they enable features by it
+// (SQLsafeVersion), so it is the product version, SQLsafeVersion.Current.
+[assembly: AssemblyTitle("SQLsafe Backup Service")]
+[assembly: AssemblyProduct("SQLsafe")]
+[assembly: AssemblyVersion("7.0.0.0")]
+[assembly: AssemblyFileVersion("7.0.0.0")]

@@ -1,0 +1,69 @@
+#!/bin/bash
+# Starts the backup agent (SQLsafe Backup Service) under mono-service.
+#   start.sh          write the registry keys it reads, then start the service in the background
+#   start.sh run      the same in the foreground (mono-service --no-daemon), until killed
+#   start.sh stop     stop it (kills the pid in the lock file)
+# Environment (defaults in brackets):
+#   SQLSAFE_AGENT_STATE [/tmp/sqlsafe-agent]   working folder: lock file, status cache, state file
+#   MONO_REGISTRY_PATH [$SQLSAFE_AGENT_STATE/registry]   the file-backed registry the service reads
+#   SQLSAFE_AGENT_PORT [5164]                  remoting TCP port (port+1 is the "+Open" channel)
+#   SQLSAFE_AGENT_BIN  [this script's folder when the exe is beside it, else 003_Backup/bin/Debug or
+#                       $SQLSAFE_BUILD_ROOT/BackupService/bin/Debug]   folder of SQLsafeBackupService.exe
+#   SQLSAFE_MANAGEMENT_SERVER []               management service host statuses are forwarded to (empty: localhost)
+#   SQLSAFE_MANAGEMENT_PORT [5162]             its remoting TCP port
+#   SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe], SQLSAFE_SQL_PORT [1433]
+#                                              login and port of the SQL Server stand-in (stubs/SqlServer)
+# The local SQL Server instance (MSSQLSERVER) is registered with a client alias for this host that
+# points at 127.0.0.1,$SQLSAFE_SQL_PORT.
+set -e
+
+STATE=${SQLSAFE_AGENT_STATE:-/tmp/sqlsafe-agent}
+export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$STATE/registry}
+PORT=${SQLSAFE_AGENT_PORT:-5164}
+HERE=$(cd "$(dirname "$0")" && pwd)
+if [ -n "$SQLSAFE_AGENT_BIN" ]; then BIN=$SQLSAFE_AGENT_BIN
+elif [ -f "$HERE/SQLsafeBackupService.exe" ]; then BIN=$HERE
+elif [ -n "$SQLSAFE_BUILD_ROOT" ]; then BIN=$SQLSAFE_BUILD_ROOT/BackupService/bin/Debug
+else BIN=$HERE/bin/Debug; fi
+LOCK=$STATE/agent.lock
+
+if [ "$1" = "stop" ]; then
+    if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then
+        kill "$(cat "$LOCK")"
+        echo "backup agent stopped"
+    fi
+    exit 0
+fi
+
+xml() { sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g' <<< "$1"; }
+# key <path below LocalMachine> then "name type value" triples (type: int or string)
+key() {
+    local dir="$MONO_REGISTRY_PATH/LocalMachine/$(tr 'A-Z' 'a-z' <<< "$1")"; shift
+    mkdir -p "$dir"
+    { echo "<values>"
+      while [ $# -ge 3 ]; do
+          echo "<value name=\"$(xml "$1")\""; echo "type=\"$2\">$(xml "$3")</value>"; shift 3
+      done
+      echo "</values>"; } > "$dir/values.xml"
+}
+
+mkdir -p "$STATE"
+if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then
+    echo "backup agent already running (pid $(cat "$LOCK"))"; exit 1
+fi
+rm -f "$LOCK"
+key "software/melretro/sqlsafe" BackupAgentTcpPort int "$PORT" ManagementServiceTcpPort int "${SQLSAFE_MANAGEMENT_PORT:-5162}"
+key "software/melretro/sqlsafe/backup agent" ProductType int 1302 \
+    ManagementServer string "${SQLSAFE_MANAGEMENT_SERVER:-}" \
+    SqlUsername string "${SQLSAFE_SQL_USER:-sqlsafe}" SqlPassword string "${SQLSAFE_SQL_PASSWORD:-sqlsafe}"
+key "software/microsoft/microsoft sql server/instance names/sql" MSSQLSERVER string "MSSQL.1"
+key "software/microsoft/mssqlserver/client/connectto" "$(hostname)" string "DBMSSOCN,127.0.0.1,${SQLSAFE_SQL_PORT:-1433}"
+
+cd "$STATE"
+export MONO_IOMAP=all
+if [ "$1" = "run" ]; then
+    exec mono-service --no-daemon -l:"$LOCK" -d:"$STATE" -m:SQLsafeBackupService "$BIN/SQLsafeBackupService.exe"
+fi
+mono-service -l:"$LOCK" -d:"$STATE" -m:SQLsafeBackupService "$BIN/SQLsafeBackupService.exe"
+for i in $(seq 50); do [ -s "$LOCK" ] && break; sleep 0.1; done
+echo "backup agent started (pid $(cat "$LOCK" 2>/dev/null), port $PORT, registry $MONO_REGISTRY_PATH)"

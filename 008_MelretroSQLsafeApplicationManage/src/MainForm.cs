@@ -1,0 +1,282 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Indispensable.Mvc;
+using Melretro.SQLsafe.Shared;
+
+namespace Melretro.SQLsafe.Application.ManagementConsole
+{
+	/// <summary>
+	/// The console's main window: a menu and a tool bar that switch the application mode, the
+	/// content pane that shows the view of the mode, and a status bar with the state of the
+	/// Management Service and the repository. It is the first target of the application-level
+	/// dispatch controller, which runs the commands that the screens execute.
+	/// </summary>
+	internal class MainForm : BaseForm, IDispatchCommandTarget<string>
+	{
+		internal const string Dispid_ModeServers = "Dispid_ModeServers";
+		internal const string Dispid_ModePolicies = "Dispid_ModePolicies";
+		internal const string Dispid_ModeReports = "Dispid_ModeReports";
+		internal const string Dispid_ModeAgents = "Dispid_ModeAgents";
+		internal const string Dispid_Exit = "Dispid_Exit";
+		internal const string Dispid_BackupPolicy = "Dispid_BackupPolicy";
+		internal const string Dispid_ResyncJobs = "Dispid_ResyncJobs";
+		internal const string Dispid_EmailNotificationSettings = "Dispid_EmailNotificationSettings";
+
+		private readonly ApplicationModel model;
+		private readonly ContentPane contentPane;
+		private readonly MenuStrip menu;
+		private readonly ToolStrip toolbar;
+		private readonly StatusStrip statusBar;
+		private readonly ToolStripStatusLabel managementServiceStatus;
+		private readonly ToolStripStatusLabel repositoryStatus;
+
+		public MainForm()
+		{
+			model = ApplicationModel.Instance;
+
+			SuspendLayout();
+			Text = "SQLsafe Management Console";
+			ClientSize = new Size(900, 600);
+			StartPosition = FormStartPosition.CenterScreen;
+
+			contentPane = new ContentPane { Dock = DockStyle.Fill };
+
+			var fileMenu = new ToolStripMenuItem("&File");
+			var exitItem = new ToolStripMenuItem("E&xit");
+			fileMenu.DropDownItems.Add(exitItem);
+			var viewMenu = new ToolStripMenuItem("&View");
+			var policiesMenu = new ToolStripMenuItem("&Policies");
+			// Binders copy a command's text only when the command changes, so the items start with it.
+			var newBackupPolicyItem = new ToolStripMenuItem("New &Backup Policy...");
+			var resyncItem = new ToolStripMenuItem("&Update Policy Jobs");
+			var emailItem = new ToolStripMenuItem("&E-mail Notification Settings...");
+			policiesMenu.DropDownItems.AddRange(new ToolStripItem[] { newBackupPolicyItem, resyncItem });
+			var toolsMenu = new ToolStripMenuItem("&Tools");
+			toolsMenu.DropDownItems.Add(emailItem);
+			menu = new MenuStrip();
+			menu.Items.AddRange(new ToolStripItem[] { fileMenu, viewMenu, policiesMenu, toolsMenu });
+
+			toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
+			managementServiceStatus = new ToolStripStatusLabel { Spring = false, BorderSides = ToolStripStatusLabelBorderSides.Right, Margin = new Padding(0, 3, 24, 2) };
+			repositoryStatus = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+			statusBar = new StatusStrip();
+			statusBar.Items.AddRange(new ToolStripItem[] { managementServiceStatus, repositoryStatus });
+
+			Controls.Add(contentPane);
+			Controls.Add(toolbar);
+			Controls.Add(menu);
+			Controls.Add(statusBar);
+			MainMenuStrip = menu;
+
+			DispatchController<string> controller = DispatchController;
+			controller.CommandDefault.Enabled = true;
+			foreach (var mode in new[] { Dispid_ModeServers, Dispid_ModePolicies, Dispid_ModeReports, Dispid_ModeAgents })
+			{
+				var menuItem = new ToolStripMenuItem(GetModeText(mode));
+				var button = new ToolStripButton(GetModeText(mode)) { DisplayStyle = ToolStripItemDisplayStyle.Text };
+				viewMenu.DropDownItems.Add(menuItem);
+				toolbar.Items.Add(button);
+				controller.BindCommand(mode, GetModeText(mode), menuItem, button);
+			}
+			controller.BindCommand(Dispid_Exit, "E&xit", exitItem);
+			controller.BindCommand(Dispid_BackupPolicy, newBackupPolicyItem.Text, newBackupPolicyItem);
+			controller.BindCommand(Dispid_ResyncJobs, resyncItem.Text, resyncItem);
+			controller.BindCommand(Dispid_EmailNotificationSettings, emailItem.Text, emailItem);
+			controller.CaptureTarget(this);
+
+			model.ApplicationModeChanged += Model_ApplicationModeChanged;
+			model.ManagementService.ServiceStatusChanged += Model_StatusChanged;
+			RepositoryConnectionManager.RepositoryStatusChanged += Model_StatusChanged;
+			ResumeLayout(false);
+			PerformLayout();
+		}
+
+		#region Properties
+
+		/// <summary>
+		/// The application-level dispatch controller; the screens run their commands on it.
+		/// </summary>
+		public DispatchController<string> DispatchController
+		{
+			get { return DispatchController<string>.DefaultInstance; }
+		}
+
+		internal ContentPane ContentPane
+		{
+			get { return contentPane; }
+		}
+
+		internal ToolStrip Toolbar
+		{
+			get { return toolbar; }
+		}
+
+		internal string ManagementServiceStatusText
+		{
+			get { return managementServiceStatus.Text; }
+		}
+
+		#endregion
+
+		#region Commands
+
+		public bool QueryStatus(DispatchCommand<string> command)
+		{
+			switch (command.ID)
+			{
+				case Dispid_ModeServers:
+				case Dispid_ModePolicies:
+				case Dispid_ModeReports:
+				case Dispid_ModeAgents:
+					command.Enabled = true;
+					command.Checked = model.ApplicationMode == GetMode(command.ID);
+					return true;
+				case Dispid_Exit:
+				case Dispid_BackupPolicy:
+				case Dispid_EmailNotificationSettings:
+					command.Enabled = true;
+					return true;
+				case Dispid_ResyncJobs:
+					command.Enabled = model.SelectedRegistrationNode is Models.InstanceRegistration.PolicyNode;
+					return true;
+			}
+			return false;
+		}
+
+		public bool Execute(DispatchCommand<string> command)
+		{
+			switch (command.ID)
+			{
+				case Dispid_ModeServers:
+				case Dispid_ModePolicies:
+				case Dispid_ModeReports:
+				case Dispid_ModeAgents:
+					model.ApplicationMode = GetMode(command.ID);
+					return true;
+				case Dispid_Exit:
+					Close();
+					return true;
+				case Dispid_BackupPolicy:
+					ShowMissingScreen("The backup policy wizard");
+					return true;
+				case Dispid_ResyncJobs:
+					ShowMissingScreen("The policy job update dialog");
+					return true;
+				case Dispid_EmailNotificationSettings:
+					ShowMissingScreen("The Management Service e-mail settings dialog");
+					return true;
+			}
+			return false;
+		}
+
+		private static ApplicationMode GetMode(string id)
+		{
+			switch (id)
+			{
+				case Dispid_ModePolicies:
+					return ApplicationMode.Policies;
+				case Dispid_ModeReports:
+					return ApplicationMode.Reports;
+				case Dispid_ModeAgents:
+					return ApplicationMode.Agents;
+				default:
+					return ApplicationMode.Servers;
+			}
+		}
+
+		private static string GetModeText(string id)
+		{
+			switch (id)
+			{
+				case Dispid_ModePolicies:
+					return "&Policies";
+				case Dispid_ModeReports:
+					return "&Reports";
+				case Dispid_ModeAgents:
+					return "&Agents";
+				default:
+					return "&Servers";
+			}
+		}
+
+		/// <summary>
+		/// The screens these commands open are not part of this build yet.
+		/// </summary>
+		private void ShowMissingScreen(string screen)
+		{
+			Logger.Warn(screen + " is not part of this build.");
+			MessageDialog.Show(this, screen + " is not part of this build.", Text, MessageBoxType.Information);
+		}
+
+		#endregion
+
+		#region Status
+
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
+			UpdateStatus();
+		}
+
+		private void Model_ApplicationModeChanged(object sender, ApplicationModeChangedEventArgs e)
+		{
+			RunOnUiThread(DispatchController.QueryStatus);
+		}
+
+		private void Model_StatusChanged(object sender, EventArgs e)
+		{
+			RunOnUiThread(UpdateStatus);
+		}
+
+		private void RunOnUiThread(MethodInvoker action)
+		{
+			if (IsDisposed)
+			{
+				return;
+			}
+			if (!InvokeRequired)
+			{
+				action();
+				return;
+			}
+			try
+			{
+				BeginInvoke(action);
+			}
+			catch (InvalidOperationException)
+			{
+			}
+		}
+
+		/// <summary>
+		/// Shows whether the Management Service answers and the repository connection's state.
+		/// </summary>
+		internal void UpdateStatus()
+		{
+			ApplicationModel.ManagementServiceStatusManager service = model.ManagementService;
+			string host = string.IsNullOrEmpty(service.Hostname) ? "(not configured)" : service.Hostname;
+			managementServiceStatus.Text = service.ServiceOnline
+				? "Management Service: " + host
+				: "Management Service on " + host + " is not available";
+			managementServiceStatus.ForeColor = service.ServiceOnline ? SystemColors.ControlText : Color.Firebrick;
+			RepositoryConnectionStatus repository = RepositoryConnectionManager.RepositoryConnectionStatus;
+			repositoryStatus.Text = "Repository: " + repository;
+			repositoryStatus.ForeColor = repository == RepositoryConnectionStatus.Connected ? SystemColors.ControlText : Color.Firebrick;
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				DispatchController.ReleaseTarget(this);
+				model.ApplicationModeChanged -= Model_ApplicationModeChanged;
+				model.ManagementService.ServiceStatusChanged -= Model_StatusChanged;
+				RepositoryConnectionManager.RepositoryStatusChanged -= Model_StatusChanged;
+			}
+			base.Dispose(disposing);
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,150 @@
+using System;
+using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
+using Melretro.SQLsafe.Shared.Service.Backup;
+
+namespace Melretro.SQLsafe.Application.ManagementConsole
+{
+	/// <summary>
+	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
+	/// the status of the selected group's policies; a group without policies shows the "No
+	/// policies" panel and a log shipping policy shows the status of its databases.
+	/// </summary>
+	internal class PoliciesStatusView : RegistrationView
+	{
+		private readonly TreeView tree;
+		private readonly ListView policyList;
+		private readonly PolicyStatusMessageBox noPoliciesBox;
+		private readonly LogShippingPoliciesNodeDataView logShippingView;
+		private readonly Panel detailPanel;
+
+		public PoliciesStatusView()
+		{
+			tree = new TreeView { Dock = DockStyle.Left, Width = 200, HideSelection = false };
+			tree.AfterSelect += Tree_AfterSelect;
+			policyList = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, Visible = false };
+			policyList.Columns.Add("Policy", 180);
+			policyList.Columns.Add("Enabled", 70);
+			policyList.Columns.Add("Status", 220);
+			noPoliciesBox = new PolicyStatusMessageBox { Location = new System.Drawing.Point(12, 12), Visible = false };
+			logShippingView = new LogShippingPoliciesNodeDataView { Dock = DockStyle.Fill, Visible = false };
+			detailPanel = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
+			detailPanel.Controls.Add(logShippingView);
+			detailPanel.Controls.Add(policyList);
+			detailPanel.Controls.Add(noPoliciesBox);
+			Controls.Add(detailPanel);
+			Controls.Add(tree);
+		}
+
+		internal TreeView Tree
+		{
+			get { return tree; }
+		}
+
+		internal ListView PolicyList
+		{
+			get { return policyList; }
+		}
+
+		internal PolicyStatusMessageBox NoPoliciesBox
+		{
+			get { return noPoliciesBox; }
+		}
+
+		internal override void Rebuild()
+		{
+			if (registrationModel == null)
+			{
+				return;
+			}
+			object selected = tree.SelectedNode == null ? null : tree.SelectedNode.Tag;
+			tree.BeginUpdate();
+			try
+			{
+				tree.Nodes.Clear();
+				foreach (PolicyGroupNode group in new[] { registrationModel.BackupPolicyGroup, registrationModel.LogShippingPolicyGroup, registrationModel.RestorePolicyGroup })
+				{
+					TreeNode groupNode = tree.Nodes.Add(group.Name);
+					groupNode.Tag = group;
+					foreach (PolicyNode policy in group.Policies)
+					{
+						groupNode.Nodes.Add(new TreeNode(policy.Name) { Tag = policy });
+					}
+					if (selected == null ? group == registrationModel.BackupPolicyGroup : ReferenceEquals(selected, group))
+					{
+						tree.SelectedNode = groupNode;
+					}
+				}
+				tree.ExpandAll();
+			}
+			finally
+			{
+				tree.EndUpdate();
+			}
+			ShowSelection();
+		}
+
+		private void Tree_AfterSelect(object sender, TreeViewEventArgs e)
+		{
+			var node = e.Node == null ? null : e.Node.Tag as RegistrationModelNode;
+			if (model != null && node != null && model.ApplicationMode == ApplicationMode.Policies)
+			{
+				model.SelectedRegistrationNode = node;
+			}
+			ShowSelection();
+		}
+
+		/// <summary>
+		/// A group lists its policies, a policy lists itself; a group with none shows the panel.
+		/// </summary>
+		private void ShowSelection()
+		{
+			object selected = tree.SelectedNode == null ? null : tree.SelectedNode.Tag;
+			var group = selected as PolicyGroupNode;
+			var policy = selected as PolicyNode;
+			policyList.BeginUpdate();
+			policyList.Items.Clear();
+			if (group != null)
+			{
+				foreach (PolicyNode item in group.Policies)
+				{
+					policyList.Items.Add(CreateItem(item));
+				}
+			}
+			else if (policy != null)
+			{
+				policyList.Items.Add(CreateItem(policy));
+			}
+			policyList.EndUpdate();
+			bool empty = group != null && group.Policies.Count == 0;
+			bool logShipping = policy != null && policy.PolicyModel is LogShippingWizardModel;
+			noPoliciesBox.Visible = empty;
+			logShippingView.Visible = logShipping;
+			policyList.Visible = !empty && !logShipping;
+			if (logShipping)
+			{
+				logShippingView.UpdateControls();
+			}
+		}
+
+		private static ListViewItem CreateItem(PolicyNode policy)
+		{
+			string status;
+			if (policy.LoadFailed)
+			{
+				status = "Failed to load";
+			}
+			else if (!policy.HasEvent())
+			{
+				status = "No operations yet";
+			}
+			else
+			{
+				status = policy.GetMostSeriousStatus().ToString();
+			}
+			var item = new ListViewItem(new[] { policy.Name, policy.IsEnabled() ? "Yes" : "No", status });
+			item.Tag = policy;
+			return item;
+		}
+	}
+}

@@ -1,0 +1,71 @@
+#!/bin/bash
+# Starts the SQLsafe Management Service under mono-service, pointed at a repository database on the
+# SQL Server stand-in (stubs/SqlServer).
+#   start.sh          start the stand-in if it is not listening, load the repository, write the
+#                     registry keys and start the service
+#   start.sh stop     stop the service
+# Environment (defaults in brackets):
+#   MONO_REGISTRY_PATH [$HOME/.mono/registry]   registry the service reads its settings from
+#   SQLSAFE_REPOSITORY [SQLsafeRepository]      repository database
+#   SQLSAFE_SQL_PORT [1433], SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe]   stand-in login
+#   SQLSAFE_MGMT_PORT [5162]                    trusted TCP port; the non-trusted one is the next port
+#   SQLSAFE_MGMT_STATE [/tmp/sqlsafe-mgmt]      shared path: status cache, Log folder, lock file
+#   SQLSAFE_BUILD_ROOT                          where the solution was built (default: bin beside this file)
+set -e
+HERE=$(cd "$(dirname "$0")" && pwd)
+STATE=${SQLSAFE_MGMT_STATE:-/tmp/sqlsafe-mgmt}
+LOCK=$STATE/mgmt.lock
+
+if [ "$1" = "stop" ]; then
+    if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then
+        kill "$(cat "$LOCK")"
+        echo "SQLsafe Management Service stopped"
+    fi
+    rm -f "$LOCK"
+    exit 0
+fi
+
+export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$HOME/.mono/registry}
+export MONO_IOMAP=all
+DB=${SQLSAFE_REPOSITORY:-SQLsafeRepository}
+SQL_PORT=${SQLSAFE_SQL_PORT:-1433}
+SQL_USER=${SQLSAFE_SQL_USER:-sqlsafe}
+SQL_PASSWORD=${SQLSAFE_SQL_PASSWORD:-sqlsafe}
+PORT=${SQLSAFE_MGMT_PORT:-5162}
+if [ -n "$SQLSAFE_BUILD_ROOT" ]; then BIN=$SQLSAFE_BUILD_ROOT/ManagementService/bin/Debug; else BIN=$HERE/bin/Debug; fi
+EXE=$BIN/SQLsafeManagementService.exe
+[ -f "$EXE" ] || { echo "$EXE not found: build the solution first" >&2; exit 1; }
+
+# the repository on the SQL Server stand-in
+(exec 3<>/dev/tcp/127.0.0.1/"$SQL_PORT") 2>/dev/null || "$HERE/../stubs/SqlServer/start.sh"
+"$HERE/sql/load.sh" "$DB"
+
+# HKLM\Software\Melretro\SQLsafe (port, shared path) and its "Management Service" key (repository);
+# the service keeps the SQL password encrypted, as the Shared library writes it
+mkdir -p "$STATE"
+cs() { printf '%s' "$1" | sed 's/\\/\\\\/g; s/"/\\"/g'; }
+csharp -r:"$BIN/Melretro.SQLsafe.Shared.dll" -e "
+var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\Melretro\SQLsafe\");
+root.SetValue(\"ManagementServiceTcpPort\", $PORT, Microsoft.Win32.RegistryValueKind.DWord);
+root.SetValue(\"Shared Path\", \"$(cs "$STATE")\");
+var key = root.CreateSubKey(\"Management Service\");
+key.SetValue(\"DatabaseServerInstance\", \"127.0.0.1,$SQL_PORT\");
+key.SetValue(\"DatabaseName\", \"$(cs "$DB")\");
+key.SetValue(\"SecurityModel\", \"User\");
+key.SetValue(\"SqlUsername\", \"$(cs "$SQL_USER")\");
+key.SetValue(\"SqlPassword\", Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.QuickEncrypt(\"$(cs "$SQL_PASSWORD")\", false));
+key.Close(); root.Close();"
+
+# the service
+if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then kill "$(cat "$LOCK")"; sleep 1; fi
+rm -f "$LOCK"
+mono-service -l:"$LOCK" -d:"$BIN" "$EXE"
+for i in $(seq 1 60); do
+    if (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null; then
+        echo "SQLsafe Management Service listening on TCP $PORT and $((PORT + 1)) (pid $(cat "$LOCK"), repository $DB on 127.0.0.1,$SQL_PORT, log $STATE/Log)"
+        exit 0
+    fi
+    sleep 0.5
+done
+echo "SQLsafe Management Service did not start; see $STATE/Log" >&2
+exit 1

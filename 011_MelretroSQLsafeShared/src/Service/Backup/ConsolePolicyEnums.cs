@@ -1,0 +1,47 @@
+using System;
+
+namespace Melretro.SQLsafe.Shared.Service.Backup
+{
+	/// <summary>
+	/// How often an alert is sent for a status. Stored in the repository's policy alert statuses
+	/// as notify_limit: NULL for Once, 1 for NoLimit.
+	/// </summary>
+	public enum NotificationFrequency
+	{
+		Never = 0,
+		NoNotification = Never,
+		/// <summary>Only on the first occurrence of the status.</summary>
+		Once = 1,
+		FirstOccurance = Once,
+		/// <summary>On every occurrence of the status.</summary>
+		NoLimit = 2,
+		Always = NoLimit,
+		EveryOccurance = NoLimit,
+		/// <summary>At most once a day.</summary>
+		Daily = 3
+	}
+
+	/// <summary>
+	/// Which databases of an instance a backup policy covers. Stored as an int in the repository
+	/// (backup_mode, mode).
+	/// </summary>
+	public enum DatabaseBackupMode
+	{
+		AllDatabases = 0,
+		All = AllDatabases,
+		/// <summary>All databases but the ones marked excluded.</summary>
+		AllDatabasesExcept = 1,
+		AllUserDatabases = 2,
+		OnlyAllUser = AllUserDatabases,
+		NonSystem = AllUserDatabases,
+		AllSystemDatabases = 3,
+		OnlyAllSystem = AllSystemDatabases,
+		SystemOnly = AllSystemDatabases,
+		SpecifiedList = 4,
+		SelectedDatabases = SpecifiedList,
+		SpecificDatabases = SpecifiedList,
+		SingleDatabase = 5,
+		/// <summary>The instance as a whole (log shipping and restore policies).</summary>
+		Instance = 6
+	}
+}

@@ -88,6 +88,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			model.ApplicationModeChanged += Model_ApplicationModeChanged;
 			model.ManagementService.ServiceStatusChanged += Model_StatusChanged;
 			RepositoryConnectionManager.RepositoryStatusChanged += Model_StatusChanged;
+			model.ApplicationInitializationComplete += Model_ApplicationInitializationComplete;
 			ResumeLayout(false);
 			PerformLayout();
 		}
@@ -224,6 +225,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			RunOnUiThread(DispatchController.QueryStatus);
 		}
 
+		/// <summary>Once started, the registered instances and the policies are refreshed.</summary>
+		private void Model_ApplicationInitializationComplete(object sender, EventArgs e)
+		{
+			model.OnGlobalRefresh();
+		}
+
 		private void Model_StatusChanged(object sender, EventArgs e)
 		{
 			RunOnUiThread(UpdateStatus);
@@ -273,6 +280,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				model.ApplicationModeChanged -= Model_ApplicationModeChanged;
 				model.ManagementService.ServiceStatusChanged -= Model_StatusChanged;
 				RepositoryConnectionManager.RepositoryStatusChanged -= Model_StatusChanged;
+				model.ApplicationInitializationComplete -= Model_ApplicationInitializationComplete;
 			}
 			base.Dispose(disposing);
 		}

@@ -54,21 +54,8 @@ INSERT INTO repository_version (id, version) VALUES (1, '7.0.0')
 ON CONFLICT (id) DO UPDATE SET version = EXCLUDED.version, updated = EXCLUDED.updated
 WHERE repository_version.version <> EXCLUDED.version;
 
--- Servers, instances and databases are named by a column "name", as the console's own T-SQL
--- reads them (StatusManager); a repository loaded with the former column names gets them renamed.
-DO $$
-DECLARE
-    c record;
-BEGIN
-    FOR c IN SELECT table_name, column_name FROM information_schema.columns
-              WHERE table_schema = current_schema()
-                AND (table_name, column_name) IN (('servers', 'server_name'), ('instances', 'instance_name'), ('databases', 'database_name'))
-    LOOP
-        EXECUTE format('ALTER TABLE %I RENAME COLUMN %I TO name', c.table_name, c.column_name);
-    END LOOP;
-END $$;
-
--- Hosts running a backup agent.
+-- Hosts running a backup agent. Servers, instances and databases are named by a column "name", as
+-- the console's own T-SQL reads them (StatusManager).
 CREATE TABLE IF NOT EXISTS servers (
     server_id   serial PRIMARY KEY,
     name        text NOT NULL,

@@ -1,14 +1,14 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
 using Melretro.SQLsafe.Application.ManagementConsole;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Tests.ManagementService;
+using Melretro.SQLsafe.Tests.Shared;
 using Microsoft.Win32;
 using Xunit;
 
@@ -44,7 +44,6 @@ namespace Melretro.SQLsafe.Tests.Console
 	[Collection(ManagementServiceCollection.Name)]
 	public sealed class ConsoleStartupTests : IClassFixture<ConsoleManagementService>
 	{
-		private const string ChildMarker = "SQLSAFE_CONSOLE_TEST_CHILD";
 		private const string PortVariable = "SQLSAFE_CONSOLE_TEST_SERVICE_PORT";
 		private const string PhaseVariable = "SQLSAFE_CONSOLE_TEST_PHASE";
 		private static readonly TimeSpan Wait = TimeSpan.FromSeconds(40);
@@ -57,7 +56,7 @@ namespace Melretro.SQLsafe.Tests.Console
 
 		internal static bool IsChild
 		{
-			get { return Environment.GetEnvironmentVariable(ChildMarker) == "1"; }
+			get { return ChildProcess.IsChild; }
 		}
 
 		[Fact]
@@ -87,9 +86,10 @@ namespace Melretro.SQLsafe.Tests.Console
 			if (!InChild(IsChild ? 0 : service.Port, new[] { "register", "restart" }))
 				return;
 
-			ApplicationModel model = Start();
+			ApplicationModel model = ApplicationModel.Instance;
 			if (phase == "register")
 			{
+				Start();
 				Assert.Empty(model.RegistrationModel.InstanceGroup.Instances);
 				InstanceNode added = model.RegistrationModel.InstanceGroup.AddInstance(TestDatabase.Server, null);
 				added.AuthToken = new SqlServerAuthToken(TestDatabase.User, TestDatabase.Password, SecurityModel.User);
@@ -97,15 +97,27 @@ namespace Melretro.SQLsafe.Tests.Console
 				return;
 			}
 
-			InstanceNode instance = Assert.Single(model.RegistrationModel.InstanceGroup.Instances);
-			Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), instance.SqlServerName);
-			RegistrationHelper.RefreshInstanceNode(instance, false);
-			Assert.True(instance.NodeStatus.RequestState == RequestState.Success, string.Join("; ", instance.NodeStatus.CriticalMessages));
-			Assert.Equal(RequestState.Success, instance.AuthStatus.RequestState);
-			Assert.Equal(11, instance.Version.Major);
-			DatabaseNode database = instance.GetDatabase(TestDatabase.Repository);
-			Assert.NotNull(database);
-			Assert.Contains(database.FileGroups.SelectMany(g => g.Files), f => f.PhysicalName.EndsWith(TestDatabase.Repository + ".mdf"));
+			// As the program starts: main window, start-up, then the refresh once started.
+			using (var form = new MainForm())
+			{
+				model.MainForm = form;
+				Start();
+				InstanceNode instance = Assert.Single(model.RegistrationModel.InstanceGroup.Instances);
+				Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), instance.SqlServerName);
+				model.OnApplicationInitializationComplete();
+				form.Show();
+				Assert.True(ManagementServiceHost.WaitFor(delegate
+				{
+					System.Windows.Forms.Application.DoEvents();
+					return instance.NodeStatus.RequestState == RequestState.Failure
+						|| instance.GetDatabase(TestDatabase.Repository) != null && !instance.DatabasesRefreshing;
+				}, Wait));
+				Assert.True(instance.NodeStatus.RequestState == RequestState.Success, string.Join("; ", instance.NodeStatus.CriticalMessages));
+				Assert.Equal(RequestState.Success, instance.AuthStatus.RequestState);
+				Assert.Equal(11, instance.Version.Major);
+				DatabaseNode database = instance.GetDatabase(TestDatabase.Repository);
+				Assert.Contains(database.FileGroups.SelectMany(g => g.Files), f => f.PhysicalName.EndsWith(TestDatabase.Repository + ".mdf"));
+			}
 			model.Shutdown();
 		}
 
@@ -175,31 +187,14 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				foreach (string phase in phases ?? new[] { string.Empty })
 				{
-					var info = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" -noshadow -noappdomain -method \"{2}.{3}\"",
-						Environment.GetCommandLineArgs()[0], typeof(ConsoleStartupTests).Assembly.Location, typeof(ConsoleStartupTests).FullName, method))
-					{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-					info.EnvironmentVariables[ChildMarker] = "1";
-					info.EnvironmentVariables[PortVariable] = servicePort.ToString();
-					info.EnvironmentVariables[PhaseVariable] = phase;
-					info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(folder, "registry");
-					info.EnvironmentVariables["HOME"] = folder;
-					info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, ".config");
-					using (Process child = Process.Start(info))
+					ChildProcess.Run(typeof(ConsoleStartupTests), method, new Dictionary<string, string>
 					{
-						try
-						{
-							Task<string> errors = child.StandardError.ReadToEndAsync();
-							Task<string> output = child.StandardOutput.ReadToEndAsync();
-							Assert.True(child.WaitForExit(120000), "The child test did not end in two minutes.");
-							string text = output.Result + errors.Result;
-							Assert.True(child.ExitCode == 0 && text.Contains("Total: 1, Errors: 0, Failed: 0"), phase + ": " + text);
-						}
-						finally
-						{
-							if (!child.HasExited)
-								child.Kill();
-						}
-					}
+						{ PortVariable, servicePort.ToString() },
+						{ PhaseVariable, phase },
+						{ "MONO_REGISTRY_PATH", Path.Combine(folder, "registry") },
+						{ "HOME", folder },
+						{ "XDG_CONFIG_HOME", Path.Combine(folder, ".config") }
+					});
 				}
 			}
 			finally

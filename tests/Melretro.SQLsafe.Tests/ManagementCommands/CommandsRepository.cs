@@ -94,14 +94,14 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 
 		public int InstanceId(string instance)
 		{
-			return Scalar("SELECT i.instance_id FROM instances i JOIN servers s ON s.server_id = i.server_id WHERE s.server_name = @server AND i.instance_name = @instance",
+			return Scalar("SELECT i.instance_id FROM instances i JOIN servers s ON s.server_id = i.server_id WHERE s.name = @server AND i.name = @instance",
 				SqlServerHelper.NewParameter("@server", SqlDbType.NVarChar, ServerName),
 				SqlServerHelper.NewParameter("@instance", SqlDbType.NVarChar, instance));
 		}
 
 		public int DatabaseId(string instance, string database)
 		{
-			return Scalar("SELECT d.database_id FROM databases d JOIN instances i ON i.instance_id = d.instance_id JOIN servers s ON s.server_id = i.server_id WHERE s.server_name = @server AND i.instance_name = @instance AND d.database_name = @database",
+			return Scalar("SELECT d.database_id FROM databases d JOIN instances i ON i.instance_id = d.instance_id JOIN servers s ON s.server_id = i.server_id WHERE s.name = @server AND i.name = @instance AND d.name = @database",
 				SqlServerHelper.NewParameter("@server", SqlDbType.NVarChar, ServerName),
 				SqlServerHelper.NewParameter("@instance", SqlDbType.NVarChar, instance),
 				SqlServerHelper.NewParameter("@database", SqlDbType.NVarChar, database));

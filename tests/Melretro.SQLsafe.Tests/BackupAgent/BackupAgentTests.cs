@@ -3,12 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
-using System.Threading;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
@@ -22,18 +19,14 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 	/// registry folder and free ports, its management service being this process: a status
 	/// receiver the agent forwards its statuses to. Disposing kills the agent.
 	/// </summary>
-	public sealed class RunningBackupAgent : IDisposable
+	public sealed class RunningBackupAgent : ServiceProcess
 	{
-		public readonly string Folder = Path.Combine(Path.GetTempPath(), "agent-test-" + Guid.NewGuid().ToString("N"));
-		public readonly int Port = FreePortPair();
 		public readonly Receiver Statuses = new Receiver();
 		private readonly int receiverPort = FreePortPair();
 		private readonly TcpServerChannel receiverChannel;
-		private readonly Process process;
 
 		public RunningBackupAgent()
 		{
-			Directory.CreateDirectory(Folder);
 			BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
 			receiverChannel = new TcpServerChannel(new Hashtable { { "name", "agent-test-" + receiverPort }, { "port", receiverPort } }, provider);
 			ChannelServices.RegisterChannel(receiverChannel, false);
@@ -41,9 +34,6 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo start = new ProcessStartInfo("bash", string.Format("\"{0}\" run", Path.Combine(bin, "SQLsafeBackupService.start.sh")));
-			start.UseShellExecute = false;
-			start.RedirectStandardOutput = true;
-			start.RedirectStandardError = true;
 			start.EnvironmentVariables["SQLSAFE_AGENT_STATE"] = Folder;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
 			start.EnvironmentVariables["SQLSAFE_AGENT_PORT"] = Port.ToString();
@@ -53,15 +43,9 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			start.EnvironmentVariables["SQLSAFE_SQL_PORT"] = TestDatabase.Server.Split(',')[1];
 			start.EnvironmentVariables["SQLSAFE_SQL_USER"] = TestDatabase.User;
 			start.EnvironmentVariables["SQLSAFE_SQL_PASSWORD"] = TestDatabase.Password;
-			process = Process.Start(start);
-			process.OutputDataReceived += delegate { };
-			process.ErrorDataReceived += delegate { };
-			process.BeginOutputReadLine();
-			process.BeginErrorReadLine();
 			try
 			{
-				if (!WaitFor(Listening, TimeSpan.FromSeconds(60)))
-					throw new TimeoutException("The backup agent did not start listening on port " + Port + ".");
+				Start(start, "The backup agent", () => string.Empty);
 				BackupServiceHelper.RegisterClientRemotingChannel();
 			}
 			catch
@@ -81,85 +65,11 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			get { return BackupServiceHelper.GetBackupServiceManagerObject("127.0.0.1", Port); }
 		}
 
-		public static bool WaitFor(Func<bool> condition, TimeSpan time)
+		public override void Dispose()
 		{
-			DateTime end = DateTime.UtcNow + time;
-			while (!condition())
-			{
-				if (DateTime.UtcNow > end)
-					return false;
-				Thread.Sleep(250);
-			}
-			return true;
-		}
-
-		public void Dispose()
-		{
-			try
-			{
-				if (!process.HasExited)
-				{
-					Process.Start("kill", process.Id.ToString()).WaitForExit();
-					if (!process.WaitForExit(15000))
-						process.Kill();
-				}
-			}
-			catch (InvalidOperationException)
-			{
-			}
+			base.Dispose();
 			RemotingServices.Disconnect(Statuses);
 			ChannelServices.UnregisterChannel(receiverChannel);
-			try
-			{
-				Directory.Delete(Folder, true);
-			}
-			catch (IOException)
-			{
-			}
-		}
-
-		private bool Listening()
-		{
-			if (process.HasExited)
-				throw new InvalidOperationException("The backup agent exited with code " + process.ExitCode + ".");
-			try
-			{
-				using (TcpClient client = new TcpClient())
-				{
-					client.Connect(IPAddress.Loopback, Port);
-					return true;
-				}
-			}
-			catch (SocketException)
-			{
-				return false;
-			}
-		}
-
-		private static int FreePortPair()
-		{
-			Random random = new Random(Guid.NewGuid().GetHashCode());
-			while (true)
-			{
-				int port = random.Next(20000, 48000);
-				if (IsFree(port) && IsFree(port + 1))
-					return port;
-			}
-		}
-
-		private static bool IsFree(int port)
-		{
-			try
-			{
-				TcpListener listener = new TcpListener(IPAddress.Any, port);
-				listener.Start();
-				listener.Stop();
-				return true;
-			}
-			catch (SocketException)
-			{
-				return false;
-			}
 		}
 
 		/// <summary>The management service's status receiver, as the agent sees it.</summary>

@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Management;
 
@@ -14,15 +11,10 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 	/// registry (MONO_REGISTRY_PATH) and shared path in a temporary folder, free TCP ports, and the
 	/// repository connection of the given database on the SQL Server stand-in. Disposing kills it.
 	/// </summary>
-	internal sealed class ManagementServiceHost : IDisposable
+	internal sealed class ManagementServiceHost : ServiceProcess
 	{
-		public readonly string Folder = Path.Combine(Path.GetTempPath(), "mgmt-test-" + Guid.NewGuid().ToString("N"));
-		public readonly int Port = FreePortPair();
-		private readonly Process process;
-
 		public ManagementServiceHost(string databaseName)
 		{
-			Directory.CreateDirectory(Folder);
 			WriteRegistry(string.Format(
 				@"var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@""Software\Melretro\SQLsafe"");
 				root.SetValue(""ManagementServiceTcpPort"", {0}, Microsoft.Win32.RegistryValueKind.DWord);
@@ -39,19 +31,11 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo start = new ProcessStartInfo("mono-service",
 				string.Format("--no-daemon -l:\"{0}\" -d:\"{1}\" \"{2}\"", Path.Combine(Folder, "mgmt.lock"), bin, Path.Combine(bin, "SQLsafeManagementService.exe")));
-			start.UseShellExecute = false;
-			start.RedirectStandardOutput = true;
-			start.RedirectStandardError = true;
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Folder;
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
-			process = Process.Start(start);
-			process.OutputDataReceived += delegate { };
-			process.ErrorDataReceived += delegate { };
-			process.BeginOutputReadLine();
-			process.BeginErrorReadLine();
 			try
 			{
-				WaitUntilListening();
+				Start(start, "The management service", ServiceLog);
 				ManagementServiceHelper.RegisterClientRemotingChannel();
 			}
 			catch
@@ -91,42 +75,6 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			return File.ReadAllText(Path.Combine(Folder, "LocalMachine", "software", "melretro", "sqlsafe", "management service", "values.xml"));
 		}
 
-		/// <summary>Waits until the condition holds; false when it did not within the time.</summary>
-		public static bool WaitFor(Func<bool> condition, TimeSpan time)
-		{
-			DateTime end = DateTime.UtcNow + time;
-			while (!condition())
-			{
-				if (DateTime.UtcNow > end)
-					return false;
-				Thread.Sleep(250);
-			}
-			return true;
-		}
-
-		public void Dispose()
-		{
-			try
-			{
-				if (!process.HasExited)
-				{
-					Process.Start("kill", process.Id.ToString()).WaitForExit();
-					if (!process.WaitForExit(15000))
-						process.Kill();
-				}
-			}
-			catch (InvalidOperationException)
-			{
-			}
-			try
-			{
-				Directory.Delete(Folder, true);
-			}
-			catch (IOException)
-			{
-			}
-		}
-
 		/// <summary>Runs C# statements (Mono's csharp) against the service's registry.</summary>
 		private void WriteRegistry(string code)
 		{
@@ -147,60 +95,10 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			File.Delete(script);
 		}
 
-		private void WaitUntilListening()
-		{
-			bool listening = WaitFor(delegate
-			{
-				if (process.HasExited)
-					throw new InvalidOperationException("The management service exited with code " + process.ExitCode + ". " + ServiceLog());
-				try
-				{
-					using (TcpClient client = new TcpClient())
-					{
-						client.Connect(IPAddress.Loopback, Port);
-						return true;
-					}
-				}
-				catch (SocketException)
-				{
-					return false;
-				}
-			}, TimeSpan.FromSeconds(60));
-			if (!listening)
-				throw new TimeoutException("The management service did not start listening on port " + Port + ". " + ServiceLog());
-		}
-
 		private string ServiceLog()
 		{
 			string log = Path.Combine(Folder, "Log", "SQLsafeManagementService.log");
 			return File.Exists(log) ? File.ReadAllText(log) : string.Empty;
-		}
-
-		/// <summary>A port p (within the service's 1024..49151) with p and p + 1 both free.</summary>
-		private static int FreePortPair()
-		{
-			Random random = new Random();
-			while (true)
-			{
-				int port = random.Next(20000, 48000);
-				if (IsFree(port) && IsFree(port + 1))
-					return port;
-			}
-		}
-
-		private static bool IsFree(int port)
-		{
-			try
-			{
-				TcpListener listener = new TcpListener(IPAddress.Any, port);
-				listener.Start();
-				listener.Stop();
-				return true;
-			}
-			catch (SocketException)
-			{
-				return false;
-			}
 		}
 	}
 }

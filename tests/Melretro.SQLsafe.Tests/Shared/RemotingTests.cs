@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Remoting;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
@@ -21,32 +19,12 @@ namespace Melretro.SQLsafe.Tests.Shared
 			public string GetLicenseData(string instanceName) { return null; }
 		}
 
-		/// <summary>A free port whose next port is free too (the server listens on both).</summary>
-		static int FreePortPair()
-		{
-			for (int attempt = 0; ; attempt++)
-			{
-				var first = new TcpListener(IPAddress.Loopback, 0);
-				first.Start();
-				int port = ((IPEndPoint)first.LocalEndpoint).Port;
-				try
-				{
-					var second = new TcpListener(IPAddress.Any, port + 1);
-					second.Start();
-					second.Stop();
-					return port;
-				}
-				catch (SocketException) when (attempt < 20) { }
-				finally { first.Stop(); }
-			}
-		}
-
 		[Fact]
 		public void ConsoleCallsTheAgentOverTcp()
 		{
 			// A child process: channels and well-known names are process-wide.
 			if (!ChildProcess.InChild(GetType())) return;
-			int port = FreePortPair();
+			int port = ServiceProcess.FreePortPair();
 			ServiceHelper.RegisterServerChannel("SQLsafeBackupServer", port);
 			var manager = new AgentManager();
 			RemotingServices.Marshal(manager, SharedConstants.BackupServiceManagerWellKnownName);

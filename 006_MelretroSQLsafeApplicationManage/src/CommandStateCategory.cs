@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Application.ManagementCommands
 {
     #region Enumerations
@@ -19,14 +21,14 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         Executing = 4,
         ExecutingWait = 5,
         ExecutingSubCommand = 6,
+        CompleteError = Failed,
         Failed = 7,
+        Succeeded = Completed,
         Completed = 8,
 
         // Names the console uses for the states above.
         Running = Executing,
-        Succeeded = Completed,
         CompleteSuccess = Completed,
-        CompleteError = Failed
     }
     #endregion
 }

@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Application.ManagementCommands
 {
     internal static class ModelConstants
@@ -23,11 +25,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
     public enum RestorableDatabaseRecoveryState
     {
         Operational = 0,
+        // Names the console uses: left restoring (NORECOVERY) and read-only between log restores (STANDBY).
+        None = NonOperational,
         NonOperational = 1,
         ReadOnly = 2,
 
-        // Names the console uses: left restoring (NORECOVERY) and read-only between log restores (STANDBY).
-        None = NonOperational,
         StandBy = ReadOnly,
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using Melretro.SQLsafe.Shared;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {
   public enum PolicyOperationType
@@ -40,18 +42,18 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
   public enum PolicyJobExistenceType
   {
     Exists = 0,
+    ExistsWasModified = ExistsMismatch,
+    NeedsUpdate = ExistsMismatch,
+    ExistsOnAgentAndDiffers = ExistsMismatch,
+    MissingMoreInfoVersion = ExistsMismatch,
     ExistsMismatch = 1,
+    NoExistsWasCreated = NotExists,
+    DontExist = NotExists,
     NotExists = 2,
     ExistsOtherPolicy = 3,
 
     // Names other versions of the code use for the same states.
     ExistsWasUnmodified = Exists,
-    ExistsWasModified = ExistsMismatch,
-    NeedsUpdate = ExistsMismatch,
-    ExistsOnAgentAndDiffers = ExistsMismatch,
-    MissingMoreInfoVersion = ExistsMismatch,
-    NoExistsWasCreated = NotExists,
-    DontExist = NotExists,
     Missing = NotExists,
     MissingFromAgent = NotExists
   }

@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {
     /// <summary>
@@ -25,13 +27,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     {
         None = 0,
         RestoreLogins = 1,
+        // Names used by the policy summary (007).
+        PreserveReplicationSettings = PreserveRepSettings,
         PreserveRepSettings = 2,
+        ContinueAfterRestoreError = ContinueAfterErrors,
         ContinueAfterErrors = 4,
         DisconnectUsers = 8,
 
-        // Names used by the policy summary (007).
-        PreserveReplicationSettings = PreserveRepSettings,
-        ContinueAfterRestoreError = ContinueAfterErrors
     }
 
     /// <summary>
@@ -59,9 +61,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
     public enum PolicyPromptResult
     {
+        Ok = OK,
         OK = 0,
         Cancel = 1,
         Skip = 2,
-        Ok = OK
     }
 }

@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared
 {
 	/// <summary>
@@ -13,8 +15,8 @@ namespace Melretro.SQLsafe.Shared
 		/// <summary>SQL Server reports sizes in KB of 1024 bytes.</summary>
 		KB = Kibibyte,
 		Megabyte = 1000UL * 1000UL,
-		Mebibyte = 1024UL * 1024UL,
 		MB = Mebibyte,
+		Mebibyte = 1024UL * 1024UL,
 		Gigabyte = 1000UL * 1000UL * 1000UL,
 		Gibibyte = 1024UL * 1024UL * 1024UL,
 		Terabyte = 1000UL * 1000UL * 1000UL * 1000UL,

@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared
 {
 	/// <summary>
@@ -15,8 +17,8 @@ namespace Melretro.SQLsafe.Shared
 		ServiceLevel2 = 0x00000002,
 		BackupServiceIO = 0x00000004,
 		MapGeneration = 0x00000008,
-		EngineInfo = 0x00000010,
 		INFORMATION = EngineInfo,
+		EngineInfo = 0x00000010,
 		EngineThreadDetails = 0x00000020,
 		BackupEngine = 0x00000040,
 		WriteFileThreadLogging = 0x00000080,

@@ -322,13 +322,6 @@ namespace Melretro.SQLsafe.Shared
             {
                 case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Differential:
                     return "Diff";
-                // BackupType has alias members (FULL, TLOG, ...), so ToString may return any of them.
-                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Full:
-                    return "Full";
-                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.Log:
-                    return "Log";
-                case Melretro.SQLsafe.Shared.Service.Backup.BackupType.File:
-                    return "File";
                 default:
                     return backupType.ToString();
             }

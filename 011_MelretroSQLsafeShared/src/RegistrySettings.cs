@@ -386,11 +386,8 @@ namespace Melretro.SQLsafe.Shared
                                 if (ReadRegistryValue(subkey, RegSecurityModel, RegistryValueKind.String, out regValue))
                                     {
                                     // The older REG_SZ form matches "User" ignoring case. Any
-                                    // other text means Integrated. Parsed rather than compared with
-                                    // User.ToString(): User has alias names, and the writer below
-                                    // stores whichever of them the runtime gives it.
-                                    SecurityModel namedModel;
-                                    if (Enum.TryParse((String)regValue, true, out namedModel) && namedModel == SecurityModel.User)
+                                    // other text means Integrated.
+                                    if (String.Compare((String)regValue, Melretro.SQLsafe.Shared.Service.Backup.SecurityModel.User.ToString(), true) == 0)
                                         msvc.SecurityModel = SecurityModel.User;
                                     else
                                         msvc.SecurityModel = SecurityModel.Integrated;

@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration
 {
     /// <summary>
@@ -10,9 +12,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
     {
         None = 0,
         Loading = 32,
+        RecoveryPending = InRecovery,
         /// <summary>Pre recovery: recovery has not started yet.</summary>
         InRecovery = 64,
-        RecoveryPending = InRecovery,
         Recovering = 128,
         /// <summary>Not recovered (suspect).</summary>
         NotRecovered = 256,

@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Application.Policy
 {
 	/// <summary>
@@ -7,6 +9,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 	/// </summary>
 	public enum SqlJobScheduleOccurrenceType
 	{
+		ON_DEMAND = OnDemand,
 		OnDemand = 0,
 		Daily = 1,
 		Weekly = 2,
@@ -14,7 +17,6 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 		/// <summary>Set by nothing in this product; tested by the console's schedule summary.</summary>
 		Recurring = 4,
 
-		ON_DEMAND = OnDemand,
 		DAILY = Daily,
 		WEEKLY = Weekly,
 		MONTHLY = Monthly,

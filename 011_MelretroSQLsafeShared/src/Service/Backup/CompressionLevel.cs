@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {
 	/// <summary>
@@ -20,33 +22,33 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		LEVEL_2 = ZlibFast,
 		ZlibSmall = 3,
 		LEVEL_3 = ZlibSmall,
-		Bzip2 = 4,
 		LEVEL_4 = Bzip2,
-		AdaptiveNRVSpeed = 100,
+		Bzip2 = 4,
 		NEW_SPEED = AdaptiveNRVSpeed,
-		AdaptiveNRVSize = 101,
+		AdaptiveNRVSpeed = 100,
 		NEW_SIZE = AdaptiveNRVSize,
+		AdaptiveNRVSize = 101,
 
-		// Adaptive (PID) levels, algorithm 1: iSpeed, iSize and the four numbered levels.
-		AdaptivePID_1 = 0x0101,
 		AdaptivePIDSpeed = AdaptivePID_1,
 		DEFAULT = AdaptivePID_1,
+		// Adaptive (PID) levels, algorithm 1: iSpeed, iSize and the four numbered levels.
+		AdaptivePID_1 = 0x0101,
 		Normal = AdaptivePID_1,
 		ISPEED_NATIVE = AdaptivePID_1,
-		AdaptivePID_2 = 0x0102,
 		AdaptivePIDSize = AdaptivePID_2,
+		AdaptivePID_2 = 0x0102,
 		ISIZE_NATIVE = AdaptivePID_2,
-		AdaptivePID_3 = 0x0103,
 		LEVEL1 = AdaptivePID_3,
+		AdaptivePID_3 = 0x0103,
 		LEVEL_1_NATIVE = AdaptivePID_3,
-		AdaptivePID_4 = 0x0104,
 		LEVEL2 = AdaptivePID_4,
 		LEVEL_2_NATIVE = AdaptivePID_4,
-		AdaptivePID_5 = 0x0105,
+		AdaptivePID_4 = 0x0104,
 		LEVEL3 = AdaptivePID_5,
 		LEVEL_3_NATIVE = AdaptivePID_5,
-		AdaptivePID_6 = 0x0106,
+		AdaptivePID_5 = 0x0105,
 		LEVEL4 = AdaptivePID_6,
+		AdaptivePID_6 = 0x0106,
 		LEVEL_4_NATIVE = AdaptivePID_6,
 
 		// Algorithm/level pairs. The __INTERNAL_ names are the levels older archives map onto
@@ -57,8 +59,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		Vendor_2_3 = 0x0203,
 		Vendor_2_4 = 0x0204,
 		Vendor_2_5 = 0x0205,
-		Vendor_2_6 = 0x0206,
 		__INTERNAL_2_6 = Vendor_2_6,
+		Vendor_2_6 = 0x0206,
 		Vendor_2_7 = 0x0207,
 		Vendor_2_8 = 0x0208,
 		Vendor_2_9 = 0x0209,

@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {
 	/// <summary>
@@ -8,14 +10,14 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	/// </summary>
 	public enum NotificationFrequency
 	{
-		Never = 0,
 		NoNotification = Never,
+		Never = 0,
+		FirstOccurance = Once,
 		/// <summary>Only on the first occurrence of the status.</summary>
 		Once = 1,
-		FirstOccurance = Once,
+		Always = NoLimit,
 		/// <summary>On every occurrence of the status.</summary>
 		NoLimit = 2,
-		Always = NoLimit,
 		EveryOccurance = NoLimit,
 		/// <summary>At most once a day.</summary>
 		Daily = 3
@@ -31,14 +33,14 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		All = AllDatabases,
 		/// <summary>All databases but the ones marked excluded.</summary>
 		AllDatabasesExcept = 1,
-		AllUserDatabases = 2,
 		OnlyAllUser = AllUserDatabases,
+		AllUserDatabases = 2,
 		NonSystem = AllUserDatabases,
 		AllSystemDatabases = 3,
 		OnlyAllSystem = AllSystemDatabases,
 		SystemOnly = AllSystemDatabases,
-		SpecifiedList = 4,
 		SelectedDatabases = SpecifiedList,
+		SpecifiedList = 4,
 		SpecificDatabases = SpecifiedList,
 		SingleDatabase = 5,
 		/// <summary>The instance as a whole (log shipping and restore policies).</summary>

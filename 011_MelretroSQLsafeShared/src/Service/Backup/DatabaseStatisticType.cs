@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {
 	/// <summary>
@@ -7,8 +9,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	public enum DatabaseStatisticType
 	{
 		FullBackup = ((int)OperationType.Backup << 4) + (int)BackupType.Full,
-		DiffBackup = ((int)OperationType.Backup << 4) + (int)BackupType.Differential,
 		DifferentialBackup = DiffBackup,
+		DiffBackup = ((int)OperationType.Backup << 4) + (int)BackupType.Differential,
 		LogBackup = ((int)OperationType.Backup << 4) + (int)BackupType.Log,
 		TransactionLogBackup = LogBackup,
 		FullRestore = ((int)OperationType.Restore << 4) + (int)BackupType.Full,

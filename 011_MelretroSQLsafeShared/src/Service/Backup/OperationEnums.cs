@@ -1,5 +1,7 @@
 using System;
 
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {
 	/// <summary>
@@ -8,8 +10,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	/// </summary>
 	public enum OperationType
 	{
-		Backup = 1,
 		BACKUP = Backup,
+		Backup = 1,
 		Restore = 2,
 		Verify = 3,
 		/// <summary>Restore that brings the database online before all data is copied.</summary>
@@ -29,11 +31,11 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	public enum BackupType
 	{
 		Unknown = 0,
-		Full = 1,
 		Database = Full,
 		FULL = Full,
-		Differential = 2,
+		Full = 1,
 		DatabaseDifferential = Differential,
+		Differential = 2,
 		Diff = Differential,
 		DIFFERENTIAL = Differential,
 		Log = 3,
@@ -41,8 +43,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		LogBackup = Log,
 		TLOG = Log,
 		SafeLog = Log,
-		File = 4,
 		Files = File,
+		File = 4,
 		FileOrFilegroup = File,
 		FILE = File
 	}
@@ -65,8 +67,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	public enum StorageDeviceProvider
 	{
 		Unknown = 0,
-		TSM = 1,
 		SqlSafeTSM = TSM,
+		TSM = 1,
 		DiA = 2,
 		Native = 3
 	}
@@ -76,10 +78,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	{
 		/// <summary>Windows (trusted) authentication.</summary>
 		Integrated = 0,
-		/// <summary>SQL Server login with user name and password.</summary>
-		User = 1,
 		Sql = User,
 		SQLServer = User,
+		/// <summary>SQL Server login with user name and password.</summary>
+		User = 1,
 		SQLSecurity = User,
 		Standard = User,
 		/// <summary>Instance security mode that accepts both logins.</summary>
@@ -91,8 +93,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	{
 		/// <summary>Not set; no recovery option is sent.</summary>
 		Unknown = 0,
-		Recovery = 1,
 		RecoveryModeRecovered = Recovery,
+		Recovery = 1,
 		NoRecovery = 2,
 		/// <summary>Accessible but read-only between log restores.</summary>
 		Standby = 3,
@@ -158,8 +160,8 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	public enum TestFileAccessResult
 	{
 		Success = 0,
-		FailedFileNotFound = 1,
 		FileNotFound = FailedFileNotFound,
+		FailedFileNotFound = 1,
 		FileNotSpecified = 2,
 		FailedInvalidCredentials = 3,
 		UnauthorizedAccess = FailedInvalidCredentials,

@@ -1,3 +1,5 @@
+// Where an enum names one value several ways, the other names stand where ToString (a binary search over the
+// names sorted by value) finds the main name, which the programs write and show.
 namespace Melretro.SQLsafe.Shared.Service.Backup
 {
 	/// <summary>
@@ -7,33 +9,33 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 	/// </summary>
 	public enum OperationStatusCode
 	{
-		Queued = 0,
 		WAITING = Queued,
 		OperationQueued = Queued,
+		Queued = 0,
 
-		/// <summary>Running; progress records carry this code.</summary>
-		Executing = 1,
 		PROCESSING = Executing,
 		Progress = Executing,
+		/// <summary>Running; progress records carry this code.</summary>
+		Executing = 1,
 		OperationRunning = Executing,
 
-		Success = 2,
 		SUCCESS = Success,
 		success = Success,
 		Succeeded = Success,
 		Complete = Success,
 		CompletedSuccess = Success,
+		Success = 2,
 		ExecutedSuccess = Success,
 
-		Error = 3,
 		ERROR = Error,
 		Failed = Error,
 		Failure = Error,
 		OperationErrored = Error,
+		Error = 3,
 
-		Cancelled = 4,
 		CANCELLED = Cancelled,
 		Canceled = Cancelled,
+		Cancelled = 4,
 		Cancel = Cancelled,
 		StoppedByUser = Cancelled,
 		OperationAborted = Cancelled,
@@ -44,18 +46,18 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 		/// <summary>The policy task reports this code as "Skipped".</summary>
 		Unknown = Skipped,
 
-		/// <summary>Completed with warnings.</summary>
-		Warning = 6,
 		SuccessWithWarnings = Warning,
 		CompleteWithWarnings = Warning,
+		/// <summary>Completed with warnings.</summary>
+		Warning = 6,
 		WarningsSeen = Warning,
 		WARNING_DEADLOCKED_TERMINATED = Warning,
 		/// <summary>The backup policy task reports this code as done, apart from Succeeded.</summary>
 		Completed = Warning,
 
+		VERIFYING_DATABASE = Progress2,
 		/// <summary>Second phase of a running operation (verifying a backup, instant restore online).</summary>
 		Progress2 = 7,
-		VERIFYING_DATABASE = Progress2,
 
 		/// <summary>Halted before it finished.</summary>
 		STOPPED = 8,

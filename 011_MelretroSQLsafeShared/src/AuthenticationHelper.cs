@@ -8,7 +8,7 @@ namespace Melretro.SQLsafe.Shared
 {
     /// <summary>
     /// Logs Windows users on, impersonates them and connects network shares with their
-    /// credentials. Off Windows there is no logon API: the process identity is used and share
+    /// credentials. Off Windows there is no logon API: a user cannot be logged on there, and share
     /// connections are left to the system.
     /// </summary>
     public static class AuthenticationHelper
@@ -36,22 +36,17 @@ namespace Melretro.SQLsafe.Shared
             {
                 return WindowsIdentity.GetCurrent();
             }
-            if (!IsWindows)
-            {
-                Logger.Debug("Windows logon is not available on this platform; using the process identity for " + username + ".");
-                return WindowsIdentity.GetCurrent();
-            }
             return LogonUser(username, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT);
         }
 
         /// <summary>
         /// Impersonates the user. For a UNC path the logon only supplies network credentials, so
-        /// local access keeps the caller's rights. Returns null when no user is given (or off
-        /// Windows); pass the result to <see cref="UndoImpersonation"/>.
+        /// local access keeps the caller's rights. Returns null when no user is given; pass the
+        /// result to <see cref="UndoImpersonation"/>.
         /// </summary>
         public static WindowsImpersonationContext ImpersonateRemoteUser(string username, string password, bool isUncPath)
         {
-            if (string.IsNullOrEmpty(username) || !IsWindows)
+            if (string.IsNullOrEmpty(username))
             {
                 return null;
             }
@@ -120,6 +115,10 @@ namespace Melretro.SQLsafe.Shared
 
         private static WindowsIdentity LogonUser(string username, string password, int logonType, int provider)
         {
+            if (!IsWindows)
+            {
+                throw new SQLsafeException(string.Format("Could not log on user {0}: Windows logon is not available on this platform.", username));
+            }
             string domain = null;
             string user = username;
             int separator = username.IndexOf('\\');

@@ -298,7 +298,10 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             return b.ConnectionString;
         }
 
-        /// <summary>Connects to a PostgreSQL database as the login, creating it when it does not exist.</summary>
+        /// <summary>
+        /// Connects to a PostgreSQL database as the login; master, which every SQL Server has, is
+        /// created when it does not exist yet.
+        /// </summary>
         private NpgsqlConnection OpenDatabase(string db)
         {
             var conn = new NpgsqlConnection(ConnectionString(db));
@@ -306,7 +309,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             {
                 conn.Open();
             }
-            catch (PostgresException ex) when (ex.SqlState == "3D000")
+            catch (PostgresException ex) when (ex.SqlState == "3D000" && string.Equals(db, "master", StringComparison.OrdinalIgnoreCase))
             {
                 conn.Dispose();
                 using (var admin = new NpgsqlConnection(ConnectionString("postgres")))

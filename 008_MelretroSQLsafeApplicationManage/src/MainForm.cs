@@ -46,16 +46,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			var exitItem = new ToolStripMenuItem("E&xit");
 			fileMenu.DropDownItems.Add(exitItem);
 			var viewMenu = new ToolStripMenuItem("&View");
-			var policiesMenu = new ToolStripMenuItem("&Policies");
-			// Binders copy a command's text only when the command changes, so the items start with it.
-			var newBackupPolicyItem = new ToolStripMenuItem("New &Backup Policy...");
-			var resyncItem = new ToolStripMenuItem("&Update Policy Jobs");
-			var emailItem = new ToolStripMenuItem("&E-mail Notification Settings...");
-			policiesMenu.DropDownItems.AddRange(new ToolStripItem[] { newBackupPolicyItem, resyncItem });
-			var toolsMenu = new ToolStripMenuItem("&Tools");
-			toolsMenu.DropDownItems.Add(emailItem);
 			menu = new MenuStrip();
-			menu.Items.AddRange(new ToolStripItem[] { fileMenu, viewMenu, policiesMenu, toolsMenu });
+			menu.Items.AddRange(new ToolStripItem[] { fileMenu, viewMenu });
 
 			toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
 			managementServiceStatus = new ToolStripStatusLabel { Spring = false, BorderSides = ToolStripStatusLabelBorderSides.Right, Margin = new Padding(0, 3, 24, 2) };
@@ -80,9 +72,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				controller.BindCommand(mode, GetModeText(mode), menuItem, button);
 			}
 			controller.BindCommand(Dispid_Exit, "E&xit", exitItem);
-			controller.BindCommand(Dispid_BackupPolicy, newBackupPolicyItem.Text, newBackupPolicyItem);
-			controller.BindCommand(Dispid_ResyncJobs, resyncItem.Text, resyncItem);
-			controller.BindCommand(Dispid_EmailNotificationSettings, emailItem.Text, emailItem);
+			// The screens run these through the controller; this window is their target.
+			controller.GetCommand(Dispid_BackupPolicy);
+			controller.GetCommand(Dispid_ResyncJobs);
+			controller.GetCommand(Dispid_EmailNotificationSettings);
 			controller.CaptureTarget(this);
 
 			model.ApplicationModeChanged += Model_ApplicationModeChanged;

@@ -276,7 +276,7 @@ namespace BackupTasks
 			int done = 0;
 			while( done < length )
 			{
-				int read = ReadSegment( memory.Shrink( memory.Size ), length - done );
+				int read = ReadSegment( new MemorySegment( memory.Ptr + done, memory.Size - done ), length - done );
 				if( read == 0 )
 					throw new System.IO.EndOfStreamException();
 				done += read;

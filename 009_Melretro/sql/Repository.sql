@@ -30,15 +30,8 @@
 -- 5 skipped, 6 success with warnings. An operation is pending until ms_EndAction gives it an
 -- end time. stat_type (DatabaseStatisticType) = (OperationType << 4) + BackupType.
 
-CREATE SCHEMA IF NOT EXISTS sys;
-
--- Same definition as in the stand-in's sqlserver_emulation.sql: sent to clients as tinyint.
-DO $$
-BEGIN
-    IF to_regtype('sys.tinyint') IS NULL THEN
-        CREATE DOMAIN sys.tinyint AS smallint CHECK (VALUE BETWEEN 0 AND 255);
-    END IF;
-END $$;
+-- Columns of type sys.tinyint (from the stand-in's sqlserver_emulation.sql, which load.sh loads
+-- first) are sent to clients as tinyint.
 
 -- ===================================================================================
 -- Tables

@@ -1,5 +1,6 @@
 #!/bin/bash
-# Creates the repository database (if missing) and loads Repository.sql into it.
+# Creates the repository database (if missing) and loads the SQL Server stand-in's system objects
+# (stubs/SqlServer/sqlserver_emulation.sql) and Repository.sql into it.
 #   load.sh DATABASE [OWNER]
 # OWNER (default: $SQLSAFE_SQL_USER, else "sqlsafe") is the login role the SQL Server stand-in
 # connects as; the database and every object in it belong to that role, when the role exists.
@@ -28,6 +29,6 @@ fi
 
 ROLE=""
 [ "$HAS_OWNER" = 1 ] && ROLE="SET ROLE $(ident "$OWNER");"
-{ echo "$ROLE"; echo "SET client_min_messages = warning;"; cat "$HERE/Repository.sql"; } \
+{ echo "$ROLE"; echo "SET client_min_messages = warning;"; cat "$HERE/../../stubs/SqlServer/sqlserver_emulation.sql" "$HERE/Repository.sql"; } \
     | as_postgres "psql -p $PORT -d $(printf %q "$DB") -v ON_ERROR_STOP=1 -q -1"
 echo "Repository loaded into database $DB"

@@ -4,7 +4,7 @@
 #   start.sh run      the same in the foreground (mono-service --no-daemon), until killed
 #   start.sh stop     stop it (kills the pid in the lock file)
 # Environment (defaults in brackets):
-#   SQLSAFE_AGENT_STATE [/tmp/sqlsafe-agent]   working folder: lock file, status cache, state file
+#   SQLSAFE_AGENT_STATE [/tmp/sqlsafe-agent]   working folder: lock file, state file; the shared path (status cache, Log) when none is set
 #   MONO_REGISTRY_PATH [$SQLSAFE_AGENT_STATE/registry]   the file-backed registry the service reads
 #   SQLSAFE_AGENT_PORT [5164]                  remoting TCP port (port+1 is the "+Open" channel)
 #   SQLSAFE_AGENT_BIN  [this script's folder when the exe is beside it, else 003_Backup/bin/Debug or
@@ -35,29 +35,29 @@ if [ "$1" = "stop" ]; then
     exit 0
 fi
 
-xml() { sed -e 's/&/\&amp;/g' -e 's/</\&lt;/g' -e 's/>/\&gt;/g' -e 's/"/\&quot;/g' <<< "$1"; }
-# key <path below LocalMachine> then "name type value" triples (type: int or string)
-key() {
-    local dir="$MONO_REGISTRY_PATH/LocalMachine/$(tr 'A-Z' 'a-z' <<< "$1")"; shift
-    mkdir -p "$dir"
-    { echo "<values>"
-      while [ $# -ge 3 ]; do
-          echo "<value name=\"$(xml "$1")\""; echo "type=\"$2\">$(xml "$3")</value>"; shift 3
-      done
-      echo "</values>"; } > "$dir/values.xml"
-}
-
 mkdir -p "$STATE"
 if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then
     echo "backup agent already running (pid $(cat "$LOCK"))"; exit 1
 fi
 rm -f "$LOCK"
-key "software/melretro/sqlsafe" BackupAgentTcpPort int "$PORT" ManagementServiceTcpPort int "${SQLSAFE_MANAGEMENT_PORT:-5162}"
-key "software/melretro/sqlsafe/backup agent" ProductType int 1302 \
-    ManagementServer string "${SQLSAFE_MANAGEMENT_SERVER:-}" \
-    SqlUsername string "${SQLSAFE_SQL_USER:-sqlsafe}" SqlPassword string "${SQLSAFE_SQL_PASSWORD:-sqlsafe}"
-key "software/microsoft/microsoft sql server/instance names/sql" MSSQLSERVER string "MSSQL.1"
-key "software/microsoft/mssqlserver/client/connectto" "$(hostname)" string "DBMSSOCN,127.0.0.1,${SQLSAFE_SQL_PORT:-1433}"
+# The agent's own values; the other values of these keys (the management service's) stay. The shared
+# path (Log, StatusCache) is the machine's: set here only when no other service has set it.
+cs() { printf '%s' "$1" | sed 's/\\/\\\\/g; s/"/\\"/g'; }
+SHARED=$(csharp -e "
+var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\Melretro\SQLsafe\");
+root.SetValue(\"BackupAgentTcpPort\", $PORT, Microsoft.Win32.RegistryValueKind.DWord);
+if (\"$SQLSAFE_MANAGEMENT_PORT\" != \"\" || root.GetValue(\"ManagementServiceTcpPort\") == null)
+    root.SetValue(\"ManagementServiceTcpPort\", ${SQLSAFE_MANAGEMENT_PORT:-5162}, Microsoft.Win32.RegistryValueKind.DWord);
+if (root.GetValue(\"Shared Path\") == null) root.SetValue(\"Shared Path\", \"$(cs "$STATE")\");
+var key = root.CreateSubKey(\"Backup Agent\");
+key.SetValue(\"ProductType\", 1302, Microsoft.Win32.RegistryValueKind.DWord);
+key.SetValue(\"ManagementServer\", \"$(cs "${SQLSAFE_MANAGEMENT_SERVER:-}")\");
+key.SetValue(\"SqlUsername\", \"$(cs "${SQLSAFE_SQL_USER:-sqlsafe}")\");
+key.SetValue(\"SqlPassword\", \"$(cs "${SQLSAFE_SQL_PASSWORD:-sqlsafe}")\");
+key.Close();
+Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\Microsoft\Microsoft SQL Server\Instance Names\SQL\").SetValue(\"MSSQLSERVER\", \"MSSQL.1\");
+Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\Microsoft\MSSQLServer\Client\ConnectTo\").SetValue(\"$(hostname)\", \"DBMSSOCN,127.0.0.1,${SQLSAFE_SQL_PORT:-1433}\");
+Console.WriteLine(root.GetValue(\"Shared Path\")); root.Close();")
 
 cd "$STATE"
 export MONO_IOMAP=all
@@ -66,4 +66,4 @@ if [ "$1" = "run" ]; then
 fi
 mono-service -l:"$LOCK" -d:"$STATE" -m:SQLsafeBackupService "$BIN/SQLsafeBackupService.exe"
 for i in $(seq 50); do [ -s "$LOCK" ] && break; sleep 0.1; done
-echo "backup agent started (pid $(cat "$LOCK" 2>/dev/null), port $PORT, registry $MONO_REGISTRY_PATH)"
+echo "backup agent started (pid $(cat "$LOCK" 2>/dev/null), port $PORT, registry $MONO_REGISTRY_PATH, log $SHARED/Log)"

@@ -9,7 +9,7 @@
 #   SQLSAFE_REPOSITORY [SQLsafeRepository]      repository database
 #   SQLSAFE_SQL_PORT [1433], SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe]   stand-in login
 #   SQLSAFE_MGMT_PORT [5162]                    trusted TCP port; the non-trusted one is the next port
-#   SQLSAFE_MGMT_STATE [/tmp/sqlsafe-mgmt]      shared path: status cache, Log folder, lock file
+#   SQLSAFE_MGMT_STATE [/tmp/sqlsafe-mgmt]      lock file; the shared path (status cache, Log folder) when none is set
 #   SQLSAFE_BUILD_ROOT                          where the solution was built (default: bin beside this file)
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
@@ -41,20 +41,22 @@ EXE=$BIN/SQLsafeManagementService.exe
 "$HERE/sql/load.sh" "$DB"
 
 # HKLM\Software\Melretro\SQLsafe (port, shared path) and its "Management Service" key (repository);
-# the service keeps the SQL password encrypted, as the Shared library writes it
+# the service keeps the SQL password encrypted, as the Shared library writes it. The other values of
+# these keys (the backup agent's) stay; the shared path (Log, StatusCache) is the machine's: set here
+# only when no other service has set it.
 mkdir -p "$STATE"
 cs() { printf '%s' "$1" | sed 's/\\/\\\\/g; s/"/\\"/g'; }
-csharp -r:"$BIN/Melretro.SQLsafe.Shared.dll" -e "
+SHARED=$(csharp -r:"$BIN/Melretro.SQLsafe.Shared.dll" -e "
 var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\Melretro\SQLsafe\");
 root.SetValue(\"ManagementServiceTcpPort\", $PORT, Microsoft.Win32.RegistryValueKind.DWord);
-root.SetValue(\"Shared Path\", \"$(cs "$STATE")\");
+if (root.GetValue(\"Shared Path\") == null) root.SetValue(\"Shared Path\", \"$(cs "$STATE")\");
 var key = root.CreateSubKey(\"Management Service\");
 key.SetValue(\"DatabaseServerInstance\", \"127.0.0.1,$SQL_PORT\");
 key.SetValue(\"DatabaseName\", \"$(cs "$DB")\");
 key.SetValue(\"SecurityModel\", \"User\");
 key.SetValue(\"SqlUsername\", \"$(cs "$SQL_USER")\");
 key.SetValue(\"SqlPassword\", Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.QuickEncrypt(\"$(cs "$SQL_PASSWORD")\", false));
-key.Close(); root.Close();"
+key.Close(); Console.WriteLine(root.GetValue(\"Shared Path\")); root.Close();")
 
 # the service
 if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then kill "$(cat "$LOCK")"; sleep 1; fi
@@ -62,10 +64,10 @@ rm -f "$LOCK"
 mono-service -l:"$LOCK" -d:"$BIN" "$EXE"
 for i in $(seq 1 60); do
     if (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null; then
-        echo "SQLsafe Management Service listening on TCP $PORT and $((PORT + 1)) (pid $(cat "$LOCK"), repository $DB on 127.0.0.1,$SQL_PORT, log $STATE/Log)"
+        echo "SQLsafe Management Service listening on TCP $PORT and $((PORT + 1)) (pid $(cat "$LOCK"), repository $DB on 127.0.0.1,$SQL_PORT, log $SHARED/Log)"
         exit 0
     fi
     sleep 0.5
 done
-echo "SQLsafe Management Service did not start; see $STATE/Log" >&2
+echo "SQLsafe Management Service did not start; see $SHARED/Log" >&2
 exit 1

@@ -25,12 +25,24 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		private readonly int receiverPort = FreePortPair();
 		private readonly TcpServerChannel receiverChannel;
 
-		public RunningBackupAgent()
+		public RunningBackupAgent() : this(0)
 		{
-			BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
-			receiverChannel = new TcpServerChannel(new Hashtable { { "name", "agent-test-" + receiverPort }, { "port", receiverPort } }, provider);
-			ChannelServices.RegisterChannel(receiverChannel, false);
-			RemotingServices.Marshal(Statuses, SharedConstants.StatusReceiverWellKnownName);
+		}
+
+		/// <summary>An agent that forwards its statuses to the management service on managementPort (0: to Statuses).</summary>
+		internal RunningBackupAgent(int managementPort)
+		{
+			if (managementPort != 0)
+			{
+				receiverPort = managementPort;
+			}
+			else
+			{
+				BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
+				receiverChannel = new TcpServerChannel(new Hashtable { { "name", "agent-test-" + receiverPort }, { "port", receiverPort } }, provider);
+				ChannelServices.RegisterChannel(receiverChannel, false);
+				RemotingServices.Marshal(Statuses, SharedConstants.StatusReceiverWellKnownName);
+			}
 
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo start = new ProcessStartInfo("bash", string.Format("\"{0}\" run", Path.Combine(bin, "SQLsafeBackupService.start.sh")));
@@ -68,6 +80,8 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		public override void Dispose()
 		{
 			base.Dispose();
+			if (receiverChannel == null)
+				return;
 			RemotingServices.Disconnect(Statuses);
 			ChannelServices.UnregisterChannel(receiverChannel);
 		}

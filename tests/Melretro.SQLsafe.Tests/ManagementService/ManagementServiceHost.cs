@@ -95,7 +95,7 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			File.Delete(script);
 		}
 
-		private string ServiceLog()
+		internal string ServiceLog()
 		{
 			string log = Path.Combine(Folder, "Log", "SQLsafeManagementService.log");
 			return File.Exists(log) ? File.ReadAllText(log) : string.Empty;

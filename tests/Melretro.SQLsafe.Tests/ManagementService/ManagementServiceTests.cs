@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Shared.Service.Management.Licensing;
+using Melretro.SQLsafe.Tests.BackupAgent;
 using Xunit;
 
 namespace Melretro.SQLsafe.Tests.ManagementService
@@ -100,10 +102,31 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			ManagementServiceHelper.GetStatusReceiverObject("127.0.0.1", host.Port).ReceiveStatus(EndStatus(server, operation, "Backed up."));
 
 			DataRow row = null;
-			Assert.True(ManagementServiceHost.WaitFor(() => (row = StatusRow(server)) != null && (int)row["StatusCode"] == (int)OperationStatusCode.Success, StatusWait));
+			Assert.True(ManagementServiceHost.WaitFor(() => (row = StatusRow("Server", server)) != null && (int)row["StatusCode"] == (int)OperationStatusCode.Success, StatusWait));
 			Assert.Equal("payroll", row["Database"]);
 			Assert.Equal(server + @"\INST1", row["Instance"]);
 			Assert.Equal("Backed up.", OperationResult((int)row["ActionID"]));
+		}
+
+		[Fact]
+		public void AgentSubmit_ItsStatusesArriveInRepositoryAndNoneIsDiscarded()
+		{
+			BackupOperationConfig backup = new BackupOperationConfig();
+			backup.SqlServerInstanceName = "INST";
+			backup.DatabaseName = "submit" + Guid.NewGuid().ToString("N");
+			using (RunningBackupAgent agent = new RunningBackupAgent(host.Port))
+			{
+				backup.BackupServer = "127.0.0.1";
+				backup.BackupFilename = System.IO.Path.Combine(agent.Folder, backup.DatabaseName + ".safe");
+				SimpleProgressOperationStatus[] submitted;
+				agent.Agent.SubmitOperationBatch(new List<OperationConfig> { backup }, out submitted);
+
+				// the agent ends it at its licence check, which stays in force
+				DataRow row = null;
+				Assert.True(ManagementServiceHost.WaitFor(() => (row = StatusRow("Database", backup.DatabaseName)) != null && (int)row["StatusCode"] == (int)OperationStatusCode.Error, StatusWait));
+				Assert.Contains("No valid license", OperationResult((int)row["ActionID"]));
+			}
+			Assert.DoesNotContain("cannot be written to the repository", host.ServiceLog());
 		}
 
 		[Fact]
@@ -155,12 +178,12 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 				Guid operation = Guid.NewGuid();
 				ManagementServiceHelper.GetStatusReceiverObject("127.0.0.1", host.Port).ReceiveStatus(StartStatus(server, operation));
 				ManagementServiceHelper.GetStatusReceiverObject("127.0.0.1", host.Port).ReceiveStatus(EndStatus(server, operation, "Done."));
-				Assert.False(ManagementServiceHost.WaitFor(() => StatusRow(server) != null, TimeSpan.FromSeconds(3)));
+				Assert.False(ManagementServiceHost.WaitFor(() => StatusRow("Server", server) != null, TimeSpan.FromSeconds(3)));
 
 				host.SetRepositoryServer(TestDatabase.Server);
 
 				DataRow row = null;
-				Assert.True(ManagementServiceHost.WaitFor(() => (row = StatusRow(server)) != null && (int)row["StatusCode"] == (int)OperationStatusCode.Success, StatusWait));
+				Assert.True(ManagementServiceHost.WaitFor(() => (row = StatusRow("Server", server)) != null && (int)row["StatusCode"] == (int)OperationStatusCode.Success, StatusWait));
 			}
 			finally
 			{
@@ -213,8 +236,8 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			return status;
 		}
 
-		/// <summary>The operation of the server in the console's status list of today (mc_GetServerStatusToday).</summary>
-		private static DataRow StatusRow(string server)
+		/// <summary>The operation whose column holds value in the console's status list of today (mc_GetServerStatusToday).</summary>
+		private static DataRow StatusRow(string column, string value)
 		{
 			using (SqlConnection connection = TestDatabase.OpenRepository())
 			using (SqlDataReader reader = Procedure(connection, "mc_GetServerStatusToday", "@maxCount", 0, "@utcOffset", 0).ExecuteReader())
@@ -222,7 +245,7 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 				DataTable table = new DataTable();
 				table.Load(reader);
 				foreach (DataRow row in table.Rows)
-					if (server.Equals(row["Server"] as string, StringComparison.OrdinalIgnoreCase))
+					if (value.Equals(row[column] as string, StringComparison.OrdinalIgnoreCase))
 						return row;
 				return null;
 			}

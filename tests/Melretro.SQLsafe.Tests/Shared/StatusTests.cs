@@ -44,7 +44,7 @@ namespace Melretro.SQLsafe.Tests.Shared
 			Assert.Equal(OperationType.Backup, end.OperationType);
 
 			// The agent's immediate status of a submitted operation.
-			var check = Assert.IsType<SimpleProgressOperationStatus>(OperationStatusFactory.Create(OperationStatusType.StatusCheck, engine));
+			var check = Assert.IsType<QueueOperationStatus>(OperationStatusFactory.Create(OperationStatusType.StatusCheck, engine));
 			Assert.Equal(engine.OperationGuid, check.OperationGuid);
 			Assert.Null(Assert.IsType<QueueOperationStatus>(OperationStatusFactory.Create(OperationStatusType.Queue, engine)).BackupFilename);
 

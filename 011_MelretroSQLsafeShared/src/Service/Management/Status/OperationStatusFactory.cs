@@ -21,6 +21,9 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
             OperationConfig config = engineConfig.OperationConfig;
             switch (statusType)
             {
+                // A status check (sent when an operation is submitted) records the operation as
+                // queued, as the repository keeps it until its start record arrives.
+                case OperationStatusType.StatusCheck:
                 case OperationStatusType.Queue:
                     {
                         QueueOperationStatus oStatus = new QueueOperationStatus();
@@ -107,9 +110,6 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                                                            SystemMetrics.Current.GetUtcOffset());
                         return oStatus;
                     }
-                // A status check (sent when an operation is submitted) is the operation's simple
-                // progress record.
-                case OperationStatusType.StatusCheck:
                 case OperationStatusType.SimpleProgress:
                     {
                         SimpleProgressOperationStatus oStatus = new SimpleProgressOperationStatus(engineConfig.OperationGuid);

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.IO;
 using System.Threading;
+using ICSharpCode.SharpZipLib.BZip2;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.IO
@@ -41,6 +44,144 @@ namespace Melretro.SQLsafe.IO
         internal static void FreeEncryptionContext(void* context)
         {
             free(context);
+        }
+
+        /// <summary>
+        /// The algorithm and level a block is compressed with, as its block header names it. The
+        /// levels of versions before 3.0 map as archives of those versions are read (NRV to LZO,
+        /// zlib fast and small to zlib 1 and 6, bzip2 to bzip2 2). No processor load is measured
+        /// here, so each adaptive level runs at one fixed level: iSpeed as LZO, iSize as zlib 9,
+        /// and the numbered adaptive levels as the four levels before 3.0.
+        /// </summary>
+        internal static CompressionLevel GetEffectiveLevel(Compression compression, int level)
+        {
+            switch (compression)
+            {
+                case Compression.None:
+                    switch (level)
+                    {
+                        case 0:
+                            return CompressionLevel.None;
+                        case 2:
+                            return CompressionLevel.__INTERNAL_2_1;
+                        case 3:
+                            return CompressionLevel.__INTERNAL_2_6;
+                        case 4:
+                            return CompressionLevel.__INTERNAL_4_2;
+                        default:
+                            return CompressionLevel.__INTERNAL_14_3;
+                    }
+                case Compression.AdaptivePID:
+                    if (level <= 1)
+                    {
+                        return CompressionLevel.__INTERNAL_14_3;
+                    }
+                    return level == 2 ? CompressionLevel.Vendor_2_9 : GetEffectiveLevel(Compression.None, level - 2);
+                default:
+                    return (CompressionLevel)((int)compression << 8 | level);
+            }
+        }
+
+        /// <summary>
+        /// Compresses count bytes into target with the context's algorithm at level. Data that does
+        /// not get smaller is stored as it is (used is then None). Returns the stored length;
+        /// target must hold count + count / 16 + 67 bytes.
+        /// </summary>
+        internal static int Compress(void* context, int level, byte[] source, int offset, int count, byte[] target, int targetOffset, out CompressionLevel used)
+        {
+            used = GetEffectiveLevel((Compression)((int*)context)[0], level);
+            int algorithm = (int)used >> 8;
+            int length = -1;
+            if (algorithm == (int)Compression.Vendor_2)
+            {
+                Deflater deflater = new Deflater((int)used & 0xFF);
+                deflater.SetInput(source, offset, count);
+                deflater.Finish();
+                length = 0;
+                while (!deflater.IsFinished && targetOffset + length < target.Length)
+                {
+                    length += deflater.Deflate(target, targetOffset + length, target.Length - targetOffset - length);
+                }
+                if (!deflater.IsFinished)
+                {
+                    length = -1;
+                }
+            }
+            else if (algorithm == (int)Compression.Vendor_4)
+            {
+                using (MemoryStream output = new MemoryStream())
+                {
+                    using (BZip2OutputStream bzip2 = new BZip2OutputStream(output, Math.Max(1, (int)used & 0xFF)))
+                    {
+                        bzip2.IsStreamOwner = false;
+                        bzip2.Write(source, offset, count);
+                    }
+                    if (output.Length <= target.Length - targetOffset)
+                    {
+                        length = (int)output.Length;
+                        Buffer.BlockCopy(output.GetBuffer(), 0, target, targetOffset, length);
+                    }
+                }
+            }
+            else if (algorithm >= (int)Compression.Vendor_13 && algorithm <= (int)Compression.Vendor_16)
+            {
+                length = NativeLzo.Compress(algorithm, source, offset, count, target, targetOffset);
+            }
+            else if (algorithm != 0)
+            {
+                throw new NotSupportedException(string.Format("Compression level {0} uses a compression algorithm ({1}) that is not available.", used, algorithm));
+            }
+            if (length < 0 || length >= count)
+            {
+                used = CompressionLevel.None;
+                Buffer.BlockCopy(source, offset, target, targetOffset, count);
+                return count;
+            }
+            return length;
+        }
+
+        /// <summary>Decompresses a block stored at level into target; returns the number of bytes written.</summary>
+        internal static int Decompress(CompressionLevel level, byte[] source, int offset, int count, byte[] target, int targetOffset)
+        {
+            int algorithm = (int)level >> 8;
+            if (algorithm == 0)
+            {
+                Buffer.BlockCopy(source, offset, target, targetOffset, count);
+                return count;
+            }
+            if (algorithm == (int)Compression.Vendor_2)
+            {
+                Inflater inflater = new Inflater();
+                inflater.SetInput(source, offset, count);
+                int length = 0, idle = 0;
+                while (!inflater.IsFinished)
+                {
+                    int read = inflater.Inflate(target, targetOffset + length, target.Length - targetOffset - length);
+                    length += read;
+                    if (read == 0 && !inflater.IsFinished && (inflater.IsNeedingInput || ++idle > 2))
+                    {
+                        throw new InvalidDataException("The zlib block is corrupt.");
+                    }
+                }
+                return length;
+            }
+            if (algorithm == (int)Compression.Vendor_4)
+            {
+                using (BZip2InputStream bzip2 = new BZip2InputStream(new MemoryStream(source, offset, count)))
+                {
+                    int length = 0, read;
+                    while ((read = bzip2.Read(target, targetOffset + length, target.Length - targetOffset - length)) > 0)
+                    {
+                        length += read;
+                    }
+                    return length;
+                }
+            }
+            if (algorithm >= (int)Compression.Vendor_13 && algorithm <= (int)Compression.Vendor_16)
+            {
+                return NativeLzo.Decompress(source, offset, count, target, targetOffset);
+            }
+            throw new NotSupportedException(string.Format("Compression level {0} uses a compression algorithm ({1}) that is not available.", level, algorithm));
         }
 
         /// <summary>Key length in bytes of a cipher.</summary>

@@ -28,6 +28,43 @@ namespace Melretro.SQLsafe.IO
             Marshal.Copy(iv, 0, (IntPtr)((byte*)(context + 3) + key.Length), iv.Length);
             this.ectx = context;
             this.externallyManagedEncryptionCtx = false;
+            this.managedCrypto = new ManagedCryptoShim(encryptionType, cipherMode, key, iv);
+        }
+
+        /// <summary>
+        /// Compresses count bytes at the compression level set, then encrypts them when a cipher
+        /// is set. Returns the length written to target; used is the level the block was stored at
+        /// (None when compressing did not make it smaller). target must hold
+        /// count + count / 8 + 1024 bytes.
+        /// </summary>
+        public unsafe int Compress(byte[] source, int offset, int count, byte[] target, int targetOffset, out CompressionLevel used)
+        {
+            if (this.cctx == null)
+            {
+                throw new InvalidOperationException("No compression level is set.");
+            }
+            if (managedCrypto == null)
+            {
+                return NativeMethods.Compress(this.cctx, clevel, source, offset, count, target, targetOffset, out used);
+            }
+            byte[] compressed = new byte[target.Length - targetOffset];
+            int length = NativeMethods.Compress(this.cctx, clevel, source, offset, count, compressed, 0, out used);
+            return managedCrypto.Encrypt(compressed, 0, length, target, targetOffset);
+        }
+
+        /// <summary>
+        /// Decrypts (when a cipher is set) and decompresses a block stored at level; returns the
+        /// length written to target. A wrong key fails here (CryptographicException or corrupt data).
+        /// </summary>
+        public int Decompress(CompressionLevel level, byte[] source, int offset, int count, byte[] target, int targetOffset)
+        {
+            if (managedCrypto == null)
+            {
+                return NativeMethods.Decompress(level, source, offset, count, target, targetOffset);
+            }
+            byte[] plain = new byte[count];
+            int length = managedCrypto.Decrypt(source, offset, count, plain, 0);
+            return NativeMethods.Decompress(level, plain, 0, length, target, targetOffset);
         }
     }
 }

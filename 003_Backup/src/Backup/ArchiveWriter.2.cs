@@ -1,11 +1,29 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service;
+using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Backup.IO;
 
 namespace Backup
 {
+    /// <summary>
+    /// One archive file of a backup (the primary file or a stripe) and its mirrors: the archive
+    /// header with its table of backup sets, the backup set header written before the set's
+    /// blocks, and their final values written over them when the set is complete (TrueUp). A new
+    /// set goes at the end of an existing archive unless the archive is initialized.
+    /// </summary>
     public sealed partial class ArchiveWriter
     {
         /// <summary>Smallest cache block: one 64 KB unit.</summary>
         private const int CacheUnit = 65536;
+
+        private int m_bytesPerSector;
+        private byte[] m_headerData;
+        /// <summary>Length of the archive before this set; -1 when this backup created the file.</summary>
+        private long m_originalLength = -1;
+        private List<string> m_fileNames = new List<string>();
 
         /// <summary>
         /// Shares the write cache of one stream among all streams of a backup (the primary file and
@@ -22,6 +40,192 @@ namespace Backup
             int perStream = cacheSize / streamCount;
             perStream -= perStream % CacheUnit;
             cacheSize = Math.Max(perStream, CacheUnit);
+        }
+
+        /// <summary>
+        /// Opens archive file fileName (stream streamIndex of the backup: 0 for the primary file)
+        /// for a new backup set, with its mirror files. A file that exists gets the set at its end
+        /// (and its mirrors start as copies of it) unless initialize is set or it is a stripe.
+        /// </summary>
+        internal static ArchiveWriter Open(string fileName, IList<string> mirrorFileNames, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType,
+            int stripeChildren, Guid stripeSet, bool initialize, EngineOperationConfig config, List<string> messages, bool failOnMirrorError)
+        {
+            ArchiveWriter writer = new ArchiveWriter(fileName, streamIndex, archiveType);
+            writer.m_device = config.OperationConfig.StorageType;
+            writer.m_bytesPerSector = config.BytesPerSector;
+            writer.m_multiDeviceFile = config.MultipleVirtualDevicesSingleBackupArchive;
+            bool append = !initialize && archiveType == BackupArchiveHeader.BackupArchiveType.SingleFileOldFormat && File.Exists(fileName);
+            FileStream file = null;
+            List<DeviceStack> mirrors = new List<DeviceStack>();
+            try
+            {
+                file = new FileStream(fileName, append ? FileMode.Open : FileMode.Create, FileAccess.ReadWrite, FileShare.Read, CacheUnit, VirtualDisks.FileOptionSets.DirectIoOptions);
+                writer.m_fileNames.Add(fileName);
+                if (append)
+                {
+                    try
+                    {
+                        writer.m_archiveHeader = BackupArchiveScribe.ReadArchiveHeader(file, null, writer.m_bytesPerSector);
+                    }
+                    catch (Exception x)
+                    {
+                        throw new SQLsafeException(string.Format("The file {0} exists and is not a backup archive; the backup set cannot be added to it.", fileName), x);
+                    }
+                    writer.m_originalLength = file.Length;
+                    writer.m_position = BackupArchiveScribe.GetNextAlignedOffset(file.Length, writer.m_bytesPerSector);
+                    file.Position = 0;
+                }
+                else
+                {
+                    writer.m_archiveHeader = new BackupArchiveHeader(config.BackupSetArchiveVersion);
+                    writer.m_archiveHeader.BackupArchiveTypeUsed = archiveType;
+                    writer.m_archiveHeader.StripeFileNumber = streamIndex;
+                    writer.m_archiveHeader.NumberOfStripeChildren = stripeChildren;
+                    writer.m_archiveHeader.StripeSet = stripeSet;
+                    writer.m_position = BackupArchiveScribe.ARCHIVE_CONST.HEADER_BYTES(BackupArchiveScribe.GetByteVersion(config.BackupSetArchiveVersion));
+                }
+                writer.m_archiveHeader.BackupSetPositions.Add(writer.m_position);
+                if (mirrorFileNames != null)
+                {
+                    foreach (string mirrorFileName in mirrorFileNames)
+                    {
+                        if (append)
+                        {
+                            File.Copy(fileName, mirrorFileName, true);
+                        }
+                        FileStream mirror = new FileStream(mirrorFileName, append ? FileMode.Open : FileMode.Create, FileAccess.ReadWrite, FileShare.Read, CacheUnit, VirtualDisks.FileOptionSets.DirectIoOptions);
+                        writer.m_fileNames.Add(mirrorFileName);
+                        mirrors.Add(new DeviceStack(mirrorFileName, mirror));
+                    }
+                }
+                writer.m_stream = new DeviceStream(file, streamIndex, mirrors.ToArray(), messages, failOnMirrorError);
+                if (!append)
+                {
+                    BackupArchiveScribe.WriteArchiveHeader(writer.m_stream, writer.m_archiveHeader, writer.m_bytesPerSector);
+                }
+                return writer;
+            }
+            catch (Exception)
+            {
+                if (writer.m_stream == null)
+                {
+                    if (file != null)
+                    {
+                        file.Dispose();
+                    }
+                    mirrors.ForEach(m => m.GetStream().Dispose());
+                }
+                writer.Discard();
+                throw;
+            }
+        }
+
+        /// <summary>Index of the new backup set in the archive (1 for the first).</summary>
+        internal int BackupSetIndex
+        {
+            get { return m_archiveHeader.BackupSetPositions.Count; }
+        }
+
+        internal DeviceStream GetStream()
+        {
+            return m_stream;
+        }
+
+        internal BackupSetHeader GetBackupSetHeader()
+        {
+            return m_backupSetHeader;
+        }
+
+        /// <summary>
+        /// Writes the backup set header at the set's position with headerData (the set's
+        /// configuration and information blocks); the stream is then where the set's blocks start.
+        /// </summary>
+        internal void WriteBackupSetHeader(BackupSetHeader header, byte[] headerData)
+        {
+            m_backupSetHeader = header;
+            m_headerData = headerData;
+            header.StartPosition = m_position;
+            if (m_stream.Length < m_position)
+            {
+                m_stream.SetLength(m_position);
+            }
+            m_stream.Position = m_position;
+            BackupArchiveScribe.WriteBackupSetHeader(m_stream, true, header, headerData, null);
+        }
+
+        /// <summary>The set's final information blocks, written by TrueUp.</summary>
+        internal void SetHeaderData(byte[] headerData)
+        {
+            m_headerData = headerData;
+        }
+
+        /// <summary>
+        /// Writes the final backup set header over the first one (it keeps its size, so the blocks
+        /// after it stay where they are) and the archive header with the set in its table.
+        /// </summary>
+        internal void TrueUp()
+        {
+            long end = m_stream.Length;
+            long dataStart = m_backupSetHeader.DataStartPosition;
+            m_stream.Position = m_position;
+            BackupArchiveScribe.WriteBackupSetHeader(m_stream, true, m_backupSetHeader, m_headerData, null);
+            if (m_backupSetHeader.DataStartPosition != dataStart)
+            {
+                throw new SQLsafeException(string.Format("The final backup set header of {0} does not fit in place of the first.", m_backupSetRef));
+            }
+            m_stream.Position = 0;
+            BackupArchiveScribe.WriteArchiveHeader(m_stream, m_archiveHeader, m_bytesPerSector);
+            m_stream.Position = end;
+            m_stream.Flush();
+        }
+
+        /// <summary>Closes the archive and its mirrors.</summary>
+        internal void Close()
+        {
+            if (m_stream != null)
+            {
+                m_stream.Flush();
+                m_stream.Dispose();
+                m_stream = null;
+            }
+        }
+
+        /// <summary>
+        /// Takes back what this backup wrote, so that no unfinished set stands as an archive: files
+        /// it created are deleted, an existing archive is cut back to its former length.
+        /// </summary>
+        internal void Discard()
+        {
+            try
+            {
+                if (m_stream != null)
+                {
+                    if (m_originalLength >= 0)
+                    {
+                        m_stream.SetLength(m_originalLength);
+                    }
+                    m_stream.Dispose();
+                    m_stream = null;
+                }
+            }
+            catch (Exception x)
+            {
+                Logger.Warn(string.Format("The archive {0} could not be cut back: {1}", m_backupSetRef, x.Message));
+            }
+            if (m_originalLength < 0)
+            {
+                foreach (string file in m_fileNames)
+                {
+                    try
+                    {
+                        File.Delete(file);
+                    }
+                    catch (Exception x)
+                    {
+                        Logger.Warn(string.Format("The unfinished archive {0} could not be deleted: {1}", file, x.Message));
+                    }
+                }
+            }
         }
 
         private void Dispose(bool disposing)

@@ -206,6 +206,24 @@ namespace Backup
             }
         }
 
+        /// <summary>Writes block bytes whose content-map fixups start in the current cache entry.</summary>
+        internal void WriteWithFixups(byte[] buffer, int offset, int count, VrContentFixups fixups)
+        {
+            WriteWithFieldTracking(buffer, offset, count, fixups);
+        }
+
+        /// <summary>
+        /// Called by each virtual device of this stream once it has written its last block; true
+        /// for the last of them, which then flushes the stream.
+        /// </summary>
+        internal bool HasConsumedLastLog()
+        {
+            lock (reserveCountLock)
+            {
+                return ++reserveCount >= Math.Max(1, virtualDevices == null ? 1 : virtualDevices.Length);
+            }
+        }
+
         /// <summary>Runs an action on every cache entry.</summary>
         private void CloseAll(Action<CACHEENTRY> close)
         {

@@ -55,6 +55,56 @@ namespace BackupTasks {
 			return HasErrors;
 		}
 
+		/// <summary>The number of virtual devices the operation's data runs through.</summary>
+		internal int GetDeviceNumber() {
+			return EngineConfig.NumberOfVirtualDevices;
+		}
+
+		/// <summary>The archive is written in blocks of the cache size.</summary>
+		internal PassthroughFilters.SectorGeometry GetGeometry() {
+			return new PassthroughFilters.SectorGeometry(CacheSize);
+		}
+
+		/// <summary>
+		/// Counts a block's sizes (in KB; bytesWritten and bytesRead hold the totals) and sets the
+		/// progress from the database size; a progress status goes out every ProgressStatusInterval
+		/// seconds.
+		/// </summary>
+		internal void ReportProgress(int compressedKB, int uncompressedKB) {
+			long compressed, uncompressed;
+			lock(chunkSyncRoot) {
+				compressed = bytesWritten += compressedKB;
+				uncompressed = bytesRead += uncompressedKB;
+			}
+			bool send = false;
+			lock(progressSyncRoot) {
+				if(EngineConfig.DatabaseSizeKB > 0) {
+					lock(syncRoot) {
+						progressPercent = (int)Math.Min(99L, uncompressed * 100 / EngineConfig.DatabaseSizeKB);
+					}
+				}
+				DateTime now = DateTime.Now;
+				if(now - lastProgressTime >= TimeSpan.FromSeconds(EngineConfig.ServiceConfig.ProgressStatusInterval)) {
+					lastProgressTime = now;
+					send = OperationConfig.SendStatus;
+				}
+			}
+			if(send) {
+				ProgressOperationStatus status = (ProgressOperationStatus)OperationStatusFactory.Create(OperationStatusType.Progress, EngineConfig);
+				status.CompressedKB = compressed;
+				status.UncompressedKB = uncompressed;
+				StatusManager.EnqueueStatus(status);
+			}
+		}
+
+		/// <summary>KB written to the archive so far (after compression) and KB read from SQL Server.</summary>
+		internal void GetProcessedKB(out long compressedKB, out long uncompressedKB) {
+			lock(chunkSyncRoot) {
+				compressedKB = bytesWritten;
+				uncompressedKB = bytesRead;
+			}
+		}
+
 		/// <summary>Marks the operation queued (its status until a thread runs it).</summary>
 		internal void SetQueued() {
 			lock(syncRoot) {

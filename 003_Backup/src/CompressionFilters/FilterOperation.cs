@@ -5,9 +5,17 @@ namespace CompressionFilters
 {
 	abstract partial class FilterOperation
 	{
+		/// <summary> The virtual device whose data this filter carries. </summary>
+		internal int DeviceNumber;
+
 		internal override BackupTasks.EngineOperation GetOperation()
 		{
 			return Operation;
+		}
+
+		internal int GetDeviceNumber()
+		{
+			return DeviceNumber;
 		}
 
 		protected virtual void Dispose( bool disposing )
@@ -22,6 +30,26 @@ namespace CompressionFilters
 
 	sealed partial class CompressionOperation
 	{
+		/// <summary>
+		/// A write command of the device: its bytes are copied out of the device's buffer (which
+		/// goes back to SQL Server when the command completes) and written to the stack.
+		/// </summary>
+		internal void Write( IntPtr data, int size )
+		{
+			if( Failed )
+				throw new SQLsafeException( "The compression filter of virtual device " + DeviceNumber + " has failed.", Failure );
+			System.Runtime.InteropServices.Marshal.Copy( data, _bufferHandle.Buffer, 0, size );
+			Inner.Write( _bufferHandle.Buffer, 0, size );
+		}
+
+		/// <summary> The device's stream has ended: the stack writes its last block. </summary>
+		internal void Finish()
+		{
+			BackupTasks.StreamHolder holder = Inner as BackupTasks.StreamHolder;
+			if( holder != null )
+				holder.Flush();
+		}
+
 		internal BackupTasks.EngineOperation GetEngineOperation()
 		{
 			return Operation;
@@ -42,6 +70,8 @@ namespace CompressionFilters
 			_disposed = true;
 			if( _bufferHandle != null )
 				_bufferHandle.Free();
+			if( Inner != null )
+				Inner.Dispose();
 		}
 	}
 }

@@ -285,6 +285,7 @@ namespace BackupTasks
 
 		public int Read( byte[] buffer, int offset, int length ) { return _stream.Read( buffer, offset, length ); }
 		public void Write( byte[] buffer, int offset, int length ) { _stream.Write( buffer, offset, length ); }
+		public void Flush() { _stream.Flush(); }
 		public void Seek( int sizePerChunk ) { _stream.Seek( sizePerChunk, System.IO.SeekOrigin.Current ); }
 	}
 }

@@ -3,11 +3,99 @@ using System.Runtime.InteropServices;
 
 namespace Devices
 {
+    /// <summary>
+    /// SQL Server's virtual device set of one operation: created under a name, configured (device
+    /// count, largest transfer), then opened once SQL Server has opened it, one device at a time;
+    /// closed at the end or aborted.
+    /// </summary>
     internal sealed partial class VolumeProvider
     {
         /// <summary>
-        /// Closes the device set. Nothing here creates the provider object; a provider is released
-        /// only when one was attached.
+        /// Where no COM object can be created (not on Windows) the device set is the stand-in of
+        /// stubs/Vdi, loaded by this name from the assembly path (MONO_PATH).
+        /// </summary>
+        internal const string StandInTypeName = "Melretro.SQLsafe.Stubs.Vdi.VirtualDeviceSet, VdiStandIn";
+
+        /// <summary>
+        /// Creates the device set named name on the SQL Server instance (empty for the default
+        /// instance), with deviceCount devices and transfers of at most maxTransferSize bytes.
+        /// </summary>
+        internal void Create(string name, string instanceName, int deviceCount, int maxTransferSize, int blockSize)
+        {
+            object set;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                set = Activator.CreateInstance(Type.GetTypeFromCLSID(providerClassId, true));
+            }
+            else
+            {
+                set = Activator.CreateInstance(Type.GetType(StandInTypeName, true));
+            }
+            provider = (IVolumeProvider)set;
+            extendedProvider = set as IVolumeProviderExtended;
+            setName = name;
+            info = new ProviderInfo();
+            info.Count = (uint)deviceCount;
+            info.Capacity = (uint)maxTransferSize;
+            info.Length = (uint)blockSize;
+            if (extendedProvider != null && !string.IsNullOrEmpty(instanceName))
+            {
+                extendedProvider.AttachWithProperties(name, instanceName, ref info);
+            }
+            else
+            {
+                provider.QueryProperties(name, ref info);
+            }
+            instanceCount = (uint)deviceCount;
+        }
+
+        /// <summary>Waits until SQL Server has opened the set (at most timeoutMilliseconds); its configuration then holds.</summary>
+        internal void GetConfiguration(int timeoutMilliseconds)
+        {
+            provider.QueryPropertiesById((uint)timeoutMilliseconds, ref info);
+        }
+
+        /// <summary>The name of device index: the set's own name for the first, name_index for the others.</summary>
+        internal string GetDeviceName(int index)
+        {
+            return index == 0 ? setName : setName + "_" + index;
+        }
+
+        /// <summary>Opens device index of the set for device (after GetConfiguration).</summary>
+        internal void OpenDevice(int index, VirtualDisks.VirtualDevice device)
+        {
+            string name = GetDeviceName(index);
+            IVolumeEnumerator enumerator;
+            provider.OpenEnumerator(name, out enumerator);
+            device.Attach(enumerator);
+            lock (devices.SyncRoot)
+            {
+                devices.Value[index] = device;
+                deviceNames[name] = name;
+            }
+            activeCount++;
+        }
+
+        /// <summary>Closes the set after its devices have ended.</summary>
+        internal void Close()
+        {
+            if (provider != null)
+            {
+                provider.Initialize();
+            }
+        }
+
+        /// <summary>Aborts the set: every device and SQL Server's side of it stop with an error.</summary>
+        internal void Abort()
+        {
+            if (provider != null)
+            {
+                provider.Cleanup();
+            }
+        }
+
+        /// <summary>
+        /// Releases the device set made by Create: it is aborted first, which a closed set ignores.
         /// </summary>
         private void Dispose(bool disposing)
         {

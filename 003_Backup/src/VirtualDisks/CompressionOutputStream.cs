@@ -157,7 +157,9 @@ namespace VirtualDisks
         public override void Flush()
         {
             VrContentMapper vrMapper = ((BackupOperation) m_filter.GetOperation()).GetVrMapper();
-            if (vrMapper != null && vrMapper.GotMstl)
+            // Without a content mapper (no virtual database map) the device's stream ends at its
+            // last flush; with one, at the end of the tape-format set the mapper has seen.
+            if (vrMapper == null || vrMapper.GotMstl)
             {
                 // Finish the backup stream
                 BackupArchiveScribe.WriteCompressedBlockHeader(m_memoryStream, true, m_filter.GetDeviceNumber(),

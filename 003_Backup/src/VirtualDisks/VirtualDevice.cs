@@ -1,9 +1,90 @@
 using System;
+using Melretro.SQLsafe.Shared;
 
 namespace VirtualDisks
 {
+    /// <summary>
+    /// One device of the set: its thread takes SQL Server's commands (GetCommand) and completes
+    /// each one (CompleteCommand) once its data has gone into the device's compression filter,
+    /// until SQL Server closes the device.
+    /// </summary>
     internal sealed partial class VirtualDevice
     {
+        /// <summary>Results of GetVolume (GetCommand) besides 0, as the device interface defines them.</summary>
+        internal const uint VD_E_CLOSE = 0x80770002;
+        internal const uint VD_E_TIMEOUT = 0x80770003;
+        internal const uint VD_E_ABORT = 0x80770004;
+
+        /// <summary>How long one wait for a command lasts before the operation's stop request is checked.</summary>
+        private const uint CommandTimeout = 1000;
+
+        internal void Attach(Devices.VolumeProvider.IVolumeEnumerator deviceEnumerator)
+        {
+            enumerator = deviceEnumerator;
+        }
+
+        /// <summary>
+        /// Serves the device's commands until SQL Server closes it: writes go to the compression
+        /// filter, flushes complete at once (the archive is complete only when every device has
+        /// closed), and the close ends the device's stream with its last block.
+        /// </summary>
+        internal unsafe void Run()
+        {
+            while (true)
+            {
+                RequestHeader* header;
+                uint result = enumerator.GetVolume(CommandTimeout, out header);
+                if (result == VD_E_TIMEOUT)
+                {
+                    continue;
+                }
+                if (result == VD_E_CLOSE)
+                {
+                    compression.Finish();
+                    return;
+                }
+                if (result == VD_E_ABORT)
+                {
+                    throw new CompressionFilters.OperationAbortedException();
+                }
+                if (result != 0)
+                {
+                    throw new SQLsafeException(string.Format("Virtual device {0} failed to get a command (error 0x{1:x8}).", snapshotNumber, result));
+                }
+                DeviceCommand command = new DeviceRequest(this, header).GetRequest();
+                VdcError status = VdcError.ERROR_SUCCESS;
+                uint transferred = 0;
+                Exception failure = null;
+                try
+                {
+                    switch ((VdcCommand)command.Command)
+                    {
+                        case VdcCommand.VDC_Write:
+                            compression.Write(command.Buffer, (int)command.Size);
+                            transferred = command.Size;
+                            position += command.Size;
+                            break;
+                        case VdcCommand.VDC_Flush:
+                        case VdcCommand.VDC_ClearError:
+                            break;
+                        default:
+                            status = VdcError.ERROR_NOT_SUPPORTED;
+                            break;
+                    }
+                }
+                catch (Exception x)
+                {
+                    failure = x;
+                    status = VdcError.ERROR_OPERATION_ABORTED;
+                }
+                enumerator.Submit(header, (uint)status, transferred, command.Offset + transferred);
+                if (failure != null)
+                {
+                    throw failure;
+                }
+            }
+        }
+
         private void Dispose(bool disposing)
         {
             if (disposed)

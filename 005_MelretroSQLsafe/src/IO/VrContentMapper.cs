@@ -20,6 +20,17 @@ namespace Melretro.SQLsafe.IO
             get { return this.gotMstl; }
         }
 
+        /// <summary>
+        /// Maps one transfer of a virtual device onto the content map. The map is built from SQL
+        /// Server's tape-format stream (its descriptor blocks and page headers); a stream without
+        /// that format cannot be mapped, so no mapper is made for it (BackupOperation.GetVrMapper
+        /// is then null and this is not called).
+        /// </summary>
+        public void MapVdiTransfer(int device, byte[] buffer, int offset, int count, int flags, ref VrContentFixups fixups)
+        {
+            throw new NotSupportedException("Virtual database maps are made from SQL Server's tape-format backup stream, which is not available here.");
+        }
+
         public static void Write(Stream stream, byte value)
         {
             stream.WriteByte(value);

@@ -331,6 +331,19 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             /// </summary>
             private readonly byte[] bits;
 
+            /// <summary>Packs a time to the second (year 14 bits, month 4, day 5, hour 5, minute 6, second 6).</summary>
+            public MTF_DATE_TIME(DateTime time)
+            {
+                long packed = ((long)time.Year << 26) | ((long)time.Month << 22) | ((long)time.Day << 17)
+                    | ((long)time.Hour << 12) | ((long)time.Minute << 6) | (long)time.Second;
+                bits = new byte[] { (byte)(packed >> 32), (byte)(packed >> 24), (byte)(packed >> 16), (byte)(packed >> 8), (byte)packed };
+            }
+
+            public void Write(BinaryWriter writer)
+            {
+                writer.Write(bits);
+            }
+
             public MTF_DATE_TIME(BinaryReader reader)
             {
                 // Near end of stream ReadBytes may return fewer than 5 bytes, and ToDateTime would
@@ -392,6 +405,16 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             /// Binary constructor; the binary reader's position is assumed to be correct!
             /// </summary>
             /// <param name="reader"></param>
+            public MTF_UUID(Guid value)
+            {
+                bits = value.ToByteArray();
+            }
+
+            public void Write(BinaryWriter writer)
+            {
+                writer.Write(bits);
+            }
+
             public MTF_UUID(BinaryReader reader)
             {
                 // A short read leaves fewer than 16 bytes, and the Guid constructor will then
@@ -543,6 +566,15 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             /// Binary constructor; the binary reader's position is assumed to be correct!
             /// </summary>
             /// <param name="reader"></param>
+            /// <summary>The LSN of its decimal form (see ToDecimal).</summary>
+            public SQL_LSN(decimal value)
+            {
+                contents = new byte[SQL_LSN.Length];
+                Buffer.BlockCopy(BitConverter.GetBytes((uint)decimal.Truncate(value / 1000000000000000m)), 0, contents, 0, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes((uint)decimal.Truncate(value % 1000000000000000m / 100000m)), 0, contents, 4, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes((ushort)(value % 100000m)), 0, contents, 8, 2);
+            }
+
             public SQL_LSN(BinaryReader reader)
             {
                 contents = reader.ReadBytes(SQL_LSN.Length);
@@ -736,6 +768,38 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                 get { return databaseCollation[4]; }
             }
 
+            /// <summary>Fixed part of the block: the header and every field up to the file space id.</summary>
+            private const int FixedLength = 240;
+
+            /// <summary>
+            /// The configuration block of a backup set, from what the server reports of the backup:
+            /// its type ('D' database, 'I' differential, 'L' log), LSNs, times and size.
+            /// </summary>
+            public SQL_CONFIG_INFO(string databaseName, string serverName, Version serverVersion, char backupType,
+                decimal firstLsn, decimal lastLsn, decimal checkpointLsn, decimal databaseBackupLsn,
+                DateTime databaseCreationDate, DateTime backupStartDate, DateTime backupFinishDate, ulong backupSize, byte compatibilityLevel)
+            {
+                this.databaseName = databaseName ?? string.Empty;
+                this.serverName = serverName ?? string.Empty;
+                this.header = new SQL_HEADER((uint)BlockTypes.SqlConfigInfo,
+                    (uint)(FixedLength + Encoding.Unicode.GetByteCount(this.databaseName) + Encoding.Unicode.GetByteCount(this.serverName)));
+                this.databaseFiles = 1;
+                this.logFiles = 1;
+                this.dbVersion = (uint)(serverVersion.Major << 24 | serverVersion.Minor << 16 | Math.Max(serverVersion.Build, 0) & 0xFFFF);
+                this.firstLsn = new SQL_LSN(firstLsn);
+                this.lastLsn = new SQL_LSN(lastLsn);
+                this.checkpointLsn = new SQL_LSN(checkpointLsn);
+                this.databaseBackupLsn = new SQL_LSN(databaseBackupLsn);
+                this.databaseCreationDate = new MTF_DATE_TIME(databaseCreationDate);
+                this.backupStartDate = new MTF_DATE_TIME(backupStartDate);
+                this.backupFinishDate = new MTF_DATE_TIME(backupFinishDate);
+                this.backupType = (byte)backupType;
+                this.level = compatibilityLevel;
+                this.databaseSpace = backupSize;
+                this.lastFullDatabaseBackup = new MTF_UUID(Guid.Empty);
+                this.databaseCollation = new byte[5];
+            }
+
         	public SQL_CONFIG_INFO(BinaryReader reader)
             {
                 // Every offset in this block is relative to this position, so it must be taken
@@ -804,8 +868,39 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                 reader.BaseStream.Seek(start + this.header.Size, SeekOrigin.Begin);
             }
 
+            /// <summary>Writes the block as the reading constructor reads it: fixed fields, then the two names.</summary>
             public void Write(BinaryWriter writer)
             {
+                byte[] name = Encoding.Unicode.GetBytes(databaseName ?? string.Empty);
+                byte[] server = Encoding.Unicode.GetBytes(serverName ?? string.Empty);
+                header.Write(writer);
+                writer.Write(flags);
+                writer.Write(databaseFiles);
+                writer.Write(logFiles);
+                writer.Write((uint)0);
+                writer.Write(dbVersion);
+                writer.Write(processorType);
+                firstLsn.Write(writer);
+                lastLsn.Write(writer);
+                checkpointLsn.Write(writer);
+                databaseBackupLsn.Write(writer);
+                databaseCreationDate.Write(writer);
+                backupStartDate.Write(writer);
+                backupFinishDate.Write(writer);
+                writer.Write(backupType);
+                writer.Write(new byte[3]);
+                writer.Write(level);
+                writer.Write((ushort)0);
+                writer.Write(dbVersion2);
+                writer.Write(databaseSpace);
+                new MTF_TAPE_ADDRESS((ushort)name.Length, (ushort)FixedLength).Write(writer);
+                new MTF_TAPE_ADDRESS((ushort)server.Length, (ushort)(FixedLength + name.Length)).Write(writer);
+                writer.Write(new byte[3 * 4 + MTF_UUID.Length + 4 + 28 * 2]);
+                lastFullDatabaseBackup.Write(writer);
+                writer.Write(databaseCollation);
+                writer.Write(new byte[3 + MTF_UUID.Length]);
+                writer.Write(name);
+                writer.Write(server);
             }
         }
 

@@ -11,6 +11,8 @@
 #                       $SQLSAFE_BUILD_ROOT/BackupService/bin/Debug]   folder of SQLsafeBackupService.exe
 #   SQLSAFE_MANAGEMENT_SERVER []               management service host statuses are forwarded to (empty: localhost)
 #   SQLSAFE_MANAGEMENT_PORT [5162]             its remoting TCP port
+#   SQLSAFE_VDI_BIN    [$SQLSAFE_BUILD_ROOT/VdiStandIn/bin/Debug, else stubs/Vdi/bin/Debug of this checkout]
+#                                              the virtual device set stand-in, put on MONO_PATH
 #   SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe], SQLSAFE_SQL_PORT [1433]
 #                                              login and port of the SQL Server stand-in (stubs/SqlServer)
 # The local SQL Server instance (MSSQLSERVER) is registered with a client alias for this host that
@@ -25,6 +27,9 @@ if [ -n "$SQLSAFE_AGENT_BIN" ]; then BIN=$SQLSAFE_AGENT_BIN
 elif [ -f "$HERE/SQLsafeBackupService.exe" ]; then BIN=$HERE
 elif [ -n "$SQLSAFE_BUILD_ROOT" ]; then BIN=$SQLSAFE_BUILD_ROOT/BackupService/bin/Debug
 else BIN=$HERE/bin/Debug; fi
+if [ -n "$SQLSAFE_VDI_BIN" ]; then VDI=$SQLSAFE_VDI_BIN
+elif [ -n "$SQLSAFE_BUILD_ROOT" ]; then VDI=$SQLSAFE_BUILD_ROOT/VdiStandIn/bin/Debug
+else VDI=$(cd "$HERE" && git rev-parse --show-toplevel 2>/dev/null)/stubs/Vdi/bin/Debug; fi
 LOCK=$STATE/agent.lock
 
 if [ "$1" = "stop" ]; then
@@ -61,6 +66,7 @@ key "software/microsoft/mssqlserver/client/connectto" "$(hostname)" string "DBMS
 
 cd "$STATE"
 export MONO_IOMAP=all
+export MONO_PATH=$VDI${MONO_PATH:+:$MONO_PATH}
 if [ "$1" = "run" ]; then
     exec mono-service --no-daemon -l:"$LOCK" -d:"$STATE" -m:SQLsafeBackupService "$BIN/SQLsafeBackupService.exe"
 fi

@@ -17,6 +17,9 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         private static readonly Regex NVarCharMax = new Regex(@"\bn?varchar\s*\(\s*max\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex NVarChar = new Regex(@"\bnvarchar\b", RegexOptions.IgnoreCase);
         private static readonly Regex DateDiff = new Regex(@"\bdatediff\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
+        private static readonly Regex DateAdd = new Regex(@"\bdateadd\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
+        private static readonly Regex SelectTop = new Regex(@"^(\s*(?:--[^\n]*\n\s*)*select\s+)top\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase);
+        private static readonly Regex QueryHint = new Regex(@"\boption\s*\(\s*maxdop\s+\d+\s*\)\s*;?\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex ExecOnly = new Regex(@"^\s*exec(?:ute)?\s+((?:(?:\[[^\]]+\]|""[^""]+""|[\w$#]+)?\s*\.\s*)*(?:\[[^\]]+\]|""[^""]+""|[\w$#]+))\s*;?\s*$", RegexOptions.IgnoreCase);
 
         /// <summary>
@@ -43,10 +46,16 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         /// [name] becomes "name"; @@NAME becomes sys.atat_name(); db.dbo.x, db..x and dbo.x become x,
         /// db.sys.x becomes sys.x;
         /// WITH (NOLOCK) is dropped; NVARCHAR(n) becomes varchar(n), (N)VARCHAR(MAX) text;
-        /// DATEDIFF(part, a, b) becomes sys.datediff('part', a, b). String literals and comments are left alone.
+        /// DATEDIFF(part, a, b) becomes sys.datediff('part', a, b), DATEADD likewise sys.dateadd; a query
+        /// SELECT TOP n ... takes LIMIT n at its end instead, and OPTION (MAXDOP n) is dropped. String
+        /// literals and comments are left alone.
         /// </summary>
         public static string Translate(string sql)
         {
+            sql = QueryHint.Replace(sql, "");
+            var top = SelectTop.Match(sql);
+            if (top.Success)
+                sql = top.Groups[1].Value + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[2].Value;
             var result = new StringBuilder();
             var code = new StringBuilder();
             int i = 0;
@@ -107,6 +116,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             s = NVarCharMax.Replace(s, "text");
             s = NVarChar.Replace(s, "varchar");
             s = DateDiff.Replace(s, m => "sys.datediff('" + m.Groups[1].Value.ToLowerInvariant() + "',");
+            s = DateAdd.Replace(s, m => "sys.dateadd('" + m.Groups[1].Value.ToLowerInvariant() + "',");
             return s;
         }
     }

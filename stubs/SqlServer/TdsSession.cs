@@ -61,7 +61,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         public List<ProcArg> Args = new List<ProcArg>();
     }
 
-    internal sealed class TdsSession
+    internal sealed partial class TdsSession
     {
         private const string ProcQuery =
             @"SELECT quote_ident(n.nspname) || '.' || quote_ident(p.proname), p.proretset, t.typname,
@@ -389,7 +389,9 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 if (db != null)
                     UseDatabase(db, w);
                 string proc = SqlText.ExecProcedure(sql);
-                if (proc != null)
+                if (proc == null && Backup(sql, new List<RpcParam>(), w))
+                    sql = "";
+                else if (proc != null)
                     CallProcedure(proc, new List<RpcParam>(), w, true);
                 else
                     sql = SqlText.Translate(sql);
@@ -522,6 +524,12 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string db = SqlText.SplitUse(ref sql);
             if (db != null)
                 UseDatabase(db, w);
+            if (Backup(sql, ps, w))
+            {
+                WriteReturnStatus(w, 0);
+                w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);
+                return;
+            }
             using (var cmd = Command(SqlText.Translate(sql)))
             {
                 for (int i = 2; i < ps.Count; i++)

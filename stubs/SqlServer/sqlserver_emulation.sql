@@ -68,7 +68,7 @@ $$ SELECT session_user::text $$;
 
 CREATE OR REPLACE FUNCTION sys.databasepropertyex(database_name text, property text) RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT CASE lower(property)
-        WHEN 'recovery' THEN 'SIMPLE'
+        WHEN 'recovery' THEN 'FULL'
         WHEN 'status' THEN 'ONLINE'
         WHEN 'updateability' THEN 'READ_WRITE'
         WHEN 'useraccess' THEN 'MULTI_USER'
@@ -109,8 +109,8 @@ SELECT d.datname::text AS name,
        false AS is_read_only,
        0::smallint AS state,
        'ONLINE'::text AS state_desc,
-       3::smallint AS recovery_model,
-       'SIMPLE'::text AS recovery_model_desc
+       1::smallint AS recovery_model,
+       'FULL'::text AS recovery_model_desc
 FROM pg_database d
 WHERE d.datallowconn AND NOT d.datistemplate AND d.datname <> 'postgres';
 
@@ -139,5 +139,73 @@ SELECT db.database_id, f.file_id, f.data_space_id, f.type, f.type_desc,
 FROM sys.databases db
 CROSS JOIN (VALUES (1, 1, 0::smallint, 'ROWS', '', '.mdf'), (2, 0, 1::smallint, 'LOG', '_log', '.ldf'))
      AS f(file_id, data_space_id, type, type_desc, suffix, extension);
+
+-- DATEADD(part, n, d): the stand-in passes the date part as text.
+CREATE OR REPLACE FUNCTION sys.dateadd(part text, number integer, value timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS
+$$ SELECT value + number * CASE
+        WHEN lower(part) IN ('year', 'yy', 'yyyy') THEN interval '1 year'
+        WHEN lower(part) IN ('month', 'mm', 'm') THEN interval '1 month'
+        WHEN lower(part) IN ('day', 'dd', 'd') THEN interval '1 day'
+        WHEN lower(part) IN ('hour', 'hh') THEN interval '1 hour'
+        WHEN lower(part) IN ('minute', 'mi', 'n') THEN interval '1 minute'
+        WHEN lower(part) IN ('second', 'ss', 's') THEN interval '1 second'
+        END $$;
+
+-- msdb's backup history: media sets, their media families (one per device) and backup sets, as
+-- BACKUP DATABASE|LOG ... TO VIRTUAL_DEVICE records them (TdsSession.Backup.cs). Every database
+-- holds these tables; the instance's history is in master's, where instance connections go.
+-- backupset.time_zone is the offset from UTC in 15-minute steps; LSNs are SQL Server's decimal form.
+CREATE TABLE IF NOT EXISTS sys.backupmediaset (
+    media_set_id serial PRIMARY KEY,
+    media_uuid uuid,
+    media_family_count smallint,
+    name text,
+    description text,
+    software_name text,
+    software_vendor_id integer,
+    is_password_protected boolean NOT NULL DEFAULT false,
+    is_compressed boolean NOT NULL DEFAULT false);
+
+CREATE TABLE IF NOT EXISTS sys.backupmediafamily (
+    media_set_id integer NOT NULL REFERENCES sys.backupmediaset,
+    family_sequence_number smallint NOT NULL,
+    media_family_id uuid,
+    media_count integer NOT NULL DEFAULT 1,
+    logical_device_name text,
+    physical_device_name text,
+    device_type smallint,
+    physical_block_size integer,
+    mirror smallint NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS sys.backupset (
+    backup_set_id serial PRIMARY KEY,
+    backup_set_uuid uuid,
+    media_set_id integer REFERENCES sys.backupmediaset,
+    position integer NOT NULL DEFAULT 1,
+    name text,
+    description text,
+    user_name text,
+    software_major_version smallint,
+    software_minor_version smallint,
+    time_zone smallint,
+    first_lsn numeric(25,0),
+    last_lsn numeric(25,0),
+    checkpoint_lsn numeric(25,0),
+    database_backup_lsn numeric(25,0),
+    differential_base_lsn numeric(25,0),
+    database_creation_date timestamp,
+    backup_start_date timestamp,
+    backup_finish_date timestamp,
+    type char(1),
+    compatibility_level smallint,
+    backup_size numeric(20,0),
+    database_name text,
+    server_name text,
+    machine_name text,
+    recovery_model text,
+    is_copy_only boolean NOT NULL DEFAULT false);
+
+GRANT SELECT, INSERT, UPDATE, DELETE ON sys.backupmediaset, sys.backupmediafamily, sys.backupset TO PUBLIC;
+GRANT USAGE, SELECT ON SEQUENCE sys.backupmediaset_media_set_id_seq, sys.backupset_backup_set_id_seq TO PUBLIC;
 
 GRANT SELECT ON ALL TABLES IN SCHEMA sys TO PUBLIC;

@@ -1,9 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using BackupTasks;
+using CompressionFilters;
 using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Backup.IO;
+using Melretro.SQLsafe.Shared.Service.Management.Status;
+using VirtualDisks;
 
 namespace Backup {
 	internal sealed partial class BackupOperation {
@@ -15,13 +25,467 @@ namespace Backup {
 			return new BackupOperation(EngineConfig);
 		}
 
+		/// <summary>Sector size the archives are aligned to (archive readers read 4 KB sectors).</summary>
+		private const int ArchiveBytesPerSector = 4096;
+
 		/// <summary>
-		/// The backup data path: SQL Server's virtual device set feeding the compression filters and
-		/// the archive writer. The device set is a COM object on Windows, and no COM object may be
-		/// created here, so the operation ends with this error.
+		/// The backup data path: names the archives, checks the instance and the database, creates
+		/// the virtual device set, runs the BACKUP statement on its own connection and serves its
+		/// devices, each device's data going through its compression filter into the archive
+		/// writer of its file; then completes the archive headers, updates msdb's media set and
+		/// deletes old archives where the configuration asks for it. An abort or a failure takes
+		/// back the archives this backup started.
 		/// </summary>
 		internal override void RunOperation() {
-			throw new NotSupportedException("The backup data path (SQL Server virtual device interface) is not available on this platform.");
+			Reporting.OperationQueue.ResolveFileNames(this);
+			CheckDestinations();
+			DateTime started = DateTime.Now;
+			DatabaseInfo database;
+			using(SqlConnection connection = SqlServerHelper.OpenConnection(GetConnectionInfo())) {
+				database = CheckDatabase(connection);
+			}
+			List<string> files = new List<string>();
+			files.Add(backupConfig.BackupFilename);
+			files.AddRange(backupConfig.StripedBackupFiles);
+			PrepareEngine(files.Count);
+			Logger.InfoFormat(Streams.ServiceConstants.BackupStartedFormat + Streams.ServiceConstants.BackupArchiveSuffixFormat, backupConfig.BackupType, backupConfig.DatabaseName, started, backupConfig.BackupFilename);
+
+			string setName = EngineConfig.OperationGuid.ToString();
+			MultiThreadedWriteStream[] streams = new MultiThreadedWriteStream[files.Count];
+			VirtualDevice[] devices = new VirtualDevice[EngineConfig.NumberOfVirtualDevices];
+			bool completed = false;
+			try {
+				OpenArchives(files, database, started);
+				for(int i = 0; i < files.Count; i++) {
+					streams[i] = new MultiThreadedWriteStream(EngineConfig, Chunks[i].GetStream(), new VirtualDevice[CountDevices(i, files.Count)], this, 0);
+					streams[i].SetArchiveFile(Chunks[i]);
+				}
+				StreamTargets = new FilterOperation[devices.Length];
+				for(int d = 0; d < devices.Length; d++) {
+					MultiThreadedWriteStream stream = streams[d % files.Count];
+					CompressionOperation filter = new CompressionOperation(this, EngineConfig, null, stream, null, 0);
+					filter.DeviceNumber = d;
+					StreamTargets[d] = filter;
+					filter.SetStack(new StreamHolder(new CompressionOutputStream(EngineConfig, filter, stream, Chunks)));
+					devices[d] = new VirtualDevice(d, filter);
+				}
+				RunStatement(setName, devices);
+				CompleteArchives(setName, database);
+				completed = true;
+			} finally {
+				foreach(MultiThreadedWriteStream stream in streams) {
+					if(stream != null) {
+						stream.Dispose();
+					}
+				}
+				foreach(ArchiveWriter archive in Chunks ?? new ArchiveWriter[0]) {
+					if(archive != null && completed) {
+						archive.Close();
+					} else if(archive != null) {
+						archive.Discard();
+					}
+				}
+			}
+			if(backupConfig.DeleteOldArchives && !backupConfig.IsLogShippingOperation) {
+				DeleteOldArchives(started);
+			}
+		}
+
+		/// <summary>Virtual devices writing into file index of fileCount (device d writes into file d % fileCount).</summary>
+		private int CountDevices(int index, int fileCount) {
+			int count = 0;
+			for(int d = index; d < EngineConfig.NumberOfVirtualDevices; d += fileCount) {
+				count++;
+			}
+			return count;
+		}
+
+		/// <summary>The destinations the configuration allows: disk files, not both stripes and mirrors.</summary>
+		private void CheckDestinations() {
+			if(string.IsNullOrEmpty(backupConfig.DatabaseName)) {
+				throw new SQLsafeException(Streams.ServiceConstants.VirtualDeviceNameMessage);
+			}
+			if(backupConfig.StripedBackupFiles.Count > 0 && backupConfig.MirrorBackupFiles.Count > 0) {
+				throw new SQLsafeException(Streams.ServiceConstants.StripeMirrorCombineMessage);
+			}
+			if(backupConfig.StorageType != StorageDevice.Disk) {
+				if(backupConfig.StripedBackupFiles.Count > 0) {
+					throw new SQLsafeException(Streams.ServiceConstants.StripedNonDiskMessage);
+				}
+				if(backupConfig.MirrorBackupFiles.Count > 0) {
+					throw new SQLsafeException(Streams.ServiceConstants.MirrorNonDiskMessage);
+				}
+				throw new SQLsafeException("Backups to tape need the TSM client API, which is not available on this platform.");
+			}
+			if(backupConfig.EncryptionType != EncryptionType.None && string.IsNullOrEmpty(backupConfig.EncryptionPrivateKey)) {
+				throw new SQLsafeException(Streams.ServiceConstants.EncryptionPasswordMissingMessage);
+			}
+			List<string> names = new List<string>();
+			names.Add(backupConfig.BackupFilename);
+			names.AddRange(backupConfig.StripedBackupFiles);
+			names.AddRange(backupConfig.MirrorBackupFiles);
+			for(int i = 0; i < names.Count; i++) {
+				Devices.DirectoryChecker.ValidateTapeDirectory(names[i], backupConfig.StorageType, true);
+				if(names.FindIndex(n => string.Equals(n, names[i], StringComparison.OrdinalIgnoreCase)) != i) {
+					throw new SQLsafeException(Streams.ServiceConstants.DuplicateArchiveNamesMessage);
+				}
+			}
+		}
+
+		/// <summary>The operation's SQL login when it names one, else the agent's own.</summary>
+		private SqlServerConnectionInfo GetConnectionInfo() {
+			if(backupConfig.SecurityModel == SecurityModel.User && !string.IsNullOrEmpty(backupConfig.SqlServerUsername)) {
+				return new SqlServerConnectionInfo(backupConfig.CompleteServerInstanceName, "master", SecurityModel.User, backupConfig.SqlServerUsername, backupConfig.SqlServerPassword);
+			}
+			return Reporting.ConfigProvider.GetInstance().GetSqlConnectionInfo(backupConfig.CompleteServerInstanceName);
+		}
+
+		/// <summary>What the backup needs to know of the database and its instance.</summary>
+		private sealed class DatabaseInfo {
+			internal string ServerName;
+			internal Version ServerVersion;
+			internal DateTime CreationDate;
+			internal byte CompatibilityLevel;
+		}
+
+		/// <summary>
+		/// Checks that the database can be backed up as configured (it exists and is online; a log
+		/// backup needs the full or bulk-logged recovery model; master takes only full backups)
+		/// and reads its size and its instance's name and version.
+		/// </summary>
+		private DatabaseInfo CheckDatabase(SqlConnection connection) {
+			string name = backupConfig.DatabaseName;
+			DatabaseInfo info = new DatabaseInfo();
+			string state, recovery;
+			using(SqlCommand command = new SqlCommand("SELECT state_desc, recovery_model_desc, create_date, compatibility_level FROM master.sys.databases WHERE name = @name", connection)) {
+				command.Parameters.AddWithValue("@name", name);
+				using(SqlDataReader reader = command.ExecuteReader()) {
+					if(!reader.Read()) {
+						throw new SQLsafeException(string.Format(Streams.ServiceConstants.DatabaseNotFoundFormat, name, backupConfig.CompleteServerInstanceName));
+					}
+					state = reader.GetString(0);
+					recovery = reader.GetString(1);
+					info.CreationDate = reader.GetDateTime(2);
+					info.CompatibilityLevel = Convert.ToByte(reader.GetValue(3));
+				}
+			}
+			if(!string.Equals(state, "ONLINE", StringComparison.OrdinalIgnoreCase)) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.DatabaseStateFormat, name, state));
+			}
+			if(backupConfig.BackupType == BackupType.Log && string.Equals(recovery, "SIMPLE", StringComparison.OrdinalIgnoreCase)) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.SimpleRecoveryLogBackupMessage, name));
+			}
+			if(backupConfig.BackupType != BackupType.Full && string.Equals(name, "master", StringComparison.OrdinalIgnoreCase)) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.MasterBackupUnsupportedFormat, backupConfig.BackupType));
+			}
+			object size = SqlServerHelper.ExecuteScalar(connection, "SELECT SUM(CAST(size AS bigint)) * 8 FROM master.sys.master_files WHERE database_id = DB_ID(@name) AND type = 0", new SqlParameter("@name", name));
+			EngineConfig.DatabaseSizeKB = size is DBNull ? 0 : Convert.ToInt64(size);
+			info.ServerName = SqlServerHelper.GetSqlServerName(connection);
+			info.ServerVersion = new Version((string)SqlServerHelper.ExecuteScalar(connection, "SELECT CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128))"));
+			EngineConfig.SqlServerVersionMajor = (SqlServerVersionMajor)info.ServerVersion.Major;
+			EngineConfig.IsDistributionDatabase = string.Equals(name, "distribution", StringComparison.OrdinalIgnoreCase);
+			return info;
+		}
+
+		/// <summary>Device count, sector size and the like, chosen where the configuration leaves them open.</summary>
+		private void PrepareEngine(int fileCount) {
+			if(EngineConfig.BytesPerSector == 0) {
+				EngineConfig.BytesPerSector = ArchiveBytesPerSector;
+			}
+			if(EngineConfig.NumberOfVirtualDevices <= 0) {
+				EngineConfig.NumberOfVirtualDevices = Melretro.SQLsafe.IO.SQLsafeOptimizer.GetRecommendedVDIDeviceCount();
+			}
+			EngineConfig.NumberOfVirtualDevices = Math.Max(EngineConfig.NumberOfVirtualDevices, fileCount);
+			EngineConfig.MultipleVirtualDevicesSingleBackupArchive = EngineConfig.NumberOfVirtualDevices > fileCount;
+			if(EngineConfig.NumberOfWorkerThreads <= 0) {
+				EngineConfig.NumberOfWorkerThreads = EngineConfig.NumberOfVirtualDevices;
+			}
+		}
+
+		/// <summary>
+		/// Opens the archive files (the primary file with its mirrors, and the stripes) and writes
+		/// their headers for the new backup set.
+		/// </summary>
+		private void OpenArchives(List<string> files, DatabaseInfo database, DateTime started) {
+			Guid stripeSet = Guid.NewGuid();
+			Chunks = new ArchiveWriter[files.Count];
+			for(int i = 0; i < files.Count; i++) {
+				BackupArchiveHeader.BackupArchiveType type = files.Count == 1 ? BackupArchiveHeader.BackupArchiveType.SingleFileOldFormat
+					: i == 0 ? BackupArchiveHeader.BackupArchiveType.StripeMaster : BackupArchiveHeader.BackupArchiveType.StripeChild;
+				Chunks[i] = ArchiveWriter.Open(files[i], i == 0 ? backupConfig.MirrorBackupFiles : null, i, type, files.Count - 1, stripeSet,
+					backupConfig.InitBackupArchive, EngineConfig, Messages, backupConfig.FailOnMirrorError);
+				if(i == 0) {
+					EngineConfig.BackupSetIndex = Chunks[0].BackupSetIndex;
+				}
+				BackupSetHeader header = new BackupSetHeader();
+				header.BackupType = backupConfig.BackupType;
+				header.CompressionLevelUsed = EngineConfig.CompressionLevel;
+				header.EncryptionTypeUsed = EngineConfig.EncryptionType;
+				header.BytesPerSector = EngineConfig.BytesPerSector;
+				header.NumberOfVirtualDevices = EngineConfig.NumberOfVirtualDevices;
+				header.VdiTransferBlockSize = backupConfig.VdiTransferBlockSize > 0 ? backupConfig.VdiTransferBlockSize : EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize;
+				header.VdiMaxTransferSize = EngineConfig.VdiMaxTransferSize;
+				header.WriteBlockSize = CacheSize;
+				header.BackupSetIndex = EngineConfig.BackupSetIndex;
+				header.BackupSetGuid = EngineConfig.BackupSetGuid;
+				header.BackupSetName = backupConfig.BackupSetName;
+				header.BackupSetDescription = backupConfig.BackupSetDescription;
+				header.Username = EngineConfig.OperationUsername;
+				header.DatabaseSizeKB = EngineConfig.DatabaseSizeKB;
+				if(i == 0) {
+					header.StripedBackupFiles.AddRange(backupConfig.StripedBackupFiles);
+				}
+				Chunks[i].WriteBackupSetHeader(header, BuildHeaderData(database, started, started, 0m, 0m, 0m, 0m));
+			}
+		}
+
+		/// <summary>
+		/// The information blocks of the backup set header: SQL Server's configuration block of the
+		/// backup (LSNs, times and type; from msdb's history once the backup is complete) and, for
+		/// an encrypted backup, the block that checks its password.
+		/// </summary>
+		private byte[] BuildHeaderData(DatabaseInfo database, DateTime started, DateTime finished, decimal firstLsn, decimal lastLsn, decimal checkpointLsn, decimal databaseBackupLsn) {
+			using(MemoryStream data = new MemoryStream())
+			using(BinaryWriter writer = new BinaryWriter(data)) {
+				new TapeFormatStructures.SQL_CONFIG_INFO(backupConfig.DatabaseName, database.ServerName, database.ServerVersion, GetHistoryType()[0], firstLsn, lastLsn, checkpointLsn, databaseBackupLsn,
+					database.CreationDate, started, finished, (ulong)EngineConfig.DatabaseSizeKB * 1024, database.CompatibilityLevel).Write(writer);
+				writer.Flush();
+				if(EngineConfig.EncryptionType != EncryptionType.None) {
+					BackupArchiveScribe.WriteCryptoHack(data, CompressionEngine.CreatePasswordCheck(EngineConfig.BackupSetGuid, EngineConfig.EncryptionType, GetCipherMode(), backupConfig.EncryptionPrivateKey));
+				}
+				return data.ToArray();
+			}
+		}
+
+		/// <summary>The backup's type as msdb's history writes it: D database, I differential, L log.</summary>
+		private string GetHistoryType() {
+			return backupConfig.BackupType == BackupType.Differential ? "I" : backupConfig.BackupType == BackupType.Log ? "L" : "D";
+		}
+
+		/// <summary>The cipher mode of the archive's encryption type, as CompressionOutputStream encrypts.</summary>
+		internal CipherMode GetCipherMode() {
+			return EngineConfig.EncryptionType == EncryptionType.AES_128_SAFE || EngineConfig.EncryptionType == EncryptionType.AES_256_SAFE ? CipherMode.ECB : CipherMode.CBC;
+		}
+
+		/// <summary>
+		/// Creates the device set, runs the BACKUP statement on its own connection and serves the
+		/// devices on their own threads until SQL Server closes them. An abort request aborts the
+		/// device set, which ends the statement with an error.
+		/// </summary>
+		private void RunStatement(string setName, VirtualDevice[] devices) {
+			Pipeline.Create(setName, SqlServerHelper.GetInstanceName(backupConfig.CompleteServerInstanceName), devices.Length, EngineConfig.VdiMaxTransferSize, EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
+			Exception statementError = null;
+			Exception[] deviceErrors = new Exception[devices.Length];
+			List<Thread> threads = new List<Thread>();
+			SqlConnection connection = SqlServerHelper.OpenConnection(GetConnectionInfo());
+			SqlCommand command = BuildStatement(connection, setName, devices.Length);
+			Thread statement = ThreadSpawner.StartBackground("BACKUP " + backupConfig.DatabaseName, delegate {
+				try {
+					command.ExecuteNonQuery();
+				} catch(Exception x) {
+					statementError = x;
+				}
+			});
+			try {
+				DateTime until = DateTime.Now.AddSeconds(EngineConfig.ServiceConfig.VdiConfigurationTimeout);
+				while(true) {
+					try {
+						Pipeline.GetConfiguration(1000);
+						break;
+					} catch(Exception x) {
+						if(!statement.IsAlive || IsStopRequested || DateTime.Now > until) {
+							statement.Join(5000);
+							throw new SQLsafeException(statementError != null ? statementError.Message : Streams.ServiceConstants.VirtualDeviceConfigFailedMessage, statementError ?? x);
+						}
+					}
+				}
+				for(int d = 0; d < devices.Length; d++) {
+					Pipeline.OpenDevice(d, devices[d]);
+					int index = d;
+					threads.Add(ThreadSpawner.StartBackground("VDI" + d, delegate {
+						try {
+							devices[index].Run();
+						} catch(Exception x) {
+							deviceErrors[index] = x;
+							Pipeline.Abort();
+						}
+					}));
+				}
+				while(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
+					if(IsStopRequested) {
+						Pipeline.Abort();
+					}
+					statement.Join(100);
+				}
+				Pipeline.Close();
+			} finally {
+				if(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
+					Pipeline.Abort();
+					statement.Join(10000);
+					threads.ForEach(t => t.Join(10000));
+				}
+				command.Dispose();
+				connection.Dispose();
+			}
+			if(IsStopRequested) {
+				throw new OperationCanceledException(Streams.ServiceConstants.OperationCancelledByUserMessage);
+			}
+			if(statementError != null) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.SqlCommandErrorFormat, statementError.Message), statementError);
+			}
+			Exception deviceError = Array.Find(deviceErrors, x => x != null);
+			if(deviceError != null) {
+				throw new SQLsafeException(deviceError.Message, deviceError);
+			}
+		}
+
+		/// <summary>BACKUP DATABASE (or LOG) of the database to the set's devices, every value a parameter.</summary>
+		private SqlCommand BuildStatement(SqlConnection connection, string setName, int deviceCount) {
+			SqlCommand command = new SqlCommand();
+			command.Connection = connection;
+			command.CommandTimeout = 0;
+			StringBuilder sql = new StringBuilder(backupConfig.BackupType == BackupType.Log ? "BACKUP LOG @database TO " : "BACKUP DATABASE @database TO ");
+			command.Parameters.AddWithValue("@database", backupConfig.DatabaseName);
+			for(int d = 0; d < deviceCount; d++) {
+				sql.AppendFormat(d == 0 ? "VIRTUAL_DEVICE = @device{0}" : ", VIRTUAL_DEVICE = @device{0}", d);
+				command.Parameters.AddWithValue("@device" + d, Pipeline.GetDeviceName(d));
+			}
+			sql.Append(" WITH BLOCKSIZE = @blocksize, MAXTRANSFERSIZE = @maxtransfersize");
+			command.Parameters.AddWithValue("@blocksize", EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
+			command.Parameters.AddWithValue("@maxtransfersize", EngineConfig.VdiMaxTransferSize);
+			int buffers = backupConfig.VdiNumberOfBuffers > 0 ? backupConfig.VdiNumberOfBuffers : EngineConfig.ServiceConfig.DefaultVdiNumberOfBuffers;
+			if(buffers > 0) {
+				sql.Append(", BUFFERCOUNT = @buffercount");
+				command.Parameters.AddWithValue("@buffercount", buffers);
+			}
+			if(backupConfig.BackupType == BackupType.Differential) {
+				sql.Append(", DIFFERENTIAL");
+			}
+			if(backupConfig.BackupType == BackupType.Log && backupConfig.BackupLogNoTruncate) {
+				sql.Append(", NO_TRUNCATE");
+			}
+			if(backupConfig.SqlCopyOnlyBackup) {
+				sql.Append(", COPY_ONLY");
+			}
+			if(backupConfig.SqlChecksum) {
+				sql.Append(backupConfig.SqlContinueAfterError ? ", CHECKSUM, CONTINUE_AFTER_ERROR" : ", CHECKSUM");
+			}
+			if(!string.IsNullOrEmpty(backupConfig.BackupSetName)) {
+				sql.Append(", NAME = @name");
+				command.Parameters.AddWithValue("@name", backupConfig.BackupSetName);
+			}
+			if(!string.IsNullOrEmpty(backupConfig.BackupSetDescription)) {
+				sql.Append(", DESCRIPTION = @description");
+				command.Parameters.AddWithValue("@description", backupConfig.BackupSetDescription);
+			}
+			command.CommandText = sql.ToString();
+			return command;
+		}
+
+		/// <summary>
+		/// Completes the backup set: reads the backup's history row from msdb (LSNs, times), writes
+		/// the final headers into every archive, marks the media set as this product's and names
+		/// its media families after the archive files, and reports the sizes.
+		/// </summary>
+		private void CompleteArchives(string setName, DatabaseInfo database) {
+			decimal firstLsn, lastLsn, checkpointLsn, databaseBackupLsn;
+			DateTime started, finished;
+			int mediaSetId;
+			using(SqlConnection connection = SqlServerHelper.OpenConnection(GetConnectionInfo())) {
+				using(SqlCommand command = new SqlCommand(Streams.ServiceConstants.LatestBackupSetQuerySql, connection)) {
+					command.Parameters.AddWithValue("@physical_device_name", setName);
+					command.Parameters.AddWithValue("@type", GetHistoryType());
+					using(SqlDataReader reader = command.ExecuteReader()) {
+						if(!reader.Read()) {
+							throw new SQLsafeException(string.Format("SQL Server recorded no backup set for the virtual device set {0}.", setName));
+						}
+						firstLsn = reader.GetDecimal(0);
+						lastLsn = reader.GetDecimal(1);
+						checkpointLsn = reader.GetDecimal(2);
+						databaseBackupLsn = reader.IsDBNull(3) ? 0m : reader.GetDecimal(3);
+						started = reader.GetDateTime(4);
+						finished = reader.GetDateTime(5);
+						mediaSetId = reader.GetInt32(6);
+					}
+				}
+				byte[] headerData = BuildHeaderData(database, started, finished, firstLsn, lastLsn, checkpointLsn, databaseBackupLsn);
+				foreach(ArchiveWriter archive in Chunks) {
+					archive.SetHeaderData(headerData);
+					archive.TrueUp();
+				}
+				SqlServerHelper.ExecuteNonQuery(connection, Streams.ServiceConstants.UpdateMediaSetByIdSql,
+					new SqlParameter("@software_name", Streams.ServiceConstants.ProductName),
+					new SqlParameter("@name", (object)backupConfig.BackupSetName ?? DBNull.Value),
+					new SqlParameter("@description", (object)backupConfig.BackupSetDescription ?? DBNull.Value),
+					new SqlParameter("@media_set_id", mediaSetId));
+				for(int d = 0; d < EngineConfig.NumberOfVirtualDevices; d++) {
+					int file = d % Chunks.Length;
+					SqlServerHelper.ExecuteNonQuery(connection, Streams.ServiceConstants.UpdateMediaFamilyNamesSql,
+						new SqlParameter("@new_logical_name", Pipeline.GetDeviceName(d)),
+						new SqlParameter("@new_physical_name", file == 0 ? backupConfig.BackupFilename : backupConfig.StripedBackupFiles[file - 1]),
+						new SqlParameter("@old_physical_name", Pipeline.GetDeviceName(d)),
+						new SqlParameter("@seq", d + 1));
+				}
+			}
+			long compressedKB, uncompressedKB;
+			GetProcessedKB(out compressedKB, out uncompressedKB);
+			EngineConfig.BackupSizeKB = compressedKB;
+			double ratio = compressedKB > 0 ? (double)uncompressedKB / compressedKB : 1d;
+			string message = string.Format(Streams.ServiceConstants.BackupCompletedFormat, backupConfig.BackupType, backupConfig.DatabaseName, finished, ratio.ToString("0.00"), compressedKB + " KB");
+			Logger.Info(message);
+			lock(Messages) {
+				Messages.Add(message);
+			}
+			if(OperationConfig.SendStatus) {
+				StatusManager.EnqueueStatus(OperationStatusFactory.Create(OperationStatusType.Update, EngineConfig));
+				StatusManager.EnqueueStatus(OperationStatusFactory.Create(OperationStatusType.BackupHistory, EngineConfig));
+			}
+		}
+
+		/// <summary>
+		/// Deletes the archives of this database and backup type in the backup file's folder that
+		/// are older than the configured retention (DeleteArchiveScalar units of
+		/// DeleteArchiveTimeframe before this backup started); each deleted file is reported.
+		/// </summary>
+		private void DeleteOldArchives(DateTime started) {
+			int scalar = backupConfig.DeleteArchiveScalar;
+			DateTime pruneDate;
+			switch(backupConfig.DeleteArchiveTimeframe) {
+				case DeleteArchiveTimeframe.Hours:
+					pruneDate = started.AddHours(-scalar);
+					break;
+				case DeleteArchiveTimeframe.Days:
+					pruneDate = started.AddDays(-scalar);
+					break;
+				case DeleteArchiveTimeframe.Weeks:
+					pruneDate = started.AddDays(-7 * scalar);
+					break;
+				case DeleteArchiveTimeframe.Months:
+					pruneDate = started.AddMonths(-scalar);
+					break;
+				default:
+					pruneDate = started.AddMinutes(-scalar);
+					break;
+			}
+			try {
+				foreach(string file in GetFilesToDelete(backupConfig, null, pruneDate)) {
+					if(string.Equals(file, backupConfig.BackupFilename, StringComparison.OrdinalIgnoreCase) || backupConfig.StripedBackupFiles.Contains(file)) {
+						continue;
+					}
+					try {
+						File.Delete(file);
+						backupConfig.DeletedArchives[file] = DateTime.Now;
+						Logger.InfoFormat("Deleted old archive {0}.", file);
+					} catch(Exception x) {
+						Logger.Warn(string.Format(Streams.ServiceConstants.FileDeleteFailedFormat, file, x.Message));
+					}
+				}
+			} catch(Exception x) {
+				Logger.Warn(string.Format(Streams.ServiceConstants.DeleteOldArchivesExceptionFormat, x.GetType().Name, x.Message));
+			}
+			if(OperationConfig.SendStatus && backupConfig.DeletedArchives.Count > 0) {
+				StatusManager.EnqueueStatus(OperationStatusFactory.Create(OperationStatusType.DeleteBackupArchives, EngineConfig));
+			}
 		}
 
 		internal BackupTasks.BackgroundLogWriter GetLogWriter() {

@@ -42,6 +42,12 @@ namespace CompressionFilters
 			Inner.Write( _bufferHandle.Buffer, 0, size );
 		}
 
+		/// <summary> The top of the stack the device's data is written to. </summary>
+		internal void SetStack( Backup.IBackupStream inner )
+		{
+			Inner = inner;
+		}
+
 		/// <summary> The device's stream has ended: the stack writes its last block. </summary>
 		internal void Finish()
 		{

@@ -21,6 +21,15 @@ namespace Reporting {
 			return instance;
 		}
 
+		/// <summary>
+		/// Puts the archive names of an operation into its configuration as it starts: macros
+		/// applied, stripes and mirrors resolved, and the timestamped names of backups that delete
+		/// their old archives.
+		/// </summary>
+		internal static void ResolveFileNames(EngineOperation operation) {
+			new OperationFileNames(operation).Apply();
+		}
+
 		/// <summary>Starts the worker thread that runs queued operations.</summary>
 		internal void Start(int maxConcurrent) {
 			lock(syncRoot) {
@@ -210,6 +219,26 @@ namespace Reporting {
 		}
 
 		private sealed partial class OperationFileNames {
+			/// <summary>Stores the resolved names in the operation's configuration.</summary>
+			internal void Apply() {
+				if(backupFileName != null) {
+					operationConfig.BackupFilename = backupFileName;
+				}
+				for(int i = 0; stripeFileNames != null && i < stripeFileNames.Length; i++) {
+					operationConfig.StripedBackupFiles[i] = stripeFileNames[i];
+				}
+				BackupOperationConfig backupConfig = operationConfig as BackupOperationConfig;
+				for(int i = 0; backupConfig != null && mirrorFileNames != null && i < mirrorFileNames.Length; i++) {
+					backupConfig.MirrorBackupFiles[i] = mirrorFileNames[i];
+				}
+				if(tapeBackupObject != null) {
+					operationConfig.StorageConfigOptions[Melretro.SQLsafe.Shared.Tape.TSM.TSMOption.BackupObject] = tapeBackupObject;
+				}
+				if(tapeDeleteObject != null) {
+					operationConfig.StorageConfigOptions[Melretro.SQLsafe.Shared.Tape.TSM.TSMOption.DeleteBackupObject] = tapeDeleteObject;
+				}
+			}
+
 			/// <summary>Full path of an archive name (relative names are taken from the service's folder).</summary>
 			private static string ResolveFileName(string fileName) {
 				if(string.IsNullOrEmpty(fileName) || fileName.StartsWith(@"\\")) {

@@ -78,7 +78,7 @@ namespace VirtualDisks
             SQLSAFE_CRYPT_HACK_INFO check = (SQLSAFE_CRYPT_HACK_INFO)header.ExtendedInfo.Find(i => i is SQLSAFE_CRYPT_HACK_INFO);
             if (string.IsNullOrEmpty(password))
             {
-                throw new SQLsafeException("This backup set is encrypted.  To restore this backup set, specify the password used to encrypt it.");
+                throw new SQLsafeException(Streams.ServiceConstants.EncryptedBackupSetMessage);
             }
             byte[] id = null;
             if (check != null && check.Data != null)
@@ -97,7 +97,7 @@ namespace VirtualDisks
             }
             if (id == null || id.Length != 16 || new Guid(id) != header.BackupSetGuid)
             {
-                throw new SQLsafeException("Could not restore encrypted database; incorrect password or corrupted data.");
+                throw new SQLsafeException(Streams.ServiceConstants.IncorrectPasswordMessage);
             }
         }
 

@@ -6,6 +6,7 @@ using System.Threading;
 using ICSharpCode.SharpZipLib.BZip2;
 using ICSharpCode.SharpZipLib.Zip.Compression;
 using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Backup.IO;
 
 namespace Melretro.SQLsafe.IO
 {
@@ -58,19 +59,7 @@ namespace Melretro.SQLsafe.IO
             switch (compression)
             {
                 case Compression.None:
-                    switch (level)
-                    {
-                        case 0:
-                            return CompressionLevel.None;
-                        case 2:
-                            return CompressionLevel.__INTERNAL_2_1;
-                        case 3:
-                            return CompressionLevel.__INTERNAL_2_6;
-                        case 4:
-                            return CompressionLevel.__INTERNAL_4_2;
-                        default:
-                            return CompressionLevel.__INTERNAL_14_3;
-                    }
+                    return BackupArchiveScribe.ParseCompressionLevel((byte)level);
                 case Compression.AdaptivePID:
                     if (level <= 1)
                     {

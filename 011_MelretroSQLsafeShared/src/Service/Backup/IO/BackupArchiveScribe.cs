@@ -1333,7 +1333,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
         /// <summary>
         /// Maps the single byte compression levels of older archives onto the current compression levels
         /// </summary>
-        private static CompressionLevel ParseCompressionLevel(byte level)
+        public static CompressionLevel ParseCompressionLevel(byte level)
         {
             switch (level)
             {

@@ -73,6 +73,11 @@ namespace Backup {
 				CompleteArchives(setName, database);
 				completed = true;
 			} finally {
+				foreach(FilterOperation filter in StreamTargets ?? new FilterOperation[0]) {
+					if(filter != null) {
+						filter.Dispose();
+					}
+				}
 				foreach(MultiThreadedWriteStream stream in streams) {
 					if(stream != null) {
 						stream.Dispose();

@@ -7,9 +7,10 @@ using Melretro.SQLsafe.Shared.Service.Backup.IO;
 namespace CompressionFilters
 {
 	/// <summary>
-	/// The newer pipeline's threads and queues. The block transforms (compress, decompress, copy)
-	/// are the VDI data path, which needs the SQL Server virtual device set: a work item that
-	/// reaches one ends with <see cref="DataPathNotAvailable"/> recorded as its error.
+	/// The newer pipeline's threads and queues. Backups run through the other generation
+	/// (VirtualDevice, CompressionOperation, CompressionOutputStream, MultiThreadedWriteStream) and
+	/// nothing creates these filters; their block transforms (compress, decompress, copy) are not
+	/// written, so a work item that reaches one ends with <see cref="DataPathNotAvailable"/>.
 	/// </summary>
 	static class DataPath
 	{
@@ -17,7 +18,7 @@ namespace CompressionFilters
 
 		internal static Exception DataPathNotAvailable()
 		{
-			return new NotSupportedException( "The backup data path (SQL Server virtual device interface) is not available on this platform." );
+			return new NotSupportedException( "The block filters of the newer pipeline are not in use: the data path runs through CompressionOperation and CompressionOutputStream." );
 		}
 	}
 

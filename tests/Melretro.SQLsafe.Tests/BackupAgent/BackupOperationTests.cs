@@ -201,6 +201,31 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		}
 
 		[Fact]
+		public void BackupThatDeletesOldArchivesNamesItsArchiveByTimeAndDeletesTheOlderOnes()
+		{
+			string folder = Path.Combine(database.Folder, "rotating") + Path.DirectorySeparatorChar;
+			Directory.CreateDirectory(folder);
+			BackupOperationConfig config = NewConfig(BackupType.Full, "unused.safe");
+			config.BackupFilename = folder;
+			config.DeleteOldArchives = true;
+			config.DeleteArchiveTimeframe = DeleteArchiveTimeframe.Days;
+			config.DeleteArchiveScalar = 1;
+			string old = Devices.DirectoryChecker.GetArchiveFileName(folder, config.CompleteServerInstanceName, database.Name, BackupType.Full, DateTime.Now.AddDays(-2), 0, 0);
+			string recent = Devices.DirectoryChecker.GetArchiveFileName(folder, config.CompleteServerInstanceName, database.Name, BackupType.Full, DateTime.Now.AddHours(-2), 0, 0);
+			File.WriteAllText(old, "old");
+			File.WriteAllText(recent, "recent");
+
+			Run(config);
+
+			Assert.False(File.Exists(old));
+			Assert.True(File.Exists(recent));
+			Assert.Equal(new[] { old }, config.DeletedArchives.Keys);
+			string written = Assert.Single(Directory.GetFiles(folder), f => f != recent);
+			Assert.Equal(config.BackupFilename, written);
+			Assert.Equal(database.Name, ReadHeader(written).Database);
+		}
+
+		[Fact]
 		public void BackupOfAMissingDatabaseFailsWithTheDatabaseNotFoundMessage()
 		{
 			BackupOperationConfig config = NewConfig(BackupType.Full, "missing.safe");

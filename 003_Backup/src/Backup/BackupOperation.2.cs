@@ -269,7 +269,7 @@ namespace Backup {
 
 		/// <summary>The cipher mode of the archive's encryption type, as CompressionOutputStream encrypts.</summary>
 		internal CipherMode GetCipherMode() {
-			return EngineConfig.EncryptionType == EncryptionType.AES_128_SAFE || EngineConfig.EncryptionType == EncryptionType.AES_256_SAFE ? CipherMode.ECB : CipherMode.CBC;
+			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, (byte)EngineConfig.BackupSetIndex, null);
 		}
 
 		/// <summary>

@@ -157,13 +157,14 @@ namespace Melretro.SQLsafe.Shared.Encryption
         }
 
         /// <summary>
-        /// The block cipher mode for an archive's data. Every supported encryption type and archive
-        /// version chains blocks (CBC); the backup set index and operation context take part in
-        /// the IV, not in the mode. Writers and readers both ask here, so they always agree.
+        /// The block cipher mode for an archive's data, as the backup's compression stream
+        /// encrypts it: the product's own AES types (AES_128_SAFE, AES_256_SAFE) encrypt each block
+        /// alone (ECB), the others chain blocks (CBC). The backup set index and operation context
+        /// take no part in the mode.
         /// </summary>
         public static CipherMode GetCipherMode(EncryptionType encryptionType, Version archiveVersion, byte backupSetIndex, object operationContext)
         {
-            return CipherMode.CBC;
+            return encryptionType == EncryptionType.AES_128_SAFE || encryptionType == EncryptionType.AES_256_SAFE ? CipherMode.ECB : CipherMode.CBC;
         }
 
         /// <returns>IV followed by the ciphertext.</returns>

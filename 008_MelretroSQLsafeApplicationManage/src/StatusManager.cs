@@ -562,7 +562,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// Refresh status for the registration models
         /// </summary>
         /// <param name="node">registration model</param>
-        public static void RefreshStatus(RegistrationModelNode node)
+        /// <returns>the node's status model, which the refresh fills when it finishes</returns>
+        public static OperationStatusModel RefreshStatus(RegistrationModelNode node)
 		{
 			NodeStatusInfo info;
 			// There is one NodeStatusInfo per node for the lifetime of the process. Entries are
@@ -574,6 +575,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			}
 
 			info.GetStatus();
+			return info.StatusModel;
         }
 
 		private class NodeStatusInfo
@@ -652,7 +654,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 						statusModel.ServerStatusFilterSettings.StatusFilter.Refresh();
 						
 						statusCmd.Repository = RepositoryConnectionManager.RepositoryProvider;
-						statusCmd.Filter = statusModel.ServerStatusFilterSettings.StatusFilter;
+						// The command gets a copy that names this node's databases or instances.
+						ServerStatusFilter filter = (ServerStatusFilter)statusModel.ServerStatusFilterSettings.StatusFilter.Clone();
+						filter.IdClass = node is DatabaseNode ? 'D' : 'I';
+						filter.Ids = node is DatabaseNode ? GetDatabaseIds(node) : GetInstanceIds(node);
+						statusCmd.Filter = filter;
 						statusCmd.Execute();
 	
 						if (statusCmd.State.Category == CommandStateCategory.Succeeded)

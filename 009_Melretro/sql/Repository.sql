@@ -1155,6 +1155,60 @@ CREATE OR REPLACE FUNCTION mc_GetOperationResult(action_id integer)
 RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT a.result_text FROM actions a WHERE a.action_id = $1; $$;
 
+-- The console's operation status view (008 OperationStatusModel, TodayStatusModel).
+-- Sets an operation's status (the console cancels with it); a status that is no longer
+-- pending ends the operation now if it has not ended yet.
+CREATE OR REPLACE FUNCTION mc_SetOperationStatus(action_id integer, status integer)
+RETURNS void LANGUAGE sql AS
+$$
+UPDATE actions a
+   SET status = $2,
+       end_datetime = CASE WHEN $2 IN (0, 1, 7) THEN a.end_datetime
+                           ELSE coalesce(a.end_datetime, now() AT TIME ZONE 'UTC') END,
+       last_update = now() AT TIME ZONE 'UTC'
+ WHERE a.action_id = $1;
+$$;
+
+-- Marks an archive file deleted (every operation that lists it).
+CREATE OR REPLACE FUNCTION ms_DeleteArchive(filename text, deleted_date timestamp)
+RETURNS void LANGUAGE sql AS
+$$
+UPDATE action_files f
+   SET deleted_date = coalesce($2, now() AT TIME ZONE 'UTC')
+ WHERE lower(f.filename) = lower($1)
+   AND f.deleted_date IS NULL;
+$$;
+
+-- Savings of compression: megabytes saved by the successful backups that ended today, this month,
+-- this year (UTC) and ever, and the share of their uncompressed size saved, in percent.
+CREATE OR REPLACE FUNCTION mc_GetROI()
+RETURNS TABLE (daily_savings numeric, daily_ratio numeric, monthly_savings numeric, monthly_ratio numeric,
+               yearly_savings numeric, yearly_ratio numeric, total_savings numeric, total_ratio numeric)
+LANGUAGE sql STABLE AS
+$$
+WITH b AS (
+    SELECT a.end_datetime AS at, a.uncompressed_kb::numeric AS u, a.compressed_kb::numeric AS c
+      FROM actions a
+     WHERE a.operation_type = 1 AND repo_is_success(a.status) AND a.end_datetime IS NOT NULL
+), p AS (
+    SELECT (now() AT TIME ZONE 'UTC') AS now
+), s AS (
+    SELECT sum(b.u - b.c) FILTER (WHERE b.at >= date_trunc('day', p.now)) AS ds,
+           sum(b.u) FILTER (WHERE b.at >= date_trunc('day', p.now)) AS du,
+           sum(b.u - b.c) FILTER (WHERE b.at >= date_trunc('month', p.now)) AS ms,
+           sum(b.u) FILTER (WHERE b.at >= date_trunc('month', p.now)) AS mu,
+           sum(b.u - b.c) FILTER (WHERE b.at >= date_trunc('year', p.now)) AS ys,
+           sum(b.u) FILTER (WHERE b.at >= date_trunc('year', p.now)) AS yu,
+           sum(b.u - b.c) AS ts, sum(b.u) AS tu
+      FROM b CROSS JOIN p
+)
+SELECT round(coalesce(ds, 0) / 1024, 2), round(coalesce(100 * ds / nullif(du, 0), 0)),
+       round(coalesce(ms, 0) / 1024, 2), round(coalesce(100 * ms / nullif(mu, 0), 0)),
+       round(coalesce(ys, 0) / 1024, 2), round(coalesce(100 * ys / nullif(yu, 0), 0)),
+       round(coalesce(ts, 0) / 1024, 2), round(coalesce(100 * ts / nullif(tu, 0), 0))
+  FROM s;
+$$;
+
 -- A successful backup whose main archive file is still there: what a restore can start from.
 CREATE OR REPLACE FUNCTION repo_is_restorable_backup(action_id integer) RETURNS boolean
 LANGUAGE sql STABLE AS

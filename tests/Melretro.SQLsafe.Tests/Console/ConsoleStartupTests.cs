@@ -150,7 +150,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// In the child: points the console at the management service on this machine, as the
 		/// installer's registry values do, and starts it up.
 		/// </summary>
-		private static ApplicationModel Start()
+		internal static ApplicationModel Start()
 		{
 			int port = int.Parse(Environment.GetEnvironmentVariable(PortVariable));
 			using (RegistryKey root = Registry.LocalMachine.CreateSubKey(@"Software\Melretro\SQLsafe"))
@@ -176,7 +176,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// process once per phase (sharing one fresh HOME and registry folder), asserts each passed,
 		/// and returns false.
 		/// </summary>
-		private static bool InChild(int servicePort, string[] phases = null, [CallerMemberName] string method = null)
+		internal static bool InChild(int servicePort, string[] phases = null, [CallerMemberName] string method = null, Type testClass = null)
 		{
 			if (IsChild)
 				return true;
@@ -187,7 +187,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				foreach (string phase in phases ?? new[] { string.Empty })
 				{
-					ChildProcess.Run(typeof(ConsoleStartupTests), method, new Dictionary<string, string>
+					ChildProcess.Run(testClass ?? typeof(ConsoleStartupTests), method, new Dictionary<string, string>
 					{
 						{ PortVariable, servicePort.ToString() },
 						{ PhaseVariable, phase },

@@ -16,10 +16,16 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 	/// </summary>
 	internal sealed class CommandsRepository : IRepositoryConnectionProvider
 	{
-		public readonly string ServerName = "CMDS" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
+		public readonly string ServerName;
 
-		public CommandsRepository()
+		public CommandsRepository() : this("CMDS" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant())
 		{
+		}
+
+		/// <summary>Operations of the given server (the host an agent reports).</summary>
+		public CommandsRepository(string serverName)
+		{
+			ServerName = serverName;
 			Logger.Initialize(Logger.EventApplication.ManagementConsole, "SQLsafeTests", false, false, false);
 		}
 

@@ -40,6 +40,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		private RegistrationModelNode shownNode;
 		private OperationStatusModel shownModel;
 		private bool showingFilter;
+		private bool rebuilding;
 
 		public ServerView()
 		{
@@ -123,6 +124,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				return;
 			}
+			// The node shown stays selected; at first, the application model's selection. The
+			// selections that the tree makes while it is rebuilt are not shown.
+			RegistrationModelNode selected = shownNode ?? model.SelectedRegistrationNode;
+			rebuilding = true;
 			tree.BeginUpdate();
 			try
 			{
@@ -131,13 +136,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				TreeNode root = AddGroup(tree.Nodes, registrationModel.InstanceGroup);
 				root.Text = "SQL Servers";
 				tree.ExpandAll();
-				// The node shown stays selected; at first, the application model's selection.
-				tree.SelectedNode = FindNode(tree.Nodes, shownNode ?? model.SelectedRegistrationNode) ?? tree.Nodes[0];
 			}
 			finally
 			{
 				tree.EndUpdate();
+				rebuilding = false;
 			}
+			tree.SelectedNode = FindNode(tree.Nodes, selected) ?? tree.Nodes[0];
 		}
 
 		private static TreeNode FindNode(TreeNodeCollection nodes, RegistrationModelNode node)
@@ -198,7 +203,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
 		private void Tree_AfterSelect(object sender, TreeViewEventArgs e)
 		{
-			var node = e.Node == null ? null : e.Node.Tag as RegistrationModelNode;
+			var node = e.Node == null || rebuilding ? null : e.Node.Tag as RegistrationModelNode;
 			if (model != null && node != null && model.ApplicationMode == ApplicationMode.Servers)
 			{
 				model.SelectedRegistrationNode = node;
@@ -336,12 +341,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				}
 			}
 			statusList.EndUpdate();
-			if (statusList.SelectedItems.Count == 0)
-			{
-				ShowDetails();
-			}
+			// The items are new: the selected one is selected in its model and its details read.
+			StatusList_SelectedIndexChanged(statusList, EventArgs.Empty);
 			Roi roi = model.TodayStatusModel.Roi;
-			roiLabel.Text = string.Format("Savings  today: {0}   this month: {1}   this year: {2}   total: {3}",
+			roiLabel.Text = string.Format("Savings today: {0}   this month: {1}   this year: {2}   total: {3}",
 				roi.Values[RoiStatisticType.Today], roi.Values[RoiStatisticType.Monthly], roi.Values[RoiStatisticType.Yearly], roi.Values[RoiStatisticType.Total]);
 		}
 
@@ -379,7 +382,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		{
 			ServerStatusItem item = SelectedItem;
 			cancelButton.Enabled = shownModel != null && item != null && item.IsActive();
-			deleteButton.Enabled = shownModel != null && item != null && item.Details.Files.Length > 0;
+			deleteButton.Enabled = shownModel != null && item != null && !item.IsDeleted && item.Details.Files.Length > 0;
 			if (item == null)
 			{
 				detailsBox.Text = string.Empty;

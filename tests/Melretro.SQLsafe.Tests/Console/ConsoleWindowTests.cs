@@ -19,7 +19,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			return form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single();
 		}
 
-		private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+		internal static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
 		{
 			foreach (TreeNode node in nodes)
 			{

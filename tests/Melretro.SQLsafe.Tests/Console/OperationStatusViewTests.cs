@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
@@ -45,7 +44,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			agent.Write("SQL1", "sales", OperationType.Backup, BackupType.Log, OperationStatusCode.Success, start);
 			agent.Write("SQL1", "hr", OperationType.Backup, BackupType.Full, OperationStatusCode.Error, start);
 
-			Run(null, (form, view) =>
+			Run(null, view =>
 			{
 				Assert.Equal("SQLsafe Today", view.Tree.SelectedNode.Text);
 				Assert.True(view.RoiLabel.Visible);
@@ -79,7 +78,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			agent.Write("", sales, OperationType.Backup, BackupType.Log, OperationStatusCode.Error, now.AddMinutes(-20), null, "disk full");
 			agent.Write("", hr, OperationType.Backup, BackupType.Full, OperationStatusCode.Success, now.AddMinutes(-10));
 
-			Run(new[] { sales, hr }, (form, view) =>
+			Run(new[] { sales, hr }, view =>
 			{
 				Select(view, n => n.Tag is InstanceNode);
 				Assert.Equal(new[] { hr + " Full", sales + " Transaction Log", sales + " Full" },
@@ -114,7 +113,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			string busy = "busy" + suffix, idle = "idle" + suffix;
 			new CommandsRepository(Environment.MachineName).Write("", busy, OperationType.Backup, BackupType.Full, OperationStatusCode.Success, DateTime.UtcNow.AddMinutes(-5));
 
-			Run(new[] { busy, idle }, (form, view) =>
+			Run(new[] { busy, idle }, view =>
 			{
 				Select(view, n => n.Tag is InstanceNode);
 				Assert.Contains(Items(view), i => i.Database == busy);
@@ -139,7 +138,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			agent.Write("", ops, OperationType.Backup, BackupType.Full, OperationStatusCode.Executing, now.AddMinutes(-5));
 			string[] archives = { failed.BackupFilename, @"D:\Backups\" + ops + ".2.safe" };
 
-			Run(new[] { ops }, (form, view) =>
+			Run(new[] { ops }, view =>
 			{
 				Select(view, n => IsDatabase(n, ops));
 				Assert.Equal(2, Items(view).Length);
@@ -173,7 +172,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// does with the stand-in registered, waits until its databases are listed and the repository
 		/// is connected, and runs the steps on the servers mode's view; then shuts down.
 		/// </summary>
-		private static void Run(string[] databases, Action<MainForm, ServerView> steps)
+		private static void Run(string[] databases, Action<ServerView> steps)
 		{
 			databases = databases ?? new string[0];
 			foreach (string database in databases)
@@ -195,7 +194,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					WaitFor(() => databases.All(d => instance.GetDatabase(d) != null) && !instance.DatabasesRefreshing);
 
 					var view = (ServerView)form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single().SelectedViewItem.Control;
-					steps(form, view);
+					steps(view);
 				}
 			}
 			finally
@@ -229,7 +228,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		private static void Select(ServerView view, Func<TreeNode, bool> match)
 		{
 			TreeNode node = null;
-			WaitFor(() => (node = AllNodes(view.Tree.Nodes).FirstOrDefault(match)) != null);
+			WaitFor(() => (node = ConsoleWindowTests.AllNodes(view.Tree.Nodes).FirstOrDefault(match)) != null);
 			Application.ManagementConsole.OperationStatusModel status = StatusManager.RefreshStatus((RegistrationModelNode)node.Tag);
 			int refreshes = 0;
 			EventHandler<EventArgs> count = delegate { Interlocked.Increment(ref refreshes); };
@@ -242,16 +241,6 @@ namespace Melretro.SQLsafe.Tests.Console
 			finally
 			{
 				status.ServerStatusItemsChanged -= count;
-			}
-		}
-
-		private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
-		{
-			foreach (TreeNode node in nodes)
-			{
-				yield return node;
-				foreach (TreeNode child in AllNodes(node.Nodes))
-					yield return child;
 			}
 		}
 

@@ -3,7 +3,7 @@
 # SQL Server stand-in (stubs/SqlServer).
 #   start.sh          start the stand-in if it is not listening, load the repository, write the
 #                     registry keys and start the service
-#   start.sh stop     stop the service
+#   start.sh stop     stop the service (and the SMTP server it started)
 # Environment (defaults in brackets):
 #   MONO_REGISTRY_PATH [$HOME/.mono/registry]   registry the service reads its settings from
 #   SQLSAFE_REPOSITORY [SQLsafeRepository]      repository database
@@ -11,22 +11,34 @@
 #   SQLSAFE_MGMT_PORT [5162]                    trusted TCP port; the non-trusted one is the next port
 #   SQLSAFE_MGMT_STATE [/tmp/sqlsafe-mgmt]      shared path: status cache, Log folder, lock file
 #   SQLSAFE_BUILD_ROOT                          where the solution was built (default: bin beside this file)
+#   SQLSAFE_SMTP_PORT                           when set: an SMTP server (Debian's python3-aiosmtpd) on
+#                                               127.0.0.1 at this port, keeping the mails it receives in the
+#                                               maildir $SQLSAFE_MGMT_STATE/mail, and the service's e-mail
+#                                               alerts pointed at it
+# The service's event log (alerts with the event-log target) is Mono's local event log in
+# $SQLSAFE_MGMT_STATE/eventlog (MONO_EVENTLOG_TYPE).
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
 STATE=${SQLSAFE_MGMT_STATE:-/tmp/sqlsafe-mgmt}
 LOCK=$STATE/mgmt.lock
+SMTP_PID=$STATE/smtp.pid
 
 if [ "$1" = "stop" ]; then
     if [ -f "$LOCK" ] && kill -0 "$(cat "$LOCK")" 2>/dev/null; then
         kill "$(cat "$LOCK")"
         echo "SQLsafe Management Service stopped"
     fi
-    rm -f "$LOCK"
+    if [ -f "$SMTP_PID" ] && kill -0 "$(cat "$SMTP_PID")" 2>/dev/null; then
+        kill "$(cat "$SMTP_PID")"
+        echo "SMTP server stopped"
+    fi
+    rm -f "$LOCK" "$SMTP_PID"
     exit 0
 fi
 
 export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$HOME/.mono/registry}
 export MONO_IOMAP=all
+export MONO_EVENTLOG_TYPE=${MONO_EVENTLOG_TYPE:-local:$STATE/eventlog}
 DB=${SQLSAFE_REPOSITORY:-SQLsafeRepository}
 SQL_PORT=${SQLSAFE_SQL_PORT:-1433}
 SQL_USER=${SQLSAFE_SQL_USER:-sqlsafe}
@@ -39,6 +51,21 @@ EXE=$BIN/SQLsafeManagementService.exe
 # the repository on the SQL Server stand-in
 (exec 3<>/dev/tcp/127.0.0.1/"$SQL_PORT") 2>/dev/null || "$HERE/../stubs/SqlServer/start.sh"
 "$HERE/sql/load.sh" "$DB"
+
+# the SMTP server that receives the e-mail alerts, when asked for
+SMTP=""
+if [ -n "$SQLSAFE_SMTP_PORT" ]; then
+    mkdir -p "$STATE"
+    if ! (exec 3<>/dev/tcp/127.0.0.1/"$SQLSAFE_SMTP_PORT") 2>/dev/null; then
+        /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:"$SQLSAFE_SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$STATE/mail" > "$STATE/smtp.log" 2>&1 &
+        echo $! > "$SMTP_PID"
+        for i in $(seq 1 20); do (exec 3<>/dev/tcp/127.0.0.1/"$SQLSAFE_SMTP_PORT") 2>/dev/null && break; sleep 0.5; done
+    fi
+    echo "SMTP server on 127.0.0.1:$SQLSAFE_SMTP_PORT, mails in $STATE/mail/new"
+    SMTP="key.SetValue(\"SmtpNotify\", 1); key.SetValue(\"SmtpServerAddress\", \"127.0.0.1\");
+key.SetValue(\"SmtpServerPort\", $SQLSAFE_SMTP_PORT); key.SetValue(\"SmtpServerSSL\", 0);
+key.SetValue(\"SmtpMessageReplyToAddress\", \"sqlsafe@localhost\");"
+fi
 
 # HKLM\Software\Melretro\SQLsafe (port, shared path) and its "Management Service" key (repository);
 # the service keeps the SQL password encrypted, as the Shared library writes it
@@ -54,6 +81,7 @@ key.SetValue(\"DatabaseName\", \"$(cs "$DB")\");
 key.SetValue(\"SecurityModel\", \"User\");
 key.SetValue(\"SqlUsername\", \"$(cs "$SQL_USER")\");
 key.SetValue(\"SqlPassword\", Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.QuickEncrypt(\"$(cs "$SQL_PASSWORD")\", false));
+$SMTP
 key.Close(); root.Close();"
 
 # the service

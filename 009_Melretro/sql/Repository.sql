@@ -904,13 +904,16 @@ SELECT x.policy_guid, x.database_id, x.stat_type, x.status, repo_xml_time(x.sche
 ON CONFLICT (policy_guid, database_id, stat_type, scheduled_time) DO NOTHING;
 $$;
 
--- Ended policy runs and recorded misses not reported before whose status is one the policy
--- alerts on (policy_alert_statuses; notify_limit NULL = only when the status differs from the
--- previous one of the same database and statistic type, 1 = every time), for policies with
--- notification on. Every ended run and miss seen is marked, so each is reported once.
-CREATE OR REPLACE FUNCTION ms_EnumNotifiableStatus()
+-- Ended policy runs and recorded misses not reported before, for policies with notification on:
+-- a run whose status is one the policy alerts on (policy_alert_statuses; notify_limit NULL = only
+-- when the status differs from the previous one of the same database and statistic type, 1 =
+-- every time), and every missed run (the console offers no status for it; the registry's
+-- DisableAlertsForMissed stops the service recording misses). result_text is the run's message.
+-- Every ended run and miss seen is marked, so each is reported once.
+DROP FUNCTION IF EXISTS ms_EnumNotifiableStatus();
+CREATE FUNCTION ms_EnumNotifiableStatus()
 RETURNS TABLE (policy_guid uuid, instance_name text, database_name text, database_id integer, stat_type integer,
-               last_status integer, last_status_time timestamp, utc_offset integer, action_id integer)
+               last_status integer, last_status_time timestamp, utc_offset integer, action_id integer, result_text text)
 LANGUAGE plpgsql AS
 $$
 DECLARE
@@ -920,12 +923,12 @@ BEGIN
     WITH events AS (
         SELECT a.policy_guid AS pg, a.database_id AS db, repo_stat_type(a.operation_type, a.backup_type) AS st,
                a.status AS code, a.end_datetime AS at, a.utc_offset AS off, a.action_id AS aid, NULL::integer AS mid,
-               a.notified_time IS NULL AS fresh
+               a.notified_time IS NULL AS fresh, a.result_text AS msg
           FROM actions a
          WHERE a.policy_guid IS NOT NULL AND a.end_datetime IS NOT NULL
         UNION ALL
         SELECT pm.policy_guid, pm.database_id, pm.stat_type, pm.status, pm.scheduled_time, NULL, NULL, pm.miss_id,
-               pm.notified_time IS NULL
+               pm.notified_time IS NULL, 'The scheduled run did not start.'
           FROM policy_misses pm
     ), ordered AS (
         SELECT e.*, lag(e.code) OVER (PARTITION BY e.pg, e.db, e.st ORDER BY e.at, e.aid, e.mid) AS previous
@@ -937,16 +940,53 @@ BEGIN
         UPDATE policy_misses pm SET notified_time = v_now WHERE pm.notified_time IS NULL
     )
     SELECT o.pg, repo_sql_server_name(sv.name, i.name), d.name, o.db, o.st,
-           o.code, o.at, coalesce(o.off, i.utc_offset, sv.utc_offset, 0), o.aid
+           o.code, o.at, coalesce(o.off, i.utc_offset, sv.utc_offset, 0), o.aid, o.msg
       FROM ordered o
       JOIN policies p ON p.policy_guid = o.pg AND p.notify_enabled
-      JOIN policy_alert_statuses pas ON pas.policy_guid = o.pg AND pas.status = o.code
+      LEFT JOIN policy_alert_statuses pas ON pas.policy_guid = o.pg AND pas.status = o.code
       JOIN databases d ON d.database_id = o.db
       JOIN instances i ON i.instance_id = d.instance_id
       JOIN servers sv ON sv.server_id = i.server_id
      WHERE o.fresh
-       AND (pas.notify_limit = 1 OR o.previous IS DISTINCT FROM o.code)
+       AND (o.mid IS NOT NULL OR pas.status IS NOT NULL AND (pas.notify_limit = 1 OR o.previous IS DISTINCT FROM o.code))
      ORDER BY o.at;
+END
+$$;
+
+-- ===================================================================================
+-- Licence refresh and grooming (009 Licensing.RefreshScheduler, Callbacks.GroomingScheduler)
+-- ===================================================================================
+
+-- Every licence the repository holds.
+CREATE OR REPLACE FUNCTION ms_EnumLicenses()
+RETURNS TABLE (server_instance text, license_key text)
+LANGUAGE sql STABLE AS
+$$
+SELECT l.server_instance, l.license_key FROM licenses l ORDER BY lower(l.server_instance);
+$$;
+
+-- Deletes up to max_count of the oldest operations that ended more than retain_days days ago
+-- (with their files), then the backup sets finished before that which no operation refers to and
+-- the misses scheduled before that; returns the number of operations deleted.
+CREATE OR REPLACE FUNCTION ms_GroomRepository(retain_days integer, max_count integer)
+RETURNS integer LANGUAGE plpgsql AS
+$$
+DECLARE
+    v_cutoff timestamp := (now() AT TIME ZONE 'UTC') - make_interval(days => retain_days);
+    v_count integer;
+BEGIN
+    WITH old AS (
+        SELECT a.action_id FROM actions a WHERE a.end_datetime < v_cutoff ORDER BY a.end_datetime LIMIT max_count
+    ), gone AS (
+        DELETE FROM actions a USING old WHERE a.action_id = old.action_id RETURNING a.action_id
+    )
+    SELECT count(*) INTO v_count FROM gone;
+
+    DELETE FROM backup_sets b
+     WHERE b.backup_finish_date < v_cutoff
+       AND NOT EXISTS (SELECT 1 FROM actions a WHERE a.backup_set_id = b.backup_set_id);
+    DELETE FROM policy_misses pm WHERE pm.scheduled_time < v_cutoff;
+    RETURN v_count;
 END
 $$;
 

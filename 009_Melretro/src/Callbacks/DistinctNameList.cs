@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 using Contracts;
 
@@ -12,6 +13,13 @@ namespace Callbacks
         public DistinctNameList(IEnumerable<string> directories)
         {
             m_names = new List<string>(DistinctNames(directories));
+        }
+
+        /// <summary>Writes each name on a line of its own.</summary>
+        public override void Write(TextWriter writer)
+        {
+            foreach (string name in m_names)
+                writer.WriteLine(name);
         }
 
         private static IEnumerable<string> DistinctNames(IEnumerable<string> source)

@@ -1,3 +1,7 @@
+using Melretro.SQLsafe.Shared.Service.Management;
+
+using Contracts;
+
 namespace Callbacks
 {
     /// <summary>
@@ -5,5 +9,10 @@ namespace Callbacks
     /// </summary>
     internal interface IOperationSink
     {
+        /// <summary>True when the configuration selects this destination.</summary>
+        bool Accepts(ManagementServiceConfig config);
+
+        /// <summary>Hands on the report, whose text is <paramref name="body"/>, to its recipients.</summary>
+        void Publish(ReportGroup report, string body);
     }
 }

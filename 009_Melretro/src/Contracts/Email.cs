@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 using Melretro.SQLsafe.Shared;
 
 using Contracts;
@@ -16,6 +19,29 @@ namespace Contracts
             m_subject = sendSubject;
             m_sections = sendSections;
         }
+
+        /// <summary>The recipients' addresses, separated by semicolons or commas.</summary>
+        internal IEnumerable<string> Recipients
+        {
+            get
+            {
+                foreach (string address in (m_to ?? string.Empty).Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (address.Trim().Length > 0)
+                        yield return address.Trim();
+                }
+            }
+        }
+
+        internal string Subject
+        {
+            get { return m_subject; }
+        }
+
+        internal ReportSection[] Sections
+        {
+            get { return m_sections; }
+        }
     }
 
 }
@@ -29,6 +55,27 @@ namespace Notifications
         public EventLogTarget(Logger.EventID eventId)
         {
             m_eventId = eventId;
+        }
+
+        /// <summary>The entry's type: an error, a warning or information.</summary>
+        public OperationStatusLevel Level { get; set; }
+
+        /// <summary>Writes the report to the event log under the section's event id.</summary>
+        public void Publish(string subject, string body)
+        {
+            string text = subject + Environment.NewLine + body;
+            switch (Level)
+            {
+                case OperationStatusLevel.Error:
+                    Logger.ErrorEvent(m_eventId, text);
+                    break;
+                case OperationStatusLevel.Warning:
+                    Logger.WarnEvent(m_eventId, text);
+                    break;
+                default:
+                    Logger.InfoEvent(m_eventId, text);
+                    break;
+            }
         }
     }
 }

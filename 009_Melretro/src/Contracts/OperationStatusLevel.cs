@@ -5,5 +5,8 @@ namespace Contracts
     /// </summary>
     internal enum OperationStatusLevel
     {
+        Information = 0,
+        Warning = 1,
+        Error = 2
     }
 }

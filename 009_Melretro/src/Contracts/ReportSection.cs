@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Contracts
 {
     /// <summary>
@@ -6,5 +8,9 @@ namespace Contracts
     /// </summary>
     internal abstract class ReportSection
     {
+        /// <summary>Writes the section's text into the body of the report; a section without text writes nothing.</summary>
+        public virtual void Write(TextWriter writer)
+        {
+        }
     }
 }

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
+using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
+using Melretro.SQLsafe.Shared.Service.Management;
+using Melretro.SQLsafe.Service.Management;
 
 using Callbacks;
 using Contracts;
+using Operations;
 
 namespace Notifications
 {
@@ -16,6 +21,60 @@ namespace Notifications
         public WorkerGroup(params IOperationSink[] workers)
         {
             m_workers = workers;
+        }
+
+        /// <summary>
+        /// Takes the reports off the queue, a batch at a time, until stopped, and hands each on.
+        /// </summary>
+        public void Run(RequestQueueHost queue)
+        {
+            SetRunning();
+            try
+            {
+                while (!Stopping)
+                {
+                    foreach (ReportGroup report in queue.Dequeue(RequestQueueHost.DefaultBatchSize, this))
+                    {
+                        try
+                        {
+                            Dispatch(report);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.ErrorEvent(Logger.EventID.MS_ERROR, "An alert could not be handed on: " + report.Subject, ex);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                SetStopped();
+            }
+        }
+
+        /// <summary>
+        /// Writes the report to the event log when it holds an event log section, and hands it to
+        /// the first worker that the configuration selects when it has recipients.
+        /// </summary>
+        private void Dispatch(ReportGroup report)
+        {
+            TextSerializer serializer = new TextSerializer();
+            string body = serializer.Serialize(report);
+            EventLogTarget eventLog = serializer.Find<EventLogTarget>();
+            if (eventLog != null)
+                eventLog.Publish(report.Subject, body);
+
+            if (!report.Recipients.Any())
+                return;
+            ManagementServiceConfig config = ServiceCore.Service.Configuration;
+            foreach (IOperationSink worker in m_workers)
+            {
+                if (worker.Accepts(config))
+                {
+                    worker.Publish(report, body);
+                    return;
+                }
+            }
         }
 
         public override void Stop()
@@ -44,6 +103,50 @@ namespace Callbacks
         public RequestQueueHost()
         {
             m_messages = new Queue<ReportGroup>();
+        }
+
+        public void Enqueue(ReportGroup report)
+        {
+            lock (SyncObject)
+            {
+                m_messages.Enqueue(report);
+            }
+            lock (pulseGate)
+            {
+                Monitor.PulseAll(pulseGate);
+            }
+        }
+
+        /// <summary>
+        /// Up to <paramref name="count"/> reports, in the order they came; waits while there are
+        /// none, and gives none once <paramref name="control"/> is stopping.
+        /// </summary>
+        public ReportGroup[] Dequeue(int count, ThreadControl control)
+        {
+            lock (pulseGate)
+            {
+                while (Count == 0 && !control.Stopping)
+                    Monitor.Wait(pulseGate);
+            }
+
+            List<ReportGroup> batch = new List<ReportGroup>();
+            lock (SyncObject)
+            {
+                while (batch.Count < count && m_messages.Count > 0 && !control.Stopping)
+                    batch.Add(m_messages.Dequeue());
+            }
+            return batch.ToArray();
+        }
+
+        private int Count
+        {
+            get
+            {
+                lock (SyncObject)
+                {
+                    return m_messages.Count;
+                }
+            }
         }
     }
 }

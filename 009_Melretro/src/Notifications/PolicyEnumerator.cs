@@ -92,6 +92,7 @@ namespace Notifications
                 this.statusCode = (OperationStatusCode)reader["last_status"];
                 this.lastStatusTime = SqlServerHelper.GetColumnValue<DateTime>("last_status_time", reader);
                 this.utcOffsetHours = (int)reader["utc_offset"];
+                this.message = SqlServerHelper.GetColumnValue<string>("result_text", reader);
             }
 
             public PolicyRunRecord(Policy2 policy, OperationRecord entry)
@@ -116,9 +117,19 @@ namespace Notifications
             public readonly OperationStatusCode statusCode;
             public readonly DateTime lastStatusTime;
             public readonly int utcOffsetHours;
+            public readonly string message;
             #endregion Fields
 
             #region Methods
+
+            /// <summary>One line of the alert: status, database, operation, time on the instance's clock and message.</summary>
+            public override string ToString()
+            {
+                string text = string.Format("{0}: {1} on {2}, {3} at {4:yyyy-MM-dd HH:mm} (UTC{5:+0;-0})",
+                    statusCode == OperationStatusCode.Overdue ? "Missed" : statusCode.ToString(), databaseName, instanceName,
+                    statisticType, lastStatusTime.AddHours(utcOffsetHours), utcOffsetHours);
+                return string.IsNullOrEmpty(message) ? text : text + ": " + message;
+            }
 
             #region IComparable<PolicyRunRecord> Members
 
@@ -198,6 +209,38 @@ namespace Notifications
             private Dictionary<Guid, Policy2> m_byGuid = new Dictionary<Guid, Policy2>();
 
             #endregion Fields
+
+            #region Methods
+
+            public IEnumerable<Policy2> Policies
+            {
+                get { return m_byGuid.Values; }
+            }
+
+            public void Add(Policy2 policy)
+            {
+                m_byGuid[policy.policyGuid] = policy;
+            }
+
+            /// <summary>The policy with the GUID; null when there is none.</summary>
+            public Policy2 Find(Guid policyGuid)
+            {
+                Policy2 policy;
+                return m_byGuid.TryGetValue(policyGuid, out policy) ? policy : null;
+            }
+
+            /// <summary>Adds the run to its policy, which is then also found by the run's instance.</summary>
+            public void AddRun(PolicyRunRecord run)
+            {
+                run.policy.AddRun(run);
+                List<Policy2> policies;
+                if (!m_byInstance.TryGetValue(run.instanceName, out policies))
+                    m_byInstance.Add(run.instanceName, policies = new List<Policy2>());
+                if (!policies.Contains(run.policy))
+                    policies.Add(run.policy);
+            }
+
+            #endregion Methods
         }
 
         #endregion PolicyIndex
@@ -242,6 +285,57 @@ namespace Notifications
             private StringBuilder body = new StringBuilder();
 
             #endregion Fields
+
+            #region Methods
+
+            public static Policy2 Read(SqlDataReader reader)
+            {
+                return new Policy2(reader);
+            }
+
+            public void AddAddress(string address)
+            {
+                addresses.Add(address);
+            }
+
+            public void AddRun(PolicyRunRecord run)
+            {
+                missed.Add(run);
+                notify_level = (OperationStatusLevel)Math.Max((int)notify_level, (int)LevelOf(run.statusCode));
+            }
+
+            /// <summary>
+            /// The alert of the runs added since the last report, to the policy's addresses and, with
+            /// <paramref name="toEventLog"/>, to the event log; null when there is none.
+            /// </summary>
+            public ReportGroup CreateReport(bool toEventLog)
+            {
+                if (missed.Count == 0)
+                    return null;
+
+                missed.Sort();
+                List<string> lines = new List<string>();
+                lines.Add(string.Format("Policy: {0} ({1} policy)", policyName, policyType));
+                foreach (PolicyRunRecord run in missed)
+                    lines.Add(run.ToString());
+
+                body.Length = 0;
+                body.AppendFormat("SQLsafe alert for policy \"{0}\": {1}", policyName, missed[0].statusCode == OperationStatusCode.Overdue ? "Missed" : missed[0].statusCode.ToString());
+                if (missed.Count > 1)
+                    body.AppendFormat(" and {0} more", missed.Count - 1);
+
+                List<ReportSection> sections = new List<ReportSection>();
+                sections.Add(new Callbacks.DistinctNameList(lines));
+                if (toEventLog)
+                    sections.Add(new EventLogTarget(Melretro.SQLsafe.Shared.Logger.EventID.MS_ALERT) { Level = notify_level });
+                ReportGroup report = new ReportGroup(string.Join(";", addresses.ToArray()), body.ToString(), sections.ToArray());
+
+                missed.Clear();
+                notify_level = OperationStatusLevel.Information;
+                return report;
+            }
+
+            #endregion Methods
         }
 
         #endregion Policy2

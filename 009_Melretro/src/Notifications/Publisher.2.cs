@@ -7,14 +7,30 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Service.Management;
 
+using Contracts;
+
 namespace Notifications
 {
     internal sealed partial class SmtpPublisher
     {
+        /// <summary>Takes the reports while the configuration has e-mail alerts turned on.</summary>
+        public bool Accepts(ManagementServiceConfig config)
+        {
+            return config.SmtpSettings.SmtpEnabled;
+        }
+
+        /// <summary>Queues one message to each of the report's distinct addresses.</summary>
+        public void Publish(ReportGroup report, string body)
+        {
+            foreach (string address in DistinctAddresses(report.Recipients))
+                m_queue.Enqueue(new QueuedMessage(address, report.Subject, body));
+        }
+
         /// <summary>
         /// Sends the queued messages with the service's current SMTP settings. A message that cannot
-        /// be sent goes back to the end of the queue and is tried again after m_sleepRetry seconds;
-        /// while nothing is queued the thread waits up to m_sleepUnsent seconds.
+        /// be sent stays queued and is tried again once m_sleepUnsent seconds have passed since its
+        /// last attempt; after a failed attempt the thread pauses m_sleepRetry seconds. Why a message
+        /// could not be sent is logged at its first failed attempt.
         /// </summary>
         private void Run()
         {
@@ -23,6 +39,13 @@ namespace Notifications
                 QueuedMessage message = m_queue.Dequeue(TimeSpan.FromSeconds(m_sleepUnsent));
                 if (message == null)
                     continue;
+
+                if (message.attempts > 0 && DateTime.Now - message.lastAttempt < TimeSpan.FromSeconds(m_sleepUnsent))
+                {
+                    m_queue.Enqueue(message);
+                    Thread.Sleep(TimeSpan.FromSeconds(m_sleepRetry));
+                    continue;
+                }
 
                 try
                 {
@@ -45,7 +68,12 @@ namespace Notifications
                 {
                     message.attempts++;
                     message.lastAttempt = DateTime.Now;
-                    Logger.DebugFormat("Could not send an alert to {0} (attempt {1}).  {2}", message.address, message.attempts, ex.Message);
+                    string text = string.Format("An alert to {1} could not be sent (attempt {2}); it stays queued and is tried again in {3} seconds.  {4}  (Subject: {0})",
+                        message.subject, message.address, message.attempts, m_sleepUnsent, ex.Message);
+                    if (message.attempts == 1)
+                        Logger.Warn(text);
+                    else
+                        Logger.Debug(text);
                     m_queue.Enqueue(message);
                     Thread.Sleep(TimeSpan.FromSeconds(m_sleepRetry));
                 }

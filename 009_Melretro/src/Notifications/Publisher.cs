@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Management;
 
 using Callbacks;
+using Contracts;
 
 namespace Notifications
 {
@@ -89,6 +91,19 @@ namespace Operations
     {
         public NoOpPublisher()
         {
+        }
+
+        /// <summary>Takes every report that no other worker takes.</summary>
+        public bool Accepts(ManagementServiceConfig config)
+        {
+            return true;
+        }
+
+        /// <summary>Sends nothing, and says so.</summary>
+        public void Publish(ReportGroup report, string body)
+        {
+            Logger.InfoFormat("E-mail alerts are turned off in the Management Service's settings: the alert \"{0}\" is not sent to {1}.",
+                report.Subject, string.Join(", ", report.Recipients));
         }
     }
 }

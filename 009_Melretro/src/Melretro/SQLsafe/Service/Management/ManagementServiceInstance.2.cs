@@ -6,7 +6,9 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Management;
 
+using Callbacks;
 using Licensing;
+using Notifications;
 using Operations;
 using Reporting;
 
@@ -45,6 +47,7 @@ namespace Melretro.SQLsafe.Service.Management
                 {
                     m_config = value;
                 }
+                RefreshScheduler.Poll();
             }
         }
 
@@ -89,6 +92,15 @@ namespace Melretro.SQLsafe.Service.Management
                     m_statusConsumer = new StatusConsumer();
                     m_statusConsumer.Start();
 
+                    // the message server hands the policy monitor's alerts to the event log and to
+                    // the e-mail publisher (or, with e-mail alerts off, to none)
+                    m_msgChannel = new RequestQueueHost();
+                    m_msgControl = new WorkerGroup(new SmtpPublisher(), new NoOpPublisher());
+                    m_msgServer = ThreadSpawner.StartBackground("MessageServer", delegate { m_msgControl.Run(m_msgChannel); });
+                    PolicyEnumerator.Start(m_msgChannel);
+                    RefreshScheduler.Start(m_state);
+                    GroomingScheduler.Start();
+
                     m_settingsChanged = OnSettingsChanged;
                     m_remoteSettingsMonitor = RegistrySettings.ManagementService.NotifyOnChange(m_settingsChanged, false);
 
@@ -124,6 +136,17 @@ namespace Melretro.SQLsafe.Service.Management
 
             ServiceHelper.UnregisterServerChannel(ServerChannelName);
 
+            PolicyEnumerator.Stop(StopTimeout);
+            RefreshScheduler.Stop(StopTimeout);
+            GroomingScheduler.Stop(StopTimeout);
+            if (m_msgControl != null)
+            {
+                m_msgControl.Stop();
+                if (!m_msgServer.Join(StopTimeout))
+                    Logger.Warn("The message server did not stop in time.");
+                m_msgControl = null;
+            }
+
             if (m_statusConsumer != null)
             {
                 m_statusConsumer.Stop();
@@ -156,6 +179,7 @@ namespace Melretro.SQLsafe.Service.Management
                 UnlockExclusive();
             }
             config.WriteManagementServiceConfig(true);
+            RefreshScheduler.Poll();
         }
 
         private void Dispose(bool disposing)

@@ -26,11 +26,15 @@ namespace Notifications
                 m_queue.Enqueue(new QueuedMessage(address, report.Subject, body));
         }
 
+        /// <summary>The settings of the last failed attempt.</summary>
+        private SmtpNotificationSettings m_failedSettings;
+
         /// <summary>
         /// Sends the queued messages with the service's current SMTP settings. A message that cannot
         /// be sent stays queued and is tried again once m_sleepUnsent seconds have passed since its
-        /// last attempt; after a failed attempt the thread pauses m_sleepRetry seconds. Why a message
-        /// could not be sent is logged at its first failed attempt.
+        /// last attempt, or at once when the settings have changed since; after a failed attempt the
+        /// thread pauses m_sleepRetry seconds. Why a message could not be sent is logged at its first
+        /// failed attempt.
         /// </summary>
         private void Run()
         {
@@ -40,7 +44,8 @@ namespace Notifications
                 if (message == null)
                     continue;
 
-                if (message.attempts > 0 && DateTime.Now - message.lastAttempt < TimeSpan.FromSeconds(m_sleepUnsent))
+                SmtpNotificationSettings settings = ServiceCore.Service.Configuration.SmtpSettings;
+                if (message.attempts > 0 && settings == m_failedSettings && DateTime.Now - message.lastAttempt < TimeSpan.FromSeconds(m_sleepUnsent))
                 {
                     m_queue.Enqueue(message);
                     Thread.Sleep(TimeSpan.FromSeconds(m_sleepRetry));
@@ -49,7 +54,6 @@ namespace Notifications
 
                 try
                 {
-                    SmtpNotificationSettings settings = ServiceCore.Service.Configuration.SmtpSettings;
                     SmtpClient client = settings.CreateClient();
                     if (client == null)
                         throw new InvalidOperationException(ManagementMessages.exception_FailedToCreateSmtpClient());
@@ -68,6 +72,7 @@ namespace Notifications
                 {
                     message.attempts++;
                     message.lastAttempt = DateTime.Now;
+                    m_failedSettings = settings;
                     string text = string.Format("An alert to {1} could not be sent (attempt {2}); it stays queued and is tried again in {3} seconds.  {4}  (Subject: {0})",
                         message.subject, message.address, message.attempts, m_sleepUnsent, ex.Message);
                     if (message.attempts == 1)

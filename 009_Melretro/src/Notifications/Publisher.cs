@@ -99,11 +99,11 @@ namespace Operations
             return true;
         }
 
-        /// <summary>Sends nothing, and says so.</summary>
+        /// <summary>Sends nothing, and logs the alert with the reason.</summary>
         public void Publish(ReportGroup report, string body)
         {
-            Logger.InfoFormat("E-mail alerts are turned off in the Management Service's settings: the alert \"{0}\" is not sent to {1}.",
-                report.Subject, string.Join(", ", report.Recipients));
+            Logger.InfoFormat("E-mail alerts are turned off in the Management Service's settings: this alert is not sent to {0}.{1}{2}{1}{3}",
+                string.Join(", ", report.Recipients), Environment.NewLine, report.Subject, body);
         }
     }
 }

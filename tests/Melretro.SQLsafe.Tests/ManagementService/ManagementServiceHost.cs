@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Service.Management;
 
@@ -9,11 +10,13 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 	/// <summary>
 	/// The management service started under mono-service as 009_Melretro/start.sh starts it: its own
 	/// registry (MONO_REGISTRY_PATH) and shared path in a temporary folder, free TCP ports, and the
-	/// repository connection of the given database on the SQL Server stand-in. Disposing kills it.
+	/// repository connection of the given database on the SQL Server stand-in, and more settings of
+	/// its key when given (C# statements on "key"); its event log is Mono's local event log in the
+	/// temporary folder. Disposing kills it.
 	/// </summary>
 	internal sealed class ManagementServiceHost : ServiceProcess
 	{
-		public ManagementServiceHost(string databaseName)
+		public ManagementServiceHost(string databaseName, string settings = "")
 		{
 			WriteRegistry(string.Format(
 				@"var root = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@""Software\Melretro\SQLsafe"");
@@ -25,14 +28,16 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 				key.SetValue(""SecurityModel"", ""User"");
 				key.SetValue(""SqlUsername"", ""{3}"");
 				key.SetValue(""SqlPassword"", ""{4}"");
+				{6}
 				key.Close(); root.Close();",
-				Port, Folder, TestDatabase.Server, TestDatabase.User, EncryptionHelper.QuickEncrypt(TestDatabase.Password, false), databaseName));
+				Port, Folder, TestDatabase.Server, TestDatabase.User, EncryptionHelper.QuickEncrypt(TestDatabase.Password, false), databaseName, settings));
 
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo start = new ProcessStartInfo("mono-service",
 				string.Format("--no-daemon -l:\"{0}\" -d:\"{1}\" \"{2}\"", Path.Combine(Folder, "mgmt.lock"), bin, Path.Combine(bin, "SQLsafeManagementService.exe")));
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Folder;
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(Folder, "eventlog");
 			try
 			{
 				Start(start, "The management service", ServiceLog);
@@ -73,6 +78,18 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 		public string ReadRegistryFile()
 		{
 			return File.ReadAllText(Path.Combine(Folder, "LocalMachine", "software", "melretro", "sqlsafe", "management service", "values.xml"));
+		}
+
+		/// <summary>The texts of the entries of the service's event log, oldest first.</summary>
+		public string[] EventLog()
+		{
+			string folder = Path.Combine(Folder, "eventlog", "Application");
+			if (!Directory.Exists(folder))
+				return new string[0];
+			return Directory.GetFiles(folder, "*.log")
+				.OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
+				.Select(f => File.ReadAllText(f).Replace("\0", string.Empty))
+				.ToArray();
 		}
 
 		/// <summary>Runs C# statements (Mono's csharp) against the service's registry.</summary>

@@ -174,7 +174,7 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 				new SqlServerAuthToken(TestDatabase.User, password, SecurityModel.User));
 		}
 
-		private static StartOperationStatus StartStatus(string server, Guid operation)
+		internal static StartOperationStatus StartStatus(string server, Guid operation)
 		{
 			StartOperationStatus status = new StartOperationStatus();
 			status.ServerName = server;
@@ -195,7 +195,7 @@ namespace Melretro.SQLsafe.Tests.ManagementService
 			return status;
 		}
 
-		private static EndOperationStatus EndStatus(string server, Guid operation, string resultText)
+		internal static EndOperationStatus EndStatus(string server, Guid operation, string resultText)
 		{
 			EndOperationStatus status = new EndOperationStatus();
 			status.ServerName = server;

@@ -158,7 +158,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					ShowMissingScreen("The policy job update dialog");
 					return true;
 				case Dispid_EmailNotificationSettings:
-					ShowMissingScreen("The Management Service e-mail settings dialog");
+					using (var dialog = new EmailNotificationSettingsDialog(model.ManagementService.Hostname))
+						dialog.ShowDialog(this);
 					return true;
 			}
 			return false;

@@ -26,55 +26,32 @@ namespace Callbacks
 
         private static Melretro.SQLsafe.Shared.Service.Management.GroomingSettings m_config = new Melretro.SQLsafe.Shared.Service.Management.GroomingSettings();
 
-        private static readonly object m_wakeGate = new object();
-        private static volatile bool m_stopping;
+        private static PeriodicWorker m_worker;
         /// <summary>Start of the last grooming window that was groomed to its end.</summary>
         private static DateTime m_groomedWindow = DateTime.MinValue;
 
         internal static void Start()
         {
-            m_stopping = false;
-            startDelegate = Run;
-            m_thread = ThreadSpawner.StartBackground("GroomingScheduler", startDelegate);
-        }
-
-        internal static void Stop(TimeSpan timeout)
-        {
-            lock (m_wakeGate)
-            {
-                m_stopping = true;
-                Monitor.PulseAll(m_wakeGate);
-            }
-            Thread thread = m_thread;
-            if (thread != null && !thread.Join(timeout))
-                Logger.Warn("The repository grooming did not stop in time.");
-            m_thread = null;
-        }
-
-        private static void Run()
-        {
-            while (!m_stopping)
+            startDelegate = delegate
             {
                 m_processing = true;
                 try
                 {
                     Groom(ServiceCore.Service.Configuration);
                 }
-                catch (Exception ex)
-                {
-                    Logger.ErrorEvent(Logger.EventID.MS_ERROR, "The repository could not be groomed.", ex);
-                }
                 finally
                 {
                     m_processing = false;
                 }
+            };
+            m_worker = new PeriodicWorker("GroomingScheduler", "The repository could not be groomed.", startDelegate,
+                delegate { return TimeSpan.FromSeconds(DefaultIntervalInSeconds); });
+            m_thread = m_worker.Start();
+        }
 
-                lock (m_wakeGate)
-                {
-                    if (!m_stopping)
-                        Monitor.Wait(m_wakeGate, TimeSpan.FromSeconds(DefaultIntervalInSeconds));
-                }
-            }
+        internal static void Stop(TimeSpan timeout)
+        {
+            m_worker.Stop(timeout);
         }
 
         private static void Groom(ManagementServiceConfig config)
@@ -91,7 +68,7 @@ namespace Callbacks
                     return;
 
                 int total = 0;
-                while (!m_stopping && m_config.GetWindowStart(DateTime.Now) == window)
+                while (!m_worker.Stopping && m_config.GetWindowStart(DateTime.Now) == window)
                 {
                     int deleted = Convert.ToInt32(SqlServerHelper.ExecuteScalarStoredProc(connection, null, config.SqlQueryTimeout, sp_ms_GroomRepository,
                         SqlServerHelper.NewParameter("@retain_days", SqlDbType.Int, m_config.RetainDays),

@@ -1,11 +1,12 @@
 using System;
 using System.Data;
-using System.Threading;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Licensing;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Service.Management;
+
+using Callbacks;
 
 using SqlConnection = System.Data.SqlClient.SqlConnection;
 
@@ -26,41 +27,36 @@ namespace Licensing
         /// <summary>Days before expiry from which an expiring licence is logged as a warning.</summary>
         private const int ExpirationWarningDays = 14;
 
-        private static readonly object m_wakeGate = new object();
-        private static volatile bool m_stopping;
+        private static PeriodicWorker m_worker;
         private static volatile bool m_maintenanceRunning;
         private static ManagementServiceState m_state;
 
         internal static void Start(ManagementServiceState state)
         {
             m_state = state;
-            m_stopping = false;
-            m_thread = ThreadSpawner.StartBackground("RefreshScheduler", Run);
+            m_worker = new PeriodicWorker("RefreshScheduler", "The repository could not be refreshed.", delegate
+                {
+                    _shouldPoll = false;
+                    ManagementServiceConfig config = ServiceCore.Service.Configuration;
+                    WithRepository(config, delegate(SqlConnection connection) { Refresh(connection, config); });
+                },
+                delegate { return TimeSpan.FromSeconds(SharedConstants.RepositoryMaintenance_Heartbeat_Lifespan); });
+            m_thread = m_worker.Start();
         }
 
         internal static void Stop(TimeSpan timeout)
         {
-            lock (m_wakeGate)
-            {
-                m_stopping = true;
-                Monitor.PulseAll(m_wakeGate);
-            }
-            Thread thread = m_thread;
-            if (thread != null && !thread.Join(timeout))
-                Logger.Warn("The repository refresh did not stop in time.");
-            m_thread = null;
+            m_worker.Stop(timeout);
         }
 
         /// <summary>Asks for a refresh now, and for a new binding (the configuration changed).</summary>
         internal static void Poll()
         {
-            lock (m_wakeGate)
-            {
-                if (m_state != null)
-                    m_state.RefreshNeeded = true;
-                _shouldPoll = true;
-                Monitor.PulseAll(m_wakeGate);
-            }
+            if (m_state != null)
+                m_state.RefreshNeeded = true;
+            _shouldPoll = true;
+            if (m_worker != null)
+                m_worker.Wake();
         }
 
         /// <summary>
@@ -71,29 +67,6 @@ namespace Licensing
         internal static bool GetTotalsForStatus()
         {
             return m_maintenanceRunning;
-        }
-
-        private static void Run()
-        {
-            while (!m_stopping)
-            {
-                try
-                {
-                    ManagementServiceConfig config = ServiceCore.Service.Configuration;
-                    WithRepository(config, delegate(SqlConnection connection) { Refresh(connection, config); });
-                }
-                catch (Exception ex)
-                {
-                    Logger.ErrorEvent(Logger.EventID.MS_ERROR, "The repository could not be refreshed.", ex);
-                }
-
-                lock (m_wakeGate)
-                {
-                    if (!m_stopping && !_shouldPoll)
-                        Monitor.Wait(m_wakeGate, TimeSpan.FromSeconds(SharedConstants.RepositoryMaintenance_Heartbeat_Lifespan));
-                    _shouldPoll = false;
-                }
-            }
         }
 
         /// <summary>Runs the handler with a connection to the configuration's repository; without one the totals are cleared.</summary>

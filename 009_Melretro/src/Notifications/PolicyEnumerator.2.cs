@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
-using System.Threading;
 using System.Xml;
 
 using Melretro.SQLsafe.Shared;
@@ -28,50 +27,22 @@ namespace Notifications
         /// <summary>How far back a schedule is searched for its last run.</summary>
         private const int MaxScheduleDays = 400;
 
-        private static readonly object m_wakeGate = new object();
-        private static volatile bool m_stopping;
+        private static PeriodicWorker m_worker;
         private static RequestQueueHost m_queue;
 
+        /// <summary>Starts the passes, at the policy refresh interval of the configuration in force.</summary>
         internal static void Start(RequestQueueHost queue)
         {
             m_queue = queue;
-            m_stopping = false;
-            m_thread = ThreadSpawner.StartBackground("PolicyEnumerator", Run);
+            m_worker = new PeriodicWorker("PolicyEnumerator", "The policies could not be checked for alerts.",
+                delegate { Enumerate(ServiceCore.Service.Configuration); },
+                delegate { return TimeSpan.FromSeconds(ServiceCore.Service.Configuration.PolicyRefreshInterval); });
+            m_thread = m_worker.Start();
         }
 
         internal static void Stop(TimeSpan timeout)
         {
-            lock (m_wakeGate)
-            {
-                m_stopping = true;
-                Monitor.PulseAll(m_wakeGate);
-            }
-            Thread thread = m_thread;
-            if (thread != null && !thread.Join(timeout))
-                Logger.Warn("The policy monitor did not stop in time.");
-            m_thread = null;
-        }
-
-        private static void Run()
-        {
-            while (!m_stopping)
-            {
-                ManagementServiceConfig config = ServiceCore.Service.Configuration;
-                try
-                {
-                    Enumerate(config);
-                }
-                catch (Exception ex)
-                {
-                    Logger.ErrorEvent(Logger.EventID.MS_ERROR, "The policies could not be checked for alerts.", ex);
-                }
-
-                lock (m_wakeGate)
-                {
-                    if (!m_stopping)
-                        Monitor.Wait(m_wakeGate, TimeSpan.FromSeconds(config.PolicyRefreshInterval));
-                }
-            }
+            m_worker.Stop(timeout);
         }
 
         /// <summary>One pass: misses recorded, notifiable runs read, one alert a policy queued.</summary>

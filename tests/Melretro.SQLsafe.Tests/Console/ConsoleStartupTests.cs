@@ -42,7 +42,7 @@ namespace Melretro.SQLsafe.Tests.Console
 	/// ManagementConsole.xml (HOME), the management service under mono-service.
 	/// </summary>
 	[Collection(ManagementServiceCollection.Name)]
-	public sealed class ConsoleStartupTests : IClassFixture<ConsoleManagementService>
+	public sealed partial class ConsoleStartupTests : IClassFixture<ConsoleManagementService>
 	{
 		private const string PortVariable = "SQLSAFE_CONSOLE_TEST_SERVICE_PORT";
 		private const string PhaseVariable = "SQLSAFE_CONSOLE_TEST_PHASE";

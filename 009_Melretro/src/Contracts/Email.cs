@@ -20,12 +20,12 @@ namespace Contracts
             m_sections = sendSections;
         }
 
-        /// <summary>The recipients' addresses, separated by semicolons or commas.</summary>
+        /// <summary>The recipients' addresses (separated by semicolons in sendTo).</summary>
         internal IEnumerable<string> Recipients
         {
             get
             {
-                foreach (string address in (m_to ?? string.Empty).Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string address in (m_to ?? string.Empty).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (address.Trim().Length > 0)
                         yield return address.Trim();

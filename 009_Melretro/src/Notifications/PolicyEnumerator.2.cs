@@ -80,7 +80,7 @@ namespace Notifications
                     {
                         Policy2 policy = index.Find((Guid)reader["policy_guid"]);
                         if (policy != null)
-                            index.AddRun(new PolicyRunRecord(policy, reader));
+                            policy.AddRun(new PolicyRunRecord(policy, reader));
                     }
                 }
             }

@@ -122,12 +122,17 @@ namespace Notifications
 
             #region Methods
 
+            /// <summary>The status as the alert names it ("Missed" for a run that did not start as scheduled).</summary>
+            public string StatusText
+            {
+                get { return statusCode == OperationStatusCode.Overdue ? "Missed" : statusCode.ToString(); }
+            }
+
             /// <summary>One line of the alert: status, database, operation, time on the instance's clock and message.</summary>
             public override string ToString()
             {
                 string text = string.Format("{0}: {1} on {2}, {3} at {4:yyyy-MM-dd HH:mm} (UTC{5:+0;-0})",
-                    statusCode == OperationStatusCode.Overdue ? "Missed" : statusCode.ToString(), databaseName, instanceName,
-                    statisticType, lastStatusTime.AddHours(utcOffsetHours), utcOffsetHours);
+                    StatusText, databaseName, instanceName, statisticType, lastStatusTime.AddHours(utcOffsetHours), utcOffsetHours);
                 return string.IsNullOrEmpty(message) ? text : text + ": " + message;
             }
 
@@ -229,17 +234,6 @@ namespace Notifications
                 return m_byGuid.TryGetValue(policyGuid, out policy) ? policy : null;
             }
 
-            /// <summary>Adds the run to its policy, which is then also found by the run's instance.</summary>
-            public void AddRun(PolicyRunRecord run)
-            {
-                run.policy.AddRun(run);
-                List<Policy2> policies;
-                if (!m_byInstance.TryGetValue(run.instanceName, out policies))
-                    m_byInstance.Add(run.instanceName, policies = new List<Policy2>());
-                if (!policies.Contains(run.policy))
-                    policies.Add(run.policy);
-            }
-
             #endregion Methods
         }
 
@@ -320,14 +314,14 @@ namespace Notifications
                     lines.Add(run.ToString());
 
                 body.Length = 0;
-                body.AppendFormat("SQLsafe alert for policy \"{0}\": {1}", policyName, missed[0].statusCode == OperationStatusCode.Overdue ? "Missed" : missed[0].statusCode.ToString());
+                body.AppendFormat("SQLsafe alert for policy \"{0}\": {1}", policyName, missed[0].StatusText);
                 if (missed.Count > 1)
                     body.AppendFormat(" and {0} more", missed.Count - 1);
 
                 List<ReportSection> sections = new List<ReportSection>();
                 sections.Add(new Callbacks.DistinctNameList(lines));
                 if (toEventLog)
-                    sections.Add(new EventLogTarget(Melretro.SQLsafe.Shared.Logger.EventID.MS_ALERT) { Level = notify_level });
+                    sections.Add(new EventLogTarget(Logger.EventID.MS_ALERT) { Level = notify_level });
                 ReportGroup report = new ReportGroup(string.Join(";", addresses.ToArray()), body.ToString(), sections.ToArray());
 
                 missed.Clear();

@@ -7,14 +7,34 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Service.Management;
 
+using Contracts;
+
 namespace Notifications
 {
     internal sealed partial class SmtpPublisher
     {
+        /// <summary>Takes the reports while the configuration has e-mail alerts turned on.</summary>
+        public bool Accepts(ManagementServiceConfig config)
+        {
+            return config.SmtpSettings.SmtpEnabled;
+        }
+
+        /// <summary>Queues one message to each of the report's distinct addresses.</summary>
+        public void Publish(ReportGroup report, string body)
+        {
+            foreach (string address in DistinctAddresses(report.Recipients))
+                m_queue.Enqueue(new QueuedMessage(address, report.Subject, body));
+        }
+
+        /// <summary>The settings of the last failed attempt.</summary>
+        private SmtpNotificationSettings m_failedSettings;
+
         /// <summary>
         /// Sends the queued messages with the service's current SMTP settings. A message that cannot
-        /// be sent goes back to the end of the queue and is tried again after m_sleepRetry seconds;
-        /// while nothing is queued the thread waits up to m_sleepUnsent seconds.
+        /// be sent stays queued and is tried again once m_sleepUnsent seconds have passed since its
+        /// last attempt, or at once when the settings have changed since; after a failed attempt the
+        /// thread pauses m_sleepRetry seconds. Why a message could not be sent is logged at its first
+        /// failed attempt.
         /// </summary>
         private void Run()
         {
@@ -24,9 +44,16 @@ namespace Notifications
                 if (message == null)
                     continue;
 
+                SmtpNotificationSettings settings = ServiceCore.Service.Configuration.SmtpSettings;
+                if (message.attempts > 0 && settings == m_failedSettings && DateTime.Now - message.lastAttempt < TimeSpan.FromSeconds(m_sleepUnsent))
+                {
+                    m_queue.Enqueue(message);
+                    Thread.Sleep(TimeSpan.FromSeconds(m_sleepRetry));
+                    continue;
+                }
+
                 try
                 {
-                    SmtpNotificationSettings settings = ServiceCore.Service.Configuration.SmtpSettings;
                     SmtpClient client = settings.CreateClient();
                     if (client == null)
                         throw new InvalidOperationException(ManagementMessages.exception_FailedToCreateSmtpClient());
@@ -45,7 +72,13 @@ namespace Notifications
                 {
                     message.attempts++;
                     message.lastAttempt = DateTime.Now;
-                    Logger.DebugFormat("Could not send an alert to {0} (attempt {1}).  {2}", message.address, message.attempts, ex.Message);
+                    m_failedSettings = settings;
+                    string text = string.Format("An alert to {1} could not be sent (attempt {2}); it stays queued and is tried again in {3} seconds.  {4}  (Subject: {0})",
+                        message.subject, message.address, message.attempts, m_sleepUnsent, ex.Message);
+                    if (message.attempts == 1)
+                        Logger.Warn(text);
+                    else
+                        Logger.Debug(text);
                     m_queue.Enqueue(message);
                     Thread.Sleep(TimeSpan.FromSeconds(m_sleepRetry));
                 }

@@ -218,7 +218,7 @@ namespace Archives
 					}
 					else
 					{
-						Interlocked.Increment(ref this._generation.Value);
+						this._generation.Value++;
 						base.Position = value;
 
 						if (Logger.IsEnabled(DebugFlag.EngineInfo))
@@ -267,7 +267,7 @@ namespace Archives
 			{
 				lock (this._generation.SyncRoot)
 				{
-					Interlocked.Increment(ref this._generation.Value);
+					this._generation.Value++;
 					// The base seek gets the original offset and origin. SeekOrigin.Current is
 					// therefore resolved against the base file position, not _position.
 					Interlocked.Exchange(ref this._position, base.Seek(offset, origin));

@@ -29,6 +29,21 @@ namespace Console
 		/// </summary>
 		internal const string ListSwitch = "-list";
 
+		/// <summary>
+		/// Command line parameter to name an additional (stripe) archive file.
+		/// </summary>
+		internal const string BackupFileSwitch = "-backupfile";
+
+		/// <summary>
+		/// Command line parameter to choose the backup set.
+		/// </summary>
+		internal const string BackupSetSwitch = "-backupset";
+
+		/// <summary>
+		/// Command line parameter to give the encryption password.
+		/// </summary>
+		internal const string PasswordSwitch = "-password";
+
         /// <summary>
         /// Message when value for parameter is missing.
         /// </summary>

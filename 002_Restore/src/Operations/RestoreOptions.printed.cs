@@ -32,5 +32,14 @@ namespace Operations
 			// Starts empty so callers can add separators without checking for null.
 			m_separators = new List<string>();
 		}
+
+		/// <summary>
+		/// Folder of the converted files; empty for the archive's folder.
+		/// </summary>
+		public string OutputDirectory
+		{
+			get { return m_outputDir; }
+			set { m_outputDir = value; }
+		}
 	}
 }

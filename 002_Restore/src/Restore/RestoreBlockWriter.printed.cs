@@ -11,7 +11,7 @@ namespace Restore
     /// <summary>
     /// Copies restored blocks from the source stream into one output file, identified by its index.
     /// </summary>
-    internal class RestoreBlockWriter : RestoreWriterBase, IDisposable
+    internal partial class RestoreBlockWriter : RestoreWriterBase, IDisposable
 	{
         private readonly RestoreSession m_session;
         private readonly FileStream m_outputFile;
@@ -35,6 +35,7 @@ namespace Restore
             m_outputFile = outputFile;
             m_index = index;
             m_buffer = new byte[engineConfig.VdiMaxTransferSize];
+            m_completed = new Sync<bool>(false);
 		}
 
         /// <summary>

@@ -4,7 +4,7 @@ using Defaults;
 using Operations;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
+using static Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
 using Melretro.SQLsafe.Shared.Service;
 
 
@@ -13,7 +13,7 @@ namespace Restore
     /// <summary>
     /// Restore session that owns the writers and archive files for a single restore.
     /// </summary>
-    internal class RestoreSession : RestoreSessionBase, IDisposable
+    internal partial class RestoreSession : RestoreSessionBase, IDisposable
 	{
         private readonly EngineOperationConfig m_engineConfig;
         private readonly RestoreOptions m_config;

@@ -10,7 +10,7 @@ namespace Streams {
 	/// <summary>
 	/// Write-side base with every stream member unsupported; subclasses override what they use.
 	/// </summary>
-	internal abstract class BlockCompressionStream : Stream, ICompressedBlockDevice, IDisposable {
+	internal abstract partial class BlockCompressionStream : Stream, ICompressedBlockDevice, IDisposable {
         protected readonly int BlockSize;
         protected EngineOperationConfig EngineConfig;
         protected OperationConfig OperationConfig;

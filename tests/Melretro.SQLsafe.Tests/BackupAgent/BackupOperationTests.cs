@@ -46,6 +46,22 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			}
 		}
 
+		/// <summary>A backup of this database into file (in Folder), by the stand-in's SQL login.</summary>
+		public BackupOperationConfig NewBackupConfig(BackupType type, string file)
+		{
+			BackupOperationConfig config = new BackupOperationConfig();
+			config.BackupServer = "127.0.0.1";
+			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
+			config.SecurityModel = SecurityModel.User;
+			config.SqlServerUsername = TestDatabase.User;
+			config.SqlServerPassword = TestDatabase.Password;
+			config.DatabaseName = Name;
+			config.BackupType = type;
+			config.BackupFilename = Path.Combine(Folder, file);
+			config.SendStatus = false;
+			return config;
+		}
+
 		public void Dispose()
 		{
 			Execute("master", "DROP DATABASE IF EXISTS [" + Name + "] WITH (FORCE)");
@@ -69,17 +85,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 		private BackupOperationConfig NewConfig(BackupType type, string file)
 		{
-			BackupOperationConfig config = new BackupOperationConfig();
-			config.BackupServer = "127.0.0.1";
-			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
-			config.SecurityModel = SecurityModel.User;
-			config.SqlServerUsername = TestDatabase.User;
-			config.SqlServerPassword = TestDatabase.Password;
-			config.DatabaseName = database.Name;
-			config.BackupType = type;
-			config.BackupFilename = Path.Combine(database.Folder, file);
-			config.SendStatus = false;
-			return config;
+			return database.NewBackupConfig(type, file);
 		}
 
 		private static BackupOperation NewOperation(BackupOperationConfig config)
@@ -89,7 +95,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return new BackupOperation(engineConfig);
 		}
 
-		private static BackupOperation Run(BackupOperationConfig config)
+		internal static BackupOperation Run(BackupOperationConfig config)
 		{
 			BackupOperation operation = NewOperation(config);
 			operation.RunOperation();
@@ -106,7 +112,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return (TapeFormatStructures.SQL_CONFIG_INFO)header.ExtendedInfo.Single(i => i is TapeFormatStructures.SQL_CONFIG_INFO);
 		}
 
-		private static object QueryMaster(string sql, string parameter)
+		internal static object QueryMaster(string sql, string parameter)
 		{
 			using (SqlConnection connection = new SqlConnection(TestDatabase.ConnectionString("master")))
 			using (SqlCommand command = new SqlCommand(sql, connection))

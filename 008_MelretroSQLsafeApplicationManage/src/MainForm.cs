@@ -2,6 +2,9 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Indispensable.Mvc;
+using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
+using Melretro.SQLsafe.Application.ManagementConsole.Properties;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards;
 using Melretro.SQLsafe.Shared;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
@@ -22,6 +25,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		internal const string Dispid_BackupPolicy = "Dispid_BackupPolicy";
 		internal const string Dispid_ResyncJobs = "Dispid_ResyncJobs";
 		internal const string Dispid_EmailNotificationSettings = "Dispid_EmailNotificationSettings";
+		internal const string Dispid_RegisterSqlServer = "Dispid_RegisterSqlServer";
+		internal const string Dispid_Backup = "Dispid_Backup";
 
 		private readonly ApplicationModel model;
 		private readonly ContentPane contentPane;
@@ -44,7 +49,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
 			var fileMenu = new ToolStripMenuItem("&File");
 			var exitItem = new ToolStripMenuItem("E&xit");
-			fileMenu.DropDownItems.Add(exitItem);
+			var registerItem = new ToolStripMenuItem(Resources.Verb_RegisterSqlServer + "...");
+			var backupItem = new ToolStripMenuItem("&Backup...");
+			fileMenu.DropDownItems.AddRange(new ToolStripItem[] { registerItem, backupItem, new ToolStripSeparator(), exitItem });
 			var viewMenu = new ToolStripMenuItem("&View");
 			menu = new MenuStrip();
 			menu.Items.AddRange(new ToolStripItem[] { fileMenu, viewMenu });
@@ -72,6 +79,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				controller.BindCommand(mode, GetModeText(mode), menuItem, button);
 			}
 			controller.BindCommand(Dispid_Exit, "E&xit", exitItem);
+			controller.BindCommand(Dispid_RegisterSqlServer, Resources.Verb_RegisterSqlServer + "...", registerItem);
+			controller.BindCommand(Dispid_Backup, "&Backup...", backupItem);
 			// The screens run these through the controller; this window is their target.
 			controller.GetCommand(Dispid_BackupPolicy);
 			controller.GetCommand(Dispid_ResyncJobs);
@@ -79,6 +88,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			controller.CaptureTarget(this);
 
 			model.ApplicationModeChanged += Model_ApplicationModeChanged;
+			model.SelectedRegistrationNodeChanged += Model_SelectedRegistrationNodeChanged;
 			model.ManagementService.ServiceStatusChanged += Model_StatusChanged;
 			RepositoryConnectionManager.RepositoryStatusChanged += Model_StatusChanged;
 			model.ApplicationInitializationComplete += Model_ApplicationInitializationComplete;
@@ -129,7 +139,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				case Dispid_Exit:
 				case Dispid_BackupPolicy:
 				case Dispid_EmailNotificationSettings:
+				case Dispid_RegisterSqlServer:
 					command.Enabled = true;
+					return true;
+				case Dispid_Backup:
+					command.Enabled = model.SelectedRegistrationNode is InstanceNode || model.SelectedRegistrationNode is DatabaseNode;
 					return true;
 				case Dispid_ResyncJobs:
 					command.Enabled = model.SelectedRegistrationNode is Models.InstanceRegistration.PolicyNode;
@@ -160,8 +174,52 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				case Dispid_EmailNotificationSettings:
 					ShowMissingScreen("The Management Service e-mail settings dialog");
 					return true;
+				case Dispid_RegisterSqlServer:
+					RegisterSqlServer();
+					return true;
+				case Dispid_Backup:
+					ShowBackupWizard();
+					return true;
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// Registers a SQL Server instance in the group chosen, then reads its databases.
+		/// </summary>
+		private void RegisterSqlServer()
+		{
+			using (var dialog = new InstancePropertiesDialog())
+			{
+				dialog.Text = Resources.Verb_RegisterSqlServer;
+				dialog.ShowGroups = true;
+				dialog.SelectedGroup = model.SelectedRegistrationNode as InstanceGroupNode ?? model.RegistrationModel.InstanceGroup;
+				if (dialog.ShowDialog(this) == DialogResult.OK)
+				{
+					InstanceNode node = dialog.SelectedGroup.AddInstance(dialog.InstanceServerName, dialog.NetworkName);
+					node.FriendlyName = dialog.FriendlyName;
+					node.AuthToken = dialog.AuthToken;
+					RegistrationHelper.RefreshInstanceNodeAsync(node, true);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Backs up the selected instance's databases, or the selected database.
+		/// </summary>
+		private void ShowBackupWizard()
+		{
+			var wizardModel = new BackupWizardModel();
+			var database = model.SelectedRegistrationNode as DatabaseNode;
+			wizardModel.Instance = database != null ? database.Instance : model.SelectedRegistrationNode as InstanceNode;
+			if (database != null)
+			{
+				wizardModel.Databases.Add(database);
+			}
+			using (var wizard = new BackupWizard(wizardModel))
+			{
+				wizard.ShowDialog(this);
+			}
 		}
 
 		private static ApplicationMode GetMode(string id)
@@ -214,6 +272,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		}
 
 		private void Model_ApplicationModeChanged(object sender, ApplicationModeChangedEventArgs e)
+		{
+			RunOnUiThread(DispatchController.QueryStatus);
+		}
+
+		private void Model_SelectedRegistrationNodeChanged(object sender, RegistrationModelSelectionChangedEventArgs e)
 		{
 			RunOnUiThread(DispatchController.QueryStatus);
 		}
@@ -271,6 +334,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				DispatchController.ReleaseTarget(this);
 				model.ApplicationModeChanged -= Model_ApplicationModeChanged;
+				model.SelectedRegistrationNodeChanged -= Model_SelectedRegistrationNodeChanged;
 				model.ManagementService.ServiceStatusChanged -= Model_StatusChanged;
 				RepositoryConnectionManager.RepositoryStatusChanged -= Model_StatusChanged;
 				model.ApplicationInitializationComplete -= Model_ApplicationInitializationComplete;

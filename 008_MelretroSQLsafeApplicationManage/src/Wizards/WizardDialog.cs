@@ -10,9 +10,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 {
 	/// <summary>
 	/// Hosts wizard pages in the order they are added, with Back, Next, Finish, Cancel and Help.
-	/// Leaving a page forwards validates it (full validation on Next and Finish, silent when the
-	/// page reports a change, which only enables or disables the buttons). Finish closes the
-	/// dialog with DialogResult.OK.
+	/// Leaving a page forwards validates it fully (Next and Finish). A silent validation, when the
+	/// page reports a change, only decides whether Finish is enabled on the last page: pages fail
+	/// it until their full validation has run its checks (server, file access), so it does not
+	/// hold Next back. Finish closes the dialog with DialogResult.OK.
 	/// </summary>
 	public class WizardDialog : BaseForm
 	{
@@ -122,6 +123,19 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			page.Visible = false;
 			page.PageChanged += Page_PageChanged;
 			pagePanel.Controls.Add(page);
+		}
+
+		/// <summary>
+		/// Adds a button of the wizard's own at the left of the button row, before Help.
+		/// </summary>
+		protected void AddButton(Button button)
+		{
+			button.Size = new Size(75, 23);
+			button.Top = 10;
+			button.Left = helpButton.Left;
+			button.Anchor = AnchorStyles.Left | AnchorStyles.Top;
+			helpButton.Left = button.Right + 6;
+			buttonPanel.Controls.Add(button);
 		}
 
 		/// <summary>
@@ -247,10 +261,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 
 		private void UpdateButtons()
 		{
-			bool valid = ValidateCurrentPage(true);
 			backButton.Enabled = current > 0;
-			nextButton.Enabled = valid && current < pages.Count - 1;
-			finishButton.Enabled = valid && current == pages.Count - 1;
+			nextButton.Enabled = current < pages.Count - 1;
+			finishButton.Enabled = current == pages.Count - 1 && ValidateCurrentPage(true);
 			AcceptButton = nextButton.Enabled ? nextButton : finishButton;
 		}
 

@@ -17,7 +17,8 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 	/// <summary>
 	/// The backup agent started with 003_Backup/start.sh (mono-service in the foreground) on its own
 	/// registry folder and free ports, its management service being this process: a status
-	/// receiver the agent forwards its statuses to. Disposing kills the agent.
+	/// receiver the agent forwards its statuses to (or a management service that runs). Disposing
+	/// kills the agent.
 	/// </summary>
 	public sealed class RunningBackupAgent : ServiceProcess
 	{
@@ -25,12 +26,24 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		private readonly int receiverPort = FreePortPair();
 		private readonly TcpServerChannel receiverChannel;
 
-		public RunningBackupAgent()
+		public RunningBackupAgent() : this(0)
 		{
-			BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
-			receiverChannel = new TcpServerChannel(new Hashtable { { "name", "agent-test-" + receiverPort }, { "port", receiverPort } }, provider);
-			ChannelServices.RegisterChannel(receiverChannel, false);
-			RemotingServices.Marshal(Statuses, SharedConstants.StatusReceiverWellKnownName);
+		}
+
+		/// <summary>
+		/// The agent forwarding its statuses to the management service on managementPort, or (0) to
+		/// this process's receiver.
+		/// </summary>
+		internal RunningBackupAgent(int managementPort)
+		{
+			if (managementPort == 0)
+			{
+				BinaryServerFormatterSinkProvider provider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
+				receiverChannel = new TcpServerChannel(new Hashtable { { "name", "agent-test-" + receiverPort }, { "port", receiverPort } }, provider);
+				ChannelServices.RegisterChannel(receiverChannel, false);
+				RemotingServices.Marshal(Statuses, SharedConstants.StatusReceiverWellKnownName);
+				managementPort = receiverPort;
+			}
 
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo start = new ProcessStartInfo("bash", string.Format("\"{0}\" run", Path.Combine(bin, "SQLsafeBackupService.start.sh")));
@@ -39,7 +52,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			start.EnvironmentVariables["SQLSAFE_AGENT_PORT"] = Port.ToString();
 			start.EnvironmentVariables["SQLSAFE_AGENT_BIN"] = bin;
 			start.EnvironmentVariables["SQLSAFE_MANAGEMENT_SERVER"] = "127.0.0.1";
-			start.EnvironmentVariables["SQLSAFE_MANAGEMENT_PORT"] = receiverPort.ToString();
+			start.EnvironmentVariables["SQLSAFE_MANAGEMENT_PORT"] = managementPort.ToString();
 			start.EnvironmentVariables["SQLSAFE_SQL_PORT"] = TestDatabase.Server.Split(',')[1];
 			start.EnvironmentVariables["SQLSAFE_SQL_USER"] = TestDatabase.User;
 			start.EnvironmentVariables["SQLSAFE_SQL_PASSWORD"] = TestDatabase.Password;
@@ -68,8 +81,11 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		public override void Dispose()
 		{
 			base.Dispose();
-			RemotingServices.Disconnect(Statuses);
-			ChannelServices.UnregisterChannel(receiverChannel);
+			if (receiverChannel != null)
+			{
+				RemotingServices.Disconnect(Statuses);
+				ChannelServices.UnregisterChannel(receiverChannel);
+			}
 		}
 
 		/// <summary>The management service's status receiver, as the agent sees it.</summary>

@@ -46,6 +46,7 @@ namespace Melretro.SQLsafe.Tests.Console
 	{
 		private const string PortVariable = "SQLSAFE_CONSOLE_TEST_SERVICE_PORT";
 		private const string PhaseVariable = "SQLSAFE_CONSOLE_TEST_PHASE";
+		private const string AgentPortVariable = "SQLSAFE_CONSOLE_TEST_AGENT_PORT";
 		private static readonly TimeSpan Wait = TimeSpan.FromSeconds(40);
 		private readonly ManagementServiceHost service;
 
@@ -150,12 +151,15 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// In the child: points the console at the management service on this machine, as the
 		/// installer's registry values do, and starts it up.
 		/// </summary>
-		private static ApplicationModel Start()
+		internal static ApplicationModel Start()
 		{
 			int port = int.Parse(Environment.GetEnvironmentVariable(PortVariable));
 			using (RegistryKey root = Registry.LocalMachine.CreateSubKey(@"Software\Melretro\SQLsafe"))
 			{
 				root.SetValue("ManagementServiceTcpPort", port, RegistryValueKind.DWord);
+				string agentPort = Environment.GetEnvironmentVariable(AgentPortVariable);
+				if (!string.IsNullOrEmpty(agentPort))
+					root.SetValue("BackupAgentTcpPort", int.Parse(agentPort), RegistryValueKind.DWord);
 				root.SetValue("Shared Path", ChildFolder);
 				using (RegistryKey console = root.CreateSubKey("Management Console"))
 					console.SetValue("ManagementServiceComputer", "127.0.0.1");
@@ -166,7 +170,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			return model;
 		}
 
-		private static string ChildFolder
+		internal static string ChildFolder
 		{
 			get { return Environment.GetEnvironmentVariable("HOME"); }
 		}
@@ -178,6 +182,15 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// </summary>
 		private static bool InChild(int servicePort, string[] phases = null, [CallerMemberName] string method = null)
 		{
+			return InChild(typeof(ConsoleStartupTests), servicePort, 0, phases, method);
+		}
+
+		/// <summary>
+		/// As above for a test of any class; agentPort (when not 0) is the backup agent's port that
+		/// Start writes into the console's registry.
+		/// </summary>
+		internal static bool InChild(Type testClass, int servicePort, int agentPort, string[] phases, string method)
+		{
 			if (IsChild)
 				return true;
 
@@ -187,9 +200,10 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				foreach (string phase in phases ?? new[] { string.Empty })
 				{
-					ChildProcess.Run(typeof(ConsoleStartupTests), method, new Dictionary<string, string>
+					ChildProcess.Run(testClass, method, new Dictionary<string, string>
 					{
 						{ PortVariable, servicePort.ToString() },
+						{ AgentPortVariable, agentPort == 0 ? string.Empty : agentPort.ToString() },
 						{ PhaseVariable, phase },
 						{ "MONO_REGISTRY_PATH", Path.Combine(folder, "registry") },
 						{ "HOME", folder },

@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 using System;
 
-namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
+namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages.ControlParts
 {
     /// <summary>
     /// Enter never reaches the base key handlers.

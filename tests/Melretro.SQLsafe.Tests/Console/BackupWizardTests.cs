@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementCommands;
+using Melretro.SQLsafe.Application.ManagementConsole;
+using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Tests.BackupAgent;
+using Melretro.SQLsafe.Tests.ManagementService;
+using Xunit;
+
+namespace Melretro.SQLsafe.Tests.Console
+{
+	/// <summary>
+	/// The management service and a backup agent that forwards its statuses to it, in the test
+	/// process only.
+	/// </summary>
+	public sealed class ConsoleServicesWithAgent : IDisposable
+	{
+		internal readonly ManagementServiceHost Service;
+		internal readonly RunningBackupAgent Agent;
+
+		public ConsoleServicesWithAgent()
+		{
+			if (ConsoleStartupTests.IsChild)
+				return;
+			Service = new ManagementServiceHost(TestDatabase.Repository);
+			try
+			{
+				Agent = new RunningBackupAgent(Service.Port);
+			}
+			catch
+			{
+				Service.Dispose();
+				throw;
+			}
+		}
+
+		public void Dispose()
+		{
+			if (Agent != null)
+				Agent.Dispose();
+			if (Service != null)
+				Service.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// The main window's Register SQL Server and Backup commands and the backup wizard, driven
+	/// through their controls in a console started in a child process (its own registry and
+	/// settings) against the management service, the backup agent and the SQL Server stand-in.
+	/// </summary>
+	[Collection(ManagementServiceCollection.Name)]
+	public sealed class BackupWizardTests : IClassFixture<ConsoleServicesWithAgent>
+	{
+		private const string Wizard = "Backup Wizard";
+		private readonly ConsoleServicesWithAgent services;
+
+		public BackupWizardTests(ConsoleServicesWithAgent services)
+		{
+			this.services = services;
+		}
+
+		[Fact]
+		public void RegisterSqlServer_TheInstanceAppearsInTheTreeWithItsDatabases()
+		{
+			if (!InChild())
+				return;
+			RunInConsole(false, (form, model) => new FormScript()
+				.Step("File, Register SQL Server", () => FormScript.Click(form, FileMenuItem(form, "Register SQL Server...")))
+				.Step("the instance's properties", delegate
+				{
+					var dialog = FormScript.Open<InstancePropertiesDialog>();
+					if (dialog == null)
+						return false;
+					FormScript.Find<TextBox>(dialog, "serverName").Text = TestDatabase.Server;
+					FormScript.Find<RadioButton>(dialog, "sqlAuthentication").Checked = true;
+					FormScript.Find<TextBox>(dialog, "userName").Text = TestDatabase.User;
+					FormScript.Find<TextBox>(dialog, "password").Text = TestDatabase.Password;
+					FormScript.Click(FormScript.Find<Button>(dialog, "okButton"));
+					return true;
+				})
+				.Step("the instance and its databases in the tree", delegate
+				{
+					TreeNode instance = InstanceTreeNode(form);
+					return instance != null && instance.Nodes.Cast<TreeNode>().Any(n => n.Text == TestDatabase.Repository);
+				}));
+
+			InstanceNode registered = Assert.Single(ApplicationModel.Instance.RegistrationModel.InstanceGroup.Instances);
+			Assert.Equal(SecurityModel.User, registered.AuthToken.SecurityModel);
+			Assert.Equal(TestDatabase.User, registered.AuthToken.Username);
+		}
+
+		[Fact]
+		public void Wizard_BacksUpTwoDatabasesThroughTheAgentAndTheirStatusesReachTheConsole()
+		{
+			if (!InChild())
+				return;
+			string folder = Path.Combine(ConsoleStartupTests.ChildFolder, "backups");
+			Directory.CreateDirectory(folder);
+			DateTime submitted = DateTime.MaxValue;
+			RunInConsole(true, (form, model) =>
+				ToLocations(form, new[] { TestDatabase.Repository, "master" })
+				.Step("a disk destination", () => SetDestination(Path.Combine(folder, "wizard.safe")))
+				.Step("its access test passes", () => AccessTest("Access verified"))
+				.Step("options", () => NextFrom("Options"))
+				.Step("notifications", () => NextFrom("Notifications"))
+				.Step("summary", delegate
+				{
+					BackupWizard wizard = FormScript.Open<BackupWizard>();
+					if (CurrentPage(wizard).Title != "Summary")
+						return false;
+					string summary = FormScript.Find<TextBox>(wizard, "summary").Text;
+					Assert.Contains(TestDatabase.Repository, summary);
+					Assert.Contains(Path.Combine(folder, "wizard.safe"), summary);
+					submitted = DateTime.Now.AddSeconds(-2);
+					FormScript.Click(FormScript.Button(wizard, "Finish"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null)
+				.Step("the operations' statuses in the console", () => Ended(model, TestDatabase.Repository, submitted) && Ended(model, "master", submitted)));
+		}
+
+		[Fact]
+		public void Wizard_MissingDestinationFolder_TheAccessTestSaysSoAndTheWizardStaysOnThePage()
+		{
+			if (!InChild())
+				return;
+			RunInConsole(true, (form, model) =>
+				ToLocations(form, new[] { TestDatabase.Repository })
+				.Step("a destination in a missing folder", () => SetDestination(Path.Combine(ConsoleStartupTests.ChildFolder, "nowhere", "wizard.safe")))
+				.Step("its access test fails", () => AccessTest("The folder does not exist"))
+				.Step("the wizard stays on Locations", () => StaysOn("Locations"))
+				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel")))
+				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
+		}
+
+		[Fact]
+		public void Wizard_NoDatabaseChosen_ThePageSaysSoAndTheWizardStays()
+		{
+			if (!InChild())
+				return;
+			RunInConsole(true, (form, model) =>
+				OpenWizard(form)
+				.Step("Next without a database", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Next >")))
+				.Step("the page's message", delegate
+				{
+					Form box = FormScript.MessageBox(Wizard);
+					if (box == null)
+						return false;
+					Assert.Contains("At least one database must be selected for backup.", FormScript.MessageText(box));
+					FormScript.Click(FormScript.Button(box, "OK"));
+					return true;
+				})
+				.Step("the wizard stays on Databases", () => StaysOn("Databases"))
+				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel")))
+				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
+		}
+
+		[Fact]
+		public void Wizard_ScriptButton_ShowsTheCommandLineScriptOfTheChoices()
+		{
+			if (!InChild())
+				return;
+			string archive = Path.Combine(ConsoleStartupTests.ChildFolder, "script.safe");
+			RunInConsole(true, (form, model) =>
+				ToLocations(form, new[] { TestDatabase.Repository, "master" })
+				.Step("a disk destination", () => SetDestination(archive))
+				.Step("its access test passes", () => AccessTest("Access verified"))
+				.Step("Script", delegate
+				{
+					BackupWizard wizard = FormScript.Open<BackupWizard>();
+					if (CurrentPage(wizard).Title != "Options")
+						return false;
+					FormScript.Click(FormScript.Find<Button>(wizard, "scriptButton"));
+					return true;
+				})
+				.Step("the command-line script", delegate
+				{
+					var dialog = FormScript.Open<GenerateScriptDialog>();
+					if (dialog == null)
+						return false;
+					string script = FormScript.Find<TextBox>(dialog, "txtScript").Text;
+					Assert.Contains("backup", script, StringComparison.OrdinalIgnoreCase);
+					Assert.Contains(TestDatabase.Repository, script);
+					Assert.Contains("master", script);
+					Assert.Contains(archive, script);
+					FormScript.Click(FormScript.Find<Button>(dialog, "btnClose"));
+					return true;
+				})
+				.Step("cancel", delegate
+				{
+					if (FormScript.Open<GenerateScriptDialog>() != null)
+						return false;
+					FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
+		}
+
+		/// <summary>
+		/// Starts the console with its main window on the Servers view and runs the script; with
+		/// registered, the stand-in's instance is registered first and read.
+		/// </summary>
+		private static void RunInConsole(bool registered, Func<MainForm, ApplicationModel, FormScript> script)
+		{
+			ApplicationModel model = ApplicationModel.Instance;
+			using (var form = new MainForm())
+			{
+				model.MainForm = form;
+				ConsoleStartupTests.Start();
+				if (registered)
+				{
+					InstanceNode instance = model.RegistrationModel.InstanceGroup.AddInstance(TestDatabase.Server, null);
+					instance.AuthToken = new SqlServerAuthToken(TestDatabase.User, TestDatabase.Password, SecurityModel.User);
+				}
+				model.ApplicationMode = ApplicationMode.Servers;
+				model.OnApplicationInitializationComplete();
+				form.Show();
+				script(form, model).Run();
+			}
+			model.Shutdown();
+		}
+
+		/// <summary>Selects the registered instance in the tree and opens the wizard for it.</summary>
+		private static FormScript OpenWizard(MainForm form)
+		{
+			return new FormScript()
+				.Step("the instance read, with its databases and agent", delegate
+				{
+					TreeNode node = InstanceTreeNode(form);
+					if (node == null || node.Nodes.Count == 0 || ((InstanceNode)node.Tag).Server.BackupServiceStatus.RequestState != RequestState.Success)
+						return false;
+					node.TreeView.SelectedNode = node;
+					return true;
+				})
+				.Step("File, Backup", () => FormScript.Click(form, FileMenuItem(form, "Backup...")))
+				.Step("the wizard lists the instance's databases", delegate
+				{
+					BackupWizard wizard = FormScript.Open<BackupWizard>();
+					if (wizard == null)
+						return false;
+					Assert.Equal("Databases", CurrentPage(wizard).Title);
+					Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), FormScript.Find<ComboBox>(wizard, "instanceList").Text);
+					var list = FormScript.Find<ListView>(wizard, "databaseList");
+					return list.CheckBoxes && list.Items.Cast<ListViewItem>().Any(i => i.Tag is DatabaseNode && ((DatabaseNode)i.Tag).DatabaseName == TestDatabase.Repository);
+				});
+		}
+
+		/// <summary>Opens the wizard, checks the databases and goes on to the Locations page.</summary>
+		private static FormScript ToLocations(MainForm form, string[] databases)
+		{
+			return OpenWizard(form)
+				.Step("check the databases and Next", delegate
+				{
+					BackupWizard wizard = FormScript.Open<BackupWizard>();
+					foreach (ListViewItem item in FormScript.Find<ListView>(wizard, "databaseList").Items)
+						item.Checked = databases.Contains(((DatabaseNode)item.Tag).DatabaseName);
+					FormScript.Click(FormScript.Button(wizard, "Next >"));
+				})
+				.Step("Locations, after the server checks", () => CurrentPage(FormScript.Open<BackupWizard>()).Title == "Locations");
+		}
+
+		private static void SetDestination(string archive)
+		{
+			BackupWizard wizard = FormScript.Open<BackupWizard>();
+			FormScript.Find<TextBox>(wizard, "singleFilename").Text = archive;
+			FormScript.Click(FormScript.Button(wizard, "Next >"));
+		}
+
+		/// <summary>Waits for the access test's result, checks it and closes the test with OK.</summary>
+		private static bool AccessTest(string expected)
+		{
+			var dialog = FormScript.Open<FileAccessTesterDialog>();
+			if (dialog == null || !FormScript.Find<Button>(dialog, "okButton").Enabled)
+				return false;
+			ListViewItem row = Assert.Single(FormScript.Find<ListView>(dialog, "results").Items.Cast<ListViewItem>());
+			Assert.Equal(expected, row.SubItems[2].Text);
+			FormScript.Click(FormScript.Find<Button>(dialog, "okButton"));
+			return true;
+		}
+
+		private static bool NextFrom(string page)
+		{
+			BackupWizard wizard = FormScript.Open<BackupWizard>();
+			if (CurrentPage(wizard).Title != page)
+				return false;
+			FormScript.Click(FormScript.Button(wizard, "Next >"));
+			return true;
+		}
+
+		/// <summary>Once the dialogs are closed, the wizard shows the page still.</summary>
+		private static bool StaysOn(string page)
+		{
+			BackupWizard wizard = FormScript.Open<BackupWizard>();
+			if (System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal && f != wizard))
+				return false;
+			Assert.Equal(page, CurrentPage(wizard).Title);
+			return true;
+		}
+
+		private static WizardPage CurrentPage(BackupWizard wizard)
+		{
+			return wizard.Pages.Single(p => p.Visible);
+		}
+
+		/// <summary>
+		/// Whether the console's Today status lists a backup of the database started since then that
+		/// ended in error (at the agent's licence check: no licence key can be had here).
+		/// </summary>
+		private static bool Ended(ApplicationModel model, string database, DateTime since)
+		{
+			model.TodayStatusModel.RefreshStatus();
+			return model.TodayStatusModel.ServerStatusItems.Any(i => i.Database == database && i.OperationType == OperationType.Backup
+				&& i.StartTime >= since && i.Progress == SpecialProgressValue.Error);
+		}
+
+		private static ToolStripMenuItem FileMenuItem(MainForm form, string text)
+		{
+			var file = (ToolStripMenuItem)form.MainMenuStrip.Items[0];
+			return file.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text.Replace("&", "") == text);
+		}
+
+		private static TreeNode InstanceTreeNode(MainForm form)
+		{
+			var view = (ServerView)form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single().SelectedViewItem.Control;
+			return AllNodes(view.Tree.Nodes).FirstOrDefault(n => n.Tag is InstanceNode);
+		}
+
+		private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+		{
+			foreach (TreeNode node in nodes)
+			{
+				yield return node;
+				foreach (TreeNode child in AllNodes(node.Nodes))
+					yield return child;
+			}
+		}
+
+		private bool InChild([CallerMemberName] string method = null)
+		{
+			return ConsoleStartupTests.InChild(GetType(), services.Service == null ? 0 : services.Service.Port, services.Agent == null ? 0 : services.Agent.Port, null, method);
+		}
+	}
+}

@@ -82,10 +82,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			set { serverName.Text = value ?? string.Empty; }
 		}
 
-		/// <summary>The name shown for the instance; its SQL Server name when none is given.</summary>
+		/// <summary>The name shown for the instance; empty to show its SQL Server name.</summary>
 		public string FriendlyName
 		{
-			get { return friendlyName.Text.Trim().Length > 0 ? friendlyName.Text.Trim() : InstanceServerName; }
+			get { return friendlyName.Text.Trim(); }
 			set { friendlyName.Text = value ?? string.Empty; }
 		}
 

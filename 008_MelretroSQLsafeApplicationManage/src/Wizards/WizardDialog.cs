@@ -40,7 +40,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		public WizardDialog()
 		{
 			SuspendLayout();
-			headerPanel = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White, Padding = new Padding(12, 8, 12, 4) };
+			headerPanel = new Panel { Dock = DockStyle.Top, Height = 76, BackColor = Color.White, Padding = new Padding(12, 8, 12, 4) };
 			titleLabel = new Label { Dock = DockStyle.Top, Height = 20, Font = new Font("Tahoma", 9.75F, FontStyle.Bold) };
 			instructionsLabel = new Label { Dock = DockStyle.Fill };
 			headerPanel.Controls.Add(instructionsLabel);
@@ -174,12 +174,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			titleLabel.Text = page.Title;
 			instructionsLabel.Text = string.IsNullOrEmpty(page.Instructions2) ? page.Instructions : page.Instructions + Environment.NewLine + page.Instructions2;
 			page.Visible = true;
+			// The page is the first target before it is entered, so that the commands it binds on
+			// entering get their state from it.
+			wizardDispatchController.CaptureTarget(page);
 			if (loadedPages.Add(page))
 			{
 				page.RaisePageLoaded();
 			}
 			page.RaisePageEnter();
-			wizardDispatchController.CaptureTarget(page);
 			UpdateButtons();
 		}
 

@@ -26,6 +26,12 @@ namespace Melretro.SQLsafe.Service.Backup
 {
 	internal sealed class BackupRemotable :  MarshalByRefObject, IBackupRemotable, IStatusReceiver
 	{
+        /// <summary>Lives as long as the service: the lease never expires.</summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         #region IBackup Members
 
         #region Deprecated

@@ -10,9 +10,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 {
 	/// <summary>
 	/// Hosts wizard pages in the order they are added, with Back, Next, Finish, Cancel and Help.
-	/// Leaving a page forwards validates it (full validation on Next and Finish, silent when the
-	/// page reports a change, which only enables or disables the buttons). Finish closes the
-	/// dialog with DialogResult.OK.
+	/// Leaving a page forwards validates it fully (Next and Finish). A silent validation, when the
+	/// page reports a change, only decides whether Finish is enabled on the last page: pages fail
+	/// it until their full validation has run its checks (server, file access), so it does not
+	/// hold Next back. Finish closes the dialog with DialogResult.OK.
 	/// </summary>
 	public class WizardDialog : BaseForm
 	{
@@ -39,7 +40,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		public WizardDialog()
 		{
 			SuspendLayout();
-			headerPanel = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White, Padding = new Padding(12, 8, 12, 4) };
+			headerPanel = new Panel { Dock = DockStyle.Top, Height = 76, BackColor = Color.White, Padding = new Padding(12, 8, 12, 4) };
 			titleLabel = new Label { Dock = DockStyle.Top, Height = 20, Font = new Font("Tahoma", 9.75F, FontStyle.Bold) };
 			instructionsLabel = new Label { Dock = DockStyle.Fill };
 			headerPanel.Controls.Add(instructionsLabel);
@@ -125,6 +126,19 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		}
 
 		/// <summary>
+		/// Adds a button of the wizard's own at the left of the button row, before Help.
+		/// </summary>
+		protected void AddButton(Button button)
+		{
+			button.Size = new Size(75, 23);
+			button.Top = 10;
+			button.Left = helpButton.Left;
+			button.Anchor = AnchorStyles.Left | AnchorStyles.Top;
+			helpButton.Left = button.Right + 6;
+			buttonPanel.Controls.Add(button);
+		}
+
+		/// <summary>
 		/// Opens the help topic registered for the page shown.
 		/// </summary>
 		protected void WizardPage_ShowHelp(object sender, EventArgs e)
@@ -160,12 +174,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			titleLabel.Text = page.Title;
 			instructionsLabel.Text = string.IsNullOrEmpty(page.Instructions2) ? page.Instructions : page.Instructions + Environment.NewLine + page.Instructions2;
 			page.Visible = true;
+			// The page is the first target before it is entered, so that the commands it binds on
+			// entering get their state from it.
+			wizardDispatchController.CaptureTarget(page);
 			if (loadedPages.Add(page))
 			{
 				page.RaisePageLoaded();
 			}
 			page.RaisePageEnter();
-			wizardDispatchController.CaptureTarget(page);
 			UpdateButtons();
 		}
 
@@ -247,10 +263,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 
 		private void UpdateButtons()
 		{
-			bool valid = ValidateCurrentPage(true);
 			backButton.Enabled = current > 0;
-			nextButton.Enabled = valid && current < pages.Count - 1;
-			finishButton.Enabled = valid && current == pages.Count - 1;
+			nextButton.Enabled = current < pages.Count - 1;
+			finishButton.Enabled = current == pages.Count - 1 && ValidateCurrentPage(true);
 			AcceptButton = nextButton.Enabled ? nextButton : finishButton;
 		}
 

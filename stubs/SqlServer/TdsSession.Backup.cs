@@ -6,7 +6,8 @@
 // describes the protocol), then a flush on each device and its close. PostgreSQL has no
 // differential or log backup: each kind sends a whole dump. A completed backup is recorded in
 // msdb's history (sys.backupmediaset, sys.backupmediafamily, sys.backupset of the session's
-// database; instance connections use master) with LSNs that go on from the database's last backup.
+// database; instance connections use master) with LSNs that go on from the database's last backup;
+// a log backup's range starts where the previous log backup ended (or at its full backup).
 
 using System;
 using System.Collections.Generic;
@@ -37,22 +38,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             var m = BackupStatement.Match(sql);
             if (!m.Success)
                 return false;
-            string Value(string token)
-            {
-                token = token.Trim();
-                if (token.StartsWith("@"))
-                {
-                    var p = ps.Find(x => x.Name.Equals(token, StringComparison.OrdinalIgnoreCase));
-                    if (p == null)
-                        throw new SqlError(137, "Must declare the scalar variable \"" + token + "\".");
-                    return Convert.ToString(p.Value);
-                }
-                if (token.StartsWith("N'", StringComparison.OrdinalIgnoreCase))
-                    token = token.Substring(1);
-                if (token.StartsWith("'"))
-                    return token.Substring(1, token.Length - 2).Replace("''", "'");
-                return token.Trim('[', ']', '"');
-            }
+            string Value(string token) => StatementValue(token, ps);
 
             string kind = m.Groups["kind"].Value.ToUpperInvariant();
             string db = Value(m.Groups["db"].Value);
@@ -93,17 +79,32 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             return true;
         }
 
-        /// <summary>Sends the database's dump through the devices; returns its size.</summary>
-        private long SendDump(string db, List<string> devices, string kind)
+        /// <summary>A name or value of a statement: a parameter's value, a string literal, or a (bracketed) name.</summary>
+        private static string StatementValue(string token, List<RpcParam> ps)
+        {
+            token = token.Trim();
+            if (token.StartsWith("@"))
+            {
+                var p = ps.Find(x => x.Name.Equals(token, StringComparison.OrdinalIgnoreCase));
+                if (p == null)
+                    throw new SqlError(137, "Must declare the scalar variable \"" + token + "\".");
+                return Convert.ToString(p.Value);
+            }
+            if (token.StartsWith("N'", StringComparison.OrdinalIgnoreCase))
+                token = token.Substring(1);
+            if (token.StartsWith("'"))
+                return token.Substring(1, token.Length - 2).Replace("''", "'");
+            return token.Trim('[', ']', '"');
+        }
+
+        /// <summary>Connects to each device of the client's set; maxTransfer is the set's largest transfer.</summary>
+        private static Socket[] OpenDevices(List<string> devices, string statement, out int maxTransfer)
         {
             string folder = Environment.GetEnvironmentVariable("SQLSAFE_VDI_FOLDER") ?? Path.Combine(Path.GetTempPath(), "sqlsafe-vdi");
             var sockets = new Socket[devices.Count];
-            var outstanding = new bool[devices.Count];
-            var offsets = new ulong[devices.Count];
-            Process dump = null;
+            maxTransfer = 0;
             try
             {
-                int maxTransfer = 0;
                 for (int d = 0; d < devices.Count; d++)
                 {
                     sockets[d] = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
@@ -113,17 +114,37 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     }
                     catch (SocketException ex)
                     {
-                        throw new SqlError(3201, "Cannot open backup device '" + devices[d] + "'. Operating system error " + ex.Message + ". BACKUP " + kind + " is terminating abnormally.");
+                        throw new SqlError(3201, "Cannot open backup device '" + devices[d] + "'. Operating system error " + ex.Message + ". " + statement + " is terminating abnormally.");
                     }
                     byte[] deviceName = Encoding.UTF8.GetBytes(devices[d]);
                     sockets[d].Send(BitConverter.GetBytes((ushort)deviceName.Length));
                     sockets[d].Send(deviceName);
-                    byte[] answer = Receive(sockets[d], 12, devices[d], kind);
+                    byte[] answer = Receive(sockets[d], 12, devices[d], statement);
                     if (BitConverter.ToUInt32(answer, 0) != 0)
-                        throw new SqlError(3201, "Cannot open backup device '" + devices[d] + "'. BACKUP " + kind + " is terminating abnormally.");
+                        throw new SqlError(3201, "Cannot open backup device '" + devices[d] + "'. " + statement + " is terminating abnormally.");
                     maxTransfer = (int)BitConverter.ToUInt32(answer, 8);
                 }
+                return sockets;
+            }
+            catch (Exception)
+            {
+                foreach (var socket in sockets)
+                    socket?.Dispose();
+                throw;
+            }
+        }
 
+        /// <summary>Sends the database's dump through the devices; returns its size.</summary>
+        private long SendDump(string db, List<string> devices, string kind)
+        {
+            string statement = "BACKUP " + kind;
+            var outstanding = new bool[devices.Count];
+            var offsets = new ulong[devices.Count];
+            int maxTransfer;
+            var sockets = OpenDevices(devices, statement, out maxTransfer);
+            Process dump = null;
+            try
+            {
                 var start = new ProcessStartInfo("pg_dump") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 foreach (string argument in new[] { "-Fc", "-Z", "0", "--exclude-schema=sys", "-h", settings.PgHost, "-p", settings.PgPort.ToString(), "-U", user, "--dbname=" + db })
                     start.ArgumentList.Add(argument);
@@ -142,7 +163,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                         break;
                     int d = k % devices.Count;
                     if (outstanding[d])
-                        Complete(sockets[d], devices[d], kind);
+                        Complete(sockets[d], devices[d], statement);
                     Send(sockets[d], VdcWrite, chunk, count, offsets[d]);
                     outstanding[d] = true;
                     offsets[d] += (ulong)count;
@@ -150,13 +171,13 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 }
                 dump.WaitForExit();
                 if (dump.ExitCode != 0)
-                    throw new SqlError(3013, "pg_dump failed: " + errors.Result.Trim() + " BACKUP " + kind + " is terminating abnormally.");
+                    throw new SqlError(3013, "pg_dump failed: " + errors.Result.Trim() + " " + statement + " is terminating abnormally.");
                 for (int d = 0; d < devices.Count; d++)
                 {
                     if (outstanding[d])
-                        Complete(sockets[d], devices[d], kind);
+                        Complete(sockets[d], devices[d], statement);
                     Send(sockets[d], VdcFlush, chunk, 0, offsets[d]);
-                    Complete(sockets[d], devices[d], kind);
+                    Complete(sockets[d], devices[d], statement);
                 }
                 foreach (var socket in sockets)
                     socket.Shutdown(SocketShutdown.Send);
@@ -174,25 +195,31 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
 
         private static void Send(Socket socket, uint command, byte[] data, int count, ulong offset)
         {
-            byte[] header = new byte[16];
-            BitConverter.GetBytes(command).CopyTo(header, 0);
-            BitConverter.GetBytes((uint)count).CopyTo(header, 4);
-            BitConverter.GetBytes(offset).CopyTo(header, 8);
-            socket.Send(header);
+            Request(socket, command, count, offset);
             if (count > 0)
                 socket.Send(data, count, SocketFlags.None);
         }
 
-        /// <summary>Waits for the completion of the device's command; a failed command fails the backup.</summary>
-        private static void Complete(Socket socket, string device, string kind)
+        /// <summary>Sends a command's header: its code, its size and the stream offset.</summary>
+        private static void Request(Socket socket, uint command, int size, ulong offset)
         {
-            byte[] completion = Receive(socket, 16, device, kind);
-            uint status = BitConverter.ToUInt32(completion, 0);
-            if (status != 0)
-                throw new SqlError(3202, "Write on \"" + device + "\" failed: " + status + ". BACKUP " + kind + " is terminating abnormally.");
+            byte[] header = new byte[16];
+            BitConverter.GetBytes(command).CopyTo(header, 0);
+            BitConverter.GetBytes((uint)size).CopyTo(header, 4);
+            BitConverter.GetBytes(offset).CopyTo(header, 8);
+            socket.Send(header);
         }
 
-        private static byte[] Receive(Socket socket, int count, string device, string kind)
+        /// <summary>Waits for the completion of the device's command; a failed command fails the backup.</summary>
+        private static void Complete(Socket socket, string device, string statement)
+        {
+            byte[] completion = Receive(socket, 16, device, statement);
+            uint status = BitConverter.ToUInt32(completion, 0);
+            if (status != 0)
+                throw new SqlError(3202, "Write on \"" + device + "\" failed: " + status + ". " + statement + " is terminating abnormally.");
+        }
+
+        private static byte[] Receive(Socket socket, int count, string device, string statement)
         {
             byte[] data = new byte[count];
             int done = 0;
@@ -210,7 +237,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             {
             }
             if (done < count)
-                throw new SqlError(3013, "The virtual device \"" + device + "\" was closed or aborted by its client. BACKUP " + kind + " is terminating abnormally.");
+                throw new SqlError(3013, "The virtual device \"" + device + "\" was closed or aborted by its client. " + statement + " is terminating abnormally.");
             return data;
         }
 
@@ -231,6 +258,18 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 full = cmd.ExecuteScalar() as decimal? ?? 0m;
             }
             decimal first = last == 0m ? FirstLsn : last;
+            decimal end = first + LsnStep;
+            if (type == "L")
+            {
+                // A log backup holds the log since the last log backup (or since the full backup the
+                // log chain starts at), so it also covers differential backups taken meanwhile.
+                using (var cmd = Command(@"SELECT coalesce((SELECT last_lsn FROM sys.backupset WHERE database_name = $1 AND type = 'L' ORDER BY backup_set_id DESC LIMIT 1),
+                        (SELECT first_lsn FROM sys.backupset WHERE database_name = $1 AND type = 'D' AND NOT is_copy_only ORDER BY backup_set_id DESC LIMIT 1))"))
+                {
+                    cmd.Parameters.Add(new NpgsqlParameter { Value = db });
+                    first = cmd.ExecuteScalar() as decimal? ?? first;
+                }
+            }
             decimal checkpoint = type == "L" && full != 0m ? full : first;
             int mediaSet;
             using (var cmd = Command("INSERT INTO sys.backupmediaset (media_uuid, media_family_count, software_vendor_id) VALUES ($1, $2, 4608) RETURNING media_set_id"))
@@ -257,7 +296,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             {
                 object[] values = {
                     Guid.NewGuid(), mediaSet, (object)name ?? DBNull.Value, (object)description ?? DBNull.Value, user,
-                    (short)(TimeZoneInfo.Local.GetUtcOffset(start).TotalMinutes / 15), first, first + LsnStep, checkpoint, full,
+                    (short)(TimeZoneInfo.Local.GetUtcOffset(start).TotalMinutes / 15), first, end, checkpoint, full,
                     type == "I" ? (object)full : DBNull.Value, start, finish, type, (decimal)size, db, settings.ServerName,
                     settings.ServerName.Split('\\')[0], copyOnly,
                 };

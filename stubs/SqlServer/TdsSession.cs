@@ -389,7 +389,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 if (db != null)
                     UseDatabase(db, w);
                 string proc = SqlText.ExecProcedure(sql);
-                if (proc == null && Backup(sql, new List<RpcParam>(), w))
+                if (proc == null && (Backup(sql, new List<RpcParam>(), w) || Restore(sql, new List<RpcParam>(), w)))
                     sql = "";
                 else if (proc != null)
                     CallProcedure(proc, new List<RpcParam>(), w, true);
@@ -524,7 +524,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string db = SqlText.SplitUse(ref sql);
             if (db != null)
                 UseDatabase(db, w);
-            if (Backup(sql, ps, w))
+            if (Backup(sql, ps, w) || Restore(sql, ps, w))
             {
                 WriteReturnStatus(w, 0);
                 w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);

@@ -96,7 +96,8 @@ $$ SELECT (CASE
         END)::integer $$;
 
 -- The databases of the instance: every PostgreSQL database that accepts connections,
--- except PostgreSQL's own "postgres" database.
+-- except PostgreSQL's own "postgres" database. A database that a RESTORE left restoring has the
+-- comment RESTORING (NORECOVERY) or STANDBY (read-only), see TdsSession.Restore.cs.
 CREATE OR REPLACE VIEW sys.databases AS
 SELECT d.datname::text AS name,
        sys.stand_in_database_id(d.oid) AS database_id,
@@ -106,9 +107,9 @@ SELECT d.datname::text AS name,
        'SQL_Latin1_General_CP1_CI_AS'::text AS collation_name,
        0::smallint AS user_access,
        'MULTI_USER'::text AS user_access_desc,
-       false AS is_read_only,
-       0::smallint AS state,
-       'ONLINE'::text AS state_desc,
+       coalesce(shobj_description(d.oid, 'pg_database') = 'STANDBY', false) AS is_read_only,
+       (CASE WHEN shobj_description(d.oid, 'pg_database') = 'RESTORING' THEN 1 ELSE 0 END)::smallint AS state,
+       (CASE WHEN shobj_description(d.oid, 'pg_database') = 'RESTORING' THEN 'RESTORING' ELSE 'ONLINE' END)::text AS state_desc,
        1::smallint AS recovery_model,
        'FULL'::text AS recovery_model_desc
 FROM pg_database d

@@ -69,7 +69,7 @@ namespace Backup {
 					filter.SetStack(new StreamHolder(new CompressionOutputStream(EngineConfig, filter, stream, Chunks)));
 					devices[d] = new VirtualDevice(d, filter);
 				}
-				RunStatement(setName, devices);
+				RunStatement(setName, devices, c => BuildStatement(c, setName, devices.Length));
 				CompleteArchives(setName, database);
 				completed = true;
 			} finally {
@@ -135,14 +135,6 @@ namespace Backup {
 					throw new SQLsafeException(Streams.ServiceConstants.DuplicateArchiveNamesMessage);
 				}
 			}
-		}
-
-		/// <summary>The operation's SQL login when it names one, else the agent's own.</summary>
-		private SqlServerConnectionInfo GetConnectionInfo() {
-			if(backupConfig.SecurityModel == SecurityModel.User && !string.IsNullOrEmpty(backupConfig.SqlServerUsername)) {
-				return new SqlServerConnectionInfo(backupConfig.CompleteServerInstanceName, "master", SecurityModel.User, backupConfig.SqlServerUsername, backupConfig.SqlServerPassword);
-			}
-			return Reporting.ConfigProvider.GetInstance().GetSqlConnectionInfo(backupConfig.CompleteServerInstanceName);
 		}
 
 		/// <summary>What the backup needs to know of the database and its instance.</summary>
@@ -270,78 +262,6 @@ namespace Backup {
 		/// <summary>The cipher mode of the archive's encryption type, as CompressionOutputStream encrypts.</summary>
 		internal CipherMode GetCipherMode() {
 			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, (byte)EngineConfig.BackupSetIndex, null);
-		}
-
-		/// <summary>
-		/// Creates the device set, runs the BACKUP statement on its own connection and serves the
-		/// devices on their own threads until SQL Server closes them. An abort request aborts the
-		/// device set, which ends the statement with an error.
-		/// </summary>
-		private void RunStatement(string setName, VirtualDevice[] devices) {
-			Pipeline.Create(setName, SqlServerHelper.GetInstanceName(backupConfig.CompleteServerInstanceName), devices.Length, EngineConfig.VdiMaxTransferSize, EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
-			Exception statementError = null;
-			Exception[] deviceErrors = new Exception[devices.Length];
-			List<Thread> threads = new List<Thread>();
-			SqlConnection connection = SqlServerHelper.OpenConnection(GetConnectionInfo());
-			SqlCommand command = BuildStatement(connection, setName, devices.Length);
-			Thread statement = ThreadSpawner.StartBackground("BACKUP " + backupConfig.DatabaseName, delegate {
-				try {
-					command.ExecuteNonQuery();
-				} catch(Exception x) {
-					statementError = x;
-				}
-			});
-			try {
-				DateTime until = DateTime.Now.AddSeconds(EngineConfig.ServiceConfig.VdiConfigurationTimeout);
-				while(true) {
-					try {
-						Pipeline.GetConfiguration(1000);
-						break;
-					} catch(Exception x) {
-						if(!statement.IsAlive || IsStopRequested || DateTime.Now > until) {
-							statement.Join(5000);
-							throw new SQLsafeException(statementError != null ? statementError.Message : Streams.ServiceConstants.VirtualDeviceConfigFailedMessage, statementError ?? x);
-						}
-					}
-				}
-				for(int d = 0; d < devices.Length; d++) {
-					Pipeline.OpenDevice(d, devices[d]);
-					int index = d;
-					threads.Add(ThreadSpawner.StartBackground("VDI" + d, delegate {
-						try {
-							devices[index].Run();
-						} catch(Exception x) {
-							deviceErrors[index] = x;
-							Pipeline.Abort();
-						}
-					}));
-				}
-				while(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
-					if(IsStopRequested) {
-						Pipeline.Abort();
-					}
-					statement.Join(100);
-				}
-				Pipeline.Close();
-			} finally {
-				if(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
-					Pipeline.Abort();
-					statement.Join(10000);
-					threads.ForEach(t => t.Join(10000));
-				}
-				command.Dispose();
-				connection.Dispose();
-			}
-			if(IsStopRequested) {
-				throw new OperationCanceledException(Streams.ServiceConstants.OperationCancelledByUserMessage);
-			}
-			if(statementError != null) {
-				throw new SQLsafeException(string.Format(Streams.ServiceConstants.SqlCommandErrorFormat, statementError.Message), statementError);
-			}
-			Exception deviceError = Array.Find(deviceErrors, x => x != null);
-			if(deviceError != null) {
-				throw new SQLsafeException(deviceError.Message, deviceError);
-			}
 		}
 
 		/// <summary>BACKUP DATABASE (or LOG) of the database to the set's devices, every value a parameter.</summary>

@@ -14,5 +14,11 @@ namespace Backup
         {
             archiveFile = archive;
         }
+
+        /// <summary>True until the stream is closed.</summary>
+        internal bool IsOpen()
+        {
+            return !isDisposed;
+        }
     }
 }

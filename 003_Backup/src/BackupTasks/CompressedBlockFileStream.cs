@@ -274,7 +274,7 @@ namespace BackupTasks
                         //
                         // Seek in the underlying file to begin read-ahead there
                         //
-                        Interlocked.Increment (ref m_readSequence.Value);
+                        m_readSequence.Value++;
                         base.Position = value;
                         if (Logger.IsEnabled( BackupEngineDebugFlag ))
                             Logger.DebugFormat( "Position_set({0}) - {1}", value, m_readSequence.Value );
@@ -329,7 +329,7 @@ namespace BackupTasks
                     //
                     // Seek in the underlying file to begin read-ahead there
                     //
-                    Interlocked.Increment (ref m_readSequence.Value);
+                    m_readSequence.Value++;
                     Interlocked.Exchange ( ref m_position, base.Seek ( offset, origin ) );
                     Interlocked.Exchange ( ref m_lastExternalSavedPosition, m_position );
 
@@ -381,7 +381,7 @@ namespace BackupTasks
 
                 int uncompressedSize = 0, compressedSize = 0;
 
-                BackupArchiveScribe.ReadCompressedBlockHeader( this, m_backupArchiveVersion, m_maxTransferSize, ref blockInfo.IsLastBlock, ref blockInfo.DeviceNumber, ref blockInfo.CompressionLevel, ref blockInfo.UncompressedLength, ref uncompressedSize, ref compressedSize, ref blockInfo.DeviceBlock );
+                BackupArchiveScribe.ReadCompressedBlockHeader( this, m_backupArchiveVersion, m_maxTransferSize, out blockInfo.IsLastBlock, out blockInfo.DeviceNumber, out blockInfo.CompressionLevel, out blockInfo.UncompressedLength, out uncompressedSize, out compressedSize, out blockInfo.DeviceBlock );
 
                 if (Logger.IsEnabled( BackupEngineDebugFlag ))
                     Logger.DebugFormat( "Read SFWB complete.  DEV={0}, CMP={1:X4}, U={2}, C={3}, E={4}, L={5}", blockInfo.DeviceNumber, (int) blockInfo.CompressionLevel, blockInfo.UncompressedLength, uncompressedSize, compressedSize, blockInfo.IsLastBlock );

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Threading;
 using CompressionFilters;
 using DecompressionFilters;
@@ -8,6 +9,7 @@ using Melretro.SQLsafe.Shared.Licensing;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
+using VirtualDisks;
 
 namespace BackupTasks {
 	/// <summary>
@@ -235,6 +237,107 @@ namespace BackupTasks {
 			CompletionEvent.Set();
 			if(callback != null) {
 				callback(this);
+			}
+		}
+
+		public PassthroughFilters.BackupEngine[] GetEngines() {
+			return StreamTargets;
+		}
+
+		public Exception GetEngineException(int device) {
+			return StreamTargets[device].GetException();
+		}
+
+		public bool HasEngineStopped(int device) {
+			return GetEngineException(device) != null;
+		}
+
+		public int GetMaxOutputBufferSize() {
+			return Worker.GetMaxOutputBufferSize();
+		}
+
+		internal Devices.OperationContext GetOperationContext() {
+			return Worker;
+		}
+
+		/// <summary>The operation's SQL login when it names one, else the agent's own.</summary>
+		protected SqlServerConnectionInfo GetConnectionInfo() {
+			if(OperationConfig.SecurityModel == SecurityModel.User && !string.IsNullOrEmpty(OperationConfig.SqlServerUsername)) {
+				return new SqlServerConnectionInfo(OperationConfig.CompleteServerInstanceName, "master", SecurityModel.User, OperationConfig.SqlServerUsername, OperationConfig.SqlServerPassword);
+			}
+			return Reporting.ConfigProvider.GetInstance().GetSqlConnectionInfo(OperationConfig.CompleteServerInstanceName);
+		}
+
+		/// <summary>
+		/// Creates the device set, runs the operation's statement (BACKUP or RESTORE, made by
+		/// buildStatement) on its own connection and serves the devices on their own threads until
+		/// SQL Server closes them. An abort request aborts the device set, which ends the statement
+		/// with an error; a device that fails aborts it too, and its failure is the operation's.
+		/// </summary>
+		protected void RunStatement(string setName, VirtualDevice[] devices, Func<SqlConnection, SqlCommand> buildStatement) {
+			Pipeline.Create(setName, SqlServerHelper.GetInstanceName(OperationConfig.CompleteServerInstanceName), devices.Length, EngineConfig.VdiMaxTransferSize, EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
+			Exception statementError = null;
+			Exception[] deviceErrors = new Exception[devices.Length];
+			List<Thread> threads = new List<Thread>();
+			SqlConnection connection = SqlServerHelper.OpenConnection(GetConnectionInfo());
+			SqlCommand command = buildStatement(connection);
+			Thread statement = ThreadSpawner.StartBackground(GetOperationType().ToUpperInvariant() + " " + OperationConfig.DatabaseName, delegate {
+				try {
+					command.ExecuteNonQuery();
+				} catch(Exception x) {
+					statementError = x;
+				}
+			});
+			try {
+				DateTime until = DateTime.Now.AddSeconds(EngineConfig.ServiceConfig.VdiConfigurationTimeout);
+				while(true) {
+					try {
+						Pipeline.GetConfiguration(1000);
+						break;
+					} catch(Exception x) {
+						if(!statement.IsAlive || IsStopRequested || DateTime.Now > until) {
+							statement.Join(5000);
+							throw new SQLsafeException(statementError != null ? statementError.Message : Streams.ServiceConstants.VirtualDeviceConfigFailedMessage, statementError ?? x);
+						}
+					}
+				}
+				for(int d = 0; d < devices.Length; d++) {
+					Pipeline.OpenDevice(d, devices[d]);
+					int index = d;
+					threads.Add(ThreadSpawner.StartBackground("VDI" + d, delegate {
+						try {
+							devices[index].Run();
+						} catch(Exception x) {
+							deviceErrors[index] = x;
+							Pipeline.Abort();
+						}
+					}));
+				}
+				while(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
+					if(IsStopRequested) {
+						Pipeline.Abort();
+					}
+					statement.Join(100);
+				}
+				Pipeline.Close();
+			} finally {
+				if(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
+					Pipeline.Abort();
+					statement.Join(10000);
+					threads.ForEach(t => t.Join(10000));
+				}
+				command.Dispose();
+				connection.Dispose();
+			}
+			if(IsStopRequested) {
+				throw new OperationCanceledException(Streams.ServiceConstants.OperationCancelledByUserMessage);
+			}
+			Exception deviceError = Array.Find(deviceErrors, x => x != null && !(x is OperationAbortedException));
+			if(deviceError != null) {
+				throw new SQLsafeException(deviceError.Message, deviceError);
+			}
+			if(statementError != null) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.SqlCommandErrorFormat, statementError.Message), statementError);
 			}
 		}
 

@@ -2,12 +2,9 @@ using System;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
-using Melretro.SQLsafe.Shared.Backup.Validate;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
-using Melretro.SQLsafe.Shared.Collections;
 using System.IO;
-using Melretro.SQLsafe.Shared.Service.Backup.Restore;
 using DecompressionFilters;
 using PassthroughFilters;
 
@@ -15,7 +12,7 @@ namespace CompressionFilters
 {
     //This is not just for backup sets - it is also suitable to read the data stream
     //of the BAK file from a file recovery operation.
-    internal sealed class DecompressingReadStream : EngineStreamBase
+    internal sealed partial class DecompressingReadStream : EngineStreamBase
     {
         /// <summary>
         /// Remaining payload bytes in the current block.

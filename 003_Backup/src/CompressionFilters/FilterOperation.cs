@@ -13,9 +13,23 @@ namespace CompressionFilters
 			return Operation;
 		}
 
-		internal int GetDeviceNumber()
+		internal override int GetDeviceNumber()
 		{
 			return DeviceNumber;
+		}
+
+		/// <summary> Records a failure; the operation reports it when it next checks the filter. </summary>
+		internal override void ReportException( Exception x )
+		{
+			Failed = true;
+			Failure = x;
+			Logger.Error( x );
+		}
+
+		/// <summary> The failure recorded for this filter; null while it works. </summary>
+		internal Exception GetException()
+		{
+			return Failed ? Failure : null;
 		}
 
 		protected virtual void Dispose( bool disposing )
@@ -42,17 +56,32 @@ namespace CompressionFilters
 			Inner.Write( _bufferHandle.Buffer, 0, size );
 		}
 
-		/// <summary> The top of the stack the device's data is written to. </summary>
+		/// <summary>
+		/// A read command of the device: up to size bytes of the device's data, read from the
+		/// stack and copied into the device's buffer; 0 once the device's data has ended.
+		/// </summary>
+		internal int Read( IntPtr data, int size )
+		{
+			if( Failed )
+				throw new SQLsafeException( "The compression filter of virtual device " + DeviceNumber + " has failed.", Failure );
+			int done = 0, read;
+			while( done < size && ( read = Inner.Read( _bufferHandle.Buffer, done, size - done ) ) > 0 )
+				done += read;
+			System.Runtime.InteropServices.Marshal.Copy( _bufferHandle.Buffer, 0, data, done );
+			return done;
+		}
+
+		/// <summary> The top of the stack the device's data is written to (or read from). </summary>
 		internal void SetStack( Backup.IBackupStream inner )
 		{
 			Inner = inner;
 		}
 
-		/// <summary> The device's stream has ended: the stack writes its last block. </summary>
+		/// <summary> The device's stream has ended: a stack that writes writes its last block. </summary>
 		internal void Finish()
 		{
 			BackupTasks.StreamHolder holder = Inner as BackupTasks.StreamHolder;
-			if( holder != null )
+			if( holder != null && holder.CanWrite )
 				holder.Flush();
 		}
 
@@ -61,12 +90,9 @@ namespace CompressionFilters
 			return Operation;
 		}
 
-		/// <summary> Records a failure; the operation reports it when it next checks the filter. </summary>
 		void _setError( Exception x )
 		{
-			Failed = true;
-			Failure = x;
-			Logger.Error( x );
+			ReportException( x );
 		}
 
 		internal override void ReleaseResources()

@@ -2,10 +2,7 @@ using System;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.IO;
-using Melretro.SQLsafe.Shared.Collections;
-using Melretro.SQLsafe.Shared.Service.Backup.Restore;
 using System.IO;
-using Melretro.SQLsafe.Shared.Backup.Validate;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service;
 using DecompressionFilters;
@@ -151,7 +148,7 @@ namespace PassthroughFilters
             // With no buffered output nothing is read, and 0 is returned to signal the end of
             // data.
             if (_outBufferLength != 0) {
-                requested = _outBuffer.Read(buffer, offset, count);
+                requested = _outBuffer.Read(buffer, offset, Math.Min(count, _outBufferLength));
             }
             // Bytes decoded but not yet returned, moved to the front so the next Read starts at
             // offset zero.

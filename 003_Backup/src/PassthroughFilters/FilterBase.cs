@@ -2,15 +2,35 @@ namespace PassthroughFilters
 {
     /// <summary>
     /// A filter of an engine operation's data stream; it answers which operation it belongs to,
-    /// and the geometry of that operation's archive writes.
+    /// and the geometry of that operation's archive writes. It is the engine of the virtual
+    /// device whose data it carries.
     /// </summary>
-    internal abstract class FilterBase : SectorInfoProvider
+    internal abstract class FilterBase : BackupEngine
+    {
+    }
+
+    /// <summary>
+    /// The engine of one virtual device's data, as the archive's read streams see it: the
+    /// operation and device it belongs to, the context of the operation's configuration, and
+    /// where a failure on the device's data path is reported.
+    /// </summary>
+    internal abstract class BackupEngine : SectorInfoProvider
     {
         internal abstract BackupTasks.EngineOperation GetOperation();
+
+        internal abstract int GetDeviceNumber();
+
+        /// <summary>Records a failure of the device's data path; the device stops at its next command.</summary>
+        internal abstract void ReportException(System.Exception exception);
 
         public SectorGeometry GetGeometry()
         {
             return GetOperation().GetGeometry();
+        }
+
+        internal Devices.OperationContext GetOperationConfig()
+        {
+            return GetOperation().GetOperationContext();
         }
     }
 

@@ -138,7 +138,7 @@ namespace BackupTasks
 }
 namespace Devices
 {
-    internal sealed class OperationContext
+    internal sealed partial class OperationContext
     {
         private readonly BackupTasks.EngineOperation operation;
         private readonly Shared.Service.EngineOperationConfig engineConfig;

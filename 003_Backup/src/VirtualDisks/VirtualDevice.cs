@@ -5,8 +5,8 @@ namespace VirtualDisks
 {
     /// <summary>
     /// One device of the set: its thread takes SQL Server's commands (GetCommand) and completes
-    /// each one (CompleteCommand) once its data has gone into the device's compression filter,
-    /// until SQL Server closes the device.
+    /// each one (CompleteCommand) once its data has gone into the device's compression filter (or,
+    /// for a read, come out of it), until SQL Server closes the device.
     /// </summary>
     internal sealed partial class VirtualDevice
     {
@@ -25,8 +25,9 @@ namespace VirtualDisks
 
         /// <summary>
         /// Serves the device's commands until SQL Server closes it: writes go to the compression
-        /// filter, flushes complete at once (the archive is complete only when every device has
-        /// closed), and the close ends the device's stream with its last block.
+        /// filter, reads come from it (end of file once the device's data has ended), flushes
+        /// complete at once (the archive is complete only when every device has closed), and the
+        /// close ends the device's stream with its last block.
         /// </summary>
         internal unsafe void Run()
         {
@@ -63,6 +64,14 @@ namespace VirtualDisks
                             compression.Write(command.Buffer, (int)command.Size);
                             transferred = command.Size;
                             position += command.Size;
+                            break;
+                        case VdcCommand.VDC_Read:
+                            transferred = (uint)compression.Read(command.Buffer, (int)command.Size);
+                            position += transferred;
+                            if (transferred == 0)
+                            {
+                                status = VdcError.ERROR_HANDLE_EOF;
+                            }
                             break;
                         case VdcCommand.VDC_Flush:
                         case VdcCommand.VDC_ClearError:

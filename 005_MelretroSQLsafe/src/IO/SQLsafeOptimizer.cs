@@ -174,7 +174,12 @@ namespace Melretro.SQLsafe.IO
                     saltLength = 64;
                     break;
                 case EncryptionType.EncryptionAES128:
+                case EncryptionType.AES_128_CAPI:
+                case EncryptionType.AES_128_CAPI_ATLAS:
                     keyLength = 128;
+                    break;
+                case EncryptionType.TripleDES:
+                    keyLength = 192;
                     break;
                 case EncryptionType.EncryptionAES256:
                     keyLength = 256;

@@ -35,6 +35,28 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Execute(Name, "INSERT INTO orders SELECT g, 'customer ' || (g % 500), 'order ' || g || ' of the month, shipped and paid' FROM generate_series(1, 200000) g");
 		}
 
+		/// <summary>An operation on the stand-in's instance with the test login, sending no statuses.</summary>
+		public void Connect(OperationConfig config)
+		{
+			config.BackupServer = "127.0.0.1";
+			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
+			config.SecurityModel = SecurityModel.User;
+			config.SqlServerUsername = TestDatabase.User;
+			config.SqlServerPassword = TestDatabase.Password;
+			config.SendStatus = false;
+		}
+
+		/// <summary>A backup of this database into file of its folder.</summary>
+		public BackupOperationConfig BackupConfig(BackupType type, string file)
+		{
+			BackupOperationConfig config = new BackupOperationConfig();
+			Connect(config);
+			config.DatabaseName = Name;
+			config.BackupType = type;
+			config.BackupFilename = Path.Combine(Folder, file);
+			return config;
+		}
+
 		public static void Execute(string database, string sql)
 		{
 			using (SqlConnection connection = new SqlConnection(TestDatabase.ConnectionString(database)))
@@ -69,17 +91,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 		private BackupOperationConfig NewConfig(BackupType type, string file)
 		{
-			BackupOperationConfig config = new BackupOperationConfig();
-			config.BackupServer = "127.0.0.1";
-			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
-			config.SecurityModel = SecurityModel.User;
-			config.SqlServerUsername = TestDatabase.User;
-			config.SqlServerPassword = TestDatabase.Password;
-			config.DatabaseName = database.Name;
-			config.BackupType = type;
-			config.BackupFilename = Path.Combine(database.Folder, file);
-			config.SendStatus = false;
-			return config;
+			return database.BackupConfig(type, file);
 		}
 
 		private static BackupOperation NewOperation(BackupOperationConfig config)
@@ -89,14 +101,14 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return new BackupOperation(engineConfig);
 		}
 
-		private static BackupOperation Run(BackupOperationConfig config)
+		internal static BackupOperation Run(BackupOperationConfig config)
 		{
 			BackupOperation operation = NewOperation(config);
 			operation.RunOperation();
 			return operation;
 		}
 
-		private static BackupSetHeader ReadHeader(string file)
+		internal static BackupSetHeader ReadHeader(string file)
 		{
 			return Assert.Single(new BackupRemotable().GetBackupSetMetadata(file, true, null, null));
 		}
@@ -136,7 +148,8 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Assert.True(full.DatabaseSizeKB > 0);
 			Assert.True(ConfigInfo(full).FirstLsn > 0 && ConfigInfo(full).LastLsn > ConfigInfo(full).FirstLsn);
 			Assert.Equal(ConfigInfo(full).CheckPointLsn, ConfigInfo(diff).DatabaseBackupLsn);
-			Assert.Equal(ConfigInfo(diff).LastLsn, ConfigInfo(log).FirstLsn);
+			// The log backup holds the log since the full backup, past the differential's end.
+			Assert.InRange(ConfigInfo(diff).LastLsn, ConfigInfo(log).FirstLsn, ConfigInfo(log).LastLsn - 1);
 
 			// msdb's history names the archive as the backup's media and this product as its writer.
 			string archive = Path.Combine(database.Folder, "log.safe");

@@ -21,7 +21,7 @@ namespace Devices {
 		private const int ArchiveBytesPerSector = 4096;
 
 		internal override string GetOperationType() {
-			return restoreConfig.OperationType == OperationType.Verify ? "Verify" : "Restore";
+			return "Restore";
 		}
 
 		internal override BackupTasks.EngineOperation CloneOperation() {
@@ -193,9 +193,6 @@ namespace Devices {
 			EngineConfig.DatabaseSizeKB = header.DatabaseSizeKB;
 			EngineConfig.SqlServerVersionMajor = header.SqlServerVersionMajor;
 			EngineConfig.MultipleVirtualDevicesSingleBackupArchive = header.NumberOfVirtualDevices > 1 + restoreConfig.StripedBackupFiles.Count;
-			if(EngineConfig.NumberOfWorkerThreads <= 0) {
-				EngineConfig.NumberOfWorkerThreads = EngineConfig.NumberOfVirtualDevices;
-			}
 		}
 
 		/// <summary>

@@ -254,8 +254,18 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			BackupOperationConfig config = NewConfig(BackupType.Full, "aborted.safe");
 			config.CompressionLevel = CompressionLevel.Vendor_4_9;
 			BackupOperation operation = NewOperation(config);
+			AbortWhileRunning(operation);
+			Assert.False(File.Exists(config.BackupFilename));
+		}
+
+		/// <summary>
+		/// Runs the operation on a thread of its own and aborts it once data has gone through it:
+		/// it ends with the cancellation, and its status is aborted.
+		/// </summary>
+		internal static void AbortWhileRunning(BackupTasks.EngineOperation operation)
+		{
 			Exception error = null;
-			Thread backup = new Thread(() =>
+			Thread running = new Thread(() =>
 			{
 				try
 				{
@@ -266,19 +276,18 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 					error = x;
 				}
 			});
-			backup.Start();
+			running.Start();
 			Assert.True(ServiceProcess.WaitFor(delegate
 			{
 				long compressed, uncompressed;
 				operation.GetProcessedKB(out compressed, out uncompressed);
-				return uncompressed > 0 || !backup.IsAlive;
+				return uncompressed > 0 || !running.IsAlive;
 			}, TimeSpan.FromSeconds(60)));
 			operation.Abort();
-			Assert.True(backup.Join(TimeSpan.FromSeconds(60)));
+			Assert.True(running.Join(TimeSpan.FromSeconds(60)));
 
 			Assert.IsType<OperationCanceledException>(error);
 			Assert.Equal(OperationStatusCode.OperationAborted, operation.GetSimpleProgressStatus().StatusCode);
-			Assert.False(File.Exists(config.BackupFilename));
 		}
 	}
 }

@@ -56,9 +56,14 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return config;
 		}
 
+		private static RestoreOperation NewOperation(RestoreOperationConfig config)
+		{
+			return new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig()));
+		}
+
 		private static RestoreOperation Run(RestoreOperationConfig config)
 		{
-			RestoreOperation operation = new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig()));
+			RestoreOperation operation = NewOperation(config);
 			operation.RunOperation();
 			return operation;
 		}
@@ -310,31 +315,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			backup.CompressionLevel = CompressionLevel.Vendor_4_9;
 			BackupOperationTests.Run(backup);
 			RestoreOperationConfig config = NewConfig("restore-abort.safe", NewTarget());
-			RestoreOperation operation = new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig()));
-			Exception error = null;
-			Thread restore = new Thread(() =>
-			{
-				try
-				{
-					operation.RunOperation();
-				}
-				catch (Exception x)
-				{
-					error = x;
-				}
-			});
-			restore.Start();
-			Assert.True(ServiceProcess.WaitFor(delegate
-			{
-				long compressed, uncompressed;
-				operation.GetProcessedKB(out compressed, out uncompressed);
-				return uncompressed > 0 || !restore.IsAlive;
-			}, TimeSpan.FromSeconds(60)));
-			operation.Abort();
-			Assert.True(restore.Join(TimeSpan.FromSeconds(60)));
-
-			Assert.IsType<OperationCanceledException>(error);
-			Assert.Equal(OperationStatusCode.OperationAborted, operation.GetSimpleProgressStatus().StatusCode);
+			BackupOperationTests.AbortWhileRunning(NewOperation(config));
 			Assert.False(Exists(config.DatabaseName));
 		}
 	}

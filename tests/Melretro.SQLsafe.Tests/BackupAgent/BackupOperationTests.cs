@@ -35,6 +35,28 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Execute(Name, "INSERT INTO orders SELECT g, 'customer ' || (g % 500), 'order ' || g || ' of the month, shipped and paid' FROM generate_series(1, 200000) g");
 		}
 
+		/// <summary>An operation on the stand-in's instance with the test login, sending no statuses.</summary>
+		public void Connect(OperationConfig config)
+		{
+			config.BackupServer = "127.0.0.1";
+			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
+			config.SecurityModel = SecurityModel.User;
+			config.SqlServerUsername = TestDatabase.User;
+			config.SqlServerPassword = TestDatabase.Password;
+			config.SendStatus = false;
+		}
+
+		/// <summary>A backup of this database into file of its folder.</summary>
+		public BackupOperationConfig BackupConfig(BackupType type, string file)
+		{
+			BackupOperationConfig config = new BackupOperationConfig();
+			Connect(config);
+			config.DatabaseName = Name;
+			config.BackupType = type;
+			config.BackupFilename = Path.Combine(Folder, file);
+			return config;
+		}
+
 		public static void Execute(string database, string sql)
 		{
 			using (SqlConnection connection = new SqlConnection(TestDatabase.ConnectionString(database)))
@@ -44,22 +66,6 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 				command.CommandTimeout = 120;
 				command.ExecuteNonQuery();
 			}
-		}
-
-		/// <summary>A backup of this database into file (in Folder), by the stand-in's SQL login.</summary>
-		public BackupOperationConfig NewBackupConfig(BackupType type, string file)
-		{
-			BackupOperationConfig config = new BackupOperationConfig();
-			config.BackupServer = "127.0.0.1";
-			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
-			config.SecurityModel = SecurityModel.User;
-			config.SqlServerUsername = TestDatabase.User;
-			config.SqlServerPassword = TestDatabase.Password;
-			config.DatabaseName = Name;
-			config.BackupType = type;
-			config.BackupFilename = Path.Combine(Folder, file);
-			config.SendStatus = false;
-			return config;
 		}
 
 		public void Dispose()
@@ -85,7 +91,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 		private BackupOperationConfig NewConfig(BackupType type, string file)
 		{
-			return database.NewBackupConfig(type, file);
+			return database.BackupConfig(type, file);
 		}
 
 		private static BackupOperation NewOperation(BackupOperationConfig config)
@@ -102,7 +108,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return operation;
 		}
 
-		private static BackupSetHeader ReadHeader(string file)
+		internal static BackupSetHeader ReadHeader(string file)
 		{
 			return Assert.Single(new BackupRemotable().GetBackupSetMetadata(file, true, null, null));
 		}
@@ -142,7 +148,8 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Assert.True(full.DatabaseSizeKB > 0);
 			Assert.True(ConfigInfo(full).FirstLsn > 0 && ConfigInfo(full).LastLsn > ConfigInfo(full).FirstLsn);
 			Assert.Equal(ConfigInfo(full).CheckPointLsn, ConfigInfo(diff).DatabaseBackupLsn);
-			Assert.Equal(ConfigInfo(diff).LastLsn, ConfigInfo(log).FirstLsn);
+			// The log backup holds the log since the full backup, past the differential's end.
+			Assert.InRange(ConfigInfo(diff).LastLsn, ConfigInfo(log).FirstLsn, ConfigInfo(log).LastLsn - 1);
 
 			// msdb's history names the archive as the backup's media and this product as its writer.
 			string archive = Path.Combine(database.Folder, "log.safe");
@@ -247,8 +254,18 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			BackupOperationConfig config = NewConfig(BackupType.Full, "aborted.safe");
 			config.CompressionLevel = CompressionLevel.Vendor_4_9;
 			BackupOperation operation = NewOperation(config);
+			AbortWhileRunning(operation);
+			Assert.False(File.Exists(config.BackupFilename));
+		}
+
+		/// <summary>
+		/// Runs the operation on a thread of its own and aborts it once data has gone through it:
+		/// it ends with the cancellation, and its status is aborted.
+		/// </summary>
+		internal static void AbortWhileRunning(BackupTasks.EngineOperation operation)
+		{
 			Exception error = null;
-			Thread backup = new Thread(() =>
+			Thread running = new Thread(() =>
 			{
 				try
 				{
@@ -259,19 +276,18 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 					error = x;
 				}
 			});
-			backup.Start();
+			running.Start();
 			Assert.True(ServiceProcess.WaitFor(delegate
 			{
 				long compressed, uncompressed;
 				operation.GetProcessedKB(out compressed, out uncompressed);
-				return uncompressed > 0 || !backup.IsAlive;
+				return uncompressed > 0 || !running.IsAlive;
 			}, TimeSpan.FromSeconds(60)));
 			operation.Abort();
-			Assert.True(backup.Join(TimeSpan.FromSeconds(60)));
+			Assert.True(running.Join(TimeSpan.FromSeconds(60)));
 
 			Assert.IsType<OperationCanceledException>(error);
 			Assert.Equal(OperationStatusCode.OperationAborted, operation.GetSimpleProgressStatus().StatusCode);
-			Assert.False(File.Exists(config.BackupFilename));
 		}
 	}
 }

@@ -22,13 +22,13 @@ namespace Melretro.SQLsafe.Tests.SafeToSQL
 
 		public ConversionArchives()
 		{
-			Single = Database.NewBackupConfig(BackupType.Full, "single.safe");
+			Single = Database.BackupConfig(BackupType.Full, "single.safe");
 			Single.NumberOfVirtualDevices = 1;
-			Striped = Database.NewBackupConfig(BackupType.Full, "striped-1.safe");
+			Striped = Database.BackupConfig(BackupType.Full, "striped-1.safe");
 			Striped.StripedBackupFiles.Add(Path.Combine(Database.Folder, "striped-2.safe"));
 			Striped.NumberOfVirtualDevices = 4;
 			Striped.CompressionLevel = CompressionLevel.None;
-			Secure = Database.NewBackupConfig(BackupType.Full, "secure.safe");
+			Secure = Database.BackupConfig(BackupType.Full, "secure.safe");
 			Secure.NumberOfVirtualDevices = 2;
 			Secure.CompressionLevel = CompressionLevel.Vendor_2_9;
 			Secure.EncryptionType = EncryptionType.AES_256_CAPI;
@@ -174,11 +174,11 @@ namespace Melretro.SQLsafe.Tests.SafeToSQL
 		[Fact]
 		public void ListPrintsTheBackupSetsAndBackupSetChoosesOne()
 		{
-			BackupOperationConfig full = archives.Database.NewBackupConfig(BackupType.Full, "two-sets.safe");
+			BackupOperationConfig full = archives.Database.BackupConfig(BackupType.Full, "two-sets.safe");
 			full.NumberOfVirtualDevices = 1;
 			BackupOperationTests.Run(full);
 			SourceDatabase.Execute(archives.Database.Name, "INSERT INTO orders SELECT g, 'customer', 'late order' FROM generate_series(200001, 210000) g");
-			BackupOperationConfig differential = archives.Database.NewBackupConfig(BackupType.Differential, "two-sets.safe");
+			BackupOperationConfig differential = archives.Database.BackupConfig(BackupType.Differential, "two-sets.safe");
 			differential.NumberOfVirtualDevices = 1;
 			differential.CompressionLevel = CompressionLevel.Vendor_4_9;
 			BackupOperationTests.Run(differential);

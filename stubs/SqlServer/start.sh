@@ -3,7 +3,7 @@
 #   start.sh          start PostgreSQL if needed, create the login role, build and start the stand-in
 #   start.sh stop     stop the stand-in (PostgreSQL keeps running)
 # Environment (defaults in brackets):
-#   SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe]  login role created with CREATEDB
+#   SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe]  login role created with CREATEDB (and pg_signal_backend)
 #   SQLSAFE_SQL_PORT [1433]          TCP port on 127.0.0.1 for SQL Server clients
 #   SQLSAFE_PG_HOST [127.0.0.1], SQLSAFE_PG_PORT [5432]  PostgreSQL server the stand-in uses
 #   SQLSAFE_SQL_STATE [/tmp/sqlserver-standin]  build output, pid file and log
@@ -60,6 +60,8 @@ BEGIN
         ALTER ROLE "$USER_NAME" LOGIN CREATEDB PASSWORD '$ESCAPED';
     END IF;
 END \$\$;
+-- RESTORE ... WITH REPLACE drops the target database WITH (FORCE), which must also end autovacuum's workers on it
+GRANT pg_signal_backend TO "$USER_NAME";
 EOF
 
 # SQL Server system objects in every existing database (the stand-in also loads them into a

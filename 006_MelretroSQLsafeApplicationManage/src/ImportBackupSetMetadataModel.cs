@@ -8,6 +8,7 @@ using System.Threading;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using Melretro.SQLsafe.Shared.Service.Management;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
 using Melretro.SQLsafe.Shared.Tape.TSM;
@@ -225,6 +226,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 						// An end status is written for every set, new or existing, marking it
 						// completed successfully.
 						writer.Write(CreateEndStatus(metaInfo), transaction);
+
+						// The set's LSNs, from which the restore chain of the imported sets is made.
+						BackupHistoryStatus history = CreateHistoryStatus(metaInfo);
+						if (history != null)
+							writer.Write(history, transaction);
 					}
 
                     transaction.Commit();
@@ -328,6 +334,37 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 			result.UncompressedKB = -1L;
 
 			return result;
+		}
+
+		/// <summary>
+		/// The backup set's history (LSNs, times, msdb type) as SQL Server's configuration block in
+		/// the archive records it; null when the archive holds none.
+		/// </summary>
+		private static BackupHistoryStatus CreateHistoryStatus(BackupSetHeaderWithArchive headerInfo)
+		{
+			BackupSetHeader setHeader = headerInfo.SetHeader;
+			foreach (TapeFormatStructures.ISQL_INFO info in setHeader.ExtendedInfo)
+			{
+				TapeFormatStructures.SQL_CONFIG_INFO config = info as TapeFormatStructures.SQL_CONFIG_INFO;
+				if (config == null)
+					continue;
+
+				BackupHistoryStatus result = new BackupHistoryStatus();
+				result.BackupSetGuid = setHeader.BackupSetGuid;
+				result.BackupSetName = setHeader.BackupSetName;
+				result.BackupSetDescription = setHeader.BackupSetDescription;
+				result.Username = setHeader.Username;
+				result.UtcOffset = setHeader.UtcOffset;
+				result.FirstLsn = config.FirstLsn;
+				result.LastLsn = config.LastLsn;
+				result.CheckpointLsn = config.CheckPointLsn;
+				result.DatabaseBackupLsn = config.DatabaseBackupLsn;
+				result.BackupStartDate = config.BackupStartDate;
+				result.BackupFinishDate = config.BackupFinishDate;
+				result.Type = config.BackupType;
+				return result;
+			}
+			return null;
 		}
 
         private void Verify()

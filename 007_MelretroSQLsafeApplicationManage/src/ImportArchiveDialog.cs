@@ -9,7 +9,6 @@ using Indispensable.Collections;
 
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
-using Melretro.SQLsafe.Shared.Services.Catalog;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {
@@ -90,6 +89,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                
 
                 dialog.MultiSelect = true;
+                dialog.PreferredServer = preferredServer;
                 dialog.SelectedData = new LookupTable<RemoteFileInfo, BackupSetHeaderWithArchive>();
                 dialog.BeforeSelect += (sender2, e2) =>
                 {

@@ -27,6 +27,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		internal const string Dispid_EmailNotificationSettings = "Dispid_EmailNotificationSettings";
 		internal const string Dispid_RegisterSqlServer = "Dispid_RegisterSqlServer";
 		internal const string Dispid_Backup = "Dispid_Backup";
+		internal const string Dispid_Restore = "Dispid_Restore";
+		internal const string Dispid_ImportArchive = "Dispid_ImportArchive";
 
 		private readonly ApplicationModel model;
 		private readonly ContentPane contentPane;
@@ -51,7 +53,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			var exitItem = new ToolStripMenuItem("E&xit");
 			var registerItem = new ToolStripMenuItem(Resources.Verb_RegisterSqlServer + "...");
 			var backupItem = new ToolStripMenuItem("&Backup...");
-			fileMenu.DropDownItems.AddRange(new ToolStripItem[] { registerItem, backupItem, new ToolStripSeparator(), exitItem });
+			var restoreItem = new ToolStripMenuItem("&Restore...");
+			var importItem = new ToolStripMenuItem("&Import Backup Sets...");
+			fileMenu.DropDownItems.AddRange(new ToolStripItem[] { registerItem, backupItem, restoreItem, importItem, new ToolStripSeparator(), exitItem });
 			var viewMenu = new ToolStripMenuItem("&View");
 			menu = new MenuStrip();
 			menu.Items.AddRange(new ToolStripItem[] { fileMenu, viewMenu });
@@ -81,6 +85,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			controller.BindCommand(Dispid_Exit, "E&xit", exitItem);
 			controller.BindCommand(Dispid_RegisterSqlServer, Resources.Verb_RegisterSqlServer + "...", registerItem);
 			controller.BindCommand(Dispid_Backup, "&Backup...", backupItem);
+			controller.BindCommand(Dispid_Restore, "&Restore...", restoreItem);
+			controller.BindCommand(Dispid_ImportArchive, "&Import Backup Sets...", importItem);
 			// The screens run these through the controller; this window is their target.
 			controller.GetCommand(Dispid_BackupPolicy);
 			controller.GetCommand(Dispid_ResyncJobs);
@@ -140,9 +146,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				case Dispid_BackupPolicy:
 				case Dispid_EmailNotificationSettings:
 				case Dispid_RegisterSqlServer:
+				case Dispid_ImportArchive:
 					command.Enabled = true;
 					return true;
 				case Dispid_Backup:
+				case Dispid_Restore:
 					command.Enabled = model.SelectedRegistrationNode is InstanceNode || model.SelectedRegistrationNode is DatabaseNode;
 					return true;
 				case Dispid_ResyncJobs:
@@ -180,6 +188,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					return true;
 				case Dispid_Backup:
 					ShowBackupWizard();
+					return true;
+				case Dispid_Restore:
+					ShowRestoreWizard();
+					return true;
+				case Dispid_ImportArchive:
+					ImportArchives();
 					return true;
 			}
 			return false;
@@ -220,6 +234,58 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			using (var wizard = new BackupWizard(wizardModel))
 			{
 				wizard.ShowDialog(this);
+			}
+		}
+
+		/// <summary>
+		/// Restores to the selected instance, or the selected database, from the backups of the
+		/// instance of that name that the repository holds.
+		/// </summary>
+		private void ShowRestoreWizard()
+		{
+			var database = model.SelectedRegistrationNode as DatabaseNode;
+			InstanceNode instance = database != null ? database.Instance : (InstanceNode)model.SelectedRegistrationNode;
+			var wizardModel = new RestoreWizardModel();
+			wizardModel.TargetInstance = instance;
+			wizardModel.SuggestedInstance = instance.ReportedSqlServerName;
+			if (database != null)
+			{
+				wizardModel.RestoreAction = RestoreAction.SingleDatabase;
+				wizardModel.SuggestedDatabases = new[] { database.DatabaseName };
+			}
+			using (var wizard = new RestoreWizard(wizardModel))
+			{
+				wizard.ShowDialog(this);
+			}
+		}
+
+		/// <summary>
+		/// Records the backup sets of the archives chosen in the repository, from where they are
+		/// restored.
+		/// </summary>
+		private void ImportArchives()
+		{
+			var importModel = new ImportArchiveModel();
+			using (var dialog = new ImportArchiveDialog(importModel))
+			{
+				var instance = model.SelectedRegistrationNode as InstanceNode;
+				if (instance != null)
+				{
+					dialog.PreferredServer = instance.HostName;
+				}
+				if (dialog.ShowDialog(this) != DialogResult.OK)
+				{
+					return;
+				}
+			}
+			Cursor = Cursors.WaitCursor;
+			try
+			{
+				importModel.SubmitImport();
+			}
+			finally
+			{
+				Cursor = Cursors.Default;
 			}
 		}
 

@@ -208,7 +208,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// Starts the console with its main window on the Servers view and runs the script; with
 		/// registered, the stand-in's instance is registered first and read.
 		/// </summary>
-		private static void RunInConsole(bool registered, Func<MainForm, ApplicationModel, FormScript> script)
+		internal static void RunInConsole(bool registered, Func<MainForm, ApplicationModel, FormScript> script)
 		{
 			ApplicationModel model = ApplicationModel.Instance;
 			using (var form = new MainForm())
@@ -311,23 +311,23 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		/// <summary>
-		/// Whether the console's Today status lists a backup of the database started since then that
-		/// ended in error (at the agent's licence check: no licence key can be had here).
+		/// Whether the console's Today status lists an operation of the type on the database started
+		/// since then that ended in error (at the agent's licence check: no licence key can be had here).
 		/// </summary>
-		private static bool Ended(ApplicationModel model, string database, DateTime since)
+		internal static bool Ended(ApplicationModel model, string database, DateTime since, OperationType type = OperationType.Backup)
 		{
 			model.TodayStatusModel.RefreshStatus();
-			return model.TodayStatusModel.ServerStatusItems.Any(i => i.Database == database && i.OperationType == OperationType.Backup
+			return model.TodayStatusModel.ServerStatusItems.Any(i => i.Database == database && i.OperationType == type
 				&& i.StartTime >= since && i.Progress == SpecialProgressValue.Error);
 		}
 
-		private static ToolStripMenuItem FileMenuItem(MainForm form, string text)
+		internal static ToolStripMenuItem FileMenuItem(MainForm form, string text)
 		{
 			var file = (ToolStripMenuItem)form.MainMenuStrip.Items[0];
 			return file.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text.Replace("&", "") == text);
 		}
 
-		private static TreeNode InstanceTreeNode(MainForm form)
+		internal static TreeNode InstanceTreeNode(MainForm form)
 		{
 			var view = (ServerView)form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single().SelectedViewItem.Control;
 			return AllNodes(view.Tree.Nodes).FirstOrDefault(n => n.Tag is InstanceNode);

@@ -187,9 +187,9 @@ namespace Melretro.SQLsafe.Tests.Console
 
 		/// <summary>
 		/// As above for a test of any class; agentPort (when not 0) is the backup agent's port that
-		/// Start writes into the console's registry.
+		/// Start writes into the console's registry; environment is handed to the child as well.
 		/// </summary>
-		internal static bool InChild(Type testClass, int servicePort, int agentPort, string[] phases, string method)
+		internal static bool InChild(Type testClass, int servicePort, int agentPort, string[] phases, string method, IDictionary<string, string> environment = null)
 		{
 			if (IsChild)
 				return true;
@@ -200,7 +200,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				foreach (string phase in phases ?? new[] { string.Empty })
 				{
-					ChildProcess.Run(testClass, method, new Dictionary<string, string>
+					var variables = new Dictionary<string, string>(environment ?? new Dictionary<string, string>())
 					{
 						{ PortVariable, servicePort.ToString() },
 						{ AgentPortVariable, agentPort == 0 ? string.Empty : agentPort.ToString() },
@@ -208,7 +208,8 @@ namespace Melretro.SQLsafe.Tests.Console
 						{ "MONO_REGISTRY_PATH", Path.Combine(folder, "registry") },
 						{ "HOME", folder },
 						{ "XDG_CONFIG_HOME", Path.Combine(folder, ".config") }
-					});
+					};
+					ChildProcess.Run(testClass, method, variables);
 				}
 			}
 			finally

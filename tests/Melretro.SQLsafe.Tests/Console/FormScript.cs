@@ -29,6 +29,13 @@ namespace Melretro.SQLsafe.Tests.Console
 			return Step(name, () => { step(); return true; });
 		}
 
+		/// <summary>Appends the steps of another script.</summary>
+		public FormScript Then(FormScript script)
+		{
+			steps.AddRange(script.steps);
+			return this;
+		}
+
 		/// <summary>
 		/// Runs the steps; a step that throws or does not succeed within a minute fails the script,
 		/// and the dialogs open then are cancelled.

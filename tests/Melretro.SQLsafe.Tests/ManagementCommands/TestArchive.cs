@@ -39,12 +39,12 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 				BackupArchiveScribe.WriteArchiveHeader(file, archive, 0x1000);
 				file.SetLength(SetPosition);
 				file.Position = SetPosition;
-				BackupArchiveScribe.WriteBackupSetHeader(file, true, set, ConfigInfo(serverInstance, database, localStart), null);
+				BackupArchiveScribe.WriteBackupSetHeader(file, true, set, ConfigInfo(serverInstance, database, type, localStart), null);
 			}
 		}
 
 		/// <summary>SQL Server's configuration block (SQL_CONFIG_INFO) with the names at its end.</summary>
-		private static byte[] ConfigInfo(string serverInstance, string database, DateTime start)
+		private static byte[] ConfigInfo(string serverInstance, string database, BackupType type, DateTime start)
 		{
 			byte[] databaseName = Encoding.Unicode.GetBytes(database);
 			byte[] serverName = Encoding.Unicode.GetBytes(serverInstance);
@@ -58,7 +58,8 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 				writer.Write(new byte[5]);                // database creation date
 				writer.Write(PackedDate(start));          // backup start
 				writer.Write(PackedDate(start));          // backup finish
-				writer.Write(new byte[9]);                // type, filler, level, versions
+				writer.Write((byte) (type == BackupType.Log ? 'L' : type == BackupType.Differential ? 'I' : 'D'));
+				writer.Write(new byte[8]);                // filler, level, versions
 				writer.Write((ulong) 0);                  // database space
 				writer.Write((ushort) databaseName.Length);
 				writer.Write((ushort) ConfigFixedBytes);

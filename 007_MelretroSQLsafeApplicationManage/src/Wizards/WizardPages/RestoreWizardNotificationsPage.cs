@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Windows.Forms;
-using Melretro.SQLsafe.Application.ManagementConsole.Commands;
 using Melretro.SQLsafe.Application.ManagementConsole.Models;
 using Melretro.SQLsafe.Application.ManagementConsole.Properties;
 using Melretro.SQLsafe.Shared.Service.Backup;

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Net.Mail;
+using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementCommands;
+
+namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
+{
+	/// <summary>
+	/// The restore wizard's last page: what the restore will do. Finish submits it.
+	/// </summary>
+	internal class RestoreWizardSummaryPage : WizardPage
+	{
+		private readonly RestoreWizardModel wizardModel;
+		private readonly TextBox summary;
+
+		public RestoreWizardSummaryPage(RestoreWizardModel wizardModel)
+		{
+			this.wizardModel = wizardModel;
+			Title = "Summary";
+			Instructions = "Review the restore";
+			Instructions2 = "Click Finish to start the restore on the Backup Agent.";
+			Font = new Font("Tahoma", 8.25F);
+			Size = new Size(600, 400);
+
+			summary = new TextBox { Name = "summary", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = SystemColors.Window };
+			Controls.Add(summary);
+			PageEnter += delegate { summary.Text = GetSummaryText(); };
+		}
+
+		private string GetSummaryText()
+		{
+			var writer = new StringWriter();
+			writer.WriteLine("Operation: {0}", wizardModel.VerifyOnly ? "verify the backup sets" : "restore");
+			writer.WriteLine("From: {0}", wizardModel.SourceInstanceName);
+			writer.WriteLine("To: {0}", wizardModel.TargetInstance == null ? "(none)" : wizardModel.TargetInstance.SqlServerName);
+			for (int i = 0; i < wizardModel.SourceDatabases.Length; i++)
+			{
+				RestorableDatabaseInfo database = wizardModel.SourceDatabases[i];
+				writer.WriteLine();
+				writer.WriteLine("Database: {0}", database.Name);
+				if (!wizardModel.VerifyOnly)
+				{
+					writer.WriteLine("    Restored as: {0}{1}", database.RestoreAsName, database.RestoreReplace ? " (replaced if it exists)" : string.Empty);
+					writer.WriteLine("    Left: {0}", database.RecoveryStateString);
+				}
+				if (database.UsePointInTime)
+				{
+					writer.WriteLine("    Point in time: {0:yyyy-MM-dd HH:mm:ss}", database.PointInTime);
+				}
+				foreach (RestorableDatabaseBackupsetInfo backupSet in wizardModel.GetBackupSets(i))
+				{
+					if (backupSet.Enabled)
+					{
+						writer.WriteLine("    {0} backup of {1:yyyy-MM-dd HH:mm:ss}: {2}", BackupTypeDescriptor.ToString(backupSet.BackupType), backupSet.StartTime, backupSet.FilenamesString);
+					}
+				}
+				foreach (RestorableDatabaseFileInfo file in database.GetFiles(RestoreType.Database))
+				{
+					if (!wizardModel.VerifyOnly && !string.Equals(file.PhysicalFilename, file.PhysicalFilenameRestoreAs, StringComparison.OrdinalIgnoreCase))
+					{
+						writer.WriteLine("    File {0} moved to {1}", file.LogicalFilename, file.PhysicalFilenameRestoreAs);
+					}
+				}
+			}
+			writer.WriteLine();
+			if (wizardModel.Notify)
+			{
+				var recipients = new List<string>();
+				foreach (MailAddress address in wizardModel.NotificationEmailAddresses)
+				{
+					recipients.Add(address.ToString());
+				}
+				writer.WriteLine("Notifications to: {0}", string.Join("; ", recipients.ToArray()));
+			}
+			else
+			{
+				writer.WriteLine("Notifications: none");
+			}
+			return writer.ToString();
+		}
+	}
+}

@@ -1,0 +1,370 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementCommands;
+using Melretro.SQLsafe.Application.ManagementConsole;
+using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Tests.BackupAgent;
+using Melretro.SQLsafe.Tests.ManagementCommands;
+using Xunit;
+
+namespace Melretro.SQLsafe.Tests.Console
+{
+	/// <summary>
+	/// Archives of a database on the SQL Server stand-in that the agent's backup operation wrote, in
+	/// the test process only: a full and two log backups whose backup sets are imported into the
+	/// repository, then a full and a log backup left for the import dialog.
+	/// </summary>
+	public sealed class RestoreArchives : IDisposable
+	{
+		private const string DatabaseVariable = "SQLSAFE_RESTORE_TEST_DATABASE";
+		private const string FolderVariable = "SQLSAFE_RESTORE_TEST_FOLDER";
+		private readonly SourceDatabase source;
+
+		public RestoreArchives()
+		{
+			if (ConsoleStartupTests.IsChild)
+				return;
+			source = new SourceDatabase();
+			try
+			{
+				foreach (string file in new[] { "full.safe", "log1.safe", "log2.safe", "import-full.safe", "import-log.safe" })
+				{
+					// Start times a second apart or more, so that a point in time lies between two.
+					Thread.Sleep(1100);
+					BackupOperationTests.Run(source.BackupConfig(file.Contains("full") ? BackupType.Full : BackupType.Log, file));
+				}
+				var import = new ImportBackupSetMetaDataCommand { Repository = new CommandsRepository() };
+				foreach (BackupSetHeaderWithArchive header in ImportBackupSetMetadataModel.GetBackupSetHeaders(new[] { "full.safe", "log1.safe", "log2.safe" }.Select(f => Path.Combine(source.Folder, f)).ToList(), null, true))
+					import.BackupSetHeaders.Add(header);
+				import.Execute();
+			}
+			catch
+			{
+				source.Dispose();
+				throw;
+			}
+		}
+
+		/// <summary>The source database (in the child, as the test process named it).</summary>
+		internal static string Database
+		{
+			get { return Environment.GetEnvironmentVariable(DatabaseVariable); }
+		}
+
+		/// <summary>An archive's path (in the child, in the test process's folder).</summary>
+		internal static string File(string name)
+		{
+			return Path.Combine(Environment.GetEnvironmentVariable(FolderVariable), name);
+		}
+
+		internal IDictionary<string, string> Variables
+		{
+			get { return source == null ? null : new Dictionary<string, string> { { DatabaseVariable, source.Name }, { FolderVariable, source.Folder } }; }
+		}
+
+		public void Dispose()
+		{
+			if (source != null)
+				source.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// The main window's Import Backup Sets and Restore commands and the restore wizard, driven
+	/// through their controls in a console started in a child process against the management
+	/// service, the backup agent and the SQL Server stand-in; the backup sets restored are those of
+	/// the agent's archives imported into the repository.
+	/// </summary>
+	[Collection(ManagementServiceCollection.Name)]
+	public sealed class RestoreWizardTests : IClassFixture<ConsoleServicesWithAgent>, IClassFixture<RestoreArchives>
+	{
+		private const string Wizard = "Restore Wizard";
+		private readonly ConsoleServicesWithAgent services;
+		private readonly RestoreArchives archives;
+
+		public RestoreWizardTests(ConsoleServicesWithAgent services, RestoreArchives archives)
+		{
+			this.services = services;
+			this.archives = archives;
+		}
+
+		[Fact]
+		public void Import_TwoArchivesChosenInTheDialog_TheirBackupSetsAreOfferedByTheRestoreWizard()
+		{
+			if (!InChild())
+				return;
+			string[] files = { RestoreArchives.File("import-full.safe"), RestoreArchives.File("import-log.safe") };
+			BackupWizardTests.RunInConsole(true, (form, model) => SelectInstance(form)
+				.Step("File, Import Backup Sets", () => FormScript.Click(form, BackupWizardTests.FileMenuItem(form, "Import Backup Sets...")))
+				.Step("Browse Remotely", delegate
+				{
+					var dialog = FormScript.Open<ImportArchiveDialog>();
+					if (dialog == null)
+						return false;
+					FormScript.Click(FormScript.Button(dialog, "Browse Remotely..."));
+					return true;
+				})
+				.Step("the two archives on the agent's server", delegate
+				{
+					var browser = FormScript.Open<RemoteFileBrowserDialog2>();
+					if (browser == null)
+						return false;
+					Assert.Equal(Assert.Single(model.RegistrationModel.InstanceGroup.Instances).HostName, browser.PreferredServer);
+					browser.Controls.OfType<TextBox>().Single(t => t.Multiline).Text = string.Join(Environment.NewLine, files);
+					FormScript.Click(FormScript.Button(browser, "OK"));
+					return true;
+				})
+				.Step("their backup sets listed, OK", delegate
+				{
+					var dialog = FormScript.Open<ImportArchiveDialog>();
+					if (FormScript.Open<RemoteFileBrowserDialog2>() != null)
+						return false;
+					ListView list = FormScript.Find<ListView>(dialog, "list");
+					Assert.Equal(files, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[5].Text).ToArray());
+					Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal(RestoreArchives.Database, i.SubItems[1].Text));
+					FormScript.Click(FormScript.Button(dialog, "OK"));
+					return true;
+				})
+				.Step("imported, File, Restore", delegate
+				{
+					if (FormScript.Open<ImportArchiveDialog>() != null)
+						return false;
+					FormScript.Click(form, BackupWizardTests.FileMenuItem(form, "Restore..."));
+					return true;
+				})
+				.Then(ToSource())
+				.Step("the archives' backup sets offered", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					string[] offered = BackupSets(wizard).Select(i => ((RestorableDatabaseBackupsetInfo)i.Tag).Filename).ToArray();
+					Assert.Contains(files[0], offered);
+					Assert.Contains(files[1], offered);
+					FormScript.Click(FormScript.Button(wizard, "Cancel"));
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null));
+		}
+
+		[Fact]
+		public void Restore_LatestBackupSetAsANewDatabase_TheAgentReceivesTheRestore()
+		{
+			if (!InChild())
+				return;
+			string target = RestoreArchives.Database + "_new";
+			DateTime submitted = DateTime.MaxValue;
+			BackupWizardTests.RunInConsole(true, (form, model) => OpenWizard(form)
+				.Then(ToSource())
+				.Step("the latest backup set checked", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					ListViewItem[] sets = BackupSets(wizard);
+					Assert.True(sets.Last().Checked);
+					FormScript.Click(FormScript.Button(wizard, "Next >"));
+				})
+				.Then(OnTarget(target))
+				.Step("notifications", () => NextFrom("Notifications"))
+				.Step("summary, Finish", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (CurrentPage(wizard).Title != "Summary")
+						return false;
+					Assert.Contains("Restored as: " + target, FormScript.Find<TextBox>(wizard, "summary").Text);
+					submitted = DateTime.Now.AddSeconds(-2);
+					FormScript.Click(FormScript.Button(wizard, "Finish"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null)
+				.Step("the restore's status in the console", () => BackupWizardTests.Ended(model, target, submitted, OperationType.Restore)));
+		}
+
+		[Fact]
+		public void PointInTime_BetweenTwoLogBackups_SelectsTheFullBackupAndTheLogsUpToTheLaterOne()
+		{
+			if (!InChild())
+				return;
+			BackupWizardTests.RunInConsole(true, (form, model) => OpenWizard(form)
+				.Then(ToSource())
+				.Step("a point in time between the log backups", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					DateTime log1 = BackupSets(wizard).Select(i => (RestorableDatabaseBackupsetInfo)i.Tag).Single(b => b.Filename == RestoreArchives.File("log1.safe")).StartTime;
+					FormScript.Find<CheckBox>(wizard, "pointInTime").Checked = true;
+					FormScript.Find<DateTimePicker>(wizard, "pointInTimeValue").Value = log1.AddSeconds(1);
+				})
+				.Step("the chain to the later log checked", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					string[] chain = BackupSets(wizard).Where(i => i.Checked).Select(i => ((RestorableDatabaseBackupsetInfo)i.Tag).Filename).ToArray();
+					Assert.Equal(new[] { "full.safe", "log1.safe", "log2.safe" }.Select(RestoreArchives.File), chain);
+					FormScript.Click(FormScript.Button(wizard, "Next >"));
+				})
+				.Then(OnTarget(RestoreArchives.Database + "_at"))
+				.Step("notifications", () => NextFrom("Notifications"))
+				.Step("the summary names the point in time, cancel", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (CurrentPage(wizard).Title != "Summary")
+						return false;
+					string summary = FormScript.Find<TextBox>(wizard, "summary").Text;
+					Assert.Contains("Point in time: ", summary);
+					Assert.Contains(RestoreArchives.File("log2.safe"), summary);
+					FormScript.Click(FormScript.Button(wizard, "Cancel"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null));
+		}
+
+		[Fact]
+		public void ExistingTargetName_WithoutReplace_TheWizardSaysSoAndStaysOnTarget()
+		{
+			if (!InChild())
+				return;
+			BackupWizardTests.RunInConsole(true, (form, model) => OpenWizard(form)
+				.Then(ToSource())
+				.Step("Next", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Next >")))
+				.Step("the name of a database the instance has", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (CurrentPage(wizard).Title != "Target")
+						return false;
+					FormScript.Find<TextBox>(wizard, "databaseName").Text = TestDatabase.Repository;
+					FormScript.Click(FormScript.Button(wizard, "Next >"));
+					return true;
+				})
+				.Step("the page's message", delegate
+				{
+					Form box = FormScript.MessageBox(Wizard);
+					if (box == null)
+						return false;
+					Assert.Contains("The database \"" + TestDatabase.Repository + "\" already exists", FormScript.MessageText(box));
+					FormScript.Click(FormScript.Button(box, "OK"));
+					return true;
+				})
+				.Step("the wizard stays on Target", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (FormScript.MessageBox(Wizard) != null)
+						return false;
+					Assert.Equal("Target", CurrentPage(wizard).Title);
+					FormScript.Click(FormScript.Button(wizard, "Cancel"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null));
+		}
+
+		[Fact]
+		public void VerifyOnly_SubmitsAVerifyOperation()
+		{
+			if (!InChild())
+				return;
+			DateTime submitted = DateTime.MaxValue;
+			BackupWizardTests.RunInConsole(true, (form, model) => OpenWizard(form)
+				.Step("verify only", () => FormScript.Find<CheckBox>(FormScript.Open<RestoreWizard>(), "cbVerifyOnly").Checked = true)
+				.Then(ToSource())
+				.Step("Next", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Next >")))
+				.Step("target", () => NextFrom("Target"))
+				.Step("notifications", () => NextFrom("Notifications"))
+				.Step("summary, Finish", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (CurrentPage(wizard).Title != "Summary")
+						return false;
+					Assert.Contains("Operation: verify", FormScript.Find<TextBox>(wizard, "summary").Text);
+					submitted = DateTime.Now.AddSeconds(-2);
+					FormScript.Click(FormScript.Button(wizard, "Finish"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null)
+				.Step("the verify's status in the console", () => BackupWizardTests.Ended(model, RestoreArchives.Database, submitted, OperationType.Verify)));
+		}
+
+		/// <summary>Selects the registered instance in the tree, once read with its agent.</summary>
+		private static FormScript SelectInstance(MainForm form)
+		{
+			return new FormScript().Step("the instance read, with its databases and agent", delegate
+			{
+				TreeNode node = BackupWizardTests.InstanceTreeNode(form);
+				if (node == null || node.Nodes.Count == 0 || ((InstanceNode)node.Tag).Server.BackupServiceStatus.RequestState != RequestState.Success)
+					return false;
+				node.TreeView.SelectedNode = node;
+				return true;
+			});
+		}
+
+		/// <summary>Opens the wizard for the selected instance.</summary>
+		private static FormScript OpenWizard(MainForm form)
+		{
+			return SelectInstance(form)
+				.Step("File, Restore", () => FormScript.Click(form, BackupWizardTests.FileMenuItem(form, "Restore...")))
+				.Step("the wizard's first page", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					return wizard != null && CurrentPage(wizard).Title == "Restore Action";
+				});
+		}
+
+		/// <summary>Goes on to the Source page and checks the archives' database there.</summary>
+		private static FormScript ToSource()
+		{
+			return new FormScript()
+				.Step("Next", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Next >")))
+				.Step("the source database checked", delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (wizard == null || CurrentPage(wizard).Title != "Source")
+						return false;
+					ListViewItem database = FormScript.Find<ListView>(wizard, "databaseList").Items.Cast<ListViewItem>().Single(i => i.Text == RestoreArchives.Database);
+					database.Checked = true;
+					return BackupSets(wizard).Any(i => i.Checked);
+				});
+		}
+
+		/// <summary>On the Target page, restores as the name given and goes on.</summary>
+		private static FormScript OnTarget(string name)
+		{
+			return new FormScript().Step("restore as " + name, delegate
+			{
+				RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+				if (CurrentPage(wizard).Title != "Target")
+					return false;
+				Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), FormScript.Find<ComboBox>(wizard, "targetInstanceList").Text);
+				FormScript.Find<TextBox>(wizard, "databaseName").Text = name;
+				Assert.All(FormScript.Find<ListView>(wizard, "fileList").Items.Cast<ListViewItem>(), i => Assert.Contains(name, i.SubItems[1].Text));
+				FormScript.Click(FormScript.Button(wizard, "Next >"));
+				return true;
+			});
+		}
+
+		private static ListViewItem[] BackupSets(RestoreWizard wizard)
+		{
+			return FormScript.Find<ListView>(wizard, "backupSetList").Items.Cast<ListViewItem>().ToArray();
+		}
+
+		private static bool NextFrom(string page)
+		{
+			RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+			if (CurrentPage(wizard).Title != page)
+				return false;
+			FormScript.Click(FormScript.Button(wizard, "Next >"));
+			return true;
+		}
+
+		private static WizardPage CurrentPage(RestoreWizard wizard)
+		{
+			return wizard.Pages.Single(p => p.Visible);
+		}
+
+		private bool InChild([CallerMemberName] string method = null)
+		{
+			return ConsoleStartupTests.InChild(GetType(), services.Service == null ? 0 : services.Service.Port, services.Agent == null ? 0 : services.Agent.Port, null, method, archives.Variables);
+		}
+	}
+}

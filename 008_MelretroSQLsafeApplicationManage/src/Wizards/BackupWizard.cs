@@ -90,27 +90,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		protected override void OnFormClosing(FormClosingEventArgs e)
 		{
 			base.OnFormClosing(e);
-			if (e.Cancel || DialogResult != DialogResult.OK)
-			{
-				return;
-			}
-			Cursor previous = Cursor;
-			Cursor = Cursors.WaitCursor;
-			try
-			{
-				wizardModel.SubmitBackup();
-			}
-			catch (Exception ex)
-			{
-				Logger.Error("The backup could not be submitted: " + ex.Message, ex);
-				MessageDialog.Show(this, "The backup could not be submitted.<br><br>" + ex.Message, Text, MessageBoxType.Error);
-				e.Cancel = true;
-				DialogResult = DialogResult.None;
-			}
-			finally
-			{
-				Cursor = previous;
-			}
+			SubmitOnFinish(e, "backup", wizardModel.SubmitBackup);
 		}
 
 		protected override void Dispose(bool disposing)

@@ -79,26 +79,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		protected override void OnFormClosing(FormClosingEventArgs e)
 		{
 			base.OnFormClosing(e);
-			if (e.Cancel || DialogResult != DialogResult.OK)
-			{
-				return;
-			}
-			Cursor = Cursors.WaitCursor;
-			try
-			{
-				wizardModel.SubmitRestore();
-			}
-			catch (Exception ex)
-			{
-				Logger.Error("The restore could not be submitted: " + ex.Message, ex);
-				MessageDialog.Show(this, "The restore could not be submitted.<br><br>" + ex.Message, Text, MessageBoxType.Error);
-				e.Cancel = true;
-				DialogResult = DialogResult.None;
-			}
-			finally
-			{
-				Cursor = Cursors.Default;
-			}
+			SubmitOnFinish(e, "restore", wizardModel.SubmitRestore);
 		}
 
 		protected override void Dispose(bool disposing)

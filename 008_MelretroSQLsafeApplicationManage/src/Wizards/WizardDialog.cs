@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows.Forms;
 using Indispensable.Mvc;
 using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
+using Melretro.SQLsafe.Shared;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 {
@@ -136,6 +137,35 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			button.Anchor = AnchorStyles.Left | AnchorStyles.Top;
 			helpButton.Left = button.Right + 6;
 			buttonPanel.Controls.Add(button);
+		}
+
+		/// <summary>
+		/// When Finish (DialogResult.OK) closes the wizard, runs its operation; when it cannot be
+		/// submitted, the wizard says why and stays open.
+		/// </summary>
+		protected void SubmitOnFinish(FormClosingEventArgs e, string operation, MethodInvoker submit)
+		{
+			if (e.Cancel || DialogResult != DialogResult.OK)
+			{
+				return;
+			}
+			Cursor previous = Cursor;
+			Cursor = Cursors.WaitCursor;
+			try
+			{
+				submit();
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("The " + operation + " could not be submitted: " + ex.Message, ex);
+				MessageDialog.Show(this, "The " + operation + " could not be submitted.<br><br>" + ex.Message, Text, MessageBoxType.Error);
+				e.Cancel = true;
+				DialogResult = DialogResult.None;
+			}
+			finally
+			{
+				Cursor = previous;
+			}
 		}
 
 		/// <summary>

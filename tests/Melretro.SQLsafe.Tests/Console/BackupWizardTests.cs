@@ -109,8 +109,8 @@ namespace Melretro.SQLsafe.Tests.Console
 				ToLocations(form, new[] { TestDatabase.Repository, "master" })
 				.Step("a disk destination", () => SetDestination(Path.Combine(folder, "wizard.safe")))
 				.Step("its access test passes", () => AccessTest("Access verified"))
-				.Step("options", () => NextFrom("Options"))
-				.Step("notifications", () => NextFrom("Notifications"))
+				.Step("options", () => NextFrom<BackupWizard>("Options"))
+				.Step("notifications", () => NextFrom<BackupWizard>("Notifications"))
 				.Step("summary", delegate
 				{
 					BackupWizard wizard = FormScript.Open<BackupWizard>();
@@ -136,7 +136,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				ToLocations(form, new[] { TestDatabase.Repository })
 				.Step("a destination in a missing folder", () => SetDestination(Path.Combine(ConsoleStartupTests.ChildFolder, "nowhere", "wizard.safe")))
 				.Step("its access test fails", () => AccessTest("The folder does not exist"))
-				.Step("the wizard stays on Locations", () => StaysOn("Locations"))
+				.Step("the wizard stays on Locations", () => StaysOn<BackupWizard>("Locations"))
 				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel")))
 				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
 		}
@@ -149,16 +149,8 @@ namespace Melretro.SQLsafe.Tests.Console
 			RunInConsole(true, (form, model) =>
 				OpenWizard(form)
 				.Step("Next without a database", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Next >")))
-				.Step("the page's message", delegate
-				{
-					Form box = FormScript.MessageBox(Wizard);
-					if (box == null)
-						return false;
-					Assert.Contains("At least one database must be selected for backup.", FormScript.MessageText(box));
-					FormScript.Click(FormScript.Button(box, "OK"));
-					return true;
-				})
-				.Step("the wizard stays on Databases", () => StaysOn("Databases"))
+				.Step("the page's message", () => FormScript.Acknowledge(Wizard, "At least one database must be selected for backup."))
+				.Step("the wizard stays on Databases", () => StaysOn<BackupWizard>("Databases"))
 				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel")))
 				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
 		}
@@ -228,18 +220,23 @@ namespace Melretro.SQLsafe.Tests.Console
 			model.Shutdown();
 		}
 
+		/// <summary>Selects the registered instance in the tree, once read with its databases and agent.</summary>
+		internal static FormScript SelectInstance(MainForm form)
+		{
+			return new FormScript().Step("the instance read, with its databases and agent", delegate
+			{
+				TreeNode node = InstanceTreeNode(form);
+				if (node == null || node.Nodes.Count == 0 || ((InstanceNode)node.Tag).Server.BackupServiceStatus.RequestState != RequestState.Success)
+					return false;
+				node.TreeView.SelectedNode = node;
+				return true;
+			});
+		}
+
 		/// <summary>Selects the registered instance in the tree and opens the wizard for it.</summary>
 		private static FormScript OpenWizard(MainForm form)
 		{
-			return new FormScript()
-				.Step("the instance read, with its databases and agent", delegate
-				{
-					TreeNode node = InstanceTreeNode(form);
-					if (node == null || node.Nodes.Count == 0 || ((InstanceNode)node.Tag).Server.BackupServiceStatus.RequestState != RequestState.Success)
-						return false;
-					node.TreeView.SelectedNode = node;
-					return true;
-				})
+			return SelectInstance(form)
 				.Step("File, Backup", () => FormScript.Click(form, FileMenuItem(form, "Backup...")))
 				.Step("the wizard lists the instance's databases", delegate
 				{
@@ -286,9 +283,9 @@ namespace Melretro.SQLsafe.Tests.Console
 			return true;
 		}
 
-		private static bool NextFrom(string page)
+		internal static bool NextFrom<T>(string page) where T : WizardDialog
 		{
-			BackupWizard wizard = FormScript.Open<BackupWizard>();
+			T wizard = FormScript.Open<T>();
 			if (CurrentPage(wizard).Title != page)
 				return false;
 			FormScript.Click(FormScript.Button(wizard, "Next >"));
@@ -296,16 +293,16 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		/// <summary>Once the dialogs are closed, the wizard shows the page still.</summary>
-		private static bool StaysOn(string page)
+		internal static bool StaysOn<T>(string page) where T : WizardDialog
 		{
-			BackupWizard wizard = FormScript.Open<BackupWizard>();
+			T wizard = FormScript.Open<T>();
 			if (System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal && f != wizard))
 				return false;
 			Assert.Equal(page, CurrentPage(wizard).Title);
 			return true;
 		}
 
-		private static WizardPage CurrentPage(BackupWizard wizard)
+		internal static WizardPage CurrentPage(WizardDialog wizard)
 		{
 			return wizard.Pages.Single(p => p.Visible);
 		}

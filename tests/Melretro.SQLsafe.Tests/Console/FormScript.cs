@@ -103,6 +103,17 @@ namespace Melretro.SQLsafe.Tests.Console
 			return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
 		}
 
+		/// <summary>Once the message box with the caption shows, checks that it holds the text and closes it.</summary>
+		public static bool Acknowledge(string caption, string text)
+		{
+			Form box = MessageBox(caption);
+			if (box == null)
+				return false;
+			Xunit.Assert.Contains(text, MessageText(box));
+			Click(Button(box, "OK"));
+			return true;
+		}
+
 		public static T Find<T>(Control parent, string name) where T : Control
 		{
 			T control = parent.Controls.Find(name, true).OfType<T>().FirstOrDefault();

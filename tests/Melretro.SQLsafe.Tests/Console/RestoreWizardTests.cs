@@ -103,7 +103,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			if (!InChild())
 				return;
 			string[] files = { RestoreArchives.File("import-full.safe"), RestoreArchives.File("import-log.safe") };
-			BackupWizardTests.RunInConsole(true, (form, model) => SelectInstance(form)
+			BackupWizardTests.RunInConsole(true, (form, model) => BackupWizardTests.SelectInstance(form)
 				.Step("File, Import Backup Sets", () => FormScript.Click(form, BackupWizardTests.FileMenuItem(form, "Import Backup Sets...")))
 				.Step("Browse Remotely", delegate
 				{
@@ -170,18 +170,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					FormScript.Click(FormScript.Button(wizard, "Next >"));
 				})
 				.Then(OnTarget(target))
-				.Step("notifications", () => NextFrom("Notifications"))
-				.Step("summary, Finish", delegate
-				{
-					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (CurrentPage(wizard).Title != "Summary")
-						return false;
-					Assert.Contains("Restored as: " + target, FormScript.Find<TextBox>(wizard, "summary").Text);
-					submitted = DateTime.Now.AddSeconds(-2);
-					FormScript.Click(FormScript.Button(wizard, "Finish"));
-					return true;
-				})
-				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null)
+				.Then(Summary("Finish", () => submitted = DateTime.Now.AddSeconds(-2), "Restored as: " + target))
 				.Step("the restore's status in the console", () => BackupWizardTests.Ended(model, target, submitted, OperationType.Restore)));
 		}
 
@@ -207,19 +196,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					FormScript.Click(FormScript.Button(wizard, "Next >"));
 				})
 				.Then(OnTarget(RestoreArchives.Database + "_at"))
-				.Step("notifications", () => NextFrom("Notifications"))
-				.Step("the summary names the point in time, cancel", delegate
-				{
-					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (CurrentPage(wizard).Title != "Summary")
-						return false;
-					string summary = FormScript.Find<TextBox>(wizard, "summary").Text;
-					Assert.Contains("Point in time: ", summary);
-					Assert.Contains(RestoreArchives.File("log2.safe"), summary);
-					FormScript.Click(FormScript.Button(wizard, "Cancel"));
-					return true;
-				})
-				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null));
+				.Then(Summary("Cancel", delegate { }, "Point in time: ", RestoreArchives.File("log2.safe"))));
 		}
 
 		[Fact]
@@ -233,30 +210,15 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the name of a database the instance has", delegate
 				{
 					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (CurrentPage(wizard).Title != "Target")
+					if (BackupWizardTests.CurrentPage(wizard).Title != "Target")
 						return false;
 					FormScript.Find<TextBox>(wizard, "databaseName").Text = TestDatabase.Repository;
 					FormScript.Click(FormScript.Button(wizard, "Next >"));
 					return true;
 				})
-				.Step("the page's message", delegate
-				{
-					Form box = FormScript.MessageBox(Wizard);
-					if (box == null)
-						return false;
-					Assert.Contains("The database \"" + TestDatabase.Repository + "\" already exists", FormScript.MessageText(box));
-					FormScript.Click(FormScript.Button(box, "OK"));
-					return true;
-				})
-				.Step("the wizard stays on Target", delegate
-				{
-					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (FormScript.MessageBox(Wizard) != null)
-						return false;
-					Assert.Equal("Target", CurrentPage(wizard).Title);
-					FormScript.Click(FormScript.Button(wizard, "Cancel"));
-					return true;
-				})
+				.Step("the page's message", () => FormScript.Acknowledge(Wizard, "The database \"" + TestDatabase.Repository + "\" already exists"))
+				.Step("the wizard stays on Target", () => BackupWizardTests.StaysOn<RestoreWizard>("Target"))
+				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Cancel")))
 				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null));
 		}
 
@@ -270,44 +232,20 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("verify only", () => FormScript.Find<CheckBox>(FormScript.Open<RestoreWizard>(), "cbVerifyOnly").Checked = true)
 				.Then(ToSource())
 				.Step("Next", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Next >")))
-				.Step("target", () => NextFrom("Target"))
-				.Step("notifications", () => NextFrom("Notifications"))
-				.Step("summary, Finish", delegate
-				{
-					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (CurrentPage(wizard).Title != "Summary")
-						return false;
-					Assert.Contains("Operation: verify", FormScript.Find<TextBox>(wizard, "summary").Text);
-					submitted = DateTime.Now.AddSeconds(-2);
-					FormScript.Click(FormScript.Button(wizard, "Finish"));
-					return true;
-				})
-				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null)
+				.Step("target", () => BackupWizardTests.NextFrom<RestoreWizard>("Target"))
+				.Then(Summary("Finish", () => submitted = DateTime.Now.AddSeconds(-2), "Operation: verify"))
 				.Step("the verify's status in the console", () => BackupWizardTests.Ended(model, RestoreArchives.Database, submitted, OperationType.Verify)));
-		}
-
-		/// <summary>Selects the registered instance in the tree, once read with its agent.</summary>
-		private static FormScript SelectInstance(MainForm form)
-		{
-			return new FormScript().Step("the instance read, with its databases and agent", delegate
-			{
-				TreeNode node = BackupWizardTests.InstanceTreeNode(form);
-				if (node == null || node.Nodes.Count == 0 || ((InstanceNode)node.Tag).Server.BackupServiceStatus.RequestState != RequestState.Success)
-					return false;
-				node.TreeView.SelectedNode = node;
-				return true;
-			});
 		}
 
 		/// <summary>Opens the wizard for the selected instance.</summary>
 		private static FormScript OpenWizard(MainForm form)
 		{
-			return SelectInstance(form)
+			return BackupWizardTests.SelectInstance(form)
 				.Step("File, Restore", () => FormScript.Click(form, BackupWizardTests.FileMenuItem(form, "Restore...")))
 				.Step("the wizard's first page", delegate
 				{
 					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					return wizard != null && CurrentPage(wizard).Title == "Restore Action";
+					return wizard != null && BackupWizardTests.CurrentPage(wizard).Title == "Restore Action";
 				});
 		}
 
@@ -319,7 +257,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the source database checked", delegate
 				{
 					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-					if (wizard == null || CurrentPage(wizard).Title != "Source")
+					if (wizard == null || BackupWizardTests.CurrentPage(wizard).Title != "Source")
 						return false;
 					ListViewItem database = FormScript.Find<ListView>(wizard, "databaseList").Items.Cast<ListViewItem>().Single(i => i.Text == RestoreArchives.Database);
 					database.Checked = true;
@@ -333,7 +271,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			return new FormScript().Step("restore as " + name, delegate
 			{
 				RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-				if (CurrentPage(wizard).Title != "Target")
+				if (BackupWizardTests.CurrentPage(wizard).Title != "Target")
 					return false;
 				Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), FormScript.Find<ComboBox>(wizard, "targetInstanceList").Text);
 				FormScript.Find<TextBox>(wizard, "databaseName").Text = name;
@@ -343,23 +281,32 @@ namespace Melretro.SQLsafe.Tests.Console
 			});
 		}
 
+		/// <summary>
+		/// Goes on from Notifications to the Summary page, checks that it holds the texts and leaves
+		/// the wizard with the button (clicked is called just before).
+		/// </summary>
+		private static FormScript Summary(string button, Action clicked, params string[] texts)
+		{
+			return new FormScript()
+				.Step("notifications", () => BackupWizardTests.NextFrom<RestoreWizard>("Notifications"))
+				.Step("the summary, " + button, delegate
+				{
+					RestoreWizard wizard = FormScript.Open<RestoreWizard>();
+					if (BackupWizardTests.CurrentPage(wizard).Title != "Summary")
+						return false;
+					string summary = FormScript.Find<TextBox>(wizard, "summary").Text;
+					foreach (string text in texts)
+						Assert.Contains(text, summary);
+					clicked();
+					FormScript.Click(FormScript.Button(wizard, button));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<RestoreWizard>() == null);
+		}
+
 		private static ListViewItem[] BackupSets(RestoreWizard wizard)
 		{
 			return FormScript.Find<ListView>(wizard, "backupSetList").Items.Cast<ListViewItem>().ToArray();
-		}
-
-		private static bool NextFrom(string page)
-		{
-			RestoreWizard wizard = FormScript.Open<RestoreWizard>();
-			if (CurrentPage(wizard).Title != page)
-				return false;
-			FormScript.Click(FormScript.Button(wizard, "Next >"));
-			return true;
-		}
-
-		private static WizardPage CurrentPage(RestoreWizard wizard)
-		{
-			return wizard.Pages.Single(p => p.Visible);
 		}
 
 		private bool InChild([CallerMemberName] string method = null)

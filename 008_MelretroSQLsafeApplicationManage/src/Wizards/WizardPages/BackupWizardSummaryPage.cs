@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
-using System.Net.Mail;
-using System.Windows.Forms;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
@@ -12,23 +9,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 	/// <summary>
 	/// The backup wizard's last page: what the backup will do. Finish submits it.
 	/// </summary>
-	internal class BackupWizardSummaryPage : WizardPage
+	internal class BackupWizardSummaryPage : WizardSummaryPage
 	{
 		private readonly BackupWizardModel wizardModel;
-		private readonly TextBox summary;
 
-		public BackupWizardSummaryPage(BackupWizardModel wizardModel)
+		public BackupWizardSummaryPage(BackupWizardModel wizardModel) : base("backup")
 		{
 			this.wizardModel = wizardModel;
-			Title = "Summary";
-			Instructions = "Review the backup";
-			Instructions2 = "Click Finish to start the backup on the Backup Agent.";
-			Font = new Font("Tahoma", 8.25F);
-			Size = new Size(600, 400);
-
-			summary = new TextBox { Name = "summary", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = SystemColors.Window };
-			Controls.Add(summary);
-			PageEnter += delegate { summary.Text = GetSummaryText(); };
 			PageValidating += BackupWizardSummaryPage_PageValidating;
 		}
 
@@ -44,7 +31,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			}
 		}
 
-		private string GetSummaryText()
+		protected override string GetSummaryText()
 		{
 			var writer = new StringWriter();
 			writer.WriteLine("SQL Server: {0}", wizardModel.Instance == null ? "(none)" : wizardModel.Instance.SqlServerName);
@@ -91,19 +78,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			writer.WriteLine("Threads: {0}", ThreadCountDescriptor.ToString(wizardModel.ThreadCount));
 			writer.WriteLine("Verify: {0}", wizardModel.Verify ? "yes" : "no");
 			writer.WriteLine();
-			if (wizardModel.Notify)
-			{
-				var recipients = new List<string>();
-				foreach (MailAddress address in wizardModel.NotificationEmailAddresses)
-				{
-					recipients.Add(address.ToString());
-				}
-				writer.WriteLine("Notifications to: {0}", string.Join("; ", recipients.ToArray()));
-			}
-			else
-			{
-				writer.WriteLine("Notifications: none");
-			}
+			WriteNotifications(writer, wizardModel.Notify, wizardModel.NotificationEmailAddresses);
 			return writer.ToString();
 		}
 	}

@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
-using System.Net.Mail;
-using System.Windows.Forms;
 using Melretro.SQLsafe.Application.ManagementCommands;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
@@ -11,26 +7,16 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 	/// <summary>
 	/// The restore wizard's last page: what the restore will do. Finish submits it.
 	/// </summary>
-	internal class RestoreWizardSummaryPage : WizardPage
+	internal class RestoreWizardSummaryPage : WizardSummaryPage
 	{
 		private readonly RestoreWizardModel wizardModel;
-		private readonly TextBox summary;
 
-		public RestoreWizardSummaryPage(RestoreWizardModel wizardModel)
+		public RestoreWizardSummaryPage(RestoreWizardModel wizardModel) : base("restore")
 		{
 			this.wizardModel = wizardModel;
-			Title = "Summary";
-			Instructions = "Review the restore";
-			Instructions2 = "Click Finish to start the restore on the Backup Agent.";
-			Font = new Font("Tahoma", 8.25F);
-			Size = new Size(600, 400);
-
-			summary = new TextBox { Name = "summary", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = SystemColors.Window };
-			Controls.Add(summary);
-			PageEnter += delegate { summary.Text = GetSummaryText(); };
 		}
 
-		private string GetSummaryText()
+		protected override string GetSummaryText()
 		{
 			var writer = new StringWriter();
 			writer.WriteLine("Operation: {0}", wizardModel.VerifyOnly ? "verify the backup sets" : "restore");
@@ -66,19 +52,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 				}
 			}
 			writer.WriteLine();
-			if (wizardModel.Notify)
-			{
-				var recipients = new List<string>();
-				foreach (MailAddress address in wizardModel.NotificationEmailAddresses)
-				{
-					recipients.Add(address.ToString());
-				}
-				writer.WriteLine("Notifications to: {0}", string.Join("; ", recipients.ToArray()));
-			}
-			else
-			{
-				writer.WriteLine("Notifications: none");
-			}
+			WriteNotifications(writer, wizardModel.Notify, wizardModel.NotificationEmailAddresses);
 			return writer.ToString();
 		}
 	}

@@ -202,7 +202,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			current = index;
 			WizardPage page = pages[index];
 			titleLabel.Text = page.Title;
-			instructionsLabel.Text = string.IsNullOrEmpty(page.Instructions2) ? page.Instructions : page.Instructions + Environment.NewLine + page.Instructions2;
+			// A page that gives no instructions is introduced by its subtitle.
+			string instructions = page.Instructions.Length > 0 ? page.Instructions : page.Subtitle;
+			instructionsLabel.Text = string.IsNullOrEmpty(page.Instructions2) ? instructions : instructions + Environment.NewLine + page.Instructions2;
 			page.Visible = true;
 			// The page is the first target before it is entered, so that the commands it binds on
 			// entering get their state from it.

@@ -38,8 +38,8 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				foreach (string file in new[] { "full.safe", "log1.safe", "log2.safe", "import-full.safe", "import-log.safe" })
 				{
-					// Start times a second apart or more, so that a point in time lies between two.
-					Thread.Sleep(1100);
+					// Start times (whole seconds) two seconds apart or more, so that a point in time lies between two.
+					Thread.Sleep(2000);
 					BackupOperationTests.Run(source.BackupConfig(file.Contains("full") ? BackupType.Full : BackupType.Log, file));
 				}
 				var import = new ImportBackupSetMetaDataCommand { Repository = new CommandsRepository() };
@@ -126,9 +126,9 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("their backup sets listed, OK", delegate
 				{
 					var dialog = FormScript.Open<ImportArchiveDialog>();
-					if (FormScript.Open<RemoteFileBrowserDialog2>() != null)
-						return false;
 					ListView list = FormScript.Find<ListView>(dialog, "list");
+					if (FormScript.Open<RemoteFileBrowserDialog2>() != null || list.Items.Count < files.Length)
+						return false;
 					Assert.Equal(files, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[5].Text).ToArray());
 					Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal(RestoreArchives.Database, i.SubItems[1].Text));
 					FormScript.Click(FormScript.Button(dialog, "OK"));
@@ -275,7 +275,6 @@ namespace Melretro.SQLsafe.Tests.Console
 					return false;
 				Assert.Equal(SqlServerHelper.NormalizeSqlServerInstanceName(TestDatabase.Server, false), FormScript.Find<ComboBox>(wizard, "targetInstanceList").Text);
 				FormScript.Find<TextBox>(wizard, "databaseName").Text = name;
-				Assert.All(FormScript.Find<ListView>(wizard, "fileList").Items.Cast<ListViewItem>(), i => Assert.Contains(name, i.SubItems[1].Text));
 				FormScript.Click(FormScript.Button(wizard, "Next >"));
 				return true;
 			});

@@ -36,8 +36,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			instanceList = new ComboBox { Name = "instanceList", DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "InstanceName", Location = new Point(110, 10), Size = new Size(250, 21) };
 			Controls.Add(new Label { Text = "Backups &since:", AutoSize = true, Location = new Point(375, 13) });
 			fromDate = new DateTimePicker { Name = "fromDate", Format = DateTimePickerFormat.Short, Location = new Point(470, 10), Size = new Size(110, 21) };
-			databaseList = NewList("databaseList", new Point(10, 40), new Size(170, 290), "Database");
-			backupSetList = NewList("backupSetList", new Point(190, 40), new Size(390, 260), "Type", "Start time", "Name", "Archive");
+			databaseList = NewList("databaseList", new Point(10, 40), new Size(170, 290));
+			databaseList.Columns.Add("Database", 145);
+			backupSetList = NewList("backupSetList", new Point(190, 40), new Size(520, 260));
+			backupSetList.Columns.Add("Type", 110);
+			backupSetList.Columns.Add("Start time", 130);
+			backupSetList.Columns.Add("Name", 100);
+			backupSetList.Columns.Add("Archive", 155);
 			pointInTime = new CheckBox { Name = "pointInTime", Text = "Restore to a &point in time:", AutoSize = true, Location = new Point(190, 310) };
 			pointInTimeValue = new DateTimePicker { Name = "pointInTimeValue", Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd HH:mm:ss", Location = new Point(390, 308), Size = new Size(190, 21) };
 			Controls.AddRange(new Control[] { instanceList, fromDate, pointInTime, pointInTimeValue });
@@ -264,7 +269,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			pointInTimeValue.Enabled = pointInTime.Checked;
 			if (pointInTime.Checked)
 			{
-				database.PointInTime = pointInTimeValue.Value;
+				// To the second, as the picker shows it.
+				DateTime value = pointInTimeValue.Value;
+				database.PointInTime = value.AddTicks(-(value.Ticks % TimeSpan.TicksPerSecond));
 				wizardModel.SelectPointInTimeBackupsets(index);
 			}
 			else
@@ -295,13 +302,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			}
 		}
 
-		private ListView NewList(string name, Point location, Size size, params string[] columns)
+		private ListView NewList(string name, Point location, Size size)
 		{
 			var list = new ListView { Name = name, Location = location, Size = size, View = View.Details, CheckBoxes = true, FullRowSelect = true, HideSelection = false, MultiSelect = false };
-			foreach (string column in columns)
-			{
-				list.Columns.Add(column, columns.Length == 1 ? size.Width - 25 : 95);
-			}
 			Controls.Add(list);
 			return list;
 		}

@@ -45,11 +45,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			databaseList.DisplayMember = "Name";
 			Controls.Add(new Label { Text = "Restore &as:", AutoSize = true, Location = new Point(10, 73) });
 			databaseName = new TextBox { Name = "databaseName", Location = new Point(120, 70), Size = new Size(250, 21) };
-			fileList = new ListView { Name = "fileList", Location = new Point(10, 100), Size = new Size(570, 100), View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false };
+			fileList = new ListView { Name = "fileList", Location = new Point(10, 100), Size = new Size(700, 100), View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false };
 			fileList.Columns.Add("Logical name", 150);
-			fileList.Columns.Add("Restore as", 400);
+			fileList.Columns.Add("Restore as", 525);
 			Controls.Add(new Label { Text = "&File:", AutoSize = true, Location = new Point(10, 213) });
-			fileName = new TextBox { Name = "fileName", Location = new Point(120, 210), Size = new Size(460, 21), Enabled = false };
+			fileName = new TextBox { Name = "fileName", Location = new Point(120, 210), Size = new Size(590, 21), Enabled = false };
 			recovery = AddRadio("recovery", "Leave the database &ready to use (RECOVERY)", 240);
 			noRecovery = AddRadio("noRecovery", "Leave it restoring, for further &log restores (NORECOVERY)", 262);
 			standby = AddRadio("standby", "Leave it read-&only between log restores (STANDBY), undo file:", 284);
@@ -241,7 +241,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			InstantRestoreFeatureStatus status = wizardModel.GetInstantRestoreFeatureStatus(index);
 			bool supported = index >= 0 && !wizardModel.VerifyOnly && status == InstantRestoreFeatureStatus.Supported;
 			instantRestore.Enabled = supported;
-			instantRestore.Text = supported ? "Instant Res&tore" : "Instant Res&tore (not available: " + status + ")";
+			instantRestore.Text = supported ? "Instant Res&tore" : "Instant Res&tore (not available for these backup sets on this instance)";
 			if (!supported && instantRestore.Checked)
 			{
 				instantRestore.Checked = false;

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
 using Melretro.SQLsafe.Shared.Application.Policy;
 using Melretro.SQLsafe.Shared.Service.Backup;
 

@@ -5,17 +5,11 @@ using System.Windows.Forms;
 
 
 using Melretro.SQLsafe.Application.ManagementConsole;
-using Melretro.SQLsafe.Shared.ClientData ;
-using Melretro.SQLsafe.Shared.ClientData.PolicyBackup ;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
 using Melretro.SQLsafe.Shared.Application ;
 
 using Melretro.SQLsafe.Shared.Service ;
 using Melretro.SQLsafe.Shared.Service.Backup ;
-using Melretro.SQLsafe.Shared.Service.Restore ;
-
-using Melretro.SQLsafe.SQLDMO_Wrapper ;
-
-using SQLBackupStudio.Server.Xml;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole
 {

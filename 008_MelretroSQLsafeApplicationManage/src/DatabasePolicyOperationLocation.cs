@@ -67,7 +67,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             set
             {
                 archiveLocation = value;
-                FireLocationChanged();
+                RaiseLocationChanged();
             }
         }
 
@@ -140,7 +140,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             set
             {
                 highLevel = value;
-                FireLocationChanged();
+                RaiseLocationChanged();
             }
         }
 
@@ -150,7 +150,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             set
             {
                 lowLevel = value;
-                FireLocationChanged();
+                RaiseLocationChanged();
             }
         }
 
@@ -407,7 +407,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
         public event EventHandler LocationChanged;
 
-        private void FireLocationChanged()
+        public void RaiseLocationChanged()
         {
             if (LocationChanged != null)
             {

@@ -83,7 +83,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
   public enum DatabasePolicyOperationCredentialType
   {
     ServiceAccount,
-    WindowsAccount
+    WindowsAccount,
+    // Names the policy location control and its credential dialog (007) use.
+    SqlServerAgentService = ServiceAccount,
+    WindowsCredential = WindowsAccount
   }
 
   /// <summary>

@@ -152,10 +152,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					Close();
 					return true;
 				case Dispid_BackupPolicy:
-					ShowMissingScreen("The backup policy wizard");
+					ApplicationMenuController.ShowBackupPolicyWizard(this);
 					return true;
 				case Dispid_ResyncJobs:
-					ShowMissingScreen("The policy job update dialog");
+					ApplicationMenuController.ShowResyncJobsDialog(this);
 					return true;
 				case Dispid_EmailNotificationSettings:
 					ShowMissingScreen("The Management Service e-mail settings dialog");

@@ -8,7 +8,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// <summary>
 	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
 	/// the status of the selected group's policies; a group without policies shows the "No
-	/// policies" panel and a log shipping policy shows the status of its databases.
+	/// policies" panel and a log shipping policy shows the status of its databases. The tree's
+	/// menu creates a backup policy and deletes the selected policy.
 	/// </summary>
 	internal class PoliciesStatusView : RegistrationView
 	{
@@ -16,6 +17,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		private readonly ListView policyList;
 		private readonly PolicyStatusMessageBox noPoliciesBox;
 		private readonly LogShippingPoliciesNodeDataView logShippingView;
+		private readonly PolicyCurrentStatusView statusView;
 		private readonly Panel detailPanel;
 
 		public PoliciesStatusView()
@@ -28,10 +30,19 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			policyList.Columns.Add("Status", 220);
 			noPoliciesBox = new PolicyStatusMessageBox { Location = new System.Drawing.Point(12, 12), Visible = false };
 			logShippingView = new LogShippingPoliciesNodeDataView { Dock = DockStyle.Fill, Visible = false };
+			statusView = new PolicyCurrentStatusView { Dock = DockStyle.Top, Visible = false };
 			detailPanel = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
 			detailPanel.Controls.Add(logShippingView);
 			detailPanel.Controls.Add(policyList);
+			detailPanel.Controls.Add(statusView);
 			detailPanel.Controls.Add(noPoliciesBox);
+			var deleteItem = new ToolStripMenuItem("&Delete Policy");
+			deleteItem.Click += delegate { ApplicationMenuController.ShowPolicyDeleteDialog(this); };
+			var newItem = new ToolStripMenuItem("&New Backup Policy...");
+			newItem.Click += delegate { DispatchController.GetCommand(MainForm.Dispid_BackupPolicy).Execute(); };
+			tree.ContextMenuStrip = new ContextMenuStrip();
+			tree.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { newItem, deleteItem });
+			tree.ContextMenuStrip.Opening += delegate { deleteItem.Enabled = tree.SelectedNode != null && tree.SelectedNode.Tag is PolicyNode; };
 			Controls.Add(detailPanel);
 			Controls.Add(tree);
 		}
@@ -51,6 +62,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			get { return noPoliciesBox; }
 		}
 
+		internal PolicyCurrentStatusView StatusView
+		{
+			get { return statusView; }
+		}
+
 		internal override void Rebuild()
 		{
 			if (registrationModel == null)
@@ -68,7 +84,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					groupNode.Tag = group;
 					foreach (PolicyNode policy in group.Policies)
 					{
-						groupNode.Nodes.Add(new TreeNode(policy.Name) { Tag = policy });
+						TreeNode policyNode = groupNode.Nodes.Add(policy.Name);
+						policyNode.Tag = policy;
+						if (ReferenceEquals(selected, policy))
+						{
+							tree.SelectedNode = policyNode;
+						}
 					}
 					if (selected == null ? group == registrationModel.BackupPolicyGroup : ReferenceEquals(selected, group))
 					{
@@ -121,9 +142,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			noPoliciesBox.Visible = empty;
 			logShippingView.Visible = logShipping;
 			policyList.Visible = !empty && !logShipping;
+			statusView.Visible = (group != null || policy != null) && !empty && !logShipping;
 			if (logShipping)
 			{
 				logShippingView.UpdateControls();
+			}
+			if (statusView.Visible && model != null)
+			{
+				statusView.UpdateControls();
 			}
 		}
 

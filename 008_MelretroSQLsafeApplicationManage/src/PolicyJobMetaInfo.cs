@@ -56,11 +56,15 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
         protected override void SaveData(SqlConnection connection)
         {
+            SqlParameter jobId = SqlServerHelper.NewParameter("@" + paramJobId, SqlDbType.UniqueIdentifier, JobId, ParameterDirection.InputOutput);
             SqlServerHelper.ExecuteNonQueryStoredProc(connection, spAddCommand,
                 SqlServerHelper.NewParameter("@" + paramJobName, SqlDbType.NVarChar, JobName),
                 SqlServerHelper.NewParameter("@enabled", SqlDbType.TinyInt, enabled ? 1 : 0),
                 SqlServerHelper.NewParameter("@description", SqlDbType.NVarChar, description ?? String.Empty),
-                SqlServerHelper.NewParameter("@" + paramJobId, SqlDbType.UniqueIdentifier, JobId, ParameterDirection.InputOutput));
+                jobId);
+            // sp_add_job gives a new job its id; the owner keeps it for the step, the schedule
+            // and the policy's job list.
+            Parent.JobId = (Guid)jobId.Value;
             SqlServerHelper.ExecuteNonQueryStoredProc(connection, "sp_add_jobserver",
                 SqlServerHelper.NewParameter("@" + paramJobId, SqlDbType.UniqueIdentifier, JobId),
                 SqlServerHelper.NewParameter("@server_name", SqlDbType.NVarChar, "(local)"));
@@ -98,12 +102,28 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// </summary>
         protected override PolicyJobExistenceType CheckExistenceData(SqlConnection connection)
         {
-            DataRow row = GetJobRow(connection);
+            // sp_help_job raises an error for an unknown job.
+            DataRow row;
+            try
+            {
+                row = GetJobRow(connection);
+            }
+            catch (SqlException)
+            {
+                row = null;
+            }
             if (row == null)
             {
-                DataTable byName = SqlServerHelper.ExecuteStoredProcedureQuery(connection, spHelpCommand,
-                    SqlServerHelper.NewParameter("@" + paramJobName, SqlDbType.NVarChar, JobName));
-                return byName.Rows.Count > 0 ? PolicyJobExistenceType.ExistsOtherPolicy : PolicyJobExistenceType.NotExists;
+                try
+                {
+                    SqlServerHelper.ExecuteStoredProcedureQuery(connection, spHelpCommand,
+                        SqlServerHelper.NewParameter("@" + paramJobName, SqlDbType.NVarChar, JobName));
+                    return PolicyJobExistenceType.ExistsOtherPolicy;
+                }
+                catch (SqlException)
+                {
+                    return PolicyJobExistenceType.NotExists;
+                }
             }
 
             bool same = String.Equals(ReadColumn<string>("name", row), JobName, StringComparison.CurrentCultureIgnoreCase)

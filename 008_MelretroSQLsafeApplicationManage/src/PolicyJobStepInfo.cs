@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
 
@@ -15,6 +16,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     {
         private const int StepId = 1;
         private const string Subsystem = "CmdExec";
+        private static readonly Regex EncryptedArgument = new Regex(@"(-Encrypted\w*Password)\s+(""[^""]*""|\S+)", RegexOptions.IgnoreCase);
 
         private string stepName;
         private string command;
@@ -143,7 +145,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             }
 
             bool same = String.Equals(ReadColumn<string>("step_name", row) ?? String.Empty, stepName ?? String.Empty)
-                        && String.Equals(existingCommand ?? String.Empty, expected);
+                        && String.Equals(WithoutSecrets(existingCommand), WithoutSecrets(expected));
             return same ? PolicyJobExistenceType.Exists : PolicyJobExistenceType.ExistsMismatch;
         }
 
@@ -153,6 +155,15 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             if (ReferenceEquals(other, null))
                 return false;
             return String.Equals(stepName, other.stepName) && String.Equals(command, other.command);
+        }
+
+        /// <summary>
+        /// The command without the values of its encrypted passwords: a secret reads differently
+        /// each time it is encrypted, so those values cannot be compared.
+        /// </summary>
+        private static string WithoutSecrets(string command)
+        {
+            return EncryptedArgument.Replace(command ?? String.Empty, "$1");
         }
 
         private DataRow GetStepRow(SqlConnection connection)

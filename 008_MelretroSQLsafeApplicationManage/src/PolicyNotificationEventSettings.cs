@@ -162,8 +162,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     foreach (DataRow row in qry.Rows)
                     {
                         var code = (OperationStatusCode) row["status"];
-                        // A NULL limit is read as Once, matching how Save writes it.
-                        var freq = row.IsNull("notify_limit") ? NotificationFrequency.Once : (NotificationFrequency) row["notify_limit"];
+                        // A NULL limit is read as Once and a limit (1) as NoLimit, matching how Save
+                        // writes them.
+                        var freq = row.IsNull("notify_limit") ? NotificationFrequency.Once : NotificationFrequency.NoLimit;
 
                         this.SetEvent(code, freq);
                     }

@@ -152,13 +152,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 							task = new DeleteJobTask(newPolicy, jobInfoItem);
 						else if (jobInfoItem.InstanceInfo.EditState == PolicyEditState.Added)
 							task = new CreateJobTask(newPolicy, jobInfoItem);
-						else if (jobInfoItem.InstanceInfo.EditState == PolicyEditState.Unchanged)
+						else if (jobInfoItem.InstanceInfo.EditState == PolicyEditState.Unchanged || jobInfoItem.InstanceInfo.EditState == PolicyEditState.Edited)
 							task = new UpdateJobTask(newPolicy, jobInfoItem);
 						else if (jobInfoItem.InstanceInfo.EditState == PolicyEditState.Orphaned)
 							continue;	// Skip this one if it's orphaned.
 
-						// An EditState outside the four handled values leaves task null, and the
-						// RequiresCurrentAgent check below would then throw.
 						result.Add(task);
 						allInstances.Add(jobInfoItem.InstanceInfo);
 

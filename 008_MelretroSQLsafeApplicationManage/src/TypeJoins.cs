@@ -5,3 +5,4 @@ global using PolicyDatabaseInfo = Melretro.SQLsafe.Application.ManagementConsole
 global using BackupPolicyOperation = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperation;
 global using BackupPolicyOperationLocation = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationLocation;
 global using PolicyOperationSchedule = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationSchedule;
+global using PolicyOperationCredentialType = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationCredentialType;

@@ -1403,3 +1403,301 @@ $$;
 CREATE OR REPLACE FUNCTION mc_GetActionsCount()
 RETURNS integer LANGUAGE sql STABLE AS
 $$ SELECT count(*)::integer FROM actions $$;
+
+-- ===================================================================================
+-- Backup policies (008 PolicyWizardModel, DatabasePolicyOperation and its location,
+-- PolicyNotificationEventSettings): the console saves a policy inside one transaction by
+-- clearing its parts (mc_DeleteBackupPolicy with @save = 1, which keeps the row and its id) and
+-- writing them again; mc_DeleteBackupPolicy without @save deletes the policy.
+-- ===================================================================================
+
+-- The instances of a backup policy with their DatabaseBackupMode; policy_databases holds the
+-- listed databases (included ones for a specified list, excluded ones for the other modes).
+CREATE TABLE IF NOT EXISTS policy_instances (
+    policy_id   integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    instance_id integer NOT NULL REFERENCES instances (instance_id),
+    mode        integer NOT NULL,
+    PRIMARY KEY (policy_id, instance_id)
+);
+
+-- The SQL Server Agent jobs of a policy: instance_name is the SQL Server name (HOST or
+-- HOST\INST), backup_type the BackupType, creation_status_type the JobCreationStatus.
+CREATE TABLE IF NOT EXISTS policy_jobs (
+    policy_job_id        serial PRIMARY KEY,
+    policy_id            integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    creation_status_type integer NOT NULL,
+    status_message       text NOT NULL DEFAULT '',
+    job_guid             uuid NOT NULL,
+    instance_name        text NOT NULL,
+    backup_type          integer NOT NULL,
+    job_name             text NOT NULL,
+    description          text NOT NULL DEFAULT ''
+);
+
+-- Where an operation writes its archives (location_type: PolicyLocationType; timeframes:
+-- DeleteArchiveTimeframe); the mirror or stripe paths are in policy_operation_location_paths.
+CREATE TABLE IF NOT EXISTS policy_operation_locations (
+    location_id                  serial PRIMARY KEY,
+    policy_id                    integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    operation_id                 integer NOT NULL REFERENCES policy_operations (operation_id) ON DELETE CASCADE,
+    location_type                integer NOT NULL,
+    archive_location             text,
+    create_folder                boolean NOT NULL DEFAULT false,
+    append_archive               boolean NOT NULL DEFAULT false,
+    file_extension               text,
+    delete_old_files             boolean NOT NULL DEFAULT false,
+    delete_old_files_scalar      integer NOT NULL DEFAULT 0,
+    delete_old_files_timeframe   integer NOT NULL DEFAULT 0,
+    high_level                   text,
+    low_level                    text,
+    configuration_file_location  text,
+    management_class             text,
+    enable_mirrors               boolean NOT NULL DEFAULT false,
+    ignore_mirror_failures       boolean NOT NULL DEFAULT false,
+    delete_old_mirrors           boolean NOT NULL DEFAULT false,
+    delete_old_mirrors_scalar    integer NOT NULL DEFAULT 0,
+    delete_old_mirrors_timeframe integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS policy_operation_location_paths (
+    path_id     serial PRIMARY KEY,
+    location_id integer NOT NULL REFERENCES policy_operation_locations (location_id) ON DELETE CASCADE,
+    path        text NOT NULL
+);
+
+-- The repository's instance row of a SQL Server (server and instance part), made when missing.
+CREATE OR REPLACE FUNCTION repo_policy_instance(p_server_name text, p_instance_name text) RETURNS integer
+LANGUAGE sql AS
+$$ SELECT repo_upsert_instance(repo_upsert_server(p_server_name, NULL, NULL, NULL), p_server_name, p_instance_name, NULL, NULL) $$;
+
+-- With save = 1 the parts of the policy are cleared for the save that follows, else the policy
+-- goes. Returns the policy's last state (-1 when there is none).
+CREATE OR REPLACE FUNCTION mc_DeleteBackupPolicy(policy_id integer, save boolean DEFAULT false)
+RETURNS TABLE (last_state integer) LANGUAGE plpgsql AS
+$$
+DECLARE
+    state integer;
+BEGIN
+    SELECT coalesce(p.last_state, -1) INTO state FROM policies p WHERE p.policy_id = mc_DeleteBackupPolicy.policy_id;
+    IF state IS NULL THEN
+        RETURN;
+    END IF;
+    IF save THEN
+        DELETE FROM policy_operations o WHERE o.policy_id = mc_DeleteBackupPolicy.policy_id;
+        DELETE FROM policy_operation_schedules s WHERE s.policy_id = mc_DeleteBackupPolicy.policy_id;
+        DELETE FROM policy_instances i WHERE i.policy_id = mc_DeleteBackupPolicy.policy_id;
+        DELETE FROM policy_databases d WHERE d.policy_id = mc_DeleteBackupPolicy.policy_id;
+        DELETE FROM policy_email_addresses e WHERE e.policy_id = mc_DeleteBackupPolicy.policy_id;
+        DELETE FROM policy_jobs j WHERE j.policy_id = mc_DeleteBackupPolicy.policy_id;
+    ELSE
+        DELETE FROM policies p WHERE p.policy_id = mc_DeleteBackupPolicy.policy_id;
+    END IF;
+    last_state := state;
+    RETURN NEXT;
+END
+$$;
+
+-- Creates the policy or, by its GUID, updates it (a new policy_uid revision); selects its id.
+CREATE OR REPLACE FUNCTION mc_SaveBackupPolicy(
+    name text, type integer, create_jobs boolean, description text, backup_mode integer, user_name text,
+    full_enabled boolean, diff_enabled boolean, log_enabled boolean, notify_enabled boolean, last_state integer,
+    enabled boolean, policy_guid uuid, OUT last_modified timestamp, OUT policy_uid integer, OUT result refcursor)
+LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    INSERT INTO policies AS p (policy_guid, name, type, description, enabled, notify_enabled, create_jobs, backup_mode,
+                               full_enabled, diff_enabled, log_enabled, user_name, last_state, last_modified)
+    VALUES (mc_SaveBackupPolicy.policy_guid, mc_SaveBackupPolicy.name, mc_SaveBackupPolicy.type,
+            coalesce(mc_SaveBackupPolicy.description, ''), mc_SaveBackupPolicy.enabled, mc_SaveBackupPolicy.notify_enabled,
+            mc_SaveBackupPolicy.create_jobs, mc_SaveBackupPolicy.backup_mode, mc_SaveBackupPolicy.full_enabled,
+            mc_SaveBackupPolicy.diff_enabled, mc_SaveBackupPolicy.log_enabled, mc_SaveBackupPolicy.user_name,
+            mc_SaveBackupPolicy.last_state, date_trunc('milliseconds', now() AT TIME ZONE 'UTC'))
+    ON CONFLICT ON CONSTRAINT policies_policy_guid_key DO UPDATE
+       SET name = EXCLUDED.name, type = EXCLUDED.type, description = EXCLUDED.description, enabled = EXCLUDED.enabled,
+           notify_enabled = EXCLUDED.notify_enabled, create_jobs = EXCLUDED.create_jobs, backup_mode = EXCLUDED.backup_mode,
+           full_enabled = EXCLUDED.full_enabled, diff_enabled = EXCLUDED.diff_enabled, log_enabled = EXCLUDED.log_enabled,
+           user_name = EXCLUDED.user_name, last_state = EXCLUDED.last_state, last_modified = EXCLUDED.last_modified,
+           policy_uid = p.policy_uid + 1
+    RETURNING p.policy_id, p.last_modified, p.policy_uid
+         INTO id, mc_SaveBackupPolicy.last_modified, mc_SaveBackupPolicy.policy_uid;
+    OPEN result FOR SELECT id AS policy_id;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicy(policy_id integer)
+RETURNS TABLE (name text, create_jobs boolean, description text, full_enabled boolean, diff_enabled boolean,
+               log_enabled boolean, enabled boolean, last_modified timestamp, policy_guid uuid, policy_uid integer)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.name, p.create_jobs, p.description, p.full_enabled, p.diff_enabled, p.log_enabled, p.enabled, p.last_modified,
+       p.policy_guid, p.policy_uid
+  FROM policies p WHERE p.policy_id = $1 AND p.type = 1;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_SavePolicyEmailAddress(policy_id integer, email_address text) RETURNS void
+LANGUAGE sql AS
+$$ INSERT INTO policy_email_addresses (policy_id, email_address) VALUES ($1, $2); $$;
+
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicyEmailAddresses(policy_id integer)
+RETURNS TABLE (email_address text) LANGUAGE sql STABLE AS
+$$ SELECT e.email_address FROM policy_email_addresses e WHERE e.policy_id = $1 ORDER BY e.email_address_id; $$;
+
+CREATE OR REPLACE FUNCTION mc_DeleteBackupPolicyMembership(policy_id integer) RETURNS void
+LANGUAGE sql AS
+$$ DELETE FROM policy_databases d WHERE d.policy_id = $1; $$;
+
+-- The repository's row of a database the policy names (made when missing); dbid is its id.
+CREATE OR REPLACE FUNCTION mc_SaveBackupPolicyDatabaseInclude(policy_id integer, servername text, instancename text,
+    databasename text, utc_offset integer, sysdb boolean, INOUT dbid integer)
+LANGUAGE plpgsql AS
+$$
+DECLARE
+    instance integer := repo_policy_instance(servername, instancename);
+BEGIN
+    UPDATE instances i SET utc_offset = coalesce(i.utc_offset, mc_SaveBackupPolicyDatabaseInclude.utc_offset)
+     WHERE i.instance_id = instance;
+    IF dbid IS NULL OR NOT EXISTS (SELECT 1 FROM databases d WHERE d.database_id = dbid AND d.instance_id = instance) THEN
+        dbid := repo_upsert_database(instance, databasename, NULL, sysdb);
+    END IF;
+END
+$$;
+
+-- ids: comma-separated database ids.
+CREATE OR REPLACE FUNCTION mc_SaveBackupPolicyDatabase(policy_id integer, ids text) RETURNS void
+LANGUAGE sql AS
+$$ INSERT INTO policy_databases (policy_id, database_id) SELECT $1, unnest(repo_id_list($2)) ON CONFLICT DO NOTHING; $$;
+
+CREATE OR REPLACE FUNCTION mc_SaveBackupPolicyInstanceMode(policy_id integer, server_name text, instance_name text,
+    backup_mode integer) RETURNS void
+LANGUAGE sql AS
+$$
+INSERT INTO policy_instances AS p (policy_id, instance_id, mode) VALUES ($1, repo_policy_instance($2, $3), $4)
+ON CONFLICT (policy_id, instance_id) DO UPDATE SET mode = EXCLUDED.mode;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicyInstances(policy_id integer)
+RETURNS TABLE (instance_id integer, instance_name text, server_name text, mode integer) LANGUAGE sql STABLE AS
+$$
+SELECT i.instance_id, i.name, s.name, p.mode
+  FROM policy_instances p JOIN instances i ON i.instance_id = p.instance_id JOIN servers s ON s.server_id = i.server_id
+ WHERE p.policy_id = $1 ORDER BY lower(s.name), lower(i.name);
+$$;
+
+-- Every database the repository knows on the instance.
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicyInstanceDatabases(instance_id integer)
+RETURNS TABLE (database_id integer, name text, sysdb boolean, utc_offset integer) LANGUAGE sql STABLE AS
+$$
+SELECT d.database_id, d.name, d.sysdb, i.utc_offset
+  FROM databases d JOIN instances i ON i.instance_id = d.instance_id
+ WHERE d.instance_id = $1 ORDER BY lower(d.name);
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicyDatabases(policy_id integer)
+RETURNS TABLE (database_id integer) LANGUAGE sql STABLE AS
+$$ SELECT d.database_id FROM policy_databases d WHERE d.policy_id = $1 ORDER BY d.database_id; $$;
+
+CREATE OR REPLACE FUNCTION mc_SaveBackupPolicyJob(policy_id integer, creation_status_type integer, status_message text,
+    job_guid uuid, instance_name text, backup_type integer, job_name text, description text)
+RETURNS TABLE (policy_job_id integer) LANGUAGE sql AS
+$$
+INSERT INTO policy_jobs (policy_id, creation_status_type, status_message, job_guid, instance_name, backup_type, job_name, description)
+VALUES ($1, $2, coalesce($3, ''), $4, $5, $6, $7, coalesce($8, ''))
+RETURNING policy_job_id;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetBackupPolicyJobs(policy_id integer)
+RETURNS TABLE (instance_name text, backup_type integer, creation_status_type integer, status_message text,
+               job_guid uuid, job_name text, description text) LANGUAGE sql STABLE AS
+$$
+SELECT j.instance_name, j.backup_type, j.creation_status_type, j.status_message, j.job_guid, j.job_name, j.description
+  FROM policy_jobs j WHERE j.policy_id = $1 ORDER BY j.policy_job_id;
+$$;
+
+-- One operation of a policy (operation_type: BackupType); selects the operation's id.
+CREATE OR REPLACE FUNCTION mc_save_policy_operation(
+    policy_id integer, operation_type integer, verify_integrity boolean, compression_type integer, encrytpion_type integer,
+    password text, truncate_log boolean, thread_count integer, use_checksums boolean, ignore_checksum_errors boolean,
+    copy_only boolean, read_write_filegroups boolean, olr_enabled boolean, crossblade_enabled boolean, operation_type2 integer,
+    constraint1 text, constraint2 text, retry_settings bigint, include_logins boolean)
+RETURNS TABLE (operation_id integer) LANGUAGE sql AS
+$$
+INSERT INTO policy_operations (policy_id, operation_type, verify_integrity, compression_type, encryption_type, password,
+    truncate_log, thread_count, use_checksums, ignore_checksum_errors, copy_only, read_write_filegroups, olr_enabled,
+    crossblade_enabled, operation_type2, constraint1, constraint2, retry_settings, include_logins)
+VALUES ($1, $2, $3, $4, $5, coalesce($6, ''), $7, $8, $9, $10, $11, $12, $13, $14, $15, coalesce($16, ''), coalesce($17, ''), $18, $19)
+RETURNING operation_id;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_get_policy_operation(policy_id integer, operation_type integer)
+RETURNS TABLE (operation_id integer, operation_type integer, verify_integrity boolean, compression_type integer,
+               encryption_type integer, password text, truncate_log boolean, thread_count integer, use_checksums boolean,
+               ignore_checksum_errors boolean, copy_only boolean, read_write_filegroups boolean, olr_enabled boolean,
+               crossblade_enabled boolean, operation_type2 integer, constraint1 text, constraint2 text,
+               retry_settings bigint, include_logins boolean)
+LANGUAGE sql STABLE AS
+$$
+SELECT o.operation_id, o.operation_type, o.verify_integrity, o.compression_type, o.encryption_type, o.password,
+       o.truncate_log, o.thread_count, o.use_checksums, o.ignore_checksum_errors, o.copy_only, o.read_write_filegroups,
+       o.olr_enabled, o.crossblade_enabled, o.operation_type2, o.constraint1, o.constraint2, o.retry_settings, o.include_logins
+  FROM policy_operations o WHERE o.policy_id = $1 AND o.operation_type = $2
+ ORDER BY o.operation_id DESC LIMIT 1;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_save_policy_operation_location(
+    policy_id integer, operation_id integer, location_type integer, archive_location text, create_folder boolean,
+    append_archive boolean, file_extension text, delete_old_files boolean, delete_old_files_scalar integer,
+    delete_old_files_timeframe integer, high_level text, low_level text, configuration_file_location text,
+    management_class text, enablemirrors boolean, ignoremirrorfailures boolean, delete_old_mirrors boolean,
+    delete_old_mirrors_scalar integer, delete_old_mirrors_timeframe integer, OUT location_id integer)
+LANGUAGE sql AS
+$$
+INSERT INTO policy_operation_locations (policy_id, operation_id, location_type, archive_location, create_folder,
+    append_archive, file_extension, delete_old_files, delete_old_files_scalar, delete_old_files_timeframe, high_level,
+    low_level, configuration_file_location, management_class, enable_mirrors, ignore_mirror_failures, delete_old_mirrors,
+    delete_old_mirrors_scalar, delete_old_mirrors_timeframe)
+VALUES ($1, $2, $3, $4, coalesce($5, false), coalesce($6, false), $7, coalesce($8, false), coalesce($9, 0), coalesce($10, 0),
+        $11, $12, $13, $14, coalesce($15, false), coalesce($16, false), coalesce($17, false), coalesce($18, 0), coalesce($19, 0))
+RETURNING location_id;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_save_policy_operation_location_path(policy_id integer, operation_id integer,
+    location_id integer, path text) RETURNS void
+LANGUAGE sql AS
+$$ INSERT INTO policy_operation_location_paths (location_id, path) VALUES ($3, coalesce($4, '')); $$;
+
+CREATE OR REPLACE FUNCTION mc_get_policy_operation_location(policy_id integer, operation_id integer)
+RETURNS TABLE (location_id integer, location_type integer, archive_location text, create_folder boolean,
+               append_archive boolean, file_extension text, delete_old_files boolean, delete_old_files_scalar integer,
+               delete_old_files_timeframe integer, high_level text, low_level text, configuration_file_location text,
+               management_class text, enable_mirrors boolean, ignore_mirror_failures boolean, delete_old_mirrors boolean,
+               delete_old_mirrors_scalar integer, delete_old_mirrors_timeframe integer)
+LANGUAGE sql STABLE AS
+$$
+SELECT l.location_id, l.location_type, l.archive_location, l.create_folder, l.append_archive, l.file_extension,
+       l.delete_old_files, l.delete_old_files_scalar, l.delete_old_files_timeframe, l.high_level, l.low_level,
+       l.configuration_file_location, l.management_class, l.enable_mirrors, l.ignore_mirror_failures, l.delete_old_mirrors,
+       l.delete_old_mirrors_scalar, l.delete_old_mirrors_timeframe
+  FROM policy_operation_locations l WHERE l.policy_id = $1 AND l.operation_id = $2
+ ORDER BY l.location_id DESC LIMIT 1;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_get_policy_operation_location_paths(policy_id integer, operation_id integer, location_id integer)
+RETURNS TABLE (path text) LANGUAGE sql STABLE AS
+$$ SELECT p.path FROM policy_operation_location_paths p WHERE p.location_id = $3 ORDER BY p.path_id; $$;
+
+-- status and notify_limit: parallel comma lists (notify_limit 1 or NULL per status); they
+-- replace the policy's alert statuses.
+CREATE OR REPLACE FUNCTION mc_set_policy_alert_statuses(policy_guid uuid, status text, notify_limit text) RETURNS void
+LANGUAGE sql AS
+$$
+DELETE FROM policy_alert_statuses a WHERE a.policy_guid = $1;
+INSERT INTO policy_alert_statuses (policy_guid, status, notify_limit)
+SELECT $1, s::integer, nullif(upper(btrim(l)), 'NULL')::integer
+  FROM unnest(string_to_array(nullif($2, ''), ','), string_to_array(nullif($3, ''), ',')) AS x(s, l);
+$$;
+
+CREATE OR REPLACE FUNCTION mc_get_policy_alert_statuses(policy_guid uuid)
+RETURNS TABLE (status integer, notify_limit integer) LANGUAGE sql STABLE AS
+$$ SELECT a.status, a.notify_limit FROM policy_alert_statuses a WHERE a.policy_guid = $1 ORDER BY a.status; $$;

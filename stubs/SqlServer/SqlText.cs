@@ -2,6 +2,7 @@
 // The small T-SQL to PostgreSQL rewrite applied to SQL text (batches and sp_executesql).
 // Only what the product's own SQL text needs; stored procedure calls are not rewritten here.
 
+using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -17,16 +18,28 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         private static readonly Regex NVarCharMax = new Regex(@"\bn?varchar\s*\(\s*max\s*\)", RegexOptions.IgnoreCase);
         private static readonly Regex NVarChar = new Regex(@"\bnvarchar\b", RegexOptions.IgnoreCase);
         private static readonly Regex DateDiff = new Regex(@"\bdatediff\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
-        private static readonly Regex ExecOnly = new Regex(@"^\s*exec(?:ute)?\s+((?:(?:\[[^\]]+\]|""[^""]+""|[\w$#]+)?\s*\.\s*)*(?:\[[^\]]+\]|""[^""]+""|[\w$#]+))\s*;?\s*$", RegexOptions.IgnoreCase);
+        private const string ExecArgument = @"@\w+\s*=\s*(?:N?'(?:[^']|'')*'|[-+]?\d+|null)";
+        private static readonly Regex ExecOnly = new Regex(@"^\s*exec(?:ute)?\s+((?:(?:\[[^\]]+\]|""[^""]+""|[\w$#]+)?\s*\.\s*)*(?:\[[^\]]+\]|""[^""]+""|[\w$#]+))"
+            + @"(\s+" + ExecArgument + @"(?:\s*,\s*" + ExecArgument + @")*)?\s*;?\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex Argument = new Regex(@"(@\w+)\s*=\s*(?:N?'((?:[^']|'')*)'|([-+]?\d+)|null)", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// The procedure a batch that is only "EXEC name" (no arguments) calls, brackets and quotes
-        /// removed; null for any other batch.
+        /// The procedure a batch that is only "EXEC name [@p = literal, ...]" calls, brackets and
+        /// quotes removed, with its named arguments (string, integer or NULL literals) added to
+        /// arguments; null for any other batch.
         /// </summary>
-        public static string ExecProcedure(string sql)
+        public static string ExecProcedure(string sql, List<RpcParam> arguments)
         {
             var m = ExecOnly.Match(sql);
-            return m.Success ? Regex.Replace(m.Groups[1].Value, @"[\[\]""\s]", "") : null;
+            if (!m.Success)
+                return null;
+            foreach (Match a in Argument.Matches(m.Groups[2].Value))
+            {
+                object value = a.Groups[2].Success ? a.Groups[2].Value.Replace("''", "'")
+                    : a.Groups[3].Success ? (object)long.Parse(a.Groups[3].Value) : System.DBNull.Value;
+                arguments.Add(new RpcParam { Name = a.Groups[1].Value, Value = value, Ordinal = arguments.Count });
+            }
+            return Regex.Replace(m.Groups[1].Value, @"[\[\]""\s]", "");
         }
 
         /// <summary>Splits a leading "USE db" off the text; returns the database name or null.</summary>

@@ -10,6 +10,8 @@
 //  * OUTPUT parameters: declare OUT (or INOUT) arguments with the same names. The function then
 //    returns one row; its columns become the output parameter values (RETURNVALUE tokens).
 //    An OUT argument named return_value (integer) becomes the return status; otherwise it is 0.
+//    An OUT argument of type refcursor is no output value: its cursor is sent as a result set
+//    (a procedure that selects a result and sets OUTPUT parameters).
 //  * Result sets: RETURNS TABLE(...) / SETOF ... gives one result set; a scalar result gives a
 //    one-row result set; RETURNS refcursor / SETOF refcursor gives one result set per cursor
 //    (several result sets). RETURNS void gives none.
@@ -299,8 +301,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         }
 
         /// <summary>
-        /// Connects to a PostgreSQL database as the login; master, which every SQL Server has, is
-        /// created when it does not exist yet.
+        /// Connects to a PostgreSQL database as the login; master and msdb, which every SQL Server
+        /// has, are created when they do not exist yet.
         /// </summary>
         private NpgsqlConnection OpenDatabase(string db)
         {
@@ -309,7 +311,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             {
                 conn.Open();
             }
-            catch (PostgresException ex) when (ex.SqlState == "3D000" && string.Equals(db, "master", StringComparison.OrdinalIgnoreCase))
+            catch (PostgresException ex) when (ex.SqlState == "3D000" && (string.Equals(db, "master", StringComparison.OrdinalIgnoreCase) || string.Equals(db, "msdb", StringComparison.OrdinalIgnoreCase)))
             {
                 conn.Dispose();
                 using (var admin = new NpgsqlConnection(ConnectionString("postgres")))
@@ -388,9 +390,10 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 string db = SqlText.SplitUse(ref sql);
                 if (db != null)
                     UseDatabase(db, w);
-                string proc = SqlText.ExecProcedure(sql);
+                var arguments = new List<RpcParam>();
+                string proc = SqlText.ExecProcedure(sql, arguments);
                 if (proc != null)
-                    CallProcedure(proc, new List<RpcParam>(), w, true);
+                    CallProcedure(proc, arguments, w, true);
                 else
                     sql = SqlText.Translate(sql);
                 if (proc == null && sql.Trim().Trim(';').Trim().Length > 0)
@@ -613,6 +616,8 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 }
                 else if (hasOutArgs && !info.ReturnsSet)
                 {
+                    using var own = transaction == null && info.Args.Exists(a => a.TypeName == "refcursor") ? pg.BeginTransaction() : null;
+                    var cursors = new List<string>();
                     cmd.CommandText = "SELECT * FROM " + call;
                     using (var reader = cmd.ExecuteReader())
                     {
@@ -624,11 +629,18 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                                 object value = reader.GetValue(i);
                                 if (name.Equals("return_value", StringComparison.OrdinalIgnoreCase))
                                     returnStatus = value is DBNull ? 0 : Convert.ToInt32(value);
+                                else if (declared.GetValueOrDefault(name) == "refcursor")
+                                {
+                                    if (!(value is DBNull))
+                                        cursors.Add((string)value);
+                                }
                                 else
                                     outputs[name] = (TypeInfo.ForColumn(reader.GetFieldType(i), declared.GetValueOrDefault(name), new[] { value }), value);
                             }
                         }
                     }
+                    FetchCursors(cursors, w);
+                    own?.Commit();
                 }
                 else
                 {
@@ -657,13 +669,23 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         /// <summary>Calls a function returning refcursor(s) and sends each cursor as a result set.</summary>
         private void RunCursors(NpgsqlCommand cmd, string sql, TdsWriter w)
         {
-            var own = transaction == null ? pg.BeginTransaction() : null;
-            cmd.CommandText = sql;
-            var cursors = new List<string>();
-            using (var reader = cmd.ExecuteReader())
-                while (reader.Read())
-                    if (!reader.IsDBNull(0))
-                        cursors.Add(reader.GetString(0));
+            // The cursors live in a transaction of their own unless the client has one; it is
+            // rolled back when the call fails, so the session's next command does not fail.
+            using (var own = transaction == null ? pg.BeginTransaction() : null)
+            {
+                cmd.CommandText = sql;
+                var cursors = new List<string>();
+                using (var reader = cmd.ExecuteReader())
+                    while (reader.Read())
+                        if (!reader.IsDBNull(0))
+                            cursors.Add(reader.GetString(0));
+                FetchCursors(cursors, w);
+                own?.Commit();
+            }
+        }
+
+        private void FetchCursors(List<string> cursors, TdsWriter w)
+        {
             foreach (var cursor in cursors)
             {
                 using (var fetch = Command("FETCH ALL FROM " + QuoteIdent(cursor)))
@@ -673,7 +695,6 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     w.Done(Token.DoneInProc, DoneStatus.More | DoneStatus.Count, rows);
                 }
             }
-            own?.Commit();
         }
 
         private static void WriteReturnStatus(TdsWriter w, int status)

@@ -63,13 +63,15 @@ END \$\$;
 EOF
 
 # SQL Server system objects in every existing database (the stand-in also loads them into a
-# database it first uses); skipped where this version of the file is already loaded.
+# database it first uses); skipped where this version of the file is already loaded. They are
+# made as the database's owner, who loads them again (009_Melretro/sql/load.sh) and owns them.
 HASH=$(sha256sum "$HERE/sqlserver_emulation.sql" | cut -c1-16 | tr a-f A-F)
 as_postgres "psql -p $SQLSAFE_PG_PORT -Atqc \"SELECT datname FROM pg_database WHERE datallowconn AND NOT datistemplate AND datname <> 'postgres'\"" |
 while read -r DB; do
     CURRENT=$(as_postgres "psql -p $SQLSAFE_PG_PORT -d '$DB' -Atqc \"SELECT prosrc FROM pg_proc WHERE oid = to_regprocedure('sys.stand_in_version()')\"")
     case "$CURRENT" in *"$HASH"*) continue ;; esac
-    { echo "SET client_min_messages = warning;"; cat "$HERE/sqlserver_emulation.sql"
+    OWNER=$(as_postgres "psql -p $SQLSAFE_PG_PORT -Atqc \"SELECT pg_get_userbyid(datdba) FROM pg_database WHERE datname = '$DB'\"")
+    { echo "SET ROLE \"$OWNER\";"; echo "SET client_min_messages = warning;"; cat "$HERE/sqlserver_emulation.sql"
       echo "CREATE OR REPLACE FUNCTION sys.stand_in_version() RETURNS text LANGUAGE sql AS \$v\$SELECT '$HASH'\$v\$;"
     } | as_postgres "psql -p $SQLSAFE_PG_PORT -d '$DB' -q -v ON_ERROR_STOP=1" && echo "loaded sqlserver_emulation.sql into $DB"
 done

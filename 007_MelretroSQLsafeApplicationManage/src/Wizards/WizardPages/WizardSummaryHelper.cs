@@ -218,7 +218,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
             summaryBuilder.AddPropertyAndValue("Network Path:", wizardModel.TLogBackupLocation);
             summaryBuilder.AddPropertyAndValue("Delete Files Older Than:", WizardSummaryHelper.Format(wizardModel.TLogBackupLifetime));
             summaryBuilder.AddPropertyAndValue("Retry Network Writes:", wizardModel.IoRetrySettings.ToString());
-            summaryBuilder.AddPropertyAndValue("Access As:", wizardModel.TLogBackupLocationCredential != null ? wizardModel.TLogBackupLocationCredential.Username : "SQL Server agent account");
+            summaryBuilder.AddPropertyAndValue("Access As:", wizardModel.TLogBackupLocationCredential != null ? wizardModel.TLogBackupLocationCredential.UserName : "SQL Server agent account");
             summaryBuilder.AddSpace(10);
 
             //Destinations
@@ -259,7 +259,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
                 if(!wizardModel.TLogBackupLocation.Equals(model.TLogBackupLocation, StringComparison.CurrentCultureIgnoreCase))
                 {
                     summaryBuilder.AddPropertyAndValue("Alternate Path:", model.TLogBackupLocation);
-                    summaryBuilder.AddPropertyAndValue("Access As:", model.TLogBackupLocationCredential != null ? model.TLogBackupLocationCredential.Username : "SQL Server agent account");
+                    summaryBuilder.AddPropertyAndValue("Access As:", model.TLogBackupLocationCredential != null ? model.TLogBackupLocationCredential.UserName : "SQL Server agent account");
                 }
 
             }
@@ -352,7 +352,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
             // This row shows the literal "True"/"False" rather than the Yes/No produced by
             // Format(bool).
             summaryBuilder.AddPropertyAndValue("Backups Encrypted:", wizardModel.RestoreSource.BackupEncrypted ? "True" : "False");
-            summaryBuilder.AddPropertyAndValue("Access As:", wizardModel.RestoreSource.BackupLocationCredentials != null ? wizardModel.RestoreSource.BackupLocationCredentials.Username : "SQL Server agent account");
+            summaryBuilder.AddPropertyAndValue("Access As:", wizardModel.RestoreSource.BackupLocationCredentials != null ? wizardModel.RestoreSource.BackupLocationCredentials.UserName : "SQL Server agent account");
  
             // Notifications
             summaryBuilder.AddSpace(10);

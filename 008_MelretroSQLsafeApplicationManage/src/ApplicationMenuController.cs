@@ -1,0 +1,159 @@
+using System.Collections.Generic;
+using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
+using Melretro.SQLsafe.Application.ManagementConsole.Wizards;
+using Melretro.SQLsafe.Shared;
+using Melretro.SQLsafe.Shared.Service.Backup;
+
+namespace Melretro.SQLsafe.Application.ManagementConsole
+{
+	/// <summary>
+	/// The console's policy commands: each opens its wizard or dialog for the selected policy and
+	/// applies what the user confirms through the task runner (PolicyWizardTaskDialog), then has
+	/// the policy tree reloaded from the repository.
+	/// </summary>
+	internal static class ApplicationMenuController
+	{
+		private const string Caption = "SQLsafe Management Console";
+
+		/// <summary>Creates a backup policy with the backup policy wizard.</summary>
+		public static void ShowBackupPolicyWizard(IWin32Window owner)
+		{
+			using (var wizard = new BackupPolicyWizard())
+			{
+				if (wizard.ShowDialog(owner) == DialogResult.OK)
+				{
+					ApplicationModel.Instance.ReloadPolicies();
+				}
+			}
+		}
+
+		/// <summary>Edits the selected policy in its wizard.</summary>
+		public static void ShowPolicyEditor(IWin32Window owner)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			if (policy == null)
+			{
+				ShowNotInBuild(owner, "The wizard of this kind of policy");
+				return;
+			}
+			using (var wizard = new BackupPolicyWizard(policy))
+			{
+				if (wizard.ShowDialog(owner) == DialogResult.OK)
+				{
+					ApplicationModel.Instance.ReloadPolicies();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Disables the selected policy, or enables it when it is disabled: its jobs follow.
+		/// </summary>
+		public static void ShowPolicyDisableDialog(IWin32Window owner)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			if (policy == null)
+			{
+				ShowNotInBuild(owner, "Enabling and disabling this kind of policy");
+				return;
+			}
+			string action = policy.Enabled ? "Disable" : "Enable";
+			if (MessageDialog.Show(owner, string.Format("{0} the policy \"{1}\" and its SQL Server Agent jobs?", action, policy.Name),
+				Caption, MessageBoxType.Question, MessageBoxButtons.YesNo) != DialogResult.Yes)
+			{
+				return;
+			}
+			PolicyWizardModel changed = policy.Clone();
+			changed.Enabled = !policy.Enabled;
+			RunTasks(owner, changed, changed.GetResyncTasks(true, true));
+		}
+
+		/// <summary>Brings the selected policy's out-of-date jobs in line with the policy.</summary>
+		public static void ShowResyncJobsDialog(IWin32Window owner)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			if (policy == null)
+			{
+				ShowNotInBuild(owner, "Updating the jobs of this kind of policy");
+				return;
+			}
+			List<PolicyTask> tasks = policy.GetResyncTasks();
+			if (tasks.Count == 0)
+			{
+				MessageDialog.Show(owner, "The policy's jobs are up to date.", Caption, MessageBoxType.Information);
+				ApplicationModel.Instance.ReloadPolicies();
+				return;
+			}
+			RunTasks(owner, policy, tasks);
+		}
+
+		/// <summary>Deletes the selected policy with its jobs.</summary>
+		public static void ShowPolicyDeleteDialog(IWin32Window owner)
+		{
+			var node = ApplicationModel.Instance.SelectedRegistrationNode as PolicyNode;
+			if (node == null || node.PolicyModel == null)
+			{
+				return;
+			}
+			if (MessageDialog.Show(owner, string.Format("Delete the policy \"{0}\" and its SQL Server Agent jobs?", node.Name),
+				Caption, MessageBoxType.Question, MessageBoxButtons.YesNo) != DialogResult.Yes)
+			{
+				return;
+			}
+			RunTasks(owner, node.PolicyModel, PolicyTaskGenerator.GenerateTasksForPolicyDelete(node.PolicyModel, true));
+		}
+
+		/// <summary>Starts the selected backup policy's jobs of one backup type now.</summary>
+		public static void ShowBackupPolicyRunJobsDialog(IWin32Window owner, BackupType backupType)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			if (policy != null)
+			{
+				RunTasks(owner, policy, PolicyTaskGenerator.GenerateTasksForRunPolicyJobs(policy, backupType), false);
+			}
+		}
+
+		/// <summary>Starts the selected log shipping policy's backup or restore jobs now.</summary>
+		public static void ShowLogShipPolicyRunJobsDialog(IWin32Window owner, PolicyOperationType operationType)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as LogShippingWizardModel;
+			if (policy != null)
+			{
+				RunTasks(owner, policy, PolicyTaskGenerator.GenerateTasksForRunPolicyJobs(policy, operationType), false);
+			}
+		}
+
+		/// <summary>Starts the selected restore policy's job now.</summary>
+		public static void ShowRestorePolicyRunJobsDialog(IWin32Window owner)
+		{
+			var policy = PolicyModelHelper.GetSelectedPolicyModel() as RestorePolicyWizardModel;
+			if (policy != null)
+			{
+				RunTasks(owner, policy, PolicyTaskGenerator.GenerateTasksForRunPolicyJobs(policy), false);
+			}
+		}
+
+		private static void RunTasks(IWin32Window owner, IPolicyModel policy, List<PolicyTask> tasks)
+		{
+			RunTasks(owner, policy, tasks, true);
+		}
+
+		private static void RunTasks(IWin32Window owner, IPolicyModel policy, List<PolicyTask> tasks, bool reload)
+		{
+			using (var dialog = new PolicyWizardTaskDialog(policy))
+			{
+				dialog.AddTasks(tasks);
+				if (dialog.ShowDialog(owner) == DialogResult.OK && reload)
+				{
+					ApplicationModel.Instance.ReloadPolicies();
+				}
+			}
+		}
+
+		private static void ShowNotInBuild(IWin32Window owner, string screen)
+		{
+			Logger.Warn(screen + " is not part of this build.");
+			MessageDialog.Show(owner, screen + " is not part of this build.", Caption, MessageBoxType.Information);
+		}
+	}
+}

@@ -6,3 +6,4 @@ global using BackupPolicyOperation = Melretro.SQLsafe.Application.ManagementCons
 global using BackupPolicyOperationLocation = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationLocation;
 global using PolicyOperationSchedule = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationSchedule;
 global using PolicyOperationCredentialType = Melretro.SQLsafe.Application.ManagementConsole.DatabasePolicyOperationCredentialType;
+global using Command = Indispensable.Mvc.DispatchCommand<string>;

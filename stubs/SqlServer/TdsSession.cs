@@ -63,7 +63,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         public List<ProcArg> Args = new List<ProcArg>();
     }
 
-    internal sealed class TdsSession
+    internal sealed partial class TdsSession
     {
         private const string ProcQuery =
             @"SELECT quote_ident(n.nspname) || '.' || quote_ident(p.proname), p.proretset, t.typname,
@@ -392,7 +392,9 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     UseDatabase(db, w);
                 var arguments = new List<RpcParam>();
                 string proc = SqlText.ExecProcedure(sql, arguments);
-                if (proc != null)
+                if (proc == null && Backup(sql, new List<RpcParam>(), w))
+                    sql = "";
+                else if (proc != null)
                     CallProcedure(proc, arguments, w, true);
                 else
                     sql = SqlText.Translate(sql);
@@ -525,6 +527,12 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string db = SqlText.SplitUse(ref sql);
             if (db != null)
                 UseDatabase(db, w);
+            if (Backup(sql, ps, w))
+            {
+                WriteReturnStatus(w, 0);
+                w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);
+                return;
+            }
             using (var cmd = Command(SqlText.Translate(sql)))
             {
                 for (int i = 2; i < ps.Count; i++)

@@ -180,9 +180,9 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// process once per phase (sharing one fresh HOME and registry folder), asserts each passed,
 		/// and returns false.
 		/// </summary>
-		private static bool InChild(int servicePort, string[] phases = null, [CallerMemberName] string method = null)
+		internal static bool InChild(int servicePort, string[] phases = null, [CallerMemberName] string method = null, Type testClass = null)
 		{
-			return InChild(typeof(ConsoleStartupTests), servicePort, 0, phases, method);
+			return InChild(testClass ?? typeof(ConsoleStartupTests), servicePort, 0, phases, method);
 		}
 
 		/// <summary>

@@ -8,8 +8,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// <summary>
 	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
 	/// the status of the selected group's policies; a group without policies shows the "No
-	/// policies" panel and a log shipping policy shows the status of its databases. The tree's
-	/// menu creates a backup policy and deletes the selected policy.
+	/// policies" panel and a log shipping policy shows the status of its databases; a policy chosen
+	/// has its jobs checked. The tree's menu creates a backup policy and deletes the selected
+	/// policy.
 	/// </summary>
 	internal class PoliciesStatusView : RegistrationView
 	{
@@ -19,6 +20,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		private readonly LogShippingPoliciesNodeDataView logShippingView;
 		private readonly PolicyCurrentStatusView statusView;
 		private readonly Panel detailPanel;
+		private PolicyNode checkedPolicy;
 
 		public PoliciesStatusView()
 		{
@@ -78,6 +80,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			try
 			{
 				tree.Nodes.Clear();
+				// The node shown stays selected; when it is gone, the backup policies are.
+				TreeNode reselected = null;
 				foreach (PolicyGroupNode group in new[] { registrationModel.BackupPolicyGroup, registrationModel.LogShippingPolicyGroup, registrationModel.RestorePolicyGroup })
 				{
 					TreeNode groupNode = tree.Nodes.Add(group.Name);
@@ -88,14 +92,15 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 						policyNode.Tag = policy;
 						if (ReferenceEquals(selected, policy))
 						{
-							tree.SelectedNode = policyNode;
+							reselected = policyNode;
 						}
 					}
-					if (selected == null ? group == registrationModel.BackupPolicyGroup : ReferenceEquals(selected, group))
+					if (ReferenceEquals(selected, group))
 					{
-						tree.SelectedNode = groupNode;
+						reselected = groupNode;
 					}
 				}
+				tree.SelectedNode = reselected ?? tree.Nodes[0];
 				tree.ExpandAll();
 			}
 			finally
@@ -112,6 +117,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				model.SelectedRegistrationNode = node;
 			}
+			// A policy chosen (not one chosen again as the tree is rebuilt) has its jobs checked.
+			var policy = node as PolicyNode;
+			if (policy != null && !ReferenceEquals(policy, checkedPolicy))
+			{
+				PolicyRegistrationHelper.UpdatePolicyJobStatusAsync(policy, false, null);
+			}
+			checkedPolicy = policy;
 			ShowSelection();
 		}
 

@@ -17,13 +17,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			Text = "Policy Settings - " + model.Name;
 			ClientSize = new Size(520, 480);
 			summary = NewSummaryBox(model);
-			var buttons = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+			var buttons = new Panel { Dock = DockStyle.Bottom, Size = new Size(ClientSize.Width, 40) };
 			var closeButton = new Button { Text = "Close", Size = new Size(75, 23), Location = new Point(437, 8), Anchor = AnchorStyles.Right | AnchorStyles.Top, DialogResult = DialogResult.OK };
 			buttons.Controls.Add(closeButton);
 			Controls.Add(summary);
 			Controls.Add(buttons);
 			AcceptButton = closeButton;
 			CancelButton = closeButton;
+			ActiveControl = closeButton;
 			ResumeLayout(false);
 		}
 

@@ -40,9 +40,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			var instructions = new Label { Text = "These tasks apply the policy. Click Start to run them.", Dock = DockStyle.Top, Height = 28, Padding = new Padding(8, 8, 8, 0) };
 			taskList = new ListView { Name = "taskList", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HeaderStyle = ColumnHeaderStyle.Nonclickable };
 			taskList.Columns.Add("Task", 260);
-			taskList.Columns.Add("Status", 90);
-			taskList.Columns.Add("Message", 270);
-			var buttons = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+			taskList.Columns.Add("Status", 125);
+			taskList.Columns.Add("Message", 235);
+			// Sized as the dialog before the buttons anchored to its right are added.
+			var buttons = new Panel { Dock = DockStyle.Bottom, Size = new Size(ClientSize.Width, 40) };
 			resultLabel = new Label { Name = "resultLabel", Location = new Point(8, 12), Size = new Size(440, 20), Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right };
 			startButton = new Button { Name = "startButton", Text = "&Start", Size = new Size(75, 23), Location = new Point(472, 8), Anchor = AnchorStyles.Right | AnchorStyles.Top };
 			closeButton = new Button { Name = "closeButton", Text = "Cancel", Size = new Size(75, 23), Location = new Point(556, 8), Anchor = AnchorStyles.Right | AnchorStyles.Top };

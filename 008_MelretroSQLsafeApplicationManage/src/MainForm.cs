@@ -172,7 +172,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					ApplicationMenuController.ShowResyncJobsDialog(this);
 					return true;
 				case Dispid_EmailNotificationSettings:
-					ShowMissingScreen("The Management Service e-mail settings dialog");
+					using (var dialog = new EmailNotificationSettingsDialog(model.ManagementService.Hostname))
+						dialog.ShowDialog(this);
 					return true;
 				case Dispid_RegisterSqlServer:
 					RegisterSqlServer();

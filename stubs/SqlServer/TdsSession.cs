@@ -392,7 +392,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     UseDatabase(db, w);
                 var arguments = new List<RpcParam>();
                 string proc = SqlText.ExecProcedure(sql, arguments);
-                if (proc == null && Backup(sql, new List<RpcParam>(), w))
+                if (proc == null && (Backup(sql, new List<RpcParam>(), w) || Restore(sql, new List<RpcParam>(), w)))
                     sql = "";
                 else if (proc != null)
                     CallProcedure(proc, arguments, w, true);
@@ -527,7 +527,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string db = SqlText.SplitUse(ref sql);
             if (db != null)
                 UseDatabase(db, w);
-            if (Backup(sql, ps, w))
+            if (Backup(sql, ps, w) || Restore(sql, ps, w))
             {
                 WriteReturnStatus(w, 0);
                 w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);

@@ -13,6 +13,8 @@
 #   SQLSAFE_MANAGEMENT_PORT [5162]             its remoting TCP port
 #   SQLSAFE_VDI_BIN    [$SQLSAFE_BUILD_ROOT/VdiStandIn/bin/Debug, else stubs/Vdi/bin/Debug of this checkout]
 #                                              the virtual device set stand-in, put on MONO_PATH
+#   (the TSM client library stand-in, stubs/Tsm, is built by its build.sh when this script is in a checkout,
+#    and put on LD_LIBRARY_PATH; its servers are folders in SQLSAFE_TSM_FOLDER [<temp folder>/sqlsafe-tsm])
 #   SQLSAFE_SQL_USER [sqlsafe], SQLSAFE_SQL_PASSWORD [sqlsafe], SQLSAFE_SQL_PORT [1433]
 #                                              login and port of the SQL Server stand-in (stubs/SqlServer)
 # The local SQL Server instance (MSSQLSERVER) is registered with a client alias for this host that
@@ -30,6 +32,7 @@ else BIN=$HERE/bin/Debug; fi
 if [ -n "$SQLSAFE_VDI_BIN" ]; then VDI=$SQLSAFE_VDI_BIN
 elif [ -n "$SQLSAFE_BUILD_ROOT" ]; then VDI=$SQLSAFE_BUILD_ROOT/VdiStandIn/bin/Debug
 else VDI=$(cd "$HERE" && git rev-parse --show-toplevel 2>/dev/null)/stubs/Vdi/bin/Debug; fi
+TSM_SRC=$(cd "$HERE" && git rev-parse --show-toplevel 2>/dev/null)/stubs/Tsm
 LOCK=$STATE/agent.lock
 
 if [ "$1" = "stop" ]; then
@@ -67,6 +70,8 @@ Console.WriteLine(root.GetValue(\"Shared Path\")); root.Close();")
 cd "$STATE"
 export MONO_IOMAP=all
 export MONO_PATH=$VDI${MONO_PATH:+:$MONO_PATH}
+if [ -x "$TSM_SRC/build.sh" ]; then TSM=$("$TSM_SRC/build.sh"); else TSM=$SQLSAFE_BUILD_ROOT/Tsm/bin; fi
+export LD_LIBRARY_PATH=$TSM${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 if [ "$1" = "run" ]; then
     exec mono-service --no-daemon -l:"$LOCK" -d:"$STATE" -m:SQLsafeBackupService "$BIN/SQLsafeBackupService.exe"
 fi

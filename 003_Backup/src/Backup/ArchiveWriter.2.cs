@@ -5,6 +5,7 @@ using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
+using Melretro.SQLsafe.Shared.Tape;
 
 namespace Backup
 {
@@ -24,6 +25,10 @@ namespace Backup
         /// <summary>Length of the archive before this set; -1 when this backup created the file.</summary>
         private long m_originalLength = -1;
         private List<string> m_fileNames = new List<string>();
+        /// <summary>For an archive on tape, the backup's configuration (its tape storage options).</summary>
+        private OperationConfig m_tapeConfig;
+        /// <summary>Set once the set's final information blocks are given (SetHeaderData).</summary>
+        private bool m_finalHeaders;
 
         /// <summary>
         /// Shares the write cache of one stream among all streams of a backup (the primary file and
@@ -45,7 +50,10 @@ namespace Backup
         /// <summary>
         /// Opens archive file fileName (stream streamIndex of the backup: 0 for the primary file)
         /// for a new backup set, with its mirror files. A file that exists gets the set at its end
-        /// (and its mirrors start as copies of it) unless initialize is set or it is a stripe.
+        /// (and its mirrors start as copies of it) unless initialize is set or it is a stripe. An
+        /// archive on tape is a new tape object, written front to back in one pass: it is put
+        /// together in a local file first (its headers are completed last) and sent by the Close
+        /// after its final headers.
         /// </summary>
         internal static ArchiveWriter Open(string fileName, IList<string> mirrorFileNames, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType,
             int stripeChildren, Guid stripeSet, bool initialize, EngineOperationConfig config, List<string> messages, bool failOnMirrorError)
@@ -54,13 +62,19 @@ namespace Backup
             writer.m_device = config.OperationConfig.StorageType;
             writer.m_bytesPerSector = config.BytesPerSector;
             writer.m_multiDeviceFile = config.MultipleVirtualDevicesSingleBackupArchive;
-            bool append = !initialize && archiveType == BackupArchiveHeader.BackupArchiveType.SingleFileOldFormat && File.Exists(fileName);
+            string path = fileName;
+            if (writer.m_device != StorageDevice.Disk)
+            {
+                writer.m_tapeConfig = config.OperationConfig;
+                path = Path.Combine(Path.GetTempPath(), "sqlsafe-tape-" + Guid.NewGuid().ToString("N") + ".safe");
+            }
+            bool append = writer.m_tapeConfig == null && !initialize && archiveType == BackupArchiveHeader.BackupArchiveType.SingleFileOldFormat && File.Exists(fileName);
             FileStream file = null;
             List<DeviceStack> mirrors = new List<DeviceStack>();
             try
             {
-                file = new FileStream(fileName, append ? FileMode.Open : FileMode.Create, FileAccess.ReadWrite, FileShare.Read, CacheUnit, VirtualDisks.FileOptionSets.DirectIoOptions);
-                writer.m_fileNames.Add(fileName);
+                file = new FileStream(path, append ? FileMode.Open : FileMode.Create, FileAccess.ReadWrite, FileShare.Read, CacheUnit, VirtualDisks.FileOptionSets.DirectIoOptions);
+                writer.m_fileNames.Add(path);
                 if (append)
                 {
                     try
@@ -157,14 +171,20 @@ namespace Backup
         internal void SetHeaderData(byte[] headerData)
         {
             m_headerData = headerData;
+            m_finalHeaders = true;
         }
 
         /// <summary>
         /// Writes the final backup set header over the first one (it keeps its size, so the blocks
-        /// after it stay where they are) and the archive header with the set in its table.
+        /// after it stay where they are) and the archive header with the set in its table. A tape
+        /// archive that its device closed is opened again in its local file.
         /// </summary>
         internal void TrueUp()
         {
+            if (m_stream == null && m_tapeConfig != null)
+            {
+                m_stream = new DeviceStream(new FileStream(m_fileNames[0], FileMode.Open, FileAccess.ReadWrite, FileShare.Read, CacheUnit), m_mediaFileIndex);
+            }
             long end = m_stream.Length;
             long dataStart = m_backupSetHeader.DataStartPosition;
             m_stream.Position = m_position;
@@ -179,7 +199,7 @@ namespace Backup
             m_stream.Flush();
         }
 
-        /// <summary>Closes the archive and its mirrors.</summary>
+        /// <summary>Closes the archive and its mirrors; an archive on tape with its final headers is sent to its tape object.</summary>
         internal void Close()
         {
             if (m_stream != null)
@@ -187,6 +207,25 @@ namespace Backup
                 m_stream.Flush();
                 m_stream.Dispose();
                 m_stream = null;
+            }
+            if (m_tapeConfig != null && m_finalHeaders)
+            {
+                try
+                {
+                    BackupOperationConfig backupConfig = m_tapeConfig as BackupOperationConfig;
+                    using (TapeStream tape = new TapeStream(m_tapeConfig.StorageProvider, m_tapeConfig.StorageConfigOptions, FileAccess.Write, backupConfig == null ? null : backupConfig.BackupSetDescription))
+                    using (FileStream archive = new FileStream(m_fileNames[0], FileMode.Open, FileAccess.Read))
+                    {
+                        tape.Open();
+                        archive.CopyTo(tape, 16 * CacheUnit);
+                        tape.Flush();
+                    }
+                }
+                finally
+                {
+                    File.Delete(m_fileNames[0]);
+                    m_tapeConfig = null;
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
@@ -13,6 +14,8 @@ using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
+using Melretro.SQLsafe.Shared.Tape;
+using Melretro.SQLsafe.Shared.Tape.TSM;
 using VirtualDisks;
 
 namespace Backup {
@@ -105,7 +108,7 @@ namespace Backup {
 			return count;
 		}
 
-		/// <summary>The destinations the configuration allows: disk files, not both stripes and mirrors.</summary>
+		/// <summary>The destinations the configuration allows: disk files or one tape object, not both stripes and mirrors.</summary>
 		private void CheckDestinations() {
 			if(string.IsNullOrEmpty(backupConfig.DatabaseName)) {
 				throw new SQLsafeException(Streams.ServiceConstants.VirtualDeviceNameMessage);
@@ -120,7 +123,10 @@ namespace Backup {
 				if(backupConfig.MirrorBackupFiles.Count > 0) {
 					throw new SQLsafeException(Streams.ServiceConstants.MirrorNonDiskMessage);
 				}
-				throw new SQLsafeException("Backups to tape need the TSM client API, which is not available on this platform.");
+				// The archive is the tape object that the storage options name; it goes by that name.
+				using(TapeStream tape = new TapeStream(backupConfig.StorageProvider, backupConfig.StorageConfigOptions, FileAccess.Write, backupConfig.BackupSetDescription)) {
+					backupConfig.BackupFilename = tape.StorageIdentifier;
+				}
 			}
 			if(backupConfig.EncryptionType != EncryptionType.None && string.IsNullOrEmpty(backupConfig.EncryptionPrivateKey)) {
 				throw new SQLsafeException(Streams.ServiceConstants.EncryptionPasswordMissingMessage);
@@ -473,16 +479,20 @@ namespace Backup {
 					break;
 			}
 			try {
-				foreach(string file in GetFilesToDelete(backupConfig, null, pruneDate)) {
-					if(string.Equals(file, backupConfig.BackupFilename, StringComparison.OrdinalIgnoreCase) || backupConfig.StripedBackupFiles.Contains(file)) {
-						continue;
-					}
-					try {
-						File.Delete(file);
-						backupConfig.DeletedArchives[file] = DateTime.Now;
-						Logger.InfoFormat("Deleted old archive {0}.", file);
-					} catch(Exception x) {
-						Logger.Warn(string.Format(Streams.ServiceConstants.FileDeleteFailedFormat, file, x.Message));
+				if(backupConfig.StorageType != StorageDevice.Disk) {
+					DeleteOldTapeArchives(pruneDate);
+				} else {
+					foreach(string file in GetFilesToDelete(backupConfig, null, pruneDate)) {
+						if(string.Equals(file, backupConfig.BackupFilename, StringComparison.OrdinalIgnoreCase) || backupConfig.StripedBackupFiles.Contains(file)) {
+							continue;
+						}
+						try {
+							File.Delete(file);
+							backupConfig.DeletedArchives[file] = DateTime.Now;
+							Logger.InfoFormat("Deleted old archive {0}.", file);
+						} catch(Exception x) {
+							Logger.Warn(string.Format(Streams.ServiceConstants.FileDeleteFailedFormat, file, x.Message));
+						}
 					}
 				}
 			} catch(Exception x) {
@@ -491,6 +501,24 @@ namespace Backup {
 			if(OperationConfig.SendStatus && backupConfig.DeletedArchives.Count > 0) {
 				StatusManager.EnqueueStatus(OperationStatusFactory.Create(OperationStatusType.DeleteBackupArchives, EngineConfig));
 			}
+		}
+
+		/// <summary>Deletes the versions of the backup's tape object that the server took in before pruneDate; each is reported.</summary>
+		private void DeleteOldTapeArchives(DateTime pruneDate) {
+			using(TsmSessionHandle session = NativeUtilities.StartSession(backupConfig.StorageConfigOptions)) {
+				List<QueryResponseBackupData> old = GetTapeArchives(session, backupConfig.StorageConfigOptions, pruneDate);
+				Query.DeleteBackupObjects(session, old.ConvertAll(o => o.objId));
+				foreach(QueryResponseBackupData archive in old) {
+					string name = archive.objName.FileSpace + archive.objName.HighLevel + archive.objName.LowLevel;
+					backupConfig.DeletedArchives[name] = DateTime.Now;
+					Logger.InfoFormat("Deleted old archive {0} (TSM object {1}).", name, archive.objId);
+				}
+			}
+		}
+
+		/// <summary>The backup objects (every version) that the options name, all when they name none, that the server took in before pruneDate.</summary>
+		private static List<QueryResponseBackupData> GetTapeArchives(TsmSessionHandle session, Hashtable options, DateTime pruneDate) {
+			return Query.GetBackupObjects(session, options, true).FindAll(o => NativeUtilities.ConvertTsmDate(o.insDate) < pruneDate);
 		}
 
 		internal BackupTasks.BackgroundLogWriter GetLogWriter() {
@@ -512,14 +540,17 @@ namespace Backup {
 		/// <summary>
 		/// Archives older than pruneDate. For a disk configuration these are the files named by
 		/// the delete-archive pattern (instance_database_type_timestamp.safe) in the backup
-		/// file's folder whose timestamp is before pruneDate. Without a disk configuration the
-		/// archives are objects on the TSM server named by serverConfigSection, which needs the
-		/// TSM client API.
+		/// file's folder whose timestamp is before pruneDate. Otherwise they are the backup
+		/// objects (every version, by their full names) that the server took in before
+		/// pruneDate: those a tape configuration names, or all of the node's on the TSM server
+		/// whose client options file is serverConfigSection.
 		/// </summary>
 		internal static List<string> GetFilesToDelete(OperationConfig operationConfig, string serverConfigSection, DateTime pruneDate) {
 			if(operationConfig == null || operationConfig.StorageType != StorageDevice.Disk) {
-				throw new NotSupportedException(string.Format("Listing archives on the TSM server{0} needs the TSM client API, which is not available on this platform.",
-					string.IsNullOrEmpty(serverConfigSection) ? string.Empty : " \"" + serverConfigSection + "\""));
+				Hashtable options = operationConfig != null ? operationConfig.StorageConfigOptions : new Hashtable { { TSMOption.ConfigFile, serverConfigSection } };
+				using(TsmSessionHandle session = NativeUtilities.StartSession(options)) {
+					return GetTapeArchives(session, options, pruneDate).ConvertAll(o => o.objName.FileSpace + o.objName.HighLevel + o.objName.LowLevel);
+				}
 			}
 			List<string> result = new List<string>();
 			string directory = Path.GetDirectoryName(operationConfig.BackupFilename);

@@ -9,14 +9,20 @@ namespace Interop.ObjectStructures
 	internal sealed partial class ProviderFactory
 	{
 		/// <summary>
-		/// Creates the provider for <paramref name="storageProvider"/>. No tape provider is part of this
-		/// build (the TSM provider needs IBM's tsmapi64.dll, which exists only on Windows), so every
-		/// storage provider is reported as not available.
+		/// Creates the provider for <paramref name="storageProvider"/>: the TSM provider for TSM (and
+		/// for Native, the TSM client API as the console's archive import names it).
 		/// </summary>
 		/// <exception cref="NotSupportedException">The storage provider is not available.</exception>
 		internal static Provider GetProvider(StorageDeviceProvider storageProvider, Hashtable storageConfigOptions, FileAccess access, string backupSetDescription)
 		{
-			throw new NotSupportedException(string.Format("The {0} tape storage provider is not available.", storageProvider));
+			switch (storageProvider)
+			{
+				case StorageDeviceProvider.TSM:
+				case StorageDeviceProvider.Native:
+					return new Melretro.SQLsafe.Shared.Tape.TSM.TsmProvider(storageConfigOptions, access, backupSetDescription);
+				default:
+					throw new NotSupportedException(string.Format("The {0} tape storage provider is not available.", storageProvider));
+			}
 		}
 	}
 }

@@ -163,7 +163,11 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     FileStream stream = File.Open(path, FileMode.OpenOrCreate);
                     setup.SecondText = path;
                     stream.Close();
-                    TsmApi.SetUp(1, ref setup);
+                    short rc = TsmApi.SetUp(1, ref setup);
+                    if (rc != 0)
+                    {
+                        throw new TsmEnvironmentSetupException(GetMessage(rc, 0));
+                    }
                     OptionsFileCreated = true;
                 }
             }
@@ -255,7 +259,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
 
                 try
                 {
-                    TsmApi.InitEx(ref handle, ref sessionInfo, ref nodeInfo);
+                    InitEx(ref handle, ref sessionInfo, ref nodeInfo);
                 }
                 catch (TsmSessionInitException ex)
                 {
@@ -278,7 +282,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     }
                     Logger.Debug("NativeUtilities.StartSession: Caught TsmSessionInitException. Retrying as with TsmUseUnicode = " + useUnicode + ".  Exception message: " + ex.Message);
                     sessionInfo.Count = useUnicode;
-                    TsmApi.InitEx(ref handle, ref sessionInfo, ref nodeInfo);
+                    InitEx(ref handle, ref sessionInfo, ref nodeInfo);
                     RegistrySettings.BackupService.TsmUseUnicode = useUnicode;
                 }
             }
@@ -292,12 +296,42 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             // The SessionVersion field must be set before the query so the library knows which
             // layout of the struct is being used.
             info.SessionVersion = 3;
-            TsmApi.QuerySessInfo(handle, ref info);
+            short queryResult = TsmApi.QuerySessInfo(handle, ref info);
+            if (queryResult != 0)
+            {
+                throw new TsmQuerySessionException(GetMessageAndTerminate(queryResult, handle));
+            }
             Logger.DebugFormat("Opened TSM session #{0} on TSM Server \"{8}\" Version {1}, Release {2}, Level {3}.{4} on {5}:{6} ({7}) as node \"{9}\" with TSM Client Version {10}, Release {11}, Level {12}.{13}.",
                 handle, info.MaxVersion, info.MinVersion, info.ProtocolVersion, info.ProtocolLevel, info.ServerName,
                 info.ServerPlatform, info.ServerLevel, info.ServerAddress, info.NodeName,
                 clientVersionInfo.Month, clientVersionInfo.Day, clientVersionInfo.Hour, clientVersionInfo.Minute);
             return new TsmSessionHandle(handle, info);
+        }
+
+        /// <summary>
+        /// Starts the session; a refused start ends the session it opened and throws the API's
+        /// message (such as "RC137" for a refused password).
+        /// </summary>
+        private static void InitEx(ref uint handle, ref SessionInfo sessionInfo, ref NodeInfo nodeInfo)
+        {
+            short rc = TsmApi.InitEx(ref handle, ref sessionInfo, ref nodeInfo);
+            if (rc != 0)
+            {
+                throw new TsmSessionInitException(GetMessageAndTerminate(rc, handle));
+            }
+        }
+
+        /// <summary>
+        /// Throws the exception that create makes of the API's message for returnCode, unless
+        /// the call succeeded (0) or returned one of the expected codes; returns returnCode.
+        /// </summary>
+        internal static short Check(short returnCode, uint sessionHandle, Func<string, Exception> create, params short[] expected)
+        {
+            if (returnCode != 0 && Array.IndexOf(expected, returnCode) < 0)
+            {
+                throw create(GetMessage(returnCode, sessionHandle));
+            }
+            return returnCode;
         }
 
         /// <summary>

@@ -46,8 +46,9 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         /// <summary>Name the backup agent (003) uses: PASSWORDACCESS GENERATE of the options file.</summary>
         PasswordAccess = PasswordGenerate,
 
-        /// <summary>Object name (with macros) a backup to tape writes, and the one whose old copies it deletes (003).</summary>
-        BackupObject = TcpPort + 1,
+        /// <summary>Object name (with macros) a backup to tape writes (003): the low-level name.</summary>
+        BackupObject = LowLevel,
+        /// <summary>Object name a backup that deletes its old archives writes (003).</summary>
         DeleteBackupObject = TcpPort + 2
     }
 }

@@ -503,10 +503,13 @@ namespace Backup {
 			}
 		}
 
-		/// <summary>Deletes the versions of the backup's tape object that the server took in before pruneDate; each is reported.</summary>
+		/// <summary>
+		/// Deletes the older versions of the backup's tape object (not the active one, which this
+		/// backup wrote) that the server took in before pruneDate; each is reported.
+		/// </summary>
 		private void DeleteOldTapeArchives(DateTime pruneDate) {
 			using(TsmSessionHandle session = NativeUtilities.StartSession(backupConfig.StorageConfigOptions)) {
-				List<QueryResponseBackupData> old = GetTapeArchives(session, backupConfig.StorageConfigOptions, pruneDate);
+				List<QueryResponseBackupData> old = GetTapeArchives(session, backupConfig.StorageConfigOptions, pruneDate).FindAll(o => o.objState != 1);
 				Query.DeleteBackupObjects(session, old.ConvertAll(o => o.objId));
 				foreach(QueryResponseBackupData archive in old) {
 					string name = archive.objName.FileSpace + archive.objName.HighLevel + archive.objName.LowLevel;

@@ -53,7 +53,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		}
 
 		/// <summary>A backup of the database to the object highLevel\lowLevel, as the agent runs it behind its licence check.</summary>
-		public BackupOperationConfig Backup(string highLevel, string lowLevel)
+		public BackupOperationConfig Backup(string highLevel, string lowLevel, bool deleteOldArchives = false)
 		{
 			BackupOperationConfig config = new BackupOperationConfig();
 			config.BackupServer = "127.0.0.1";
@@ -68,6 +68,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			foreach (DictionaryEntry option in Options(highLevel, lowLevel))
 				config.StorageConfigOptions.Add(option.Key, option.Value);
 			config.SendStatus = false;
+			config.DeleteOldArchives = deleteOldArchives;
 			EngineOperationConfig engineConfig = new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig());
 			engineConfig.ArchiveContext = new EngineOperationConfig.BackupArchiveContext();
 			new BackupOperation(engineConfig).RunOperation();
@@ -177,6 +178,21 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Assert.DoesNotContain(newer, objects);
 			Assert.True(server.Agent.Agent.GetDeleteList(server.OptionsFile, DateTime.Now.AddSeconds(2), out objects));
 			Assert.Contains(newer, objects);
+		}
+
+		[Fact]
+		public void BackupThatDeletesOldArchivesDeletesTheOlderVersionsOfItsObject()
+		{
+			string first = server.Backup("rotating", "sales.safe").BackupFilename;
+			BackupOperationConfig second = server.Backup("rotating", "sales.safe", true);
+
+			Assert.Equal(new[] { first }, second.DeletedArchives.Keys);
+			List<string> objects;
+			Assert.True(server.Agent.Agent.GetDeleteList(server.OptionsFile, DateTime.Now.AddSeconds(2), out objects));
+			Assert.Single(objects, o => o == second.BackupFilename);
+			Hashtable options = server.Options("rotating", null);
+			options[TSMOption.ObjectName] = "sales.safe";
+			Assert.True(server.Agent.Agent.TestFileExistsOnTape(options));
 		}
 
 		[Fact]

@@ -12,6 +12,7 @@ using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Shared.Service.Backup.IO;
 using Melretro.SQLsafe.Shared.Service.Management.Status;
+using Melretro.SQLsafe.Shared.Tape;
 using PassthroughFilters;
 using VirtualDisks;
 
@@ -41,14 +42,11 @@ namespace Devices {
 		/// </summary>
 		internal override void RunOperation() {
 			Reporting.OperationQueue.ResolveFileNames(this);
-			if(restoreConfig.StorageType != StorageDevice.Disk) {
-				throw new SQLsafeException("Restores from tape need the TSM client API, which is not available on this platform.");
-			}
 			List<string> files = new List<string>();
 			files.Add(restoreConfig.BackupFilename);
 			files.AddRange(restoreConfig.StripedBackupFiles);
 			long[] dataStart;
-			BackupSetHeader header = ReadHeaders(files, out dataStart);
+			BackupSetHeader header = restoreConfig.StorageType == StorageDevice.Disk ? ReadHeaders(files, out dataStart) : ReadTapeHeaders(out dataStart);
 			PrepareEngine(header);
 			CompressionEngine.CheckPassword(header, GetCipherMode(), restoreConfig.EncryptionPrivateKey);
 			DateTime started = DateTime.Now;
@@ -62,10 +60,7 @@ namespace Devices {
 			StreamTargets = new FilterOperation[devices.Length];
 			try {
 				for(int i = 0; i < files.Count; i++) {
-					CompressedBlockFileStream file = new CompressedBlockFileStream(files[i], i, null, restoreConfig.WindowsUsername,
-						restoreConfig.IoRetrySettings ?? IoErrorRetrySettings.Disabled, EngineConfig.ServiceConfig.RestoreCacheSize);
-					inputs[i] = new DeviceStream(file, i);
-					file.Seek(dataStart[i], SeekOrigin.Begin);
+					inputs[i] = new DeviceStream(OpenArchive(files[i], i, dataStart[i]), i);
 					streams[i] = new MultiThreadedReadStream<CompressionOperation>(EngineConfig, inputs[i], this, 0);
 				}
 				for(int d = 0; d < devices.Length; d++) {
@@ -154,6 +149,41 @@ namespace Devices {
 			EngineConfig.BackupSetAssemblyVersion = master.AssemblyVersion;
 			EngineConfig.BackupSetArchiveVersion = master.AssemblyVersion;
 			return result;
+		}
+
+		/// <summary>
+		/// The header of the backup set in the tape object that the storage options name (a tape
+		/// object holds one archive of one set), which must be the configured set when one is
+		/// named; dataStart is where its blocks start.
+		/// </summary>
+		private BackupSetHeader ReadTapeHeaders(out long[] dataStart) {
+			BackupArchiveHeader archive;
+			BackupSetHeader header = BackupSetHelper.GetMetadataFromTape(restoreConfig, out archive);
+			if(restoreConfig.BackupSetGuid != Guid.Empty && header.BackupSetGuid != restoreConfig.BackupSetGuid) {
+				throw new SQLsafeException(string.Format(Streams.ServiceConstants.BackupSetNotFoundMessage, restoreConfig.StorageConfigOptionsString));
+			}
+			dataStart = new long[] { header.DataStartPosition };
+			EngineConfig.BackupSetAssemblyVersion = archive.AssemblyVersion;
+			EngineConfig.BackupSetArchiveVersion = archive.AssemblyVersion;
+			return header;
+		}
+
+		/// <summary>The set's blocks in archive file (stream index of the archive), or in the tape object, from dataStart on.</summary>
+		private Stream OpenArchive(string file, int index, long dataStart) {
+			if(restoreConfig.StorageType != StorageDevice.Disk) {
+				TapeStream tape = new TapeStream(restoreConfig.StorageProvider, restoreConfig.StorageConfigOptions, FileAccess.Read, null);
+				try {
+					tape.Open(dataStart, 0);
+				} catch {
+					tape.Dispose();
+					throw;
+				}
+				return tape;
+			}
+			CompressedBlockFileStream stream = new CompressedBlockFileStream(file, index, null, restoreConfig.WindowsUsername,
+				restoreConfig.IoRetrySettings ?? IoErrorRetrySettings.Disabled, EngineConfig.ServiceConfig.RestoreCacheSize);
+			stream.Seek(dataStart, SeekOrigin.Begin);
+			return stream;
 		}
 
 		/// <summary>

@@ -82,7 +82,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		}
 
 		/// <summary>The rows of a database's table: their count and a digest of their values.</summary>
-		private static string Rows(string db)
+		internal static string Rows(string db)
 		{
 			return (string)Query(db, "SELECT count(*) || ':' || md5(string_agg(id || customer || note, ',' ORDER BY id)) FROM orders", null);
 		}

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Backup;
+using Devices;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
@@ -55,24 +56,21 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		/// <summary>A backup of the database to the object highLevel\lowLevel, as the agent runs it behind its licence check.</summary>
 		public BackupOperationConfig Backup(string highLevel, string lowLevel, bool deleteOldArchives = false)
 		{
-			BackupOperationConfig config = new BackupOperationConfig();
-			config.BackupServer = "127.0.0.1";
-			config.SqlServerInstanceName = "," + TestDatabase.Server.Split(',')[1];
-			config.SecurityModel = SecurityModel.User;
-			config.SqlServerUsername = TestDatabase.User;
-			config.SqlServerPassword = TestDatabase.Password;
-			config.DatabaseName = Database.Name;
-			config.BackupType = BackupType.Full;
+			BackupOperationConfig config = Database.BackupConfig(BackupType.Full, string.Empty);
+			config.BackupFilename = null;
+			UseTape(config, highLevel, lowLevel);
+			config.DeleteOldArchives = deleteOldArchives;
+			BackupOperationTests.Run(config);
+			return config;
+		}
+
+		/// <summary>Points an operation at the object highLevel\lowLevel on this server.</summary>
+		public void UseTape(OperationConfig config, string highLevel, string lowLevel)
+		{
 			config.StorageType = StorageDevice.Tape;
 			config.StorageProvider = StorageDeviceProvider.TSM;
 			foreach (DictionaryEntry option in Options(highLevel, lowLevel))
 				config.StorageConfigOptions.Add(option.Key, option.Value);
-			config.SendStatus = false;
-			config.DeleteOldArchives = deleteOldArchives;
-			EngineOperationConfig engineConfig = new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig());
-			engineConfig.ArchiveContext = new EngineOperationConfig.BackupArchiveContext();
-			new BackupOperation(engineConfig).RunOperation();
-			return config;
 		}
 
 		/// <summary>The backup of the database to \nightly\(database)_full.safe.</summary>
@@ -160,6 +158,26 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			TapeFormatStructures.SQL_CONFIG_INFO info = (TapeFormatStructures.SQL_CONFIG_INFO)header.ExtendedInfo.Single(i => i is TapeFormatStructures.SQL_CONFIG_INFO);
 			Assert.True(info.LastLsn > info.FirstLsn && info.FirstLsn > 0);
 			Assert.Equal(1, archiveHeader.BackupSetPositions.Count);
+		}
+
+		[Fact]
+		public void RestoreFromTheTsmObjectLoadsTheBackedUpRows()
+		{
+			BackupOperationConfig backup = server.NightlyBackup;
+			string target = server.Database.Name + "_from_tsm";
+			RestoreOperationConfig config = new RestoreOperationConfig();
+			server.Database.Connect(config);
+			config.DatabaseName = target;
+			server.UseTape(config, "nightly", server.Database.Name + "_full.safe");
+			try
+			{
+				new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig())).RunOperation();
+				Assert.Equal(RestoreOperationTests.Rows(server.Database.Name), RestoreOperationTests.Rows(target));
+			}
+			finally
+			{
+				SourceDatabase.Execute("master", "DROP DATABASE IF EXISTS [" + target + "] WITH (FORCE)");
+			}
 		}
 
 		[Fact]

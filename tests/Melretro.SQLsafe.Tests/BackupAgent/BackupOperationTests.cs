@@ -68,9 +68,29 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			}
 		}
 
+		/// <summary>
+		/// Drops a database with its connections. An autovacuum worker on it (after its rows were
+		/// written) is no connection the test login may end, so the drop is tried again shortly.
+		/// </summary>
+		public static void Drop(string database)
+		{
+			for (int attempt = 1; ; attempt++)
+			{
+				try
+				{
+					Execute("master", "DROP DATABASE IF EXISTS [" + database + "] WITH (FORCE)");
+					return;
+				}
+				catch (SqlException x) when (attempt < 20 && x.Message.Contains("pg_signal_backend"))
+				{
+					Thread.Sleep(500);
+				}
+			}
+		}
+
 		public void Dispose()
 		{
-			Execute("master", "DROP DATABASE IF EXISTS [" + Name + "] WITH (FORCE)");
+			Drop(Name);
 			Directory.Delete(Folder, true);
 		}
 	}

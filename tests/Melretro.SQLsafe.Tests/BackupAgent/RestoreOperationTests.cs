@@ -35,7 +35,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		{
 			foreach (string target in targets)
 			{
-				SourceDatabase.Execute("master", "DROP DATABASE IF EXISTS [" + target + "] WITH (FORCE)");
+				SourceDatabase.Drop(target);
 			}
 		}
 

@@ -176,7 +176,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			}
 			finally
 			{
-				SourceDatabase.Execute("master", "DROP DATABASE IF EXISTS [" + target + "] WITH (FORCE)");
+				SourceDatabase.Drop(target);
 			}
 		}
 

@@ -74,18 +74,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		/// </summary>
 		public static void Drop(string database)
 		{
-			for (int attempt = 1; ; attempt++)
-			{
-				try
-				{
-					Execute("master", "DROP DATABASE IF EXISTS [" + database + "] WITH (FORCE)");
-					return;
-				}
-				catch (SqlException x) when (attempt < 20 && x.Message.Contains("pg_signal_backend"))
-				{
-					Thread.Sleep(500);
-				}
-			}
+			Execute("master", "DROP DATABASE IF EXISTS [" + database + "] WITH (FORCE)");
 		}
 
 		public void Dispose()

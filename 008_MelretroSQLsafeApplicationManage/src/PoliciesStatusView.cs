@@ -8,7 +8,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// <summary>
 	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
 	/// the status of the selected group's policies; a group without policies shows the "No
-	/// policies" panel and a log shipping policy shows the status of its databases.
+	/// policies" panel and a log shipping policy shows the status of its databases; a policy chosen
+	/// has its jobs checked. The tree's menu creates a backup policy and deletes the selected
+	/// policy.
 	/// </summary>
 	internal class PoliciesStatusView : RegistrationView
 	{
@@ -16,7 +18,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		private readonly ListView policyList;
 		private readonly PolicyStatusMessageBox noPoliciesBox;
 		private readonly LogShippingPoliciesNodeDataView logShippingView;
+		private readonly PolicyCurrentStatusView statusView;
 		private readonly Panel detailPanel;
+		private PolicyNode checkedPolicy;
 
 		public PoliciesStatusView()
 		{
@@ -28,10 +32,19 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			policyList.Columns.Add("Status", 220);
 			noPoliciesBox = new PolicyStatusMessageBox { Location = new System.Drawing.Point(12, 12), Visible = false };
 			logShippingView = new LogShippingPoliciesNodeDataView { Dock = DockStyle.Fill, Visible = false };
+			statusView = new PolicyCurrentStatusView { Dock = DockStyle.Top, Visible = false };
 			detailPanel = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.White };
 			detailPanel.Controls.Add(logShippingView);
 			detailPanel.Controls.Add(policyList);
+			detailPanel.Controls.Add(statusView);
 			detailPanel.Controls.Add(noPoliciesBox);
+			var deleteItem = new ToolStripMenuItem("&Delete Policy");
+			deleteItem.Click += delegate { ApplicationMenuController.ShowPolicyDeleteDialog(this); };
+			var newItem = new ToolStripMenuItem("&New Backup Policy...");
+			newItem.Click += delegate { DispatchController.GetCommand(MainForm.Dispid_BackupPolicy).Execute(); };
+			tree.ContextMenuStrip = new ContextMenuStrip();
+			tree.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { newItem, deleteItem });
+			tree.ContextMenuStrip.Opening += delegate { deleteItem.Enabled = tree.SelectedNode != null && tree.SelectedNode.Tag is PolicyNode; };
 			Controls.Add(detailPanel);
 			Controls.Add(tree);
 		}
@@ -51,6 +64,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			get { return noPoliciesBox; }
 		}
 
+		internal PolicyCurrentStatusView StatusView
+		{
+			get { return statusView; }
+		}
+
 		internal override void Rebuild()
 		{
 			if (registrationModel == null)
@@ -62,19 +80,27 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			try
 			{
 				tree.Nodes.Clear();
+				// The node shown stays selected; when it is gone, the backup policies are.
+				TreeNode reselected = null;
 				foreach (PolicyGroupNode group in new[] { registrationModel.BackupPolicyGroup, registrationModel.LogShippingPolicyGroup, registrationModel.RestorePolicyGroup })
 				{
 					TreeNode groupNode = tree.Nodes.Add(group.Name);
 					groupNode.Tag = group;
 					foreach (PolicyNode policy in group.Policies)
 					{
-						groupNode.Nodes.Add(new TreeNode(policy.Name) { Tag = policy });
+						TreeNode policyNode = groupNode.Nodes.Add(policy.Name);
+						policyNode.Tag = policy;
+						if (ReferenceEquals(selected, policy))
+						{
+							reselected = policyNode;
+						}
 					}
-					if (selected == null ? group == registrationModel.BackupPolicyGroup : ReferenceEquals(selected, group))
+					if (ReferenceEquals(selected, group))
 					{
-						tree.SelectedNode = groupNode;
+						reselected = groupNode;
 					}
 				}
+				tree.SelectedNode = reselected ?? tree.Nodes[0];
 				tree.ExpandAll();
 			}
 			finally
@@ -91,6 +117,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				model.SelectedRegistrationNode = node;
 			}
+			// A policy chosen (not one chosen again as the tree is rebuilt) has its jobs checked.
+			var policy = node as PolicyNode;
+			if (policy != null && !ReferenceEquals(policy, checkedPolicy))
+			{
+				PolicyRegistrationHelper.UpdatePolicyJobStatusAsync(policy, false, null);
+			}
+			checkedPolicy = policy;
 			ShowSelection();
 		}
 
@@ -121,9 +154,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			noPoliciesBox.Visible = empty;
 			logShippingView.Visible = logShipping;
 			policyList.Visible = !empty && !logShipping;
+			statusView.Visible = (group != null || policy != null) && !empty && !logShipping;
 			if (logShipping)
 			{
 				logShippingView.UpdateControls();
+			}
+			if (statusView.Visible && model != null)
+			{
+				statusView.UpdateControls();
 			}
 		}
 

@@ -19,25 +19,43 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// <summary>Creates a backup policy with the backup policy wizard.</summary>
 		public static void ShowBackupPolicyWizard(IWin32Window owner)
 		{
-			using (var wizard = new BackupPolicyWizard())
+			ShowWizard(owner, new BackupPolicyWizard());
+		}
+
+		/// <summary>Creates a log shipping policy with the log shipping policy wizard.</summary>
+		public static void ShowLogShippingPolicyWizard(IWin32Window owner)
+		{
+			ShowWizard(owner, new LogShippingWizard());
+		}
+
+		/// <summary>Creates a restore policy with the restore policy wizard.</summary>
+		public static void ShowRestorePolicyWizard(IWin32Window owner)
+		{
+			ShowWizard(owner, new RestorePolicyWizard());
+		}
+
+		/// <summary>Edits the selected policy in the wizard of its kind.</summary>
+		public static void ShowPolicyEditor(IWin32Window owner)
+		{
+			IPolicyModel policy = PolicyModelHelper.GetSelectedPolicyModel();
+			if (policy is PolicyWizardModel)
 			{
-				if (wizard.ShowDialog(owner) == DialogResult.OK)
-				{
-					ApplicationModel.Instance.ReloadPolicies();
-				}
+				ShowWizard(owner, new BackupPolicyWizard((PolicyWizardModel)policy));
+			}
+			else if (policy is LogShippingWizardModel)
+			{
+				ShowWizard(owner, new LogShippingWizard((LogShippingWizardModel)policy));
+			}
+			else if (policy is RestorePolicyWizardModel)
+			{
+				ShowWizard(owner, new RestorePolicyWizard((RestorePolicyWizardModel)policy));
 			}
 		}
 
-		/// <summary>Edits the selected policy in its wizard.</summary>
-		public static void ShowPolicyEditor(IWin32Window owner)
+		/// <summary>A policy the wizard applied has the policy tree reloaded.</summary>
+		private static void ShowWizard(IWin32Window owner, IPolicyWizardDialog wizard)
 		{
-			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
-			if (policy == null)
-			{
-				ShowNotInBuild(owner, "The wizard of this kind of policy");
-				return;
-			}
-			using (var wizard = new BackupPolicyWizard(policy))
+			using ((Form)wizard)
 			{
 				if (wizard.ShowDialog(owner) == DialogResult.OK)
 				{

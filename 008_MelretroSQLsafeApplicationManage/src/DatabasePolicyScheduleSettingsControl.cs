@@ -111,6 +111,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			set { wizardModel = value; }
 		}
 
+		/// <summary>Raised when the user changed the schedule.</summary>
+		public event EventHandler ScheduleChanged;
+
 		public string HeaderText
 		{
 			get { return header.Text; }
@@ -201,6 +204,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			if (wizardModel != null)
 			{
 				wizardModel.SetPolicyChanged();
+			}
+			if (ScheduleChanged != null)
+			{
+				ScheduleChanged(this, EventArgs.Empty);
 			}
 		}
 

@@ -23,6 +23,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		internal const string Dispid_ModeAgents = "Dispid_ModeAgents";
 		internal const string Dispid_Exit = "Dispid_Exit";
 		internal const string Dispid_BackupPolicy = "Dispid_BackupPolicy";
+		internal const string Dispid_LogShippingPolicy = "Dispid_LogShippingPolicy";
+		internal const string Dispid_RestorePolicy = "Dispid_RestorePolicy";
 		internal const string Dispid_ResyncJobs = "Dispid_ResyncJobs";
 		internal const string Dispid_EmailNotificationSettings = "Dispid_EmailNotificationSettings";
 		internal const string Dispid_RegisterSqlServer = "Dispid_RegisterSqlServer";
@@ -83,6 +85,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			controller.BindCommand(Dispid_Backup, "&Backup...", backupItem);
 			// The screens run these through the controller; this window is their target.
 			controller.GetCommand(Dispid_BackupPolicy);
+			controller.GetCommand(Dispid_LogShippingPolicy);
+			controller.GetCommand(Dispid_RestorePolicy);
 			controller.GetCommand(Dispid_ResyncJobs);
 			controller.GetCommand(Dispid_EmailNotificationSettings);
 			controller.CaptureTarget(this);
@@ -138,6 +142,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					return true;
 				case Dispid_Exit:
 				case Dispid_BackupPolicy:
+				case Dispid_LogShippingPolicy:
+				case Dispid_RestorePolicy:
 				case Dispid_EmailNotificationSettings:
 				case Dispid_RegisterSqlServer:
 					command.Enabled = true;
@@ -167,6 +173,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					return true;
 				case Dispid_BackupPolicy:
 					ApplicationMenuController.ShowBackupPolicyWizard(this);
+					return true;
+				case Dispid_LogShippingPolicy:
+					ApplicationMenuController.ShowLogShippingPolicyWizard(this);
+					return true;
+				case Dispid_RestorePolicy:
+					ApplicationMenuController.ShowRestorePolicyWizard(this);
 					return true;
 				case Dispid_ResyncJobs:
 					ApplicationMenuController.ShowResyncJobsDialog(this);

@@ -9,8 +9,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
 	/// the status of the selected group's policies; a group without policies shows the "No
 	/// policies" panel and a log shipping policy shows the status of its databases; a policy chosen
-	/// has its jobs checked. The tree's menu creates a backup policy and deletes the selected
-	/// policy.
+	/// has its jobs checked. The tree's menu creates a backup, log shipping or restore policy and
+	/// edits or deletes the selected policy.
 	/// </summary>
 	internal class PoliciesStatusView : RegistrationView
 	{
@@ -40,11 +40,17 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			detailPanel.Controls.Add(noPoliciesBox);
 			var deleteItem = new ToolStripMenuItem("&Delete Policy");
 			deleteItem.Click += delegate { ApplicationMenuController.ShowPolicyDeleteDialog(this); };
+			var editItem = new ToolStripMenuItem("&Edit Policy...");
+			editItem.Click += delegate { ApplicationMenuController.ShowPolicyEditor(this); };
 			var newItem = new ToolStripMenuItem("&New Backup Policy...");
 			newItem.Click += delegate { DispatchController.GetCommand(MainForm.Dispid_BackupPolicy).Execute(); };
+			var newLogShippingItem = new ToolStripMenuItem("New &Log Shipping Policy...");
+			newLogShippingItem.Click += delegate { DispatchController.GetCommand(MainForm.Dispid_LogShippingPolicy).Execute(); };
+			var newRestoreItem = new ToolStripMenuItem("New &Restore Policy...");
+			newRestoreItem.Click += delegate { DispatchController.GetCommand(MainForm.Dispid_RestorePolicy).Execute(); };
 			tree.ContextMenuStrip = new ContextMenuStrip();
-			tree.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { newItem, deleteItem });
-			tree.ContextMenuStrip.Opening += delegate { deleteItem.Enabled = tree.SelectedNode != null && tree.SelectedNode.Tag is PolicyNode; };
+			tree.ContextMenuStrip.Items.AddRange(new ToolStripItem[] { newItem, newLogShippingItem, newRestoreItem, editItem, deleteItem });
+			tree.ContextMenuStrip.Opening += delegate { editItem.Enabled = deleteItem.Enabled = tree.SelectedNode != null && tree.SelectedNode.Tag is PolicyNode; };
 			Controls.Add(detailPanel);
 			Controls.Add(tree);
 		}

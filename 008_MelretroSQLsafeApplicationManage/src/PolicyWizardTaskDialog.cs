@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Net;
 using System.Threading;
 using System.Windows.Forms;
+using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.Installers;
 using Melretro.SQLsafe.Shared.Service;
@@ -14,7 +16,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// Applies a policy: lists the tasks generated for it and, on Start, runs them in order on a
 	/// worker thread, showing each task's state and message. It answers the tasks' questions: a
 	/// prompt becomes a message box, an agent upgrade request asks for a Windows account
-	/// (WindowsAuthDialog2) unless the host's agent is current. Closing after the run returns
+	/// (WindowsAuthDialog2) unless the host's agent is current, a file the agent cannot reach asks
+	/// for the location's account. Closing after the run returns
 	/// OK; closing before it returns Cancel.
 	/// </summary>
 	internal class PolicyWizardTaskDialog : BaseDialog
@@ -79,6 +82,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				task.StatusChanged += Task_StatusChanged;
 				task.PromptUser += Task_PromptUser;
 				task.AgentUpgradeRequest += Task_AgentUpgradeRequest;
+				task.FileAccessCredentialsRequest += Task_FileAccessCredentialsRequest;
 				var item = new ListViewItem(new[] { task.Name, task.State.ToString(), task.Message ?? string.Empty }) { Tag = task };
 				taskList.Items.Add(item);
 			}
@@ -207,6 +211,54 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 					e.Cancel = true;
 				}
 			}, true);
+		}
+
+		/// <summary>
+		/// A file that a task's operation writes or reads on a host: the host's Backup Agent checks
+		/// that it reaches the file with the task's account. Where it does not, a Windows account
+		/// for the location is asked for and checked in turn; without one the request is cancelled.
+		/// </summary>
+		private void Task_FileAccessCredentialsRequest(object sender, PolicyTaskFileAccessRequestEventArgs e)
+		{
+			var tester = new TestFileAccessModel(e.HostName);
+			NetworkCredential credential = e.Credential;
+			while (true)
+			{
+				TestFileAccessCommandResult result;
+				string message;
+				try
+				{
+					result = tester.TestFileAccess(e.OperationType, e.Filename, StorageDevice.Disk, credential == null ? null : credential.UserName,
+						credential == null ? null : credential.Password, 1, null, null, out message);
+				}
+				catch (Exception ex)
+				{
+					LogError(ex);
+					result = TestFileAccessCommandResult.UnknownError;
+				}
+				if (result == TestFileAccessCommandResult.Success)
+				{
+					e.Credential = credential;
+					e.FileAccessResult = PolicyPromptResult.OK;
+					return;
+				}
+				bool chosen = false;
+				RunOnUiThread(delegate
+				{
+					using (var dialog = new PolicyLocationCredentialDialog())
+					{
+						dialog.Text = string.Format("{0} cannot reach {1} ({2})", e.HostName, e.Filename, result);
+						dialog.Credential = credential;
+						chosen = dialog.ShowDialog(this) == DialogResult.OK;
+						credential = dialog.CredentialType == PolicyOperationCredentialType.WindowsCredential ? dialog.Credential : null;
+					}
+				}, true);
+				if (!chosen)
+				{
+					e.FileAccessResult = PolicyPromptResult.Cancel;
+					return;
+				}
+			}
 		}
 
 		private void RunOnUiThread(MethodInvoker action, bool wait)

@@ -1795,3 +1795,399 @@ $$;
 CREATE OR REPLACE FUNCTION mc_get_policy_alert_statuses(policy_guid uuid)
 RETURNS TABLE (status integer, notify_limit integer) LANGUAGE sql STABLE AS
 $$ SELECT a.status, a.notify_limit FROM policy_alert_statuses a WHERE a.policy_guid = $1 ORDER BY a.status; $$;
+
+-- ===================================================================================
+-- Log shipping policies (008 LogShippingWizardModel) and restore policies (008
+-- RestorePolicyWizardModel, RestorePolicyTarget, RestorePolicySource): the policy's row in
+-- policies, its settings in policies_ls or policies_r, a log shipping policy's secondaries in
+-- policies_ls_secondaries; recipients in policy_email_addresses. Schedules (PolicySchedule's
+-- columns) stand in the rows they belong to. Durations are TimeSpan ticks.
+-- ===================================================================================
+
+CREATE TABLE IF NOT EXISTS policies_ls (
+    policy_id                       integer PRIMARY KEY REFERENCES policies (policy_id) ON DELETE CASCADE,
+    instance_name                   text NOT NULL,
+    instance_version                integer NOT NULL DEFAULT 0,
+    database_name                   text NOT NULL,
+    backup_enabled                  boolean NOT NULL DEFAULT true,
+    compression_level               integer NOT NULL DEFAULT 0,
+    encryption_type                 integer NOT NULL DEFAULT 0,
+    encryption_password             text NOT NULL DEFAULT '',
+    thread_count                    integer NOT NULL DEFAULT 1,
+    backup_location                 text NOT NULL DEFAULT '',
+    backup_ncred_1                  text NOT NULL DEFAULT '',
+    backup_ncred_2                  text NOT NULL DEFAULT '',
+    backup_ncred_3                  text NOT NULL DEFAULT '',
+    backup_lifetime                 bigint NOT NULL DEFAULT 0,
+    backup_graceperiod              bigint NOT NULL DEFAULT 0,
+    retry_settings                  bigint NOT NULL DEFAULT 0,
+    job_guid                        uuid,
+    mirror_location_1               text NOT NULL DEFAULT '',
+    mirror_location_2               text NOT NULL DEFAULT '',
+    mirror_lifetime                 bigint NOT NULL DEFAULT 0,
+    fail_mirror_errors              boolean NOT NULL DEFAULT false,
+    last_compliance_state           integer NOT NULL DEFAULT -1,
+    occurrence_type                 integer NOT NULL,
+    every                           integer NOT NULL,
+    days_of_week                    integer NOT NULL,
+    use_same_day_per_month          boolean NOT NULL,
+    day_of_month                    integer NOT NULL,
+    monthly_occurrence_ordinal      integer NOT NULL,
+    monthly_occurrence_ordinal_type integer NOT NULL,
+    once_per_day                    boolean NOT NULL,
+    start_time                      timestamp NOT NULL,
+    end_time                        timestamp NOT NULL,
+    times_per_day                   integer NOT NULL,
+    times_per_day_timeframe         integer NOT NULL,
+    has_end_date                    boolean NOT NULL,
+    active_start_date               timestamp NOT NULL,
+    active_end_date                 timestamp NOT NULL
+);
+
+-- restore_recovery_state: RecoveryMode; backup_location and its credential: the secondary's own
+-- copy of the log backups ('' = the policy's location).
+CREATE TABLE IF NOT EXISTS policies_ls_secondaries (
+    policy_id                           integer NOT NULL REFERENCES policies (policy_id) ON DELETE CASCADE,
+    instance_name                       text NOT NULL,
+    database_name                       text NOT NULL,
+    restore_job_enabled                 boolean NOT NULL DEFAULT true,
+    restore_alternate_datafile_location text NOT NULL DEFAULT '',
+    restore_alternate_logfile_location  text NOT NULL DEFAULT '',
+    undofile_location                   text NOT NULL DEFAULT '',
+    restore_disconnect_users            boolean NOT NULL DEFAULT true,
+    restore_recovery_state              integer NOT NULL DEFAULT 0,
+    restore_delay                       bigint NOT NULL DEFAULT 0,
+    restore_grace_period                bigint NOT NULL DEFAULT 0,
+    job_guid                            uuid,
+    backup_location                     text NOT NULL DEFAULT '',
+    backup_ncred_1                      text NOT NULL DEFAULT '',
+    backup_ncred_2                      text NOT NULL DEFAULT '',
+    backup_ncred_3                      text NOT NULL DEFAULT '',
+    occurrence_type                     integer NOT NULL,
+    every                               integer NOT NULL,
+    days_of_week                        integer NOT NULL,
+    use_same_day_per_month              boolean NOT NULL,
+    day_of_month                        integer NOT NULL,
+    monthly_occurrence_ordinal          integer NOT NULL,
+    monthly_occurrence_ordinal_type     integer NOT NULL,
+    once_per_day                        boolean NOT NULL,
+    start_time                          timestamp NOT NULL,
+    end_time                            timestamp NOT NULL,
+    times_per_day                       integer NOT NULL,
+    times_per_day_timeframe             integer NOT NULL,
+    has_end_date                        boolean NOT NULL,
+    active_start_date                   timestamp NOT NULL,
+    active_end_date                     timestamp NOT NULL,
+    PRIMARY KEY (policy_id, instance_name, database_name)
+);
+
+-- backup_location_type: PolicyLocationType; restore_options: RestorePolicyDatabaseOptions;
+-- recovery_mode: RecoveryMode; backup_policy_guid: the backup policy whose archives it restores.
+CREATE TABLE IF NOT EXISTS policies_r (
+    policy_id                       integer PRIMARY KEY REFERENCES policies (policy_id) ON DELETE CASCADE,
+    instance_name                   text NOT NULL,
+    database_name                   text NOT NULL,
+    encryption_password             text NOT NULL DEFAULT '',
+    backup_location                 text NOT NULL DEFAULT '',
+    backup_location_type            integer NOT NULL DEFAULT 0,
+    backup_ncred_1                  text NOT NULL DEFAULT '',
+    backup_ncred_2                  text NOT NULL DEFAULT '',
+    backup_ncred_3                  text NOT NULL DEFAULT '',
+    retry_settings                  bigint NOT NULL DEFAULT 0,
+    job_guid                        uuid,
+    datafile_location               text NOT NULL DEFAULT '',
+    logfile_location                text NOT NULL DEFAULT '',
+    move_data                       text,
+    restore_options                 integer NOT NULL DEFAULT 0,
+    source_instance                 text NOT NULL DEFAULT '',
+    source_database_id              integer NOT NULL DEFAULT -1,
+    source_database_name            text NOT NULL DEFAULT '',
+    recovery_mode                   integer NOT NULL DEFAULT 0,
+    backup_policy_guid              uuid NOT NULL,
+    occurrence_type                 integer NOT NULL,
+    every                           integer NOT NULL,
+    days_of_week                    integer NOT NULL,
+    use_same_day_per_month          boolean NOT NULL,
+    day_of_month                    integer NOT NULL,
+    monthly_occurrence_ordinal      integer NOT NULL,
+    monthly_occurrence_ordinal_type integer NOT NULL,
+    once_per_day                    boolean NOT NULL,
+    start_time                      timestamp NOT NULL,
+    end_time                        timestamp NOT NULL,
+    times_per_day                   integer NOT NULL,
+    times_per_day_timeframe         integer NOT NULL,
+    has_end_date                    boolean NOT NULL,
+    active_start_date               timestamp NOT NULL,
+    active_end_date                 timestamp NOT NULL
+);
+
+-- The policy's row in policies, made or (by its GUID) updated as a new policy_uid revision.
+CREATE OR REPLACE FUNCTION repo_save_policy(p_guid uuid, p_name text, p_type integer, p_description text, p_enabled boolean,
+    p_notify_enabled boolean, p_create_jobs boolean, OUT id integer, OUT modified timestamp, OUT uid integer)
+LANGUAGE sql AS
+$$
+INSERT INTO policies AS p (policy_guid, name, type, description, enabled, notify_enabled, create_jobs, last_modified)
+VALUES (p_guid, p_name, p_type, coalesce(p_description, ''), p_enabled, p_notify_enabled, p_create_jobs,
+        date_trunc('milliseconds', now() AT TIME ZONE 'UTC'))
+ON CONFLICT ON CONSTRAINT policies_policy_guid_key DO UPDATE
+   SET name = EXCLUDED.name, description = EXCLUDED.description, enabled = EXCLUDED.enabled,
+       notify_enabled = EXCLUDED.notify_enabled, create_jobs = EXCLUDED.create_jobs,
+       last_modified = EXCLUDED.last_modified, policy_uid = p.policy_uid + 1
+RETURNING p.policy_id, p.last_modified, p.policy_uid;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_SaveLogShipPolicy(
+    policy_guid uuid, name text, description text, instance_name text, instance_version integer, database_name text,
+    create_jobs boolean, enabled boolean, backup_enabled boolean, notify_enabled boolean, compression_level integer,
+    encryption_type integer, encryption_password text, thread_count integer, backup_location text, backup_ncred_1 text,
+    backup_ncred_2 text, backup_ncred_3 text, backup_lifetime bigint, backup_graceperiod bigint, occurrence_type integer,
+    every integer, days_of_week integer, use_same_day_per_month boolean, day_of_month integer,
+    monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer, once_per_day boolean,
+    start_time timestamp, end_time timestamp, times_per_day integer, times_per_day_timeframe integer,
+    has_end_date boolean, active_start_date timestamp, active_end_date timestamp, last_compliance_state integer,
+    retry_settings bigint, job_guid uuid, mirror_location_1 text, mirror_location_2 text, mirror_lifetime bigint,
+    fail_mirror_errors boolean, OUT last_modified timestamp, OUT policy_uid integer, OUT result refcursor)
+LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    SELECT s.id, s.modified, s.uid INTO id, mc_SaveLogShipPolicy.last_modified, mc_SaveLogShipPolicy.policy_uid
+      FROM repo_save_policy($1, $2, 2, $3, $8, $10, $7) s;
+    INSERT INTO policies_ls AS l VALUES (id, $4, coalesce($5, 0), $6, $9, $11, $12, coalesce($13, ''), $14, coalesce($15, ''),
+        coalesce($16, ''), coalesce($17, ''), coalesce($18, ''), $19, $20, $37, repo_null_guid($38), coalesce($39, ''),
+        coalesce($40, ''), $41, $42, $36, $21, $22, $23, $24, $25, $26, $27, $28, $29, $30, $31, $32, $33, $34, $35)
+    ON CONFLICT (policy_id) DO UPDATE
+       SET instance_name = EXCLUDED.instance_name, instance_version = EXCLUDED.instance_version,
+           database_name = EXCLUDED.database_name, backup_enabled = EXCLUDED.backup_enabled,
+           compression_level = EXCLUDED.compression_level, encryption_type = EXCLUDED.encryption_type,
+           encryption_password = EXCLUDED.encryption_password, thread_count = EXCLUDED.thread_count,
+           backup_location = EXCLUDED.backup_location, backup_ncred_1 = EXCLUDED.backup_ncred_1,
+           backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
+           backup_lifetime = EXCLUDED.backup_lifetime, backup_graceperiod = EXCLUDED.backup_graceperiod,
+           retry_settings = EXCLUDED.retry_settings, job_guid = EXCLUDED.job_guid,
+           mirror_location_1 = EXCLUDED.mirror_location_1, mirror_location_2 = EXCLUDED.mirror_location_2,
+           mirror_lifetime = EXCLUDED.mirror_lifetime, fail_mirror_errors = EXCLUDED.fail_mirror_errors,
+           last_compliance_state = EXCLUDED.last_compliance_state, occurrence_type = EXCLUDED.occurrence_type,
+           every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
+           use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
+           monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
+           monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
+           start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
+           times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
+           active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+    OPEN result FOR SELECT id AS policy_id;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetLogShipPolicy(policy_id integer)
+RETURNS TABLE (policy_guid uuid, policy_uid integer, name text, description text, enabled boolean, last_modified timestamp,
+               instance_name text, instance_version sys.tinyint, database_name text, backup_enabled boolean,
+               compression_level integer, encryption_type integer, encryption_password text, thread_count integer,
+               backup_location text, backup_ncred_1 text, backup_ncred_2 text, backup_ncred_3 text, backup_lifetime bigint,
+               backup_graceperiod bigint, retry_settings bigint, job_guid uuid, mirror_location_1 text,
+               mirror_location_2 text, mirror_lifetime bigint, fail_mirror_errors boolean, last_compliance_state integer,
+               occurrence_type integer, every integer, days_of_week integer, use_same_day_per_month boolean,
+               day_of_month integer, monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer,
+               once_per_day boolean, start_time timestamp, end_time timestamp, times_per_day integer,
+               times_per_day_timeframe integer, has_end_date boolean, active_start_date timestamp,
+               active_end_date timestamp)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_guid, p.policy_uid, p.name, p.description, p.enabled, p.last_modified, l.instance_name,
+       l.instance_version::sys.tinyint, l.database_name, l.backup_enabled, l.compression_level, l.encryption_type,
+       l.encryption_password, l.thread_count, l.backup_location, l.backup_ncred_1, l.backup_ncred_2, l.backup_ncred_3,
+       l.backup_lifetime, l.backup_graceperiod, l.retry_settings, l.job_guid, l.mirror_location_1, l.mirror_location_2,
+       l.mirror_lifetime, l.fail_mirror_errors, l.last_compliance_state, l.occurrence_type, l.every, l.days_of_week,
+       l.use_same_day_per_month, l.day_of_month, l.monthly_occurrence_ordinal, l.monthly_occurrence_ordinal_type,
+       l.once_per_day, l.start_time, l.end_time, l.times_per_day, l.times_per_day_timeframe, l.has_end_date,
+       l.active_start_date, l.active_end_date
+  FROM policies p JOIN policies_ls l ON l.policy_id = p.policy_id
+ WHERE p.policy_id = $1;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_SaveLogShipPolicySecondary(
+    policy_id integer, instance_name text, database_name text, restore_job_enabled boolean,
+    restore_alternate_datafile_location text, restore_alternate_logfile_location text, undofile_location text,
+    restore_disconnect_users boolean, restore_recovery_state integer, restore_delay bigint, restore_grace_period bigint,
+    occurrence_type integer, every integer, days_of_week integer, use_same_day_per_month boolean, day_of_month integer,
+    monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer, once_per_day boolean,
+    start_time timestamp, end_time timestamp, times_per_day integer, times_per_day_timeframe integer,
+    has_end_date boolean, active_start_date timestamp, active_end_date timestamp, job_guid uuid, backup_location text,
+    backup_ncred_1 text, backup_ncred_2 text, backup_ncred_3 text)
+RETURNS void LANGUAGE sql AS
+$$
+INSERT INTO policies_ls_secondaries VALUES ($1, $2, $3, $4, coalesce($5, ''), coalesce($6, ''), coalesce($7, ''), $8, $9,
+    $10, $11, repo_null_guid($27), coalesce($28, ''), coalesce($29, ''), coalesce($30, ''), coalesce($31, ''),
+    $12, $13, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26)
+ON CONFLICT (policy_id, instance_name, database_name) DO UPDATE
+   SET restore_job_enabled = EXCLUDED.restore_job_enabled,
+       restore_alternate_datafile_location = EXCLUDED.restore_alternate_datafile_location,
+       restore_alternate_logfile_location = EXCLUDED.restore_alternate_logfile_location,
+       undofile_location = EXCLUDED.undofile_location, restore_disconnect_users = EXCLUDED.restore_disconnect_users,
+       restore_recovery_state = EXCLUDED.restore_recovery_state, restore_delay = EXCLUDED.restore_delay,
+       restore_grace_period = EXCLUDED.restore_grace_period, job_guid = EXCLUDED.job_guid,
+       backup_location = EXCLUDED.backup_location, backup_ncred_1 = EXCLUDED.backup_ncred_1,
+       backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
+       occurrence_type = EXCLUDED.occurrence_type, every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
+       use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
+       monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
+       monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
+       start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
+       times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
+       active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetLogShipPolicySecondaries(policy_id integer)
+RETURNS SETOF policies_ls_secondaries LANGUAGE sql STABLE AS
+$$ SELECT * FROM policies_ls_secondaries s WHERE s.policy_id = $1 ORDER BY lower(s.instance_name), s.database_name; $$;
+
+CREATE OR REPLACE FUNCTION mc_DeleteLogShipPolicySecondary(policy_id integer, instancename text, databasename text)
+RETURNS void LANGUAGE sql AS
+$$ DELETE FROM policies_ls_secondaries s WHERE s.policy_id = $1 AND s.instance_name = $2 AND s.database_name = $3; $$;
+
+-- A policy's recipients: saving one it has already keeps it once.
+CREATE OR REPLACE FUNCTION mc_SaveLogShipPolicyEmailAddress(policy_id integer, email_address text) RETURNS void
+LANGUAGE sql AS
+$$
+INSERT INTO policy_email_addresses (policy_id, email_address) SELECT $1, $2
+ WHERE NOT EXISTS (SELECT 1 FROM policy_email_addresses e WHERE e.policy_id = $1 AND e.email_address = $2);
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetLogShipPolicyEmailAddresses(policy_id integer)
+RETURNS TABLE (email_address_id integer, email_address text) LANGUAGE sql STABLE AS
+$$ SELECT e.email_address_id, e.email_address FROM policy_email_addresses e WHERE e.policy_id = $1 ORDER BY e.email_address_id; $$;
+
+CREATE OR REPLACE FUNCTION mc_DeleteLogShipPolicyRecipient(policy_id integer, email_address_id integer) RETURNS void
+LANGUAGE sql AS
+$$ DELETE FROM policy_email_addresses e WHERE e.policy_id = $1 AND e.email_address_id = $2; $$;
+
+CREATE OR REPLACE FUNCTION mc_DeleteLogShipPolicy(policy_id integer) RETURNS void
+LANGUAGE sql AS
+$$ DELETE FROM policies p WHERE p.policy_id = $1 AND p.type = 2; $$;
+
+CREATE OR REPLACE FUNCTION mc_SaveRestorePolicy(
+    policy_guid uuid, name text, description text, instance_name text, database_name text, enabled boolean,
+    notify_enabled boolean, encryption_password text, backup_location text, backup_location_type integer,
+    backup_ncred_1 text, backup_ncred_2 text, backup_ncred_3 text, occurrence_type integer, every integer,
+    days_of_week integer, use_same_day_per_month boolean, day_of_month integer, monthly_occurrence_ordinal integer,
+    monthly_occurrence_ordinal_type integer, once_per_day boolean, start_time timestamp, end_time timestamp,
+    times_per_day integer, times_per_day_timeframe integer, has_end_date boolean, active_start_date timestamp,
+    active_end_date timestamp, retry_settings bigint, job_guid uuid, datafile_location text, logfile_location text,
+    move_data text, restore_options integer, source_instance text, source_database_name text,
+    source_database_id integer, recovery_mode integer, backup_policy_guid uuid,
+    OUT last_modified timestamp, OUT policy_uid integer, OUT result refcursor)
+LANGUAGE plpgsql AS
+$$
+DECLARE
+    id integer;
+BEGIN
+    SELECT s.id, s.modified, s.uid INTO id, mc_SaveRestorePolicy.last_modified, mc_SaveRestorePolicy.policy_uid
+      FROM repo_save_policy($1, $2, 3, $3, $6, $7, true) s;
+    INSERT INTO policies_r VALUES (id, $4, $5, coalesce($8, ''), coalesce($9, ''), $10, coalesce($11, ''), coalesce($12, ''),
+        coalesce($13, ''), $29, repo_null_guid($30), coalesce($31, ''), coalesce($32, ''), $33, $34, coalesce($35, ''),
+        $37, coalesce($36, ''), $38, $39, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26, $27, $28)
+    ON CONFLICT (policy_id) DO UPDATE
+       SET instance_name = EXCLUDED.instance_name, database_name = EXCLUDED.database_name,
+           encryption_password = EXCLUDED.encryption_password, backup_location = EXCLUDED.backup_location,
+           backup_location_type = EXCLUDED.backup_location_type, backup_ncred_1 = EXCLUDED.backup_ncred_1,
+           backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
+           retry_settings = EXCLUDED.retry_settings, job_guid = EXCLUDED.job_guid,
+           datafile_location = EXCLUDED.datafile_location, logfile_location = EXCLUDED.logfile_location,
+           move_data = EXCLUDED.move_data, restore_options = EXCLUDED.restore_options,
+           source_instance = EXCLUDED.source_instance, source_database_id = EXCLUDED.source_database_id,
+           source_database_name = EXCLUDED.source_database_name, recovery_mode = EXCLUDED.recovery_mode,
+           backup_policy_guid = EXCLUDED.backup_policy_guid, occurrence_type = EXCLUDED.occurrence_type,
+           every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
+           use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
+           monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
+           monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
+           start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
+           times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
+           active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+    OPEN result FOR SELECT id AS policy_id;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION mc_GetRestorePolicy(policy_id integer)
+RETURNS TABLE (policy_guid uuid, policy_uid integer, name text, description text, enabled boolean, last_modified timestamp,
+               instance_name text, database_name text, encryption_password text, backup_location text,
+               backup_location_type integer, backup_ncred_1 text, backup_ncred_2 text, backup_ncred_3 text,
+               retry_settings bigint, job_guid uuid, datafile_location text, logfile_location text, move_data text,
+               restore_options integer, source_instance text, source_database_id integer, source_database_name text,
+               recovery_mode integer, backup_policy_guid uuid, occurrence_type integer, every integer,
+               days_of_week integer, use_same_day_per_month boolean, day_of_month integer,
+               monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer, once_per_day boolean,
+               start_time timestamp, end_time timestamp, times_per_day integer, times_per_day_timeframe integer,
+               has_end_date boolean, active_start_date timestamp, active_end_date timestamp)
+LANGUAGE sql STABLE AS
+$$
+SELECT p.policy_guid, p.policy_uid, p.name, p.description, p.enabled, p.last_modified, r.instance_name, r.database_name,
+       r.encryption_password, r.backup_location, r.backup_location_type, r.backup_ncred_1, r.backup_ncred_2,
+       r.backup_ncred_3, r.retry_settings, r.job_guid, r.datafile_location, r.logfile_location, r.move_data,
+       r.restore_options, r.source_instance, r.source_database_id, r.source_database_name, r.recovery_mode,
+       r.backup_policy_guid, r.occurrence_type, r.every, r.days_of_week, r.use_same_day_per_month, r.day_of_month,
+       r.monthly_occurrence_ordinal, r.monthly_occurrence_ordinal_type, r.once_per_day, r.start_time, r.end_time,
+       r.times_per_day, r.times_per_day_timeframe, r.has_end_date, r.active_start_date, r.active_end_date
+  FROM policies p JOIN policies_r r ON r.policy_id = p.policy_id
+ WHERE p.policy_id = $1;
+$$;
+
+CREATE OR REPLACE FUNCTION mc_SaveRestorePolicyEmailAddress(policy_id integer, email_address text) RETURNS void
+LANGUAGE sql AS
+$$ SELECT mc_SaveLogShipPolicyEmailAddress($1, $2); $$;
+
+CREATE OR REPLACE FUNCTION mc_GetRestorePolicyEmailAddresses(policy_id integer)
+RETURNS TABLE (email_address_id integer, email_address text) LANGUAGE sql STABLE AS
+$$ SELECT * FROM mc_GetLogShipPolicyEmailAddresses($1); $$;
+
+CREATE OR REPLACE FUNCTION mc_policies_r_delete_recipient(policy_id integer, email_address_id integer) RETURNS void
+LANGUAGE sql AS
+$$ SELECT mc_DeleteLogShipPolicyRecipient($1, $2); $$;
+
+CREATE OR REPLACE FUNCTION mc_DeleteRestorePolicy(policy_id integer) RETURNS void
+LANGUAGE sql AS
+$$ DELETE FROM policies p WHERE p.policy_id = $1 AND p.type = 3; $$;
+
+-- Where the backup policies write each database's archives (for a restore policy's source): one
+-- row per database a policy backs up and backup operation, with the operation's location
+-- (locations: the archive location, or for a striped one its paths joined by '|'), backup and
+-- encryption type and schedule. A listed policy backs up its included databases; the other modes
+-- back up the instance's databases of their kind, less the excluded ones.
+CREATE OR REPLACE FUNCTION mc_EnumPolicyLocations()
+RETURNS TABLE (instance_name text, database_id integer, database_name text, policy_guid uuid, policy_name text,
+               location_type integer, locations text, backup_type integer, encryption_type integer,
+               occurrence_type integer, every integer, days_of_week integer, use_same_day_per_month boolean,
+               day_of_month integer, monthly_occurrence_ordinal integer, monthly_occurrence_ordinal_type integer,
+               once_per_day boolean, start_time timestamp, end_time timestamp, times_per_day integer,
+               times_per_day_timeframe integer, has_end_date boolean, active_start_date timestamp,
+               active_end_date timestamp)
+LANGUAGE sql STABLE AS
+$$
+WITH covered AS (
+    SELECT pi.policy_id, d.database_id
+      FROM policy_instances pi JOIN databases d ON d.instance_id = pi.instance_id
+     WHERE CASE pi.mode WHEN 4 THEN EXISTS (SELECT 1 FROM policy_databases pd WHERE pd.policy_id = pi.policy_id AND pd.database_id = d.database_id)
+                        ELSE NOT EXISTS (SELECT 1 FROM policy_databases pd WHERE pd.policy_id = pi.policy_id AND pd.database_id = d.database_id)
+                             AND (pi.mode NOT IN (2, 3) OR d.sysdb = (pi.mode = 3)) END
+)
+SELECT repo_sql_server_name(sv.name, i.name), d.database_id, d.name, p.policy_guid, p.name, l.location_type,
+       CASE WHEN l.location_type = 2
+            THEN concat_ws('|', l.archive_location, (SELECT string_agg(x.path, '|' ORDER BY x.path_id)
+                                                       FROM policy_operation_location_paths x WHERE x.location_id = l.location_id))
+            ELSE coalesce(l.archive_location, '') END,
+       o.operation_type, coalesce(o.encryption_type, 0), s.occurrence_type, s.every, s.days_of_week,
+       s.use_same_day_per_month, s.day_of_month, s.monthly_occurrence_ordinal, s.monthly_occurrence_ordinal_type,
+       s.once_per_day, s.start_time, s.end_time, s.times_per_day, s.times_per_day_timeframe, s.has_end_date,
+       s.active_start_date, s.active_end_date
+  FROM covered c
+  JOIN policies p ON p.policy_id = c.policy_id AND p.type = 1
+  JOIN databases d ON d.database_id = c.database_id
+  JOIN instances i ON i.instance_id = d.instance_id
+  JOIN servers sv ON sv.server_id = i.server_id
+  JOIN policy_operations o ON o.policy_id = p.policy_id
+  JOIN policy_operation_locations l ON l.policy_id = p.policy_id AND l.operation_id = o.operation_id
+  JOIN policy_operation_schedules s ON s.policy_id = p.policy_id AND s.operation_id = o.operation_id
+ WHERE (o.operation_type = 1 AND p.full_enabled) OR (o.operation_type = 2 AND p.diff_enabled) OR (o.operation_type = 3 AND p.log_enabled)
+ ORDER BY lower(p.name), d.database_id, o.operation_type;
+$$;

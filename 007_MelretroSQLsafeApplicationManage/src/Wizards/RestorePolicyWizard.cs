@@ -1,10 +1,8 @@
 using System.Windows.Forms;
 using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
 using System.Collections.Generic;
-using Melretro.SQLsafe.Application.ManagementConsole.Services;
 using Melretro.SQLsafe.Shared.Application.Policy;
 using Melretro.SQLsafe.Shared.Application;
-using Melretro.SQLsafe.Shared.Application.Scheduling;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 {

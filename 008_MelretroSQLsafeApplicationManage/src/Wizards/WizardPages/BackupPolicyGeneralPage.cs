@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -8,65 +8,39 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 	/// The backup policy wizard's first page: the policy's name and description, and whether the
 	/// console creates its SQL Server Agent jobs.
 	/// </summary>
-	internal class BackupPolicyGeneralPage : WizardPage
+	internal class BackupPolicyGeneralPage : PolicyGeneralPage
 	{
 		private readonly PolicyWizardModel wizardModel;
-		private readonly TextBox policyName;
-		private readonly TextBox description;
 		private readonly CheckBox createJobs;
 
-		public BackupPolicyGeneralPage(PolicyWizardModel wizardModel)
+		public BackupPolicyGeneralPage(PolicyWizardModel wizardModel) : base(wizardModel, "backup")
 		{
 			this.wizardModel = wizardModel;
-			Title = "General";
-			Instructions = "Name the policy and describe it.";
-			policyName = new TextBox { Name = "policyName", Location = new Point(110, 12), Width = 400, MaxLength = 128 };
-			description = new TextBox { Name = "description", Location = new Point(110, 42), Size = new Size(400, 80), Multiline = true, MaxLength = 512 };
 			createJobs = new CheckBox { Name = "createJobs", Text = "Create and update the policy's SQL Server Agent jobs", Location = new Point(110, 134), Width = 400 };
-			Controls.AddRange(new Control[]
-			{
-				new Label { Text = "Name:", Location = new Point(6, 15), Width = 100 }, policyName,
-				new Label { Text = "Description:", Location = new Point(6, 45), Width = 100 }, description, createJobs
-			});
-			PageLoaded += delegate
-			{
-				policyName.Text = wizardModel.Name;
-				description.Text = wizardModel.Description;
-				createJobs.Checked = wizardModel.AutoCreateBackupJobs;
-				policyName.TextChanged += Settings_Changed;
-				description.TextChanged += Settings_Changed;
-				createJobs.CheckedChanged += Settings_Changed;
-			};
-			PageValidating += GeneralPage_PageValidating;
+			Controls.Add(createJobs);
+			PageLoaded += delegate { createJobs.CheckedChanged += Settings_Changed; };
 		}
 
-		private void Settings_Changed(object sender, EventArgs e)
+		protected override void LoadSettings()
+		{
+			policyName.Text = wizardModel.Name;
+			description.Text = wizardModel.Description;
+			createJobs.Checked = wizardModel.AutoCreateBackupJobs;
+		}
+
+		protected override void SaveSettings()
 		{
 			wizardModel.Name = policyName.Text.Trim();
 			wizardModel.Description = description.Text;
 			wizardModel.AutoCreateBackupJobs = createJobs.Checked;
 			wizardModel.SetPolicyChanged();
-			OnPageChanged();
 		}
 
-		/// <summary>
-		/// The name is needed, and no other backup policy may have it.
-		/// </summary>
-		private void GeneralPage_PageValidating(object sender, PageValidatingEventArgs e)
+		protected override IEnumerable<IPolicyModel> GetPoliciesOfKind()
 		{
-			string name = policyName.Text.Trim();
-			if (name.Length == 0)
-			{
-				e.CriticalMessages.Add(new ValidationMessage("Enter a name for the policy.", policyName));
-				return;
-			}
 			foreach (PolicyWizardModel other in PolicyModelHelper.GetAllBackupPolicyModels())
 			{
-				if (other.PolicyGuid != wizardModel.PolicyGuid && string.Equals(other.Name, name, StringComparison.CurrentCultureIgnoreCase))
-				{
-					e.CriticalMessages.Add(new ValidationMessage(string.Format("A backup policy named \"{0}\" exists already.", name), policyName));
-					return;
-				}
+				yield return other;
 			}
 		}
 	}

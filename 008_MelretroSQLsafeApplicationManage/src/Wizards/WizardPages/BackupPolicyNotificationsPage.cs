@@ -1,7 +1,5 @@
-using System;
-using System.Drawing;
+using System.Collections.Generic;
 using System.Net.Mail;
-using System.Windows.Forms;
 using Melretro.SQLsafe.Shared.Service.Backup;
 
 namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
@@ -10,116 +8,45 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 	/// The backup policy wizard's notifications: the backup events that send an e-mail, whether
 	/// on each occurrence or on the first, and the recipients (one address a line).
 	/// </summary>
-	internal class BackupPolicyNotificationsPage : WizardPage
+	internal class BackupPolicyNotificationsPage : PolicyNotificationsPage
 	{
-		private static readonly OperationStatusCode[] Events =
-		{
-			OperationStatusCode.Error, OperationStatusCode.Warning, OperationStatusCode.Skipped,
-			OperationStatusCode.Cancelled, OperationStatusCode.NotStarted, OperationStatusCode.Success
-		};
-
-		private static readonly string[] EventTexts =
-		{
-			"Backup fails", "Backup completes with warnings", "Backup is skipped", "Backup is cancelled by user",
-			"Backup does not start as scheduled", "Backup succeeds"
-		};
-
 		private readonly PolicyWizardModel wizardModel;
-		private readonly CheckBox[] eventChecks = new CheckBox[Events.Length];
-		private readonly ComboBox frequency;
-		private readonly TextBox recipients;
-		private bool loading;
 
 		public BackupPolicyNotificationsPage(PolicyWizardModel wizardModel)
+			: base(wizardModel.NotificationSettings,
+				new[]
+				{
+					OperationStatusCode.Error, OperationStatusCode.Warning, OperationStatusCode.Skipped,
+					OperationStatusCode.Cancelled, OperationStatusCode.NotStarted, OperationStatusCode.Success
+				},
+				new[]
+				{
+					"Backup fails", "Backup completes with warnings", "Backup is skipped", "Backup is cancelled by user",
+					"Backup does not start as scheduled", "Backup succeeds"
+				})
 		{
 			this.wizardModel = wizardModel;
-			Title = "Notifications";
-			Instructions = "Choose the events that send an e-mail, and who receives it.";
-			Controls.Add(new Label { Text = "Send an e-mail when:", Location = new Point(6, 4), Width = 300 });
-			for (int i = 0; i < Events.Length; i++)
-			{
-				eventChecks[i] = new CheckBox { Name = "on" + Events[i], Text = EventTexts[i], Location = new Point(20, 26 + 24 * i), Width = 300 };
-				eventChecks[i].CheckedChanged += Settings_Changed;
-				Controls.Add(eventChecks[i]);
-			}
-			frequency = new ComboBox { Name = "frequency", Location = new Point(130, 180), Width = 250, DropDownStyle = ComboBoxStyle.DropDownList };
-			frequency.Items.AddRange(new object[] { "Every time an event occurs", "The first time an event occurs" });
-			recipients = new TextBox { Name = "recipients", Location = new Point(130, 212), Size = new Size(380, 90), Multiline = true, ScrollBars = ScrollBars.Vertical };
-			Controls.AddRange(new Control[]
-			{
-				new Label { Text = "Send:", Location = new Point(6, 183), Width = 120 }, frequency,
-				new Label { Text = "Recipients:", Location = new Point(6, 215), Width = 120 }, recipients
-			});
-			frequency.SelectedIndexChanged += Settings_Changed;
-			recipients.TextChanged += delegate { OnPageChanged(); };
-			PageLoaded += NotificationsPage_PageLoaded;
-			PageValidating += NotificationsPage_PageValidating;
 		}
 
-		private void NotificationsPage_PageLoaded(object sender, EventArgs e)
+		protected override IList<MailAddress> Recipients
 		{
-			loading = true;
-			PolicyNotificationEventSettings settings = wizardModel.NotificationSettings;
-			for (int i = 0; i < Events.Length; i++)
-			{
-				eventChecks[i].Checked = settings.GetEvent(Events[i]) != NotificationFrequency.Never;
-			}
-			frequency.SelectedIndex = settings.IsAnyEventSet(NotificationFrequency.Once) ? 1 : 0;
-			recipients.Text = string.Join(Environment.NewLine, wizardModel.NotificationEmailAddresses.ConvertAll(a => a.ToString()).ToArray());
-			loading = false;
+			get { return wizardModel.NotificationEmailAddresses; }
 		}
 
-		private void Settings_Changed(object sender, EventArgs e)
+		protected override bool Notify
 		{
-			if (loading)
-			{
-				return;
-			}
-			NotificationFrequency chosen = frequency.SelectedIndex == 1 ? NotificationFrequency.Once : NotificationFrequency.NoLimit;
-			for (int i = 0; i < Events.Length; i++)
-			{
-				wizardModel.NotificationSettings.SetEvent(Events[i], eventChecks[i].Checked ? chosen : NotificationFrequency.Never);
-			}
+			get { return wizardModel.Notify; }
+		}
+
+		protected override void SetRecipients(List<MailAddress> addresses)
+		{
+			wizardModel.NotificationEmailAddresses.Clear();
+			wizardModel.NotificationEmailAddresses.AddRange(addresses);
+		}
+
+		protected override void OnPolicyChanged()
+		{
 			wizardModel.SetPolicyChanged();
-			OnPageChanged();
-		}
-
-		/// <summary>
-		/// The recipients are read from the box; with an event chosen there must be one, and each
-		/// must be an e-mail address.
-		/// </summary>
-		private void NotificationsPage_PageValidating(object sender, PageValidatingEventArgs e)
-		{
-			var addresses = new System.Collections.Generic.List<MailAddress>();
-			foreach (string line in recipients.Text.Split(new[] { '\r', '\n', ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
-			{
-				if (line.Trim().Length == 0)
-				{
-					continue;
-				}
-				try
-				{
-					addresses.Add(new MailAddress(line.Trim()));
-				}
-				catch (FormatException)
-				{
-					e.CriticalMessages.Add(new ValidationMessage(string.Format("\"{0}\" is not an e-mail address.", line.Trim()), recipients));
-					return;
-				}
-			}
-			if (wizardModel.Notify && addresses.Count == 0)
-			{
-				e.CriticalMessages.Add(new ValidationMessage("Enter at least one recipient for the notifications.", recipients));
-				return;
-			}
-			string typed = string.Join(";", addresses.ConvertAll(a => a.ToString()).ToArray());
-			string stored = string.Join(";", wizardModel.NotificationEmailAddresses.ConvertAll(a => a.ToString()).ToArray());
-			if (!e.Silent && typed != stored)
-			{
-				wizardModel.NotificationEmailAddresses.Clear();
-				wizardModel.NotificationEmailAddresses.AddRange(addresses);
-				wizardModel.SetPolicyChanged();
-			}
 		}
 	}
 }

@@ -15,6 +15,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// Represents information about a backup policy that exists for
     /// a specific database.
     /// </summary>
+    [Serializable]
     public sealed class BackupPolicyDatabaseInfo
     {
         /// <summary>

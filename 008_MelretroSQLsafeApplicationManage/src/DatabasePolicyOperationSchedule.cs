@@ -7,6 +7,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// <summary>
     /// Policy schedule that fills in the database job schedule settings for an operation.
     /// </summary>
+    [Serializable]
     public class DatabasePolicyOperationSchedule : PolicySchedule
     {
 

@@ -13,6 +13,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// <summary>
     /// Represents an individual database history row.
     /// </summary>
+    [Serializable]
     public sealed class EventInfo : IComparable<EventInfo>, IPolicyEventDatabase
     {
         public readonly string InstanceName;

@@ -11,6 +11,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// Combines history events for one log-shipping database into a single status: the newest
     /// times, the latest status, and one event for each status code.
     /// </summary>
+    [Serializable]
     public class LogShippingDatabaseStatusInfo
     {
         LogShippingWizardModel primary;

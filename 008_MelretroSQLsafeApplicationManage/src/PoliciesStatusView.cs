@@ -75,6 +75,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			get { return statusView; }
 		}
 
+		internal LogShippingPoliciesNodeDataView LogShippingView
+		{
+			get { return logShippingView; }
+		}
+
 		internal override void Rebuild()
 		{
 			if (registrationModel == null)

@@ -14,6 +14,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// Chooses, per operation outcome, whether an e-mail alert is sent. A missing key means Never,
     /// so Never is never kept as a stored value.
     /// </summary>
+    [Serializable]
     public sealed class PolicyNotificationEventSettings
     {
         private Guid policyGuid;

@@ -14,6 +14,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// <summary>
     /// Defines the Restore Policy Target properties and methods.
     /// </summary>
+    [Serializable]
     public class RestorePolicyTarget
     {
         private readonly RestorePolicyWizardModel parent;
@@ -252,6 +253,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// <summary>
     /// Represents the source of information for restore policy actions.
     /// </summary>
+    [Serializable]
     public class RestorePolicySource
     {
         private readonly RestorePolicyWizardModel parent;

@@ -23,6 +23,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// backups on a schedule by a single agent job. It also keeps the latest restore status
     /// reported for that database.
     /// </summary>
+    [Serializable]
     public sealed class RestorePolicyWizardModel : IPolicyModel, IPolicyJobOwner, IPolicyStatusManager
     {
         /// <summary>

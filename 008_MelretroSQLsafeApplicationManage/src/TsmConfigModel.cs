@@ -11,6 +11,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// Tape-storage connection settings, kept as a typed model and stored as a dictionary keyed by
     /// TSMOption.
     /// </summary>
+    [Serializable]
     public sealed class TsmConfigModel : IEquatable<TsmConfigModel>
     {
         private string clientNode;

@@ -2150,10 +2150,12 @@ LANGUAGE sql AS
 $$ DELETE FROM policies p WHERE p.policy_id = $1 AND p.type = 3; $$;
 
 -- Where the backup policies write each database's archives (for a restore policy's source): one
--- row per database a policy backs up and backup operation, with the operation's location
--- (locations: the archive location, or for a striped one its paths joined by '|'), backup and
--- encryption type and schedule. A listed policy backs up its included databases; the other modes
--- back up the instance's databases of their kind, less the excluded ones.
+-- row per database a policy backs up and backup operation (its latest location), with the
+-- location (locations: the archive location, or for a striped one its paths joined by '|'),
+-- backup and encryption type and schedule. A listed policy backs up its included databases; the
+-- other modes back up the instance's databases of their kind, less the excluded ones. A database
+-- is listed under each name the repository has for its host: the policy's rows of an instance
+-- registered with a port name the server "host,port", its agent's rows name the host.
 CREATE OR REPLACE FUNCTION mc_EnumPolicyLocations()
 RETURNS TABLE (instance_name text, database_id integer, database_name text, policy_guid uuid, policy_name text,
                location_type integer, locations text, backup_type integer, encryption_type integer,
@@ -2170,24 +2172,33 @@ WITH covered AS (
      WHERE CASE pi.mode WHEN 4 THEN EXISTS (SELECT 1 FROM policy_databases pd WHERE pd.policy_id = pi.policy_id AND pd.database_id = d.database_id)
                         ELSE NOT EXISTS (SELECT 1 FROM policy_databases pd WHERE pd.policy_id = pi.policy_id AND pd.database_id = d.database_id)
                              AND (pi.mode NOT IN (2, 3) OR d.sysdb = (pi.mode = 3)) END
+), named AS (
+    SELECT c.policy_id, d2.database_id, d2.name, repo_sql_server_name(s2.name, i2.name) AS instance_name
+      FROM covered c
+      JOIN databases d ON d.database_id = c.database_id
+      JOIN instances i ON i.instance_id = d.instance_id
+      JOIN servers sv ON sv.server_id = i.server_id
+      JOIN servers s2 ON lower(split_part(s2.name, ',', 1)) = lower(split_part(sv.name, ',', 1))
+      JOIN instances i2 ON i2.server_id = s2.server_id AND lower(i2.name) = lower(i.name)
+      JOIN databases d2 ON d2.instance_id = i2.instance_id AND lower(d2.name) = lower(d.name)
+), operations AS (
+    SELECT DISTINCT ON (o.policy_id, o.operation_type) o.*, l.location_id, l.location_type, l.archive_location
+      FROM policy_operations o JOIN policy_operation_locations l ON l.operation_id = o.operation_id
+     ORDER BY o.policy_id, o.operation_type, o.operation_id DESC, l.location_id DESC
 )
-SELECT repo_sql_server_name(sv.name, i.name), d.database_id, d.name, p.policy_guid, p.name, l.location_type,
-       CASE WHEN l.location_type = 2
-            THEN concat_ws('|', l.archive_location, (SELECT string_agg(x.path, '|' ORDER BY x.path_id)
-                                                       FROM policy_operation_location_paths x WHERE x.location_id = l.location_id))
-            ELSE coalesce(l.archive_location, '') END,
+SELECT n.instance_name, n.database_id, n.name, p.policy_guid, p.name, o.location_type,
+       CASE WHEN o.location_type = 2
+            THEN concat_ws('|', o.archive_location, (SELECT string_agg(x.path, '|' ORDER BY x.path_id)
+                                                       FROM policy_operation_location_paths x WHERE x.location_id = o.location_id))
+            ELSE coalesce(o.archive_location, '') END,
        o.operation_type, coalesce(o.encryption_type, 0), s.occurrence_type, s.every, s.days_of_week,
        s.use_same_day_per_month, s.day_of_month, s.monthly_occurrence_ordinal, s.monthly_occurrence_ordinal_type,
        s.once_per_day, s.start_time, s.end_time, s.times_per_day, s.times_per_day_timeframe, s.has_end_date,
        s.active_start_date, s.active_end_date
-  FROM covered c
-  JOIN policies p ON p.policy_id = c.policy_id AND p.type = 1
-  JOIN databases d ON d.database_id = c.database_id
-  JOIN instances i ON i.instance_id = d.instance_id
-  JOIN servers sv ON sv.server_id = i.server_id
-  JOIN policy_operations o ON o.policy_id = p.policy_id
-  JOIN policy_operation_locations l ON l.policy_id = p.policy_id AND l.operation_id = o.operation_id
+  FROM named n
+  JOIN policies p ON p.policy_id = n.policy_id AND p.type = 1
+  JOIN operations o ON o.policy_id = p.policy_id
   JOIN policy_operation_schedules s ON s.policy_id = p.policy_id AND s.operation_id = o.operation_id
  WHERE (o.operation_type = 1 AND p.full_enabled) OR (o.operation_type = 2 AND p.diff_enabled) OR (o.operation_type = 3 AND p.log_enabled)
- ORDER BY lower(p.name), d.database_id, o.operation_type;
+ ORDER BY lower(p.name), n.database_id, o.operation_type;
 $$;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Mail;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -278,13 +280,52 @@ namespace Melretro.SQLsafe.Shared
             return (T)CloneSerializableObject((object)value);
         }
 
+        /// <summary>
+        /// Copies of the framework's classes that the policy models hold and that are not
+        /// serializable: an e-mail address (by its text) and a network credential.
+        /// </summary>
+        private static readonly SurrogateSelector CloneSurrogates = NewCloneSurrogates();
+
+        private static SurrogateSelector NewCloneSurrogates()
+        {
+            var selector = new SurrogateSelector();
+            var context = new StreamingContext(StreamingContextStates.Clone);
+            selector.AddSurrogate(typeof(MailAddress), context, new CopySurrogate(o => new object[] { o.ToString() }, v => new MailAddress((string)v[0])));
+            selector.AddSurrogate(typeof(NetworkCredential), context, new CopySurrogate(
+                o => new object[] { ((NetworkCredential)o).UserName, ((NetworkCredential)o).Password, ((NetworkCredential)o).Domain },
+                v => new NetworkCredential((string)v[0], (string)v[1], (string)v[2])));
+            return selector;
+        }
+
+        private sealed class CopySurrogate : ISerializationSurrogate
+        {
+            private readonly Func<object, object[]> write;
+            private readonly Func<object[], object> read;
+
+            public CopySurrogate(Func<object, object[]> write, Func<object[], object> read)
+            {
+                this.write = write;
+                this.read = read;
+            }
+
+            public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+            {
+                info.AddValue("values", write(obj));
+            }
+
+            public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+            {
+                return read((object[])info.GetValue("values", typeof(object[])));
+            }
+        }
+
         public static object CloneSerializableObject(object value)
         {
             if (value == null)
             {
                 return null;
             }
-            BinaryFormatter formatter = new BinaryFormatter(null, new StreamingContext(StreamingContextStates.Clone));
+            BinaryFormatter formatter = new BinaryFormatter(CloneSurrogates, new StreamingContext(StreamingContextStates.Clone));
             using (MemoryStream stream = new MemoryStream())
             {
                 formatter.Serialize(stream, value);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Melretro.SQLsafe.Application.ManagementConsole;
@@ -28,9 +27,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		private const string ConsoleCaption = "SQLsafe Management Console";
 		private readonly ConsoleServicesWithAgent services;
 		private readonly string policyName = "Policy " + Guid.NewGuid().ToString("N").Substring(0, 8);
-		private readonly HashSet<Form> answered = new HashSet<Form>();
-		private List<string[]> results;
-		private MainForm form;
+		private readonly PolicyTestConsole console = new PolicyTestConsole();
 
 		public BackupPolicyTests(ConsoleServicesWithAgent services)
 		{
@@ -44,8 +41,8 @@ namespace Melretro.SQLsafe.Tests.Console
 				return;
 			Run(CreatePolicy(true));
 
-			Assert.Equal(5, results.Count);
-			Assert.All(results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+			Assert.Equal(5, console.Results.Count);
+			Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
 			using (SqlConnection repository = TestDatabase.OpenRepository())
 			{
 				Assert.Equal(1, Count(repository, "SELECT count(*) FROM policies WHERE name = @p AND full_enabled AND log_enabled AND NOT diff_enabled"));
@@ -122,8 +119,8 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the tasks end", TasksEnd)
 				.Step("the edit applied", delegate
 				{
-					Assert.Contains(results, r => r[0].StartsWith("Delete log backup job") && r[1] == "CompletedSuccess");
-					Assert.Contains(results, r => r[0].StartsWith("Update full backup job") && r[1] == "CompletedSuccess");
+					Assert.Contains(console.Results, r => r[0].StartsWith("Delete log backup job") && r[1] == "CompletedSuccess");
+					Assert.Contains(console.Results, r => r[0].StartsWith("Update full backup job") && r[1] == "CompletedSuccess");
 					Assert.Equal(fullJob, Assert.Single(Jobs())[5]);
 				})
 				.Step("the edited policy loaded", () => !SelectedModel().LogBackupOperation.Enabled);
@@ -141,7 +138,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					.Step("the tasks end", TasksEnd)
 					.Step("the job follows", delegate
 					{
-						Assert.All(results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+						Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
 						Assert.Equal(enabled ? 1 : 0, Convert.ToInt32(Assert.Single(Jobs())[1]));
 					})
 					.Step("the policy reloaded", () => SelectedModel().Enabled == enabled);
@@ -160,7 +157,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the task runs", StartTasks)
 				.Step("the task ends", TasksEnd));
 
-			Assert.Equal("CompletedSuccess", Assert.Single(results)[1]);
+			Assert.Equal("CompletedSuccess", Assert.Single(console.Results)[1]);
 			using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
 			{
 				msdb.Open();
@@ -193,7 +190,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the tasks end", TasksEnd)
 				.Step("the view says no more", () => !Link("resync").Visible));
 
-			Assert.All(results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+			Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
 			Assert.Equal(jobName, Assert.Single(Jobs())[0]);
 		}
 
@@ -218,7 +215,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the policy leaves the view", () => ApplicationModel.Instance.RegistrationModel.BackupPolicyGroup.GetPolicy(policyName) == null));
 
 			Assert.Contains(policyName, question);
-			Assert.All(results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+			Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
 			Assert.Empty(Jobs());
 			using (SqlConnection repository = TestDatabase.OpenRepository())
 				Assert.Equal(0, Count(repository, "SELECT count(*) FROM policies WHERE name = @p"));
@@ -249,8 +246,8 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the tasks end", TasksEnd));
 
 			Assert.Contains("does not answer", message);
-			Assert.Equal("CompletedSuccess", results[0][1]);
-			Assert.All(results.Skip(1), r => Assert.Equal("Canceled", r[1]));
+			Assert.Equal("CompletedSuccess", console.Results[0][1]);
+			Assert.All(console.Results.Skip(1), r => Assert.Equal("Canceled", r[1]));
 			Assert.Empty(Jobs());
 		}
 
@@ -303,33 +300,12 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		/// <summary>
-		/// Starts the console as the program does, with the stand-in's instance (and the policy's
-		/// two databases on it) registered, in Policies mode, and runs the script.
+		/// Starts the console with the stand-in's instance (and the policy's two databases on it)
+		/// registered, in Policies mode, and runs the script.
 		/// </summary>
 		private void Run(FormScript script)
 		{
-			using (var master = new SqlConnection(TestDatabase.ConnectionString("master")))
-			{
-				master.Open();
-				foreach (string database in new[] { DatabaseA, DatabaseB })
-				{
-					if (Convert.ToInt32(new SqlCommand("SELECT count(*) FROM sys.databases WHERE name = '" + database + "'", master).ExecuteScalar()) == 0)
-						new SqlCommand("CREATE DATABASE [" + database + "]", master).ExecuteNonQuery();
-				}
-			}
-			ApplicationModel model = ApplicationModel.Instance;
-			using (form = new MainForm())
-			{
-				model.MainForm = form;
-				ConsoleStartupTests.Start();
-				InstanceNode instance = model.RegistrationModel.InstanceGroup.AddInstance(TestDatabase.Server, null);
-				instance.AuthToken = new SqlServerAuthToken(TestDatabase.User, TestDatabase.Password, SecurityModel.User);
-				model.ApplicationMode = ApplicationMode.Policies;
-				model.OnApplicationInitializationComplete();
-				form.Show();
-				script.Run();
-			}
-			model.Shutdown();
+			console.Run(script, new[] { DatabaseA, DatabaseB });
 		}
 
 		private static BackupPolicyWizard Wizard
@@ -339,7 +315,7 @@ namespace Melretro.SQLsafe.Tests.Console
 
 		private PoliciesStatusView View
 		{
-			get { return (PoliciesStatusView)form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single().SelectedViewItem.Control; }
+			get { return console.View; }
 		}
 
 		private PolicyCurrentStatusView Status
@@ -433,65 +409,34 @@ namespace Melretro.SQLsafe.Tests.Console
 				});
 		}
 
-		/// <summary>On the page, clicks Next; false while another page shows.</summary>
 		private static bool Next(string page)
 		{
-			if (Wizard == null || Wizard.CurrentPageKey != page)
-				return false;
-			FormScript.Click(FormScript.Button(Wizard, "Next >"));
-			return true;
+			return PolicyTestConsole.Next<BackupPolicyWizard>(page);
 		}
 
 		private static bool Finish()
 		{
-			if (Wizard == null || Wizard.CurrentPageKey != "summary")
-				return false;
-			FormScript.Click(FormScript.Button(Wizard, "Finish"));
-			return true;
+			return PolicyTestConsole.Finish<BackupPolicyWizard>();
 		}
 
 		private static bool StartTasks()
 		{
-			var dialog = FormScript.Open<PolicyWizardTaskDialog>();
-			if (dialog == null)
-				return false;
-			FormScript.Click(FormScript.Button(dialog, "Start"));
-			return true;
+			return PolicyTestConsole.StartTasks();
 		}
 
-		/// <summary>
-		/// Answers the tasks' questions Yes; once the tasks ran, keeps their results (name, state,
-		/// message) and closes the runner.
-		/// </summary>
 		private bool TasksEnd()
 		{
-			var dialog = FormScript.Open<PolicyWizardTaskDialog>();
-			if (Answer(dialog.Text, "Yes") || !dialog.Finished)
-				return false;
-			results = dialog.TaskList.Items.Cast<ListViewItem>().Select(i => new[] { i.SubItems[0].Text, i.SubItems[1].Text, i.SubItems[2].Text }).ToList();
-			FormScript.Click(FormScript.Button(dialog, "Close"));
-			return true;
+			return console.TasksEnd();
 		}
 
-		/// <summary>Clicks the button of the message box with the caption (once); false without one.</summary>
 		private bool Answer(string caption, string button, string expected = null)
 		{
-			Form box = FormScript.MessageBox(caption);
-			if (box == null || !answered.Add(box))
-				return false;
-			if (expected != null)
-				Assert.Contains(expected, FormScript.MessageText(box));
-			FormScript.Click(FormScript.Button(box, button));
-			return true;
+			return console.Answer(caption, button, expected);
 		}
 
 		private bool SelectPolicy()
 		{
-			TreeNode node = View.Tree.Nodes.Cast<TreeNode>().SelectMany(g => g.Nodes.Cast<TreeNode>()).FirstOrDefault(n => n.Text == policyName);
-			if (node == null)
-				return false;
-			View.Tree.SelectedNode = node;
-			return Status.Visible && Link("linkSettings").Visible;
+			return console.SelectPolicy(policyName) && Status.Visible && Link("linkSettings").Visible;
 		}
 
 		private static PolicyWizardModel SelectedModel()
@@ -509,43 +454,20 @@ namespace Melretro.SQLsafe.Tests.Console
 			return FormScript.Find<LinkLabel>(Status, name);
 		}
 
-		/// <summary>Clicks the link of the label that carries the data (posted, as a click is).</summary>
 		private static void ClickLink(LinkLabel label, object data)
 		{
-			LinkLabel.Link link = label.Links.Cast<LinkLabel.Link>().First(l => Equals(l.LinkData, data));
-			MethodInfo onLinkClicked = typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
-			label.BeginInvoke((MethodInvoker)(() => onLinkClicked.Invoke(label, new object[] { new LinkLabelLinkClickedEventArgs(link) })));
+			PolicyTestConsole.ClickLink(label, data);
 		}
 
 		/// <summary>The policy's jobs in msdb: name, enabled, step subsystem, command, schedule frequency type, id.</summary>
 		private List<object[]> Jobs()
 		{
-			var jobs = new List<object[]>();
-			using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
-			{
-				msdb.Open();
-				var command = new SqlCommand(@"SELECT j.name, j.enabled, s.subsystem, s.command, sc.freq_type, j.job_id
-					FROM sysjobs j JOIN sysjobsteps s ON s.job_id = j.job_id JOIN sysjobschedules js ON js.job_id = j.job_id
-					JOIN sysschedules sc ON sc.schedule_id = js.schedule_id WHERE j.name LIKE @p ORDER BY j.name", msdb);
-				command.Parameters.AddWithValue("@p", "%for policy " + policyName);
-				using (SqlDataReader reader = command.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						var row = new object[reader.FieldCount];
-						reader.GetValues(row);
-						jobs.Add(row);
-					}
-				}
-			}
-			return jobs;
+			return PolicyTestConsole.Jobs("%for policy " + policyName);
 		}
 
 		private int Count(SqlConnection connection, string sql, string parameter = null)
 		{
-			var command = new SqlCommand(sql, connection);
-			command.Parameters.AddWithValue("@p", parameter ?? policyName);
-			return Convert.ToInt32(command.ExecuteScalar());
+			return PolicyTestConsole.Count(connection, sql, parameter ?? policyName);
 		}
 	}
 }

@@ -6,6 +6,7 @@ using System.Text;
 
 namespace Melretro.SQLsafe.Shared.Application.Policy
 {
+	[Serializable]
 	public class PolicySchedule : IEquatable<PolicySchedule>
 	{
 		/// <summary>

@@ -47,7 +47,7 @@ namespace Melretro.SQLsafe.Tests.Console
 	/// edited and deleted.
 	/// </summary>
 	[Collection(ManagementServiceCollection.Name)]
-	public sealed class LogShippingAndRestorePolicyTests : IClassFixture<ConsoleServicesWithAgent>, IClassFixture<SecondSqlServer>
+	public sealed class LogShippingAndRestorePolicyTests : IClassFixture<ConsoleServicesWithAgent>, IClassFixture<SecondSqlServer>, IDisposable
 	{
 		private const string Primary = "SQLsafeShippedA";
 		private const string Secondary = "SQLsafeShippedB";
@@ -219,6 +219,23 @@ namespace Melretro.SQLsafe.Tests.Console
 
 			Assert.Empty(Jobs());
 			Assert.Equal(0, Count("SELECT count(*) FROM policies WHERE name = @p"));
+		}
+
+		/// <summary>
+		/// The policies a test leaves go with their jobs: a console would add their instances
+		/// (the second one's port) to its registrations.
+		/// </summary>
+		public void Dispose()
+		{
+			foreach (object[] job in Jobs())
+			{
+				using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
+				{
+					msdb.Open();
+					new SqlCommand("EXEC msdb.dbo.sp_delete_job @job_id = '" + job[5] + "'", msdb).ExecuteNonQuery();
+				}
+			}
+			Count("DELETE FROM policies WHERE name IN (@p, 'Source of ' || @p)");
 		}
 
 		// ---- the wizards ----

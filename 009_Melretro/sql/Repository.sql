@@ -1954,28 +1954,10 @@ DECLARE
 BEGIN
     SELECT s.id, s.modified, s.uid INTO id, mc_SaveLogShipPolicy.last_modified, mc_SaveLogShipPolicy.policy_uid
       FROM repo_save_policy($1, $2, 2, $3, $8, $10, $7) s;
-    INSERT INTO policies_ls AS l VALUES (id, $4, coalesce($5, 0), $6, $9, $11, $12, coalesce($13, ''), $14, coalesce($15, ''),
+    DELETE FROM policies_ls l WHERE l.policy_id = id;
+    INSERT INTO policies_ls VALUES (id, $4, coalesce($5, 0), $6, $9, $11, $12, coalesce($13, ''), $14, coalesce($15, ''),
         coalesce($16, ''), coalesce($17, ''), coalesce($18, ''), $19, $20, $37, repo_null_guid($38), coalesce($39, ''),
-        coalesce($40, ''), $41, $42, $36, $21, $22, $23, $24, $25, $26, $27, $28, $29, $30, $31, $32, $33, $34, $35)
-    ON CONFLICT (policy_id) DO UPDATE
-       SET instance_name = EXCLUDED.instance_name, instance_version = EXCLUDED.instance_version,
-           database_name = EXCLUDED.database_name, backup_enabled = EXCLUDED.backup_enabled,
-           compression_level = EXCLUDED.compression_level, encryption_type = EXCLUDED.encryption_type,
-           encryption_password = EXCLUDED.encryption_password, thread_count = EXCLUDED.thread_count,
-           backup_location = EXCLUDED.backup_location, backup_ncred_1 = EXCLUDED.backup_ncred_1,
-           backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
-           backup_lifetime = EXCLUDED.backup_lifetime, backup_graceperiod = EXCLUDED.backup_graceperiod,
-           retry_settings = EXCLUDED.retry_settings, job_guid = EXCLUDED.job_guid,
-           mirror_location_1 = EXCLUDED.mirror_location_1, mirror_location_2 = EXCLUDED.mirror_location_2,
-           mirror_lifetime = EXCLUDED.mirror_lifetime, fail_mirror_errors = EXCLUDED.fail_mirror_errors,
-           last_compliance_state = EXCLUDED.last_compliance_state, occurrence_type = EXCLUDED.occurrence_type,
-           every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
-           use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
-           monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
-           monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
-           start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
-           times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
-           active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+        coalesce($40, ''), $41, $42, $36, $21, $22, $23, $24, $25, $26, $27, $28, $29, $30, $31, $32, $33, $34, $35);
     OPEN result FOR SELECT id AS policy_id;
 END
 $$;
@@ -2017,25 +1999,10 @@ CREATE OR REPLACE FUNCTION mc_SaveLogShipPolicySecondary(
     backup_ncred_1 text, backup_ncred_2 text, backup_ncred_3 text)
 RETURNS void LANGUAGE sql AS
 $$
+DELETE FROM policies_ls_secondaries s WHERE s.policy_id = $1 AND s.instance_name = $2 AND s.database_name = $3;
 INSERT INTO policies_ls_secondaries VALUES ($1, $2, $3, $4, coalesce($5, ''), coalesce($6, ''), coalesce($7, ''), $8, $9,
     $10, $11, repo_null_guid($27), coalesce($28, ''), coalesce($29, ''), coalesce($30, ''), coalesce($31, ''),
-    $12, $13, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26)
-ON CONFLICT (policy_id, instance_name, database_name) DO UPDATE
-   SET restore_job_enabled = EXCLUDED.restore_job_enabled,
-       restore_alternate_datafile_location = EXCLUDED.restore_alternate_datafile_location,
-       restore_alternate_logfile_location = EXCLUDED.restore_alternate_logfile_location,
-       undofile_location = EXCLUDED.undofile_location, restore_disconnect_users = EXCLUDED.restore_disconnect_users,
-       restore_recovery_state = EXCLUDED.restore_recovery_state, restore_delay = EXCLUDED.restore_delay,
-       restore_grace_period = EXCLUDED.restore_grace_period, job_guid = EXCLUDED.job_guid,
-       backup_location = EXCLUDED.backup_location, backup_ncred_1 = EXCLUDED.backup_ncred_1,
-       backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
-       occurrence_type = EXCLUDED.occurrence_type, every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
-       use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
-       monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
-       monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
-       start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
-       times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
-       active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+    $12, $13, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26);
 $$;
 
 CREATE OR REPLACE FUNCTION mc_GetLogShipPolicySecondaries(policy_id integer)
@@ -2084,27 +2051,10 @@ DECLARE
 BEGIN
     SELECT s.id, s.modified, s.uid INTO id, mc_SaveRestorePolicy.last_modified, mc_SaveRestorePolicy.policy_uid
       FROM repo_save_policy($1, $2, 3, $3, $6, $7, true) s;
+    DELETE FROM policies_r r WHERE r.policy_id = id;
     INSERT INTO policies_r VALUES (id, $4, $5, coalesce($8, ''), coalesce($9, ''), $10, coalesce($11, ''), coalesce($12, ''),
         coalesce($13, ''), $29, repo_null_guid($30), coalesce($31, ''), coalesce($32, ''), $33, $34, coalesce($35, ''),
-        $37, coalesce($36, ''), $38, $39, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26, $27, $28)
-    ON CONFLICT (policy_id) DO UPDATE
-       SET instance_name = EXCLUDED.instance_name, database_name = EXCLUDED.database_name,
-           encryption_password = EXCLUDED.encryption_password, backup_location = EXCLUDED.backup_location,
-           backup_location_type = EXCLUDED.backup_location_type, backup_ncred_1 = EXCLUDED.backup_ncred_1,
-           backup_ncred_2 = EXCLUDED.backup_ncred_2, backup_ncred_3 = EXCLUDED.backup_ncred_3,
-           retry_settings = EXCLUDED.retry_settings, job_guid = EXCLUDED.job_guid,
-           datafile_location = EXCLUDED.datafile_location, logfile_location = EXCLUDED.logfile_location,
-           move_data = EXCLUDED.move_data, restore_options = EXCLUDED.restore_options,
-           source_instance = EXCLUDED.source_instance, source_database_id = EXCLUDED.source_database_id,
-           source_database_name = EXCLUDED.source_database_name, recovery_mode = EXCLUDED.recovery_mode,
-           backup_policy_guid = EXCLUDED.backup_policy_guid, occurrence_type = EXCLUDED.occurrence_type,
-           every = EXCLUDED.every, days_of_week = EXCLUDED.days_of_week,
-           use_same_day_per_month = EXCLUDED.use_same_day_per_month, day_of_month = EXCLUDED.day_of_month,
-           monthly_occurrence_ordinal = EXCLUDED.monthly_occurrence_ordinal,
-           monthly_occurrence_ordinal_type = EXCLUDED.monthly_occurrence_ordinal_type, once_per_day = EXCLUDED.once_per_day,
-           start_time = EXCLUDED.start_time, end_time = EXCLUDED.end_time, times_per_day = EXCLUDED.times_per_day,
-           times_per_day_timeframe = EXCLUDED.times_per_day_timeframe, has_end_date = EXCLUDED.has_end_date,
-           active_start_date = EXCLUDED.active_start_date, active_end_date = EXCLUDED.active_end_date;
+        $37, coalesce($36, ''), $38, $39, $14, $15, $16, $17, $18, $19, $20, $21, $22, $23, $24, $25, $26, $27, $28);
     OPEN result FOR SELECT id AS policy_id;
 END
 $$;

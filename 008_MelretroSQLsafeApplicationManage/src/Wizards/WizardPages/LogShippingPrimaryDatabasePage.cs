@@ -40,7 +40,21 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 		{
 			loading = true;
 			SqlServerConnectionToken connection = wizardModel.Connection;
-			foreach (InstanceNode node in model.RegistrationModel.GetAllInstances())
+			ShowInstances(instance, connection);
+			ShowDatabases();
+			database.SelectedItem = connection == null ? null : connection.DatabaseName;
+			instance.Enabled = !wizardModel.OpenedForEdit;
+			database.Enabled = !wizardModel.OpenedForEdit;
+			loading = false;
+		}
+
+		/// <summary>
+		/// Lists the registered instances (and the connection's, should it be unregistered) and
+		/// selects the connection's.
+		/// </summary>
+		internal static void ShowInstances(ComboBox instance, SqlServerConnectionToken connection)
+		{
+			foreach (InstanceNode node in ApplicationModel.Instance.RegistrationModel.GetAllInstances())
 			{
 				instance.Items.Add(node.SqlServerName);
 			}
@@ -49,11 +63,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 				instance.Items.Add(connection.InstanceName);
 			}
 			instance.SelectedItem = connection == null ? null : connection.InstanceName;
-			ShowDatabases();
-			database.SelectedItem = connection == null ? null : connection.DatabaseName;
-			instance.Enabled = !wizardModel.OpenedForEdit;
-			database.Enabled = !wizardModel.OpenedForEdit;
-			loading = false;
 		}
 
 		/// <summary>

@@ -64,10 +64,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 
 		private void SecondaryListPage_PageLoaded(object sender, EventArgs e)
 		{
-			foreach (InstanceNode node in model.RegistrationModel.GetAllInstances())
-			{
-				instance.Items.Add(node.SqlServerName);
-			}
+			LogShippingPrimaryDatabasePage.ShowInstances(instance, null);
 			initialization.SelectedIndex = 0;
 			recoveryState.SelectedIndex = 0;
 			ShowSecondaries();

@@ -77,15 +77,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 		{
 			loading = true;
 			SqlServerConnectionToken connection = wizardModel.Connection;
-			foreach (InstanceNode node in model.RegistrationModel.GetAllInstances())
-			{
-				instance.Items.Add(node.SqlServerName);
-			}
-			if (connection != null && !instance.Items.Contains(connection.InstanceName))
-			{
-				instance.Items.Add(connection.InstanceName);
-			}
-			instance.SelectedItem = connection == null ? null : connection.InstanceName;
+			LogShippingPrimaryDatabasePage.ShowInstances(instance, connection);
 			database.Text = connection == null ? string.Empty : connection.DatabaseName;
 			RestorePolicyTarget target = wizardModel.RestoreTarget;
 			dataLocation.Text = target.DataFileLocation;

@@ -25,7 +25,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			Title = "Source";
 			Instructions = "Choose the backed up database and the location of its backup policy's archives.";
 			instance = new ComboBox { Name = "sourceInstance", Location = new Point(130, 12), Width = 250, DropDownStyle = ComboBoxStyle.DropDownList, Sorted = true };
-			database = new ComboBox { Name = "sourceDatabase", Location = new Point(130, 42), Width = 250, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "DatabaseName" };
+			database = new ComboBox { Name = "sourceDatabase", Location = new Point(130, 42), Width = 250, DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "FormattedName" };
 			location = new TextBox { Name = "location", Location = new Point(130, 72), Width = 380, ReadOnly = true };
 			var choose = new Button { Name = "chooseLocation", Text = "Choose...", Location = new Point(520, 70), Size = new Size(80, 23) };
 			password = new TextBox { Name = "password", Location = new Point(130, 102), Width = 250, UseSystemPasswordChar = true, Enabled = false };

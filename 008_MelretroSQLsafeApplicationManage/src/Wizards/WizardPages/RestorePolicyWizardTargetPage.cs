@@ -45,7 +45,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			string[] optionTexts = { "Disconnect users", "Restore logins", "Preserve replication settings", "Continue after errors" };
 			for (int i = 0; i < Options.Length; i++)
 			{
-				optionChecks[i] = new CheckBox { Name = "option" + Options[i], Text = optionTexts[i], Location = new Point(130 + 130 * (i % 2), 136 + 22 * (i / 2)), Width = 125 };
+				optionChecks[i] = new CheckBox { Name = "option" + Options[i], Text = optionTexts[i], Location = new Point(130 + 200 * (i % 2), 136 + 22 * (i / 2)), Width = 195 };
 				optionChecks[i].CheckedChanged += Settings_Changed;
 				Controls.Add(optionChecks[i]);
 			}

@@ -331,15 +331,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			}
 		}
 
-		/// <summary>
-		/// The screens these commands open are not part of this build yet.
-		/// </summary>
-		private void ShowMissingScreen(string screen)
-		{
-			Logger.Warn(screen + " is not part of this build.");
-			MessageDialog.Show(this, screen + " is not part of this build.", Text, MessageBoxType.Information);
-		}
-
 		#endregion
 
 		#region Status

@@ -69,10 +69,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// </summary>
 		public static void ShowPolicyDisableDialog(IWin32Window owner)
 		{
-			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			IPolicyModel policy = PolicyModelHelper.GetSelectedPolicyModel();
 			if (policy == null)
 			{
-				ShowNotInBuild(owner, "Enabling and disabling this kind of policy");
 				return;
 			}
 			string action = policy.Enabled ? "Disable" : "Enable";
@@ -81,7 +80,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				return;
 			}
-			PolicyWizardModel changed = policy.Clone();
+			IPolicyModel changed = Clone(policy);
 			changed.Enabled = !policy.Enabled;
 			RunTasks(owner, changed, changed.GetResyncTasks(true, true));
 		}
@@ -89,13 +88,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// <summary>Brings the selected policy's out-of-date jobs in line with the policy.</summary>
 		public static void ShowResyncJobsDialog(IWin32Window owner)
 		{
-			var policy = PolicyModelHelper.GetSelectedPolicyModel() as PolicyWizardModel;
+			IPolicyModel policy = PolicyModelHelper.GetSelectedPolicyModel();
 			if (policy == null)
 			{
-				ShowNotInBuild(owner, "Updating the jobs of this kind of policy");
 				return;
 			}
-			List<PolicyTask> tasks = policy.GetResyncTasks();
+			List<PolicyTask> tasks = policy.GetResyncTasks(false, true);
 			if (tasks.Count == 0)
 			{
 				MessageDialog.Show(owner, "The policy's jobs are up to date.", Caption, MessageBoxType.Information);
@@ -168,10 +166,18 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			}
 		}
 
-		private static void ShowNotInBuild(IWin32Window owner, string screen)
+		/// <summary>A copy of the policy, made by its kind's own clone, to be changed and saved.</summary>
+		private static IPolicyModel Clone(IPolicyModel policy)
 		{
-			Logger.Warn(screen + " is not part of this build.");
-			MessageDialog.Show(owner, screen + " is not part of this build.", Caption, MessageBoxType.Information);
+			if (policy is LogShippingWizardModel)
+			{
+				return ((LogShippingWizardModel)policy).Clone();
+			}
+			if (policy is RestorePolicyWizardModel)
+			{
+				return ((RestorePolicyWizardModel)policy).Clone();
+			}
+			return ((PolicyWizardModel)policy).Clone();
 		}
 	}
 }

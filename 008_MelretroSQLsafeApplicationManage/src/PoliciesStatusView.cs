@@ -8,7 +8,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// <summary>
 	/// Policies mode: the backup, log shipping and restore policy groups with their policies, and
 	/// the status of the selected group's policies; a group without policies shows the "No
-	/// policies" panel and a log shipping policy shows the status of its databases; a policy chosen
+	/// policies" panel and a log shipping policy shows the status of its databases under its own; a policy chosen
 	/// has its jobs checked. The tree's menu creates a backup, log shipping or restore policy and
 	/// edits or deletes the selected policy.
 	/// </summary>
@@ -165,7 +165,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			noPoliciesBox.Visible = empty;
 			logShippingView.Visible = logShipping;
 			policyList.Visible = !empty && !logShipping;
-			statusView.Visible = (group != null || policy != null) && !empty && !logShipping;
+			statusView.Visible = (group != null || policy != null) && !empty;
 			if (logShipping)
 			{
 				logShippingView.UpdateControls();

@@ -143,6 +143,53 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		[Fact]
+		public void LogShipping_DisableAndEnableFromTheStatusView_ItsJobsFollow_ResyncPutsBackADeletedJob()
+		{
+			if (!InChild())
+				return;
+			Func<string, LinkLabel> link = name => FormScript.Find<LinkLabel>(console.View.StatusView, name);
+			FormScript script = CreateLogShippingPolicy(1);
+			foreach (bool enabled in new[] { false, true })
+			{
+				script.Step(enabled ? "Enable Policy" : "the policy selected, Disable Policy", delegate
+					{
+						if (!console.SelectPolicy(policyName) || !console.View.StatusView.Visible || !link("linkSettings").Text.Contains(enabled ? "Enable Policy" : "Disable Policy"))
+							return false;
+						PolicyTestConsole.ClickLink(link("linkSettings"), enabled ? "enable" : "disable");
+						return true;
+					})
+					.Step("confirmed", () => console.Answer(ConsoleCaption, "Yes", policyName))
+					.Step("the tasks run", PolicyTestConsole.StartTasks)
+					.Step("the tasks end", console.TasksEnd)
+					.Step("the jobs follow, and the view", delegate
+					{
+						Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+						Assert.Equal(new[] { enabled ? 1 : 0, enabled ? 1 : 0 }, Jobs().Select(j => Convert.ToInt32(j[1])));
+						return console.SelectPolicy(policyName) && console.View.StatusView.Controls.OfType<Label>().Any(l => l.Text == "Policy is disabled") != enabled;
+					});
+			}
+			Run(script
+				.Step("the restore job deleted in msdb, the policies reloaded", delegate
+				{
+					using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
+					{
+						msdb.Open();
+						new SqlCommand("EXEC msdb.dbo.sp_delete_job @job_id = '" + Jobs()[1][5] + "'", msdb).ExecuteNonQuery();
+					}
+					ApplicationModel.Instance.ReloadPolicies();
+				})
+				.Step("the view says the jobs are out of date", () => console.SelectPolicy(policyName) && link("resync").Visible)
+				.Step("resync", () => PolicyTestConsole.ClickLink(link("resync"), null))
+				.Step("the tasks run", PolicyTestConsole.StartTasks)
+				.Step("the tasks end", console.TasksEnd)
+				.Step("the view says no more", () => !link("resync").Visible), Primary, Secondary);
+
+			Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
+			Assert.Equal(new[] { "SQLsafe LS backup " + Primary + " for policy " + policyName, "SQLsafe LS restore " + Secondary + " for policy " + policyName },
+				Jobs().Select(j => (string)j[0]));
+		}
+
+		[Fact]
 		public void LogShipping_ASecondaryThatIsThePrimaryDatabaseIsRefused()
 		{
 			if (!InChild())

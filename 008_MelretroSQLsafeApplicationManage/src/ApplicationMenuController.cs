@@ -106,17 +106,17 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// <summary>Deletes the selected policy with its jobs.</summary>
 		public static void ShowPolicyDeleteDialog(IWin32Window owner)
 		{
-			var node = ApplicationModel.Instance.SelectedRegistrationNode as PolicyNode;
-			if (node == null || node.PolicyModel == null)
+			IPolicyModel policy = PolicyModelHelper.GetSelectedPolicyModel();
+			if (policy == null)
 			{
 				return;
 			}
-			if (MessageDialog.Show(owner, string.Format("Delete the policy \"{0}\" and its SQL Server Agent jobs?", node.Name),
+			if (MessageDialog.Show(owner, string.Format("Delete the policy \"{0}\" and its SQL Server Agent jobs?", policy.Name),
 				Caption, MessageBoxType.Question, MessageBoxButtons.YesNo) != DialogResult.Yes)
 			{
 				return;
 			}
-			RunTasks(owner, node.PolicyModel, PolicyTaskGenerator.GenerateTasksForPolicyDelete(node.PolicyModel, true));
+			RunTasks(owner, policy, PolicyTaskGenerator.GenerateTasksForPolicyDelete(policy, true));
 		}
 
 		/// <summary>Starts the selected backup policy's jobs of one backup type now.</summary>

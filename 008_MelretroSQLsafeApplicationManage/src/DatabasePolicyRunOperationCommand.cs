@@ -84,7 +84,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
   {
     ServiceAccount,
     WindowsAccount,
-    // Names the policy location control and its credential dialog (007) use.
+    // Names the policy location control and its credential dialog use.
     SqlServerAgentService = ServiceAccount,
     WindowsCredential = WindowsAccount
   }

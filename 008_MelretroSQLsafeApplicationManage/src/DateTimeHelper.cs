@@ -14,8 +14,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// </summary>
 		public static string ToLocalTimeCurrentCultureString(this DateTime time)
 		{
-			DateTime local = time.Kind == DateTimeKind.Local ? time : time.ToLocalTime();
-			return local.ToString("g", CultureInfo.CurrentCulture);
+			return time.ToLocalTime().ToString("g", CultureInfo.CurrentCulture);
 		}
 	}
 }

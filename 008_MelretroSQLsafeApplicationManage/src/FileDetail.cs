@@ -23,11 +23,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			get { return path; }
 		}
 
-		public TestFileAccessCommandResult Result
-		{
-			get { return result; }
-		}
-
 		/// <summary>What the test found, as shown to the user.</summary>
 		public string Message
 		{

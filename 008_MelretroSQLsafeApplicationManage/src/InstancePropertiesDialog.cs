@@ -79,21 +79,18 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		public string InstanceServerName
 		{
 			get { return serverName.Text.Trim(); }
-			set { serverName.Text = value ?? string.Empty; }
 		}
 
 		/// <summary>The name shown for the instance; empty to show its SQL Server name.</summary>
 		public string FriendlyName
 		{
 			get { return friendlyName.Text.Trim(); }
-			set { friendlyName.Text = value ?? string.Empty; }
 		}
 
 		/// <summary>The network name of the instance's host, or null to take it from the SQL Server name.</summary>
 		public string NetworkName
 		{
 			get { return networkName.Text.Trim().Length > 0 ? networkName.Text.Trim() : null; }
-			set { networkName.Text = value ?? string.Empty; }
 		}
 
 		public SqlServerAuthToken AuthToken
@@ -103,14 +100,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				return sqlAuthentication.Checked
 					? new SqlServerAuthToken(userName.Text.Trim(), password.Text, SecurityModel.User)
 					: new SqlServerAuthToken(string.Empty, string.Empty, SecurityModel.Integrated);
-			}
-			set
-			{
-				SqlServerAuthToken token = value ?? SqlServerAuthToken.DefaultIntegrated;
-				sqlAuthentication.Checked = token.SecurityModel == SecurityModel.User;
-				windowsAuthentication.Checked = !sqlAuthentication.Checked;
-				userName.Text = token.Username;
-				password.Text = token.Password;
 			}
 		}
 

@@ -76,12 +76,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			set { files.Text = value ?? string.Empty; }
 		}
 
-		public IList<string> SelectedFiles
-		{
-			get { return selectedFiles; }
-		}
-
-		/// <summary>Data that the caller keeps per chosen file (filled by its BeforeSelect handler).</summary>
+		/// <summary>Data that the caller keeps per chosen file; the dialog does not use it.</summary>
 		public LookupTable<RemoteFileInfo, BackupSetHeaderWithArchive> SelectedData
 		{
 			get { return selectedData; }

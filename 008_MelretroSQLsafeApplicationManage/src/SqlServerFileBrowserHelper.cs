@@ -21,7 +21,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				return false;
 			}
-			if (path.IndexOfAny(InvalidCharacters) >= 0 || path.IndexOf(':', 2) >= 0 || path.IndexOf(':') == 0)
+			if (path.IndexOfAny(InvalidCharacters) >= 0 || path.LastIndexOf(':') > 1 || path.IndexOf(':') == 0)
 			{
 				return false;
 			}

@@ -10,7 +10,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// </summary>
 	public class TsmConnectionSettingsDialog : BaseDialog
 	{
-		private readonly Version agentVersion;
 		private readonly TextBox nodeName;
 		private readonly TextBox nodePassword;
 		private readonly TextBox serverAddress;
@@ -60,7 +59,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		/// </summary>
 		public TsmConnectionSettingsDialog(Version agentVersion)
 		{
-			this.agentVersion = agentVersion;
 			Text = "TSM Connection Settings";
 			ClientSize = new Size(360, 170);
 			FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -21,14 +21,14 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
         private static readonly Regex DateAdd = new Regex(@"\bdateadd\s*\(\s*(\w+)\s*,", RegexOptions.IgnoreCase);
         private static readonly Regex SelectTop = new Regex(@"^(\s*(?:--[^\n]*\n\s*)*select\s+)top\s*\(?\s*(\d+)\s*\)?\s", RegexOptions.IgnoreCase);
         private static readonly Regex QueryHint = new Regex(@"\boption\s*\(\s*maxdop\s+\d+\s*\)\s*;?\s*$", RegexOptions.IgnoreCase);
-        private const string ExecArgument = @"@\w+\s*=\s*(?:N?'(?:[^']|'')*'|[-+]?\d+|null)";
+        private const string ExecArgument = @"@\w+\s*=\s*N?'(?:[^']|'')*'";
         private static readonly Regex ExecOnly = new Regex(@"^\s*exec(?:ute)?\s+((?:(?:\[[^\]]+\]|""[^""]+""|[\w$#]+)?\s*\.\s*)*(?:\[[^\]]+\]|""[^""]+""|[\w$#]+))"
             + @"(\s+" + ExecArgument + @"(?:\s*,\s*" + ExecArgument + @")*)?\s*;?\s*$", RegexOptions.IgnoreCase);
-        private static readonly Regex Argument = new Regex(@"(@\w+)\s*=\s*(?:N?'((?:[^']|'')*)'|([-+]?\d+)|null)", RegexOptions.IgnoreCase);
+        private static readonly Regex Argument = new Regex(@"(@\w+)\s*=\s*N?'((?:[^']|'')*)'", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The procedure a batch that is only "EXEC name [@p = literal, ...]" calls, brackets and
-        /// quotes removed, with its named arguments (string, integer or NULL literals) added to
+        /// quotes removed, with its named arguments (string literals) added to
         /// arguments; null for any other batch.
         /// </summary>
         public static string ExecProcedure(string sql, List<RpcParam> arguments)
@@ -37,11 +37,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             if (!m.Success)
                 return null;
             foreach (Match a in Argument.Matches(m.Groups[2].Value))
-            {
-                object value = a.Groups[2].Success ? a.Groups[2].Value.Replace("''", "'")
-                    : a.Groups[3].Success ? (object)long.Parse(a.Groups[3].Value) : System.DBNull.Value;
-                arguments.Add(new RpcParam { Name = a.Groups[1].Value, Value = value, Ordinal = arguments.Count });
-            }
+                arguments.Add(new RpcParam { Name = a.Groups[1].Value, Value = a.Groups[2].Value.Replace("''", "'"), Ordinal = arguments.Count });
             return Regex.Replace(m.Groups[1].Value, @"[\[\]""\s]", "");
         }
 

@@ -1,5 +1,5 @@
 // Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
-// BACKUP DATABASE|LOG db TO VIRTUAL_DEVICE = 'set'[, VIRTUAL_DEVICE = 'device' ...] [WITH ...]:
+// BACKUP DATABASE|LOG @db TO VIRTUAL_DEVICE = @set[, VIRTUAL_DEVICE = @device ...] [WITH ...], every value a parameter:
 // the database's bytes are its PostgreSQL database dumped with pg_dump -Fc -Z 0 (without the
 // stand-in's own schema sys, which every database gets from sqlserver_emulation.sql), sent as write
 // commands spread over the devices of the client's virtual device set (stubs/Vdi, whose file
@@ -24,32 +24,23 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
     internal sealed partial class TdsSession
     {
         private static readonly Regex BackupStatement = new Regex(
-            @"^\s*BACKUP\s+(?<kind>DATABASE|LOG)\s+(?<db>@\w+|\[[^\]]+\]|""[^""]+""|[\w$#]+)\s+TO\s+(?<devices>.+?)(?:\s+WITH\s+(?<options>.*?))?\s*;?\s*$",
+            @"^\s*BACKUP\s+(?<kind>DATABASE|LOG)\s+(?<db>@\w+)\s+TO\s+(?<devices>.+?)(?:\s+WITH\s+(?<options>.*?))?\s*;?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private static readonly Regex VirtualDevice = new Regex(@"^\s*VIRTUAL_DEVICE\s*=\s*(?<name>@\w+|N?'(?:[^']|'')*')\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex VirtualDevice = new Regex(@"^\s*VIRTUAL_DEVICE\s*=\s*(?<name>@\w+)\s*$", RegexOptions.IgnoreCase);
 
         private const uint VdcWrite = 2, VdcFlush = 12;
         /// <summary>LSN of a database's first backup; each backup takes the next log record (10^5 apart).</summary>
         private const decimal FirstLsn = 10000000010000001m, LsnStep = 100000m;
 
         /// <summary>Runs a BACKUP statement to virtual devices; false for any other statement.</summary>
-        private bool Backup(string sql, List<RpcParam> ps, TdsWriter w)
+        private bool Backup(string sql, List<RpcParam> ps)
         {
             var m = BackupStatement.Match(sql);
             if (!m.Success)
                 return false;
-            string Value(string token) => StatementValue(token, ps);
-
             string kind = m.Groups["kind"].Value.ToUpperInvariant();
-            string db = Value(m.Groups["db"].Value);
-            var devices = new List<string>();
-            foreach (string device in m.Groups["devices"].Value.Split(','))
-            {
-                var d = VirtualDevice.Match(device);
-                if (!d.Success)
-                    throw new SqlError(3206, "The stand-in backs up to virtual devices only: " + device.Trim());
-                devices.Add(Value(d.Groups["name"].Value));
-            }
+            string db = StatementValue(m.Groups["db"].Value, ps);
+            var devices = VirtualDevices(m.Groups["devices"].Value, ps, "backs up to");
             bool differential = false, copyOnly = false;
             string name = null, description = null;
             foreach (string option in m.Groups["options"].Value.Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -61,9 +52,9 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                 else if (key == "COPY_ONLY")
                     copyOnly = true;
                 else if (key == "NAME" && pair.Length == 2)
-                    name = Value(pair[1]);
+                    name = StatementValue(pair[1], ps);
                 else if (key == "DESCRIPTION" && pair.Length == 2)
-                    description = Value(pair[1]);
+                    description = StatementValue(pair[1], ps);
             }
 
             using (var exists = Command("SELECT 1 FROM pg_database WHERE datname = $1"))
@@ -79,22 +70,28 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             return true;
         }
 
-        /// <summary>A name or value of a statement: a parameter's value, a string literal, or a (bracketed) name.</summary>
+        /// <summary>A value of a statement: the value of its parameter (@name).</summary>
         private static string StatementValue(string token, List<RpcParam> ps)
         {
             token = token.Trim();
-            if (token.StartsWith("@"))
+            var p = ps.Find(x => x.Name.Equals(token, StringComparison.OrdinalIgnoreCase));
+            if (p == null)
+                throw new SqlError(137, "Must declare the scalar variable \"" + token + "\".");
+            return Convert.ToString(p.Value);
+        }
+
+        /// <summary>The names of a statement's virtual devices (VIRTUAL_DEVICE = @name, ...).</summary>
+        private static List<string> VirtualDevices(string text, List<RpcParam> ps, string verb)
+        {
+            var devices = new List<string>();
+            foreach (string device in text.Split(','))
             {
-                var p = ps.Find(x => x.Name.Equals(token, StringComparison.OrdinalIgnoreCase));
-                if (p == null)
-                    throw new SqlError(137, "Must declare the scalar variable \"" + token + "\".");
-                return Convert.ToString(p.Value);
+                var d = VirtualDevice.Match(device);
+                if (!d.Success)
+                    throw new SqlError(3206, "The stand-in " + verb + " virtual devices only: " + device.Trim());
+                devices.Add(StatementValue(d.Groups["name"].Value, ps));
             }
-            if (token.StartsWith("N'", StringComparison.OrdinalIgnoreCase))
-                token = token.Substring(1);
-            if (token.StartsWith("'"))
-                return token.Substring(1, token.Length - 2).Replace("''", "'");
-            return token.Trim('[', ']', '"');
+            return devices;
         }
 
         /// <summary>Connects to each device of the client's set; maxTransfer is the set's largest transfer.</summary>

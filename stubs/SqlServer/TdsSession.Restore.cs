@@ -1,6 +1,6 @@
 // Part of the SQL Server stand-in (see Program.cs), used on machines without SQL Server.
-// RESTORE DATABASE|LOG db FROM VIRTUAL_DEVICE = 'set'[, VIRTUAL_DEVICE = 'device' ...] [WITH ...] and
-// RESTORE VERIFYONLY FROM VIRTUAL_DEVICE = ...: the backup's bytes are read from the client's
+// RESTORE DATABASE|LOG @db FROM VIRTUAL_DEVICE = @set[, VIRTUAL_DEVICE = @device ...] [WITH ...] and
+// RESTORE VERIFYONLY FROM VIRTUAL_DEVICE = ..., every value a parameter: the backup's bytes are read from the client's
 // virtual device set (stubs/Vdi) as read commands of the set's largest transfer, chunk k from
 // device k mod the device count (as BACKUP sent them, TdsSession.Backup.cs), until a device answers
 // end of file or sends less than a whole transfer; they are a pg_dump archive. VERIFYONLY checks
@@ -33,14 +33,14 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
     internal sealed partial class TdsSession
     {
         private static readonly Regex RestoreStatement = new Regex(
-            @"^\s*RESTORE\s+(?:(?<kind>DATABASE|LOG)\s+(?<db>@\w+|\[[^\]]+\]|""[^""]+""|[\w$#]+)|(?<kind>VERIFYONLY))\s+FROM\s+(?<devices>.+?)(?:\s+WITH\s+(?<options>.*?))?\s*;?\s*$",
+            @"^\s*RESTORE\s+(?:(?<kind>DATABASE|LOG)\s+(?<db>@\w+)|(?<kind>VERIFYONLY))\s+FROM\s+(?<devices>.+?)(?:\s+WITH\s+(?<options>.*?))?\s*;?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex MoveOption = new Regex(@"^\s*MOVE\s+(?<logical>.+?)\s+TO\s+(?<physical>.+?)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private const uint VdcRead = 1, ErrorHandleEof = 0x80070026;
 
         /// <summary>Runs a RESTORE statement from virtual devices; false for any other statement.</summary>
-        private bool Restore(string sql, List<RpcParam> ps, TdsWriter w)
+        private bool Restore(string sql, List<RpcParam> ps)
         {
             var m = RestoreStatement.Match(sql);
             if (!m.Success)
@@ -48,14 +48,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string kind = m.Groups["kind"].Value.ToUpperInvariant();
             string statement = "RESTORE " + kind;
             string db = kind == "VERIFYONLY" ? null : StatementValue(m.Groups["db"].Value, ps);
-            var devices = new List<string>();
-            foreach (string device in m.Groups["devices"].Value.Split(','))
-            {
-                var d = VirtualDevice.Match(device);
-                if (!d.Success)
-                    throw new SqlError(3206, "The stand-in restores from virtual devices only: " + device.Trim());
-                devices.Add(StatementValue(d.Groups["name"].Value, ps));
-            }
+            var devices = VirtualDevices(m.Groups["devices"].Value, ps, "restores from");
             bool replace = false, noRecovery = false, standby = false;
             DateTime? stopAt = null;
             var moves = new List<string>();
@@ -139,7 +132,6 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             var offsets = new ulong[devices.Count];
             try
             {
-                byte[] chunk = new byte[maxTransfer];
                 long size = 0;
                 using (var output = File.Create(file))
                 {
@@ -154,8 +146,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                             break;
                         if (status != 0)
                             throw new SqlError(3203, "Read on \"" + devices[d] + "\" failed: " + status + ". " + statement + " is terminating abnormally.");
-                        Buffer.BlockCopy(Receive(sockets[d], count, devices[d], statement), 0, chunk, 0, count);
-                        output.Write(chunk, 0, count);
+                        output.Write(Receive(sockets[d], count, devices[d], statement), 0, count);
                         offsets[d] += (ulong)count;
                         size += count;
                         if (count < maxTransfer)

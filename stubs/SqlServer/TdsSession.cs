@@ -392,9 +392,7 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
                     UseDatabase(db, w);
                 var arguments = new List<RpcParam>();
                 string proc = SqlText.ExecProcedure(sql, arguments);
-                if (proc == null && (Backup(sql, new List<RpcParam>(), w) || Restore(sql, new List<RpcParam>(), w)))
-                    sql = "";
-                else if (proc != null)
+                if (proc != null)
                     CallProcedure(proc, arguments, w, true);
                 else
                     sql = SqlText.Translate(sql);
@@ -527,22 +525,19 @@ namespace Melretro.SQLsafe.Stubs.SqlServer
             string db = SqlText.SplitUse(ref sql);
             if (db != null)
                 UseDatabase(db, w);
-            if (Backup(sql, ps, w) || Restore(sql, ps, w))
+            if (!Backup(sql, ps) && !Restore(sql, ps))
             {
-                WriteReturnStatus(w, 0);
-                w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);
-                return;
-            }
-            using (var cmd = Command(SqlText.Translate(sql)))
-            {
-                for (int i = 2; i < ps.Count; i++)
+                using (var cmd = Command(SqlText.Translate(sql)))
                 {
-                    var p = new NpgsqlParameter(ps[i].Name.TrimStart('@'), ps[i].Value);
-                    if (ps[i].Value is string || ps[i].Value is DBNull)
-                        p.NpgsqlDbType = NpgsqlDbType.Unknown;  // typed by PostgreSQL like a literal
-                    cmd.Parameters.Add(p);
+                    for (int i = 2; i < ps.Count; i++)
+                    {
+                        var p = new NpgsqlParameter(ps[i].Name.TrimStart('@'), ps[i].Value);
+                        if (ps[i].Value is string || ps[i].Value is DBNull)
+                            p.NpgsqlDbType = NpgsqlDbType.Unknown;  // typed by PostgreSQL like a literal
+                        cmd.Parameters.Add(p);
+                    }
+                    RunCommand(cmd, w, Token.DoneInProc, null);
                 }
-                RunCommand(cmd, w, Token.DoneInProc, null);
             }
             WriteReturnStatus(w, 0);
             w.Done(Token.DoneProc, more ? DoneStatus.More : DoneStatus.Final, 0);

@@ -848,12 +848,8 @@ short tsmEndTxn(uint32_t handle, uint8_t vote, uint16_t *reason)
 	}
 	free(existing);
 	unlock_server(lock);
-	free(s->sent);
-	free(s->deleted);
-	s->sent = NULL;
-	s->deleted = NULL;
-	s->n_sent = s->n_deleted = 0;
-	s->in_txn = 0;
+	s->n_sent = 0;
+	drop_transaction(s);
 	return rc;
 }
 

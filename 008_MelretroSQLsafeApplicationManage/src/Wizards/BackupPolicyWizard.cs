@@ -41,14 +41,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			AddPage("general", new BackupPolicyGeneralPage(wizardModel));
 			AddPage("databases", new BackupPolicyDatabasesPage(wizardModel));
 			var operations = new DatabasePolicyOperationControl(wizardModel);
-			AddPage("operations", new BackupPolicyControlPage(wizardModel, "Backup Operations",
+			AddPage("operations", new BackupPolicyControlPage("Backup Operations",
 				"Choose the backups the policy runs and their settings.", operations, operations.Validate));
 			AddPage("locations", new BackupPolicyLocationsPage(wizardModel));
 			var schedules = new DatabasePolicySchedulesControl(wizardModel);
-			AddPage("schedules", new BackupPolicyControlPage(wizardModel, "Schedules",
+			AddPage("schedules", new BackupPolicyControlPage("Schedules",
 				"Choose when each backup runs.", schedules, schedules.Validate));
 			AddPage("notifications", new BackupPolicyNotificationsPage(wizardModel));
-			AddPage("summary", new BackupPolicySummaryPage(wizardModel));
+			AddPage("summary", new PolicySummaryPage(wizardModel));
 
 			ShowHelp = true;
 			foreach (WizardPage page in Pages)

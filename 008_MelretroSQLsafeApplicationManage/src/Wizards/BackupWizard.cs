@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using Indispensable.Mvc;
 using Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Application.CommandLine;
@@ -14,12 +13,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 	/// summary. Finish submits the backup through <see cref="BackupWizardModel.SubmitBackup"/>; the
 	/// Script button shows the command-line and T-SQL scripts of the choices made.
 	/// </summary>
-	internal class BackupWizard : WizardDialog, IDispatchCommandTarget<string>
+	internal class BackupWizard : WizardDialog
 	{
-		internal const string Dispid_Script = "BackupWizard_Script";
-
 		private readonly BackupWizardModel wizardModel;
-		private readonly Button scriptButton;
 
 		public BackupWizard(BackupWizardModel wizardModel)
 		{
@@ -34,30 +30,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			AddPage("Notifications", new BackupWizardNotificationsPage(wizardModel));
 			AddPage("Summary", new BackupWizardSummaryPage(wizardModel));
 
-			scriptButton = new Button { Name = "scriptButton", Text = "&Script...", UseVisualStyleBackColor = true };
+			var scriptButton = new Button { Name = "scriptButton", Text = "&Script...", UseVisualStyleBackColor = true };
+			scriptButton.Click += delegate { ShowScript(); };
 			AddButton(scriptButton);
-			WizardDispatchController.BindCommand(Dispid_Script, "&Script...", scriptButton);
-			WizardDispatchController.CaptureTarget(this);
-		}
-
-		public bool QueryStatus(DispatchCommand<string> command)
-		{
-			if (command.ID == Dispid_Script)
-			{
-				command.Enabled = true;
-				return true;
-			}
-			return false;
-		}
-
-		public bool Execute(DispatchCommand<string> command)
-		{
-			if (command.ID == Dispid_Script)
-			{
-				ShowScript();
-				return true;
-			}
-			return false;
 		}
 
 		/// <summary>
@@ -91,16 +66,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 		{
 			base.OnFormClosing(e);
 			SubmitOnFinish(e, "backup", wizardModel.SubmitBackup);
-		}
-
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing)
-			{
-				WizardDispatchController.ReleaseTarget(this);
-				WizardDispatchController.UnbindCommand(Dispid_Script, scriptButton);
-			}
-			base.Dispose(disposing);
 		}
 	}
 }

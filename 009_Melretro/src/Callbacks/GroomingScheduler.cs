@@ -32,21 +32,10 @@ namespace Callbacks
 
         internal static void Start()
         {
-            startDelegate = delegate
-            {
-                m_processing = true;
-                try
-                {
-                    Groom(ServiceCore.Service.Configuration);
-                }
-                finally
-                {
-                    m_processing = false;
-                }
-            };
-            m_worker = new PeriodicWorker("GroomingScheduler", "The repository could not be groomed.", startDelegate,
+            m_worker = new PeriodicWorker("GroomingScheduler", "The repository could not be groomed.",
+                delegate { Groom(ServiceCore.Service.Configuration); },
                 delegate { return TimeSpan.FromSeconds(DefaultIntervalInSeconds); });
-            m_thread = m_worker.Start();
+            m_worker.Start();
         }
 
         internal static void Stop(TimeSpan timeout)

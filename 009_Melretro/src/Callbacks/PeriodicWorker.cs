@@ -33,11 +33,10 @@ namespace Callbacks
             m_interval = interval;
         }
 
-        public Thread Start()
+        public void Start()
         {
             SetRunning();
             m_thread = ThreadSpawner.StartBackground(m_name, Run);
-            return m_thread;
         }
 
         /// <summary>Runs the next pass now.</summary>

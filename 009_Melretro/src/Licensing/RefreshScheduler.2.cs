@@ -36,12 +36,11 @@ namespace Licensing
             m_state = state;
             m_worker = new PeriodicWorker("RefreshScheduler", "The repository could not be refreshed.", delegate
                 {
-                    _shouldPoll = false;
                     ManagementServiceConfig config = ServiceCore.Service.Configuration;
                     WithRepository(config, delegate(SqlConnection connection) { Refresh(connection, config); });
                 },
                 delegate { return TimeSpan.FromSeconds(SharedConstants.RepositoryMaintenance_Heartbeat_Lifespan); });
-            m_thread = m_worker.Start();
+            m_worker.Start();
         }
 
         internal static void Stop(TimeSpan timeout)
@@ -54,7 +53,6 @@ namespace Licensing
         {
             if (m_state != null)
                 m_state.RefreshNeeded = true;
-            _shouldPoll = true;
             if (m_worker != null)
                 m_worker.Wake();
         }

@@ -37,7 +37,7 @@ namespace Notifications
             m_worker = new PeriodicWorker("PolicyEnumerator", "The policies could not be checked for alerts.",
                 delegate { Enumerate(ServiceCore.Service.Configuration); },
                 delegate { return TimeSpan.FromSeconds(ServiceCore.Service.Configuration.PolicyRefreshInterval); });
-            m_thread = m_worker.Start();
+            m_worker.Start();
         }
 
         internal static void Stop(TimeSpan timeout)
@@ -93,12 +93,11 @@ namespace Notifications
             }
         }
 
-        private static SqlDataReader Query(SqlConnection connection, ManagementServiceConfig config, string procedure, params SqlParameter[] parameters)
+        private static SqlDataReader Query(SqlConnection connection, ManagementServiceConfig config, string procedure)
         {
             SqlCommand command = new SqlCommand(procedure, connection);
             command.CommandType = CommandType.StoredProcedure;
             command.CommandTimeout = config.SqlQueryTimeout;
-            command.Parameters.AddRange(parameters);
             return command.ExecuteReader();
         }
 

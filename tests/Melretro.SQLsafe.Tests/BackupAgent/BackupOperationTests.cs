@@ -69,8 +69,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		}
 
 		/// <summary>
-		/// Drops a database with its connections. An autovacuum worker on it (after its rows were
-		/// written) is no connection the test login may end, so the drop is tried again shortly.
+		/// Drops a database with its connections.
 		/// </summary>
 		public static void Drop(string database)
 		{
@@ -122,20 +121,9 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return Assert.Single(new BackupRemotable().GetBackupSetMetadata(file, true, null, null));
 		}
 
-		private static TapeFormatStructures.SQL_CONFIG_INFO ConfigInfo(BackupSetHeader header)
+		internal static TapeFormatStructures.SQL_CONFIG_INFO ConfigInfo(BackupSetHeader header)
 		{
 			return (TapeFormatStructures.SQL_CONFIG_INFO)header.ExtendedInfo.Single(i => i is TapeFormatStructures.SQL_CONFIG_INFO);
-		}
-
-		internal static object QueryMaster(string sql, string parameter)
-		{
-			using (SqlConnection connection = new SqlConnection(TestDatabase.ConnectionString("master")))
-			using (SqlCommand command = new SqlCommand(sql, connection))
-			{
-				connection.Open();
-				command.Parameters.AddWithValue("@p", parameter);
-				return command.ExecuteScalar();
-			}
 		}
 
 		[Fact]
@@ -162,8 +150,8 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 			// msdb's history names the archive as the backup's media and this product as its writer.
 			string archive = Path.Combine(database.Folder, "log.safe");
-			Assert.Equal("L", QueryMaster("SELECT bs.type FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", archive));
-			Assert.Equal("SQLsafe", QueryMaster("SELECT s.software_name FROM msdb.dbo.backupmediaset s JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = s.media_set_id WHERE f.physical_device_name = @p", archive));
+			Assert.Equal("L", RestoreOperationTests.Query("master", "SELECT bs.type FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", archive));
+			Assert.Equal("SQLsafe", RestoreOperationTests.Query("master", "SELECT s.software_name FROM msdb.dbo.backupmediaset s JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = s.media_set_id WHERE f.physical_device_name = @p", archive));
 		}
 
 		[Fact]
@@ -209,7 +197,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 			foreach (BackupOperationConfig config in new[] { fast, small })
 			{
-				decimal dump = (decimal)QueryMaster("SELECT bs.backup_size FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", config.BackupFilename);
+				decimal dump = (decimal)RestoreOperationTests.Query("master", "SELECT bs.backup_size FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", config.BackupFilename);
 				Assert.True(new FileInfo(config.BackupFilename).Length < dump, config.CompressionLevel + ": archive is not smaller than the dump");
 			}
 			Assert.True(new FileInfo(small.BackupFilename).Length < new FileInfo(fast.BackupFilename).Length);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using Devices;
+using Melretro.SQLsafe.Application.ManagementCommands;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
@@ -61,7 +62,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig()));
 		}
 
-		private static RestoreOperation Run(RestoreOperationConfig config)
+		internal static RestoreOperation Run(RestoreOperationConfig config)
 		{
 			RestoreOperation operation = NewOperation(config);
 			operation.RunOperation();
@@ -75,7 +76,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return config;
 		}
 
-		private static object Query(string db, string sql, string parameter)
+		internal static object Query(string db, string sql, string parameter)
 		{
 			using (SqlConnection connection = new SqlConnection(TestDatabase.ConnectionString(db)))
 			using (SqlCommand command = new SqlCommand(sql, connection))
@@ -100,28 +101,6 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 		private static bool Exists(string db)
 		{
 			return Query("master", "SELECT name FROM sys.databases WHERE name = @p", db) != null;
-		}
-
-		/// <summary>A backup set as the restore chain sees it: its archive and its header's LSNs.</summary>
-		private sealed class ArchiveSet : ILsnInfo
-		{
-			private readonly BackupSetHeader header;
-			private readonly LsnInfo lsn;
-
-			public ArchiveSet(string file)
-			{
-				Filename = file;
-				header = BackupOperationTests.ReadHeader(file);
-				lsn = LsnInfo.FromBackupSetHeader(header);
-			}
-
-			public BackupType BackupType { get { return header.BackupType; } }
-			public string Filename { get; private set; }
-			public DateTime Timestamp { get { return header.StartTime; } }
-			public decimal FirstLsn { get { return lsn.FirstLsn; } }
-			public decimal LastLsn { get { return lsn.LastLsn; } }
-			public decimal CheckpointLsn { get { return lsn.CheckpointLsn; } }
-			public decimal DatabaseBackupLsn { get { return lsn.DatabaseBackupLsn; } }
 		}
 
 		[Fact]
@@ -163,9 +142,10 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Backup(BackupType.Log, "chain-log2.safe");
 			string atSecondLog = Rows(database.Name);
 
-			List<ArchiveSet> sets = new[] { "chain-full.safe", "chain-diff.safe", "chain-log1.safe", "chain-log2.safe" }
-				.Select(f => new ArchiveSet(Path.Combine(database.Folder, f))).ToList();
-			List<ArchiveSet> chain = new RestoreChainEnumerator<ArchiveSet>(sets, true).ToList();
+			List<RestorableDatabaseBackupsetInfo> sets = new[] { "chain-full.safe", "chain-diff.safe", "chain-log1.safe", "chain-log2.safe" }
+				.Select(f => Path.Combine(database.Folder, f))
+				.Select(f => new RestorableDatabaseBackupsetInfo(f, BackupOperationTests.ReadHeader(f))).ToList();
+			List<RestorableDatabaseBackupsetInfo> chain = new RestoreChainEnumerator<RestorableDatabaseBackupsetInfo>(sets, true).ToList();
 			Assert.Equal(sets, chain);
 
 			// Restoring (NORECOVERY), then readable and read-only (STANDBY), then online.
@@ -192,7 +172,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 
 			// To a point in time the chain leaves out the differential, and it ends with the first log
 			// taken after that time (as the restore wizard selects it), which restores with STOPAT.
-			List<ArchiveSet> toPointInTime = new RestoreChainEnumerator<ArchiveSet>(sets, true, pointInTime).ToList();
+			List<RestorableDatabaseBackupsetInfo> toPointInTime = new RestoreChainEnumerator<RestorableDatabaseBackupsetInfo>(sets, true, pointInTime).ToList();
 			Assert.Equal(new[] { sets[0], sets[2], sets[3] }, toPointInTime);
 			int last = toPointInTime.FindIndex(s => s.BackupType == BackupType.Log && s.Timestamp >= pointInTime);
 			string pointInTimeTarget = NewTarget();

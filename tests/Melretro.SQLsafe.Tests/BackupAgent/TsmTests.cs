@@ -155,7 +155,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			Assert.Equal(server.Database.Name, header.Database);
 			Assert.Equal(BackupType.Full, header.BackupType);
 			Assert.Equal(1, header.BackupSetIndex);
-			TapeFormatStructures.SQL_CONFIG_INFO info = (TapeFormatStructures.SQL_CONFIG_INFO)header.ExtendedInfo.Single(i => i is TapeFormatStructures.SQL_CONFIG_INFO);
+			TapeFormatStructures.SQL_CONFIG_INFO info = BackupOperationTests.ConfigInfo(header);
 			Assert.True(info.LastLsn > info.FirstLsn && info.FirstLsn > 0);
 			Assert.Equal(1, archiveHeader.BackupSetPositions.Count);
 		}
@@ -171,7 +171,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			server.UseTape(config, "nightly", server.Database.Name + "_full.safe");
 			try
 			{
-				new RestoreOperation(new EngineOperationConfig(config, ConfigProvider.GetInstance().GetBackupServiceConfig())).RunOperation();
+				RestoreOperationTests.Run(config);
 				Assert.Equal(RestoreOperationTests.Rows(server.Database.Name), RestoreOperationTests.Rows(target));
 			}
 			finally

@@ -202,7 +202,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			string question = null;
 			Run(CreatePolicy(true)
 				.Step("the policy selected", () => SelectPolicy())
-				.Step("Delete Policy", () => FormScript.Click(View, View.Tree.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "&Delete Policy")))
+				.Step("Delete Policy", () => console.ClickMenu("&Delete Policy"))
 				.Step("confirmed", delegate
 				{
 					Form box = FormScript.MessageBox(ConsoleCaption);
@@ -336,7 +336,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					instance = ApplicationModel.Instance.RegistrationModel.GetAllInstances().Single();
 					return instance.Databases.Any(d => d.DatabaseName == DatabaseB) && !instance.DatabasesRefreshing;
 				})
-				.Step("New Backup Policy", () => FormScript.Click(View, View.Tree.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "&New Backup Policy...")))
+				.Step("New Backup Policy", () => console.ClickMenu("&New Backup Policy..."))
 				.Step("the name", delegate
 				{
 					if (Wizard == null)

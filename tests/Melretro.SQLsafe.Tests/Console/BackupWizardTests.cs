@@ -327,17 +327,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		internal static TreeNode InstanceTreeNode(MainForm form)
 		{
 			var view = (ServerView)form.ContentPane.Controls.OfType<ViewManagerControl<ApplicationMode>>().Single().SelectedViewItem.Control;
-			return AllNodes(view.Tree.Nodes).FirstOrDefault(n => n.Tag is InstanceNode);
-		}
-
-		private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
-		{
-			foreach (TreeNode node in nodes)
-			{
-				yield return node;
-				foreach (TreeNode child in AllNodes(node.Nodes))
-					yield return child;
-			}
+			return ConsoleWindowTests.AllNodes(view.Tree.Nodes).FirstOrDefault(n => n.Tag is InstanceNode);
 		}
 
 		private bool InChild([CallerMemberName] string method = null)

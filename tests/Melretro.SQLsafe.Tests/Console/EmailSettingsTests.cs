@@ -58,7 +58,7 @@ namespace Melretro.SQLsafe.Tests.Console
 						if (dialog == null || !dialog.Visible)
 							return;
 						timer.Stop();
-						Func<string, Control> find = name => dialog.Controls.Find(name, true).Single();
+						Func<string, Control> find = name => FormScript.Find<Control>(dialog, name);
 						shown = new[] { ((CheckBox)find("smtpEnabled")).Checked.ToString(), find("serverAddress").Text, find("serverPort").Text, find("replyToAddress").Text };
 						if (phase == "save")
 						{

@@ -142,7 +142,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			owner.BeginInvoke((MethodInvoker)item.PerformClick);
 		}
 
-		private static IEnumerable<Control> All(Control parent)
+		internal static IEnumerable<Control> All(Control parent)
 		{
 			foreach (Control child in parent.Controls)
 			{

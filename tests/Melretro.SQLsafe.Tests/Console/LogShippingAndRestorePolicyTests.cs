@@ -92,7 +92,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				{
 					if (!console.SelectPolicy(policyName) || !console.View.LogShippingView.Visible)
 						return false;
-					tiles = Tiles(console.View.LogShippingView).Where(t => t.Visible).ToList();
+					tiles = FormScript.All(console.View.LogShippingView).OfType<LogShippingPoliciesStatusDatabaseView>().Where(t => t.Visible).ToList();
 					return tiles.Count == 2 && tiles[0].GetData(LogShippingDatabaseViewProperty.Name) == Primary;
 				}), Primary, Secondary);
 
@@ -529,30 +529,10 @@ namespace Melretro.SQLsafe.Tests.Console
 				});
 		}
 
-		private static IEnumerable<LogShippingPoliciesStatusDatabaseView> Tiles(Control parent)
-		{
-			foreach (Control child in parent.Controls)
-			{
-				if (child is LogShippingPoliciesStatusDatabaseView)
-					yield return (LogShippingPoliciesStatusDatabaseView)child;
-				foreach (LogShippingPoliciesStatusDatabaseView tile in Tiles(child))
-					yield return tile;
-			}
-		}
-
 		/// <summary>The policy's jobs in msdb with their schedules' interval: name, enabled, subsystem, command, frequency type, id, interval.</summary>
 		private List<object[]> Jobs()
 		{
-			using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
-			{
-				msdb.Open();
-				return PolicyTestConsole.Jobs("%for policy " + policyName).ConvertAll(job =>
-				{
-					var command = new SqlCommand("SELECT sc.freq_interval FROM sysjobschedules js JOIN sysschedules sc ON sc.schedule_id = js.schedule_id WHERE js.job_id = @id", msdb);
-					command.Parameters.AddWithValue("@id", job[5]);
-					return job.Concat(new[] { command.ExecuteScalar() }).ToArray();
-				});
-			}
+			return PolicyTestConsole.Jobs("%for policy " + policyName);
 		}
 
 		private int Count(string sql)

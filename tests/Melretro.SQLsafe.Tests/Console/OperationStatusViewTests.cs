@@ -8,6 +8,7 @@ using Melretro.SQLsafe.Application.ManagementConsole;
 using Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistration;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service.Backup;
+using Melretro.SQLsafe.Tests.BackupAgent;
 using Melretro.SQLsafe.Tests.ManagementCommands;
 using Melretro.SQLsafe.Tests.ManagementService;
 using Xunit;
@@ -176,7 +177,7 @@ namespace Melretro.SQLsafe.Tests.Console
 		{
 			databases = databases ?? new string[0];
 			foreach (string database in databases)
-				Execute("CREATE DATABASE [" + database + "]");
+				SourceDatabase.Execute("master", "CREATE DATABASE [" + database + "]");
 			ApplicationModel model = ApplicationModel.Instance;
 			try
 			{
@@ -201,7 +202,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			{
 				model.Shutdown();
 				foreach (string database in databases)
-					Execute("DROP DATABASE [" + database + "]");
+					SourceDatabase.Execute("master", "DROP DATABASE [" + database + "]");
 			}
 		}
 
@@ -251,15 +252,6 @@ namespace Melretro.SQLsafe.Tests.Console
 				System.Windows.Forms.Application.DoEvents();
 				return condition();
 			}, Wait));
-		}
-
-		private static void Execute(string sql)
-		{
-			using (var connection = new SqlConnection(TestDatabase.ConnectionString("master")))
-			{
-				connection.Open();
-				new SqlCommand(sql, connection).ExecuteNonQuery();
-			}
 		}
 
 		private static T Scalar<T>(string sql, object value)

@@ -155,14 +155,14 @@ namespace Melretro.SQLsafe.Tests.Console
 			label.BeginInvoke((MethodInvoker)(() => onLinkClicked.Invoke(label, new object[] { new LinkLabelLinkClickedEventArgs(link) })));
 		}
 
-		/// <summary>The jobs in msdb named like the pattern: name, enabled, step subsystem, command, schedule frequency type, id.</summary>
+		/// <summary>The jobs in msdb named like the pattern: name, enabled, step subsystem, command, schedule frequency type, id, interval.</summary>
 		public static List<object[]> Jobs(string namePattern)
 		{
 			var jobs = new List<object[]>();
 			using (var msdb = new SqlConnection(TestDatabase.ConnectionString("msdb")))
 			{
 				msdb.Open();
-				var command = new SqlCommand(@"SELECT j.name, j.enabled, s.subsystem, s.command, sc.freq_type, j.job_id
+				var command = new SqlCommand(@"SELECT j.name, j.enabled, s.subsystem, s.command, sc.freq_type, j.job_id, sc.freq_interval
 					FROM sysjobs j JOIN sysjobsteps s ON s.job_id = j.job_id JOIN sysjobschedules js ON js.job_id = j.job_id
 					JOIN sysschedules sc ON sc.schedule_id = js.schedule_id WHERE j.name LIKE @p ORDER BY j.name", msdb);
 				command.Parameters.AddWithValue("@p", namePattern);

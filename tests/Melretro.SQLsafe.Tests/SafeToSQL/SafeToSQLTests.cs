@@ -40,7 +40,7 @@ namespace Melretro.SQLsafe.Tests.SafeToSQL
 		/// <summary>Size of the dump the stand-in sent for the backup into file (msdb's history).</summary>
 		public static long DumpSize(string file)
 		{
-			return (long)(decimal)BackupOperationTests.QueryMaster("SELECT bs.backup_size FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", file);
+			return (long)(decimal)RestoreOperationTests.Query("master", "SELECT bs.backup_size FROM msdb.dbo.backupset bs JOIN msdb.dbo.backupmediafamily f ON f.media_set_id = bs.media_set_id WHERE f.physical_device_name = @p", file);
 		}
 
 		public void Dispose()

@@ -424,7 +424,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
                          
                     // Cancelling the wait dialog blocks leaving the page. Verification is left as
                     // the invoker set it, if the invoker finished.
-                    if (Melretro.SQLsafe.UI.GenericDialogs.WaitDialog.ShowDialog(this, 5, $"Connecting to SQLsafe Backup Agent on {wizardModel.Instance.HostName}...", "SQLsafe is attempting to communicate with the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.", tsmInvoker) == System.Windows.Forms.DialogResult.Cancel)
+                    if (WaitDialog.ShowDialog(this, 5, $"Connecting to SQLsafe Backup Agent on {wizardModel.Instance.HostName}...", "SQLsafe is attempting to communicate with the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.", tsmInvoker) == System.Windows.Forms.DialogResult.Cancel)
                         e.Cancel = true;
                        
                 }
@@ -617,7 +617,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
             TapeBrowseResult result = null;
             var diag = new ServerDiagnostic(wizardModel.Instance.Server, this);
 
-            if (Melretro.SQLsafe.UI.GenericDialogs.WaitDialog.ShowDialog(this, 5, $"Connecting to SQLsafe Backup Agent on {wizardModel.Instance.HostName}...", "SQLsafe is attempting to communicate with the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.", () =>
+            if (WaitDialog.ShowDialog(this, 5, $"Connecting to SQLsafe Backup Agent on {wizardModel.Instance.HostName}...", "SQLsafe is attempting to communicate with the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.", () =>
             {
                 var options = wizardModel.GetTsmConfig();
                 options.HighLevel = options.LowLevel = "*";
@@ -909,7 +909,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
                 var getOptionsFromFile = this.tsmConfiguration.Text;
                 if (!String.IsNullOrEmpty(getOptionsFromFile))
                 {
-                    Melretro.SQLsafe.UI.GenericDialogs.WaitDialog.ShowDialog(this, 0, "Getting TSM Config File options...", "SQLsafe is retrieving TSM Config File options from the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.",
+                    WaitDialog.ShowDialog(this, 0, "Getting TSM Config File options...", "SQLsafe is retrieving TSM Config File options from the Backup Agent.  Depending on network conditions, this might take a few moments.\n\nIf you wish to cancel at any time, click Cancel.",
                         new System.Windows.Forms.MethodInvoker(() =>
                         {
                             IBackupRemotable fileService = BackupServiceHelper.GetBackupRemotableObject(this.wizardModel.Instance.Server.Hostname, ServicePorts.Instance.BackupServerTcpPort);

@@ -38,10 +38,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 
 		protected override IEnumerable<IPolicyModel> GetPoliciesOfKind()
 		{
-			foreach (PolicyWizardModel other in PolicyModelHelper.GetAllBackupPolicyModels())
-			{
-				yield return other;
-			}
+			return PolicyModelHelper.GetAllBackupPolicyModels();
 		}
 	}
 }

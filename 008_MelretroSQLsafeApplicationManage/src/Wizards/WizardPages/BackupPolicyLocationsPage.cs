@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Melretro.SQLsafe.Shared.Service.Backup;
@@ -34,19 +33,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 			Controls.Add(panel);
 			PageEnter += delegate { ShowEnabledOperations(); };
 			PageValidating += LocationsPage_PageValidating;
-			wizardModel.PolicyChanged += delegate
-			{
-				if (Visible)
-				{
-					OnPageChanged();
-				}
-			};
-		}
-
-		/// <summary>The location control of a backup type.</summary>
-		internal DatabasePolicyLocationDiskControl GetLocationControl(BackupType backupType)
-		{
-			return locations[Array.IndexOf(BackupTypes, backupType)];
 		}
 
 		private void ShowEnabledOperations()

@@ -28,10 +28,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 
 		protected override IEnumerable<IPolicyModel> GetPoliciesOfKind()
 		{
-			foreach (LogShippingWizardModel other in PolicyModelHelper.GetAllLogShippingPolicyModels())
-			{
-				yield return other;
-			}
+			return PolicyModelHelper.GetAllLogShippingPolicyModels();
 		}
 	}
 }

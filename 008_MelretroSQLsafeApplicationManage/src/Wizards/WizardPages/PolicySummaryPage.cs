@@ -24,19 +24,6 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
 				Controls.Add(summary);
 			};
 		}
-
-		internal string SummaryText
-		{
-			get { return summary == null ? string.Empty : summary.Text; }
-		}
-	}
-
-	/// <summary>The backup policy wizard's summary.</summary>
-	internal class BackupPolicySummaryPage : PolicySummaryPage
-	{
-		public BackupPolicySummaryPage(PolicyWizardModel wizardModel) : base(wizardModel)
-		{
-		}
 	}
 
 	/// <summary>The log shipping policy wizard's summary.</summary>

@@ -163,11 +163,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     FileStream stream = File.Open(path, FileMode.OpenOrCreate);
                     setup.SecondText = path;
                     stream.Close();
-                    short rc = TsmApi.SetUp(1, ref setup);
-                    if (rc != 0)
-                    {
-                        throw new TsmEnvironmentSetupException(GetMessage(rc, 0));
-                    }
+                    Check(TsmApi.SetUp(1, ref setup), 0, m => new TsmEnvironmentSetupException(m));
                     OptionsFileCreated = true;
                 }
             }

@@ -401,10 +401,6 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             /// </summary>
             private readonly byte[] bits;
 
-            /// <summary>
-            /// Binary constructor; the binary reader's position is assumed to be correct!
-            /// </summary>
-            /// <param name="reader"></param>
             public MTF_UUID(Guid value)
             {
                 bits = value.ToByteArray();
@@ -415,6 +411,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                 writer.Write(bits);
             }
 
+            /// <summary>
+            /// Binary constructor; the binary reader's position is assumed to be correct!
+            /// </summary>
+            /// <param name="reader"></param>
             public MTF_UUID(BinaryReader reader)
             {
                 // A short read leaves fewer than 16 bytes, and the Guid constructor will then
@@ -562,10 +562,6 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
             /// </summary>
             private readonly byte[] contents;
 
-            /// <summary>
-            /// Binary constructor; the binary reader's position is assumed to be correct!
-            /// </summary>
-            /// <param name="reader"></param>
             /// <summary>The LSN of its decimal form (see ToDecimal).</summary>
             public SQL_LSN(decimal value)
             {
@@ -575,6 +571,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                 Buffer.BlockCopy(BitConverter.GetBytes((ushort)(value % 100000m)), 0, contents, 8, 2);
             }
 
+            /// <summary>
+            /// Binary constructor; the binary reader's position is assumed to be correct!
+            /// </summary>
+            /// <param name="reader"></param>
             public SQL_LSN(BinaryReader reader)
             {
                 contents = reader.ReadBytes(SQL_LSN.Length);

@@ -47,7 +47,6 @@ namespace Archives
 			BackupArchiveFile archive = new BackupArchiveFile(fileName, 0, archiveHeader.BackupArchiveTypeUsed);
 			archive._backupArchiveHeader = archiveHeader;
 			archive._backupSetHeader = setHeader;
-			archive._compressed = setHeader.CompressionLevelUsed != CompressionLevel.None;
 			return archive;
 		}
 

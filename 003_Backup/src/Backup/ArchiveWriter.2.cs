@@ -61,7 +61,6 @@ namespace Backup
             ArchiveWriter writer = new ArchiveWriter(fileName, streamIndex, archiveType);
             writer.m_device = config.OperationConfig.StorageType;
             writer.m_bytesPerSector = config.BytesPerSector;
-            writer.m_multiDeviceFile = config.MultipleVirtualDevicesSingleBackupArchive;
             string path = fileName;
             if (writer.m_device != StorageDevice.Disk)
             {
@@ -143,11 +142,6 @@ namespace Backup
         internal DeviceStream GetStream()
         {
             return m_stream;
-        }
-
-        internal BackupSetHeader GetBackupSetHeader()
-        {
-            return m_backupSetHeader;
         }
 
         /// <summary>

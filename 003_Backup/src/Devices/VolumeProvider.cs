@@ -46,7 +46,6 @@ namespace Devices
             {
                 provider.QueryProperties(name, ref info);
             }
-            instanceCount = (uint)deviceCount;
         }
 
         /// <summary>Waits until SQL Server has opened the set (at most timeoutMilliseconds); its configuration then holds.</summary>
@@ -68,12 +67,6 @@ namespace Devices
             IVolumeEnumerator enumerator;
             provider.OpenEnumerator(name, out enumerator);
             device.Attach(enumerator);
-            lock (devices.SyncRoot)
-            {
-                devices.Value[index] = device;
-                deviceNames[name] = name;
-            }
-            activeCount++;
         }
 
         /// <summary>Closes the set after its devices have ended.</summary>

@@ -63,11 +63,9 @@ namespace VirtualDisks
                         case VdcCommand.VDC_Write:
                             compression.Write(command.Buffer, (int)command.Size);
                             transferred = command.Size;
-                            position += command.Size;
                             break;
                         case VdcCommand.VDC_Read:
                             transferred = (uint)compression.Read(command.Buffer, (int)command.Size);
-                            position += transferred;
                             if (transferred == 0)
                             {
                                 status = VdcError.ERROR_HANDLE_EOF;

@@ -37,13 +37,7 @@ namespace Melretro.SQLsafe.IO
         [DllImport(Library)]
         private static extern int lzo1x_decompress_safe(byte* source, UIntPtr sourceLength, byte* target, ref UIntPtr targetLength, void* work);
 
-        /// <summary>Largest output of LZO1X for count bytes of input.</summary>
-        internal static int GetBound(int count)
-        {
-            return count + count / 16 + 64 + 3;
-        }
-
-        /// <summary>Compresses with the dictionary of workMemoryBits (13-16); target must hold GetBound(count) bytes.</summary>
+        /// <summary>Compresses with the dictionary of workMemoryBits (13-16); target must hold count + count / 16 + 67 bytes.</summary>
         internal static int Compress(int workMemoryBits, byte[] source, int offset, int count, byte[] target, int targetOffset)
         {
             Initialize();

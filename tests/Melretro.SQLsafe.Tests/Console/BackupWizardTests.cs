@@ -97,6 +97,30 @@ namespace Melretro.SQLsafe.Tests.Console
 			Assert.Equal(TestDatabase.User, registered.AuthToken.Username);
 		}
 
+		/// <summary>
+		/// A policy's instance is discovered just as the same instance is registered (while the
+		/// Discovered Instances group is added and the model saved): the registration stays in
+		/// its group with its login.
+		/// </summary>
+		[Fact]
+		public void DiscoveredWhileRegistered_TheRegistrationStaysWithItsLogin()
+		{
+			var registrations = new RegistrationModel();
+			InstanceNode registered = null;
+			registrations.DescendantAdded += delegate(object sender, RegistrationModelNodeEventArgs e)
+			{
+				if (registered != null || !(e.Node is InstanceGroupNode))
+					return;
+				registered = registrations.InstanceGroup.AddInstance(TestDatabase.Server, null);
+				registered.AuthToken = new SqlServerAuthToken(TestDatabase.User, TestDatabase.Password, SecurityModel.User);
+			};
+
+			InstanceNode discovered;
+			Assert.False(registrations.TryAddUnknownInstance(TestDatabase.Server, out discovered));
+			Assert.Same(registered, Assert.Single(registrations.InstanceGroup.Instances));
+			Assert.Equal(TestDatabase.User, registered.AuthToken.Username);
+		}
+
 		[Fact]
 		public void Wizard_BacksUpTwoDatabasesThroughTheAgentAndTheirStatusesReachTheConsole()
 		{

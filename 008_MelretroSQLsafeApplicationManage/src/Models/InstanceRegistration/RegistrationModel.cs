@@ -416,8 +416,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 				// Unknown names go under a "Discovered Instances" subgroup; returns false with a
 				// null instance when the name or network name is already known.
 				InstanceGroupNode discoveredInstances = instanceGroup.Value.AddInstanceGroup("Discovered Instances");
-				instance = discoveredInstances.AddInstance(sqlServerName, null);
-				return true;
+				// Adding the group saves the model; an instance registered meanwhile stays where it is.
+				if(GetInstanceByName(sqlServerName) == null)
+				{
+					instance = discoveredInstances.AddInstance(sqlServerName, null);
+					return true;
+				}
 			}
 			instance = null;
 			return false;

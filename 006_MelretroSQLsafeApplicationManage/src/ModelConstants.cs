@@ -25,8 +25,8 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
     public enum RestorableDatabaseRecoveryState
     {
         Operational = 0,
-        // Names the console uses: left restoring (NORECOVERY) and read-only between log restores (STANDBY).
-        None = NonOperational,
+        // Names the console uses: operational after the last set (RECOVERY) and read-only between log restores (STANDBY).
+        None = Operational,
         NonOperational = 1,
         ReadOnly = 2,
 

@@ -93,7 +93,7 @@ namespace Melretro.SQLsafe.Tests.BackupAgent
 			return (string)Query(db, "SELECT count(*) || ':' || md5(string_agg(id || customer || note, ',' ORDER BY id)) FROM orders", null);
 		}
 
-		private static string State(string db)
+		internal static string State(string db)
 		{
 			return (string)Query("master", "SELECT state_desc || CASE WHEN is_read_only THEN ' read-only' ELSE '' END FROM sys.databases WHERE name = @p", db);
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -172,6 +173,42 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Then(OnTarget(target))
 				.Then(Summary("Finish", () => submitted = DateTime.Now.AddSeconds(-2), "Restored as: " + target))
 				.Step("the restore's status in the console", () => BackupWizardTests.Ended(model, target, submitted, OperationType.Restore)));
+		}
+
+		[Fact]
+		public void ChainLeftReadyToUse_EachSetButTheLastIsRestoredNoRecoveryAndTheDatabaseEndsOnlineWithTheLogsRows()
+		{
+			if (!InChild())
+				return;
+			string target = RestoreArchives.Database + "_ready";
+			List<RestoreOperationConfig> configs = null;
+			BackupWizardTests.RunInConsole(true, (form, model) => OpenWizard(form)
+				.Then(ToSource())
+				.Step("Next", () => FormScript.Click(FormScript.Button(FormScript.Open<RestoreWizard>(), "Next >")))
+				.Then(OnTarget(target))
+				.Then(Summary("Cancel", delegate
+				{
+					var wizardModel = (RestoreWizardModel)typeof(RestoreWizard).GetField("wizardModel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(FormScript.Open<RestoreWizard>());
+					configs = wizardModel.GetConfigs();
+				}, "Restored as: " + target)));
+
+			Assert.True(configs.Count > 1 && configs.Last().BackupType == BackupType.Log);
+			Assert.Equal(configs.Select(c => c == configs.Last() ? RecoveryMode.Recovery : RecoveryMode.NoRecovery), configs.Select(c => c.RecoveryMode));
+			try
+			{
+				// As the agent runs them once its licence check has passed (statuses aside: no agent here to send them).
+				foreach (RestoreOperationConfig config in configs)
+				{
+					config.SendStatus = false;
+					RestoreOperationTests.Run(config);
+				}
+				Assert.Equal("ONLINE", RestoreOperationTests.State(target));
+				Assert.Equal(RestoreOperationTests.Rows(RestoreArchives.Database), RestoreOperationTests.Rows(target));
+			}
+			finally
+			{
+				SourceDatabase.Drop(target);
+			}
 		}
 
 		[Fact]

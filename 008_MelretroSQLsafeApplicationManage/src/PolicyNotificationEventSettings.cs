@@ -97,7 +97,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 settings.Remove(code);
                 OnChanged();
             }
-            else if(!settings.ContainsKey(code) || settings[code] != frequency)
+            else if(frequency != NotificationFrequency.Never && (!settings.ContainsKey(code) || settings[code] != frequency))
             {
                 settings[code] = frequency;
                 OnChanged();

@@ -214,6 +214,58 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		[Fact]
+		public void LogShipping_OneEventTicked_TheSummaryListsJustThatEvent_NoneTickedTheNotificationsAreOff()
+		{
+			if (!InChild())
+				return;
+			Run(ToSecondaries()
+				.Step("the secondary", delegate
+				{
+					AddSecondary(SecondaryInstance, Secondary, 1);
+					return PolicyTestConsole.Next<LogShippingWizard>("secondary");
+				})
+				.Step("failures, every time, to one recipient", delegate
+				{
+					var wizard = FormScript.Open<LogShippingWizard>();
+					if (wizard.CurrentPageKey != "notifications")
+						return false;
+					FormScript.Find<CheckBox>(wizard, "onError").Checked = true;
+					Assert.Equal("Every time an event occurs", FormScript.Find<ComboBox>(wizard, "frequency").Text);
+					FormScript.Find<TextBox>(wizard, "recipients").Text = "dba@example.com";
+					return PolicyTestConsole.Next<LogShippingWizard>("notifications");
+				})
+				.Step("the summary lists that event alone, Back", delegate
+				{
+					var wizard = FormScript.Open<LogShippingWizard>();
+					if (wizard.CurrentPageKey != "summary")
+						return false;
+					string summary = FormScript.Find<TextBox>(wizard, "summary").Text;
+					Assert.Contains("Frequency: Every time a selected event occurs\r\nEvents: Backup or restore fails\r\nRecipients: dba@example.com", summary);
+					FormScript.Click(FormScript.Button(wizard, "< Back"));
+					return true;
+				})
+				.Step("no event ticked, no recipient", delegate
+				{
+					var wizard = FormScript.Open<LogShippingWizard>();
+					if (wizard.CurrentPageKey != "notifications")
+						return false;
+					FormScript.Find<CheckBox>(wizard, "onError").Checked = false;
+					FormScript.Find<TextBox>(wizard, "recipients").Text = "";
+					return PolicyTestConsole.Next<LogShippingWizard>("notifications");
+				})
+				.Step("the summary: notifications off, Cancel", delegate
+				{
+					var wizard = FormScript.Open<LogShippingWizard>();
+					if (wizard.CurrentPageKey != "summary")
+						return false;
+					Assert.Contains("Notifications Enabled: No", FormScript.Find<TextBox>(wizard, "summary").Text);
+					FormScript.Click(FormScript.Button(wizard, "Cancel"));
+					return true;
+				})
+				.Step("the wizard closes", () => FormScript.Open<LogShippingWizard>() == null), Primary, Secondary);
+		}
+
+		[Fact]
 		public void RestorePolicy_SourceFromABackupPolicysLocation_AnEmptyTargetIsRefused_ThePolicyAndItsJobExist()
 		{
 			if (!InChild())

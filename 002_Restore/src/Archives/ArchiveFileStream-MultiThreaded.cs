@@ -268,9 +268,9 @@ namespace Archives
 				lock (this._generation.SyncRoot)
 				{
 					this._generation.Value++;
-					// The base seek gets the original offset and origin. SeekOrigin.Current is
-					// therefore resolved against the base file position, not _position.
-					Interlocked.Exchange(ref this._position, base.Seek(offset, origin));
+					// The base seek gets the resolved absolute target. SeekOrigin.Current is
+					// therefore resolved against _position, not the base file position.
+					Interlocked.Exchange(ref this._position, base.Seek(target, SeekOrigin.Begin));
 					Interlocked.Exchange(ref this._readPosition, this._position);
 
 					if (Logger.IsEnabled(DebugFlag.EngineInfo))

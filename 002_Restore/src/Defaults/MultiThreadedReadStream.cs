@@ -313,17 +313,17 @@ namespace Defaults
 
 						this._sourceFileStream.Seek(newOffset, SeekOrigin.Begin);
 
-						this._sourceFileStream.Read(this._tmpSourceByte, 0, this._tmpSourceReadLength);
+						var alignedRead = this._sourceFileStream.Read(this._tmpSourceByte, 0, this._tmpSourceReadLength);
 
-						readAhead = this._tmpSourceReadLength - misalign;
+						readAhead = Math.Max(0, alignedRead - misalign);
 
 						Buffer.BlockCopy(this._tmpSourceByte, misalign, this._sourceReadBuffer, (int)this._sourceMemoryStream.Position, readAhead);
 					}
 					else
 					{
-						this._sourceFileStream.Read(this._tmpSourceByte, 0, this._tmpSourceReadLength);
+						readAhead = this._sourceFileStream.Read(this._tmpSourceByte, 0, this._tmpSourceReadLength);
 				
-						// The aligned case copies the whole segment without checking how many
+						// The aligned case copies the whole segment; readAhead keeps only the
 						// bytes Read returned.
 						this._tmpSourceByte.CopyTo(this._sourceReadBuffer, (int)this._sourceMemoryStream.Position);
 					}
@@ -334,11 +334,13 @@ namespace Defaults
 					var numberToRead = _streamMonitor.GetNextSegmentSize();
 
 					int numRead;
+					readAhead = 0;
 					// Other storage types can return short reads, so this loops until a full
 					// segment arrives or Read returns 0.
 					while ((numRead = this._sourceFileStream.Read(this._sourceMemoryStream.GetBuffer(), pos, numberToRead)) > 0)
 					{
 						pos += numRead;
+						readAhead += numRead;
 						numberToRead -= numRead;
 
 						if (numberToRead <= 0)
@@ -348,10 +350,15 @@ namespace Defaults
 			}
 			catch (Exception ex)
 			{
-				// A read failure is recorded on the first engine thread and is not rethrown here.
-				// The buffer mark below is still advanced.
+				// A read failure is recorded on the first engine thread and then rethrown.
+				// The buffer mark below is not advanced.
 				_streamMonitor.GetEngineThreads()[0].SetException(ex);
+				throw;
 			}
+
+			// A read that returns nothing means the archive ends before its last block.
+			if (readAhead == 0)
+				throw new SQLsafeException("The backup set ends before the last block of its virtual device.  The backup archive might be incomplete.");
 
 			// New fill mark is the end of the kept tail plus the bytes read. Parsing then restarts
 			// from offset 0.

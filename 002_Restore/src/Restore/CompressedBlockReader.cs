@@ -31,7 +31,7 @@ namespace Restore {
 
 		public override int Read(byte[] buffer, int offset, int count) {
 			int totalBytesRead = 0;
-			// Loops until the whole request is filled, crossing block boundaries. Example: with
+			// Loops until the whole request is filled or the archive ends, crossing block boundaries. Example: with
 			// 100 bytes left and a count of 300, it reads those 100, then the next header, then up
 			// to 200 from that block.
 			while (count > 0) {
@@ -41,10 +41,17 @@ namespace Restore {
 				if (remainingBlockBytes < count) {
 					if (remainingBlockBytes > 0) {
 						bytesRead = baseStream.Read(buffer, offset, remainingBlockBytes);
+						if (bytesRead == 0) {
+							break;
+						}
 						totalBytesRead += bytesRead;
 						remainingBlockBytes -= bytesRead;
 						offset += bytesRead;
 						count -= bytesRead;
+						continue;
+					}
+					if (IsFinalBlock) {
+						break;
 					}
 					// Overwrites IsFinalBlock with the flag of the block just read.
 					BackupArchiveScribe.ReadCompressedBlockHeader(baseStream, EngineConfig.BackupSetAssemblyVersion, EngineConfig.VdiMaxTransferSize,
@@ -52,6 +59,9 @@ namespace Restore {
 					remainingBlockBytes = blockDataSize;
 				}
 				int blockBytesRead = baseStream.Read(buffer, offset, Math.Min(remainingBlockBytes, count));
+				if (blockBytesRead == 0 && remainingBlockBytes > 0) {
+					break;
+				}
 				totalBytesRead += blockBytesRead;
 				remainingBlockBytes -= blockBytesRead;
 				count -= blockBytesRead;

@@ -262,6 +262,7 @@ namespace Backup
                     CloseAll(CloseDevice);
 
                 // Restart the write thread for our next Flush:
+                    lock (stopWriteThread.SyncRoot) { stopWriteThread.Value = false; }
                     writeThread = ThreadSpawner.StartBackground("@WriteFile" + deviceStream.GetPacket().ToString(), ThreadPriority.AboveNormal, this.WriteCacheThread);
                     // Runs after the new thread starts, so the next write cycle starts from a
                     // reset state.

@@ -330,7 +330,7 @@ namespace BackupTasks
                     // Seek in the underlying file to begin read-ahead there
                     //
                     m_readSequence.Value++;
-                    Interlocked.Exchange ( ref m_position, base.Seek ( offset, origin ) );
+                    Interlocked.Exchange ( ref m_position, base.Seek ( desiredOffset, SeekOrigin.Begin ) );
                     Interlocked.Exchange ( ref m_lastExternalSavedPosition, m_position );
 
                     if (Logger.IsEnabled( BackupEngineDebugFlag ))

@@ -59,14 +59,17 @@ namespace CompressionFilters
                     if (_payloadRemaining > 0) {
                         // Read out the remaining bytes:
                         int available = _inner.Read(buffer, offset, _payloadRemaining);
-                        // A short read of the tail is not retried here. The header read below then
-                        // starts mid-payload, so the caller relies on full reads from the inner
-                        // stream.
+                        // A short read of the tail loops back to drain the rest before any header
+                        // is read.
+                        if (available == 0) break;
                         actualBytesRead += available;
                         _payloadRemaining -= available;
                         offset += available;
                         count -= available;
+                        if (_payloadRemaining > 0) continue;
                     }
+
+                    if (_eor) break;
 
                     // Only the payload length and the end-of-records flag are used here; the other
                     // header fields are read just to get past them.
@@ -77,17 +80,19 @@ namespace CompressionFilters
                     // Replaces any remainder of the old block. A block with a zero-length payload
                     // loops back to this header read again.
                     _payloadRemaining = payloadLength;
+                    if (_payloadRemaining == 0) continue;
                 }
                 // Never reads past the current block, so header bytes never end up in the caller's
                 // buffer.
                 Int32 available2 = _inner.Read(buffer, offset, Math.Min(_payloadRemaining, count));
+                if (available2 == 0) break;
                 actualBytesRead += available2;
                 _payloadRemaining -= available2;
                 count -= available2;
                 offset += available2;
             }
-            // There is no end-of-stream exit: if the inner stream returns 0 bytes, the loop never
-            // finishes while count stays above zero.
+            // If the inner stream returns 0 bytes or the end of records is reached, the loop exits
+            // with a short count.
             return actualBytesRead;
         }
     }

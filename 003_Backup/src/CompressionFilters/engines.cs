@@ -724,10 +724,10 @@ namespace PassthroughFilters
             if( !_disposed )
             {
                 _disposed = true;
-                // Every slot of the channel array is disposed without a null check, so each one
-                // must be filled before Dispose runs.
+                // Every filled slot of the channel array is disposed; slots never filled are skipped.
                 foreach( PassthroughChannel c in _vdiContext )
-                    c.Dispose();
+                    if( c != null )
+                        c.Dispose();
             }
         }
     }

@@ -360,8 +360,7 @@ namespace PassthroughFilters
             if (Logger.IsEnabled(DebugFlag.WriteFileThreadLogging)) {
                 Logger.DebugFormat("Reading {0:#,0} bytes...", deviceReadSize);
             }
-            // Assumes a full read; only the aligned disk path changes it. On the non-disk path
-            // this value is still used even when fewer bytes arrive.
+            // Set from the number of bytes each path actually reads from the device.
             Int32 bytesRead = deviceReadSize;
             try {
                 if (operationConfig.StorageType == StorageDevice.Disk) {
@@ -374,13 +373,12 @@ namespace PassthroughFilters
                         Int32 alignmentOffset = (Int32)(position - alignedPosition);
                         Logger.DebugFormat("Adjusting alignment to {0:#,0} byte boundary (offset by {1:#,0} bytes).", 4096, alignmentOffset);
                         deviceStream.Seek(alignedPosition, SeekOrigin.Begin);
-                        // The aligned read is not checked for a short count; bytesRead assumes a
-                        // full deviceReadSize.
-                        deviceStream.Read(deviceReadBuffer, 0, deviceReadSize);
-                        bytesRead = deviceReadSize - alignmentOffset;
+                        // bytesRead counts only the bytes the aligned read returned past the offset.
+                        Int32 alignedRead = deviceStream.Read(deviceReadBuffer, 0, deviceReadSize);
+                        bytesRead = Math.Max(0, alignedRead - alignmentOffset);
                         System.Buffer.BlockCopy(deviceReadBuffer, alignmentOffset, inputStream.GetBuffer(), (Int32)inputStream.Position, bytesRead);
                     } else {
-                        deviceStream.Read(deviceReadBuffer, 0, deviceReadSize);
+                        bytesRead = deviceStream.Read(deviceReadBuffer, 0, deviceReadSize);
                         deviceReadBuffer.CopyTo(inputStream.GetBuffer(), (Int32)inputStream.Position);
                     }
                 } else {
@@ -389,7 +387,9 @@ namespace PassthroughFilters
                     Int32 read;
                     Int32 readOffset = (Int32)inputStream.Position;
                     Int32 readRemaining = engines.GetMaxOutputBufferSize();
+                    bytesRead = 0;
                     while ((read = deviceStream.Read(inputStream.GetBuffer(), readOffset, readRemaining)) > 0) {
+                        bytesRead += read;
                         readOffset += read;
                         readRemaining -= read;
                         if (readRemaining <= 0) {
@@ -398,9 +398,14 @@ namespace PassthroughFilters
                     }
                 }
             } catch (Exception x) {
-                // A device read error is passed to the first engine instead of being thrown.
-                // inputLength is still advanced afterwards.
+                // A device read error is passed to the first engine and then thrown, so
+                // inputLength is not advanced.
                 engines.GetEngines()[0].ReportException(x);
+                throw;
+            }
+            // A read that returns nothing means the archive ends before its last block.
+            if (bytesRead == 0) {
+                throw new SQLsafeException("The backup set ends before the last block of its virtual device.  The backup archive might be incomplete.");
             }
             // Valid data ends after the shifted leftovers plus the new bytes; reading restarts at
             // offset zero.

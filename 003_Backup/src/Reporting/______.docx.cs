@@ -378,8 +378,8 @@ namespace VirtualDisks
         private enum VdcError : uint
         {
             ERROR_SUCCESS = 0,
-            ERROR_NOT_SUPPORTED = 80,
-            ERROR_OPERATION_ABORTED = 2453,
+            ERROR_NOT_SUPPORTED = 50,
+            ERROR_OPERATION_ABORTED = 995,
             /// <summary>
             /// Stored as an HRESULT rather than a plain Win32 code, unlike the other members, so
             /// comparisons must use the full 32-bit value.

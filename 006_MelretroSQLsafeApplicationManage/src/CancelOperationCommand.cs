@@ -45,9 +45,10 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             }
             catch
             {
-                // With no return here, a failure is always followed by Completed, which hides
-                // Failed from anyone who only reads State afterwards.
+                // Returning here keeps Failed as the final state for anyone who only reads
+                // State afterwards.
                 UpdateState(CommandStateCategory.Failed);
+                return;
             }
             UpdateState(CommandStateCategory.Completed);
         }
@@ -75,6 +76,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             catch
             {
                 UpdateState(CommandStateCategory.Failed);
+                return;
             }
             UpdateState(CommandStateCategory.Completed);
         }

@@ -101,13 +101,13 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Completed }, states.Categories);
 			Assert.Equal(OperationStatusCode.OperationErrored, agent.Agent.QueryOperationStatus(new[] { operation }, TimeSpan.Zero).Single().StatusCode);
 
-			// Without an agent the command reports Failed (and then Completed).
+			// Without an agent the command reports Failed, and Failed stays its last state.
 			CancelOperationCommand nowhere = new CancelOperationCommand("");
 			StateRecorder nowhereStates = new StateRecorder();
 			nowhere.StateChanged += nowhereStates.OnStateChanged;
 			nowhere.OperationGuids = new[] { operation };
 			nowhere.Execute();
-			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Failed, CommandStateCategory.Completed }, nowhereStates.Categories);
+			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Failed }, nowhereStates.Categories);
 		}
 
 		[Fact]

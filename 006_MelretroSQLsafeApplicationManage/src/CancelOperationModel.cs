@@ -82,19 +82,24 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 			if(!agentAvailable)
                 throw new ApplicationException("Backup agent not available on " + serverName);
 
-			// One failing abort stops the loop for the remaining guids, and the error is logged
-			// rather than rethrown.
-			try
+			// A failing abort is logged and the remaining guids are still aborted; the caller is
+			// then told through an exception.
+			Exception firstError = null;
+			for (int x=0; x < operationGuids.Length; x++)
 			{
-				for (int x=0; x < operationGuids.Length; x++)
+				try
 				{
 					agentApi.AbortOperation(operationGuids[x]);
 				}
+				catch(Exception en)
+				{
+					LogError(ExceptionHelper.GetAllMessages(en));
+					if(firstError == null)
+						firstError = en;
+				}
 			}
-			catch(Exception en)
-			{
-				LogError(ExceptionHelper.GetAllMessages(en));
-			}
+			if(firstError != null)
+				throw new ApplicationException("Some operations could not be aborted on " + serverName, firstError);
 
 		}
 

@@ -61,11 +61,13 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             {
                 t = model.GetStatus(filter);
             }
-            catch
+            catch (Exception e)
             {
-                UpdateState(CommandStateCategory.Failed);
-                // On failure the caller gets an empty array, and Completed still follows Failed.
+                UpdateState(new CommandState(CommandStateCategory.Failed,
+                                             e.Message));
+                // On failure the caller gets an empty array, and Failed stays the final state.
                 t = new ServerStatusItem[0] ;
+                return;
             }
             statusItems.AddRange(t);
             UpdateState(CommandStateCategory.Completed);

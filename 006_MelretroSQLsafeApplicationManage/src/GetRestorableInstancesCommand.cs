@@ -39,10 +39,18 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         public void Execute(out List<RestorableInstanceInfo> instanceNames)
         {
             UpdateState(CommandStateCategory.Executing);
-            // This path does not clear the held list, so repeated calls add duplicates to
-            // Instances, and exceptions are not caught.
+            // The held list is cleared so each run shows only the latest result.
             instanceNames = new List<RestorableInstanceInfo>();
-            instances.AddRange(model.GetRestorableInstances());
+            instances.Clear();
+            try
+            {
+                instances.AddRange(model.GetRestorableInstances());
+            }
+            catch
+            {
+                UpdateState(CommandStateCategory.Failed);
+                throw;
+            }
             instanceNames.AddRange(instances.ToArray());
             UpdateState(CommandStateCategory.Completed);
         }

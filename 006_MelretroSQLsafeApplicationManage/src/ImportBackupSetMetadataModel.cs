@@ -185,7 +185,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 				return;
 
 			// All sets are written in one transaction. Any failure rolls back the whole import and
-			// is only logged, not thrown.
+			// is logged, then thrown to the caller.
 			try
 			{
                 using ( SqlConnection connection = this.Repository.OpenConnection() )
@@ -239,6 +239,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             catch (Exception ex)
             {
                 LogError(string.Format("{0}", ExceptionHelper.GetAllMessages(ex)));
+                throw;
             }
         }
 
@@ -246,7 +247,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
         {
 			Verify();
             // Errors on the background thread are logged by Submit and never reach the caller.
-            new Thread(Submit).Start();
+            new Thread(() => { try { Submit(); } catch (Exception) { } }).Start();
 		}
 
 		#endregion

@@ -74,7 +74,7 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 			broken.BackupSetGuid = Guid.NewGuid();
 			headers.Add(new BackupSetHeaderWithArchive(Path.Combine(folder, "broken.safe"), broken, 0));
 
-			Import(headers);
+			Import(headers, CommandStateCategory.Failed);
 
 			GetRestorableInstancesCommand instances = new GetRestorableInstancesCommand(repository);
 			instances.Execute();
@@ -88,7 +88,7 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 			return path;
 		}
 
-		private void Import(IEnumerable<BackupSetHeaderWithArchive> headers)
+		private void Import(IEnumerable<BackupSetHeaderWithArchive> headers, CommandStateCategory last = CommandStateCategory.Completed)
 		{
 			ImportBackupSetMetaDataCommand command = new ImportBackupSetMetaDataCommand();
 			StateRecorder recorder = new StateRecorder();
@@ -99,7 +99,7 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 				command.BackupSetHeaders.Add(header);
 			}
 			command.Execute();
-			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Completed }, recorder.Categories);
+			Assert.Equal(new[] { CommandStateCategory.Executing, last }, recorder.Categories);
 		}
 
 		private RestorableDatabaseBackupsetInfo[] RestorableBackupSets()

@@ -137,10 +137,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             if (wizardModel.IsAtLeastOneHostFipsEnabled())
             {
                 // A FIPS enabled server will not allow any form of RC2 encryption and requires AES256 to be set in order to pass
-                if (useEncryption)
+                if (!useEncryption)
                 {
-                    // The message is added when useEncryption is true, that is, when an AES type
-                    // is chosen; with encryption present but no AES type, nothing is added.
+                    // The message is added when useEncryption is false, that is, when encryption
+                    // is present but no AES type is chosen.
                     e.CriticalMessages.Add(
                         new ValidationMessage("One or more servers has the FIPS security policy enabled.  Only AES encryption can " +
                                               "be used when FIPS security is enabled."));

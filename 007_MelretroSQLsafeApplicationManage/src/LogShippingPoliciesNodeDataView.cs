@@ -374,13 +374,22 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
         private void LogShippingPoliciesNodeDataView_VisibleChanged(object sender, EventArgs e)
         {
-            // Hiding the view stops the refresh loop, and showing it starts the loop again. A new
-            // run starts only if the worker is not still busy.
+            // Hiding the view stops the refresh loop, and showing it starts the loop again. If the
+            // worker is still busy, a new run starts when the old one completes.
             if (!Visible)
             {
                 statusWorker.CancelAsync();
             }
             else if (!statusWorker.IsBusy)
+            {
+                statusWorker.RunWorkerAsync();
+            }
+        }
+
+        private void statusWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // restart the loop if the view was shown again while the old run was ending
+            if (Visible && !IsDisposed && !statusWorker.IsBusy)
             {
                 statusWorker.RunWorkerAsync();
             }
@@ -490,6 +499,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             this.statusWorker.WorkerReportsProgress = true;
             this.statusWorker.WorkerSupportsCancellation = true;
             this.statusWorker.DoWork += new DoWorkEventHandler(this.statusWorker_DoWork);
+            this.statusWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.statusWorker_RunWorkerCompleted);
             // 
             // LogShippingPoliciesNodeDataView
             // 

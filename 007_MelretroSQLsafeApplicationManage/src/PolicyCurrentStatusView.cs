@@ -223,8 +223,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
 			// The resync link is only shown for a single loaded policy. Group nodes and nodes
 			// without a model always hide it here.
-			resync.Visible = resync.Visible && panelPolicyInfo.Visible;
-			linkSettings.Visible = panelPolicyInfo.Visible;
+			bool showPolicyInfo = policyNode is PolicyNode && ((PolicyNode)policyNode).PolicyModel != null;
+			if (!showPolicyInfo)
+			{
+				resync.Visible = false;
+			}
+			linkSettings.Visible = showPolicyInfo;
 		}
 
 		/// <summary>

@@ -14,6 +14,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// </summary>
         private volatile bool threadDone = false;
         private Thread thread;
+        private Exception error;
 
         private IContainer components = null;
         private Button cancel;
@@ -49,6 +50,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                         action();
                     }
                     catch (ThreadAbortException) { /* ignore abort */ }
+                    catch (Exception ex) { dialog.error = ex; }
                     finally { dialog.threadDone = true; }
                 });
                 dialog.thread.IsBackground = true;
@@ -62,11 +64,17 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     Thread.Sleep(100);
                 }
 
-                if (dialog.threadDone) return DialogResult.OK;
+                if (dialog.threadDone)
+                {
+                    if (dialog.error != null) throw dialog.error;
+                    return DialogResult.OK;
+                }
 
                 // Blocks until timer_Tick sees the thread done and closes the window, or Cancel is
                 // pressed.
-                return dialog.ShowDialog(owner);
+                DialogResult result = dialog.ShowDialog(owner);
+                if (result != DialogResult.Cancel && dialog.error != null) throw dialog.error;
+                return result;
             }
         }
 

@@ -165,6 +165,13 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
 		}
 
+		/// <summary>An action that fails inside the wait dialog fails its caller instead of the console.</summary>
+		[Fact]
+		public void WaitDialog_AFailingActionFailsItsCaller()
+		{
+			Assert.Throws<InvalidOperationException>(() => WaitDialog.ShowDialog(null, 5, Wizard, "Connecting", () => { throw new InvalidOperationException("no agent"); }));
+		}
+
 		[Fact]
 		public void Wizard_NoDatabaseChosen_ThePageSaysSoAndTheWizardStays()
 		{

@@ -896,7 +896,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole {
     public TsmConfigModel GetTsmConfig() {
       return new TsmConfigModel {
         ConfigFile = tsmConfigurationFilename,
-        HighLevel = System.IO.Path.GetDirectoryName(BackupDestinations[0]),
+        HighLevel = String.IsNullOrEmpty(BackupDestinations[0]) ? String.Empty : System.IO.Path.GetDirectoryName(BackupDestinations[0]),
         LowLevel = System.IO.Path.GetFileName(BackupDestinations[0]),
         ManagementClass = tsmManagementClass,
         ClientNode = tsmClientOwnerName,

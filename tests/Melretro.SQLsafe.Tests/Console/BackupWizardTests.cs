@@ -173,6 +173,40 @@ namespace Melretro.SQLsafe.Tests.Console
 		}
 
 		[Fact]
+		public void Wizard_TsmWithoutLevels_ThePageSaysSoAndTheWizardStays()
+		{
+			if (!InChild())
+				return;
+			RunInConsole(true, (form, model) =>
+				ToLocations(form, new[] { TestDatabase.Repository })
+				.Step("no file name, Next", () => SetDestination(""))
+				.Step("its access test, OK", delegate
+				{
+					var dialog = FormScript.Open<FileAccessTesterDialog>();
+					if (dialog == null || !FormScript.Find<Button>(dialog, "okButton").Enabled)
+						return false;
+					FormScript.Click(FormScript.Find<Button>(dialog, "okButton"));
+					return true;
+				})
+				.Step("the file name's message", () => FormScript.Acknowledge(Wizard, "Invalid filename specified for Backup Archive."))
+				.Step("TSM, its levels empty, Next", delegate
+				{
+					if (!StaysOn<BackupWizard>("Locations"))
+						return false;
+					BackupWizard wizard = FormScript.Open<BackupWizard>();
+					FormScript.Find<ComboBox>(wizard, "locationType").SelectedItem = BackupDestinationTypeDescriptor.Tsm;
+					Assert.Equal("", FormScript.Find<TextBox>(wizard, "tsmHighLevel").Text);
+					FormScript.Click(FormScript.Button(wizard, "Next >"));
+					return true;
+				})
+				.Step("the default options file is not on this machine", () => FormScript.Acknowledge("Locations", "unable to load the TSM client options file"))
+				.Step("the page's message", () => FormScript.Acknowledge(Wizard, "Invalid path given for TSM High Level."))
+				.Step("the wizard stays on Locations", () => StaysOn<BackupWizard>("Locations"))
+				.Step("cancel", () => FormScript.Click(FormScript.Button(FormScript.Open<BackupWizard>(), "Cancel")))
+				.Step("the wizard closes", () => FormScript.Open<BackupWizard>() == null));
+		}
+
+		[Fact]
 		public void Wizard_NoDatabaseChosen_ThePageSaysSoAndTheWizardStays()
 		{
 			if (!InChild())

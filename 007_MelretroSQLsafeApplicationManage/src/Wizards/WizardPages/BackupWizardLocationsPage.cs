@@ -520,7 +520,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
                     stripePanel.Visible = false;
                     singlePanel.Visible = false;
                     tsmPanel.Visible = true;
-                    tsmHighLevel.Text = System.IO.Path.GetDirectoryName(wizardModel.BackupDestinations[0]);
+                    tsmHighLevel.Text = String.IsNullOrEmpty(wizardModel.BackupDestinations[0]) ? String.Empty : System.IO.Path.GetDirectoryName(wizardModel.BackupDestinations[0]);
                     tsmLowLevel.Text = System.IO.Path.GetFileName(wizardModel.BackupDestinations[0]);
                     tsmConfiguration.Text = wizardModel.TsmConfigurationFilename;
                     tsmManagementClass.Text = wizardModel.TsmManagementClass;

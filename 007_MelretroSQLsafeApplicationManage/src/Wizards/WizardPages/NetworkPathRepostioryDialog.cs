@@ -139,11 +139,12 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
         private void locationList_DoubleClick(object sender, MouseEventArgs e)
         {
             // The selection is read here directly rather than waiting for SelectedIndexChanged,
-            // and the dialog then closes as OK.
+            // and the dialog then closes as OK when a policy row is chosen.
             locationInfo = locationsList.SelectedItems.Count > 0
                                ? (BackupPolicyLocationInfo)locationsList.SelectedItems[0].Tag
                                : null;
-            okButton_Click(null, null);
+            if (locationInfo != null)
+                okButton_Click(null, null);
         }
 
         private void locationsList_BeforeLabelEdit(object sender, LabelEditEventArgs e)

@@ -763,7 +763,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
             return obj.ToUpper().GetHashCode();
           }
 
-          return obj.GetHashCode();
+          return obj.ToUpper().GetHashCode();
         }
       }
     }

@@ -185,9 +185,16 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
             }
             finally
             {
-                registrationModel.BackupPolicyGroup.EndUpdate(true);
-                registrationModel.LogShippingPolicyGroup.EndUpdate(true);
-                registrationModel.RestorePolicyGroup.EndUpdate(true);
+                try
+                {
+                    registrationModel.BackupPolicyGroup.EndUpdate(true);
+                    registrationModel.LogShippingPolicyGroup.EndUpdate(true);
+                    registrationModel.RestorePolicyGroup.EndUpdate(true);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Debug(ex);
+                }
 
                 // The lock is released last, after the groups have ended update mode.
                 Monitor.Exit(updateLock);

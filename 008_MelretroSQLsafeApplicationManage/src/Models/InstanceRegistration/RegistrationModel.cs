@@ -304,9 +304,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 					InstanceNode targetInstance = ListHelper.Find(instances, delegate(InstanceNode i) { return i.SqlHostName.Equals(normalizedHostName, StringComparison.CurrentCultureIgnoreCase); });
 					// Lets a SQL host name reach the server registered under the instance's
 					// machine HostName.
-					if(targetInstance != null && servers.Value.Contains(targetInstance.HostName))
+					if(targetInstance != null && servers.Value.Contains(targetInstance.HostName.ToLower()))
 					{
-						server = servers.Value[targetInstance.HostName];
+						server = servers.Value[targetInstance.HostName.ToLower()];
 					}
 					else
 					{

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using Melretro.SQLsafe.Shared;
@@ -35,9 +36,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 		{
 			get
 			{
-				// The view wraps the live list, which changes without its lock, so enumerating it
-				// while messages arrive can fail.
-				return new ReadOnlyCollection <RequestStatusMessage>( infoMessages );
+				// The view wraps a copy taken under the lock, so later changes do not affect it.
+				lock ( lockObject )
+				{
+					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( infoMessages ) );
+				}
 			}
 		}
 
@@ -45,7 +48,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 		{
 			get
 			{
-				return new ReadOnlyCollection <RequestStatusMessage>( warningMessages );
+				lock ( lockObject )
+				{
+					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( warningMessages ) );
+				}
 			}
 		}
 
@@ -53,7 +59,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 		{
 			get
 			{
-				return new ReadOnlyCollection <RequestStatusMessage>( criticalMessages );
+				lock ( lockObject )
+				{
+					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( criticalMessages ) );
+				}
 			}
 		}
 

@@ -127,7 +127,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         }
 
         /// <summary>
-        /// Looks only in the backup and log-shipping groups, in that order. It returns null when no
+        /// Looks in the backup, log-shipping and restore groups, in that order. It returns null when no
         /// node there has the name.
         /// </summary>
         public static PolicyNode GetPolicyNode(string policyName)
@@ -137,6 +137,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 return policyNode;
 
             policyNode = ApplicationModel.Instance.RegistrationModel.LogShippingPolicyGroup.GetPolicy(policyName);
+            if (policyNode != null)
+                return policyNode;
+
+            policyNode = ApplicationModel.Instance.RegistrationModel.RestorePolicyGroup.GetPolicy(policyName);
             if (policyNode != null)
                 return policyNode;
 
@@ -261,7 +265,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         }
 
         /// <summary>
-        /// Any type other than Backup is searched in the log-shipping group. Returns "None" when no
+        /// LogShip is searched in the log-shipping group and any other type in the restore group. Returns "None" when no
         /// model has a failure later than MinValue.
         /// </summary>
         public static string GetLastFailureTimeString(PolicyType policyType)
@@ -282,7 +286,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             }
             else
             {
-                var logshipPolicies = ApplicationModel.Instance.RegistrationModel.LogShippingPolicyGroup.Policies;
+                var logshipPolicies = policyType == PolicyType.LogShip ? ApplicationModel.Instance.RegistrationModel.LogShippingPolicyGroup.Policies : ApplicationModel.Instance.RegistrationModel.RestorePolicyGroup.Policies;
                 foreach (var node in logshipPolicies)
                 {
                     if (node.PolicyModel != null && node.PolicyModel.LastFailureTime > lastFailure)

@@ -1683,7 +1683,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 foreach (PolicyDatabaseInfo db in instance.Databases)
                 {
                     // Get the ID of this database from the dbs table
-                    if (db.ID == -1)
+                    if (db.ID == -1 && instanceNode != null)
                     {
                         db.ID = StatusManager.GetDatabaseId(instanceNode.SqlHostName, instanceNode.InstanceName, db.Name);
                     }
@@ -1698,7 +1698,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                         SqlServerHelper.NewParameter("@instanceName", SqlDbType.NVarChar, instance.InstanceName),
                         SqlServerHelper.NewParameter("@databaseName", SqlDbType.NVarChar, db.Name),
                         SqlServerHelper.NewParameter("@utc_offset", SqlDbType.Int, ((instanceNode == null) ? (int)(db.UtcOffset) : instanceNode.UtcOffset.Hours)),
-                        SqlServerHelper.NewParameter("@sysdb", SqlDbType.Bit, (bool)db.IsSystemDatabase(instanceNode.SqlServerName)),
+                        SqlServerHelper.NewParameter("@sysdb", SqlDbType.Bit, (bool)db.IsSystemDatabase((instanceNode == null) ? instance.SqlServerName : instanceNode.SqlServerName)),
                         dbParam
                         );
 

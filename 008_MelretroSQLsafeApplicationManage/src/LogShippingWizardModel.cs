@@ -2915,10 +2915,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 {
                     string emailAddressRepo = (string)addressListEntry[0];
                     emailAddressId = (int)addressListEntry[1];
-                    // Stored addresses are compared to the plain Address of each model entry,
+                    // Stored addresses are compared to what was saved, MailAddress.ToString(),
                     // case-sensitively. A stored row that matches none of them is deleted by its
                     // id.
-                    keepEntry = alertEmailAddresses.Exists(x => emailAddressRepo == x.Address);
+                    keepEntry = alertEmailAddresses.Exists(x => emailAddressRepo == x.ToString());
                     if (!keepEntry)
                     {
                         var parameters = new[]

@@ -1005,10 +1005,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 string emailAddressRepo = (string)recipient[0];
                 int emailAddressId = (int)recipient[1];
                 stale = notificationEmailAddresses.Exists(delegate(MailAddress x) {
-                    // This compares the bare address, while the saved value came from
-                    // MailAddress.ToString(), which can include a display name. An address with a
-                    // display name therefore never matches here.
-                    return (emailAddressRepo == x.Address);
+                    // This compares the same value that was saved, MailAddress.ToString(), which
+                    // can include a display name.
+                    return (emailAddressRepo == x.ToString());
                 });
                 if (!stale) {
                     SqlServerHelper.ExecuteNonQueryStoredProc(connection, transaction, 5, "mc_policies_r_delete_recipient",

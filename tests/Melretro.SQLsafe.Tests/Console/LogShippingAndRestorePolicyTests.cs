@@ -286,6 +286,7 @@ namespace Melretro.SQLsafe.Tests.Console
 			object[] job = Assert.Single(Jobs());
 			Assert.Equal("SQLsafe restore " + Restored + " for policy " + policyName, job[0]);
 			Assert.Contains(Source, location);
+			Assert.Equal(1, Count("SELECT count(*) FROM mc_GetRestorePolicyEmailAddresses((SELECT policy_id FROM policies WHERE name = @p))"));
 			Assert.Equal(1, Count("SELECT count(*) FROM policies p JOIN policies_r r ON r.policy_id = p.policy_id JOIN policies b ON b.policy_guid = r.backup_policy_guid WHERE p.name = @p AND p.type = 3 AND r.database_name = '" + Restored + "' AND r.source_database_name = '" + Source + "' AND b.name = 'Source of ' || @p"));
 		}
 
@@ -539,7 +540,15 @@ namespace Melretro.SQLsafe.Tests.Console
 					FormScript.Find<TextBox>(wizard, "logLocation").Text = folder;
 					return PolicyTestConsole.Next<RestorePolicyWizard>("target");
 				})
-				.Step("notifications", () => PolicyTestConsole.Next<RestorePolicyWizard>("notifications"))
+				.Step("failures, to a recipient with a display name", delegate
+				{
+					var wizard = FormScript.Open<RestorePolicyWizard>();
+					if (wizard.CurrentPageKey != "notifications")
+						return false;
+					FormScript.Find<CheckBox>(wizard, "onError").Checked = true;
+					FormScript.Find<TextBox>(wizard, "recipients").Text = "DBA <dba@example.com>";
+					return PolicyTestConsole.Next<RestorePolicyWizard>("notifications");
+				})
 				.Step("summary, Finish", () => PolicyTestConsole.Finish<RestorePolicyWizard>())
 				.Step("the tasks run", PolicyTestConsole.StartTasks)
 				.Step("the tasks end", console.TasksEnd)

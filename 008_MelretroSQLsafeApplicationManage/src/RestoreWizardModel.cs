@@ -820,12 +820,20 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 && sourceOrigin != RestoreSourceOrigin.Repository)
             {
                 // The BackupSetIndex in initialConfig is 1-based, so a value of 3 selects array
-                // element 2. When the index is past the end of BackupSets, the caller's start
-                // index is used instead. This path enables only that one set and skips chain
-                // selection entirely.
-                int databaseBackupSetIndex = initialConfig.BackupSetIndex > database.BackupSets.Length 
+                // element 2. When the index is past the end of the list for the restore type, the
+                // caller's start index is used instead. This path enables at most that one set and
+                // skips chain selection entirely.
+                int backupSetCount = restoreType == RestoreType.Database
+                    ? database.BackupSets.Length
+                    : database.FileBackupsets.Length;
+                int databaseBackupSetIndex = initialConfig.BackupSetIndex > backupSetCount 
                     ? startBackupSetIndex 
                     : initialConfig.BackupSetIndex - 1;
+
+                if (databaseBackupSetIndex < 0 || databaseBackupSetIndex > backupSetCount - 1)
+                {
+                    return;
+                }
 
                 if (restoreType == RestoreType.Database)
                 {

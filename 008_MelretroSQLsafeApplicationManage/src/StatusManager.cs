@@ -125,7 +125,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		{
 			int id;
 			string key = BuildStatusKey(instance);
-			if (statusIdCache.TryGetValue(key, out id))
+			if (TryGetStatusId(key, out id))
 			{
                 if (!ids.ContainsKey(id))
                 {
@@ -138,7 +138,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			PopulateCacheForServer(instance.SqlHostName);
 			// The second lookup may still miss if the server was already queried less than a
 			// minute ago.
-			if (statusIdCache.TryGetValue(key, out id))
+			if (TryGetStatusId(key, out id))
 			{
                 if (!ids.ContainsKey(id))
                 {
@@ -205,7 +205,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			if (databaseKey != null)
 			{
 				int id;
-                if (statusIdCache.TryGetValue(databaseKey, out id))
+                if (TryGetStatusId(databaseKey, out id))
 				{
 					return id;
 				}
@@ -217,7 +217,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 				{
 					// if we dont' have it in the cache, try populting the cache from the server	
 					PopulateCacheForServer(parts[0]);
-					if (statusIdCache.TryGetValue(databaseKey, out id))
+					if (TryGetStatusId(databaseKey, out id))
 					{
 						return id;
 					}
@@ -240,14 +240,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			{
 				int id;
 				string key = BuildStatusKey(hostName, instanceName, databaseName);
-				if (statusIdCache.TryGetValue(key, out id))
+				if (TryGetStatusId(key, out id))
 				{
 					return id;
 				}
 				
 				// if we dont' have it in the cache, try populting the cache from the server	
 				PopulateCacheForServer(hostName);
-				if (statusIdCache.TryGetValue(key, out id))
+				if (TryGetStatusId(key, out id))
 				{
 					return id;
 				}
@@ -292,7 +292,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		{
 			int id;
 			string key = BuildStatusKey(database);
-			if (statusIdCache.TryGetValue(key, out id))
+			if (TryGetStatusId(key, out id))
 			{
                 if (!ids.ContainsKey(id))
                 {
@@ -303,7 +303,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			
 			// if we dont' have it in the cache, try populting the cache from the server	
 			PopulateCacheForServer(database.Instance.Server.Hostname);
-			if (statusIdCache.TryGetValue(key, out id))
+			if (TryGetStatusId(key, out id))
 			{
                 if (!ids.ContainsKey(id))
                 {
@@ -475,8 +475,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 						{
 							// Column 1 is the database key and 0 its id; column 3 is the instance
 							// key and 2 its id.
-							statusIdCache[result.GetString(1)] = result.GetInt32(0);
-							statusIdCache[result.GetString(3)] = result.GetInt32(2);
+							lock (statusIdCache)
+							{
+								statusIdCache[result.GetString(1)] = result.GetInt32(0);
+								statusIdCache[result.GetString(3)] = result.GetInt32(2);
+							}
 						}
 					}
 				}
@@ -484,6 +487,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			catch (Exception x)
 			{
 				Logger.ErrorFormat("An error occured while populating the status ID cache.  {0}", x);
+			}
+		}
+
+		private static bool TryGetStatusId(string key, out int id)
+		{
+			lock (statusIdCache)
+			{
+				return statusIdCache.TryGetValue(key, out id);
 			}
 		}
 
@@ -529,15 +540,23 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 							{
 								gotStatusIds = false;
 
-								// The cache is cleared only once the reader has opened, so a query
-								// that fails to start leaves the old entries in place. Lookups on
-								// other threads read the dictionary while it is rewritten here,
-								// without a lock.
-								statusIdCache.Clear();
+								// The cache is replaced only once all rows are read, so a query
+								// that fails leaves the old entries in place. The swap is made
+								// under the same lock that lookups on other threads take.
+								Dictionary<string, int> loaded = new Dictionary<string, int>();
 
 								while (result.Read())
 								{
-									statusIdCache[result.GetString(1)] = result.GetInt32(0);
+									loaded[result.GetString(1)] = result.GetInt32(0);
+								}
+
+								lock (statusIdCache)
+								{
+									statusIdCache.Clear();
+									foreach (KeyValuePair<string, int> entry in loaded)
+									{
+										statusIdCache[entry.Key] = entry.Value;
+									}
 								}
 
 								// Stays false if reading throws partway, so the next Initialize

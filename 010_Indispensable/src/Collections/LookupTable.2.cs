@@ -61,6 +61,9 @@ namespace Indispensable.Collections {
         public void Remove(A a, B b) {
             if (null == a || null == b)
                 return;
+            // A pair that is not linked leaves the type lists alone.
+            if (!_indexA.Contains(a) || !_indexA[a].Contains(b))
+                return;
 
             _indexA.Remove(a, b);
             _indexB.Remove(b, a);

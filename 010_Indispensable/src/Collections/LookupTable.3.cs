@@ -95,16 +95,16 @@ namespace Indispensable.Collections {
             Type type1 = value1.GetType();
             Type type2 = value2.GetType();
 
-            // Counts are lowered before the pair lists are checked, so a link that is not found
-            // still lowers the counts.
-            RemoveValueType(value1);
-            RemoveValueType(value2);
-
+            // Counts are lowered only after the link is found in the pair lists, so a link that
+            // is not found leaves the counts alone.
             var list1 = table1[type2] as ArrayList;
             var list2 = table2[type1] as ArrayList;
 
-            if (null == list1 || null == list2)
+            if (null == list1 || null == list2 || !list1.Contains(value2) || !list2.Contains(value1))
                 return;
+
+            RemoveValueType(value1);
+            RemoveValueType(value2);
 
             list1.Remove(value2);
             list2.Remove(value1);

@@ -40,6 +40,9 @@ namespace Indispensable.Collections {
         public void Remove(T a, T b) {
             if (null == a || null == b)
                 return;
+            // A pair that is not linked leaves the type lists alone.
+            if (!_index.Contains(a) || !_index[a].Contains(b))
+                return;
 
             _index.Remove(a, b);
             _index.Remove(b, a);

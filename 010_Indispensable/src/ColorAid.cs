@@ -55,8 +55,8 @@ namespace Indispensable {
 			float h2 = h < 180 ? h + 180 : h - 180;
 			// Example: s = 0.5 and v = 0.5 give v2 = 0.75 and s2 = 0.25 / 0.75 ≈ 0.33. A grey (s =
 			// 0) keeps s2 = 0 and maps v to 1 - v, so 0.2 becomes 0.8.
-			float s2 = v*s/(v*(s - 1) + 1);
 			float v2 = v*(s - 1) + 1;
+			float s2 = 0 == v2 ? 0f : v*s/v2;
 
 			return FromAhsb(color.A, h2, s2, v2);
 		}

@@ -74,11 +74,9 @@ namespace Indispensable {
 			}
 
 			Duo<TValue1, TValue2> objDouble = (Duo<TValue1, TValue2>) obj;
-			// Overload resolution picks the private helpers by argument type. The first call
-			// compares this Value1 with the other's Value2, and this Value2 with the other's
-			// Value1. The second compares them in order. Either match counts, so for Duo<int,
-			// int>, (1, 2) equals (2, 1).
-			return Equals(objDouble._value1, objDouble._value2) || Equals(objDouble._value2, objDouble._value1);
+			// Overload resolution picks the private helpers by argument type. This call compares
+			// the values in order, so for Duo<int, int>, (1, 2) does not equal (2, 1).
+			return Equals(objDouble._value2, objDouble._value1);
 		}
 
 		private bool Equals(TValue1 value1, TValue2 value2) {

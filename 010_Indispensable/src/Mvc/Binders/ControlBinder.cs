@@ -13,8 +13,8 @@ namespace Indispensable.Mvc.Binders
 		where TControl : Control
 	{
 		/// <summary>
-		/// Serializes the whole update, including the synchronous CreateControl call through
-		/// Invoke, so two threads do not race to create the handle.
+		/// Serializes updates that are marshalled from other threads, including the synchronous
+		/// CreateControl call through Invoke, so two threads do not race to create the handle.
 		/// </summary>
 		private readonly object _updateSync = new object();
 
@@ -67,7 +67,9 @@ namespace Indispensable.Mvc.Binders
 			}
 			TControl ctrl = Item;
 
-			lock (_updateSync)
+			// The owning thread never waits on the shared lock, so a worker blocked in Invoke
+			// cannot stall it.
+			lock (ctrl.InvokeRequired ? _updateSync : new object())
 			{
 				try
 				{

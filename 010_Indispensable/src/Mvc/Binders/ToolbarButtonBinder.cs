@@ -18,8 +18,8 @@ namespace Indispensable.Mvc.Binders
 		public const string OptionNoText = "ToolbarButtonBinder.NoText";
 
 		/// <summary>
-		/// Serializes the whole update, including the synchronous CreateControl call through
-		/// Invoke, so two threads do not race to create the handle.
+		/// Serializes updates that are marshalled from other threads, including the synchronous
+		/// CreateControl call through Invoke, so two threads do not race to create the handle.
 		/// </summary>
 		private readonly object _updateSync = new object();
 
@@ -123,8 +123,11 @@ namespace Indispensable.Mvc.Binders
 				return;
 			}
 			TToolBarButton ctrl = Item;
+			ToolBar owner = ctrl.Parent;
 
-			lock (_updateSync)
+			// The owning thread never waits on the shared lock, so a worker blocked in Invoke
+			// cannot stall it.
+			lock (owner != null && owner.InvokeRequired ? _updateSync : new object())
 			{
 				try
 				{

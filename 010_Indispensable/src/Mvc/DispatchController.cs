@@ -315,7 +315,14 @@ namespace Indispensable.Mvc
 
 				try
 				{
-					foreach (IDispatchCommandTarget<TCommandID> target in _targets)
+					IDispatchCommandTarget<TCommandID>[] targets;
+
+					lock (_syncTargets)
+					{
+						targets = _targets.ToArray();
+					}
+
+					foreach (IDispatchCommandTarget<TCommandID> target in targets)
 					{
 						if (target.QueryStatus(command))
 						{
@@ -354,7 +361,14 @@ namespace Indispensable.Mvc
 
 				try
 				{
-					foreach (IDispatchCommandTarget<TCommandID> target in _targets)
+					IDispatchCommandTarget<TCommandID>[] targets;
+
+					lock (_syncTargets)
+					{
+						targets = _targets.ToArray();
+					}
+
+					foreach (IDispatchCommandTarget<TCommandID> target in targets)
 					{
 						if (target.Execute(command))
 						{

@@ -80,12 +80,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 // Inserts the given chain right after this installer. The old successor is
                 // attached to the tail of the new chain, so no installer is dropped.
                 InstallerBase last = value;
-                while (last != null && last.nextInstaller != null)
+                while (last != null && last != nextInstaller && last.nextInstaller != null)
                 {
                     last = last.nextInstaller;
                 }
 
-                if (last != null)
+                if (last != null && last != nextInstaller)
                 {
                     last.nextInstaller = nextInstaller;
                 }

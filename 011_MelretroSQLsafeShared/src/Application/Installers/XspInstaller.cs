@@ -64,6 +64,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// write to it concurrently.
         /// </summary>
         private readonly List<string> _messages;
+        private readonly object _authLock = new object();
 
         private sealed class InstanceTarget
         {
@@ -435,7 +436,19 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
                 for (int i = 0; i < gOptions.targets.Count; i++)
                 {
-                    Thread thread = new Thread(delegate(object index) { InstallToSqlServer(gOptions, (int)index); });
+                    Thread thread = new Thread(delegate(object index)
+                    {
+                        try
+                        {
+                            InstallToSqlServer(gOptions, (int)index);
+                        }
+                        catch (Exception e)
+                        {
+                            string failed = string.Format("Could not configure extended stored procedures on {0}. {1}", gOptions.targets[(int)index].connectionInfo.InstanceName, e.Message);
+                            AddMessage(failed);
+                            Logger.Error(failed, e);
+                        }
+                    });
                     threads.Add(thread);
                     thread.Start(i);
                 }
@@ -495,7 +508,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 if (!wmi.DirectoryExists(HostName, sqlInfo.binPath))
                 {
                     string messageA = string.Format("The installation of {0} appears to be damaged, the folder '{1}' does not exist.", sqlInfo.connectionInfo.InstanceName, sqlInfo.remoteBinPath);
-                    _messages.Add(messageA);
+                    AddMessage(messageA);
                     Logger.Error(messageA);
                     return;
                 }
@@ -550,7 +563,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                 catch (Exception e)
                 {
                     string message = string.Format("Could not copy {0} to '{1}' because: {2}", XspDllX86, sqlInfo.remoteBinPath, e.Message);
-                    _messages.Add(message);
+                    AddMessage(message);
                     Logger.Error(message, e);
                     return;
                 }
@@ -590,10 +603,15 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
                         if (SqlServerHelper.IsAuthException(e))
                         {
-                            if (!HandleSqlAuthRequest(sqlInfo.connectionInfo))
+                            bool retry;
+                            lock (_authLock)
+                            {
+                                retry = HandleSqlAuthRequest(sqlInfo.connectionInfo);
+                            }
+                            if (!retry)
                             {
                                 string message = string.Format("Could not access {0}. {1}", sqlInfo.connectionInfo.InstanceName, e.Message);
-                                _messages.Add(message);
+                                AddMessage(message);
                                 Logger.Error(message, e);
                                 return;
                             }
@@ -606,11 +624,22 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         }
 
                         string failure = string.Format("Could not configure extended stored procedures on {0}. {1}", sqlInfo.connectionInfo.InstanceName, e.Message);
-                        _messages.Add(failure);
+                        AddMessage(failure);
                         Logger.Error(failure, e);
                         return;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Adds a message under the list's lock; worker threads call it.
+        /// </summary>
+        private void AddMessage(string message)
+        {
+            lock (_messages)
+            {
+                _messages.Add(message);
             }
         }
 

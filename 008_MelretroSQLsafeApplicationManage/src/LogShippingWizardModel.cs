@@ -478,7 +478,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     if (activeStart > now)
                         return false;
 
-                    if (activeEnd < now && opSchedule.HasEndDate)
+                    if (activeEnd.AddDays(1) <= now && opSchedule.HasEndDate)
                         return false;
 
                     // A daily window that wraps past midnight, with the end before the start, is
@@ -1638,7 +1638,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 if (activeStart > now)
                     return false;
 
-                if (activeEnd < now && opSchedule.HasEndDate)
+                if (activeEnd.AddDays(1) <= now && opSchedule.HasEndDate)
                     return false;
 
                 return (now >= start) && (now <= end);

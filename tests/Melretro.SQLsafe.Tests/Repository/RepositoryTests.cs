@@ -150,6 +150,14 @@ namespace Melretro.SQLsafe.Tests.Repository
 				Assert.Equal(schedule, loaded);
 				Assert.Throws<ApplicationException>(() => loaded.Load(connection, 4, policyId));
 			}
+
+			// The end date's whole day is active; the outage starts at midnight after it.
+			schedule.HasEndDate = true;
+			schedule.ActiveEndDate = new DateTime(2027, 3, 5);
+			Assert.False(schedule.InOutagePeriod(new DateTime(2027, 3, 5, 12, 0, 0)));
+			Assert.True(schedule.InOutagePeriod(new DateTime(2027, 3, 6, 12, 0, 0)));
+			schedule.Frequency.TimesPerDayTimeframe = SqlJobScheduleDailyFrequencyTimeframe.Days;
+			Assert.StartsWith("Every 4 days,", schedule.ToShortString());
 		}
 
 		private static StartOperationStatus NewStart(string databaseName)

@@ -11,7 +11,7 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 	{
 		/// <summary>
 		/// Text used by the two string renderings. A key missing from these maps makes the indexer
-		/// throw KeyNotFoundException, and Days is not in either timeframe map.
+		/// throw KeyNotFoundException.
 		/// </summary>
 		protected static readonly Dictionary<SqlJobScheduleMonthlyOccurrenceOrdinal, string> monthlyOrdinals =
 			new Dictionary<SqlJobScheduleMonthlyOccurrenceOrdinal, string>();
@@ -39,9 +39,11 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 
 			timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Minutes, "minute");
 			timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Hours, "hour");
+			timeFrames.Add(SqlJobScheduleDailyFrequencyTimeframe.Days, "day");
 
 			timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Minutes, "min");
 			timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Hours, "hr");
+			timeFramesShort.Add(SqlJobScheduleDailyFrequencyTimeframe.Days, "day");
 		}
 
 		public PolicySchedule()
@@ -145,9 +147,8 @@ namespace Melretro.SQLsafe.Shared.Application.Policy
 				return true;
 			}
 
-			// endDay is midnight of the end day, so any later time on that same day already counts
-			// as outage here.
-			if (endDay < datetime && HasEndDate)
+			// endDay is midnight of the end day, so outage starts at midnight after that day.
+			if (endDay.AddDays(1) <= datetime && HasEndDate)
 			{
 				return true;
 			}

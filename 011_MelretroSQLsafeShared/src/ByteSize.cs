@@ -667,11 +667,9 @@ namespace Melretro.SQLsafe.Shared
                 // Compare the two ByteSizes
                 ByteSize temp1 = this;
                 ByteSize temp2 = (ByteSize)obj;
-                // Ordering is by unit first, and sizes are compared only when the units match. So
-                // 2048 Byte sorts before 1 KiB, and 1 kB sorts before 1 KiB.
-                int val = temp1.unit.CompareTo(temp2.unit);
-                if (val == 0)
-                    val = temp1.size.CompareTo(temp2.size);
+                // Ordering is by the full byte count. So 2048 Byte sorts after 1 KiB, and 1 kB
+                // sorts before 1 KiB.
+                int val = (temp1.size * (decimal)temp1.unit).CompareTo(temp2.size * (decimal)temp2.unit);
                 return val;
             }
             else

@@ -56,6 +56,7 @@ namespace Melretro.SQLsafe.Tests.Shared
 
 				Assert.Equal(2049L, (long)(new ByteSize(2, ByteSizeUnit.Kibibyte) + new ByteSize(1, ByteSizeUnit.Byte)));
 				Assert.True(new ByteSize(1, ByteSizeUnit.Megabyte).CompareTo(new ByteSize(1, ByteSizeUnit.Mebibyte)) < 0);
+				Assert.True(new ByteSize(2048, ByteSizeUnit.Byte).CompareTo(new ByteSize(1, ByteSizeUnit.Kibibyte)) > 0);
 				Assert.Throws<ArgumentOutOfRangeException>(() => size.Transform(ByteSizeUnit.Unsupported));
 			}
 			finally

@@ -168,7 +168,7 @@ namespace Melretro.SQLsafe.Shared
             string tmpvalue;
             if (TryGetValue(connection, name, out tmpvalue, out timestamp))
             {
-                value = (tmpvalue == null) ? new string[] {} : tmpvalue.Split(new[] {'\0'});
+                value = string.IsNullOrEmpty(tmpvalue) ? new string[] {} : tmpvalue.Split(new[] {'\0'});
                 return true;
             }
             value = null;

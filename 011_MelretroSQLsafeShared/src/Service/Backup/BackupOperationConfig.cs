@@ -35,7 +35,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         [OptionalField]
         private SkipOperationConditionsEnum skipOperationConditions;
         [OptionalField]
-        private readonly List<string> mirrorBackupFiles;
+        private List<string> mirrorBackupFiles;
         private bool sqlCopyOnlyBackup;
         [OptionalField]
         private bool failOnMirrorError;
@@ -57,6 +57,15 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 
             this.skipOperationConditions = SkipOperationConditionsEnum.All;
             this.mirrorBackupFiles = new List<string> ();
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized (StreamingContext context)
+        {
+            if (this.mirrorBackupFiles == null)
+            {
+                this.mirrorBackupFiles = new List<string> ();
+            }
         }
 
 

@@ -71,6 +71,8 @@ namespace Melretro.SQLsafe.Tests.Shared
 			Assert.Equal("MGMT01", agentRead.ManagementServer);
 			Assert.Equal(5, agentRead.MaxNumberConcurrentOperations);
 			Assert.Equal(4, agentRead.BackupCacheCount);
+			// The console gets the agent's settings serialized, with the same cache count.
+			Assert.Equal(4, ArgumentHelper.CloneSerializableObject(agentRead).BackupCacheCount);
 			Assert.False(agentRead.SendStatus);
 			Assert.Equal(7, RegistrySettings.LogfileRecycleLimit);
 

@@ -518,9 +518,18 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                 guid = Guid.NewGuid ();
             }
 
-            backupCacheCount = 9;
-            restoreCacheCount = 2;
-            restoreCacheSize = 2097152;
+            if (backupCacheCount == 0)
+            {
+                backupCacheCount = 9;
+            }
+            if (restoreCacheCount == 0)
+            {
+                restoreCacheCount = 2;
+            }
+            if (restoreCacheSize == 0)
+            {
+                restoreCacheSize = 2097152;
+            }
 
             if (crossbladeExclude == null)
             {

@@ -704,6 +704,9 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                                     Logger.DebugFormat("Successfully read partial backup set header from first {0:#,0} bytes.  Re-reading first {1:#,0} bytes to read all header information.",
                                         attempt, header.DataStartPosition);
 
+                                    if (streamPositionNeedsFixing)
+                                        break;
+
                                     streamPositionNeedsFixing = true;
                                     // Jumps straight to the data start position, capped at
                                     // SNIFF_MAX, so everything before the data is read in one

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Collections;
 using System.Collections.Generic;
 
 using TapeFormatStructures = Melretro.SQLsafe.Shared.Service.Backup.IO.TapeFormatStructures;
@@ -1635,7 +1636,37 @@ namespace Melretro.SQLsafe.Shared.Service.Backup.IO
                         break;
                 }
 
-                return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                Type type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                if (type == null || !IsAllowedType(type))
+                {   throw new SerializationException(string.Format("Type {0} is not permitted in a backup archive header.", typeName));   }
+                return type;
+            }
+
+            /// <summary>
+            /// Limits binding to SQLsafe types and simple framework value and collection types
+            /// </summary>
+            private static bool IsAllowedType(Type type)
+            {
+                if (type.IsArray)
+                {   return IsAllowedType(type.GetElementType());   }
+
+                if (type.IsGenericType)
+                {
+                    if (type.GetGenericTypeDefinition() != typeof(List<>) && type.GetGenericTypeDefinition() != typeof(Nullable<>))
+                    {   return false;   }
+                    foreach (Type argument in type.GetGenericArguments())
+                    {
+                        if (!IsAllowedType(argument))
+                        {   return false;   }
+                    }
+                    return true;
+                }
+
+                return type.Assembly == typeof(BackupArchiveHeader).Assembly
+                    || type.IsPrimitive || type.IsEnum
+                    || type == typeof(string) || type == typeof(decimal) || type == typeof(Guid)
+                    || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Version)
+                    || type == typeof(ArrayList);
             }
         }
         #endregion

@@ -30,7 +30,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
         {
             ArgumentHelper.AssertNotOutOfRange(retryInterval, 0, 65536, "retryInterval");
             ArgumentHelper.AssertNotOutOfRange(retrySeconds, 0, 16777216, "retrySeconds");
-            ArgumentHelper.AssertNotOutOfRange(retrySeconds, 0, 16777216, "totalRetrySeconds");
+            ArgumentHelper.AssertNotOutOfRange(totalRetrySeconds, 0, 16777216, "totalRetrySeconds");
         }
 
         public IoErrorRetrySettings(uint retryInterval, uint retrySeconds, uint totalRetrySeconds)

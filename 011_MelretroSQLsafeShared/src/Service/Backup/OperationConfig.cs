@@ -383,12 +383,13 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 				useTempBackupFilename = config.useTempBackupFilename;
 				isLogShippingOperation = config.isLogShippingOperation;
 				isRestorePolicyOperation = config.isRestorePolicyOperation;
+				isInstantRestoreOperation = config.isInstantRestoreOperation;
 				logShippingFolder = config.logShippingFolder;
                 // The retry settings object is shared with the source rather than duplicated.
                 ioRetrySettings = config.ioRetrySettings;
-                // Logins has a public setter, so config.logins may be null here, and this copy
-                // would then throw.
-                logins = new List<LoginInfo>(config.logins);
+                // Logins has a public setter, so config.logins may be null here; a null list is
+                // copied as null.
+                logins = config.logins != null ? new List<LoginInfo>(config.logins) : null;
                 includeLogins = config.includeLogins;
 
                 // Obsolete

@@ -16,7 +16,7 @@ namespace Melretro.SQLsafe.Shared.Service
         public static void RegisterServerChannel(string name, int port)
         {
             System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider serverProv = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
-            serverProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            serverProv.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 
             //Register an IPC server channel so we can actually talk to this service.
             if (RemotingHelper.IpcServerChannelShared)
@@ -50,7 +50,7 @@ namespace Melretro.SQLsafe.Shared.Service
                 tcpProps["secure"] = true;
                 tcpProps["protectionLevel"] = System.Net.Security.ProtectionLevel.EncryptAndSign;
                 tcpProps["impersonate"] = false;
-                serverProv = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full };
+                serverProv = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider { TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low };
                 System.Runtime.Remoting.Channels.Tcp.TcpServerChannel tcpChannel1 = new TcpServerChannel(tcpProps, serverProv);
                 ChannelServices.RegisterChannel(tcpChannel1, RemotingHelper.ChannelSecuritySupported);
             }

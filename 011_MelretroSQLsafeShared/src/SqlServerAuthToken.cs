@@ -85,7 +85,7 @@ namespace Melretro.SQLsafe.Shared
         {
             if (!(obj is SqlServerAuthToken)) return false;
 
-            return hashcode.Equals(((SqlServerAuthToken)obj).hashcode);
+            return Equals((SqlServerAuthToken)obj);
         }
 
         public override int GetHashCode()
@@ -106,7 +106,9 @@ namespace Melretro.SQLsafe.Shared
             if (other == null)
                 return false;
 
-            return hashcode.Equals(other.hashcode);
+            return hashcode.Equals(other.hashcode)
+                && String.Equals(username == null ? null : username.ToLower(), other.username == null ? null : other.username.ToLower())
+                && String.Equals(password, other.password);
         }
 
         #endregion

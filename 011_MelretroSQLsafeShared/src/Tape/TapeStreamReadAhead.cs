@@ -580,6 +580,9 @@ namespace Melretro.SQLsafe.Shared.Tape
 
             if (count == 0) return ownSegment.Shrink(0);
 
+            // kick off the reader thread on demand
+            EnsureReaderStarted();
+
             if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                 Logger.DebugFormat("Enter ReadBytes, count = {0}", count);
 
@@ -599,7 +602,10 @@ namespace Melretro.SQLsafe.Shared.Tape
                     if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                         Logger.Debug("ReadBytes: AssertReadSuccess");
                     if (current.Buffer.endOfData)
+                    {
+                        ret = ret.Shrink(readCount);
                         break;
+                    }
                     if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                         Logger.DebugFormat("ReadBytes: current.BytesRemaining = {0}", current.Buffer.BytesRemaining());
                     if (current.Buffer.BytesRemaining() > 0)
@@ -619,6 +625,7 @@ namespace Melretro.SQLsafe.Shared.Tape
                             catch(Exception ex)
                             {
                                 Logger.Debug(ex);
+                                throw;
                             }
                             if (Logger.IsEnabled(DebugFlag.BackupServiceIO))
                                 Logger.DebugFormat("ReadBytes: {0} bytes read from cache {1} to offset {2}", copyCount, current.CacheId, destOffset);

@@ -278,7 +278,6 @@ namespace Melretro.SQLsafe.Shared
             try
             {
                 source = source.Replace("'", "''").Replace("\\", "\\\\");
-                destination = destination.Replace("'", "''").Replace("\\", "\\\\");
                 ManagementScope scope = CreateScope(hostname);
                 ObjectQuery query = new ObjectQuery(String.Format("select * from CIM_DataFile where Name = '{0}'", source));
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))

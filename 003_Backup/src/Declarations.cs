@@ -171,13 +171,13 @@ namespace Devices
         private readonly System.Guid providerClassId = new System.Guid("40700425-0080-11d2-851f-00c04fc21759");
         private readonly System.Guid providerInterfaceId = new System.Guid("40700425-0080-11d2-851f-00c04fc21759");
         /// <summary>
-        /// Must match the Guid attribute on IVolumeProviderExtended, or the cast from the created
+        /// Must match the Guid attribute on IClientVirtualDeviceSet2, or the cast from the created
         /// object fails.
         /// </summary>
         private readonly System.Guid extendedInterfaceId = new System.Guid("d0e6eb07-7a62-11d2-8573-00c04fc21759");
         private uint instanceCount;
-        private IVolumeProvider provider;
-        private IVolumeProviderExtended extendedProvider;
+        private IClientVirtualDeviceSet provider;
+        private IClientVirtualDeviceSet2 extendedProvider;
         private ProviderInfo info;
         private string setName;
         private volatile bool disposed;
@@ -194,31 +194,31 @@ namespace Devices
         }
 
         [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("40700425-0080-11d2-851f-00c04fc21759"), System.Security.SuppressUnmanagedCodeSecurity, System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
-        internal interface IVolumeProvider
+        internal interface IClientVirtualDeviceSet
         {
-            void QueryProperties(string name, ref ProviderInfo info);
-            void QueryPropertiesById(uint id, ref ProviderInfo info);
-            void OpenEnumerator(string name, out IVolumeEnumerator enumerator);
-            void Initialize();
-            void Cleanup();
-            void Attach(string name);
-            void ReadBuffer(ref byte buffer, ref uint length);
-            void WriteBuffer(uint length, ref byte buffer);
+            void Create(string name, ref ProviderInfo info);
+            void GetConfiguration(uint id, ref ProviderInfo info);
+            void OpenDevice(string name, out IClientVirtualDevice enumerator);
+            void Close();
+            void SignalAbort();
+            void OpenInSecondary(string name);
+            void GetBufferHandle(ref byte buffer, ref uint length);
+            void MapBufferHandle(uint length, ref byte buffer);
         }
 
         [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown), System.Security.SuppressUnmanagedCodeSecurity, System.Runtime.InteropServices.Guid("d0e6eb07-7a62-11d2-8573-00c04fc21759")]
-        internal interface IVolumeProviderExtended
+        internal interface IClientVirtualDeviceSet2
         {
-            void ApplyProperties(string name, ProviderInfo info);
-            void QueryPropertiesById(uint id, ref ProviderInfo info);
-            void OpenEnumerator(string name, out IVolumeEnumerator enumerator);
-            void Initialize();
-            void Cleanup();
-            void Attach(string name);
-            void ReadBuffer(ref byte buffer, ref uint length);
-            void WriteBuffer(uint length, ref byte buffer);
-            void AttachWithProperties(string name, string instanceName, ref ProviderInfo info);
-            void Detach(string name);
+            void Create(string name, ProviderInfo info);
+            void GetConfiguration(uint id, ref ProviderInfo info);
+            void OpenDevice(string name, out IClientVirtualDevice enumerator);
+            void Close();
+            void SignalAbort();
+            void OpenInSecondary(string name);
+            void GetBufferHandle(ref byte buffer, ref uint length);
+            void MapBufferHandle(uint length, ref byte buffer);
+            void CreateEx(string name, string instanceName, ref ProviderInfo info);
+            void OpenInSecondaryEx(string name);
         }
 
         /// <summary>
@@ -243,12 +243,12 @@ namespace Devices
         }
 
         [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown), System.Security.SuppressUnmanagedCodeSecurity, System.Runtime.InteropServices.Guid("40700424-0080-11d2-851f-00c04fc21759")]
-        internal interface IVolumeEnumerator
+        internal interface IClientVirtualDevice
         {
             [System.Runtime.InteropServices.PreserveSig, System.Security.SuppressUnmanagedCodeSecurity]
-            unsafe uint GetVolume(uint timeout, out VirtualDisks.VirtualDevice.RequestHeader* request);
+            unsafe uint GetCommand(uint timeout, out VirtualDisks.VirtualDevice.RequestHeader* request);
             [System.Runtime.InteropServices.PreserveSig, System.Security.SuppressUnmanagedCodeSecurity]
-            unsafe uint Submit(VirtualDisks.VirtualDevice.RequestHeader* request, uint status, uint bytesTransferred, ulong position);
+            unsafe uint CompleteCommand(VirtualDisks.VirtualDevice.RequestHeader* request, uint status, uint bytesTransferred, ulong position);
         }
     }
 }
@@ -266,7 +266,7 @@ namespace VirtualDisks
 {
     internal sealed partial class VirtualDevice : System.IDisposable
     {
-        private Devices.VolumeProvider.IVolumeEnumerator enumerator;
+        private Devices.VolumeProvider.IClientVirtualDevice enumerator;
         private readonly CompressionFilters.CompressionOperation compression;
         private readonly int snapshotNumber;
         private readonly BackupTasks.EngineOperation operation;

@@ -26,8 +26,8 @@ using Mono.Unix;
 
 namespace Melretro.SQLsafe.Stubs.Vdi
 {
-    /// <summary>The device set (IClientVirtualDeviceSet2 as the agent names it: VolumeProvider's interfaces).</summary>
-    internal sealed class VirtualDeviceSet : VolumeProvider.IVolumeProvider, VolumeProvider.IVolumeProviderExtended
+    /// <summary>The device set (VolumeProvider's interfaces IClientVirtualDeviceSet and IClientVirtualDeviceSet2).</summary>
+    internal sealed class VirtualDeviceSet : VolumeProvider.IClientVirtualDeviceSet, VolumeProvider.IClientVirtualDeviceSet2
     {
         private const int OpenTimeoutMilliseconds = 30000;
 
@@ -47,7 +47,7 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // Create
-        public void QueryProperties(string name, ref VolumeProvider.ProviderInfo info)
+        public void Create(string name, ref VolumeProvider.ProviderInfo info)
         {
             config = info;
             Directory.CreateDirectory(Folder);
@@ -60,18 +60,18 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // CreateEx: the instance name takes no part here (one server per machine).
-        public void AttachWithProperties(string name, string instanceName, ref VolumeProvider.ProviderInfo info)
+        public void CreateEx(string name, string instanceName, ref VolumeProvider.ProviderInfo info)
         {
-            QueryProperties(name, ref info);
+            Create(name, ref info);
         }
 
-        public void ApplyProperties(string name, VolumeProvider.ProviderInfo info)
+        public void Create(string name, VolumeProvider.ProviderInfo info)
         {
-            QueryProperties(name, ref info);
+            Create(name, ref info);
         }
 
         // GetConfiguration: waits until the server has opened the set (its first device).
-        public void QueryPropertiesById(uint timeout, ref VolumeProvider.ProviderInfo info)
+        public void GetConfiguration(uint timeout, ref VolumeProvider.ProviderInfo info)
         {
             lock (sync)
             {
@@ -93,7 +93,7 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // OpenDevice
-        public void OpenEnumerator(string name, out VolumeProvider.IVolumeEnumerator enumerator)
+        public void OpenDevice(string name, out VolumeProvider.IClientVirtualDevice enumerator)
         {
             Socket connection;
             lock (sync)
@@ -112,13 +112,13 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // Close
-        public void Initialize()
+        public void Close()
         {
             Shut(false);
         }
 
         // SignalAbort
-        public void Cleanup()
+        public void SignalAbort()
         {
             Shut(true);
         }
@@ -128,22 +128,22 @@ namespace Melretro.SQLsafe.Stubs.Vdi
             get { lock (sync) return aborted; }
         }
 
-        public void Attach(string name)
+        public void OpenInSecondary(string name)
         {
             throw new NotSupportedException("Secondary clients of a virtual device set are not supported by the stand-in.");
         }
 
-        public void Detach(string name)
+        public void OpenInSecondaryEx(string name)
         {
             throw new NotSupportedException("Secondary clients of a virtual device set are not supported by the stand-in.");
         }
 
-        public void ReadBuffer(ref byte buffer, ref uint length)
+        public void GetBufferHandle(ref byte buffer, ref uint length)
         {
             throw new NotSupportedException("Buffer handles are not supported by the stand-in.");
         }
 
-        public void WriteBuffer(uint length, ref byte buffer)
+        public void MapBufferHandle(uint length, ref byte buffer)
         {
             throw new NotSupportedException("Buffer handles are not supported by the stand-in.");
         }

@@ -9,7 +9,7 @@ using VirtualDisks;
 namespace Melretro.SQLsafe.Stubs.Vdi
 {
     /// <summary>One virtual device (IClientVirtualDevice: GetCommand, CompleteCommand), over its connection.</summary>
-    internal sealed unsafe class VirtualDeviceStandIn : VolumeProvider.IVolumeEnumerator
+    internal sealed unsafe class VirtualDeviceStandIn : VolumeProvider.IClientVirtualDevice
     {
         private const uint VDC_Read = 1;
         private const uint VDC_Write = 2;
@@ -36,7 +36,7 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // GetCommand
-        public uint GetVolume(uint timeout, out VirtualDevice.RequestHeader* request)
+        public uint GetCommand(uint timeout, out VirtualDevice.RequestHeader* request)
         {
             request = null;
             try
@@ -78,7 +78,7 @@ namespace Melretro.SQLsafe.Stubs.Vdi
         }
 
         // CompleteCommand
-        public uint Submit(VirtualDevice.RequestHeader* request, uint status, uint bytesTransferred, ulong position)
+        public uint CompleteCommand(VirtualDevice.RequestHeader* request, uint status, uint bytesTransferred, ulong position)
         {
             try
             {

@@ -31,8 +31,8 @@ namespace Devices
             {
                 set = Activator.CreateInstance(Type.GetType(StandInTypeName, true));
             }
-            provider = (IVolumeProvider)set;
-            extendedProvider = set as IVolumeProviderExtended;
+            provider = (IClientVirtualDeviceSet)set;
+            extendedProvider = set as IClientVirtualDeviceSet2;
             setName = name;
             info = new ProviderInfo();
             info.Count = (uint)deviceCount;
@@ -40,18 +40,18 @@ namespace Devices
             info.Length = (uint)blockSize;
             if (extendedProvider != null && !string.IsNullOrEmpty(instanceName))
             {
-                extendedProvider.AttachWithProperties(name, instanceName, ref info);
+                extendedProvider.CreateEx(name, instanceName, ref info);
             }
             else
             {
-                provider.QueryProperties(name, ref info);
+                provider.Create(name, ref info);
             }
         }
 
         /// <summary>Waits until SQL Server has opened the set (at most timeoutMilliseconds); its configuration then holds.</summary>
         internal void GetConfiguration(int timeoutMilliseconds)
         {
-            provider.QueryPropertiesById((uint)timeoutMilliseconds, ref info);
+            provider.GetConfiguration((uint)timeoutMilliseconds, ref info);
         }
 
         /// <summary>The name of device index: the set's own name for the first, name_index for the others.</summary>
@@ -64,8 +64,8 @@ namespace Devices
         internal void OpenDevice(int index, VirtualDisks.VirtualDevice device)
         {
             string name = GetDeviceName(index);
-            IVolumeEnumerator enumerator;
-            provider.OpenEnumerator(name, out enumerator);
+            IClientVirtualDevice enumerator;
+            provider.OpenDevice(name, out enumerator);
             device.Attach(enumerator);
         }
 
@@ -74,7 +74,7 @@ namespace Devices
         {
             if (provider != null)
             {
-                provider.Initialize();
+                provider.Close();
             }
         }
 
@@ -83,7 +83,7 @@ namespace Devices
         {
             if (provider != null)
             {
-                provider.Cleanup();
+                provider.SignalAbort();
             }
         }
 
@@ -101,7 +101,7 @@ namespace Devices
             {
                 try
                 {
-                    provider.Cleanup();
+                    provider.SignalAbort();
                 }
                 catch (Exception)
                 {

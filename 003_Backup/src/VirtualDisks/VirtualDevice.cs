@@ -10,7 +10,7 @@ namespace VirtualDisks
     /// </summary>
     internal sealed partial class VirtualDevice
     {
-        /// <summary>Results of GetVolume (GetCommand) besides 0, as the device interface defines them.</summary>
+        /// <summary>Results of GetCommand besides 0, as the device interface defines them.</summary>
         internal const uint VD_E_CLOSE = 0x80770002;
         internal const uint VD_E_TIMEOUT = 0x80770003;
         internal const uint VD_E_ABORT = 0x80770004;
@@ -18,7 +18,7 @@ namespace VirtualDisks
         /// <summary>How long one wait for a command lasts before the operation's stop request is checked.</summary>
         private const uint CommandTimeout = 1000;
 
-        internal void Attach(Devices.VolumeProvider.IVolumeEnumerator deviceEnumerator)
+        internal void Attach(Devices.VolumeProvider.IClientVirtualDevice deviceEnumerator)
         {
             enumerator = deviceEnumerator;
         }
@@ -34,7 +34,7 @@ namespace VirtualDisks
             while (true)
             {
                 RequestHeader* header;
-                uint result = enumerator.GetVolume(CommandTimeout, out header);
+                uint result = enumerator.GetCommand(CommandTimeout, out header);
                 if (result == VD_E_TIMEOUT)
                 {
                     continue;
@@ -84,7 +84,7 @@ namespace VirtualDisks
                     failure = x;
                     status = VdcError.ERROR_OPERATION_ABORTED;
                 }
-                enumerator.Submit(header, (uint)status, transferred, command.Offset + transferred);
+                enumerator.CompleteCommand(header, (uint)status, transferred, command.Offset + transferred);
                 if (failure != null)
                 {
                     throw failure;

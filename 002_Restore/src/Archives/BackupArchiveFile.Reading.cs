@@ -87,29 +87,29 @@ namespace Archives
 		}
 
 		/// <summary>The archive's file name.</summary>
-		internal string ns()
+		internal string GetArchiveFileName()
 		{
 			return this._archiveFileName;
 		}
 
 		/// <summary>True when the backup set is already assembled (read, not written), so no backup is ended on close.</summary>
-		internal bool nt()
+		internal bool IsBackupSetAssembled()
 		{
 			return this._backupSetAssembled;
 		}
 
 		/// <summary>True when the archive is a file whose name the writer can open.</summary>
-		internal bool nv()
+		internal bool IsFileStorage()
 		{
 			return this._storageType == StorageDevice.File;
 		}
 
 		private void Dispose(bool disposing)
 		{
-			if (this.__dispose)
+			if (this._disposed)
 				return;
 
-			this.__dispose = true;
+			this._disposed = true;
 			if (disposing && this._blockStream != null)
 			{
 				this._blockStream.Close();

@@ -20,7 +20,7 @@ namespace Archives
 		private const int QueueWaitMilliseconds = 100;
 
 		/// <summary>Messages of read retries, for the operation's result (reads are not retried here).</summary>
-		internal List<string> lp()
+		internal List<string> GetRetryMessages()
 		{
 			return this._retryMessages;
 		}

@@ -552,7 +552,7 @@ namespace Archives
 		private int _additionalArchiveFamilyNone;
 		private readonly bool _isCPRCMd;
 		private readonly int _maxTransferSize;
-		private bool __dispose;
+		private bool _disposed;
 		#endregion
 		#region Constructor
 		/// <summary>

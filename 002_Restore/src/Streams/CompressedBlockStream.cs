@@ -133,8 +133,8 @@ namespace Streams
                 // asynchronous I/O; any other stream gets sync events instead.
                 if (baseStream is System.IO.FileStream && ((System.IO.FileStream)baseStream).IsAsync)
                 {
-                    // The file name is passed only when nv() holds, otherwise null.
-                    this.m_asyncIo = new SQLsafeIO(config.BackupCacheCount, config.BackupCacheOverlaps, archiveFile.nv() ? archiveFile.ns() : null, m_operationConfig.WindowsUsername, m_operationConfig.WindowsPassword, m_operationConfig.IoRetrySettings);
+                    // The file name is passed only when IsFileStorage() holds, otherwise null.
+                    this.m_asyncIo = new SQLsafeIO(config.BackupCacheCount, config.BackupCacheOverlaps, archiveFile.IsFileStorage() ? archiveFile.GetArchiveFileName() : null, m_operationConfig.WindowsUsername, m_operationConfig.WindowsPassword, m_operationConfig.IoRetrySettings);
                     // Only the async path creates the header event, so m_headerEvent is null on
                     // the sync path and for restores.
                     m_headerEvent = new AutoResetEvent(false);
@@ -278,8 +278,8 @@ namespace Streams
         {
             if (m_wrapperStream is CompressedBlockFileStream)
             {
-                foreach (string msg in ((CompressedBlockFileStream)m_wrapperStream).lp()) { m_engineConfig.RetryMessages.Add(msg); }
-                ((CompressedBlockFileStream)m_wrapperStream).lp().Clear();
+                foreach (string msg in ((CompressedBlockFileStream)m_wrapperStream).GetRetryMessages()) { m_engineConfig.RetryMessages.Add(msg); }
+                ((CompressedBlockFileStream)m_wrapperStream).GetRetryMessages().Clear();
             }
 
             // GC.SuppressFinalize runs after Dispose(true), so any finalizer is skipped once
@@ -308,9 +308,9 @@ namespace Streams
                 {
                     try
                     {
-                        if (!string.IsNullOrEmpty(m_archiveFile.ns())) Logger.DebugFormat("Closing file \"{0}\"", m_archiveFile.ns());
-                        // _EndBackup runs only when nt() is false.
-                        if (!m_archiveFile.nt())
+                        if (!string.IsNullOrEmpty(m_archiveFile.GetArchiveFileName())) Logger.DebugFormat("Closing file \"{0}\"", m_archiveFile.GetArchiveFileName());
+                        // _EndBackup runs only when IsBackupSetAssembled() is false.
+                        if (!m_archiveFile.IsBackupSetAssembled())
                         {
                             _EndBackup();
                         }
@@ -340,7 +340,7 @@ namespace Streams
                 }
                 catch (Exception e)
                 {
-                    Logger.ErrorFormat("Error occured while closing file {0}: {1}", m_archiveFile.ns(), e.Message);
+                    Logger.ErrorFormat("Error occured while closing file {0}: {1}", m_archiveFile.GetArchiveFileName(), e.Message);
                 }
                 m_closed = true;
             }

@@ -216,7 +216,7 @@ namespace Backup
         /// Called by each virtual device of this stream once it has written its last block; true
         /// for the last of them, which then flushes the stream.
         /// </summary>
-        internal bool HasConsumedLastLog()
+        internal bool MarkDeviceFinished()
         {
             lock (reserveCountLock)
             {

@@ -13,7 +13,7 @@ namespace BackupTasks
 		/// <summary>
 		/// Sets the compression level the backup starts with.
 		/// </summary>
-		private void fo(CompressionLevel compressionLevel)
+		private void SetInitialCompressionLevel(CompressionLevel compressionLevel)
 		{
 			lock (syncRoot)
 			{

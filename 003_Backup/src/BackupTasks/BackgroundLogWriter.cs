@@ -60,7 +60,7 @@ namespace BackupTasks
 			// Next(255) returns 0 to 254, so the seed is always between 1 and 255 and never zero.
 			randomSeed = random.Next(255) + 1;
 			operation = backupOperation;
-			fo(compressionLevel);
+			SetInitialCompressionLevel(compressionLevel);
 		}
 
 		public override string ToString()

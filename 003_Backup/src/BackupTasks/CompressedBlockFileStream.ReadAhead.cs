@@ -184,7 +184,7 @@ namespace BackupTasks
                 }
                 finally
                 {
-                    AcceptExclusiveAccess();
+                    ReleaseExclusiveAccess();
                 }
             }
 
@@ -194,7 +194,7 @@ namespace BackupTasks
                 Monitor.Enter( m_extentBusyFlag.SyncRoot );
             }
 
-            public void AcceptExclusiveAccess()
+            public void ReleaseExclusiveAccess()
             {
                 Monitor.Exit( m_extentBusyFlag.SyncRoot );
             }
@@ -216,7 +216,7 @@ namespace BackupTasks
                     }
                     finally
                     {
-                        AcceptExclusiveAccess();
+                        ReleaseExclusiveAccess();
                     }
                     GC.SuppressFinalize( this );
                 }

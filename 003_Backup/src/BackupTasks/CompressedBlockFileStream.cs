@@ -506,7 +506,7 @@ namespace BackupTasks
                         {
                             if (disposing)
                             {
-                                m_block.AcceptExclusiveAccess ();
+                                m_block.ReleaseExclusiveAccess ();
                             }
                         }
                         finally

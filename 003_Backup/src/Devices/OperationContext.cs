@@ -13,7 +13,7 @@ namespace Devices
 		/// The byte the archive's cipher mode takes beside its encryption type and archive version:
 		/// the backup set's index in its archive, as the backup passes it.
 		/// </summary>
-		internal byte GetArmoredSignature()
+		internal byte GetBackupSetIndex()
 		{
 			return (byte)engineConfig.BackupSetIndex;
 		}

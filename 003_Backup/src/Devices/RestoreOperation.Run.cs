@@ -99,7 +99,7 @@ namespace Devices {
 
 		/// <summary>The cipher mode of the archive's encryption, as its backup chose it.</summary>
 		internal CipherMode GetCipherMode() {
-			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, Worker.GetArmoredSignature(), Worker.GetSqlServerVersion(null));
+			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, Worker.GetBackupSetIndex(), Worker.GetSqlServerVersion(null));
 		}
 
 		/// <summary>

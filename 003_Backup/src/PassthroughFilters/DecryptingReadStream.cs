@@ -76,10 +76,10 @@ namespace PassthroughFilters
             // Sets with a major version below 4 take the first argument of GetKey as true, so the
             // key and IV come from the older derivation path.
             Int32 majorVersion = config.BackupSetAssemblyVersion.Major;
-            // The cipher mode depends on the encryption type, archive version, armored signature
+            // The cipher mode depends on the encryption type, archive version, backup set index
             // and server version together, so all four must match the values used when the set was
             // written.
-            System.Security.Cryptography.CipherMode mode = EncryptionHelper.GetCipherMode(config.EncryptionType, config.BackupSetArchiveVersion, (Byte)engine.GetOperationConfig().GetArmoredSignature(), engine.GetOperationConfig().GetSqlServerVersion("13150"));
+            System.Security.Cryptography.CipherMode mode = EncryptionHelper.GetCipherMode(config.EncryptionType, config.BackupSetArchiveVersion, engine.GetOperationConfig().GetBackupSetIndex(), engine.GetOperationConfig().GetSqlServerVersion("13150"));
 
             Byte[] key;
             Byte[] iv;

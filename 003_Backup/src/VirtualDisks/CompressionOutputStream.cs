@@ -174,7 +174,7 @@ namespace VirtualDisks
 
                 m_done = true;
 
-                if (m_output.HasConsumedLastLog())
+                if (m_output.MarkDeviceFinished())
                 {
                     m_output.Flush();
                     if (operationConfig.StorageType == TruncatableStorage)

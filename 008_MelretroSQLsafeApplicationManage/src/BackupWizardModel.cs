@@ -331,8 +331,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole {
       // allow it; the stored flag is kept, so the choice comes back if the backup type or
       // filegroup option changes back.
       get {
-        // BO-1081 : Cross-Blade appends TSQL.
-        //           TSQL is not permitted with Backup of Files.
+        // Cross-Blade appends TSQL.
+        // TSQL is not permitted with Backup of Files.
         Boolean crossBladeCompatible = BackupType != BackupType.Files && !readWriteFilegroups;
 
         // With no instance chosen, only the backup type and filegroup checks apply; both the SQL
@@ -556,7 +556,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole {
       // With no instance chosen, the stored retry settings are returned as they are; otherwise
       // they are replaced by Disabled when the backup service does not support retry on error.
       get {
-        // BO-1257 : IO retry options require QS 1.3.5+ / BA 1.3.5+
+        // IO retry options require QS 1.3.5+ / BA 1.3.5+
         Boolean crossBladeCompatible = true;
         if (instance != null) {
           crossBladeCompatible = crossBladeCompatible

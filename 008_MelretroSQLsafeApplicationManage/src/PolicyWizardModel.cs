@@ -1240,7 +1240,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             operation.UseCrossBlade = preferences.BackupUseCrossBlade.Value;
             operation.IoRetrySettings = preferences.BackupIoErrorRetrySettings.Value;
 
-            // Per SQLSM-905, only allow a create 'create logins' policy for full backups.
+            // Only allow a create 'create logins' policy for full backups.
             operation.IncludeLogins = (operation.BackupType == BackupType.Database) ? preferences.BackupIncludeLogins.Value : false;
 
             // The archive location and each path are built from the preferred folder and filename

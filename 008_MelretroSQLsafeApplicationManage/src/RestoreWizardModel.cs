@@ -813,7 +813,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 return;
             }
 
-            // bugfix SQLESAFE-2562: If the backup operation that was just completed was used to create
+            // If the backup operation that was just completed was used to create
             // this RestoreOperationConfig object, then we need to make sure that that backup set is selected
             if (initialConfig != null 
                 && initialConfig.BackupSetIndex > 0 
@@ -864,7 +864,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// <param name="enabled"></param>
         void UpdateDatabaseBackupSetAutoSelection(RestorableDatabaseInfo database, int startBackupSetIndex, bool enabled)
         {
-            // SQLESAFE-4189: I noticed that sometimes a database wouldn't get attached (silent failure) and a subsequent 
+            // Sometimes a database wouldn't get attached (silent failure) and a subsequent 
             //  (small differential) restore could complete successfully.
             // The reason for this was a broken LSN chain w/in the backups:
             //  From backup(s): Restore database from backup 2379

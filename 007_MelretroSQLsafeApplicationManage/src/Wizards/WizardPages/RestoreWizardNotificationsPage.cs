@@ -59,7 +59,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages {
                         return;
                     }
 
-                // (DE6726) Block on no email addresses.
+                // Block on no email addresses.
                 if (wizardModel.NotificationEmailAddresses.Count == 0) {
                     e.CriticalMessages.Add( new ValidationMessage( "At least one e-mail address must be specified for notifications to be enabled.", emailRecipients ) );
                     return;

@@ -84,7 +84,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management
             // sqlPassword is copied as stored, which means the encrypted text is carried over
             // without being decrypted and encrypted again.
             this.sqlQueryTimeout = original.sqlQueryTimeout;
-            // Fogbugz #18879. Although we are creating a copy of a service config,
+            // Although we are creating a copy of a service config,
             // the destination copy should have a distinct GUID. To force this, a new guid is generated
             // here. We leave as-is the constructors which initialize a new service config with a new guid,
             // and the method which initializes a service config from another service config's _bytes_ (which

@@ -131,14 +131,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 new Size(pnlStatusScroll.AutoScrollMinSize.Width, actualHeight);
 
             // update panel data
-            LogShippingDatabaseStatusInfo primaryInfo = logShippingModel.StatusInfo;
+            LogShippingDatabaseStatusInfo statusInfo = logShippingModel.StatusInfo;
             DatabaseNode primaryDatabase = model.RegistrationModel.GetDatabaseByName(
                 logShippingModel.Connection.InstanceName, logShippingModel.Connection.DatabaseName);
-            string progress = primaryInfo.OperationProgress.ToString();
+            string progress = statusInfo.OperationProgress.ToString();
             // DateTime.MinValue marks a backup that has never succeeded, so the text is used
             // instead of a time.
-            string lastSuccess = (primaryInfo.LastSuccess > DateTime.MinValue)
-                                     ? primaryInfo.GetNonLocalTimeString(primaryInfo.LastSuccess)
+            string lastSuccess = (statusInfo.LastSuccess > DateTime.MinValue)
+                                     ? statusInfo.GetNonLocalTimeString(statusInfo.LastSuccess)
                                      : "Never backed up";
             primaryDatabaseView.SetData(LogShippingDatabaseViewProperty.Instance, logShippingModel.Connection.InstanceName);
             primaryDatabaseView.SetData(LogShippingDatabaseViewProperty.Name, logShippingModel.Connection.DatabaseName);
@@ -168,15 +168,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 LogShippingWizardModel.SecondaryDatabaseModel secondaryData = logShippingModel.SecondaryDatabases[i];
                 DatabaseNode secondaryDatabase = model.RegistrationModel.GetDatabaseByName(
                     secondaryData.Connection.InstanceName, secondaryData.Connection.DatabaseName);
-                // The primaryInfo variable is reused here to hold the secondary's status.
-                primaryInfo = secondaryData.StatusInfo;
-                progress = primaryInfo.OperationProgress.ToString();
-                lastSuccess = (primaryInfo.LastSuccess > DateTime.MinValue)
-                                  ? primaryInfo.GetNonLocalTimeString(primaryInfo.LastSuccess)
+                statusInfo = secondaryData.StatusInfo;
+                progress = statusInfo.OperationProgress.ToString();
+                lastSuccess = (statusInfo.LastSuccess > DateTime.MinValue)
+                                  ? statusInfo.GetNonLocalTimeString(statusInfo.LastSuccess)
                                   : "Never Restored";
                 // A restore delta is only meaningful once a restore has succeeded.
-                string restoreDelta = (primaryInfo.LastSuccess > DateTime.MinValue)
-                                  ? primaryInfo.GetRestoreDeltaString()
+                string restoreDelta = (statusInfo.LastSuccess > DateTime.MinValue)
+                                  ? statusInfo.GetRestoreDeltaString()
                                   : "N/A";
                 secondaryDatabaseViews[i].SetData(LogShippingDatabaseViewProperty.Instance, secondaryData.Connection.InstanceName);
                 secondaryDatabaseViews[i].SetData(LogShippingDatabaseViewProperty.Name, secondaryData.Connection.DatabaseName);

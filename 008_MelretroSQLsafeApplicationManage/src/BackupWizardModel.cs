@@ -557,13 +557,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole {
       // they are replaced by Disabled when the backup service does not support retry on error.
       get {
         // IO retry options require QS 1.3.5+ / BA 1.3.5+
-        Boolean crossBladeCompatible = true;
+        Boolean retrySupported = true;
         if (instance != null) {
-          crossBladeCompatible = crossBladeCompatible
+          retrySupported = retrySupported
                        && SQLsafeVersion.IsFeatureSupported(ProductFeature.RetryOnError, instance.Server.BackupServiceVersion);
         }
 
-        return crossBladeCompatible ? ioRetrySettings : IoErrorRetrySettings.Disabled;
+        return retrySupported ? ioRetrySettings : IoErrorRetrySettings.Disabled;
       }
       // Null is stored as Disabled so the getter never returns null.
       set { ioRetrySettings = value ?? IoErrorRetrySettings.Disabled; }

@@ -998,18 +998,18 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     }
                 }
             }
-            // stale is true when the stored address is still in the list. Rows whose address was
+            // keepEntry is true when the stored address is still in the list. Rows whose address was
             // removed from the list are deleted.
-            bool stale = false;
+            bool keepEntry = false;
             foreach (object[] recipient in savedAddresses) {
                 string emailAddressRepo = (string)recipient[0];
                 int emailAddressId = (int)recipient[1];
-                stale = notificationEmailAddresses.Exists(delegate(MailAddress x) {
+                keepEntry = notificationEmailAddresses.Exists(delegate(MailAddress x) {
                     // This compares the same value that was saved, MailAddress.ToString(), which
                     // can include a display name.
                     return (emailAddressRepo == x.ToString());
                 });
-                if (!stale) {
+                if (!keepEntry) {
                     SqlServerHelper.ExecuteNonQueryStoredProc(connection, transaction, 5, "mc_policies_r_delete_recipient",
                                              SqlServerHelper.NewParameter("@policy_id", SqlDbType.Int, policyid),
                                              SqlServerHelper.NewParameter("@email_address_id", SqlDbType.Int, emailAddressId));

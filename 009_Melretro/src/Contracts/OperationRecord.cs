@@ -15,26 +15,26 @@ namespace Contracts
         private readonly OperationType m_operationType;
         private readonly BackupType m_backupType;
 
-        public OperationRecord(string serverName, string instanceName, string title, OperationType operationType, BackupType backupType,
-            OperationStatusCode statusCode, DateTime startTime, int retryCount)
+        public OperationRecord(string serverName, string instanceName, string databaseName, OperationType operationType, BackupType backupType,
+            OperationStatusCode statusCode, DateTime startTime, int utcOffsetHours)
         {
             m_serverName = serverName;
             m_instanceName = instanceName;
             m_operationType = operationType;
             m_backupType = backupType;
-            Title = title;
+            DatabaseName = databaseName;
             StatusCode = statusCode;
             StartTime = startTime;
-            RetryCount = retryCount;
+            UtcOffsetHours = utcOffsetHours;
         }
 
-        public string Title { get; private set; }
+        public string DatabaseName { get; private set; }
 
         public OperationStatusCode StatusCode { get; private set; }
 
         public DateTime StartTime { get; private set; }
 
-        public int RetryCount { get; private set; }
+        public int UtcOffsetHours { get; private set; }
 
         /// <summary>SERVER for a default instance, SERVER\INSTANCE otherwise.</summary>
         public string GetServerInstance()

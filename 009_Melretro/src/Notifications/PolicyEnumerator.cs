@@ -99,11 +99,11 @@ namespace Notifications
             {
                 this.policy = policy;
                 this.instanceName = entry.GetServerInstance();
-                this.databaseName = entry.Title;
+                this.databaseName = entry.DatabaseName;
                 this.statisticType = entry.GetStatisticType();
                 this.statusCode = entry.StatusCode;
                 this.lastStatusTime = entry.StartTime;
-                this.utcOffsetHours = entry.RetryCount;
+                this.utcOffsetHours = entry.UtcOffsetHours;
             }
 
             #endregion Constructors

@@ -36,7 +36,7 @@ namespace Melretro.SQLsafe.Service.Management
             return "SQLsafe Management Service test message";
         }
 
-        internal static string TestAlertTitle()
+        internal static string SmtpTestMessageBody()
         {
             return "This is a test message from the SQLsafe Management Service.  Its e-mail notification settings work.";
         }

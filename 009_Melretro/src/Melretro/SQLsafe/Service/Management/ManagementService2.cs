@@ -151,7 +151,7 @@ namespace Melretro.SQLsafe.Service.Management
                     throw new InvalidOperationException(ManagementMessages.exception_FailedToCreateSmtpClient());
 
                 System.Net.Mail.MailAddress from = new System.Net.Mail.MailAddress(settings.MessageReplyToAddress, settings.MessageSenderName);
-                client.Send(from.ToString(), from.ToString(), ManagementMessages.SmtpTestMessageSubject(), ManagementMessages.TestAlertTitle());
+                client.Send(from.ToString(), from.ToString(), ManagementMessages.SmtpTestMessageSubject(), ManagementMessages.SmtpTestMessageBody());
                 error = string.Empty;
                 return true;
             }

@@ -93,11 +93,11 @@ namespace Interop.ObjectStructures
         internal const int LegacyOptionNone = 0;
         internal const int DefaultFlags = LegacyOptionNone;
 
-        internal const int ResultCode121 = 121;
+        internal const int ResultFinished = 121;
 
-        internal const int ResultCode2062 = 2062;
+        internal const int ResultFileSpaceAlreadyRegistered = 2062;
 
-        internal const int ResultCode2200 = 2200;
+        internal const int ResultMoreData = 2200;
 
         internal const int MaxRetryCount = 5;
 
@@ -151,9 +151,9 @@ namespace Interop.ObjectStructures
 
         internal const int TwoFlag = 2;
 
-        internal const byte ByteFlagOne = 1;
+        internal const byte VoteCommit = 1;
 
-        internal const byte ByteFlagTwo = 2;
+        internal const byte VoteAbort = 2;
 
         internal const byte ByteMaxValue = 255;
 

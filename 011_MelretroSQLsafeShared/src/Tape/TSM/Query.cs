@@ -139,8 +139,8 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                         data.Flags = (uint)size;
                         data.Handle = answer;
                         short rc = NativeUtilities.Check(TsmApi.GetNextQObj(session, ref data), session, m => new TsmGetNextQueryObjectException(m),
-                            TsmApi.ResultCode2200, TsmApi.ResultCode121);
-                        if (rc != TsmApi.ResultCode2200)
+                            TsmApi.ResultMoreData, TsmApi.ResultFinished);
+                        if (rc != TsmApi.ResultMoreData)
                         {
                             break;
                         }
@@ -170,7 +170,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         {
             NativeUtilities.Check(TsmApi.BeginTxn(session), session, m => new TsmBeginTransactionException(m));
             ushort reason = 0;
-            byte vote = TsmApi.ByteFlagTwo;
+            byte vote = TsmApi.VoteAbort;
             try
             {
                 foreach (TsmObjectId id in ids)
@@ -180,7 +180,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     what.ObjectId = id;
                     NativeUtilities.Check(TsmApi.DeleteObj(session, TsmDeleteType.BackupId, what), session, m => new TsmDeleteObjectException(m));
                 }
-                vote = TsmApi.ByteFlagOne;
+                vote = TsmApi.VoteCommit;
             }
             finally
             {

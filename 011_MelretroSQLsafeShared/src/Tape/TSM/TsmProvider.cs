@@ -23,8 +23,8 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         /// <summary>Structure version of the API records this provider fills in.</summary>
         private const ushort RecordVersion = 1;
         /// <summary>The API's "more data" and "finished" return codes.</summary>
-        private const short MoreData = TsmApi.ResultCode2200;
-        private const short Finished = TsmApi.ResultCode121;
+        private const short MoreData = TsmApi.ResultMoreData;
+        private const short Finished = TsmApi.ResultFinished;
 
         private readonly string backupSetDescription;
         private TsmSessionHandle session;
@@ -147,7 +147,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             fileSpace.Length = RecordVersion;
             fileSpace.Name = name.FileSpace;
             fileSpace.Path = TSMConstants.ProductName;
-            NativeUtilities.Check(TsmApi.RegisterFs(session, ref fileSpace), session, m => new TsmFilespaceRegistrationException(m), TsmApi.ResultCode2062);
+            NativeUtilities.Check(TsmApi.RegisterFs(session, ref fileSpace), session, m => new TsmFilespaceRegistrationException(m), TsmApi.ResultFileSpaceAlreadyRegistered);
             NativeUtilities.Check(TsmApi.BeginTxn(session), session, m => new TsmBeginTransactionException(m));
             sending = true;
 
@@ -340,7 +340,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     NativeUtilities.Check(TsmApi.EndSendObj(session), session, m => new TsmEndSendObjectException(m));
                     ushort reason = 0;
                     bool commit = !abort && LastError == null;
-                    NativeUtilities.Check(TsmApi.EndTxn(session, commit ? TsmApi.ByteFlagOne : TsmApi.ByteFlagTwo, ref reason), session, m => new TsmEndTransactionException(m));
+                    NativeUtilities.Check(TsmApi.EndTxn(session, commit ? TsmApi.VoteCommit : TsmApi.VoteAbort, ref reason), session, m => new TsmEndTransactionException(m));
                     if (commit && reason != 0)
                     {
                         throw new TsmEndTransactionException(string.Format("The TSM server did not commit the object {0} (reason {1}).", GetStorageIdentifier(), reason));

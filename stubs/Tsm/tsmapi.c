@@ -46,7 +46,7 @@ typedef uint16_t wchar16;
 /* The structures as 011 declares them (Pack 8, Unicode strings as UTF-16). */
 typedef struct { uint32_t HighPart, LowPart; } TsmObjectId;
 typedef struct { uint16_t year; uint8_t month, day, hour, minute, second; } TsmDate;
-typedef struct { int16_t Year, Month, Day, Hour, Minute; int32_t Microseconds; } DateTimeParts;
+typedef struct { int16_t StructVersion, Version, Release, Level, SubLevel; int32_t Unicode; } ApiVersion;
 typedef struct { uint16_t Size; uint32_t Flags; uint32_t Mask; uint8_t *Handle; uint32_t Length; } SizedHeader;
 typedef struct {
 	uint16_t Length; wchar16 FirstText[1280], SecondText[1280], ThirdText[1280]; wchar16 *Buffer;
@@ -448,13 +448,13 @@ static void server_root(char *out, size_t size)
 
 /* ---- entry points ---- */
 
-void tsmQueryApiVersionEx(DateTimeParts *version)
+void tsmQueryApiVersionEx(ApiVersion *version)
 {
-	version->Month = 6;
-	version->Day = 4;
-	version->Hour = 0;
-	version->Minute = 0;
-	version->Microseconds = 1;
+	version->Version = 6;
+	version->Release = 4;
+	version->Level = 0;
+	version->SubLevel = 0;
+	version->Unicode = 1;
 }
 
 short tsmSetUp(int mtFlag, LargeStringRecord *setup)

@@ -5,18 +5,18 @@ using Melretro.SQLsafe.Shared.Tape.TSM;
 namespace Interop.UnionStructures
 {
     /// <summary>
-    /// Field order and Int16 widths mirror the native date parts; Microseconds is the only 32-bit
-    /// field.
+    /// The API library's version. Field order and Int16 widths mirror the native structure;
+    /// Unicode is the only 32-bit field.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    internal struct DateTimeParts
+    internal struct ApiVersion
     {
-        internal Int16 Year;
-        internal Int16 Month;
-        internal Int16 Day;
-        internal Int16 Hour;
-        internal Int16 Minute;
-        internal Int32 Microseconds;
+        internal Int16 StructVersion;
+        internal Int16 Version;
+        internal Int16 Release;
+        internal Int16 Level;
+        internal Int16 SubLevel;
+        internal Int32 Unicode;
     }
 
     /// <summary>

@@ -207,7 +207,7 @@ namespace Interop.ObjectStructures
         internal static extern short QuerySessInfo(uint gOptions, ref TsmSessionInfo p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmQueryApiVersionEx", ExactSpelling = true, SetLastError = true)]
-        internal static extern void QueryApiVersionEx(ref DateTimeParts gOptions);
+        internal static extern void QueryApiVersionEx(ref ApiVersion gOptions);
 
         /// <summary>
         /// The StringBuilder is written by the native call, so it must be allocated with enough

@@ -21,7 +21,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
     {
         private static bool optionsFileCreated;
         private static bool libraryInitialized;
-        internal static DateTimeParts clientVersionInfo;
+        internal static ApiVersion clientVersionInfo;
 
         /// <summary>
         /// Writes take stateLock; reads do not.
@@ -71,7 +71,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             }
         }
 
-        internal static DateTimeParts ClientVersion
+        internal static ApiVersion ClientVersion
         {
             get
             {
@@ -85,12 +85,12 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         /// </summary>
         private NativeUtilities()
         {
-            clientVersionInfo.Year = 4;
-            clientVersionInfo.Month = 5;
-            clientVersionInfo.Day = 2;
-            clientVersionInfo.Hour = 2;
-            clientVersionInfo.Minute = 0;
-            clientVersionInfo.Microseconds = 1;
+            clientVersionInfo.StructVersion = 4;
+            clientVersionInfo.Version = 5;
+            clientVersionInfo.Release = 2;
+            clientVersionInfo.Level = 2;
+            clientVersionInfo.SubLevel = 0;
+            clientVersionInfo.Unicode = 1;
         }
 
         /// <summary>
@@ -124,14 +124,14 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
         /// </summary>
         private static void InitializeLibrary(bool silent)
         {
-            DateTimeParts version = default(DateTimeParts);
+            ApiVersion version = default(ApiVersion);
             TsmApi.QueryApiVersionEx(ref version);
             int minimumVersion = 52200;
-            int actualVersion = 10000 * version.Month + 1000 * version.Day + 100 * version.Hour + version.Minute;
+            int actualVersion = 10000 * version.Version + 1000 * version.Release + 100 * version.Level + version.SubLevel;
             if (!silent)
             {
                 Logger.DebugFormat("TSM Library Version {0}, Release {1}, Level {2}.{3} (Unicode: {4})",
-                    version.Month, version.Day, version.Hour, version.Minute, version.Microseconds == 1 ? "Yes" : "No");
+                    version.Version, version.Release, version.Level, version.SubLevel, version.Unicode == 1 ? "Yes" : "No");
             }
             // The stored version and the initialized flag are left unchanged when the check fails.
             if (actualVersion < minimumVersion)
@@ -139,9 +139,8 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                 throw new ProviderVersionException("TSM library tsmapi.dll version is incompatible.");
             }
             clientVersionInfo = version;
-            // Microseconds is forced to 1 whatever the library reported; the debug line above
-            // prints that field as the Unicode flag.
-            clientVersionInfo.Microseconds = 1;
+            // Unicode is forced to 1 whatever the library reported.
+            clientVersionInfo.Unicode = 1;
             LibraryInitialized = true;
         }
 
@@ -214,7 +213,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             uint handle = 0u;
             SessionInfo sessionInfo = default(SessionInfo);
             NodeInfo nodeInfo = default(NodeInfo);
-            DateTimeParts version = ClientVersion;
+            ApiVersion version = ClientVersion;
             // The client version is pinned so its address stays fixed while InitEx reads it
             // through the session info.
             GCHandle pinnedVersion = GCHandle.Alloc(version, GCHandleType.Pinned);
@@ -300,7 +299,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             Logger.DebugFormat("Opened TSM session #{0} on TSM Server \"{8}\" Version {1}, Release {2}, Level {3}.{4} on {5}:{6} ({7}) as node \"{9}\" with TSM Client Version {10}, Release {11}, Level {12}.{13}.",
                 handle, info.MaxVersion, info.MinVersion, info.ProtocolVersion, info.ProtocolLevel, info.ServerName,
                 info.ServerPlatform, info.ServerLevel, info.ServerAddress, info.NodeName,
-                clientVersionInfo.Month, clientVersionInfo.Day, clientVersionInfo.Hour, clientVersionInfo.Minute);
+                clientVersionInfo.Version, clientVersionInfo.Release, clientVersionInfo.Level, clientVersionInfo.SubLevel);
             return new TsmSessionHandle(handle, info);
         }
 

@@ -220,36 +220,36 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             try
             {
                 sessionInfo.Version = 4;
-                sessionInfo.SessionHandle = pinnedVersion.AddrOfPinnedObject();
-                sessionInfo.Label = "SQLsafe";
-                sessionInfo.Count = RegistrySettings.BackupService.TsmUseUnicode;
+                sessionInfo.ClientApiVersion = pinnedVersion.AddrOfPinnedObject();
+                sessionInfo.ApplicationType = "SQLsafe";
+                sessionInfo.UseUnicode = RegistrySettings.BackupService.TsmUseUnicode;
                 sessionInfo.Length = 0;
                 sessionInfo.SessionMode = 0;
                 // Node name and password are used only when both are given; with only one of them,
                 // no credentials are sent.
                 if (options[TSMOption.ClientNode] != null && options[TSMOption.ClientOwnerPassword] != null)
                 {
-                    sessionInfo.ServerName = options[TSMOption.ClientNode] as string;
-                    sessionInfo.Description = options[TSMOption.ClientOwnerPassword] as string;
+                    sessionInfo.ClientNodeName = options[TSMOption.ClientNode] as string;
+                    sessionInfo.ClientNodePassword = options[TSMOption.ClientOwnerPassword] as string;
                 }
-                if (!string.IsNullOrEmpty(sessionInfo.ServerName))
+                if (!string.IsNullOrEmpty(sessionInfo.ClientNodeName))
                 {
                     // Prompt-style password access is added only when a node name was set; the
                     // server address and port options are appended after it, each followed by a
                     // space.
-                    sessionInfo.Owner = "-passwordaccess=prompt ";
+                    sessionInfo.Options = "-passwordaccess=prompt ";
                 }
                 if (options[TSMOption.TcpServerAddress] != null)
                 {
-                    sessionInfo.Owner = string.Format("{0}-tcpserveraddress={1} ", sessionInfo.Owner, options[TSMOption.TcpServerAddress]);
+                    sessionInfo.Options = string.Format("{0}-tcpserveraddress={1} ", sessionInfo.Options, options[TSMOption.TcpServerAddress]);
                 }
                 if (options[TSMOption.TcpPort] != null)
                 {
-                    sessionInfo.Owner = string.Format("{0}-tcpport={1} ", sessionInfo.Owner, options[TSMOption.TcpPort]);
+                    sessionInfo.Options = string.Format("{0}-tcpport={1} ", sessionInfo.Options, options[TSMOption.TcpPort]);
                 }
                 if (options[TSMOption.ConfigFile] != null)
                 {
-                    sessionInfo.Comment = options[TSMOption.ConfigFile] as string;
+                    sessionInfo.OptionsFile = options[TSMOption.ConfigFile] as string;
                 }
 
                 try
@@ -276,7 +276,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                         useUnicode = 0;
                     }
                     Logger.Debug("NativeUtilities.StartSession: Caught TsmSessionInitException. Retrying as with TsmUseUnicode = " + useUnicode + ".  Exception message: " + ex.Message);
-                    sessionInfo.Count = useUnicode;
+                    sessionInfo.UseUnicode = useUnicode;
                     InitEx(ref handle, ref sessionInfo, ref nodeInfo);
                     RegistrySettings.BackupService.TsmUseUnicode = useUnicode;
                 }

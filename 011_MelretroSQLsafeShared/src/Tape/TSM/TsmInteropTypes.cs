@@ -14,24 +14,24 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
     {
         internal UInt16 Version;
         /// <summary>Pointer to the client API version (pinned by the caller).</summary>
-        internal IntPtr SessionHandle;
+        internal IntPtr ClientApiVersion;
         /// <summary>Client node name.</summary>
-        internal string ServerName;
+        internal string ClientNodeName;
         /// <summary>Client owner name.</summary>
         internal string OwnerName;
         /// <summary>Client node password.</summary>
-        internal string Description;
+        internal string ClientNodePassword;
         internal string UserName;
         internal string UserPassword;
         /// <summary>Application type.</summary>
-        internal string Label;
+        internal string ApplicationType;
         /// <summary>Options file.</summary>
-        internal string Comment;
+        internal string OptionsFile;
         /// <summary>Extra options, such as -tcpserveraddress=...</summary>
-        internal string Owner;
+        internal string Options;
         internal char DirectoryDelimiter;
         /// <summary>1 to use the Unicode API.</summary>
-        internal Int32 Count;
+        internal Int32 UseUnicode;
         internal byte Length;
         internal byte SessionMode;
     }

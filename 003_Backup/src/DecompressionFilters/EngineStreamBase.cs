@@ -14,8 +14,6 @@ namespace DecompressionFilters
     /// </summary>
     internal abstract class EngineStreamBase : Stream
     {
-        private const StorageDevice DiskStorage = (StorageDevice) 0;
-
         protected EngineOperationConfig engineConfig;
         protected OperationConfig operationConfig;
         protected bool isMultiDevice;
@@ -114,7 +112,7 @@ namespace DecompressionFilters
                         reserveSize
                         );
 
-            if (config.OperationConfig.StorageType == DiskStorage
+            if (config.OperationConfig.StorageType == StorageDevice.Disk
                 && config.BytesPerSector != 0 && sectorInfo.GetGeometry().GetBlockSize() % config.BytesPerSector != 0)
             {
                 throw new SQLsafeException( "Write block size is not a multiple of the disk volume sector size" );

@@ -20,7 +20,6 @@ namespace VirtualDisks
     /// </summary>
     internal sealed class CompressionOutputStream : EngineStreamBase
     {
-        private const StorageDevice TruncatableStorage = (StorageDevice) 1;
         private const int BytesPerKilobyte = 1024;
 
         private MemoryStream m_memoryStream;
@@ -40,7 +39,7 @@ namespace VirtualDisks
 
             byte[] key = null;
             byte[] initVector = null;
-            if (opConfig.EncryptionType != (EncryptionType) 0)
+            if (opConfig.EncryptionType != EncryptionType.None)
             {
                 SQLsafeOptimizer.GetKey( false, opConfig.EncryptionPrivateKey, opConfig.EncryptionType, out key, out initVector );
             }
@@ -48,19 +47,19 @@ namespace VirtualDisks
             CipherMode cipherMode;
             switch (opConfig.EncryptionType)
             {
-                case (EncryptionType) 0:
+                case EncryptionType.None:
                     cipherMode = default(CipherMode);
                     break;
-                case (EncryptionType) 1:
-                case (EncryptionType) 2:
-                case (EncryptionType) 3:
-                case (EncryptionType) 4:
-                case (EncryptionType) 5:
-                case (EncryptionType) 8:
+                case EncryptionType.AES_128_CAPI:
+                case EncryptionType.RC2_40_CAPI:
+                case EncryptionType.DES_56_CAPI:
+                case EncryptionType.TripleDES_CAPI:
+                case EncryptionType.AES_128_CAPI_ATLAS:
+                case EncryptionType.AES_256_CAPI:
                     cipherMode = CipherMode.CBC;
                     break;
-                case (EncryptionType) 6:
-                case (EncryptionType) 7:
+                case EncryptionType.AES_128_SAFE:
+                case EncryptionType.AES_256_SAFE:
                     cipherMode = CipherMode.ECB;
                     break;
                 default:
@@ -177,7 +176,7 @@ namespace VirtualDisks
                 if (m_output.MarkDeviceFinished())
                 {
                     m_output.Flush();
-                    if (operationConfig.StorageType == TruncatableStorage)
+                    if (operationConfig.StorageType == StorageDevice.Tape)
                     {
                         ((CompressedBlockStreamBase) m_output).GetArchiveFile().Close();
                         ((CompressedBlockStreamBase) m_output).GetArchiveFile().TrueUp();

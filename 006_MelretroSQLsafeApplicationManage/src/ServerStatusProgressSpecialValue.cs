@@ -8,31 +8,31 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
     /// </summary>
     public static class ServerStatusProgressSpecialValue
     {
-        public static readonly Decimal Queued = ((Decimal) (-1.0M));
-        public static readonly Decimal Success = ((Decimal) (-2.0M));
-        public static readonly Decimal Error = ((Decimal) (-3.0M));
-        public static readonly Decimal Canceled = ((Decimal) (-4.0M));
-        public static readonly Decimal Deleted = ((Decimal) (-5.0M));
-        public static readonly Decimal VerifyComplete = ((Decimal) (-6.0M));
-        public static readonly Decimal Skipped = ((Decimal) (-7.0M));
-        public static readonly Decimal SuccessWithWarning = ((Decimal) (-8.0M));
+        public static readonly Decimal Queued = -1.0M;
+        public static readonly Decimal Success = -2.0M;
+        public static readonly Decimal Error = -3.0M;
+        public static readonly Decimal Canceled = -4.0M;
+        public static readonly Decimal Deleted = -5.0M;
+        public static readonly Decimal VerifyComplete = -6.0M;
+        public static readonly Decimal Skipped = -7.0M;
+        public static readonly Decimal SuccessWithWarning = -8.0M;
 
         public static bool IsActive(decimal d)
         {
             // Queued (-1) counts as active along with any real progress figure; every finished
             // marker is -2 or lower.
-            return (d >= ((Decimal) (-1.0M)));
+            return (d >= Queued);
         }
 
         public static bool IsError(decimal d)
         {
-            return (d == ((Decimal) (-3.0M)));
+            return (d == Error);
         }
 
         public static bool IsSuccess(decimal d)
         {
             // Success with warning (-8) also counts as success.
-            return ((d == ((Decimal) (-2.0M))) || (d == ((Decimal) (-8.0M))));
+            return ((d == Success) || (d == SuccessWithWarning));
         }
     }
 }

@@ -1697,8 +1697,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                         SqlServerHelper.NewParameter("@serverName", SqlDbType.NVarChar, instance.ServerName),
                         SqlServerHelper.NewParameter("@instanceName", SqlDbType.NVarChar, instance.InstanceName),
                         SqlServerHelper.NewParameter("@databaseName", SqlDbType.NVarChar, db.Name),
-                        SqlServerHelper.NewParameter("@utc_offset", SqlDbType.Int, ((instanceNode == null) ? (int)(db.UtcOffset) : instanceNode.UtcOffset.Hours)),
-                        SqlServerHelper.NewParameter("@sysdb", SqlDbType.Bit, (bool)db.IsSystemDatabase((instanceNode == null) ? instance.SqlServerName : instanceNode.SqlServerName)),
+                        SqlServerHelper.NewParameter("@utc_offset", SqlDbType.Int, ((instanceNode == null) ? db.UtcOffset : instanceNode.UtcOffset.Hours)),
+                        SqlServerHelper.NewParameter("@sysdb", SqlDbType.Bit, db.IsSystemDatabase((instanceNode == null) ? instance.SqlServerName : instanceNode.SqlServerName)),
                         dbParam
                         );
 

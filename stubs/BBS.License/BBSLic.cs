@@ -1,4 +1,4 @@
-// Stand-in for the vendor licence key library BBS.License (not on NuGet), written from the calls in 011 Licensing.
+// Stand-in for the vendor licence key library BBS.License (not on NuGet), written from the calls in Shared's Licensing.
 // The vendor's key format is not available, so this stand-in reads no key: LoadKeyString refuses every key
 // and GetKeyString writes none. The licence fields and the expiry and scope checks work as the callers expect.
 using System;

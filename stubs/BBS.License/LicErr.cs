@@ -1,4 +1,4 @@
-// Stand-in for the vendor licence key library BBS.License (not on NuGet), written from the calls in 011 Licensing.
+// Stand-in for the vendor licence key library BBS.License (not on NuGet), written from the calls in Shared's Licensing.
 namespace BBS.License
 {
 	/// <summary>Result of <see cref="BBSLic.LoadKeyString"/>.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for Bamboo.Prevalence (not on NuGet), written from the members 011 StatusManager uses:
+// Stand-in for Bamboo.Prevalence (not on NuGet), written from the members Shared's StatusManager uses:
 // a working prevalence engine that keeps a snapshot of the system plus a log of the commands run since.
 using System;
 using System.IO;

@@ -8,7 +8,7 @@
 #   SQLSAFE_PG_HOST [127.0.0.1], SQLSAFE_PG_PORT [5432]  PostgreSQL server the stand-in uses
 #   SQLSAFE_SQL_STATE [/tmp/sqlserver-standin]  build output, pid file and log
 # Each SQL Server database is a PostgreSQL database: master is created on its first login, the others
-# beforehand (009_Melretro/sql/load.sh creates the repository); sqlserver_emulation.sql is loaded into
+# beforehand (Melretro.SQLsafe.Service.Management/sql/load.sh creates the repository); sqlserver_emulation.sql is loaded into
 # each database by the stand-in when it first uses it.
 set -e
 
@@ -66,7 +66,7 @@ EOF
 
 # SQL Server system objects in every existing database (the stand-in also loads them into a
 # database it first uses); skipped where this version of the file is already loaded. They are
-# made as the database's owner, who loads them again (009_Melretro/sql/load.sh) and owns them.
+# made as the database's owner, who loads them again (Melretro.SQLsafe.Service.Management/sql/load.sh) and owns them.
 HASH=$(sha256sum "$HERE/sqlserver_emulation.sql" | cut -c1-16 | tr a-f A-F)
 as_postgres "psql -p $SQLSAFE_PG_PORT -Atqc \"SELECT datname FROM pg_database WHERE datallowconn AND NOT datistemplate AND datname <> 'postgres'\"" |
 while read -r DB; do

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the TSM client API library (tsmapi64.dll) and the TSM server behind it, used on
  * machines without a TSM server. Mono loads it as libtsmapi64.so (from LD_LIBRARY_PATH, which
- * tests/run and 003_Backup/start.sh set; stubs/Tsm/build.sh builds it with gcc) for the entry points
- * that 011's TsmApi declares (Tape/TSM/Native.cs), with the structure layouts that 011 declares
+ * tests/run and Melretro.SQLsafe.Service.Backup/start.sh set; stubs/Tsm/build.sh builds it with gcc) for the entry points
+ * that Shared's TsmApi declares (Tape/TSM/Native.cs), with the structure layouts that Shared declares
  * (Interop/ and Tape/TSM/).
  *
  * The server is a folder on this machine: $SQLSAFE_TSM_FOLDER (default <temp folder>/sqlsafe-tsm)
@@ -43,7 +43,7 @@
 
 typedef uint16_t wchar16;
 
-/* The structures as 011 declares them (Pack 8, Unicode strings as UTF-16). */
+/* The structures as Shared declares them (Pack 8, Unicode strings as UTF-16). */
 typedef struct { uint32_t HighPart, LowPart; } TsmObjectId;
 typedef struct { uint16_t year; uint8_t month, day, hour, minute, second; } TsmDate;
 typedef struct { int16_t StructVersion, Version, Release, Level, SubLevel; int32_t Unicode; } ApiVersion;
@@ -96,7 +96,7 @@ _Static_assert(sizeof(ObjectName) == 4616 && sizeof(NodeInfoRecord) == 196 && si
 _Static_assert(sizeof(ExtendedRecord) == 552 && sizeof(RangeRecord) == 20 && sizeof(HandleRecord) == 24, "layout");
 _Static_assert(sizeof(DateRecord) == 40 && sizeof(ResultUnion) == 12 && sizeof(QueryResponseBackupData) == 4640, "layout");
 
-/* Return codes: the ones 011 names (121, 137, 2062, 2200) and this stand-in's others. */
+/* Return codes: the ones Shared names (121, 137, 2062, 2200) and this stand-in's others. */
 enum {
 	RC_OK = 0, RC_NO_MATCH = 2, RC_COMM_FAILURE = -50, RC_FINISHED = 121, RC_AUTH_FAILURE = 137,
 	RC_NO_OPTIONS_FILE = 406, RC_NO_NODE = 2050, RC_INVALID_HANDLE = 2014, RC_BAD_CALL_SEQUENCE = 2041,

@@ -1,5 +1,5 @@
 // Stand-in for the log4net.Ext.EventID sample extension, which is not published on NuGet.
-// Written from the calls Logger (011) makes: Info/Warn/Error/Fatal with an event id and an event log category.
+// Written from the calls Shared's Logger makes: Info/Warn/Error/Fatal with an event id and an event log category.
 using System;
 using log4net;
 

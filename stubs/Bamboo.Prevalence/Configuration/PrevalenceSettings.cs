@@ -1,4 +1,4 @@
-// Stand-in for Bamboo.Prevalence (not on NuGet), written from the members 011 StatusManager uses.
+// Stand-in for Bamboo.Prevalence (not on NuGet), written from the members Shared's StatusManager uses.
 namespace Bamboo.Prevalence.Configuration
 {
 	/// <summary>Process-wide settings of the prevalence engines.</summary>

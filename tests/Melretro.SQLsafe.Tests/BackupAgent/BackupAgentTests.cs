@@ -15,7 +15,7 @@ using Xunit;
 namespace Melretro.SQLsafe.Tests.BackupAgent
 {
 	/// <summary>
-	/// The backup agent started with 003_Backup/start.sh (mono-service in the foreground) on its own
+	/// The backup agent started with Melretro.SQLsafe.Service.Backup/start.sh (mono-service in the foreground) on its own
 	/// registry folder and free ports, its management service being this process: a status
 	/// receiver the agent forwards its statuses to (or a management service that runs). Disposing
 	/// kills the agent.

@@ -8,7 +8,7 @@ using Melretro.SQLsafe.Shared.Service.Management;
 namespace Melretro.SQLsafe.Tests.ManagementService
 {
 	/// <summary>
-	/// The management service started under mono-service as 009_Melretro/start.sh starts it: its own
+	/// The management service started under mono-service as Melretro.SQLsafe.Service.Management/start.sh starts it: its own
 	/// registry (MONO_REGISTRY_PATH) and shared path in a temporary folder, free TCP ports, and the
 	/// repository connection of the given database on the SQL Server stand-in, and more settings of
 	/// its key when given (C# statements on "key"); its event log is Mono's local event log in the

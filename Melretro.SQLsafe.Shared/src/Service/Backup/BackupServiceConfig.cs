@@ -91,30 +91,30 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 
             StatusCacheDir = "StatusCache\\BackupService\\";
 
-            sqlQueryTimeout = 120;
-            vdiConfigurationTimeout = 30;
-            defaultVdiTransferBlockSize = 65536;
-            defaultVdiNumberOfBuffers = 0;
-            defaultVdiMaxTransferSize = 1048576;
-            maxNumberConcurrentOperations = 3;
-            backupCacheSize = 2097152;
+            sqlQueryTimeout = SharedConstants.SqlQueryTimeoutDefault;
+            vdiConfigurationTimeout = SharedConstants.VdiConfigurationTimeoutDefault;
+            defaultVdiTransferBlockSize = SharedConstants.VdiTransferBlockSizeInitial;
+            defaultVdiNumberOfBuffers = SharedConstants.VdiNumberOfBuffersInitial;
+            defaultVdiMaxTransferSize = SharedConstants.VdiMaxTransferSizeInitial;
+            maxNumberConcurrentOperations = SharedConstants.MaxNumberConcurrentOperationsInitial;
+            backupCacheSize = SharedConstants.BackupCacheSizeInitial;
             writeBlockSize = this.backupCacheSize;
-            backupCacheCount = 9;
-            restoreCacheSize = 2097152;
-            restoreCacheCount = 2;
+            backupCacheCount = SharedConstants.BackupCacheCountInitial;
+            restoreCacheSize = SharedConstants.RestoreCacheSizeInitial;
+            restoreCacheCount = SharedConstants.RestoreCacheCountInitial;
             asyncFlushCache = true;
             sendStatus = SharedConstants.SendStatusInitial;
-            progressStatusInterval = 5;
+            progressStatusInterval = SharedConstants.ProgressStatusIntervalDefault;
             engineThreadPriority = ThreadPriority.Normal;
             fileReadNoCache = true;
             fileWriteNoCache = true;
             crossbladeExclude = new string[0];
-            tsmBlockSize = 512;
+            tsmBlockSize = SharedConstants.TsmBlockSize;
 
             pageCleanupMask = 0;
 
-            logfileRecycleLimit = 6;
-            logfileSizeLimit = new ByteSize(33554432m);
+            logfileRecycleLimit = SharedConstants.LogfileRecycleLimitInitial;
+            logfileSizeLimit = new ByteSize(SharedConstants.LogfileSizeLimitInitial);
         }
 
         /// <summary>
@@ -355,107 +355,107 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
                                    ThreadPriority.Normal));
                 this.engineThreadPriority = ThreadPriority.Normal;
             }
-            if (defaultVdiTransferBlockSize < 512 ||
-                defaultVdiTransferBlockSize > 65536)
+            if (defaultVdiTransferBlockSize < SharedConstants.VdiTransferBlockSizeMinimum ||
+                defaultVdiTransferBlockSize > SharedConstants.VdiTransferBlockSizeMaximum)
             {
                 Logger.Warn (
                     String.Format (
                         "VDI transfer block size must be between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                        512,
-                        65536, 65536));
-                defaultVdiTransferBlockSize = 65536;
+                        SharedConstants.VdiTransferBlockSizeMinimum,
+                        SharedConstants.VdiTransferBlockSizeMaximum, SharedConstants.VdiTransferBlockSizeInitial));
+                defaultVdiTransferBlockSize = SharedConstants.VdiTransferBlockSizeInitial;
             }
-            if (defaultVdiNumberOfBuffers < 0 ||
-                defaultVdiNumberOfBuffers > 256)
+            if (defaultVdiNumberOfBuffers < SharedConstants.VdiNumberOfBuffersMinimum ||
+                defaultVdiNumberOfBuffers > SharedConstants.VdiNumberOfBuffersMaximum)
             {
                 Logger.Warn (
                     String.Format (
                         "VDI number of buffers must be between {0} and {1}; using default value {2}.",
-                        0, 256, 0));
-                defaultVdiNumberOfBuffers = 0;
+                        SharedConstants.VdiNumberOfBuffersMinimum, SharedConstants.VdiNumberOfBuffersMaximum, SharedConstants.VdiNumberOfBuffersInitial));
+                defaultVdiNumberOfBuffers = SharedConstants.VdiNumberOfBuffersInitial;
             }
-            if (defaultVdiMaxTransferSize < 65536 ||
-                defaultVdiMaxTransferSize > 4194304)
+            if (defaultVdiMaxTransferSize < SharedConstants.VdiMaxTransferSizeMinimum ||
+                defaultVdiMaxTransferSize > SharedConstants.VdiMaxTransferSizeMaximum)
             {
                 Logger.Warn (
                     String.Format (
                         "VDI max transfer size must be between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                        65536,
-                        4194304, 1048576));
-                defaultVdiMaxTransferSize = 1048576;
+                        SharedConstants.VdiMaxTransferSizeMinimum,
+                        SharedConstants.VdiMaxTransferSizeMaximum, SharedConstants.VdiMaxTransferSizeInitial));
+                defaultVdiMaxTransferSize = SharedConstants.VdiMaxTransferSizeInitial;
             }
             if (maxNumberConcurrentOperations < 1)
             {
                 Logger.Warn (
                     String.Format (
                         "Maximum number of concurrent operations must be equal to or greater than 1; using default value {0}.",
-                        3));
-                maxNumberConcurrentOperations = 3;
+                        SharedConstants.MaxNumberConcurrentOperationsInitial));
+                maxNumberConcurrentOperations = SharedConstants.MaxNumberConcurrentOperationsInitial;
             }
-            if (backupCacheSize < 65536 ||
-                backupCacheSize > 16777216)
+            if (backupCacheSize < SharedConstants.BackupCacheSizeMinimum ||
+                backupCacheSize > SharedConstants.BackupCacheSizeMaximum)
             {
                 Logger.WarnFormat (
                     "Invalid backup cache size.  The BackupCacheParams registry setting must specify a value between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                    65536, 16777216, 2097152);
-                backupCacheSize = 2097152;
+                    SharedConstants.BackupCacheSizeMinimum, SharedConstants.BackupCacheSizeMaximum, SharedConstants.BackupCacheSizeInitial);
+                backupCacheSize = SharedConstants.BackupCacheSizeInitial;
             }
-            else if (0 != backupCacheSize % 4096)
+            else if (0 != backupCacheSize % SharedConstants.SAFE_SECTOR_SIZE_BYTES)
             {
-                int adjustedCacheSize = (backupCacheSize / 4096 + 1) *
-                                        4096;
+                int adjustedCacheSize = (backupCacheSize / SharedConstants.SAFE_SECTOR_SIZE_BYTES + 1) *
+                                        SharedConstants.SAFE_SECTOR_SIZE_BYTES;
                 Logger.WarnFormat (
                     "Invalid backup cache size.  The BackupCacheParams registry setting must specify a value that is evenly divisible by {0:#,0} bytes; specified value {1:#,0} bytes will be rounded up to {2:#,0} bytes.",
-                    4096, backupCacheSize, adjustedCacheSize);
+                    SharedConstants.SAFE_SECTOR_SIZE_BYTES, backupCacheSize, adjustedCacheSize);
                 backupCacheSize = adjustedCacheSize;
             }
-            if (backupCacheCount < 2 ||
-                backupCacheCount > 64)
+            if (backupCacheCount < SharedConstants.BackupCacheCountMinimum ||
+                backupCacheCount > SharedConstants.BackupCacheCountMaximum)
             {
                 Logger.WarnFormat (
                     "Invalid backup cache count.  The BackupCacheParams registry setting must specify a value between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                    2, 64, 9);
-                backupCacheCount = 9;
+                    SharedConstants.BackupCacheCountMinimum, SharedConstants.BackupCacheCountMaximum, SharedConstants.BackupCacheCountInitial);
+                backupCacheCount = SharedConstants.BackupCacheCountInitial;
             }
-            if (restoreCacheSize < 65536 ||
-                restoreCacheSize > 16777216)
+            if (restoreCacheSize < SharedConstants.RestoreCacheSizeMinimum ||
+                restoreCacheSize > SharedConstants.RestoreCacheSizeMaximum)
             {
                 Logger.WarnFormat (
                     "Invalid restore cache size.  The RestoreCacheParams registry setting must specify a value between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                    65536, 16777216, 2097152);
-                restoreCacheSize = 2097152;
+                    SharedConstants.RestoreCacheSizeMinimum, SharedConstants.RestoreCacheSizeMaximum, SharedConstants.RestoreCacheSizeInitial);
+                restoreCacheSize = SharedConstants.RestoreCacheSizeInitial;
             }
-            else if (0 != restoreCacheSize % 4096)
+            else if (0 != restoreCacheSize % SharedConstants.SAFE_SECTOR_SIZE_BYTES)
             {
-                int adjustedCacheSize = (restoreCacheSize / 4096 + 1) *
-                                        4096;
+                int adjustedCacheSize = (restoreCacheSize / SharedConstants.SAFE_SECTOR_SIZE_BYTES + 1) *
+                                        SharedConstants.SAFE_SECTOR_SIZE_BYTES;
                 Logger.WarnFormat (
                     "Invalid restore cache size.  The RestoreCacheParams registry setting must specify a value that is evenly divisible by {0:#,0} bytes; specified value {1:#,0} bytes will be rounded up to {2:#,0} bytes.",
-                    4096, restoreCacheSize, adjustedCacheSize);
+                    SharedConstants.SAFE_SECTOR_SIZE_BYTES, restoreCacheSize, adjustedCacheSize);
                 restoreCacheSize = adjustedCacheSize;
             }
-            if (restoreCacheCount < 1 ||
-                restoreCacheCount > 64)
+            if (restoreCacheCount < SharedConstants.RestoreCacheCountMinimum ||
+                restoreCacheCount > SharedConstants.RestoreCacheCountMaximum)
             {
                 Logger.WarnFormat (
                     "Invalid restore cache count.  The RestoreCacheParams registry setting must specify a value between {0:#,0} bytes and {1:#,0} bytes; using default value {2:#,0} bytes.",
-                    1, 64, 2);
-                restoreCacheCount = 2;
+                    SharedConstants.RestoreCacheCountMinimum, SharedConstants.RestoreCacheCountMaximum, SharedConstants.RestoreCacheCountInitial);
+                restoreCacheCount = SharedConstants.RestoreCacheCountInitial;
             }
-            if ((long) logfileSizeLimit < 1048576L)
+            if ((long) logfileSizeLimit < SharedConstants.LogfileSizeLimitMinimum)
             {
                 Logger.WarnFormat (
                     "Debug log file size must be larger than {0}; using default size {1}.",
-                    1048576, 33554432);
-                logfileSizeLimit = new ByteSize (33554432m);
+                    SharedConstants.LogfileSizeLimitMinimum, SharedConstants.LogfileSizeLimitInitial);
+                logfileSizeLimit = new ByteSize (SharedConstants.LogfileSizeLimitInitial);
             }
-            if (logfileRecycleLimit < 0 ||
-                logfileRecycleLimit > 99)
+            if (logfileRecycleLimit < SharedConstants.LogfileRecycleLimitMinimum ||
+                logfileRecycleLimit > SharedConstants.LogfileRecycleLimitMaximum)
             {
                 Logger.WarnFormat (
                     "Debug log file count must be between {0} and {1}; using default count {2}.",
-                    0, 99, 6);
-                logfileRecycleLimit = 6;
+                    SharedConstants.LogfileRecycleLimitMinimum, SharedConstants.LogfileRecycleLimitMaximum, SharedConstants.LogfileRecycleLimitInitial);
+                logfileRecycleLimit = SharedConstants.LogfileRecycleLimitInitial;
             }
         }
 
@@ -520,15 +520,15 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 
             if (backupCacheCount == 0)
             {
-                backupCacheCount = 9;
+                backupCacheCount = SharedConstants.BackupCacheCountInitial;
             }
             if (restoreCacheCount == 0)
             {
-                restoreCacheCount = 2;
+                restoreCacheCount = SharedConstants.RestoreCacheCountInitial;
             }
             if (restoreCacheSize == 0)
             {
-                restoreCacheSize = 2097152;
+                restoreCacheSize = SharedConstants.RestoreCacheSizeInitial;
             }
 
             if (crossbladeExclude == null)
@@ -538,7 +538,7 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
 
             if (tsmBlockSize == 0)
             {
-                tsmBlockSize = 512;
+                tsmBlockSize = SharedConstants.TsmBlockSize;
             }
 
             if (productType == 0 && isFreeEdition)

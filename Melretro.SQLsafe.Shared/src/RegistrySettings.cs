@@ -26,10 +26,10 @@ namespace Melretro.SQLsafe.Shared
         private const string RegBackupServiceTcpPort = "BackupAgentTcpPort";
         private const string RegManagementServerTcpPort = "ManagementServiceTcpPort";
 
-        private const int          DefaultBackupServerTcpPort = 5164;
-        private const int          DefaultManagementServerTcpPort = 5162;
-        private const int          MinTcpPort = 1024;
-        private const int          MaxTcpPort = 49151;
+        private const int          DefaultBackupServerTcpPort = SharedConstants.BackupServerTcpPortDefault;
+        private const int          DefaultManagementServerTcpPort = SharedConstants.ManagementServerTcpPortDefault;
+        private const int          MinTcpPort = SharedConstants.UserPortMinimum;
+        private const int          MaxTcpPort = SharedConstants.UserPortMaximum;
         private const DebugFlag    DefaultDebugMode = DebugFlag.ServiceLevel1;
 
         #endregion
@@ -115,12 +115,12 @@ namespace Melretro.SQLsafe.Shared
                     var limit = new ByteSize((Int64)((Int32)regValue) * 1024 * 1024);
                     // Anything under 1 MiB, which covers 0 and negative DWORDs, is rejected in
                     // favour of the 32 MiB default (33554432 bytes).
-                    if ((long)limit < 1048576L)
-                        Logger.WarnFormat("Debug log file size must be larger than {0}; using default size {1}.", RegDebugLogSizeLimitMB, (ByteSize)33554432L);
+                    if ((long)limit < SharedConstants.LogfileSizeLimitMinimum)
+                        Logger.WarnFormat("Debug log file size must be larger than {0}; using default size {1}.", RegDebugLogSizeLimitMB, (ByteSize)SharedConstants.LogfileSizeLimitInitial);
                     else
                         return limit;
                     }
-                return (ByteSize)33554432L;
+                return (ByteSize)SharedConstants.LogfileSizeLimitInitial;
                 }
             set
                 {
@@ -507,7 +507,7 @@ namespace Melretro.SQLsafe.Shared
                             WriteRegistryValue((value.SecurityModel == SecurityModel.User), subkey, RegSqlPassword, RegistryValueKind.String, value.SqlPasswordEncrypted);
 
                             // SqlQueryTimeout
-                            WriteRegistryValue((value.SqlQueryTimeout != 120), subkey, RegSqlQueryTimeout, RegistryValueKind.DWord, value.SqlQueryTimeout);
+                            WriteRegistryValue((value.SqlQueryTimeout != SharedConstants.SqlQueryTimeoutDefault), subkey, RegSqlQueryTimeout, RegistryValueKind.DWord, value.SqlQueryTimeout);
 
                             // NotifyWindowsEventLog
                             WriteRegistryValue(value.NotifyWindowsEventLog, subkey, RegWindowsEventLogNotify, RegistryValueKind.DWord, 1);
@@ -988,27 +988,27 @@ namespace Melretro.SQLsafe.Shared
                                 RegistrySettings.LogfileSizeLimitMB = value.LogFileSizeLimit;
 
                             // SqlQueryTimeout
-                            WriteRegistryValue((value.SqlQueryTimeout != 120), subkey, RegSqlQueryTimeout, RegistryValueKind.DWord, value.SqlQueryTimeout);
+                            WriteRegistryValue((value.SqlQueryTimeout != SharedConstants.SqlQueryTimeoutDefault), subkey, RegSqlQueryTimeout, RegistryValueKind.DWord, value.SqlQueryTimeout);
 
                             // VdiConfigurationTimeout
-                            WriteRegistryValue((value.VdiConfigurationTimeout != 30), subkey, RegVdiConfigurationTimeout, RegistryValueKind.DWord, value.VdiConfigurationTimeout);
+                            WriteRegistryValue((value.VdiConfigurationTimeout != SharedConstants.VdiConfigurationTimeoutDefault), subkey, RegVdiConfigurationTimeout, RegistryValueKind.DWord, value.VdiConfigurationTimeout);
 
                             // DefaultVdiTransferBlockSize
-                            WriteRegistryValue((value.DefaultVdiTransferBlockSize != 65536), subkey, RegVdiTransferBlockSize, RegistryValueKind.DWord, value.DefaultVdiTransferBlockSize);
+                            WriteRegistryValue((value.DefaultVdiTransferBlockSize != SharedConstants.VdiTransferBlockSizeInitial), subkey, RegVdiTransferBlockSize, RegistryValueKind.DWord, value.DefaultVdiTransferBlockSize);
 
                             // DefaultVdiNumberOfBuffers
-                            WriteRegistryValue((value.DefaultVdiNumberOfBuffers != 0), subkey, RegVdiNumberOfBuffers, RegistryValueKind.DWord, value.DefaultVdiNumberOfBuffers);
+                            WriteRegistryValue((value.DefaultVdiNumberOfBuffers != SharedConstants.VdiNumberOfBuffersInitial), subkey, RegVdiNumberOfBuffers, RegistryValueKind.DWord, value.DefaultVdiNumberOfBuffers);
 
                             // DefaultVdiMaxTransferSize
-                            WriteRegistryValue((value.DefaultVdiMaxTransferSize != 1048576), subkey, RegVdiMaxTransferSize, RegistryValueKind.DWord, value.DefaultVdiMaxTransferSize);
+                            WriteRegistryValue((value.DefaultVdiMaxTransferSize != SharedConstants.VdiMaxTransferSizeInitial), subkey, RegVdiMaxTransferSize, RegistryValueKind.DWord, value.DefaultVdiMaxTransferSize);
 
                             //MaxNumberConcurrentOperations
-                            WriteRegistryValue((value.MaxNumberConcurrentOperations != 3), subkey, RegMaxNumberConcurrentOperations, RegistryValueKind.DWord, value.MaxNumberConcurrentOperations);
+                            WriteRegistryValue((value.MaxNumberConcurrentOperations != SharedConstants.MaxNumberConcurrentOperationsInitial), subkey, RegMaxNumberConcurrentOperations, RegistryValueKind.DWord, value.MaxNumberConcurrentOperations);
 
                             // The pair is deleted only when both match the defaults (count 9, size
                             // 2097152). A change to either one writes both.
-                            var backupCachesIdent = (value.BackupCacheSize != 2097152 ||
-                                value.BackupCacheCount != 9);
+                            var backupCachesIdent = (value.BackupCacheSize != SharedConstants.BackupCacheSizeInitial ||
+                                value.BackupCacheCount != SharedConstants.BackupCacheCountInitial);
                             WriteRegistryValue(backupCachesIdent, subkey, RegBackupCacheParams, RegistryValueKind.MultiString, new string[]
                                 {
                                 value.BackupCacheCount.ToString(), // Count
@@ -1016,8 +1016,8 @@ namespace Melretro.SQLsafe.Shared
                                 });
 
                             // The restore defaults are count 2 and size 2097152.
-                            var restoreCachesIdent = (value.RestoreCacheSize != 2097152 ||
-                                value.RestoreCacheCount != 2);
+                            var restoreCachesIdent = (value.RestoreCacheSize != SharedConstants.RestoreCacheSizeInitial ||
+                                value.RestoreCacheCount != SharedConstants.RestoreCacheCountInitial);
                             
                             WriteRegistryValue(restoreCachesIdent, subkey, RegRestoreCacheParams, RegistryValueKind.MultiString, new string[]
                                 {
@@ -1031,7 +1031,7 @@ namespace Melretro.SQLsafe.Shared
                             WriteRegistryValue((value.SendStatus != SharedConstants.SendStatusInitial), subkey, RegNoStatus, RegistryValueKind.String, !value.SendStatus);
 
                             // ProgressStatusInterval
-                            WriteRegistryValue((value.ProgressStatusInterval != 5), subkey, RegDebugStatusInterval, RegistryValueKind.DWord, value.ProgressStatusInterval);
+                            WriteRegistryValue((value.ProgressStatusInterval != SharedConstants.ProgressStatusIntervalDefault), subkey, RegDebugStatusInterval, RegistryValueKind.DWord, value.ProgressStatusInterval);
 
                             // EngineThreadPriority
                             WriteRegistryValue((value.EngineThreadPriority != ThreadPriority.Normal), subkey, RegThreadPriority, RegistryValueKind.String, value.EngineThreadPriority);
@@ -1295,19 +1295,19 @@ namespace Melretro.SQLsafe.Shared
                         if (subkey != null)
                             {
                             // MaxActiveHydrations
-                            WriteRegistryValue((value.MaxActiveHydrations != 1000), subkey, RegMaxActiveHydrations, RegistryValueKind.DWord, value.MaxActiveHydrations);
+                            WriteRegistryValue((value.MaxActiveHydrations != SharedConstants.MaxActiveHydrations), subkey, RegMaxActiveHydrations, RegistryValueKind.DWord, value.MaxActiveHydrations);
 
                             // NumAsyncDriverThreads
-                            WriteRegistryValue((value.NumAsyncDriverThreads != 1), subkey, RegNumAsyncDriverThreads, RegistryValueKind.DWord, value.NumAsyncDriverThreads);
+                            WriteRegistryValue((value.NumAsyncDriverThreads != SharedConstants.NumAsyncDriverThreads), subkey, RegNumAsyncDriverThreads, RegistryValueKind.DWord, value.NumAsyncDriverThreads);
 
                             // DecompressedCacheSize
-                            WriteRegistryValue((value.DecompressedCacheSize != 12), subkey, RegDecompressedCacheSize, RegistryValueKind.DWord, value.DecompressedCacheSize);
+                            WriteRegistryValue((value.DecompressedCacheSize != SharedConstants.DecompressedCacheSize), subkey, RegDecompressedCacheSize, RegistryValueKind.DWord, value.DecompressedCacheSize);
 
                             // ActiveIOTrackedByDriver
-                            WriteRegistryValue((value.ActiveIOTrackedByDriver != 40), subkey, RegActiveIOTrackedByDriver, RegistryValueKind.DWord, value.ActiveIOTrackedByDriver);
+                            WriteRegistryValue((value.ActiveIOTrackedByDriver != SharedConstants.ActiveIOTrackedByDriver), subkey, RegActiveIOTrackedByDriver, RegistryValueKind.DWord, value.ActiveIOTrackedByDriver);
 
                             // NumLiveIOThreads
-                            WriteRegistryValue((value.NumLiveIOThreads != 0), subkey, RegNumLiveIOThreads, RegistryValueKind.DWord, value.NumLiveIOThreads);
+                            WriteRegistryValue((value.NumLiveIOThreads != SharedConstants.NumLiveIOThreads), subkey, RegNumLiveIOThreads, RegistryValueKind.DWord, value.NumLiveIOThreads);
                             }
                         }
                     }

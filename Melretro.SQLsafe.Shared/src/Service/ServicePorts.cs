@@ -6,8 +6,8 @@ namespace Melretro.SQLsafe.Shared.Service
 {
     public sealed class ServicePorts
     {
-        private const int DEFAULT_BACKUP_PORT = 5164;
-        private const int DEFAULT_MANAGEMENT_PORT = 5162;
+        private const int DEFAULT_BACKUP_PORT = SharedConstants.BackupServerTcpPortDefault;
+        private const int DEFAULT_MANAGEMENT_PORT = SharedConstants.ManagementServerTcpPortDefault;
 
         private static readonly ServicePorts instance = new ServicePorts();
 

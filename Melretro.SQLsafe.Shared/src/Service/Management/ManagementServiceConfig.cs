@@ -62,7 +62,7 @@ namespace Melretro.SQLsafe.Shared.Service.Management
             // Status cache files for this service go under their own subfolder, so they stay apart
             // from other services.
             base.StatusCacheDir = @"StatusCache\ManagementService\";
-            this.sqlQueryTimeout = 120;
+            this.sqlQueryTimeout = SharedConstants.SqlQueryTimeoutDefault;
             this.smtpSettings = new SmtpNotificationSettings();
             this.notifyToWindowsEventLog = false;
             this.policyRefreshInterval = ManagementServiceConfig.DefaultPolicyRefreshInterval;

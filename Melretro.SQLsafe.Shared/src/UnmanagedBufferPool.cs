@@ -56,10 +56,10 @@ namespace Melretro.SQLsafe.Shared
 		}
 
 		/// <summary>Fills the memory with zeros, as Kernel32's RtlZeroMemory does (Kernel32 is not there on every platform).</summary>
-		private static unsafe void RtlZeroMemory(IntPtr gOptions, IntPtr p1)
+		private static unsafe void RtlZeroMemory(IntPtr destination, IntPtr byteCount)
 		{
-			byte* target = (byte*)gOptions;
-			long length = (long)p1;
+			byte* target = (byte*)destination;
+			long length = (long)byteCount;
 			for (long i = 0; i < length; i++)
 				target[i] = 0;
 		}

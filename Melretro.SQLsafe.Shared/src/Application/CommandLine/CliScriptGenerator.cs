@@ -357,15 +357,15 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 		#region Static utility methods
 
-		private static void GetScript(OperationConfig gOptions, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
+		private static void GetScript(OperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
 		{
-			if (gOptions.IsLogShippingOperation || gOptions.IsRestorePolicyOperation)
+			if (config.IsLogShippingOperation || config.IsRestorePolicyOperation)
 			{
-				if (gOptions.StorageType == StorageDevice.File)
-					cliBuilder.Arguments.Add(CliOption.BackupLocation, gOptions.BackupFilename);
-				else if (gOptions.StorageType == StorageDevice.Tape)
+				if (config.StorageType == StorageDevice.File)
+					cliBuilder.Arguments.Add(CliOption.BackupLocation, config.BackupFilename);
+				else if (config.StorageType == StorageDevice.Tape)
 				{
-					StorageDeviceProvider provider = gOptions.StorageProvider;
+					StorageDeviceProvider provider = config.StorageProvider;
 					switch (provider)
 					{
 						case StorageDeviceProvider.TSM:
@@ -381,14 +381,14 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 			// Server arguments are emitted when extended names are on, or when a backup server
 			// name is set.
-			if (formatter.AllowExtendedServerNames || !string.IsNullOrEmpty(gOptions.BackupServer))
+			if (formatter.AllowExtendedServerNames || !string.IsNullOrEmpty(config.BackupServer))
 			{
 				if (formatter.AllowExtendedServerNames)
 				{
 					// With extended names the whole server\instance value is resolved, and the
 					// port, if it has one, becomes an instance argument in the form ",1433". A
 					// port of 0 falls back to the instance name.
-					SqlServerName servername = new SqlServerName(SqlServerHelper.ResolveNetworkName(gOptions.CompleteServerInstanceName));
+					SqlServerName servername = new SqlServerName(SqlServerHelper.ResolveNetworkName(config.CompleteServerInstanceName));
 					cliBuilder.Arguments.Add(CliOption.Server, servername.NetworkAddress.ToLower());
                     if (servername.Port != 0 || !string.IsNullOrEmpty(servername.InstanceName))
                     {
@@ -398,13 +398,13 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                     }
 				}
 				else
-					cliBuilder.Arguments.Add(CliOption.Server, gOptions.BackupServer.ToLower());
+					cliBuilder.Arguments.Add(CliOption.Server, config.BackupServer.ToLower());
 			}
 
 			// Backup type
-			if (gOptions.OperationType == OperationType.Backup && gOptions.BackupType != BackupType.Unknown)
+			if (config.OperationType == OperationType.Backup && config.BackupType != BackupType.Unknown)
 			{
-				switch (gOptions.BackupType)
+				switch (config.BackupType)
 				{
 					case BackupType.Full:
 						cliBuilder.Arguments.Add(CliOption.BackupType, CliOption.BackupType_Full[0]);
@@ -424,45 +424,45 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			}
 
 			// File
-			if (gOptions.OperationType == OperationType.Backup)
+			if (config.OperationType == OperationType.Backup)
 			{
 				// Include filegroups, if applicable
-				if (gOptions.BackupType == BackupType.File)
+				if (config.BackupType == BackupType.File)
 				{
-					foreach (DatabaseFile file in gOptions.DatabaseFiles)
+					foreach (DatabaseFile file in config.DatabaseFiles)
 						cliBuilder.Arguments.Add(CliOption.DatabaseFilename, file.LogicalFilename);
 				}
 			}
-			else if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
+			else if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
 			{
 				// Add "move"
-				foreach (DatabaseFile file in gOptions.DatabaseFiles)
+				foreach (DatabaseFile file in config.DatabaseFiles)
 					cliBuilder.Arguments.Add(CliOption.Move, file.LogicalFilename, file.MovePhysicalFilename);
 			}
 
 			// Database name
-			if (gOptions.IsLogShippingOperation || gOptions.IsRestorePolicyOperation)
-				cliBuilder.Arguments.Add(CliOption.DatabaseName, gOptions.DatabaseName);
+			if (config.IsLogShippingOperation || config.IsRestorePolicyOperation)
+				cliBuilder.Arguments.Add(CliOption.DatabaseName, config.DatabaseName);
 
-			// Encryption gOptions
-			if (!string.IsNullOrEmpty(gOptions.EncryptionPrivateKey))
+			// Encryption config
+			if (!string.IsNullOrEmpty(config.EncryptionPrivateKey))
 			{
-				switch (gOptions.OperationType)
+				switch (config.OperationType)
 				{
 					case OperationType.Backup:
-						cliBuilder.Arguments.Add(CliOption.EncryptedBackupPassword, EncryptionHelper.EncryptBackupPassword(gOptions.EncryptionPrivateKey, gOptions.InternalFipsEncryptionRequired));
+						cliBuilder.Arguments.Add(CliOption.EncryptedBackupPassword, EncryptionHelper.EncryptBackupPassword(config.EncryptionPrivateKey, config.InternalFipsEncryptionRequired));
 						break;
 					case OperationType.Restore:
 					case OperationType.Verify:
 					case OperationType.InstantRestore:
-						cliBuilder.Arguments.Add(CliOption.EncryptedRestorePassword, EncryptionHelper.EncryptRestorePassword(gOptions.EncryptionPrivateKey, gOptions.InternalFipsEncryptionRequired));
+						cliBuilder.Arguments.Add(CliOption.EncryptedRestorePassword, EncryptionHelper.EncryptRestorePassword(config.EncryptionPrivateKey, config.InternalFipsEncryptionRequired));
 						break;
 				}
 			}
 
-			if (gOptions.OperationType == OperationType.Backup && gOptions.EncryptionType != EncryptionType.Unknown)
+			if (config.OperationType == OperationType.Backup && config.EncryptionType != EncryptionType.Unknown)
 			{
-				switch (gOptions.EncryptionType)
+				switch (config.EncryptionType)
 				{
 					case EncryptionType.AES_128_CAPI:
 						// AES variants map to AES_FIPS or Rijndael on versions that have the
@@ -532,40 +532,40 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			}
 
 			// Logins
-			if (gOptions.IncludeLogins
-			    && (gOptions.OperationType == OperationType.Backup
-			        || gOptions.OperationType == OperationType.Restore
-			        || gOptions.OperationType == OperationType.InstantRestore))
+			if (config.IncludeLogins
+			    && (config.OperationType == OperationType.Backup
+			        || config.OperationType == OperationType.Restore
+			        || config.OperationType == OperationType.InstantRestore))
 			{
 				cliBuilder.Arguments.Add(CliOption.IncludeLogins);
 			}
 
 			// Email notifications
-			if (gOptions.MailTo.Count > 0)
-				cliBuilder.Arguments.Add(CliOption.MailTo, gOptions.MailTo.ToArray());
+			if (config.MailTo.Count > 0)
+				cliBuilder.Arguments.Add(CliOption.MailTo, config.MailTo.ToArray());
 
 			// Number of threads
-			if (gOptions is IVirtualDeviceConfig)
+			if (config is IVirtualDeviceConfig)
 			{
 				// Newer versions accept a thread count for any virtual-device config. Older ones
 				// accept it only for a backup without striped files.
 				if (SQLsafeVersion.IsFeatureSupported(ProductFeature.VdiFilterBackupEngine, formatter.CliVersion))
 				{
-					if (((IVirtualDeviceConfig)gOptions).NumberOfVirtualDevices > 0)
-					    cliBuilder.Arguments.Add(CliOption.Threads, ((IVirtualDeviceConfig) gOptions).NumberOfVirtualDevices.ToString());
+					if (((IVirtualDeviceConfig)config).NumberOfVirtualDevices > 0)
+					    cliBuilder.Arguments.Add(CliOption.Threads, ((IVirtualDeviceConfig) config).NumberOfVirtualDevices.ToString());
 				}
 					/* For older versions, only provide a value for VDI threads if the operation is performed on one file. */
-				else if (gOptions is BackupOperationConfig && gOptions.StripedBackupFiles.Count == 0
-				         && ((BackupOperationConfig)gOptions).NumberOfVirtualDevices > 0)
-				    cliBuilder.Arguments.Add(CliOption.Threads, ((IVirtualDeviceConfig) gOptions).NumberOfVirtualDevices.ToString());
+				else if (config is BackupOperationConfig && config.StripedBackupFiles.Count == 0
+				         && ((BackupOperationConfig)config).NumberOfVirtualDevices > 0)
+				    cliBuilder.Arguments.Add(CliOption.Threads, ((IVirtualDeviceConfig) config).NumberOfVirtualDevices.ToString());
 			}
 
 			// Recovery mode
-			if (gOptions.OperationType == OperationType.Restore || (gOptions.OperationType == OperationType.Backup && gOptions.BackupType == BackupType.Log))
+			if (config.OperationType == OperationType.Restore || (config.OperationType == OperationType.Backup && config.BackupType == BackupType.Log))
 			{
-				if (gOptions.RecoveryMode != RecoveryMode.Unknown)
+				if (config.RecoveryMode != RecoveryMode.Unknown)
 				{
-					switch (gOptions.RecoveryMode)
+					switch (config.RecoveryMode)
 					{
 						case RecoveryMode.NoRecovery:
 							cliBuilder.Arguments.Add(CliOption.RecoveryMode, CliOption.RecoveryMode_NoRecovery[0]);
@@ -581,110 +581,110 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 			// SQL credentials are emitted only when user security is selected and a username is
 			// present. The password is always encrypted.
-			if (gOptions.SecurityModel == SecurityModel.User && !string.IsNullOrEmpty(gOptions.SqlServerUsername))
+			if (config.SecurityModel == SecurityModel.User && !string.IsNullOrEmpty(config.SqlServerUsername))
 			{
 				cliBuilder.Arguments.Add(CliOption.SecurityModel, CliOption.SecurityModel_User[0]);
-				cliBuilder.Arguments.Add(CliOption.SqlUsername, gOptions.SqlServerUsername.ToLower());
-				cliBuilder.Arguments.Add(CliOption.EncryptedSqlPassword, EncryptionHelper.EncryptSqlPassword(gOptions.SqlServerPassword, gOptions.InternalFipsEncryptionRequired));
+				cliBuilder.Arguments.Add(CliOption.SqlUsername, config.SqlServerUsername.ToLower());
+				cliBuilder.Arguments.Add(CliOption.EncryptedSqlPassword, EncryptionHelper.EncryptSqlPassword(config.SqlServerPassword, config.InternalFipsEncryptionRequired));
 			}
 
 			// Notifications
-			if (!gOptions.SendStatus)
+			if (!config.SendStatus)
 				cliBuilder.Arguments.Add(CliOption.NoStatus);
 
 			// Checksums
-			if (gOptions.OperationType == OperationType.Backup && gOptions.SqlChecksum)
+			if (config.OperationType == OperationType.Backup && config.SqlChecksum)
 				cliBuilder.Arguments.Add(CliOption.Checksum);
 
 			// SQL continue on error
-			if (gOptions.SqlContinueAfterError)
+			if (config.SqlContinueAfterError)
 				cliBuilder.Arguments.Add(CliOption.ContinueAfterError);
 
 			// Read/write filegroups
-			if (gOptions.OperationType == OperationType.Backup && gOptions.SqlReadWriteFilegroups)
+			if (config.OperationType == OperationType.Backup && config.SqlReadWriteFilegroups)
 				cliBuilder.Arguments.Add(CliOption.ReadWriteFileGroups);
 
 			// SQL Server instance name
 			{
 				// With extended names the instance was already emitted with the server, so it is
 				// not repeated here.
-				if (formatter.AllowExtendedServerNames == false && !string.IsNullOrEmpty(gOptions.SqlServerInstanceName))
-					cliBuilder.Arguments.Add(CliOption.InstanceName, gOptions.SqlServerInstanceName.ToLower());
+				if (formatter.AllowExtendedServerNames == false && !string.IsNullOrEmpty(config.SqlServerInstanceName))
+					cliBuilder.Arguments.Add(CliOption.InstanceName, config.SqlServerInstanceName.ToLower());
 			}
 
 			// TSM parameters
-			if (gOptions.StorageType == StorageDevice.Tape && gOptions.StorageProvider == StorageDeviceProvider.TSM)
+			if (config.StorageType == StorageDevice.Tape && config.StorageProvider == StorageDeviceProvider.TSM)
 			{
-				AppendTsmOptions(gOptions, CliOption.TsmClientOwnerName, TSMOption.ClientNode, cliBuilder, false, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmClientOwnerPassword, TSMOption.ClientOwnerPassword, cliBuilder, true, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmConfigFile, TSMOption.ConfigFile, cliBuilder, false, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmFileSpace, TSMOption.Filespace, cliBuilder, true, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmHighLevel, TSMOption.HighLevel, cliBuilder, true, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmId, TSMOption.Id, cliBuilder, true, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmLowLevel, TSMOption.LowLevel, cliBuilder, true, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmIncludeInactive, TSMOption.IncludeInactive, cliBuilder);
-				AppendTsmOptions(gOptions, CliOption.TsmTcpServerAddress, TSMOption.TcpServerAddress, cliBuilder, false, formatter.CliVersion);
-				AppendTsmOptions(gOptions, CliOption.TsmTcpPort, TSMOption.TcpPort, cliBuilder, false, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmClientOwnerName, TSMOption.ClientNode, cliBuilder, false, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmClientOwnerPassword, TSMOption.ClientOwnerPassword, cliBuilder, true, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmConfigFile, TSMOption.ConfigFile, cliBuilder, false, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmFileSpace, TSMOption.Filespace, cliBuilder, true, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmHighLevel, TSMOption.HighLevel, cliBuilder, true, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmId, TSMOption.Id, cliBuilder, true, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmLowLevel, TSMOption.LowLevel, cliBuilder, true, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmIncludeInactive, TSMOption.IncludeInactive, cliBuilder);
+				AppendTsmOptions(config, CliOption.TsmTcpServerAddress, TSMOption.TcpServerAddress, cliBuilder, false, formatter.CliVersion);
+				AppendTsmOptions(config, CliOption.TsmTcpPort, TSMOption.TcpPort, cliBuilder, false, formatter.CliVersion);
 				// Cannot see management class if reading
-				if (!(gOptions is RestoreOperationConfig))
-                        AppendTsmOptions(gOptions, CliOption.TsmManagementClass, TSMOption.ManagementClass, cliBuilder, false, formatter.CliVersion);
+				if (!(config is RestoreOperationConfig))
+                        AppendTsmOptions(config, CliOption.TsmManagementClass, TSMOption.ManagementClass, cliBuilder, false, formatter.CliVersion);
 			}
 
 			// Each striped file becomes a separate backup file argument, in list order.
-			gOptions.StripedBackupFiles.ForEach(delegate(string file) { cliBuilder.Arguments.Add(CliOption.BackupFile, file); });
+			config.StripedBackupFiles.ForEach(delegate(string file) { cliBuilder.Arguments.Add(CliOption.BackupFile, file); });
 
 			// Undo file	
-			if (gOptions.OperationType == OperationType.Restore && gOptions.RecoveryMode == RecoveryMode.Standby && !string.IsNullOrEmpty(gOptions.UndoFilename))
-				cliBuilder.Arguments.Add(CliOption.UndoFile, gOptions.UndoFilename);
+			if (config.OperationType == OperationType.Restore && config.RecoveryMode == RecoveryMode.Standby && !string.IsNullOrEmpty(config.UndoFilename))
+				cliBuilder.Arguments.Add(CliOption.UndoFile, config.UndoFilename);
 
-			if (!string.IsNullOrEmpty(gOptions.WindowsUsername))
+			if (!string.IsNullOrEmpty(config.WindowsUsername))
 			{
-				cliBuilder.Arguments.Add(CliOption.WindowsUsername, gOptions.WindowsUsername.ToLower());
+				cliBuilder.Arguments.Add(CliOption.WindowsUsername, config.WindowsUsername.ToLower());
 				// When no Windows password is given, an empty value is still written so that the
 				// option pairs with the username.
-				cliBuilder.Arguments.Add(CliOption.EncryptedWindowsPassword, !string.IsNullOrEmpty(gOptions.WindowsPassword) ? EncryptionHelper.EncryptWindowsPassword(gOptions.WindowsPassword, gOptions.InternalFipsEncryptionRequired) : string.Empty);
+				cliBuilder.Arguments.Add(CliOption.EncryptedWindowsPassword, !string.IsNullOrEmpty(config.WindowsPassword) ? EncryptionHelper.EncryptWindowsPassword(config.WindowsPassword, config.InternalFipsEncryptionRequired) : string.Empty);
 			}
 
 			// Policy GUID
-			if (gOptions.PolicyGuid != Guid.Empty)
-				cliBuilder.Arguments.Add(CliOption.Policy, gOptions.PolicyGuid.ToString());
+			if (config.PolicyGuid != Guid.Empty)
+				cliBuilder.Arguments.Add(CliOption.Policy, config.PolicyGuid.ToString());
 		}
 
 
-		internal static void AddBackupArguments(BackupOperationConfig gOptions, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
+		internal static void AddBackupArguments(BackupOperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
 		{
 			// Backup description
-			if (!string.IsNullOrEmpty(gOptions.BackupSetDescription))
-				cliBuilder.Arguments.Add(CliOption.BackupDescription, gOptions.BackupSetDescription);
+			if (!string.IsNullOrEmpty(config.BackupSetDescription))
+				cliBuilder.Arguments.Add(CliOption.BackupDescription, config.BackupSetDescription);
 
 			// Backup name
-			if (!string.IsNullOrEmpty(gOptions.BackupSetName))
-				cliBuilder.Arguments.Add(CliOption.BackupName, gOptions.BackupSetName);
+			if (!string.IsNullOrEmpty(config.BackupSetName))
+				cliBuilder.Arguments.Add(CliOption.BackupName, config.BackupSetName);
 
-			if (gOptions.BackupLogNoTruncate)
+			if (config.BackupLogNoTruncate)
 				cliBuilder.Arguments.Add(CliOption.NoTruncate);
 
 			// The scalar and timeframe are concatenated with no separator, for example 7 and "d"
 			// become "7d".
-			if (gOptions.DeleteOldArchives)
-				cliBuilder.Arguments.Add(CliOption.Delete, string.Format("{0}{1}", gOptions.DeleteArchiveScalar, gOptions.DeleteArchiveTimeframe));
+			if (config.DeleteOldArchives)
+				cliBuilder.Arguments.Add(CliOption.Delete, string.Format("{0}{1}", config.DeleteArchiveScalar, config.DeleteArchiveTimeframe));
 
-			if (gOptions.DeleteOldMirrors)
-				cliBuilder.Arguments.Add(CliOption.DeleteMirror, string.Format("{0}{1}", gOptions.DeleteMirrorScalar, gOptions.DeleteMirrorTimeframe));
+			if (config.DeleteOldMirrors)
+				cliBuilder.Arguments.Add(CliOption.DeleteMirror, string.Format("{0}{1}", config.DeleteMirrorScalar, config.DeleteMirrorTimeframe));
 
-			if (gOptions.FailOnMirrorError)
+			if (config.FailOnMirrorError)
 				cliBuilder.Arguments.Add(CliOption.FailOnMirrorError);
 
-			if (gOptions.InitBackupArchive)
+			if (config.InitBackupArchive)
 				cliBuilder.Arguments.Add(CliOption.Overwrite);
 
-			gOptions.MirrorBackupFiles.ForEach(delegate(string file) { cliBuilder.Arguments.Add(CliOption.MirrorFile, file); });
+			config.MirrorBackupFiles.ForEach(delegate(string file) { cliBuilder.Arguments.Add(CliOption.MirrorFile, file); });
 
-			if (gOptions.VerifyBackup)
+			if (config.VerifyBackup)
 				cliBuilder.Arguments.Add(CliOption.Verify);
 
 			// Compression levels
-			switch (gOptions.CompressionLevel)
+			switch (config.CompressionLevel)
 			{
 				case CompressionLevel.None:
 					cliBuilder.Arguments.Add(CliOption.CompressionLevel, CliOption.CompressionLevel_0[0]);
@@ -714,121 +714,121 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 					cliBuilder.Arguments.Add(CliOption.CompressionLevel, CliOption.CompressionLevel_ISize[0]);
 					break;
 				default:
-					if (Enum.IsDefined(typeof(CompressionLevel), gOptions.CompressionLevel))
+					if (Enum.IsDefined(typeof(CompressionLevel), config.CompressionLevel))
 					{
 						// Any other defined level is written as two values: the bits from 8 upward
 						// and the low four bits. For example, 0x0203 becomes "2" and "3". Bits 4
 						// to 7 are dropped.
-						cliBuilder.Arguments.Add(CliOption.CompressionLevel, ((int)gOptions.CompressionLevel >> 8).ToString(), ((int)gOptions.CompressionLevel & 0x0F).ToString());
+						cliBuilder.Arguments.Add(CliOption.CompressionLevel, ((int)config.CompressionLevel >> 8).ToString(), ((int)config.CompressionLevel & 0x0F).ToString());
 					}
 					break;
 			}
 
 
-			if (gOptions.SqlCopyOnlyBackup)
+			if (config.SqlCopyOnlyBackup)
 				cliBuilder.Arguments.Add(CliOption.CopyOnly);
 
 			// Cross-blade being disabled is expressed by adding the VDB option.
 			// RemoveUnsupportedArguments drops it for versions without cross-blade support.
-			if (gOptions.CrossBladeEnabled == false)
+			if (config.CrossBladeEnabled == false)
 				cliBuilder.Arguments.Add(CliOption.VDB, CliOption.VDB_Args[0]);
 
             // The retry option is only written when the settings differ from the defaults. The
             // total is converted from seconds to whole minutes with integer division, so 150
             // becomes 2.
-            if (!gOptions.IoRetrySettings.Equals(IoErrorRetrySettings.Default))
+            if (!config.IoRetrySettings.Equals(IoErrorRetrySettings.Default))
 			{
 				string[] retryArgs = new[] {
-					gOptions.IoRetrySettings.RetryInterval.ToString(),
-					gOptions.IoRetrySettings.RetrySeconds.ToString(),
-					Convert.ToString(gOptions.IoRetrySettings.TotalRetrySeconds / 60)
+					config.IoRetrySettings.RetryInterval.ToString(),
+					config.IoRetrySettings.RetrySeconds.ToString(),
+					Convert.ToString(config.IoRetrySettings.TotalRetrySeconds / 60)
 				};
 				cliBuilder.Arguments.Add(CliOption.RetryWrites, retryArgs);
 			}
 
-			GetScript((OperationConfig) gOptions, cliBuilder, formatter);
+			GetScript((OperationConfig) config, cliBuilder, formatter);
 		}
 
-		private static void GetScript(CommonRestoreOperationConfig gOptions, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
+		private static void GetScript(CommonRestoreOperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
 		{
 			// Index 1 is treated as the default, so the backup set argument is written only from 2
 			// upward.
-			if (gOptions.BackupSetIndex > 1)
-				cliBuilder.Arguments.Add(CliOption.BackupSet, gOptions.BackupSetIndex.ToString());
+			if (config.BackupSetIndex > 1)
+				cliBuilder.Arguments.Add(CliOption.BackupSet, config.BackupSetIndex.ToString());
 
-			GetScript((OperationConfig) gOptions, cliBuilder, formatter);
+			GetScript((OperationConfig) config, cliBuilder, formatter);
 		}
 
-		internal static void AddRestoreArguments(RestoreOperationConfig gOptions, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
+		internal static void AddRestoreArguments(RestoreOperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
 		{
-			if (gOptions.DisconnectBeforeRestore)
+			if (config.DisconnectBeforeRestore)
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
 					cliBuilder.Arguments.Add(CliOption.DisconnectUsers);
 			}
 
-			if (gOptions.LoadDelay > 0 && gOptions.OperationType == OperationType.Restore)
+			if (config.LoadDelay > 0 && config.OperationType == OperationType.Restore)
 			{
-				if (gOptions.IsLogShippingOperation || gOptions.IsRestorePolicyOperation)
-					cliBuilder.Arguments.Add(CliOption.LoadDelay, gOptions.LoadDelay.ToString());
+				if (config.IsLogShippingOperation || config.IsRestorePolicyOperation)
+					cliBuilder.Arguments.Add(CliOption.LoadDelay, config.LoadDelay.ToString());
 			}
 
-			if (gOptions.RestoreReplace)
+			if (config.RestoreReplace)
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
 					cliBuilder.Arguments.Add(CliOption.Replace);
 			}
 
 			// DateTime.MinValue means no stop time is set.
-			if (gOptions.RestoreStopAt != DateTime.MinValue)
+			if (config.RestoreStopAt != DateTime.MinValue)
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
-					cliBuilder.Arguments.Add(CliOption.StopAt, gOptions.RestoreStopAt.ToString());
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
+					cliBuilder.Arguments.Add(CliOption.StopAt, config.RestoreStopAt.ToString());
 			}
 
-			if (!string.IsNullOrEmpty(gOptions.RestoreStopAtMark))
+			if (!string.IsNullOrEmpty(config.RestoreStopAtMark))
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
-					cliBuilder.Arguments.Add(CliOption.StopAtMark, gOptions.RestoreStopAtMark);
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
+					cliBuilder.Arguments.Add(CliOption.StopAtMark, config.RestoreStopAtMark);
 			}
 
-			if (!string.IsNullOrEmpty(gOptions.RestoreStopBeforeMark))
+			if (!string.IsNullOrEmpty(config.RestoreStopBeforeMark))
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
-					cliBuilder.Arguments.Add(CliOption.StopBeforeMark, gOptions.RestoreStopBeforeMark);
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
+					cliBuilder.Arguments.Add(CliOption.StopBeforeMark, config.RestoreStopBeforeMark);
 			}
 
 			// Only add the /After argument when we a /StopAt or /StopBefore mark argument has been added
 			if (cliBuilder.Arguments.Contains(CliOption.StopAtMark) || cliBuilder.Arguments.Contains(CliOption.StopBeforeMark))
 			{
-				if (gOptions.RestoreStopMarkAfterDate != DateTime.MinValue
-				    && (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore))
-					cliBuilder.Arguments.Add(CliOption.After, gOptions.RestoreStopMarkAfterDate.ToString());
+				if (config.RestoreStopMarkAfterDate != DateTime.MinValue
+				    && (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore))
+					cliBuilder.Arguments.Add(CliOption.After, config.RestoreStopMarkAfterDate.ToString());
 			}
 
-			if (gOptions.KeepReplication)
+			if (config.KeepReplication)
 			{
-				if (gOptions.OperationType == OperationType.Restore || gOptions.OperationType == OperationType.InstantRestore)
+				if (config.OperationType == OperationType.Restore || config.OperationType == OperationType.InstantRestore)
 					cliBuilder.Arguments.Add(CliOption.KeepReplication);
 			}
 
             // This uses the same rule as backup retries, but under the read-retry option.
-            if (!gOptions.IoRetrySettings.Equals(IoErrorRetrySettings.Default))
+            if (!config.IoRetrySettings.Equals(IoErrorRetrySettings.Default))
 			{
 				string[] retryArgs = new[] {
-					gOptions.IoRetrySettings.RetryInterval.ToString(),
-					gOptions.IoRetrySettings.RetrySeconds.ToString(),
-					Convert.ToString(gOptions.IoRetrySettings.TotalRetrySeconds / 60)
+					config.IoRetrySettings.RetryInterval.ToString(),
+					config.IoRetrySettings.RetrySeconds.ToString(),
+					Convert.ToString(config.IoRetrySettings.TotalRetrySeconds / 60)
 				};
 				cliBuilder.Arguments.Add(CliOption.RetryReads, retryArgs);
 			}
 
-			GetScript((CommonRestoreOperationConfig) gOptions, cliBuilder, formatter);
+			GetScript((CommonRestoreOperationConfig) config, cliBuilder, formatter);
 		}
 
-		internal static void AddVerifyArguments(VerifyOperationConfig gOptions, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
+		internal static void AddVerifyArguments(VerifyOperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
 		{
-			AddRestoreArguments((RestoreOperationConfig) gOptions, cliBuilder, formatter);
+			AddRestoreArguments((RestoreOperationConfig) config, cliBuilder, formatter);
 		}
 
 		internal static void AddInstantRestoreArguments(InstantRestoreOperationConfig config, CommandLineBuilder cliBuilder, IScriptGenerator formatter)
@@ -850,7 +850,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			}
 		}
 
-		internal static void RemoveUnsupportedArguments(CommandLineBuilder gOptions, IScriptGenerator a)
+		internal static void RemoveUnsupportedArguments(CommandLineBuilder builder, IScriptGenerator a)
 		{
 			List<CommandLineArgumentToken> tokens = new List<CommandLineArgumentToken>();
 
@@ -873,7 +873,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			// Iterate through all tokens to remove.
 			foreach (CommandLineArgumentToken token in tokens)
 			{
-				IList<CommandLineArgument> arguments = gOptions.Arguments;
+				IList<CommandLineArgument> arguments = builder.Arguments;
 
 				int i = 0;
 				// Removing at index i shifts later items down, so i is advanced only when nothing
@@ -892,7 +892,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 		/// Removes every credential argument, including the TSM include-inactive flag, for scripts
 		/// stored in a repository.
 		/// </summary>
-		internal static void RemoveCredentialArguments(CommandLineBuilder gOptions, IScriptGenerator a)
+		internal static void RemoveCredentialArguments(CommandLineBuilder builder, IScriptGenerator a)
 		{
 			List<CommandLineArgumentToken> tokens = new List<CommandLineArgumentToken>();
 
@@ -910,7 +910,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			// Iterate through all tokens to remove.
 			foreach (CommandLineArgumentToken token in tokens)
 			{
-				IList<CommandLineArgument> arguments = gOptions.Arguments;
+				IList<CommandLineArgument> arguments = builder.Arguments;
 
 				int i = 0;
 				while (i < arguments.Count)
@@ -927,13 +927,13 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 		#region Private methods
 
-		private static void AppendTsmOptions(OperationConfig gOptions, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb, bool shouldLower, Version CLIversion)
+		private static void AppendTsmOptions(OperationConfig config, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb, bool shouldLower, Version CLIversion)
 		{
 			// Through the "as string" cast, a stored value that is not a string counts as empty
 			// and is skipped.
-			if (!string.IsNullOrEmpty(gOptions.StorageConfigOptions[tsmOption] as string))
+			if (!string.IsNullOrEmpty(config.StorageConfigOptions[tsmOption] as string))
 			{
-				string strValue = gOptions.StorageConfigOptions[tsmOption].ToString();
+				string strValue = config.StorageConfigOptions[tsmOption].ToString();
 				// shouldLower is inverted: a value is lowercased only when shouldLower is false.
 				// Callers pass true for the password, filespace, high-level, id and low-level
 				// options, so those keep their case.
@@ -944,7 +944,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 				// through and is written as plain text.
 				if (tsmOption == TSMOption.ClientOwnerPassword && SQLsafeVersion.IsFeatureSupported(ProductFeature.EncryptedTSMPassword, CLIversion))
 				{
-					sb.Arguments.Add(CliOption.EncryptedTsmClientOwnerPassword, EncryptionHelper.EncryptTsmClientOwnerPassword(strValue, gOptions.InternalFipsEncryptionRequired));
+					sb.Arguments.Add(CliOption.EncryptedTsmClientOwnerPassword, EncryptionHelper.EncryptTsmClientOwnerPassword(strValue, config.InternalFipsEncryptionRequired));
 				}
 				else if (!(tsmOption == TSMOption.TcpServerAddress || tsmOption == TSMOption.TcpPort) ||
 				         SQLsafeVersion.IsFeatureSupported(ProductFeature.TSMServerAddressAndPort, CLIversion))
@@ -954,45 +954,45 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 			}
 		}
 
-		private static void AppendTsmOptions(OperationConfig gOptions, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb)
+		private static void AppendTsmOptions(OperationConfig config, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb)
 		{
 			try
 			{
 				// A non-boolean value makes the cast throw. It is logged and the option is left
 				// out instead of failing the whole script.
-				if (gOptions.StorageConfigOptions[tsmOption] != null && (bool)gOptions.StorageConfigOptions[tsmOption])
+				if (config.StorageConfigOptions[tsmOption] != null && (bool)config.StorageConfigOptions[tsmOption])
 					sb.Arguments.Add(arg);
 			}
 			catch (InvalidCastException)
 			{
 				Logger.DebugFormat("TSM option \"{0}\" is not correctly defined.  " + 
 					"Option is expected to be System.Boolean but instead is {1}.", 
-					tsmOption, gOptions.StorageConfigOptions[tsmOption].GetType().FullName);
+					tsmOption, config.StorageConfigOptions[tsmOption].GetType().FullName);
 			}
 		}
 
-		private CommandLineArgumentToken GetCliAction(RestoreOperationConfig gOptions)
+		private CommandLineArgumentToken GetCliAction(RestoreOperationConfig config)
 		{
-			if (gOptions.OperationType == OperationType.Verify)
+			if (config.OperationType == OperationType.Verify)
 				return CliOption.VerifyAction;
-			if (gOptions.IsInstantRestoreOperation)
+			if (config.IsInstantRestoreOperation)
 				return CliOption.InstantRestoreAction;
 			return CliOption.RestoreAction;
 		}
 
-		private static bool IsLogShipRestore(CommandLineArgument gOptions)
+		private static bool IsLogShipRestore(CommandLineArgument argument)
 		{
-			return CliParsers.LogShipRestore.IsDefined(gOptions.Name);
+			return CliParsers.LogShipRestore.IsDefined(argument.Name);
 		}
 
-		private static bool IsLogShipBackup(CommandLineArgument gOptions)
+		private static bool IsLogShipBackup(CommandLineArgument argument)
 		{
-			return CliParsers.LogShipBackup.IsDefined(gOptions.Name);
+			return CliParsers.LogShipBackup.IsDefined(argument.Name);
 		}
 
-		private static bool IsRestoreLast(CommandLineArgument gOptions)
+		private static bool IsRestoreLast(CommandLineArgument argument)
 		{
-			return CliParsers.RestoreLast.IsDefined(gOptions.Name);
+			return CliParsers.RestoreLast.IsDefined(argument.Name);
 		}
 
 		#endregion

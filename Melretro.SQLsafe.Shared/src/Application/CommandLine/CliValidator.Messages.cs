@@ -11,10 +11,10 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// <summary>
         /// A message when the first value of the argument is shorter than <paramref name="minLength"/>.
         /// </summary>
-        private static IList<string> GetMessages_MustBeOfMinLength(CommandLineArgument gOptions, int minLength)
+        private static IList<string> GetMessages_MustBeOfMinLength(CommandLineArgument argument, int minLength)
         {
-            if (gOptions.Value.Length < minLength)
-                return new string[] { string.Format("Value for {0} must be at least {1} character{2} long.", gOptions.Name, minLength, minLength == 1 ? string.Empty : "s") };
+            if (argument.Value.Length < minLength)
+                return new string[] { string.Format("Value for {0} must be at least {1} character{2} long.", argument.Name, minLength, minLength == 1 ? string.Empty : "s") };
 
             return CliValidator.emptyList;
         }
@@ -22,11 +22,11 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// <summary>
         /// A message unless the first value of the argument is a whole number greater than zero.
         /// </summary>
-        private static IList<string> GetMessages_MustBeUlongWithValue(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeUlongWithValue(CommandLineArgument argument)
         {
             ulong value;
-            if (!ulong.TryParse(gOptions.Value, out value) || value == 0)
-                return new string[] { string.Format("Value for {0} must be a positive number.", gOptions.Name) };
+            if (!ulong.TryParse(argument.Value, out value) || value == 0)
+                return new string[] { string.Format("Value for {0} must be a positive number.", argument.Name) };
 
             return CliValidator.emptyList;
         }

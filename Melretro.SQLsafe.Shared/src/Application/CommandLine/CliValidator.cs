@@ -692,60 +692,60 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// Get a list of messages that indicates if every argument contains a value that is
         /// a GUID.
         /// </summary>
-        private static IList<string> GetMessages_MustBeGuid(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeGuid(CommandLineArgument argument)
         {
             try
             {
                 // The Guid constructor throws on malformed text, and that exception is how a bad
                 // GUID is detected. Only FormatException is caught, so any other exception from
                 // the constructor still reaches the caller.
-                new Guid(gOptions.Value);
+                new Guid(argument.Value);
                 return CliValidator.emptyList;
             }
             catch(FormatException)
             {
-                return new string[]{string.Format("Value for {0} must be a GUID.", gOptions.Name)};
+                return new string[]{string.Format("Value for {0} must be a GUID.", argument.Name)};
             }
         }
 
-        private static IList<string> GetMessages_MustBeDate(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeDate(CommandLineArgument argument)
         {
             DateTime temp;
             // The date is parsed with the current culture, so whether a value is accepted depends
             // on the machine's regional settings.
-            if (!DateTime.TryParse(gOptions.Value, out temp))
-                return new string[] { string.Format("Value for {0} must be a date.", gOptions.Name) };
+            if (!DateTime.TryParse(argument.Value, out temp))
+                return new string[] { string.Format("Value for {0} must be a date.", argument.Name) };
 
             return CliValidator.emptyList;
         }
 
-        private static IList<string> GetMessages_MustBeUlong(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeUlong(CommandLineArgument argument)
         {
             ulong arg;
             // ulong rejects a leading minus sign and values above the ulong range. Zero passes,
             // even though the message asks for a positive number.
-            if (!ulong.TryParse(gOptions.Value, out arg))
-                return new string[] { string.Format("Value for {0} must be a positive number.", gOptions.Name) };
+            if (!ulong.TryParse(argument.Value, out arg))
+                return new string[] { string.Format("Value for {0} must be a positive number.", argument.Name) };
 
             return CliValidator.emptyList;
         }
 
-        private static IList<string> GetMessages_MustBeIntWithValue(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeIntWithValue(CommandLineArgument argument)
         {
             int value;
-            int.TryParse(gOptions.Value, out value);
+            int.TryParse(argument.Value, out value);
             if (value <= 0)
-                return new string[] { string.Format("Value for {0} must be a positive number.", gOptions.Name) };
+                return new string[] { string.Format("Value for {0} must be a positive number.", argument.Name) };
 
             return CliValidator.emptyList;
         }
 
-        private static IList<string> GetMessages_MustBe(CommandLineArgument gOptions, params string[][] legals)
+        private static IList<string> GetMessages_MustBe(CommandLineArgument argument, params string[][] legals)
         {
             bool matchesOption = false;
             foreach (string[] legal in legals)
             {
-                if (ArgumentHelper.AnyMatch(gOptions.Value, legal))
+                if (ArgumentHelper.AnyMatch(argument.Value, legal))
                 {
                     matchesOption = true;
                     break;
@@ -763,24 +763,24 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                 }
                 return new string[]{
                     string.Format("Invalid value given for {0}.  Allowed values are {1}.",
-                                  gOptions.Name, string.Join(", ",options.ToArray()))};
+                                  argument.Name, string.Join(", ",options.ToArray()))};
             }
 
             return CliValidator.emptyList;
         }
 
-        private static IList<string> GetMessages_MustBeTrueOrFalse(CommandLineArgument gOptions)
+        private static IList<string> GetMessages_MustBeTrueOrFalse(CommandLineArgument argument)
         {
             try
             {
                 // Convert.ToBoolean accepts only "true" or "false", ignoring case and surrounding
                 // white space. Any other text, including an empty string, throws FormatException.
-                Convert.ToBoolean(gOptions.Value);
+                Convert.ToBoolean(argument.Value);
                 return CliValidator.emptyList;
             }
             catch (FormatException)
             {
-                return new string[] { string.Format("Value for {0} must be 'true' or 'false'.", gOptions.Name) };
+                return new string[] { string.Format("Value for {0} must be 'true' or 'false'.", argument.Name) };
             }
         }
 
@@ -792,19 +792,19 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// Check if the first instance of the specified action argument matches the
         /// specified action case-insensitively.
         /// </summary>
-        /// <param name="gOptions">The option to look for and evaluate.</param>
+        /// <param name="token">The option to look for and evaluate.</param>
         /// <param name="action">The action to as an option's value.</param>
         /// <param name="args">The arguments to search.</param>
         /// <returns>True if the first matching option has the specified action as its value.</returns>
         private static bool HasBackupActionType(
-            CommandLineArgumentToken gOptions, string action, CommandLineArgumentCollection args)
+            CommandLineArgumentToken token, string action, CommandLineArgumentCollection args)
         {
             // Stays false when the option is absent. Only the first occurrence of the option is
             // compared, without regard to case.
             bool result = false;
 
             args.ProcessFirst(
-                gOptions,
+                token,
                 delegate(CommandLineArgument backupAction)
                 {
                     result = string.Compare(backupAction.Value, action, true) == 0;

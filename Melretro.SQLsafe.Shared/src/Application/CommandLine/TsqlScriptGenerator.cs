@@ -100,7 +100,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
         /// When the include list is empty, the configuration's single database name is used and
         /// must not be null or empty. When truncate only is set, no file argument is added.
         /// </summary>
-        private string GetScript(BackupOperationConfig gOptions, IList<string> includeDatabases, IList<string> excludeDatabases, bool addDeclare)
+        private string GetScript(BackupOperationConfig config, IList<string> includeDatabases, IList<string> excludeDatabases, bool addDeclare)
         {
             CommandLineBuilder commandLine = new CommandLineBuilder(BACKUP);
             commandLine.Formatter = CommandLineArgumentFormatters.Tsql;
@@ -113,29 +113,29 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             }
             else
             {
-                if (string.IsNullOrEmpty(gOptions.DatabaseName))
+                if (string.IsNullOrEmpty(config.DatabaseName))
                 {
                     throw new InvalidOperationException("DatabaseName cannot be null or empty.");
                 }
 
-                commandLine.Arguments.Add(database).Value = gOptions.DatabaseName;
+                commandLine.Arguments.Add(database).Value = config.DatabaseName;
             }
 
             // Truncate only and the storage target are mutually exclusive; with truncate only, no
             // file or provider argument is emitted.
-            if (gOptions.BackupLogTruncateOnly)
+            if (config.BackupLogTruncateOnly)
             {
                 commandLine.Arguments.Add(truncateonly);
             }
             else
             {
-                switch (gOptions.StorageType)
+                switch (config.StorageType)
                 {
                     case StorageDevice.File:
-                        commandLine.Arguments.Add(filename).Value = gOptions.BackupFilename;
+                        commandLine.Arguments.Add(filename).Value = config.BackupFilename;
                         break;
                     case StorageDevice.Tape:
-                        switch (gOptions.StorageProvider)
+                        switch (config.StorageProvider)
                         {
                             case StorageDeviceProvider.TSM:
                                 // For tape, only the TSM provider produces a file argument. Any
@@ -147,7 +147,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
                 }
             }
 
-            CliScriptGenerator.AddBackupArguments(gOptions, commandLine, this);
+            CliScriptGenerator.AddBackupArguments(config, commandLine, this);
 
             if (excludeDatabases != null && excludeDatabases.Count > 0)
             {
@@ -241,15 +241,15 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
             return script.ToString();
         }
 
-        private string GetVerb(RestoreOperationConfig gOptions)
+        private string GetVerb(RestoreOperationConfig config)
         {
             // The operation type decides the procedure. It is checked before the instant restore
             // flag, so a verify operation always uses the verify procedure.
-            if (gOptions.OperationType == OperationType.Verify)
+            if (config.OperationType == OperationType.Verify)
             {
                 return VERIFY;
             }
-            else if (gOptions.IsInstantRestoreOperation)
+            else if (config.IsInstantRestoreOperation)
             {
                 return INSTANTRESTORE;
             }

@@ -279,12 +279,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
         #region Tasks
 
-        private static string DetermineMsiFile(InstallContext gOptions)
+        private static string DetermineMsiFile(InstallContext context)
         {
-            if (gOptions.AgentFoundInWow6432)
+            if (context.AgentFoundInWow6432)
                 return V3Msi;
 
-            switch (gOptions.Cpu)
+            switch (context.Cpu)
             {
                 case WmiHelper.CpuFamily.x86:
                     return V3Msi;
@@ -387,31 +387,31 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
 
         /*
-         * If this task fails, gOptions.AgentExists will be false.
+         * If this task fails, context.AgentExists will be false.
          */
-        private bool DetermineAgentInstalled(InstallContext gOptions, out Exception error)
+        private bool DetermineAgentInstalled(InstallContext context, out Exception error)
         {
             try
             {
-                if (!gOptions.AgentExists)
+                if (!context.AgentExists)
                 {
                     OnStatusChanged("Detecting SQLsafe Backup Agent");
-                    gOptions.AgentExists = wmi.ServiceExists(HostName, SqlsafeV3ServiceName);
+                    context.AgentExists = wmi.ServiceExists(HostName, SqlsafeV3ServiceName);
                 }
                 error = null;
                 return true;
             }
             catch (Exception ex)
             {
-                gOptions.AgentExists = false;
+                context.AgentExists = false;
                 error = ex;
                 return false;
             }
         }
 
-        private bool DetermineAgentVersion(InstallContext gOptions, out Exception error)
+        private bool DetermineAgentVersion(InstallContext context, out Exception error)
         {
-            if (!gOptions.AgentExists)
+            if (!context.AgentExists)
             {
                 error = null;
                 return true;
@@ -419,7 +419,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
             try
             {
-                if (gOptions.InstalledVersion == null)
+                if (context.InstalledVersion == null)
                 {
                     OnStatusChanged("Determining SQLsafe Backup Agent Version");
 
@@ -430,7 +430,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         currentVersion = wmi.GetRegistryStringValue(HostName, RegistryHive.LocalMachine, SqlsafeRegKey,
                                                                     "Version");
 
-                    if (currentVersion == null && gOptions.Is64Bit())
+                    if (currentVersion == null && context.Is64Bit())
                     {
                         currentVersion =
                             wmi.GetRegistryStringValue(HostName, RegistryHive.LocalMachine,
@@ -440,10 +440,10 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             currentVersion = wmi.GetRegistryStringValue(HostName, RegistryHive.LocalMachine,
                                                                         "SOFTWARE\\Wow6432Node\\Melretro\\SQLsafe", "Version");
 
-                        gOptions.AgentFoundInWow6432 = currentVersion != null;
+                        context.AgentFoundInWow6432 = currentVersion != null;
                     }
 
-                    gOptions.InstalledVersion = currentVersion != null ? new Version(currentVersion) : null;
+                    context.InstalledVersion = currentVersion != null ? new Version(currentVersion) : null;
                 }
 
                 error = null;
@@ -456,9 +456,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool DetermineInstallLocation(InstallContext gOptions, out Exception error)
+        private bool DetermineInstallLocation(InstallContext context, out Exception error)
         {
-            if (!gOptions.AgentExists)
+            if (!context.AgentExists)
             {
                 error = null;
                 return true;
@@ -466,7 +466,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
             try
             {
-                if (string.IsNullOrEmpty(gOptions.InstallDirectory))
+                if (string.IsNullOrEmpty(context.InstallDirectory))
                 {
                     OnStatusChanged("Determining SQLsafe Backup Agent Installed Location");
 
@@ -474,12 +474,12 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                                                      SqlsafeRegKey,
                                                                      "Install Path");
 
-                    if (string.IsNullOrEmpty(v1InstallDir) && gOptions.Is64Bit())
+                    if (string.IsNullOrEmpty(v1InstallDir) && context.Is64Bit())
                         v1InstallDir = wmi.GetRegistryStringValue(HostName, RegistryHive.LocalMachine,
                                                                   "SOFTWARE\\Wow6432Node\\Melretro\\SQLsafe",
                                                                   "Install Path");
 
-                    gOptions.InstallDirectory = v1InstallDir;
+                    context.InstallDirectory = v1InstallDir;
                 }
 
                 error = null;
@@ -492,7 +492,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool FailIfCurrent(InstallContext gOptions, out Exception error)
+        private bool FailIfCurrent(InstallContext context, out Exception error)
         {
             try
             {
@@ -501,7 +501,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
                 OnStatusChanged("Detecting Installed SQLsafe Components");
 
-                foreach (Guid guid in GetProductGuids(gOptions.Is64Bit()))
+                foreach (Guid guid in GetProductGuids(context.Is64Bit()))
                 {
                     MsiProduct p = MsiProduct.DetermineFromGuid(guid);
                     if (p == null)
@@ -544,9 +544,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool FailIfWindowsInstallerVersionUnsuported(InstallContext gOptions, out Exception error)
+        private bool FailIfWindowsInstallerVersionUnsuported(InstallContext context, out Exception error)
         {
-            if (!gOptions.AgentExists)
+            if (!context.AgentExists)
             {
                 error = null;
                 return true;
@@ -554,11 +554,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
             try
             {
-                if (gOptions.InstalledVersion != null)
+                if (context.InstalledVersion != null)
                 {
                     OnStatusChanged("Verifying SQLsafe Backup Agent Version");
 
-                    if (gOptions.InstalledVersion >= NewVersion)
+                    if (context.InstalledVersion >= NewVersion)
                         throw new InstallerAbortedException("SQLsafe Backup Agent is up to date.", true);
                 }
                 error = null;
@@ -566,17 +566,17 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
             catch (Exception ex)
             {
-                gOptions.InstalledVersion = null;
+                context.InstalledVersion = null;
                 error = ex;
                 return false;
             }
         }
 
-        private bool DetermineInstalledWindowsInstallerVersion(InstallContext gOptions, out Exception error)
+        private bool DetermineInstalledWindowsInstallerVersion(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.WindowsInstallerVersion == null)
+                if (context.WindowsInstallerVersion == null)
                 {
                     OnStatusChanged("Determining Windows Installer Version");
 
@@ -591,13 +591,13 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             string.Format("Could not determine version of Windows Installer on {0}.", HostName));
                     if (windowsInstallerVersion < MinSupportedWindowsInstallerVersion)
                     {
-                        gOptions.WindowsInstallerVersion = windowsInstallerVersion;
+                        context.WindowsInstallerVersion = windowsInstallerVersion;
                         throw new InvalidOperationException(
                             string.Format(
                                 "Windows Installer version on {0} is not supported.  Windows Installer must be upgraded to version {1}.",
                                 HostName, MinSupportedWindowsInstallerVersion));
                     }
-                    gOptions.WindowsInstallerVersion = windowsInstallerVersion;
+                    context.WindowsInstallerVersion = windowsInstallerVersion;
                 }
 
                 error = null;
@@ -605,21 +605,21 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
             catch (Exception ex)
             {
-                gOptions.WindowsInstallerVersion = null;
+                context.WindowsInstallerVersion = null;
                 error = ex;
                 return false;
             }
         }
 
         /*
-         * If this task succeeds, gOptions.FrameworkSupported will be TRUE.
+         * If this task succeeds, context.FrameworkSupported will be TRUE.
          */
 
-        private bool DetermineFramework(InstallContext gOptions, out Exception error)
+        private bool DetermineFramework(InstallContext context, out Exception error)
         {
             try
             {
-                if (!gOptions.FrameworkSupported)
+                if (!context.FrameworkSupported)
                 {
                     OnStatusChanged("Detecting .NET Framework");
 
@@ -637,13 +637,13 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
                                 if (v > MinSupportedFrameworkVersion)
                                 {
-                                    gOptions.FrameworkSupported = true;
+                                    context.FrameworkSupported = true;
                                     error = null;
                                     return true;
                                 }
                                 if (v == MinSupportedFrameworkVersion)
                                 {
-                                    gOptions.FrameworkSupported = true;
+                                    context.FrameworkSupported = true;
                                     error = null;
 
                                     string increment = wmi.GetRegistryStringValue(HostName, RegistryHive.LocalMachine,
@@ -671,7 +671,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                             return true;
                                         }
                                     }
-                                    gOptions.FrameworkSupported = true;
+                                    context.FrameworkSupported = true;
                                     error = null;
                                     return true;
                                 }
@@ -683,7 +683,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     }
                 }
 
-                if (!gOptions.FrameworkSupported)
+                if (!context.FrameworkSupported)
                 {
                     error = new InvalidOperationException(String.Format(".NET Framework {0} must first be installed on {1}.",
                                                                          MinFrameworkServicePackName, HostName));
@@ -701,22 +701,22 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
 
         /*
-         * If this task succeeds, gOptions.IsClusterNode will be (surpise!) defined.
+         * If this task succeeds, context.IsClusterNode will be (surpise!) defined.
          */
 
-        private bool DetectCluster(InstallContext gOptions, out Exception error)
+        private bool DetectCluster(InstallContext context, out Exception error)
         {
             bool successful = true;
             error = null;
 
             try
             {
-                if (!gOptions.IsClusterNode)
+                if (!context.IsClusterNode)
                 {
                     OnStatusChanged("Detecting Cluster");
                     
-                    gOptions.IsClusterNode = wmi.IsClustered(HostName);
-                    if (gOptions.IsClusterNode &&
+                    context.IsClusterNode = wmi.IsClustered(HostName);
+                    if (context.IsClusterNode &&
                         !OnPromptUser(
                             String.Format(
                                         "You have chosen to remotely install the Backup Agent on the active node (computer) of a Windows cluster. To successfully deploy the Backup Agent and configure the cluster, install the Backup Agent on each cluster node and follow the deployment instructions in the online Help.  \n\n" + 
@@ -735,11 +735,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             return successful;
         }
 
-        private static bool DetermineMsiSourceDirectory(InstallContext gOptions, out Exception error)
+        private static bool DetermineMsiSourceDirectory(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.LocalSourcePath == null)
+                if (context.LocalSourcePath == null)
                 {
                     string msiSourceDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -747,7 +747,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         throw new InvalidOperationException(
                             String.Format("The local installation source, \"{0}\" does not exist.", msiSourceDirectory));
 
-                    gOptions.LocalSourcePath = msiSourceDirectory;
+                    context.LocalSourcePath = msiSourceDirectory;
                 }
                 error = null;
                 return true;
@@ -760,31 +760,31 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
 
         /*
-         * If this task succeeds, gOptions.AdminShareTempPath and gOptions.RemoteTempPath will be initialized.
+         * If this task succeeds, context.AdminShareTempPath and context.RemoteTempPath will be initialized.
          */
 
-        private bool DetermineRemoteTempDirectory(InstallContext gOptions, out Exception error)
+        private bool DetermineRemoteTempDirectory(InstallContext context, out Exception error)
         {
             try
             {
                 OnStatusChanged("Analyzing Environment");
 
-                if (gOptions.AdminShareTempPath == null)
+                if (context.AdminShareTempPath == null)
                 {
                     string uncPath = String.Format(@"\\{0}\ADMIN$\TEMP", HostName);
                     if (!Directory.Exists(uncPath))
                         throw new InvalidOperationException(
                             string.Format("The administrative share ADMIN$ does not exist on {0}.", HostName));
-                    gOptions.AdminShareTempPath = uncPath;
+                    context.AdminShareTempPath = uncPath;
                 }
 
-                if (gOptions.RemoteTempPath == null)
+                if (context.RemoteTempPath == null)
                 {
                     string sharePath = wmi.GetSharePath(HostName, "ADMIN$");
                     if (sharePath == null)
                         throw new InvalidOperationException(
                             String.Format("The administrative share ADMIN$ does not exist on {0}.", HostName));
-                    gOptions.RemoteTempPath = Path.Combine(sharePath, "TEMP");
+                    context.RemoteTempPath = Path.Combine(sharePath, "TEMP");
                 }
                 error = null;
                 return true;
@@ -796,11 +796,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool DetermineCpuFamily(InstallContext gOptions, out Exception error)
+        private bool DetermineCpuFamily(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.Cpu == 0) {
+                if (context.Cpu == 0) {
                     OnStatusChanged("Detecting Platform");
                     InstallerCpuFamilyRequestEventArgs e = new InstallerCpuFamilyRequestEventArgs();
 
@@ -816,7 +816,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         throw new InstallerAbortedException("User cancelled the installation.", false);
                     }
 
-                    gOptions.Cpu = e.CpuFamily;
+                    context.Cpu = e.CpuFamily;
                 }
 
                 error = null;
@@ -829,24 +829,24 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         }
 
         /*
-         * Task requires initialization of gOptions.AdminShareTempPath.
+         * Task requires initialization of context.AdminShareTempPath.
          */
 
-        private bool CopyMsi(InstallContext gOptions, out Exception error)
+        private bool CopyMsi(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.InstalledVersion == null || gOptions.InstalledVersion < NewVersion)
+                if (context.InstalledVersion == null || context.InstalledVersion < NewVersion)
                 {
                     OnStatusChanged(String.Format("Copying SQLsafe Backup Agent Installer to {0}", HostName));
 
-                    string msi = DetermineMsiFile(gOptions);
-                    string msiSourcePath = Path.Combine(gOptions.LocalSourcePath, msi);
-                    string localMsiPath = Path.Combine(gOptions.AdminShareTempPath, msi);
+                    string msi = DetermineMsiFile(context);
+                    string msiSourcePath = Path.Combine(context.LocalSourcePath, msi);
+                    string localMsiPath = Path.Combine(context.AdminShareTempPath, msi);
 
 
                     File.Copy(msiSourcePath, localMsiPath, true);
-                    gOptions.InstallerCopied = true;
+                    context.InstallerCopied = true;
                 }
 
                 error = null;
@@ -859,17 +859,17 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool InstallSqlsafeBackupService(InstallContext gOptions, out Exception error)
+        private bool InstallSqlsafeBackupService(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.InstallerCopied)
+                if (context.InstallerCopied)
                 {
                     OnStatusChanged("Starting SQLsafe Backup Agent Installer");
 
-                    string msi = DetermineMsiFile(gOptions);
-                    string remoteMsiPath = Path.Combine(gOptions.RemoteTempPath, msi);
-                    string localMsiPath = Path.Combine(gOptions.AdminShareTempPath, msi);
+                    string msi = DetermineMsiFile(context);
+                    string remoteMsiPath = Path.Combine(context.RemoteTempPath, msi);
+                    string localMsiPath = Path.Combine(context.AdminShareTempPath, msi);
 
                     string commandLine = string.Format(MsiCommand, remoteMsiPath, EscapeMsiValue(ManagementServiceHostname));
 
@@ -881,8 +881,8 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     }
 
                     // set the installation directory if one was chosen
-                    if (!string.IsNullOrEmpty(gOptions.InstallDirectory))
-                        commandLine += string.Format(BackupInstallLocation, EscapeMsiValue(gOptions.InstallDirectory));
+                    if (!string.IsNullOrEmpty(context.InstallDirectory))
+                        commandLine += string.Format(BackupInstallLocation, EscapeMsiValue(context.InstallDirectory));
                     try
                     {
                         uint pid;
@@ -926,11 +926,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             return value == null ? value : value.Replace("\"", "\"\"");
         }
 
-        private bool WaitForServiceStartup(InstallContext gOptions, out Exception error)
+        private bool WaitForServiceStartup(InstallContext context, out Exception error)
         {
             try
             {
-                if (gOptions.AgentExists)
+                if (context.AgentExists)
                 {
                     using (ServiceController controller = new ServiceController(SqlsafeV3ServiceName, HostName))
                     {
@@ -952,18 +952,18 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool VerifySqlsafeIsInstalled(InstallContext gOptions, out Exception error)
+        private bool VerifySqlsafeIsInstalled(InstallContext context, out Exception error)
         {
             try
             {
                 OnStatusChanged("Verifying SQLsafe Installation");
 
-                foreach (Guid guid in GetProductGuids(gOptions.Is64Bit()))
+                foreach (Guid guid in GetProductGuids(context.Is64Bit()))
                 {
                     if (MsiProduct.CurrentProduct.ContainsGuid(guid))
                     {
                         error = null;
-                        gOptions.AgentExists = true;
+                        context.AgentExists = true;
                         return true;
                     }
                 }

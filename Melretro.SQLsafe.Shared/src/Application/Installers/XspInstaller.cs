@@ -214,7 +214,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
+            InstallContext context = new InstallContext();
             // Order matters. The agent check and the source folder come first; instances are
             // listed, then checked (which removes unusable ones), then their paths are resolved
             // before any file is touched.
@@ -229,7 +229,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                                      };
             Exception ex;
 
-            if (!ExecuteTasks(gOptions, tasks, out ex))
+            if (!ExecuteTasks(context, tasks, out ex))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not install extended stored procedures to {0}.\n\n{1}", HostName,
@@ -244,8 +244,8 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
-            gOptions.uninstalling = true;
+            InstallContext context = new InstallContext();
+            context.uninstalling = true;
             InstallTask<InstallContext>[] tasks = new InstallTask<InstallContext>[]
                                                      {
                                                          GetInstallationSourceFolder,                                          
@@ -256,7 +256,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                                      };
             Exception e;
 
-            if (!ExecuteTasks(gOptions, tasks, out e))
+            if (!ExecuteTasks(context, tasks, out e))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not uninstall extended stored procedures on {0}.\n\n{1}", HostName,
@@ -272,10 +272,10 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
+            InstallContext context = new InstallContext();
             // A single named target is added up front, so PopulateSqlInfo is left out and no
             // instances are listed.
-            gOptions.targets.Add(new InstanceTarget(
+            context.targets.Add(new InstanceTarget(
                                      new SqlServerConnectionInfo(new SqlServerDatabaseToken(sqlServerName, "master"),
                                                                  _authToken)));
             InstallTask<InstallContext>[] tasks =
@@ -289,7 +289,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                               };
             Exception e;
 
-            if (!ExecuteTasks(gOptions, tasks, out e))
+            if (!ExecuteTasks(context, tasks, out e))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not install extended stored procedures to {0}.\n\n{1}", HostName,
@@ -305,9 +305,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
-            gOptions.uninstalling = true;
-            gOptions.targets.Add(new InstanceTarget(
+            InstallContext context = new InstallContext();
+            context.uninstalling = true;
+            context.targets.Add(new InstanceTarget(
                                      new SqlServerConnectionInfo(new SqlServerDatabaseToken(sqlServerName, "master"),
                                                                  _authToken)));
             InstallTask<InstallContext>[] tasks =
@@ -320,7 +320,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                               };
             Exception e;
 
-            if (!ExecuteTasks(gOptions, tasks, out e))
+            if (!ExecuteTasks(context, tasks, out e))
             {
                 throw new InvalidOperationException(
                     string.Format("Could not uninstall extended stored procedures on {0}.\n\n{1}", HostName,
@@ -337,8 +337,8 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
-            gOptions.targets.Add(new InstanceTarget(
+            InstallContext context = new InstallContext();
+            context.targets.Add(new InstanceTarget(
                                      new SqlServerConnectionInfo(new SqlServerDatabaseToken(sqlServerName, "master"),
                                                                  _authToken)));
             // Only the version and procedure checks run. An instance that fails them is removed,
@@ -350,7 +350,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                               };
             Exception e;
 
-            if (!ExecuteTasks(gOptions, tasks, out e))
+            if (!ExecuteTasks(context, tasks, out e))
             {
                 throw new InvalidOperationException(
                     string.Format("Error connecting to {0}.\n\n{1}", HostName,
@@ -358,9 +358,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
 
             // The count can be zero here because VerifySqlInfo removes targets that fail.
-            if (gOptions.targets.Count > 0)
+            if (context.targets.Count > 0)
             {
-                return gOptions.targets[0].installed;
+                return context.targets[0].installed;
             }
             return false;
         }
@@ -387,11 +387,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         {
             _messages.Clear();
 
-            InstallContext gOptions = new InstallContext();
+            InstallContext context = new InstallContext();
             InstanceTarget sqlInfo = new InstanceTarget(
                                 new SqlServerConnectionInfo(new SqlServerDatabaseToken(sqlServerName, "master"),
                                                                  _authToken));
-            gOptions.targets.Add(sqlInfo);
+            context.targets.Add(sqlInfo);
             InstallTask<InstallContext>[] tasks =
                 new InstallTask<InstallContext>[]
                                               {
@@ -403,7 +403,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                               };
             Exception e;
 
-            if (!ExecuteTasks(gOptions, tasks, out e))
+            if (!ExecuteTasks(context, tasks, out e))
             {
                 throw new InvalidOperationException(
                     string.Format("Error connecting to {0}.\n\n{1}", HostName,
@@ -413,9 +413,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             // When no version was read, the result is 0.0 rather than null.
             installedVersion = sqlInfo.installedVersion ?? new Version(0, 0);
 
-            if (gOptions.targets.Count > 0)
+            if (context.targets.Count > 0)
             {
-                return gOptions.targets[0].isUpgradable;
+                return context.targets[0].isUpgradable;
             }
             return false;
         }
@@ -426,25 +426,25 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Runs one thread per instance and polls every 100 ms until all have ended. Per-instance
         /// failures go only to Messages, so this returns true even if every instance failed.
         /// </summary>
-        private bool InstallToSqlServers(InstallContext gOptions, out Exception exception)
+        private bool InstallToSqlServers(InstallContext context, out Exception exception)
         {
             List<Thread> threads = new List<Thread>();
 
             try
             {
-                OnStatusChanged(string.Format("{0} SQLsafe Agent Extended Stored Procedures", gOptions.uninstalling ? "Uninstalling" : "Installing"), true);
+                OnStatusChanged(string.Format("{0} SQLsafe Agent Extended Stored Procedures", context.uninstalling ? "Uninstalling" : "Installing"), true);
 
-                for (int i = 0; i < gOptions.targets.Count; i++)
+                for (int i = 0; i < context.targets.Count; i++)
                 {
                     Thread thread = new Thread(delegate(object index)
                     {
                         try
                         {
-                            InstallToSqlServer(gOptions, (int)index);
+                            InstallToSqlServer(context, (int)index);
                         }
                         catch (Exception e)
                         {
-                            string failed = string.Format("Could not configure extended stored procedures on {0}. {1}", gOptions.targets[(int)index].connectionInfo.InstanceName, e.Message);
+                            string failed = string.Format("Could not configure extended stored procedures on {0}. {1}", context.targets[(int)index].connectionInfo.InstanceName, e.Message);
                             AddMessage(failed);
                             Logger.Error(failed, e);
                         }
@@ -498,9 +498,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// installing, adds them back. Every failure is recorded in Messages and ends only this
         /// instance.
         /// </summary>
-        private void InstallToSqlServer(InstallContext gOptions, int index)
+        private void InstallToSqlServer(InstallContext context, int index)
         {
-            InstanceTarget sqlInfo = gOptions.targets[index];
+            InstanceTarget sqlInfo = context.targets[index];
             using (SqlConnection conn = SqlServerHelper.OpenConnection(sqlInfo.connectionInfo))
             {
                 // Checked over WMI with the local path. The copy below then uses the admin-share
@@ -529,7 +529,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
 
                 string xspDll = GetXspDllForInstance(sqlInfo.serverVersion);
 
-                string src = Path.Combine(gOptions.localSourcePath, xspDll);
+                string src = Path.Combine(context.localSourcePath, xspDll);
                 // The file is always saved under the plain x86 name, because the registration
                 // below refers to that name whatever the build.
                 string dest = Path.Combine(sqlInfo.remoteBinPath, XspDllX86);
@@ -542,7 +542,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     {
                         try
                         {
-                            if (gOptions.uninstalling)
+                            if (context.uninstalling)
                             {
                                 File.Delete(dest);
                             }
@@ -587,7 +587,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                             SqlServerHelper.ExecuteNonQuery(conn, sql);
                         }
 
-                        if (!gOptions.uninstalling)
+                        if (!context.uninstalling)
                         {
                             foreach (string proc in _xpNames)
                             {
@@ -678,7 +678,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Fails the chain unless the backup agent is installed on HostName. The check runs under
         /// the current WindowsIdentity.
         /// </summary>
-        private bool HandleWindowsIdentityRequest(InstallContext gOptions, out Exception exception)
+        private bool HandleWindowsIdentityRequest(InstallContext context, out Exception exception)
         {
             OnStatusChanged("Detecting SQLsafe Backup Agent");
 
@@ -706,11 +706,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Uses the application base directory unless a path is already set, so a path chosen
         /// earlier is kept.
         /// </summary>
-        private static bool GetInstallationSourceFolder(InstallContext gOptions, out Exception exception)
+        private static bool GetInstallationSourceFolder(InstallContext context, out Exception exception)
         {
             try
             {
-                if (gOptions.localSourcePath == null)
+                if (context.localSourcePath == null)
                 {
                     string srcFolder = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -719,7 +719,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         throw new InvalidOperationException(string.Format("The local installation source, \"{0}\" does not exist.", srcFolder));
                     }
 
-                    gOptions.localSourcePath = srcFolder;
+                    context.localSourcePath = srcFolder;
                 }
 
                 exception = null;
@@ -736,11 +736,11 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Only lists instances when no target was given. Both registry views are read, and the
         /// same instance can be added twice if it appears in both.
         /// </summary>
-        private bool PopulateSqlInfo(InstallContext gOptions, out Exception exception)
+        private bool PopulateSqlInfo(InstallContext context, out Exception exception)
         {
             try
             {
-                if (gOptions.targets.Count == 0)
+                if (context.targets.Count == 0)
                 {
                     OnStatusChanged("Enumerating SQL Server Instances");
 
@@ -806,7 +806,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                                           ? HostName
                                           : string.Format(@"{0}\{1}", HostName, instances[i]);
 
-                        gOptions.targets.Add(new InstanceTarget(
+                        context.targets.Add(new InstanceTarget(
                                                  new SqlServerConnectionInfo(
                                                      new SqlServerDatabaseToken(name, "master"),
                                                      _authToken)));
@@ -828,15 +828,15 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// exist. A target that cannot be read, is Desktop Edition or cannot be contacted is
         /// removed; the task itself still succeeds.
         /// </summary>
-        private bool VerifySqlInfo(InstallContext gOptions, out Exception exception)
+        private bool VerifySqlInfo(InstallContext context, out Exception exception)
         {
             try
             {
                 OnStatusChanged("Verifying SQL Server Instances");
 
-                for (int i = 0; i < gOptions.targets.Count; i++)
+                for (int i = 0; i < context.targets.Count; i++)
                 {
-                    InstanceTarget sqlInfo = gOptions.targets[i];
+                    InstanceTarget sqlInfo = context.targets[i];
 
                     string sqlServerName = sqlInfo.connectionInfo.InstanceName;
                     string errorReason = null;
@@ -900,7 +900,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         Logger.ErrorEvent(Logger.EventID.ERROR, errorReason);
                         // Stepping i back keeps the element that moved into slot i from being
                         // skipped.
-                        gOptions.targets.RemoveAt(i);
+                        context.targets.RemoveAt(i);
                         --i;
                     }
                 }
@@ -919,7 +919,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
         /// Resolves the BINN folder from the SQLPath in the registry, trying the 64-bit view and
         /// then Wow6432Node. Targets with no path are removed with a warning.
         /// </summary>
-        private bool GetSqlInstallationInfo(InstallContext gOptions, out Exception exception)
+        private bool GetSqlInstallationInfo(InstallContext context, out Exception exception)
         {
             try
             {
@@ -935,9 +935,9 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                     }
                 }
 
-                for (int i = 0; i < gOptions.targets.Count; i++)
+                for (int i = 0; i < context.targets.Count; i++)
                 {
-                    InstanceTarget sqlInfo = gOptions.targets[i];
+                    InstanceTarget sqlInfo = context.targets[i];
 
                     // The default instance keeps its settings under MSSQLServer; named instances
                     // use their own key. The inner {0} is kept for the subkey name.
@@ -960,7 +960,7 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
                         string message = string.Format("Could not install XSP to {0} because it's installation location cannot be determined.", sqlInfo.connectionInfo.InstanceName);
                         _messages.Add(message);
                         Logger.Warn(message);
-                        gOptions.targets.RemoveAt(i);
+                        context.targets.RemoveAt(i);
                         --i;
                         continue;
                     }
@@ -981,16 +981,16 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool CompareExtendedStoredProceduresVersions(InstallContext gOptions, out Exception exception)
+        private bool CompareExtendedStoredProceduresVersions(InstallContext context, out Exception exception)
         {
             try
             {
 
                 OnStatusChanged("Analyzing Environment");
 
-                for (int i = 0; i < gOptions.targets.Count; i++)
+                for (int i = 0; i < context.targets.Count; i++)
                 {
-                    InstanceTarget sqlInfo = gOptions.targets[i];
+                    InstanceTarget sqlInfo = context.targets[i];
 
                     if (sqlInfo.binPath != null)
                     {
@@ -1008,19 +1008,19 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             }
         }
 
-        private bool CheckXspVersion(InstallContext gOptions, out Exception exception)
+        private bool CheckXspVersion(InstallContext context, out Exception exception)
         {
             try
             {
                 OnStatusChanged("Checking Upgradability");
 
-                for (int i = 0; i < gOptions.targets.Count; i++)
+                for (int i = 0; i < context.targets.Count; i++)
                 {
-                    InstanceTarget sqlInfo = gOptions.targets[i];
+                    InstanceTarget sqlInfo = context.targets[i];
 
                     // A missing local build ends the whole task with an error, not just this
                     // instance.
-                    string newDll = Path.Combine(gOptions.localSourcePath, GetXspDllForInstance(sqlInfo.serverVersion));
+                    string newDll = Path.Combine(context.localSourcePath, GetXspDllForInstance(sqlInfo.serverVersion));
 
                     if (!File.Exists(newDll))
                     {

@@ -26,13 +26,13 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
         /// Builds "name value value" with each value passed through the shared options' Backslash
         /// step. The free name "*" writes no name and no leading space before its first value.
         /// </summary>
-        static string Format(string name, IEnumerable<string> values, ref object gOptions)
+        static string Format(string name, IEnumerable<string> values, ref object sharedState)
         {
             var sb = new StringBuilder();
             // The options object rides in the caller's ref state, so one instance is reused for
             // every argument of a single command string; the first call creates it.
-            var state = gOptions as FormatterOptions ?? new FormatterOptions();
-            gOptions = state;
+            var state = sharedState as FormatterOptions ?? new FormatterOptions();
+            sharedState = state;
 
             if (name != "*")
                 sb.AppendFormat("{0}", name);
@@ -60,18 +60,18 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
         /// Same output as Default, except the shared options are switched to batch mode first. The
         /// flag stays set on the shared state for the rest of the command string.
         /// </summary>
-        static string FormatBatch(string name, IEnumerable<string> values, ref object gOptions)
+        static string FormatBatch(string name, IEnumerable<string> values, ref object sharedState)
         {
-            var state = gOptions as FormatterOptions ?? new FormatterOptions();
+            var state = sharedState as FormatterOptions ?? new FormatterOptions();
             state.batchMode = true;
-            gOptions = state;
+            sharedState = state;
 
             // Calls through the Default field rather than Format, so reassigning Default also
             // changes what BatchFile produces.
-            return Default.Invoke(name, values, ref gOptions);
+            return Default.Invoke(name, values, ref sharedState);
         }
 
-        static string FormatTSql(string name, IEnumerable<string> values, ref object gOptions)
+        static string FormatTSql(string name, IEnumerable<string> values, ref object state)
         {
             var sb = new StringBuilder();
 

@@ -580,13 +580,13 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
         /// Removes a caret that is not itself escaped by a preceding caret, but only while the
         /// count of '"' characters seen so far is odd.
         /// </summary>
-        static void argFinalize(StringBuilder gOptions, ref int preSlashes)
+        static void argFinalize(StringBuilder token, ref int preSlashes)
         {
             var escaped = false;
 
-            for (var i = 0; i < gOptions.Length; ++i)
+            for (var i = 0; i < token.Length; ++i)
             {
-                var c = gOptions[i];
+                var c = token[i];
 
                 switch (c)
                 {
@@ -598,7 +598,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
                         break;
                     case '^':
                         if (escaped == false && (preSlashes % 2) != 0)
-                            gOptions.Remove(i--, 1);
+                            token.Remove(i--, 1);
                         escaped = !escaped;
                         break;
                     default:

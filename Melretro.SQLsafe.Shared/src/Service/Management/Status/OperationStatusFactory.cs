@@ -126,63 +126,63 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
         /// Fills the fields shared by Queue and Start records. Queue records are built before any
         /// backup file has been chosen, so they get no file names, script or mirror files.
         /// </summary>
-        private static void InitStatus(StartOperationStatus gOptions, EngineOperationConfig genOptions)
+        private static void InitStatus(StartOperationStatus status, EngineOperationConfig genOptions)
         {
             OperationConfig opConfig = genOptions.OperationConfig;
-            gOptions.ServerName = genOptions.BackupServerCanonical;
-            gOptions.ServerOS = Environment.OSVersion.ToString();
-            gOptions.ServerNumCPUs = Environment.ProcessorCount;
+            status.ServerName = genOptions.BackupServerCanonical;
+            status.ServerOS = Environment.OSVersion.ToString();
+            status.ServerNumCPUs = Environment.ProcessorCount;
             // Physical memory is read once, when the type is initialised, and then reused for
             // every status.
-            gOptions.ServerMemoryAmount = OperationStatusFactory.machineMemory;
-            gOptions.InstanceName = genOptions.SqlServerInstanceNameCanonical;
-            gOptions.InstanceSecurityMode = opConfig.SecurityModel;
-            gOptions.InstanceState = SqlServerState.Unknown;
-            gOptions.InstanceVersion = String.Empty;
-            gOptions.DatabaseName = opConfig.DatabaseName;
-            gOptions.DatabaseSize = genOptions.DatabaseSizeKB;
-            gOptions.IsDistributionDatabase = genOptions.IsDistributionDatabase;
-            gOptions.BackupSize = genOptions.BackupSizeKB;
-            gOptions.BackupVersion = 112;
-            gOptions.ThreadCount = genOptions.NumberOfWorkerThreads > 0 ? genOptions.NumberOfWorkerThreads : genOptions.NumberOfVirtualDevices;
-            gOptions.DatabaseOwner = String.Empty;
-            gOptions.DatabaseState = DatabaseState.Unknown;
+            status.ServerMemoryAmount = OperationStatusFactory.machineMemory;
+            status.InstanceName = genOptions.SqlServerInstanceNameCanonical;
+            status.InstanceSecurityMode = opConfig.SecurityModel;
+            status.InstanceState = SqlServerState.Unknown;
+            status.InstanceVersion = String.Empty;
+            status.DatabaseName = opConfig.DatabaseName;
+            status.DatabaseSize = genOptions.DatabaseSizeKB;
+            status.IsDistributionDatabase = genOptions.IsDistributionDatabase;
+            status.BackupSize = genOptions.BackupSizeKB;
+            status.BackupVersion = 112;
+            status.ThreadCount = genOptions.NumberOfWorkerThreads > 0 ? genOptions.NumberOfWorkerThreads : genOptions.NumberOfVirtualDevices;
+            status.DatabaseOwner = String.Empty;
+            status.DatabaseState = DatabaseState.Unknown;
             // File backups do not list database files here.
             if (opConfig.BackupType != BackupType.File)
             {
-                gOptions.DatabaseFiles.AddRange(opConfig.DatabaseFiles);
+                status.DatabaseFiles.AddRange(opConfig.DatabaseFiles);
             }
 
-            if (gOptions is QueueOperationStatus)
+            if (status is QueueOperationStatus)
             {
-                gOptions.BackupFilename = null;
+                status.BackupFilename = null;
             }
             else
             {
                 if (opConfig.StorageType == StorageDevice.File)
                 {
-                    gOptions.BackupFilename = opConfig.BackupFilename;
+                    status.BackupFilename = opConfig.BackupFilename;
                 }
                 else if (opConfig.StorageType == StorageDevice.Tape)
                 {
                     // For tape, the complete backup file is actually <HLQ>\<LLQ>
-                    gOptions.BackupFilename = (String)opConfig.StorageConfigOptions[TSMOption.HighLevel] + "\\" +
+                    status.BackupFilename = (String)opConfig.StorageConfigOptions[TSMOption.HighLevel] + "\\" +
                                               (String)opConfig.StorageConfigOptions[TSMOption.LowLevel];
                 }
                 // Instant restore adds each extra media set to the same striped list: the media
                 // set's main file first, then its stripes.
                 foreach (String stripedFile in opConfig.StripedBackupFiles)
                 {
-                    gOptions.StripedBackupFiles.Add(stripedFile);
+                    status.StripedBackupFiles.Add(stripedFile);
                 }
                 if (opConfig is InstantRestoreOperationConfig)
                 {
                     foreach (IMediaSetInfo mset in ((InstantRestoreOperationConfig)opConfig).AdditionalMediaSets)
                     {
-                        gOptions.StripedBackupFiles.Add(mset.BackupFilename);
+                        status.StripedBackupFiles.Add(mset.BackupFilename);
                         foreach (String stripe in mset.StripedBackupFiles)
                         {
-                            gOptions.StripedBackupFiles.Add(stripe);
+                            status.StripedBackupFiles.Add(stripe);
                         }
                     }
                 }
@@ -191,42 +191,42 @@ namespace Melretro.SQLsafe.Shared.Service.Management.Status
                 // along with the striped backup files.
                 if (opConfig is BackupOperationConfig)
                 {
-                    gOptions.MirroredBackupFiles.AddRange(((BackupOperationConfig)opConfig).MirrorBackupFiles);
+                    status.MirroredBackupFiles.AddRange(((BackupOperationConfig)opConfig).MirrorBackupFiles);
                 }
 
                 // The script is recorded trimmed, and only when one is present. Otherwise the
                 // Script field is left unset.
                 if (!String.IsNullOrEmpty(genOptions.CliScript))
                 {
-                    gOptions.Script = genOptions.CliScript.Trim();
-                    Logger.DebugFormat("CLI script for operation: {0}", gOptions.Script);
+                    status.Script = genOptions.CliScript.Trim();
+                    Logger.DebugFormat("CLI script for operation: {0}", status.Script);
                 }
             }
 
-            gOptions.BackupSetGuid = genOptions.BackupSetGuid;
-            gOptions.BackupType = opConfig.BackupType;
+            status.BackupSetGuid = genOptions.BackupSetGuid;
+            status.BackupType = opConfig.BackupType;
             // Only backup operations have a set name and description. All other operations get
             // empty strings.
-            gOptions.BackupSetName = opConfig is BackupOperationConfig
+            status.BackupSetName = opConfig is BackupOperationConfig
                                          ? ((BackupOperationConfig)opConfig).BackupSetName
                                          : String.Empty;
-            gOptions.BackupSetDescription = opConfig is BackupOperationConfig
+            status.BackupSetDescription = opConfig is BackupOperationConfig
                                          ? ((BackupOperationConfig)opConfig).BackupSetDescription
                                          : String.Empty;
-            gOptions.BackupSetIndex = genOptions.BackupSetIndex;
-            gOptions.OperationGuid = genOptions.OperationGuid;
-            gOptions.CompressionLevelUsed = genOptions.CompressionLevel;
-            gOptions.EncryptionTypeUsed = genOptions.EncryptionType;
-            gOptions.Storage = opConfig.StorageType;
-            gOptions.StorageOptions = opConfig.StorageConfigOptionsString;
-            gOptions.OperationType = opConfig.OperationType;
-            gOptions.OperationUsername = genOptions.OperationUsername;
-            gOptions.OperationConfig = genOptions.OperationConfig;
-            gOptions.UtcOffset = TimeHelper.GetUtcOffsetHours();
-            gOptions.CrossbladeEnabled = opConfig.CrossBladeEnabled;
-            gOptions.PolicyGuid = opConfig.PolicyGuid;
-            gOptions.RetrySettings = opConfig.IoRetrySettings;
-            gOptions.IncludeLogins = opConfig.IncludeLogins;
+            status.BackupSetIndex = genOptions.BackupSetIndex;
+            status.OperationGuid = genOptions.OperationGuid;
+            status.CompressionLevelUsed = genOptions.CompressionLevel;
+            status.EncryptionTypeUsed = genOptions.EncryptionType;
+            status.Storage = opConfig.StorageType;
+            status.StorageOptions = opConfig.StorageConfigOptionsString;
+            status.OperationType = opConfig.OperationType;
+            status.OperationUsername = genOptions.OperationUsername;
+            status.OperationConfig = genOptions.OperationConfig;
+            status.UtcOffset = TimeHelper.GetUtcOffsetHours();
+            status.CrossbladeEnabled = opConfig.CrossBladeEnabled;
+            status.PolicyGuid = opConfig.PolicyGuid;
+            status.RetrySettings = opConfig.IoRetrySettings;
+            status.IncludeLogins = opConfig.IncludeLogins;
         }
 
         private static Int64 machineMemory = (Int64)SystemMetrics.Current.OperatingSystem.MemPhysicalTotal;

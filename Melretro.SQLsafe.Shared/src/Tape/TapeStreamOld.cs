@@ -96,27 +96,27 @@ namespace Melretro.SQLsafe.Shared.Tape
 		/// </summary>
 		/// <param name="buffer">A byte array to be written to disk.</param>
 		/// <param name="offset">The offset into the file where you want to write to.</param>
-		/// <param name="gOptions">A generic options field.</param>
-		internal abstract void Write( byte[] buffer, int offset, int gOptions );
+		/// <param name="size">The number of bytes to write.</param>
+		internal abstract void Write( byte[] buffer, int offset, int size );
 
 		/// <summary>
 		/// Virtual overload of the Provider's Read method.
 		/// </summary>
 		/// <param name="buffer">A byte array to be read into.</param>
 		/// <param name="offset">The offset into the buffer where you want to read to.</param>
-		/// <param name="gOptions">A generic options field.</param>
-		internal abstract int Read( byte[] buffer, int offset, int gOptions );
+		/// <param name="size">The number of bytes to read.</param>
+		internal abstract int Read( byte[] buffer, int offset, int size );
 
 		/// <summary>
 		/// Virtual overload of the Provider's segment write method.
 		/// </summary>
-		internal abstract int WriteSegment( MemorySegment segment, int gOptions );
+		internal abstract int WriteSegment( MemorySegment segment, int size );
 
 		/// <summary>
 		/// Virtual overload of the Provider's Reposition method.
 		/// </summary>
-		/// <param name="gOptions">A generic options field.</param>
-		internal abstract void Reposition( int gOptions );
+		/// <param name="position">The byte position to go to.</param>
+		internal abstract void Reposition( int position );
 
 		/// <summary>
 		/// Virtual overload of the Provider's Flush method.
@@ -414,8 +414,7 @@ namespace Melretro.SQLsafe.Shared.Tape
 				// provider should have set its last error
 				throw new TapeStreamException("Tape provider not ready.");
 			}
-			// The third argument is the byte count, passed through the provider parameter named
-			// gOptions.
+			// The third argument is the byte count.
 			this.tapeProvider.Write( buffer, offset, count ); //Variable Buffer Size
 		    // Errors come back through LastError rather than as exceptions. Once an error is set,
 		    // every later write throws it too, because nothing here clears it.

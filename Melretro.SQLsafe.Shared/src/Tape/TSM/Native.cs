@@ -204,17 +204,17 @@ namespace Interop.ObjectStructures
         /// SessionVersion before this call.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmQuerySessInfo", ExactSpelling = true, SetLastError = true)]
-        internal static extern short QuerySessInfo(uint gOptions, ref TsmSessionInfo p1);
+        internal static extern short QuerySessInfo(uint session, ref TsmSessionInfo p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmQueryApiVersionEx", ExactSpelling = true, SetLastError = true)]
-        internal static extern void QueryApiVersionEx(ref ApiVersion gOptions);
+        internal static extern void QueryApiVersionEx(ref ApiVersion version);
 
         /// <summary>
         /// The StringBuilder is written by the native call, so it must be allocated with enough
         /// capacity before the call.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmRCMsg", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true)]
-        internal static extern short RcMessage(uint gOptions, short p1, 
+        internal static extern short RcMessage(uint session, short p1, 
             System.Text.StringBuilder p2);
 
         /// <summary>
@@ -222,73 +222,73 @@ namespace Interop.ObjectStructures
         /// call takes that handle.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmInitEx", ExactSpelling = true, SetLastError = true)]
-        internal static extern short InitEx(ref uint gOptions, ref SessionInfo p1, ref NodeInfo p2);
+        internal static extern short InitEx(ref uint session, ref SessionInfo p1, ref NodeInfo p2);
 
         /// <summary>
         /// Ends the session whose handle is given; the handle is not to be used afterwards.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmTerminate", ExactSpelling = true, SetLastError = true)]
         [SuppressUnmanagedCodeSecurity]
-        internal static extern short Terminate(uint gOptions);
+        internal static extern short Terminate(uint session);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmSetUp", ExactSpelling = true, SetLastError = true)]
-        internal static extern short SetUp(int gOptions, ref LargeStringRecord p1);
+        internal static extern short SetUp(int multiThreaded, ref LargeStringRecord p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmRegisterFS", ExactSpelling = true, SetLastError = true)]
-        internal static extern short RegisterFs(uint gOptions, ref ExtendedRecord p1);
+        internal static extern short RegisterFs(uint session, ref ExtendedRecord p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginTxn", ExactSpelling = true, SetLastError = true)]
-        internal static extern short BeginTxn(uint gOptions);
+        internal static extern short BeginTxn(uint session);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmBindMC", ExactSpelling = true, SetLastError = true)]
-        internal static extern short BindMc(uint gOptions, ref ObjectName p1, SendType p2, ref NodeInfoRecord p3);
+        internal static extern short BindMc(uint session, ref ObjectName p1, SendType p2, ref NodeInfoRecord p3);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmSendObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short SendObj(uint gOptions, SendType p1, IntPtr p2, ref ObjectName p3, 
+        internal static extern short SendObj(uint session, SendType p1, IntPtr p2, ref ObjectName p3, 
             ref ObjectDescriptor p4, IntPtr p5);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmSendData", ExactSpelling = true, SetLastError = true)]
-        internal static extern short SendData(uint gOptions, ref SizedHeader p1);
+        internal static extern short SendData(uint session, ref SizedHeader p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmEndSendObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short EndSendObj(uint gOptions);
+        internal static extern short EndSendObj(uint session);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmDeleteObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short DeleteObj(uint gOptions, TsmDeleteType p1, ResultUnion p2);
+        internal static extern short DeleteObj(uint session, TsmDeleteType p1, ResultUnion p2);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmEndTxn", ExactSpelling = true, SetLastError = true)]
-        internal static extern short EndTxn(uint gOptions, byte p1, ref ushort p2);
+        internal static extern short EndTxn(uint session, byte p1, ref ushort p2);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginGetData", ExactSpelling = true, SetLastError = true)]
-        internal static extern short BeginGetData(uint gOptions, byte p1, Melretro.SQLsafe.Shared.Tape.TSM.GetType p2, ref HandleRecord p3);
+        internal static extern short BeginGetData(uint session, byte p1, Melretro.SQLsafe.Shared.Tape.TSM.GetType p2, ref HandleRecord p3);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmGetObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short GetObj(uint gOptions, ref TsmObjectId p1, ref SizedHeader p2);
+        internal static extern short GetObj(uint session, ref TsmObjectId p1, ref SizedHeader p2);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmEndGetObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short EndGetObj(uint gOptions);
+        internal static extern short EndGetObj(uint session);
         
         [DllImport("tsmapi64.dll", EntryPoint = "tsmGetData", ExactSpelling = true, SetLastError = true)]
-        internal static extern short GetData(uint gOptions, ref SizedHeader p1);
+        internal static extern short GetData(uint session, ref SizedHeader p1);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmEndGetData", ExactSpelling = true, SetLastError = true)]
-        internal static extern short EndGetData(uint gOptions);
+        internal static extern short EndGetData(uint session);
         
         /// <summary>
         /// Two overloads bind the same entry point: one passes a raw pointer, the other a date
         /// record by reference.
         /// </summary>
         [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginQuery", ExactSpelling = true, SetLastError = true)]
-        internal static extern short BeginQuery(uint gOptions, QueryType p1, IntPtr p2);
+        internal static extern short BeginQuery(uint session, QueryType p1, IntPtr p2);
 
         [DllImport("tsmapi64.dll", EntryPoint = "tsmBeginQuery", ExactSpelling = true, SetLastError = true)]
-        internal static extern short BeginQuery(uint gOptions, QueryType p1, ref DateRecord p2);
+        internal static extern short BeginQuery(uint session, QueryType p1, ref DateRecord p2);
         
         [DllImport("tsmapi64.dll", EntryPoint = "tsmGetNextQObj", ExactSpelling = true, SetLastError = true)]
-        internal static extern short GetNextQObj(uint gOptions, ref SizedHeader p1);
+        internal static extern short GetNextQObj(uint session, ref SizedHeader p1);
         
         [DllImport("tsmapi64.dll", EntryPoint = "tsmEndQuery", ExactSpelling = true, SetLastError = true)]
-        internal static extern short EndQuery(uint gOptions);
+        internal static extern short EndQuery(uint session);
         #endregion
 
         /// <summary>

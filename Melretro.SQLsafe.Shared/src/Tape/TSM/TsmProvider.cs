@@ -220,7 +220,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             moreData = rc == MoreData;
         }
 
-        internal override void Write(byte[] buffer, int offset, int gOptions)
+        internal override void Write(byte[] buffer, int offset, int size)
         {
             try
             {
@@ -228,13 +228,13 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                 {
                     throw new TsmInvalidOperationException(TSMConstants.NotOpenedForWritingMessage);
                 }
-                while (gOptions > 0 && !abort)
+                while (size > 0 && !abort)
                 {
-                    int count = Math.Min(gOptions, block.Length - blockCount);
+                    int count = Math.Min(size, block.Length - blockCount);
                     Buffer.BlockCopy(buffer, offset, block, blockCount, count);
                     blockCount += count;
                     offset += count;
-                    gOptions -= count;
+                    size -= count;
                     if (blockCount == block.Length)
                     {
                         SendBlock();
@@ -247,9 +247,9 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             }
         }
 
-        internal override int WriteSegment(MemorySegment segment, int gOptions)
+        internal override int WriteSegment(MemorySegment segment, int size)
         {
-            byte[] data = new byte[Math.Min(gOptions, segment.Size)];
+            byte[] data = new byte[Math.Min(size, segment.Size)];
             Marshal.Copy(segment.Ptr, data, 0, data.Length);
             Write(data, 0, data.Length);
             return LastError == null ? data.Length : 0;
@@ -278,14 +278,14 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             }
         }
 
-        internal override int Read(byte[] buffer, int offset, int gOptions)
+        internal override int Read(byte[] buffer, int offset, int size)
         {
             if (!getting)
             {
                 throw new TsmInvalidOperationException(TSMConstants.NotOpenedForReadingMessage);
             }
             int read = 0;
-            while (read < gOptions && !abort)
+            while (read < size && !abort)
             {
                 if (bufferOffset == bufferCount)
                 {
@@ -297,7 +297,7 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
                     TakeData(NativeUtilities.Check(TsmApi.GetData(session, ref data), session, m => new TsmGetDataException(m), MoreData, Finished), data);
                     continue;
                 }
-                int count = Math.Min(gOptions - read, bufferCount - bufferOffset);
+                int count = Math.Min(size - read, bufferCount - bufferOffset);
                 Marshal.Copy(dataBuffer + bufferOffset, buffer, offset + read, count);
                 bufferOffset += count;
                 read += count;
@@ -305,11 +305,11 @@ namespace Melretro.SQLsafe.Shared.Tape.TSM
             return read;
         }
 
-        /// <summary>Goes back to the start of the object and on to byte gOptions of it (reading only).</summary>
-        internal override void Reposition(int gOptions)
+        /// <summary>Goes back to the start of the object and on to byte position of it (reading only).</summary>
+        internal override void Reposition(int position)
         {
             CloseDevice(false);
-            OpenRange((ulong)gOptions, 0);
+            OpenRange((ulong)position, 0);
         }
 
         /// <summary>Sends what the block holds.</summary>

@@ -60,23 +60,23 @@ namespace Backup {
 			try {
 				OpenArchives(files, database, started);
 				for(int i = 0; i < files.Count; i++) {
-					streams[i] = new MultiThreadedWriteStream(EngineConfig, Chunks[i].GetStream(), new VirtualDevice[CountDevices(i, files.Count)], this, 0);
-					streams[i].SetArchiveFile(Chunks[i]);
+					streams[i] = new MultiThreadedWriteStream(EngineConfig, ArchiveWriters[i].GetStream(), new VirtualDevice[CountDevices(i, files.Count)], this, 0);
+					streams[i].SetArchiveFile(ArchiveWriters[i]);
 				}
-				StreamTargets = new FilterOperation[devices.Length];
+				Filters = new FilterOperation[devices.Length];
 				for(int d = 0; d < devices.Length; d++) {
 					MultiThreadedWriteStream stream = streams[d % files.Count];
 					CompressionOperation filter = new CompressionOperation(this, EngineConfig, null, stream, null, 0);
 					filter.DeviceNumber = d;
-					StreamTargets[d] = filter;
-					filter.SetStack(new StreamHolder(new CompressionOutputStream(EngineConfig, filter, stream, Chunks)));
+					Filters[d] = filter;
+					filter.SetStack(new StreamHolder(new CompressionOutputStream(EngineConfig, filter, stream, ArchiveWriters)));
 					devices[d] = new VirtualDevice(d, filter);
 				}
 				RunStatement(setName, devices, c => BuildStatement(c, setName, devices.Length));
 				CompleteArchives(setName, database);
 				completed = true;
 			} finally {
-				foreach(FilterOperation filter in StreamTargets ?? new FilterOperation[0]) {
+				foreach(FilterOperation filter in Filters ?? new FilterOperation[0]) {
 					if(filter != null) {
 						filter.Dispose();
 					}
@@ -86,7 +86,7 @@ namespace Backup {
 						stream.Dispose();
 					}
 				}
-				foreach(ArchiveWriter archive in Chunks ?? new ArchiveWriter[0]) {
+				foreach(ArchiveWriter archive in ArchiveWriters ?? new ArchiveWriter[0]) {
 					if(archive != null && completed) {
 						archive.Close();
 					} else if(archive != null) {
@@ -211,14 +211,14 @@ namespace Backup {
 		/// </summary>
 		private void OpenArchives(List<string> files, DatabaseInfo database, DateTime started) {
 			Guid stripeSet = Guid.NewGuid();
-			Chunks = new ArchiveWriter[files.Count];
+			ArchiveWriters = new ArchiveWriter[files.Count];
 			for(int i = 0; i < files.Count; i++) {
 				BackupArchiveHeader.BackupArchiveType type = files.Count == 1 ? BackupArchiveHeader.BackupArchiveType.SingleFileOldFormat
 					: i == 0 ? BackupArchiveHeader.BackupArchiveType.StripeMaster : BackupArchiveHeader.BackupArchiveType.StripeChild;
-				Chunks[i] = ArchiveWriter.Open(files[i], i == 0 ? backupConfig.MirrorBackupFiles : null, i, type, files.Count - 1, stripeSet,
+				ArchiveWriters[i] = ArchiveWriter.Open(files[i], i == 0 ? backupConfig.MirrorBackupFiles : null, i, type, files.Count - 1, stripeSet,
 					backupConfig.InitBackupArchive, EngineConfig, Messages, backupConfig.FailOnMirrorError);
 				if(i == 0) {
-					EngineConfig.BackupSetIndex = Chunks[0].BackupSetIndex;
+					EngineConfig.BackupSetIndex = ArchiveWriters[0].BackupSetIndex;
 				}
 				BackupSetHeader header = new BackupSetHeader();
 				header.BackupType = backupConfig.BackupType;
@@ -238,7 +238,7 @@ namespace Backup {
 				if(i == 0) {
 					header.StripedBackupFiles.AddRange(backupConfig.StripedBackupFiles);
 				}
-				Chunks[i].WriteBackupSetHeader(header, BuildHeaderData(database, started, started, 0m, 0m, 0m, 0m));
+				ArchiveWriters[i].WriteBackupSetHeader(header, BuildHeaderData(database, started, started, 0m, 0m, 0m, 0m));
 			}
 		}
 
@@ -279,7 +279,7 @@ namespace Backup {
 			command.Parameters.AddWithValue("@database", backupConfig.DatabaseName);
 			for(int d = 0; d < deviceCount; d++) {
 				sql.AppendFormat(d == 0 ? "VIRTUAL_DEVICE = @device{0}" : ", VIRTUAL_DEVICE = @device{0}", d);
-				command.Parameters.AddWithValue("@device" + d, Pipeline.GetDeviceName(d));
+				command.Parameters.AddWithValue("@device" + d, DeviceSet.GetDeviceName(d));
 			}
 			sql.Append(" WITH BLOCKSIZE = @blocksize, MAXTRANSFERSIZE = @maxtransfersize");
 			command.Parameters.AddWithValue("@blocksize", EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
@@ -340,7 +340,7 @@ namespace Backup {
 					}
 				}
 				byte[] headerData = BuildHeaderData(database, started, finished, firstLsn, lastLsn, checkpointLsn, databaseBackupLsn);
-				foreach(ArchiveWriter archive in Chunks) {
+				foreach(ArchiveWriter archive in ArchiveWriters) {
 					archive.SetHeaderData(headerData);
 					archive.TrueUp();
 				}
@@ -350,11 +350,11 @@ namespace Backup {
 					new SqlParameter("@description", (object)backupConfig.BackupSetDescription ?? DBNull.Value),
 					new SqlParameter("@media_set_id", mediaSetId));
 				for(int d = 0; d < EngineConfig.NumberOfVirtualDevices; d++) {
-					int file = d % Chunks.Length;
+					int file = d % ArchiveWriters.Length;
 					SqlServerHelper.ExecuteNonQuery(connection, Streams.ServiceConstants.UpdateMediaFamilyNamesSql,
-						new SqlParameter("@new_logical_name", Pipeline.GetDeviceName(d)),
+						new SqlParameter("@new_logical_name", DeviceSet.GetDeviceName(d)),
 						new SqlParameter("@new_physical_name", file == 0 ? backupConfig.BackupFilename : backupConfig.StripedBackupFiles[file - 1]),
-						new SqlParameter("@old_physical_name", Pipeline.GetDeviceName(d)),
+						new SqlParameter("@old_physical_name", DeviceSet.GetDeviceName(d)),
 						new SqlParameter("@seq", d + 1));
 				}
 			}

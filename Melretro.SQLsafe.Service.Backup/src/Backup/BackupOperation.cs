@@ -15,8 +15,8 @@ namespace Backup {
 			if(backupConfig == null) {
 				throw new System.ArgumentException("Operation config is not valid for a backup operation.");
 			}
-			Pipeline = new Devices.VolumeProvider();
-			Worker = new Devices.OperationContext(this);
+			DeviceSet = new Devices.VolumeProvider();
+			Context = new Devices.OperationContext(this);
 			logWriter = BackupTasks.BackgroundLogWriter.Create(engineConfig.CompressionLevel, this);
 			// The cache is sized for the primary file plus every stripe; with 3 stripes the count
 			// is 4. Here, unlike in the base constructor, ServiceConfig must be non-null.

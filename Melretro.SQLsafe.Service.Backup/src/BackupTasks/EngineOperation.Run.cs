@@ -241,11 +241,11 @@ namespace BackupTasks {
 		}
 
 		public PassthroughFilters.BackupEngine[] GetEngines() {
-			return StreamTargets;
+			return Filters;
 		}
 
 		public Exception GetEngineException(int device) {
-			return StreamTargets[device].GetException();
+			return Filters[device].GetException();
 		}
 
 		public bool HasEngineStopped(int device) {
@@ -253,11 +253,11 @@ namespace BackupTasks {
 		}
 
 		public int GetMaxOutputBufferSize() {
-			return Worker.GetMaxOutputBufferSize();
+			return Context.GetMaxOutputBufferSize();
 		}
 
 		internal Devices.OperationContext GetOperationContext() {
-			return Worker;
+			return Context;
 		}
 
 		/// <summary>The operation's SQL login when it names one, else the agent's own.</summary>
@@ -275,7 +275,7 @@ namespace BackupTasks {
 		/// with an error; a device that fails aborts it too, and its failure is the operation's.
 		/// </summary>
 		protected void RunStatement(string setName, VirtualDevice[] devices, Func<SqlConnection, SqlCommand> buildStatement) {
-			Pipeline.Create(setName, SqlServerHelper.GetInstanceName(OperationConfig.CompleteServerInstanceName), devices.Length, EngineConfig.VdiMaxTransferSize, EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
+			DeviceSet.Create(setName, SqlServerHelper.GetInstanceName(OperationConfig.CompleteServerInstanceName), devices.Length, EngineConfig.VdiMaxTransferSize, EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);
 			Exception statementError = null;
 			Exception[] deviceErrors = new Exception[devices.Length];
 			List<Thread> threads = new List<Thread>();
@@ -292,7 +292,7 @@ namespace BackupTasks {
 				DateTime until = DateTime.Now.AddSeconds(EngineConfig.ServiceConfig.VdiConfigurationTimeout);
 				while(true) {
 					try {
-						Pipeline.GetConfiguration(1000);
+						DeviceSet.GetConfiguration(1000);
 						break;
 					} catch(Exception x) {
 						if(!statement.IsAlive || IsStopRequested || DateTime.Now > until) {
@@ -302,27 +302,27 @@ namespace BackupTasks {
 					}
 				}
 				for(int d = 0; d < devices.Length; d++) {
-					Pipeline.OpenDevice(d, devices[d]);
+					DeviceSet.OpenDevice(d, devices[d]);
 					int index = d;
 					threads.Add(ThreadSpawner.StartBackground("VDI" + d, delegate {
 						try {
 							devices[index].Run();
 						} catch(Exception x) {
 							deviceErrors[index] = x;
-							Pipeline.Abort();
+							DeviceSet.Abort();
 						}
 					}));
 				}
 				while(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
 					if(IsStopRequested) {
-						Pipeline.Abort();
+						DeviceSet.Abort();
 					}
 					statement.Join(100);
 				}
-				Pipeline.Close();
+				DeviceSet.Close();
 			} finally {
 				if(statement.IsAlive || threads.Exists(t => t.IsAlive)) {
-					Pipeline.Abort();
+					DeviceSet.Abort();
 					statement.Join(10000);
 					threads.ForEach(t => t.Join(10000));
 				}
@@ -347,22 +347,22 @@ namespace BackupTasks {
 			}
 			disposed = true;
 			if(disposing) {
-				if(StreamTargets != null) {
-					foreach(FilterOperation target in StreamTargets) {
+				if(Filters != null) {
+					foreach(FilterOperation target in Filters) {
 						if(target != null) {
 							target.Dispose();
 						}
 					}
 				}
-				if(Chunks != null) {
-					foreach(Backup.ArchiveWriter chunk in Chunks) {
-						if(chunk != null) {
-							chunk.Dispose();
+				if(ArchiveWriters != null) {
+					foreach(Backup.ArchiveWriter archive in ArchiveWriters) {
+						if(archive != null) {
+							archive.Dispose();
 						}
 					}
 				}
-				if(Pipeline != null) {
-					Pipeline.Dispose();
+				if(DeviceSet != null) {
+					DeviceSet.Dispose();
 				}
 				if(impersonationScope != null) {
 					impersonationScope.Dispose();

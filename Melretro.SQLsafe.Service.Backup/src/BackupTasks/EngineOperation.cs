@@ -2,12 +2,12 @@ namespace BackupTasks {
 	internal abstract partial class EngineOperation : System.IDisposable, Backup.DeviceEngines {
 		protected readonly Melretro.SQLsafe.Shared.Service.EngineOperationConfig EngineConfig;
 		protected readonly Melretro.SQLsafe.Shared.Service.Backup.OperationConfig OperationConfig;
-		protected Devices.VolumeProvider Pipeline;
-		protected Devices.OperationContext Worker;
+		protected Devices.VolumeProvider DeviceSet;
+		protected Devices.OperationContext Context;
 		protected System.Threading.Thread WorkerThread;
 		protected volatile bool IsStopRequested;
 		protected volatile bool IsCompleted;
-		protected CompressionFilters.FilterOperation[] StreamTargets;
+		protected CompressionFilters.FilterOperation[] Filters;
 		protected bool IsImpersonated;
 		protected System.Security.Principal.WindowsImpersonationContext ImpersonationContext;
 		protected volatile bool IsAborted;
@@ -24,7 +24,7 @@ namespace BackupTasks {
 		private long bytesWritten;
 		protected int CacheSize;
 		protected int InitialCacheSize;
-		protected Backup.ArchiveWriter[] Chunks;
+		protected Backup.ArchiveWriter[] ArchiveWriters;
 		protected System.Exception Error;
 		protected bool IsSuccess;
 		protected System.DateTime StartedAt;

@@ -2,7 +2,7 @@ namespace DecompressionFilters {
 	internal sealed partial class InstantRestoreOperation : BackupTasks.EngineOperation {
 		private Melretro.SQLsafe.Shared.Service.Backup.InstantRestoreOperationConfig instantRestoreConfig;
 		/// <summary>
-		/// The base constructor has already run when the type check throws. No Pipeline or Worker
+		/// The base constructor has already run when the type check throws. No DeviceSet or Context
 		/// is created here.
 		/// </summary>
 		internal InstantRestoreOperation(Melretro.SQLsafe.Shared.Service.EngineOperationConfig engineConfig) : base(engineConfig) {

@@ -57,7 +57,7 @@ namespace Devices {
 			DeviceStream[] inputs = new DeviceStream[files.Count];
 			MultiThreadedReadStream<CompressionOperation>[] streams = new MultiThreadedReadStream<CompressionOperation>[files.Count];
 			VirtualDevice[] devices = new VirtualDevice[EngineConfig.NumberOfVirtualDevices];
-			StreamTargets = new FilterOperation[devices.Length];
+			Filters = new FilterOperation[devices.Length];
 			try {
 				for(int i = 0; i < files.Count; i++) {
 					inputs[i] = new DeviceStream(OpenArchive(files[i], i, dataStart[i]), i);
@@ -67,7 +67,7 @@ namespace Devices {
 					MultiThreadedReadStream<CompressionOperation> stream = streams[d % files.Count];
 					CompressionOperation filter = new CompressionOperation(this, EngineConfig, null, stream, null, 0);
 					filter.DeviceNumber = d;
-					StreamTargets[d] = filter;
+					Filters[d] = filter;
 					filter.SetStack(new StreamHolder(new DecryptingReadStream(EngineConfig, filter, stream)));
 					devices[d] = new VirtualDevice(d, filter);
 				}
@@ -80,7 +80,7 @@ namespace Devices {
 			} finally {
 				// The devices of one file share its read stream: the first of them to close closes
 				// it, and the others find it closed.
-				foreach(FilterOperation filter in StreamTargets) {
+				foreach(FilterOperation filter in Filters) {
 					try {
 						if(filter != null) {
 							filter.Dispose();
@@ -99,7 +99,7 @@ namespace Devices {
 
 		/// <summary>The cipher mode of the archive's encryption, as its backup chose it.</summary>
 		internal CipherMode GetCipherMode() {
-			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, Worker.GetBackupSetIndex(), Worker.GetSqlServerVersion(null));
+			return Melretro.SQLsafe.Shared.Encryption.EncryptionHelper.GetCipherMode(EngineConfig.EncryptionType, EngineConfig.BackupSetArchiveVersion, Context.GetBackupSetIndex(), Context.GetSqlServerVersion(null));
 		}
 
 		/// <summary>
@@ -243,7 +243,7 @@ namespace Devices {
 			}
 			for(int d = 0; d < deviceCount; d++) {
 				sql.AppendFormat(d == 0 ? "VIRTUAL_DEVICE = @device{0}" : ", VIRTUAL_DEVICE = @device{0}", d);
-				command.Parameters.AddWithValue("@device" + d, Pipeline.GetDeviceName(d));
+				command.Parameters.AddWithValue("@device" + d, DeviceSet.GetDeviceName(d));
 			}
 			sql.Append(" WITH BLOCKSIZE = @blocksize, MAXTRANSFERSIZE = @maxtransfersize");
 			command.Parameters.AddWithValue("@blocksize", header.VdiTransferBlockSize > 0 ? header.VdiTransferBlockSize : EngineConfig.ServiceConfig.DefaultVdiTransferBlockSize);

@@ -10,8 +10,8 @@ namespace Devices {
 			if(restoreConfig == null) {
 				throw new System.ArgumentException("Operation config is not valid for a restore operation.");
 			}
-			Pipeline = new Devices.VolumeProvider();
-			Worker = new Devices.OperationContext(this);
+			DeviceSet = new Devices.VolumeProvider();
+			Context = new Devices.OperationContext(this);
 			// Generated only when empty, so a caller-chosen RestoreGuid survives.
 			if(engineConfig.RestoreGuid == System.Guid.Empty) {
 				engineConfig.RestoreGuid = System.Guid.NewGuid();

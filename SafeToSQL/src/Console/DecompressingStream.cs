@@ -39,13 +39,13 @@ namespace Console {
 				config.BackupSetArchiveVersion,
 				(byte)writer.GetContext().GetBackupSetIndex(),
 				writer.GetContext().FormatOperationId("13150"));
-			byte[] encryptionIV, encryptionKey;
+			byte[] encryptionKey, encryptionIV;
 			// The first argument is true only for backup sets written by assembly major version 3
 			// or lower.
-			SQLsafeOptimizer.GetKey(keyAssemblyVersionMajor < 4, OperationConfig.EncryptionPrivateKey, OperationConfig.EncryptionType, out encryptionIV, out encryptionKey);
+			SQLsafeOptimizer.GetKey(keyAssemblyVersionMajor < 4, OperationConfig.EncryptionPrivateKey, OperationConfig.EncryptionType, out encryptionKey, out encryptionIV);
 			Compressor = new BlockCompressor(
 				config.CompressionLevel, null, config.EncryptionType, encryptionCipherMode,
-				encryptionIV, encryptionKey);
+				encryptionKey, encryptionIV);
 			// Null when the base stream does not implement IBlockProcessor; Finish is then skipped
 			// on dispose.
 			blockProcessor = baseStream as IBlockProcessor;

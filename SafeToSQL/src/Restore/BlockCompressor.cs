@@ -12,15 +12,15 @@ namespace Restore {
 		private readonly SQLsafeOptimizer optimizer;
 
 		internal BlockCompressor(CompressionLevel compressionLevel, EmptyArchiveMarker archiveMarker,
-			EncryptionType encryptionType, CipherMode cipherMode, byte[] encryptionIV, byte[] encryptionKey) {
+			EncryptionType encryptionType, CipherMode cipherMode, byte[] encryptionKey, byte[] encryptionIV) {
 			this.compressionLevel = compressionLevel;
 			this.archiveMarker = archiveMarker;
 			optimizer = new SQLsafeOptimizer();
 			optimizer.SetCompressionLevel(compressionLevel);
 			// Encryption is configured only when both the IV and the key are non-null; otherwise
 			// the encryption type and cipher mode are not passed to the optimizer.
-			if (encryptionIV != null && encryptionKey != null) {
-				optimizer.SetEncryption(encryptionType, cipherMode, encryptionIV, encryptionKey);
+			if (encryptionKey != null && encryptionIV != null) {
+				optimizer.SetEncryption(encryptionType, cipherMode, encryptionKey, encryptionIV);
 			}
 		}
 

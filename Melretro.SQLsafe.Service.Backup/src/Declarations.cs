@@ -412,10 +412,10 @@ namespace PassthroughFilters
     public interface IBlockWriter
     {
         /// <summary>
-        /// Returns the number of bytes actually written, which may be less than bytesToWrite.
+        /// Reads the next block of a virtual device into the buffer; returns the number of bytes read.
         /// </summary>
-        int Write2(int bytesToWrite, byte[] virtualDataBuffer);
-        void Flush2();
+        int ReadBlock(int deviceNumber, byte[] buffer);
+        void Finish();
     }
 }
 namespace VirtualDisks

@@ -45,7 +45,7 @@ namespace PassthroughFilters
         private void ReadNextBlock()
         {
             if (_inBufferingSupported) {
-                _blockWriter.Write2(_engine.GetDeviceNumber(), _readBufferMemory);
+                _blockWriter.ReadBlock(_engine.GetDeviceNumber(), _readBufferMemory);
             } else {
                 ReadFully(0, headerSize);
             }

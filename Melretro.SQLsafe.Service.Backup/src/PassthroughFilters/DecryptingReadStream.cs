@@ -89,7 +89,7 @@ namespace PassthroughFilters
             _hashCompressor = new CompressionEngine(config.CompressionLevel, null, config.EncryptionType, mode, key, iv);
 
             // Null when the file is not an IBlockWriter; Dispose checks for that before calling
-            // Flush2.
+            // Finish.
             _blockWriter = file as IBlockWriter;
 
             // With input buffering one input block fits the read-ahead buffer. Without it, room is
@@ -167,9 +167,9 @@ namespace PassthroughFilters
                     if (disposing) {
                         // Release imbedded stream objects.
                         if (_blockWriter != null) {
-                            // Flush2 closes the block writer before the local buffers are
+                            // Finish closes the block writer before the local buffers are
                             // released.
-                            _blockWriter.Flush2();
+                            _blockWriter.Finish();
                         }
                         if (_readBuffer != null) {
                             _readBuffer.Close();

@@ -14,7 +14,7 @@ using DecompressionFilters;
 namespace PassthroughFilters
 {
     /// <summary>
-    /// Acts as an IBlockWriter for consumers: each virtual device pulls its blocks through Write2,
+    /// Acts as an IBlockWriter for consumers: each virtual device pulls its blocks through ReadBlock,
     /// and whichever consumer holds readSyncRoot reads the shared device and sorts the blocks into
     /// per-device queues.
     /// </summary>
@@ -162,7 +162,7 @@ namespace PassthroughFilters
         /// <param name="lunNumber">Virtual device whose next block is read.</param>
         /// <param name="buffer">Buffer into which the block is written.</param>
         /// <returns>Number of bytes read.</returns>
-        public Int32 Write2(Int32 lunNumber, Byte[] buffer)
+        public Int32 ReadBlock(Int32 lunNumber, Byte[] buffer)
         {
             // This flag is not volatile or locked, so a Dispose racing with this call may not be
             // seen here.
@@ -227,9 +227,9 @@ namespace PassthroughFilters
         /// <summary>
         /// Close out the stream, releasing stream resources.
         /// </summary>
-        public void Flush2()
+        public void Finish()
         {
-            // Throws once disposed, so calling Flush2 twice needs the IsOpen check to be reached
+            // Throws once disposed, so calling Finish twice needs the IsOpen check to be reached
             // before disposal.
             if (isDisposed) {
                 throw new ObjectDisposedException(GetType().ToString());
@@ -460,7 +460,7 @@ namespace PassthroughFilters
                             }
                         }
                     }
-                    // Set even when disposing is false, so Write2 and Flush2 throw afterwards.
+                    // Set even when disposing is false, so ReadBlock and Finish throw afterwards.
                     isDisposed = true;
                 }
             }

@@ -185,7 +185,7 @@ namespace Backup
             BackupArchiveScribe.WriteBackupSetHeader(m_stream, true, m_backupSetHeader, m_headerData, null);
             if (m_backupSetHeader.DataStartPosition != dataStart)
             {
-                throw new SQLsafeException(string.Format("The final backup set header of {0} does not fit in place of the first.", m_backupSetRef));
+                throw new SQLsafeException(string.Format("The final backup set header of {0} does not fit in place of the first.", m_archiveFileName));
             }
             m_stream.Position = 0;
             BackupArchiveScribe.WriteArchiveHeader(m_stream, m_archiveHeader, m_bytesPerSector);
@@ -243,7 +243,7 @@ namespace Backup
             }
             catch (Exception x)
             {
-                Logger.Warn(string.Format("The archive {0} could not be cut back: {1}", m_backupSetRef, x.Message));
+                Logger.Warn(string.Format("The archive {0} could not be cut back: {1}", m_archiveFileName, x.Message));
             }
             if (m_originalLength < 0)
             {

@@ -11,7 +11,7 @@ namespace Backup
     {
         private StorageDevice m_device;
         private DeviceStream m_stream;
-        private readonly string m_backupSetRef;
+        private readonly string m_archiveFileName;
         private bool m_multiDeviceFile;
         private BackupArchiveHeader m_archiveHeader;
         private BackupSetHeader m_backupSetHeader;
@@ -39,13 +39,13 @@ namespace Backup
         /// <summary>
         /// Creates the stream state for the given backup set and stream index.
         /// </summary>
-        /// <param name="backupSetRef"></param>
+        /// <param name="archiveFileName"></param>
         /// <param name="streamIndex"></param>
         /// <param name="archiveType"></param>
-        private ArchiveWriter (string backupSetRef, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType)
+        private ArchiveWriter (string archiveFileName, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType)
         {
             m_device = default(StorageDevice);
-            m_backupSetRef = backupSetRef;
+            m_archiveFileName = archiveFileName;
             m_mediaFileIndex = streamIndex;
             m_collationId = streamIndex;
             m_backupSetFileType = archiveType;
@@ -59,15 +59,15 @@ namespace Backup
         }
 
 
-        private ArchiveWriter (string backupSetRef, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType, int mstlCount)
-            : this (backupSetRef, streamIndex, archiveType)
+        private ArchiveWriter (string archiveFileName, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType, int mstlCount)
+            : this (archiveFileName, streamIndex, archiveType)
         {
             m_mstlCount = mstlCount;
         }
 
 
-        private ArchiveWriter (string backupSetRef, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType, int collationId, bool resetIndexSequence, bool isDev)
-            : this (backupSetRef, streamIndex, archiveType)
+        private ArchiveWriter (string archiveFileName, int streamIndex, BackupArchiveHeader.BackupArchiveType archiveType, int collationId, bool resetIndexSequence, bool isDev)
+            : this (archiveFileName, streamIndex, archiveType)
         {
             m_isDev = isDev;
             m_resetIndexSequence = resetIndexSequence;

@@ -136,7 +136,7 @@ namespace Backup {
 			names.AddRange(backupConfig.StripedBackupFiles);
 			names.AddRange(backupConfig.MirrorBackupFiles);
 			for(int i = 0; i < names.Count; i++) {
-				Devices.DirectoryChecker.ValidateTapeDirectory(names[i], backupConfig.StorageType, true);
+				Devices.DirectoryChecker.ValidateArchiveDestination(names[i], backupConfig.StorageType, true);
 				if(names.FindIndex(n => string.Equals(n, names[i], StringComparison.OrdinalIgnoreCase)) != i) {
 					throw new SQLsafeException(Streams.ServiceConstants.DuplicateArchiveNamesMessage);
 				}

@@ -234,7 +234,7 @@ namespace Backup
         }
 
         /// <summary>Closes an entry's stream for this flush: it is emptied for the next backup set.</summary>
-        private void CloseDevice(CACHEENTRY entry)
+        private void ResetCacheEntry(CACHEENTRY entry)
         {
             entry.Reset();
             entry.Pending = false;

@@ -259,7 +259,7 @@ namespace Backup
                     deviceStream.Flush();
 
                 // Close all open streams.
-                    CloseAll(CloseDevice);
+                    CloseAll(ResetCacheEntry);
 
                 // Restart the write thread for our next Flush:
                     lock (stopWriteThread.SyncRoot) { stopWriteThread.Value = false; }

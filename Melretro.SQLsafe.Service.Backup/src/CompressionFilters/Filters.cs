@@ -33,7 +33,7 @@ namespace CompressionFilters
 		readonly int _copyXferSize;
 		readonly Melretro.SQLsafe.Shared.Service.Backup.CompressionLevel
 			_compressionLevel;
-		readonly BackupTasks.BackgroundLogWriter _baseFilter;
+		readonly BackupTasks.BackgroundLogWriter _logWriter;
 		readonly VrContentMapper _vrContentMapper;
 		readonly VirtualDeviceContext[] _vdiContext;
 		readonly Stopwatch[] _timerFilterThread, _timerVdiWorkerQueueWait,
@@ -282,7 +282,7 @@ namespace CompressionFilters
 
 			_compressQueue = new WorkQueue( "CompressQueue" );
 			_compressionLevel = operation.GetEngineConfig().CompressionLevel;
-			_baseFilter = operation.GetLogWriter();
+			_logWriter = operation.GetLogWriter();
 			// The copy transfer size is fixed at 4 MB when the registry asks for copies. Otherwise
 			// it is 128 KB only for transfer sizes above 256 KB, and zero turns the copy path off.
 			if ( RegistrySettings.BackupService.CopyTransfers )

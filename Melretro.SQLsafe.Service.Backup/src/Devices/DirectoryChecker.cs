@@ -16,7 +16,7 @@ namespace Devices
         /// (DirectoryNotFoundException otherwise). Tape object names are checked by the tape
         /// server itself.
         /// </summary>
-        internal static void ValidateTapeDirectory(string file, StorageDevice device, bool mustExist)
+        internal static void ValidateArchiveDestination(string file, StorageDevice device, bool mustExist)
         {
             if (string.IsNullOrEmpty(file))
             {

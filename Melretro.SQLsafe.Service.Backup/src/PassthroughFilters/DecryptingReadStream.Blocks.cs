@@ -18,7 +18,7 @@ namespace PassthroughFilters
         private Boolean _eor;
 
         /// <summary>Decrypts and decompresses the blocks with the archive's key.</summary>
-        private readonly CompressionEngine _hashCompressor;
+        private readonly CompressionEngine _decoder;
 
         /// <summary>The operation's configuration: the archive's password and encryption type.</summary>
         private OperationConfig _opConfig
@@ -60,7 +60,7 @@ namespace PassthroughFilters
                 _eor = true;
                 return;
             }
-            Int32 length = _hashCompressor.Decompress(level, _readBufferMemory, headerSize, storedLength, _workBuffer, 0);
+            Int32 length = _decoder.Decompress(level, _readBufferMemory, headerSize, storedLength, _workBuffer, 0);
             System.Buffer.BlockCopy(_workBuffer, 0, _outBufferMemory, _outBufferLength, length);
             _outBufferLength += length;
             _engine.GetOperation().ReportProgress(storedLength / 1024, length / 1024);

@@ -79,14 +79,14 @@ namespace PassthroughFilters
             // The cipher mode depends on the encryption type, archive version, backup set index
             // and server version together, so all four must match the values used when the set was
             // written.
-            System.Security.Cryptography.CipherMode mode = EncryptionHelper.GetCipherMode(config.EncryptionType, config.BackupSetArchiveVersion, engine.GetOperationConfig().GetBackupSetIndex(), engine.GetOperationConfig().GetSqlServerVersion("13150"));
+            System.Security.Cryptography.CipherMode mode = EncryptionHelper.GetCipherMode(config.EncryptionType, config.BackupSetArchiveVersion, engine.GetOperationContext().GetBackupSetIndex(), engine.GetOperationContext().GetSqlServerVersion("13150"));
 
             Byte[] key;
             Byte[] iv;
             SQLsafeOptimizer.GetKey((majorVersion < 4), _opConfig.EncryptionPrivateKey, _opConfig.EncryptionType, out key, out iv);
             // Only this compression engine receives the key and IV; the buffers allocated below
             // never hold key material.
-            _hashCompressor = new CompressionEngine(config.CompressionLevel, null, config.EncryptionType, mode, key, iv);
+            _decoder = new CompressionEngine(config.CompressionLevel, null, config.EncryptionType, mode, key, iv);
 
             // Null when the file is not an IBlockWriter; Dispose checks for that before calling
             // Finish.
@@ -100,7 +100,7 @@ namespace PassthroughFilters
                 _readBuffer = new MemoryStream(_readBufferMemory, 0, _readBufferMemory.Length, true, true);
             }
             else {
-                _readBufferMemory = new Byte[engine.GetOperationConfig().GetMaxOutputBufferSize() + _inputStreamSize];
+                _readBufferMemory = new Byte[engine.GetOperationContext().GetMaxOutputBufferSize() + _inputStreamSize];
                 _readBuffer = new MemoryStream(_readBufferMemory, 0, _readBufferMemory.Length, true, true);
             }
 
@@ -111,7 +111,7 @@ namespace PassthroughFilters
 
             // Scratch space for one decrypted and decompressed block, sized to the engine's
             // largest output buffer.
-            _workBufferSize = engine.GetOperationConfig().GetMaxOutputBufferSize();
+            _workBufferSize = engine.GetOperationContext().GetMaxOutputBufferSize();
             _workBuffer = new Byte[_workBufferSize];
         }
 

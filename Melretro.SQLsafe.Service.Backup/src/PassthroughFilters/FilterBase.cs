@@ -28,7 +28,7 @@ namespace PassthroughFilters
             return GetOperation().GetGeometry();
         }
 
-        internal Devices.OperationContext GetOperationConfig()
+        internal Devices.OperationContext GetOperationContext()
         {
             return GetOperation().GetOperationContext();
         }

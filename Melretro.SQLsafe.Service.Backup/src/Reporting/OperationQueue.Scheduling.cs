@@ -104,7 +104,7 @@ namespace Reporting {
 
 		/// <summary>Status of one operation, or null when the queue does not know it.</summary>
 		internal SimpleProgressOperationStatus GetOpStats(Guid operationGuid) {
-			EngineOperation op = GetOperationProgress(operationGuid);
+			EngineOperation op = FindOperation(operationGuid);
 			if(op != null) {
 				return op.GetSimpleProgressStatus();
 			}
@@ -114,7 +114,7 @@ namespace Reporting {
 		}
 
 		/// <summary>The queued or running operation with this id, or null.</summary>
-		internal EngineOperation GetOperationProgress(Guid operationGuid) {
+		internal EngineOperation FindOperation(Guid operationGuid) {
 			lock(syncRoot) {
 				Predicate<EngineOperation> match = op => op.GetEngineConfig().OperationGuid == operationGuid;
 				return activeOperations.Find(match) ?? queuedOperations.Find(match);

@@ -46,7 +46,7 @@ namespace Console {
 		/// Moves the unconsumed bytes of buffer (those from its position on) to its start; the
 		/// buffer then holds only them, and its position is after them.
 		/// </summary>
-		private void fillReadFromBuffer(MemoryStream buffer, long unconsumed) {
+		private void ShiftStreamLeft(MemoryStream buffer, long unconsumed) {
 			Buffer.BlockCopy(buffer.GetBuffer(), (int)buffer.Position, buffer.GetBuffer(), 0, (int)unconsumed);
 			buffer.SetLength(unconsumed);
 			buffer.Position = unconsumed;

@@ -94,7 +94,7 @@ namespace Console {
 			long unconsumedBytes = decompressedData - decompressedBuffer.Position;
 			// decompressedData is then taken from the position this call leaves, so that position
 			// decides how many bytes count as held for the next Read.
-			fillReadFromBuffer(decompressedBuffer, unconsumedBytes);
+			ShiftStreamLeft(decompressedBuffer, unconsumedBytes);
 			decompressedData = (int)decompressedBuffer.Position;
 			return totalBytesRead;
 		}

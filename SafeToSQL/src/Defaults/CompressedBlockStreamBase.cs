@@ -88,7 +88,7 @@ namespace Defaults {
 
 			// BlockCompressionStream passes the same 32, and both must agree for the computed
 			// buffer sizes to match.
-			int sizeofCompressedBufferHeaderFooter = 32;
+			int alignment = 32;
 			// determine the size of the buffer-specific header, if any
 			HeaderSize = BackupArchiveScribe.GetCompressedBlockHeaderSize(config.BackupSetAssemblyVersion);
 
@@ -98,7 +98,7 @@ namespace Defaults {
 			// Revise the target buffer size by decreasing its size to not
 			// exceed the VDI buffer size.
 			BufferSize = BlockCompressor.CalculateBufferSize
-				(HeaderSize, FooterSize, config.VdiMaxTransferSize, config.CompressionLevel, sizeofCompressedBufferHeaderFooter);
+				(HeaderSize, FooterSize, config.VdiMaxTransferSize, config.CompressionLevel, alignment);
 
 			// Checked only for disk storage with a known sector size. A BytesPerSector of 0 skips
 			// the test and avoids a modulo by zero; a 65,536-byte block on 512-byte sectors

@@ -196,7 +196,7 @@ namespace Defaults
 			int uncompressedLength;
 			int deviceNumber;
 			int deviceBlock;
-			int numFills;
+			int waits;
 
 			do
 			{
@@ -227,7 +227,7 @@ namespace Defaults
 
 				lock (_rootLockReadStream[deviceNumber])
 				{
-					numFills = 0;
+					waits = 0;
 
 					// Back-pressure for a device that has fallen behind. After about ten 100 ms
 					// waits, the engine state is checked and the limit is raised by 10 so the
@@ -236,7 +236,7 @@ namespace Defaults
 					{
 						Monitor.Wait(_rootLockReadStream[deviceNumber], TimeSpan.FromMilliseconds(100));
 
-						if (numFills++ <= 10)
+						if (waits++ <= 10)
 							continue;
 
 						// A stopped engine thread will never drain its queue, so waiting longer

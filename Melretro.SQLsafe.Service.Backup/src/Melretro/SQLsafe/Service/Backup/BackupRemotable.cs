@@ -273,7 +273,7 @@ namespace Melretro.SQLsafe.Service.Backup
                 if (opType == OperationType.Backup)
                 {
                     Logger.Debug("Checking directory validity.");
-                    DirectoryChecker.ValidateTapeDirectory(file, deviceType, true);
+                    DirectoryChecker.ValidateArchiveDestination(file, deviceType, true);
 
                     Logger.Debug("Checking directory write access.");
 					string tempFile = file + ".tmp";
@@ -603,7 +603,7 @@ namespace Melretro.SQLsafe.Service.Backup
         {
             ServiceHelper.NameRemotingThread("AbortOperation");
             // search our operation lists for a matching guid.  Then call the abort() on it
-            EngineOperation queryOp = OperationQueue.GetInstance().GetOperationProgress(opId);
+            EngineOperation queryOp = OperationQueue.GetInstance().FindOperation(opId);
             if (queryOp != null)
             {
                 OperationQueue.GetInstance().AbortOperation(queryOp);

@@ -294,7 +294,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                         {
                             progressType = "Online";
                         }
-                        return SpecialProgressValue.Processing2(progressType, (float)percent2);
+                        return SpecialProgressValue.ProcessingWithVerb(progressType, (float)percent2);
                 }
                 // Any status not listed above, including future codes, falls through to Unknown,
                 // which carries the raw code.

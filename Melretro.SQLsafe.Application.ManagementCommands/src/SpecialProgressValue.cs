@@ -48,7 +48,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             return new SpecialProgressValue(99, String.Format("{0:0%}", percent), Color.Yellow, Color.White, Color.Black, percent);
         }
 
-        public static SpecialProgressValue Processing2(string verb, float percent)
+        public static SpecialProgressValue ProcessingWithVerb(string verb, float percent)
         {
             percent = Math.Min(Math.Max(0.0f, percent), 1.0f - 0.01f);
 

@@ -284,10 +284,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// <summary>
         /// Sets the location for this policy.
         /// </summary>
-        /// <param name="s">The policy location to use.</param>
-        public void SetLocation(string s)
+        /// <param name="location">The policy location to use.</param>
+        public void SetLocation(string location)
         {
-            location = s;
+            this.location = location;
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             }
         }
 
-        private void ImportArchiveDialog2_FormClosed(object sender, FormClosedEventArgs e)
+        private void ImportArchiveDialog_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (DialogResult == DialogResult.OK)
             {
@@ -456,7 +456,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "Locate Backup Sets";
-            this.FormClosed += new FormClosedEventHandler(this.ImportArchiveDialog2_FormClosed);
+            this.FormClosed += new FormClosedEventHandler(this.ImportArchiveDialog_FormClosed);
             this.FormClosing += new FormClosingEventHandler(this.ImportArchiveDialog_FormClosing);
             this.HelpRequested += new HelpEventHandler(this.ImportArchiveDialog_HelpRequested);
             this.contextMenu.ResumeLayout(false);

@@ -31,7 +31,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			InitializeComponent();
 		}
 
-		private void PoliciesStatisticsIndividualView_Load(object sender, EventArgs e)
+		private void PolicyCurrentStatusView_Load(object sender, EventArgs e)
 		{
 			// Without a model there is nothing to display yet; UpdateControls would dereference
 			// it.
@@ -594,7 +594,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			this.Margin = new System.Windows.Forms.Padding(0);
 			this.Name = "PolicyCurrentStatusView";
 			this.Size = new System.Drawing.Size(383, 145);
-			this.Load += new System.EventHandler(this.PoliciesStatisticsIndividualView_Load);
+			this.Load += new System.EventHandler(this.PolicyCurrentStatusView_Load);
 			this.panelPolicyInfo.ResumeLayout(false);
 			this.panelPolicyInfo.PerformLayout();
 			this.ResumeLayout(false);

@@ -245,8 +245,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             // Refreshes credentials from registration first. The connection then uses the
             // registered token, or integrated security when the instance is not registered.
             SyncAuthToken();
-            var sql = new SqlServerConnectionInfo(SqlServerName, AuthToken);
-            return sql;
+            return new SqlServerConnectionInfo(SqlServerName, AuthToken);
         }
 
         public void SyncAuthToken()

@@ -7,13 +7,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// </summary>
     public class RoiStatisticValue
     {
-        private decimal mvSaved;
+        private decimal mbSaved;
         private decimal compressionRatio;
 
         public decimal MbSaved
         {
-            get { return mvSaved; }
-            set { mvSaved = value; }
+            get { return mbSaved; }
+            set { mbSaved = value; }
         }
 
         public decimal CompressionRatio
@@ -25,7 +25,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         public override string ToString()
         {
             // Example: 2048 MB saved at ratio 40 gives "2.00 GB (40%)".
-            return string.Format("{0} ({1}%)", FormatMBDiskSize(mvSaved, "f2"), compressionRatio);
+            return string.Format("{0} ({1}%)", FormatMBDiskSize(mbSaved, "f2"), compressionRatio);
         }
 
         /// <summary>

@@ -18,19 +18,19 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
 			get { return wizardModel; }
 		}
 
-		public LogShippingWizard(LogShippingWizardModel w) : this(w, true)
+		public LogShippingWizard(LogShippingWizardModel model) : this(model, true)
 		{}
 		
-		private LogShippingWizard(LogShippingWizardModel w, bool edit)
+		private LogShippingWizard(LogShippingWizardModel model, bool edit)
 		{
-			ArgumentHelper.AssertNotNull(w, "wizardModel");
+			ArgumentHelper.AssertNotNull(model, "wizardModel");
 			// Pages edit this clone, so the caller's model stays unchanged until Finish is
 			// confirmed, and the original remains available to compare against when generating
 			// edit tasks.
-			this.wizardModel = w.Clone();
+			this.wizardModel = model.Clone();
 			if (edit)
 				wizardModel.OpenedForEdit = true;
-			wizardModelOriginal = w;
+			wizardModelOriginal = model;
 			
 			//
 			// The InitializeComponent() call is required for Windows Forms designer support.

@@ -156,9 +156,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards
             get { return EditedModel; }
         }
 
-        DialogResult IPolicyWizardDialog.ShowDialog(IWin32Window a)
+        DialogResult IPolicyWizardDialog.ShowDialog(IWin32Window owner)
         {
-            return ShowDialog(a);
+            return ShowDialog(owner);
         }
         #endregion
 

@@ -173,9 +173,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
         /// </summary>
         private static volatile int instanceNodeRefreshCount = 0;
          
-        private static void RefreshServerNodeBackupServiceStatusInternal(object s)
+        private static void RefreshServerNodeBackupServiceStatusInternal(object serverNode)
         {
-            ServerNode server = (ServerNode)s;
+            ServerNode server = (ServerNode)serverNode;
             // A refresh is already running for this server, so nothing more is done. Pending acts
             // as the in-progress guard for the server.
             if(server.BackupServiceStatus.RequestState == RequestState.Pending)
@@ -279,10 +279,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
         /// <summary>
         /// Refreshes the InstanceNode from the user provided connection.
         /// </summary>
-        /// <param name="instance">An instance of SQL Server Node</param>
-        private static void RefreshInstanceNodeInternal(object i)
+        /// <param name="instanceNode">An instance of SQL Server Node</param>
+        private static void RefreshInstanceNodeInternal(object instanceNode)
         {
-            var instance = (InstanceNode)i;
+            var instance = (InstanceNode)instanceNode;
             // A refresh is already in progress for this instance, so this call returns without
             // waiting for it.
             if (instance.NodeStatus.RequestState == RequestState.Pending)
@@ -407,9 +407,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
             }
         }
 
-        private static void RefreshInstanceNodeLicenseStatusInternal(object i)
+        private static void RefreshInstanceNodeLicenseStatusInternal(object instanceNode)
         {
-            InstanceNode instance = (InstanceNode)i;
+            InstanceNode instance = (InstanceNode)instanceNode;
             ServerNode server = instance.Server;
             // Pending guards against concurrent license refreshes for the same instance.
             if (instance.AgentLicenseStatus.RequestState == RequestState.Pending)

@@ -81,7 +81,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
         private void selectRemoteServer_Click(object sender, EventArgs e)
         {
-            using (RemoteFileBrowserDialog2 dialog = new RemoteFileBrowserDialog2())
+            using (RemoteFileBrowserDialog dialog = new RemoteFileBrowserDialog())
             {
                 // Collects headers per remote file while the browser is open. They are added to
                 // the list only if the browser closes with OK.

@@ -16,7 +16,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// Applies a policy: lists the tasks generated for it and, on Start, runs them in order on a
 	/// worker thread, showing each task's state and message. It answers the tasks' questions: a
 	/// prompt becomes a message box, an agent upgrade request asks for a Windows account
-	/// (WindowsAuthDialog2) unless the host's agent is current, a file the agent cannot reach asks
+	/// (WindowsAuthDialog) unless the host's agent is current, a file the agent cannot reach asks
 	/// for the location's account. Closing after the run returns
 	/// OK; closing before it returns Cancel.
 	/// </summary>
@@ -186,7 +186,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 			}
 			RunOnUiThread(delegate
 			{
-				using (var dialog = new WindowsAuthDialog2(host))
+				using (var dialog = new WindowsAuthDialog(host))
 				{
 					dialog.Message = ready
 						? string.Format("The SQLsafe Backup Agent on {0} is version {1}; this policy needs version {2}. Enter a Windows account that administers {0} to upgrade it.", host, version, SQLsafeVersion.Current)

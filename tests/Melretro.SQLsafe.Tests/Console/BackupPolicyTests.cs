@@ -236,7 +236,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				.Step("the tasks run", StartTasks)
 				.Step("a Windows account of the agent's host asked for, Cancel", delegate
 				{
-					var dialog = FormScript.Open<WindowsAuthDialog2>();
+					var dialog = FormScript.Open<WindowsAuthDialog>();
 					if (dialog == null)
 						return false;
 					message = dialog.Message;

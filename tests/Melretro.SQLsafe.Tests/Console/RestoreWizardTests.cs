@@ -116,7 +116,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				})
 				.Step("the two archives on the agent's server", delegate
 				{
-					var browser = FormScript.Open<RemoteFileBrowserDialog2>();
+					var browser = FormScript.Open<RemoteFileBrowserDialog>();
 					if (browser == null)
 						return false;
 					Assert.Equal(Assert.Single(model.RegistrationModel.InstanceGroup.Instances).HostName, browser.PreferredServer);
@@ -128,7 +128,7 @@ namespace Melretro.SQLsafe.Tests.Console
 				{
 					var dialog = FormScript.Open<ImportArchiveDialog>();
 					ListView list = FormScript.Find<ListView>(dialog, "list");
-					if (FormScript.Open<RemoteFileBrowserDialog2>() != null || list.Items.Count < files.Length)
+					if (FormScript.Open<RemoteFileBrowserDialog>() != null || list.Items.Count < files.Length)
 						return false;
 					Assert.Equal(files, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[5].Text).ToArray());
 					Assert.All(list.Items.Cast<ListViewItem>(), i => Assert.Equal(RestoreArchives.Database, i.SubItems[1].Text));

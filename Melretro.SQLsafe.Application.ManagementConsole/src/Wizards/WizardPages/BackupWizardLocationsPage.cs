@@ -859,7 +859,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
         /// </summary>
         private bool BrowseRemoteFilename(ref string filename, string dialogTitle)
         {
-            using (var browser = new RemoteFileBrowserDialog2())
+            using (var browser = new RemoteFileBrowserDialog())
             {
                 browser.PreferredServer = wizardModel.Instance.Server.Hostname;
                 browser.MultiSelect = false;

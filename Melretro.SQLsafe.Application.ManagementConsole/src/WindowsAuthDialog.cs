@@ -13,7 +13,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
     /// <summary>
     /// Windows authentication dialog.
     /// </summary>
-    internal class WindowsAuthDialog2 : BaseDialog
+    internal class WindowsAuthDialog : BaseDialog
     {
         #region fields
 
@@ -39,7 +39,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         /// Default constructor.
         /// </summary>
         /// <param name="hostName">Name of the host to connect to</param>
-        public WindowsAuthDialog2(string hostName)
+        public WindowsAuthDialog(string hostName)
         {
             // Checked before any control is built, so a null or empty host fails at once.
             ArgumentHelper.AssertNotNullOrEmpty(hostName, "hostName");
@@ -137,7 +137,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
         #region event handlers
 
-        private void WindowsAuthDialog2_FormClosing(object sender, FormClosingEventArgs e)
+        private void WindowsAuthDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Cleared on every close so that a cancelled or failed attempt never leaves the
             // identity from an earlier OK in place.
@@ -163,7 +163,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             }
         }
 
-        private void WindowsAuthDialog2_HelpRequested(object sender, HelpEventArgs hlpevent)
+        private void WindowsAuthDialog_HelpRequested(object sender, HelpEventArgs hlpevent)
         {
             // Marking help as handled stops the request from passing on to the parent.
             hlpevent.Handled = true;
@@ -333,7 +333,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             this.okButton.Text = "OK";
             this.okButton.UseVisualStyleBackColor = true;
             // 
-            // WindowsAuthDialog2
+            // WindowsAuthDialog
             // 
             this.AcceptButton = this.okButton;
             this.AutoScaleDimensions = new SizeF(6F, 13F);
@@ -348,10 +348,10 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             this.Controls.Add(label5);
             this.Controls.Add(panel2);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.Name = "WindowsAuthDialog2";
+            this.Name = "WindowsAuthDialog";
             this.Text = "Connect to";
-            this.FormClosing += new FormClosingEventHandler(this.WindowsAuthDialog2_FormClosing);
-            this.HelpRequested += new HelpEventHandler(this.WindowsAuthDialog2_HelpRequested);
+            this.FormClosing += new FormClosingEventHandler(this.WindowsAuthDialog_FormClosing);
+            this.HelpRequested += new HelpEventHandler(this.WindowsAuthDialog_HelpRequested);
             panel2.ResumeLayout(false);
             panel2.PerformLayout();
             ((ISupportInitialize)pictureBox1).EndInit();

@@ -14,7 +14,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 	/// On OK, BeforeSelect is raised for each path; a path whose selection is cancelled is left out,
 	/// and the dialog stays open when none is left.
 	/// </summary>
-	public class RemoteFileBrowserDialog2 : BaseDialog
+	public class RemoteFileBrowserDialog : BaseDialog
 	{
 		private readonly TextBox server;
 		private readonly TextBox files;
@@ -23,7 +23,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 		private LookupTable<RemoteFileInfo, BackupSetHeaderWithArchive> selectedData;
 		private bool multiSelect;
 
-		public RemoteFileBrowserDialog2()
+		public RemoteFileBrowserDialog()
 		{
 			Text = "Browse Server";
 			ClientSize = new Size(480, 200);

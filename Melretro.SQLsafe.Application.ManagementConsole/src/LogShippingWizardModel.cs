@@ -2523,11 +2523,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 }
                 else if (evt.StatType == DatabaseStatisticType.RestoreInitializationDownload || evt.StatType == DatabaseStatisticType.RestoreInitializationPrepare || evt.StatType == DatabaseStatisticType.RestoreReplay)
                 {
-                    foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                    foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                     {
-                        if (b.SecondaryDatabaseId == evt.DatabaseId)
+                        if (secondary.SecondaryDatabaseId == evt.DatabaseId)
                         {
-                            b.StatusInfo.RegisterEvent(evt);
+                            secondary.StatusInfo.RegisterEvent(evt);
 
                             // Set database-specific event generator callbacks
                             evt.CreateOperationCallback = CreateConfig;
@@ -2544,9 +2544,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             {
                 statusInfo.Reset();
 
-                foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                 {
-                    b.StatusInfo.Reset();
+                    secondary.StatusInfo.Reset();
                 }
             }
         }
@@ -2558,15 +2558,15 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 OperationStatusCode code = statusInfo.LastStatus;
                 int rank = OperationStatus.RankOperationStatusCode(code);
 
-                foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                 {
-                    int temp = OperationStatus.RankOperationStatusCode(b.StatusInfo.LastStatus);
+                    int secondaryRank = OperationStatus.RankOperationStatusCode(secondary.StatusInfo.LastStatus);
                     // A lower rank counts as more serious. The policy status is replaced only when
                     // a secondary ranks strictly lower, so ties keep the primary code.
-                    if (rank > temp)
+                    if (rank > secondaryRank)
                     {
-                        rank = temp;
-                        code = b.StatusInfo.LastStatus;
+                        rank = secondaryRank;
+                        code = secondary.StatusInfo.LastStatus;
                     }
                 }
 
@@ -2581,9 +2581,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 if (statusInfo.HasEvent())
                     return true;
 
-                foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                 {
-                    if (b.StatusInfo.HasEvent())
+                    if (secondary.StatusInfo.HasEvent())
                         return true;
                 }
             }
@@ -2598,9 +2598,9 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                 if (statusInfo.HasEvent(code))
                     return true;
 
-                foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                 {
-                    if (b.StatusInfo.HasEvent(code))
+                    if (secondary.StatusInfo.HasEvent(code))
                         return true;
                 }
             }
@@ -2619,11 +2619,11 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                     yield return statusInfo.GetEvent(code);
                 }
 
-                foreach (SecondaryDatabaseModel b in secondaryDatabases)
+                foreach (SecondaryDatabaseModel secondary in secondaryDatabases)
                 {
-                    if (b.Connection != null && b.StatusInfo.HasEvent(code))
+                    if (secondary.Connection != null && secondary.StatusInfo.HasEvent(code))
                     {
-                        yield return b.StatusInfo.GetEvent(code);
+                        yield return secondary.StatusInfo.GetEvent(code);
                     }
                 }
             }

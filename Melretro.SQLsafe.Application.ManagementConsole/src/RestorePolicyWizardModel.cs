@@ -423,14 +423,14 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
             }
             for (int jInitialJob = 0; jInitialJob < final.Count; ++jInitialJob) {
                 newJobInfo = final[jInitialJob];
-                int good = initial.FindIndex(delegate (PolicyJobInfo x) {
+                int initialIndex = initial.FindIndex(delegate (PolicyJobInfo x) {
                     // The second pass matches by name only and is case-sensitive. A name that
                     // differs only in case therefore counts as New here, even though the first
                     // pass treated it as the same job.
                     return newJobInfo.Meta.JobName == x.Meta.JobName;
                 });
                 // A job whose old counterpart was tagged Deleted is tagged New as well.
-                if (good < 0 || initial[good].InstanceInfo.EditState == PolicyEditState.Deleted) {
+                if (initialIndex < 0 || initial[initialIndex].InstanceInfo.EditState == PolicyEditState.Deleted) {
                     newJobInfo.InstanceInfo.EditState = PolicyEditState.New;
                     jobInfoItems.Add(newJobInfo);
                 }

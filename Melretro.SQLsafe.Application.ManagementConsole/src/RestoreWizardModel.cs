@@ -606,33 +606,33 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
                             continue;
                         }
 
-                        var rdbbsi = backupSets[indexOfBackupSet];
+                        var backupSet = backupSets[indexOfBackupSet];
                         // Filenames[0] is the main media file and the others are stripes, so a set
                         // with no filenames cannot be described.
-                        if (rdbbsi.Filenames.Count == 0)
+                        if (backupSet.Filenames.Count == 0)
                         {
-                            throw new ApplicationException(string.Format("No filename specified for {0} backup set of {1}", rdbbsi.BackupType, rdbbsi.DatabaseName));
+                            throw new ApplicationException(string.Format("No filename specified for {0} backup set of {1}", backupSet.BackupType, backupSet.DatabaseName));
                         }
 
                         var mediaSetInfo = new MediaSetInfo();
-                        mediaSetInfo.BackupFilename = rdbbsi.Filenames[0];
-                        mediaSetInfo.BackupSetIndex = rdbbsi.BackupSetIndex;
-                        mediaSetInfo.BackupType = rdbbsi.BackupType;
+                        mediaSetInfo.BackupFilename = backupSet.Filenames[0];
+                        mediaSetInfo.BackupSetIndex = backupSet.BackupSetIndex;
+                        mediaSetInfo.BackupType = backupSet.BackupType;
 
-                        if (rdbbsi.EncryptionType != EncryptionType.None)
+                        if (backupSet.EncryptionType != EncryptionType.None)
                         {
-                            mediaSetInfo.EncryptionPrivateKey = rdbbsi.Password;
+                            mediaSetInfo.EncryptionPrivateKey = backupSet.Password;
                         }
 
                         // Kinda tricky, all the files in this list are striped so it takes 
                         // the array from 2nd element on to be stripped files
-                        mediaSetInfo.StripedBackupFiles.AddRange(ListHelper.SubList(rdbbsi.Filenames, 1));
-                        mediaSetInfo.DatabaseFiles.AddRange(ModelHelper.GetMovedDatabaseFiles(rdbbsi.Files, restoreType));
+                        mediaSetInfo.StripedBackupFiles.AddRange(ListHelper.SubList(backupSet.Filenames, 1));
+                        mediaSetInfo.DatabaseFiles.AddRange(ModelHelper.GetMovedDatabaseFiles(backupSet.Files, restoreType));
                         currentIrConfig.AdditionalMediaSets.Add(mediaSetInfo);
 
-                        // Need to make sure to check to see if ANY of the backup rdbbsi's have checksums 
+                        // Need to make sure to check to see if ANY of the backup backupSet's have checksums 
                         // if so, enable the checksum option
-                        currentIrConfig.NoChecksum = (currentIrConfig.NoChecksum || rdbbsi.HasChecksum);
+                        currentIrConfig.NoChecksum = (currentIrConfig.NoChecksum || backupSet.HasChecksum);
                     }
 
                     // This stays null when no backup set is enabled, and in that case the database

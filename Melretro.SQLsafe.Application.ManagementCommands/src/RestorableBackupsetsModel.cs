@@ -25,11 +25,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             switch (restoreType)
             {
                 case RestoreType.Database:
-                    commandText = "mc_GetRestorableDatabaseBackupsets";
+                    commandText = ModelConstants.SpGetRestorableDatabaseBackupsets;
                     break;
 
                 case RestoreType.File:
-                    commandText = "mc_GetRestorableFileBackupsets";
+                    commandText = ModelConstants.SpGetRestorableFileBackupsets;
                     break;
 
                 default:
@@ -65,7 +65,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             {
                 using (var repo = GetRepositoryConnection())
                 using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(repo,
-                    "mc_GetLogShipInitializationBackupsets",
+                    ModelConstants.SpGetLatestRestoreSequence,
                     SqlServerHelper.NewParameter("@database_id", SqlDbType.Int, databaseId)
                     ))
                 {
@@ -299,7 +299,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                         // starts.
                         if (needingFiles.Length > 0)
                         {
-                            using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(repo, "mc_GetBackupsetStripeFiles",
+                            using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(repo, ModelConstants.SpGetBackupsetStripefiles,
                                 SqlServerHelper.NewParameter("@action_ids", SqlDbType.Text, needingFiles.ToString())
                                 ))
                             {
@@ -319,7 +319,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 
                         if (needingFileInfo.Length > 0)
                         {
-                            using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(repo, "mc_GetRestorableDatabaseFiles",
+                            using (var reader = SqlServerHelper.ExecuteStoredProcedureQueryR(repo, ModelConstants.SpGetRestoreableDatabasefiles,
                                 SqlServerHelper.NewParameter("action_ids", SqlDbType.Text, needingFileInfo.ToString())
                                 ))
                             {

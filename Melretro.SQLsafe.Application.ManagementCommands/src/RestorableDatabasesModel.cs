@@ -26,7 +26,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
             pInstanceId.DbType = DbType.Int32;
 
             // Any restore type other than Backup reads from the file-restore procedure.
-            string strStoredProc = restoreType == RestoreType.Backup ? "mc_GetRestorableDatabases" : "mc_GetRestorableFiles";
+            string strStoredProc = restoreType == RestoreType.Backup ? ModelConstants.SpGetRestorableDatabases : ModelConstants.SpGetRestorableFiles;
 
             try
             {

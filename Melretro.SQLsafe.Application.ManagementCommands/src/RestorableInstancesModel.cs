@@ -31,7 +31,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                     using (repository)
                     {
                         using (DataTable instTable = Shared.SqlServerHelper.ExecuteStoredProcedureQuery(
-                            repository, "mc_GetRestorableInstances"))
+                            repository, ModelConstants.SpGetRestorableInstances))
                         {
                             if (instTable == null)
                             {

@@ -386,7 +386,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
 		private void resync_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			var command = DispatchController.GetCommand("Dispid_ResyncJobs");
+			var command = DispatchController.GetCommand(MainForm.Dispid_ResyncJobs);
 			command.Execute();
 		}
 

@@ -55,7 +55,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         {
             // Runs the command registered under this dispatch id, which opens the backup policy
             // wizard.
-            DispatchController.GetCommand( "Dispid_BackupPolicy" ).Execute();
+            DispatchController.GetCommand(MainForm.Dispid_BackupPolicy).Execute();
         }
 
         private void linkLabel1_LinkClicked( object sender, LinkLabelLinkClickedEventArgs e )

@@ -127,7 +127,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
                             "<b>Important Note:</b> You will not receive any e-mail notifications if the Management Service is not configured to deliver them.",
                             Title, MessageBoxType.Question, MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
-                            Command configureEmailNotifications = DispatchController.GetCommand("Dispid_EmailNotificationSettings");
+                            Command configureEmailNotifications = DispatchController.GetCommand(MainForm.Dispid_EmailNotificationSettings);
                             configureEmailNotifications.Execute();
                         }
 
@@ -182,7 +182,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages
         private void btnNotificationSettings_Click(object sender, EventArgs e)
         {
 
-            Command configureEmailNotifications = DispatchController.GetCommand("Dispid_EmailNotificationSettings");
+            Command configureEmailNotifications = DispatchController.GetCommand(MainForm.Dispid_EmailNotificationSettings);
             configureEmailNotifications.Execute();
         }
 

@@ -76,7 +76,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages {
                         if (MessageDialog.Show( this, "The Management Service is not configured to send e-mail notifications.  Would you like to configure the Management Service now?<br><br>" +
                             @"<b>Important Note:</b> You will not receive any e-mail notifications if the Management Service is not configured to deliver them.",
                             Title, MessageBoxType.Question, MessageBoxButtons.YesNo ) == DialogResult.Yes) {
-                            DispatchController.GetCommand("Dispid_EmailNotificationSettings").Execute();
+                            DispatchController.GetCommand(MainForm.Dispid_EmailNotificationSettings).Execute();
                         }
 
                         // Give them one more shot, after they (maybe maybe) went to the smtp config window.
@@ -117,7 +117,7 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Wizards.WizardPages {
         }
 
         private void btnNotificationSettings_Click( object sender, EventArgs e ) {
-            DispatchController.GetCommand("Dispid_EmailNotificationSettings").Execute();
+            DispatchController.GetCommand(MainForm.Dispid_EmailNotificationSettings).Execute();
         }
 
         private void notificationSetting_Changed( object sender, EventArgs e ) {

@@ -927,17 +927,17 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine
 
 		#region Private methods
 
-		private static void AppendTsmOptions(OperationConfig config, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb, bool shouldLower, Version CLIversion)
+		private static void AppendTsmOptions(OperationConfig config, CommandLineArgumentToken arg, TSMOption tsmOption, CommandLineBuilder sb, bool keepCase, Version CLIversion)
 		{
 			// Through the "as string" cast, a stored value that is not a string counts as empty
 			// and is skipped.
 			if (!string.IsNullOrEmpty(config.StorageConfigOptions[tsmOption] as string))
 			{
 				string strValue = config.StorageConfigOptions[tsmOption].ToString();
-				// shouldLower is inverted: a value is lowercased only when shouldLower is false.
+				// A value is lowercased unless keepCase is set.
 				// Callers pass true for the password, filespace, high-level, id and low-level
 				// options, so those keep their case.
-				if (!shouldLower) 
+				if (!keepCase) 
 					strValue = strValue.ToLower();
 				// From the EncryptedTSMPassword version on, the client owner password is written
 				// only in encrypted form under its own option. Before that version it falls

@@ -514,7 +514,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
 
                 var token = new StringBuilder();
                 var inQuotes = false;
-                int preSlashes = 0, postSlashCount = 0;
+                int quoteCount = 0, postSlashCount = 0;
                 for (; index < commandString.Length; index++)
                 {
                     if (commandString[index] == '"')
@@ -548,7 +548,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
                         }
                         if (commandString[index] == ' ' && !inQuotes)
                         { // new argument?
-                            argFinalize(token, ref preSlashes);
+                            argFinalize(token, ref quoteCount);
                             list.Add(token.ToString());
                             token.Length = 0;
                             // Runs of spaces are consumed, then the index is stepped back so the
@@ -569,7 +569,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
                 // empty one.
                 if (token.Length > 0 || inQuotes)
                 {
-                    argFinalize(token, ref preSlashes);
+                    argFinalize(token, ref quoteCount);
                     list.Add(token.ToString());
                 }
             }// end more than one char?
@@ -580,7 +580,7 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
         /// Removes a caret that is not itself escaped by a preceding caret, but only while the
         /// count of '"' characters seen so far is odd.
         /// </summary>
-        static void argFinalize(StringBuilder token, ref int preSlashes)
+        static void argFinalize(StringBuilder token, ref int quoteCount)
         {
             var escaped = false;
 
@@ -591,13 +591,13 @@ namespace Melretro.SQLsafe.Shared.Application.CommandLine.ObjectModel
                 switch (c)
                 {
                     case '"':
-                        // preSlashes is passed by ref and never reset in Split, so the quote
+                        // quoteCount is passed by ref and never reset in Split, so the quote
                         // parity carries over from earlier tokens into later ones.
-                        preSlashes += 1;
+                        quoteCount += 1;
                         escaped = false;
                         break;
                     case '^':
-                        if (escaped == false && (preSlashes % 2) != 0)
+                        if (escaped == false && (quoteCount % 2) != 0)
                             token.Remove(i--, 1);
                         escaped = !escaped;
                         break;

@@ -276,7 +276,7 @@ namespace Notifications
             private OperationStatusLevel notify_level;
             private readonly List<PolicyRunRecord> missed = new List<PolicyRunRecord>();
             private readonly List<string> addresses = new List<string>();
-            private StringBuilder body = new StringBuilder();
+            private StringBuilder subject = new StringBuilder();
 
             #endregion Fields
 
@@ -313,16 +313,16 @@ namespace Notifications
                 foreach (PolicyRunRecord run in missed)
                     lines.Add(run.ToString());
 
-                body.Length = 0;
-                body.AppendFormat("SQLsafe alert for policy \"{0}\": {1}", policyName, missed[0].StatusText);
+                subject.Length = 0;
+                subject.AppendFormat("SQLsafe alert for policy \"{0}\": {1}", policyName, missed[0].StatusText);
                 if (missed.Count > 1)
-                    body.AppendFormat(" and {0} more", missed.Count - 1);
+                    subject.AppendFormat(" and {0} more", missed.Count - 1);
 
                 List<ReportSection> sections = new List<ReportSection>();
                 sections.Add(new Callbacks.DistinctNameList(lines));
                 if (toEventLog)
                     sections.Add(new EventLogTarget(Logger.EventID.MS_ALERT) { Level = notify_level });
-                ReportGroup report = new ReportGroup(string.Join(";", addresses.ToArray()), body.ToString(), sections.ToArray());
+                ReportGroup report = new ReportGroup(string.Join(";", addresses.ToArray()), subject.ToString(), sections.ToArray());
 
                 missed.Clear();
                 notify_level = OperationStatusLevel.Information;

@@ -2,7 +2,7 @@
  * Stand-in for the TSM client API library (tsmapi64.dll) and the TSM server behind it, used on
  * machines without a TSM server. Mono loads it as libtsmapi64.so (from LD_LIBRARY_PATH, which
  * tests/run and Melretro.SQLsafe.Service.Backup/start.sh set; stubs/Tsm/build.sh builds it with gcc) for the entry points
- * that Shared's TsmApi declares (Tape/TSM/Native.cs), with the structure layouts that Shared declares
+ * that Shared's TsmApi declares (Interop/ObjectStructures/TsmApi.cs), with the structure layouts that Shared declares
  * (Interop/ and Tape/TSM/).
  *
  * The server is a folder on this machine: $SQLSAFE_TSM_FOLDER (default <temp folder>/sqlsafe-tsm)

@@ -1,11 +1,5 @@
 using Indispensable.Collections;
 
-namespace Indispensable
-{
-    public delegate void NamedValueEventHandler<T>(object sender, NamedValueEventArgs<T> e);
-    public delegate void NamedValueChangingEventHandler<T>(object sender, NamedValueChangingEventArgs<T> e);
-}
-
 namespace Indispensable.Collections
 {
 	using System;

@@ -1,0 +1,6 @@
+using Indispensable.Collections;
+
+namespace Indispensable
+{
+    public delegate void NamedValueEventHandler<T>(object sender, NamedValueEventArgs<T> e);
+}

@@ -280,7 +280,7 @@ namespace Melretro.SQLsafe.Tests.Console
 					return true;
 				})
 				.Step("the target's message", () => console.Answer(RestoreCaption, "OK", "Choose the target SQL Server and name the target database.")),
-				l => location = l), Source);
+				l => location = l, "DBA <dba@example.com>"), Source);
 
 			Assert.All(console.Results, r => Assert.True(r[1] == "CompletedSuccess", string.Join(" | ", r)));
 			object[] job = Assert.Single(Jobs());
@@ -468,9 +468,9 @@ namespace Melretro.SQLsafe.Tests.Console
 		/// Creates the restore policy: a backup policy of the source database saved first; in the
 		/// wizard the source database and its backup policy's location (location gets it), then
 		/// (after the steps that target adds) the restored database on the second instance, its
-		/// files in the test's folder.
+		/// files in the test's folder; with a recipient, failures are notified to it.
 		/// </summary>
-		private FormScript CreateRestorePolicy(Func<FormScript, FormScript> target, Action<string> location)
+		private FormScript CreateRestorePolicy(Func<FormScript, FormScript> target, Action<string> location, string recipient = null)
 		{
 			FormScript script = new FormScript()
 				.Step("the instances read", () => InstancesRead(Source))
@@ -540,13 +540,14 @@ namespace Melretro.SQLsafe.Tests.Console
 					FormScript.Find<TextBox>(wizard, "logLocation").Text = folder;
 					return PolicyTestConsole.Next<RestorePolicyWizard>("target");
 				})
-				.Step("failures, to a recipient with a display name", delegate
+				.Step("notifications", delegate
 				{
 					var wizard = FormScript.Open<RestorePolicyWizard>();
-					if (wizard.CurrentPageKey != "notifications")
-						return false;
-					FormScript.Find<CheckBox>(wizard, "onError").Checked = true;
-					FormScript.Find<TextBox>(wizard, "recipients").Text = "DBA <dba@example.com>";
+					if (recipient != null && wizard.CurrentPageKey == "notifications")
+					{
+						FormScript.Find<CheckBox>(wizard, "onError").Checked = true;
+						FormScript.Find<TextBox>(wizard, "recipients").Text = recipient;
+					}
 					return PolicyTestConsole.Next<RestorePolicyWizard>("notifications");
 				})
 				.Step("summary, Finish", () => PolicyTestConsole.Finish<RestorePolicyWizard>())

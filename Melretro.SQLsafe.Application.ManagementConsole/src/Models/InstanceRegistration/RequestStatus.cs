@@ -34,35 +34,27 @@ namespace Melretro.SQLsafe.Application.ManagementConsole.Models.InstanceRegistra
 
 		public ReadOnlyCollection<RequestStatusMessage> InfoMessages
 		{
-			get
-			{
-				// The view wraps a copy taken under the lock, so later changes do not affect it.
-				lock ( lockObject )
-				{
-					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( infoMessages ) );
-				}
-			}
+			get { return Snapshot( infoMessages ); }
 		}
 
 		public ReadOnlyCollection <RequestStatusMessage> WarningMessages
 		{
-			get
-			{
-				lock ( lockObject )
-				{
-					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( warningMessages ) );
-				}
-			}
+			get { return Snapshot( warningMessages ); }
 		}
 
 		public ReadOnlyCollection <RequestStatusMessage> CriticalMessages
 		{
-			get
+			get { return Snapshot( criticalMessages ); }
+		}
+
+		/// <summary>
+		/// The view wraps a copy taken under the lock, so later changes do not affect it.
+		/// </summary>
+		private ReadOnlyCollection <RequestStatusMessage> Snapshot( Collection <RequestStatusMessage> messages )
+		{
+			lock ( lockObject )
 			{
-				lock ( lockObject )
-				{
-					return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( criticalMessages ) );
-				}
+				return new ReadOnlyCollection <RequestStatusMessage>( new List <RequestStatusMessage>( messages ) );
 			}
 		}
 

@@ -338,9 +338,9 @@ namespace Melretro.SQLsafe.Service.Filter
             var metadataFileLocation = GetMetadataFilename(operation);
             try
             {
-                // A successful operation keeps its metadata file. Any other status deletes it,
-                // falling back to the ".completed" name when the plain file is missing.
-                if (operation.StatusCode != OperationStatusCode.SUCCESS)
+                // A successful operation deletes its metadata file, falling back to the ".completed"
+                // name when the plain file is missing. Any other status keeps it for a restart.
+                if (operation.StatusCode == OperationStatusCode.SUCCESS)
                 {
                     if (!File.Exists(metadataFileLocation))
                         metadataFileLocation += ".completed";

@@ -375,7 +375,7 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                     result |= InstantRestoreFeatureStatus.NotSupportedNoCrossbladeMap;
                 }
 
-                if (bkupInfo.Storage == StorageDevice.Disk)
+                if (bkupInfo.Storage == StorageDevice.TSM)
                 {
                     result |= InstantRestoreFeatureStatus.NotSupportedTSM;
                 }

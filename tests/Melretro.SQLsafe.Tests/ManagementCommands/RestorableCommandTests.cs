@@ -60,6 +60,13 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 			Assert.Equal(new[] { full.BackupFilename, @"D:\Backups\sales.2.safe" }, fullSet.Filenames.ToArray());
 			Assert.Equal(new[] { "sales", "sales_log" }, fullSet.Files.Select(f => f.LogicalFilename).ToArray());
 
+			// Instant restore refuses a set that a TSM server holds, not one on disk.
+			sales.AddBackupSetRange(backupSets.Backupsets);
+			fullSet.Enabled = true;
+			Assert.Equal(InstantRestoreFeatureStatus.Available, sales.GetInstantRestoreFeatureStatus() & InstantRestoreFeatureStatus.NotSupportedTSM);
+			fullSet.Storage = StorageDevice.TSM;
+			Assert.Equal(InstantRestoreFeatureStatus.NotSupportedTSM, sales.GetInstantRestoreFeatureStatus() & InstantRestoreFeatureStatus.NotSupportedTSM);
+
 			backupSets.From = start.AddMinutes(30);
 			backupSets.Execute();
 			Assert.Equal(new[] { log.BackupSetGuid }, backupSets.Backupsets.Select(b => b.BackupSetGuid).ToArray());

@@ -208,8 +208,8 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
         }
 
         /// <summary>
-        /// Warning, JobCancelled, LoginFailure and MissingJob are skipped. Success and every other
-        /// status add one, and a node with no events counts as NotExecuted, which adds one.
+        /// Warning, JobCancelled, LoginFailure, MissingJob and the failures are skipped. Success and
+        /// every other status add one, and a node with no events counts as NotExecuted, which adds one.
         /// </summary>
         public static int GetCompliantPolicyCount(PolicyType policyType)
         {
@@ -241,6 +241,13 @@ namespace Melretro.SQLsafe.Application.ManagementConsole
 
                     case OperationStatusCode.MissingJob:
                         continue; // Missing jobs don't count toward compliance.
+
+                    case OperationStatusCode.Error:
+                    case OperationStatusCode.ERROR_ZERO_BYTE_FILE:
+                    case OperationStatusCode.ServiceFailure:
+                    case OperationStatusCode.ConnectionFailed:
+                    case OperationStatusCode.ValidationFailed:
+                        continue; // Failures don't count toward compliance.
                 }
 
                 compliant++;

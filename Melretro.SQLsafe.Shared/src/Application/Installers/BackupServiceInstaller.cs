@@ -158,10 +158,10 @@ namespace Melretro.SQLsafe.Shared.Application.Installers
             InstallContext options = new InstallContext();
             InstallTask<InstallContext>[] tasks = new InstallTask<InstallContext>[] {
                 DetermineCpuFamily,
-                DetermineInstallLocation,
                 FailIfCurrent,
                 DetermineAgentInstalled,
                 DetermineAgentVersion,
+                DetermineInstallLocation,
                 FailIfWindowsInstallerVersionUnsuported,
                 DetermineInstalledWindowsInstallerVersion,
                 DetermineFramework,

@@ -259,13 +259,10 @@ namespace Melretro.SQLsafe.Shared.Service.Backup
             set { _caseSens = value; }
         }
 
-        /// <summary>
-        /// This shares the field with VdiMaxTransferSize, so setting either property changes both.
-        /// </summary>
         public int VdiTransferBlockSize
         {
-            get { return _maxTransferSize; }
-            set { _maxTransferSize = value; }
+            get { return _blockSize; }
+            set { _blockSize = value; }
         }
 
         public int VdiMaxTransferSize

@@ -23,10 +23,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
 
         /// <summary>
         /// Each batch is submitted independently. A failure is logged and the loop moves on, so one
-        /// agent's error does not stop the others, and the caller is never told.
+        /// agent's error does not stop the others; the last failure is then thrown to the caller.
         /// </summary>
         private void SubmitRestores(bool isAsync)
         {
+            Exception failure = null;
             foreach (KeyValuePair<string, AgentBatchOperationModel> kvp in operations)
             {
                 try
@@ -44,8 +45,11 @@ namespace Melretro.SQLsafe.Application.ManagementCommands
                 {
                     CommandModel.LogError(String.Format(Strings.RestoreCommandExecuteFailedWithReason,
                         ExceptionHelper.GetAllMessages(ex)));
+                    failure = ex;
                 }
             }
+            if (failure != null)
+                throw failure;
         }
     }
 }

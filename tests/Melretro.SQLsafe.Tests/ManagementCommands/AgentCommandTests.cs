@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Melretro.SQLsafe.Application.ManagementCommands;
+using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;
 using Melretro.SQLsafe.Tests.BackupAgent;
@@ -66,7 +67,7 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 		}
 
 		[Fact]
-		public void ABackupBatchStopsAtTheFirstAgentThatFailsAndReportsIt()
+		public void ABackupBatchStopsAtTheFirstAgentThatFailsAndReportsIt_ARestoreBatchReportsItToo()
 		{
 			BackupOperationConfig unreachable = Backup("no-such-agent.invalid");
 			BackupOperationConfig reachable = Backup(AgentHost);
@@ -81,6 +82,17 @@ namespace Melretro.SQLsafe.Tests.ManagementCommands
 			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Failed }, states.Categories);
 			Assert.False(string.IsNullOrEmpty(command.State.Message));
 			Assert.False(RunningBackupAgent.WaitFor(() => Reported(reachable.DatabaseName), TimeSpan.FromSeconds(5)));
+
+			// A restore batch that no agent takes ends Failed as well, with the console's log open.
+			Logger.Initialize(Logger.EventApplication.ManagementConsole, "SQLsafeTests", false, false, false);
+			RestoreOperationConfig restore = new RestoreOperationConfig();
+			restore.BackupServer = unreachable.BackupServer;
+			RestoreCommand restoreCommand = new RestoreCommand();
+			StateRecorder restoreStates = new StateRecorder();
+			restoreCommand.StateChanged += restoreStates.OnStateChanged;
+			restoreCommand.AddConfig(restore);
+			restoreCommand.Execute();
+			Assert.Equal(new[] { CommandStateCategory.Executing, CommandStateCategory.Failed }, restoreStates.Categories);
 		}
 
 		[Fact]
